@@ -1,0 +1,811 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.Text;
+using UnityEngine;
+
+namespace QualeVo
+{
+
+    public partial class RCCP_ReplayProbe : MonoBehaviour
+    {
+
+        /// <summary>
+        /// Checks that the indicator stays hidden while the replay panel is shown in both layouts,
+        /// returns to its pre-replay state, and still shows when the panel component is off.
+        /// </summary>
+        IEnumerator RunIndicatorOverlapGate(GameObject indicator)
+        {
+            // A missing indicator or director fails the check rather than skipping it.
+            if (indicator == null || director == null)
+            {
+
+                Check("replay-ui-no-indicator-overlap", false,
+                    "no dashboard replayingIndicator or no director",
+                    "RCCP_UI_ModernDashboard shows ReplayIndicator during a replay although the replay " +
+                    "panel is shown (it must defer to a shown RCCP_UI_ReplayPanel — on a 4:3 screen the " +
+                    "mobile top bar sits on top of it), the two fight over it frame to frame, it is not " +
+                    "given back its pre-replay state after StopReplay, or it no longer shows during a " +
+                    "replay on a canvas without a working replay panel.");
+                yield break;
+            }
+
+
+
+            // A fresh recording is needed before StartReplay. RunRefusalGates shows that a 0.3 s
+            // buffer is refused as BufferTooShort.
+            yield return WaitGameSeconds(1.5f, false);
+
+
+
+            // activeSelf is stored, not activeInHierarchy, because the restore checks compare the
+            // indicator's own flag and not whether a parent hides it.
+            bool before = indicator.activeSelf;
+            int shownFrames = 0;
+            int sampledFrames = 0;
+
+
+
+            // false selects the desktop layout before the replay starts.
+            uiSettingsClone.mobileControllerEnabled = false;
+            RCCP_ReplayStartResult first = director.StartReplay();
+            // Every frame is sampled, so a single frame where the dashboard and the panel fight
+            // over the indicator makes shownFrames non-zero and fails the check.
+            for (int f = 0; f < ENGINE_MIN_AUDIBLE_STEPS; f++)
+            {
+
+                yield return null;
+
+                sampledFrames++;
+
+                if (indicator.activeInHierarchy) shownFrames++;
+
+            }
+            bool desktopShown = uiPanel.IsShown && !uiPanel.IsMobileLayout;
+            bool hiddenDesktop = !indicator.activeInHierarchy;
+
+
+
+            uiSettingsClone.mobileControllerEnabled = true;
+            // Unscaled waits are used during a replay because replay can stop game time (the pause
+            // case sets timeScale to 0).
+            yield return WaitUnscaled(0.7f);
+            bool mobileShown = uiPanel.IsShown && uiPanel.IsMobileLayout;
+            bool hiddenMobile = !indicator.activeInHierarchy;
+            for (int f = 0; f < 20; f++)
+            {
+
+                yield return null;
+
+                sampledFrames++;
+
+                if (indicator.activeInHierarchy) shownFrames++;
+
+            }
+
+            // Desktop is restored before stopping so later steps begin from the desktop layout.
+            uiSettingsClone.mobileControllerEnabled = false;
+            director.StopReplay();
+            yield return WaitUnscaled(0.5f);
+            bool restored = indicator.activeSelf == before;
+
+
+
+            // Refills the buffer after the exit before the second start.
+            yield return WaitGameSeconds(1.5f, false);
+
+
+
+            // uiPanelDisabledByProbe is true exactly while the probe holds the panel component
+            // disabled. It is cleared when the panel is re-enabled.
+            uiPanel.enabled = false;
+            uiPanelDisabledByProbe = true;
+            RCCP_ReplayStartResult second = director.StartReplay();
+            for (int f = 0; f < 5; f++) yield return null;
+
+            bool shownWithoutPanel = indicator.activeInHierarchy;
+
+            director.StopReplay();
+            yield return WaitUnscaled(0.3f);
+
+
+
+            bool restoredWithoutPanel = indicator.activeSelf == before;
+
+            uiPanel.enabled = true;
+            uiPanelDisabledByProbe = false;
+            yield return null;
+
+
+
+            // Both starts must be Started; otherwise the indicator readings say nothing about
+            // replay behaviour.
+            Check("replay-ui-no-indicator-overlap",
+                first == RCCP_ReplayStartResult.Started &&
+                second == RCCP_ReplayStartResult.Started &&
+
+                desktopShown && mobileShown &&
+
+                hiddenDesktop && hiddenMobile && shownFrames == 0 &&
+
+                restored && shownWithoutPanel && restoredWithoutPanel,
+
+                "pre-replay indicator=" + before +
+                " | desktop: start=" + first +
+                " panelShown=" + desktopShown + " indicatorHidden=" + hiddenDesktop +
+                " | mobile: panelShown=" + mobileShown + " indicatorHidden=" + hiddenMobile +
+                " | indicator on in " + shownFrames + "/" + sampledFrames + " sampled replay frames" +
+                " | after StopReplay back to pre-replay=" + restored +
+                " | panel component disabled: start=" + second +
+                " indicator shown during the replay=" + shownWithoutPanel +
+                " back after StopReplay=" + restoredWithoutPanel,
+
+                "RCCP_UI_ModernDashboard shows ReplayIndicator during a replay although the replay " +
+                "panel is shown (it must defer to a shown RCCP_UI_ReplayPanel — on a 4:3 screen the " +
+                "mobile top bar sits on top of it), the two fight over it frame to frame, it is not " +
+                "given back its pre-replay state after StopReplay, or it no longer shows during a " +
+                "replay on a canvas without a working replay panel.");
+        }
+
+
+
+        public void RunTask12()
+        {
+            StartCoroutine(RunTask12Routine());
+        }
+
+
+
+        IEnumerator RunTask12Gates()
+        {
+
+
+
+            // Counters are reset before hooking so only logs from these sections are counted.
+            t12Errors = 0;
+            t12Warnings = 0;
+            t12FirstLog = "";
+            HookT12Log();
+            ClearEarlierSectionObjects();
+
+            // The home pose is captured only once, so every later run returns the car to the same
+            // spot.
+            if (!t12HomeValid)
+            {
+                t12HomePosition = car.Rigid.position;
+                t12HomeRotation = car.Rigid.rotation;
+                t12HomeValid = true;
+            }
+
+            // Each gate starts from home with any leftover replay stopped, so one gate's failure
+            // cannot skew the next.
+            yield return GoHome();
+            yield return RunSkidmarkGate();
+
+            yield return GoHome();
+            yield return RunRefusalGates();
+
+            yield return GoHome();
+            yield return RunLifecycleGates();
+
+            yield return GoHome();
+            yield return RunParkingTeleportGate();
+
+            yield return GoHome();
+            yield return RunPropPosingGate();
+
+            yield return GoHome();
+            yield return RunPlayingAllocGate();
+
+            yield return GoHome();
+            yield return RunMidReplayJoinGate();
+
+            yield return GoHome();
+            yield return RunSnapshotPerCarAndRollbackGates();
+
+            yield return GoHome();
+            yield return RunPropPurgeGate();
+
+            yield return GoHome();
+            yield return RunNoDirectorGate();
+
+
+
+            Check("replay-t12-no-console-errors",
+                t12Errors == 0,
+                "errors/exceptions logged during the Task 12 sections (the one exception the rollback " +
+                "gate injects on purpose excluded): " + t12Errors +
+                " (warnings " + t12Warnings + ")" +
+                (t12FirstLog.Length > 0 ? " first: " + t12FirstLog : ""),
+                "Replay code throws or logs an error on one of the covered paths (refusals, disable / " +
+                "destroy / quit / pause mid-replay, parking, teleport, prop posing, a car joining or a " +
+                "participant destroyed mid-replay, the failed-start rollback, no director).");
+
+            UnhookT12Log();
+        }
+
+        /// <summary>
+        /// The flag stops a second subscription, which would count every log twice.
+        /// </summary>
+        void HookT12Log()
+        {
+            if (!t12LogHooked)
+            {
+                Application.logMessageReceived += OnT12Log;
+                t12LogHooked = true;
+            }
+        }
+
+        void UnhookT12Log()
+        {
+            if (t12LogHooked)
+            {
+                Application.logMessageReceived -= OnT12Log;
+                t12LogHooked = false;
+            }
+        }
+
+        void OnT12Log(string condition, string stackTrace, LogType type)
+        {
+
+
+
+            // The marker is filtered before any counting, so the exception the rollback gate
+            // injects on purpose is neither counted nor taken as the first log.
+            if (condition != null && condition.Contains(T12_INJECTED_MARKER)) return;
+
+            if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
+            {
+                t12Errors++;
+            }
+            else if (type == LogType.Warning)
+            {
+                t12Warnings++;
+            }
+            else
+            {
+                return;
+            }
+
+            // Only the first error or warning is kept, cut to 200 characters. A 500-character
+            // message keeps its first 200.
+            if (t12FirstLog.Length == 0)
+                t12FirstLog = type + ": " + (condition != null && condition.Length > 200 ? condition.Substring(0, 200) : condition);
+        }
+
+
+
+        /// <summary>
+        /// Undoes everything the Task 12 sections changed. Each field is null-checked and cleared,
+        /// so a second call does nothing.
+        /// </summary>
+        void RestoreTask12Section()
+        {
+
+            UnhookT12Log();
+
+            if (skidLodForced != null)
+            {
+                skidLodForced.forceToLatestLevel = false;
+                skidLodForced = null;
+            }
+
+            if (t12ThrowingHandler != null)
+            {
+                RCCP_Events.OnRCCPRepaired -= t12ThrowingHandler;
+                t12ThrowingHandler = null;
+            }
+
+            // The scratch director's replay is stopped before its object is destroyed.
+            if (t12ScratchDirector != null)
+            {
+                t12ScratchDirector.StopReplay();
+                Destroy(t12ScratchDirector.gameObject);
+                t12ScratchDirector = null;
+            }
+
+            if (t12DisabledDirector != null)
+            {
+                t12DisabledDirector.enabled = true;
+                t12DisabledDirector = null;
+            }
+
+            if (t12DeactivatedDirector != null)
+            {
+                t12DeactivatedDirector.SetActive(true);
+                t12DeactivatedDirector = null;
+            }
+
+            if (t12DisabledSolver != null)
+            {
+                t12DisabledSolver.enabled = true;
+                t12DisabledSolver = null;
+            }
+
+            // Destroy is deferred to the end of the frame, so the recorder is set to Neutral now
+            // rather than staying in Record until then.
+            if (t12Recorder != null)
+            {
+                RCCP_Recorder recorder = t12Recorder.GetComponent<RCCP_Recorder>();
+                if (recorder != null) recorder.mode = RCCP_Recorder.RecorderMode.Neutral;
+                Destroy(t12Recorder);
+                t12Recorder = null;
+            }
+
+
+
+
+
+
+
+
+
+            if (impactWall != null)
+            {
+                Destroy(impactWall);
+                impactWall = null;
+            }
+
+            // Entries already destroyed read as null and are skipped. Deactivating first removes
+            // the object from play for the rest of the frame, since Destroy only lands later.
+            for (int i = 0; i < t12Spawned.Count; i++)
+            {
+                if (t12Spawned[i] == null) continue;
+                t12Spawned[i].SetActive(false);
+                Destroy(t12Spawned[i]);
+            }
+            t12Spawned.Clear();
+        }
+
+        void ClearEarlierSectionObjects()
+        {
+            if (cameraSecondCar != null)
+            {
+                cameraSecondCar.gameObject.SetActive(false);
+                Destroy(cameraSecondCar.gameObject);
+                cameraSecondCar = null;
+            }
+            if (cameraWall != null)
+            {
+                Destroy(cameraWall);
+                cameraWall = null;
+            }
+            if (cameraShell != null)
+            {
+                Destroy(cameraShell);
+                cameraShell = null;
+            }
+            if (probeWall != null)
+            {
+                Destroy(probeWall);
+                probeWall = null;
+            }
+            if (dropBox != null)
+            {
+                Destroy(dropBox);
+                dropBox = null;
+            }
+            if (impactWall != null)
+            {
+                Destroy(impactWall);
+                impactWall = null;
+            }
+        }
+
+
+
+
+
+
+        /// <summary>
+        /// Stops only an active replay, then holds control for 1 s of game time so the car settles
+        /// at home.
+        /// </summary>
+        IEnumerator GoHome()
+        {
+            if (RCCP_ReplayDirector.IsActive && director != null) director.StopReplay();
+
+            if (t12HomeValid) PlaceBody(car, t12HomePosition, t12HomeRotation);
+
+            controlHandle = car.Inputs.AcquireControl(this, true);
+            yield return WaitGameSeconds(1f, true);
+            ReleaseControl();
+        }
+
+
+
+        /// <summary>
+        /// The offset is in the car's local space, but height is forced to 0.3 m above the car's
+        /// pivot. (9, 0, 0) spawns 9 m to its right. Spawned cars are tracked for cleanup.
+        /// </summary>
+        RCCP_CarController SpawnT12Car(RCCP_CarController template, Vector3 localOffset)
+        {
+            Vector3 position = car.transform.TransformPoint(localOffset);
+            position.y = car.transform.position.y + 0.3f;
+            RCCP_CarController result = RCCP.SpawnRCC(template, position, car.transform.rotation, false, false, true);
+            if (result != null) t12Spawned.Add(result.gameObject);
+            return result;
+        }
+
+
+
+        /// <summary>
+        /// Falls back to PrototypeTemplate when no demo vehicle named "Sedan" is found.
+        /// </summary>
+        RCCP_CarController SecondCarTemplate()
+        {
+            RCCP_CarController result = FindDemoVehicle("Sedan");
+            return result != null ? result : PrototypeTemplate();
+        }
+
+
+
+        /// <summary>
+        /// Waits until the other car has a capture slot and at least minimumSeconds of game time
+        /// have passed. The timeout uses real time so a stopped clock cannot hang it. With (other,
+        /// 2, 8) it returns after 2 to 8 s. A null car never gets a slot, so it waits the full
+        /// timeout.
+        /// </summary>
+        IEnumerator WaitSlotted(RCCP_CarController other, float minimumSeconds, float timeout)
+        {
+            float gameStart = Time.time;
+            float realStart = Time.realtimeSinceStartup;
+            controlHandle = car.Inputs.AcquireControl(this, true);
+            while ((other == null || director.Capture.SlotOf(other) < 0 || Time.time - gameStart < minimumSeconds) &&
+                   Time.realtimeSinceStartup - realStart < timeout)
+            {
+
+                SetHold();
+                yield return waitFixed;
+            }
+            ReleaseControl();
+        }
+
+        /// <summary>
+        /// Removing the object from the list keeps RestoreTask12Section from destroying it a second
+        /// time.
+        /// </summary>
+        static void DestroyTracked(List<GameObject> tracked, GameObject go)
+        {
+            if (go == null) return;
+            tracked.Remove(go);
+            go.SetActive(false);
+            Destroy(go);
+        }
+
+
+
+        IEnumerator RunRefusalGates()
+        {
+            StringBuilder detail = new StringBuilder();
+            bool pass = true;
+            yield return WaitGameSeconds(1.5f, false);
+
+
+
+            // Every refusal must leave timeScale as it found it.
+            float preScale = Time.timeScale;
+            int warningsBefore = t12Warnings;
+            // t12DisabledDirector is set while the director is off, so RestoreTask12Section can
+            // re-enable it.
+            director.enabled = false;
+            t12DisabledDirector = director;
+            // Goes through the facade. Exactly one new warning is expected, counted by the log
+            // hook installed in RunTask12Gates.
+            RCCP_ReplayStartResult noDirector = RCCP.StartReplay();
+            int warningsFresh = t12Warnings - warningsBefore;
+            director.enabled = true;
+            t12DisabledDirector = null;
+            bool gateA = noDirector == RCCP_ReplayStartResult.NoDirector &&
+                         warningsFresh == 1 &&
+                         !RCCP_ReplayDirector.IsActive;
+            pass &= gateA;
+            detail.Append("NoDirector: facade=" + noDirector + " warnings=" + warningsFresh +
+                          " (must be 1) ok=" + gateA);
+
+
+
+            yield return WaitGameSeconds(1.5f, false);
+            RCCP_ReplayStartResult first = director.StartReplay();
+            // An immediate second start must report AlreadyActive while the first replay keeps
+            // running.
+            RCCP_ReplayStartResult second = director.StartReplay();
+            bool stillOne = RCCP_ReplayDirector.IsActive;
+            director.StopReplay();
+            // Diagnostic only and not part of any gate: this start happens in the same frame as
+            // the stop, before the stop's pending cut lands, so its result is just logged.
+            RCCP_ReplayStartResult sameFrame = director.StartReplay();
+            if (RCCP_ReplayDirector.IsActive) director.StopReplay();
+            // After a 0.3 s refill the start must be refused as BufferTooShort, and the refusal
+            // must leave timeScale as it was.
+            yield return WaitGameSeconds(0.3f, false);
+            RCCP_ReplayStartResult tooShort = director.StartReplay();
+            string tooShortMessage = director.LastStartMessage;
+            if (RCCP_ReplayDirector.IsActive) director.StopReplay();
+            bool gateB = first == RCCP_ReplayStartResult.Started &&
+                         second == RCCP_ReplayStartResult.AlreadyActive &&
+                         stillOne;
+            bool gateD2 = tooShort == RCCP_ReplayStartResult.BufferTooShort &&
+                          Time.timeScale == preScale;
+            pass &= gateB && gateD2;
+            detail.Append(" | AlreadyActive: first=" + first + " second=" + second + " ok=" + gateB +
+                          " | BufferTooShort 0.3 s after an exit's cut: " + tooShort +
+                          " '" + tooShortMessage + "' ok=" + gateD2 +
+                          " (diagnostic: in the exit's own frame, before the pending cut lands, StartReplay=" +
+                          sameFrame + ")");
+
+
+
+            yield return WaitGameSeconds(1.5f, false);
+            RCCP_PhotoMode photoMode = FindAnyObjectByType<RCCP_PhotoMode>(FindObjectsInactive.Include);
+            GameObject fakePhotoModeObject = null;
+            // A temporary photo mode is made only when the scene has none, and it is tracked for
+            // cleanup.
+            if (photoMode == null)
+            {
+                fakePhotoModeObject = new GameObject("RCCP_ReplayProbe_T12PhotoMode");
+                t12Spawned.Add(fakePhotoModeObject);
+                photoMode = fakePhotoModeObject.AddComponent<RCCP_PhotoMode>();
+            }
+            photoMode.EnterPhotoMode();
+            bool photoOn = RCCP_PhotoMode.IsActive;
+            RCCP_ReplayStartResult duringPhoto = director.StartReplay();
+            photoMode.ExitPhotoMode();
+            if (fakePhotoModeObject != null) DestroyTracked(t12Spawned, fakePhotoModeObject);
+            bool gateC = photoOn &&
+                         duringPhoto == RCCP_ReplayStartResult.PhotoModeActive &&
+                         !RCCP_ReplayDirector.IsActive &&
+                         Time.timeScale == preScale;
+            pass &= gateC;
+            detail.Append(" | PhotoModeActive: photoOn=" + photoOn + " result=" + duringPhoto +
+                          " timeScale after exit=" + Time.timeScale + " ok=" + gateC);
+
+
+
+            RCCP_OtherAddons addons = car.OtherAddonsManager;
+            bool gateE = false;
+            if (addons != null)
+            {
+                RCCP_Recorder recorder = addons.Recorder;
+                bool created = false;
+                // A temporary recorder is added when the car has none. One frame passes before its
+                // mode is set.
+                if (recorder == null)
+                {
+                    t12Recorder = new GameObject("RCCP_ReplayProbe_LegacyRecorder");
+                    t12Recorder.transform.SetParent(addons.transform, false);
+                    recorder = t12Recorder.AddComponent<RCCP_Recorder>();
+                    created = true;
+                    yield return null;
+
+                }
+
+                RCCP_Recorder.RecorderMode modeBefore = recorder.mode;
+                recorder.mode = RCCP_Recorder.RecorderMode.Record;
+                RCCP_ReplayStartResult duringRecord = director.StartReplay();
+                recorder.mode = modeBefore;
+                if (created)
+                {
+                    Destroy(t12Recorder);
+                    t12Recorder = null;
+                    // Clears the host's reference to the temporary recorder just destroyed.
+                    addons.Recorder = null;
+                }
+                gateE = duringRecord == RCCP_ReplayStartResult.LegacyRecorderBusy &&
+                        !RCCP_ReplayDirector.IsActive &&
+                        !car.Inputs.ReplayLocked;
+                detail.Append(" | LegacyRecorderBusy: recorderAddedByProbe=" + created +
+                              " result=" + duringRecord + " ok=" + gateE);
+            }
+            else
+            {
+                detail.Append(" | LegacyRecorderBusy: NOT RUN — the car has no RCCP_OtherAddons to host a recorder");
+            }
+            // When the car has no RCCP_OtherAddons, gateE stays false, so the check fails instead
+            // of passing silently.
+            pass &= gateE;
+            // The multiplayer refusal cannot be exercised here, so this check always fails instead
+            // of reading as verified.
+            detail.Append(" | Multiplayer: NOT COMPILED (RCCP_PHOTON && PHOTON_UNITY_NETWORKING not defined) — unverified");
+            pass = false;
+
+
+
+            bool worldUntouched = !RCCP_ReplayDirector.IsActive &&
+                                  Time.timeScale == preScale &&
+                                  !car.Inputs.ReplayLocked &&
+                                  !car.Rigid.isKinematic;
+            pass &= worldUntouched;
+
+            Check("replay-refusals",
+                pass,
+                detail + " | world untouched afterwards=" + worldUntouched,
+                "A StartReplay guard is missing or in the wrong order (a refused start still freezes / " +
+                "locks / changes timeScale), the facade does not report NoDirector with one warning, " +
+                "the multiplayer check does not see a Photon room (wrong define or property), or the " +
+                "legacy recorder check does not see an RCCP_Recorder that is recording.");
+        }
+
+
+
+        /// <summary>
+        /// Snapshot used to compare world state before and after a replay. Fields for a null car or
+        /// prop keep their defaults; damageFilter reads 0 without Damage.
+        /// </summary>
+        T12WorldState ReadWorld(RCCP_CarController other, Rigidbody prop, Collider a, Collider b)
+        {
+            T12WorldState state = new T12WorldState();
+            state.active = RCCP_ReplayDirector.IsActive;
+            state.timeScale = Time.timeScale;
+            state.audioPause = AudioListener.pause;
+            state.carKinematic = car.Rigid.isKinematic;
+            state.carLocked = car.Inputs.ReplayLocked;
+            state.carGate = car.replaySuppressLiveContacts;
+            state.carFilter = car.Damage != null ? car.Damage.damageFilter.value : 0;
+            state.carPosition = car.Rigid.position;
+            if (other != null)
+            {
+                state.otherKinematic = other.Rigid.isKinematic;
+                state.otherLocked = other.Inputs != null && other.Inputs.ReplayLocked;
+                state.otherGate = other.replaySuppressLiveContacts;
+                state.otherPosition = other.Rigid.position;
+            }
+            if (prop != null)
+            {
+                state.propKinematic = prop.isKinematic;
+                state.propPosition = prop.position;
+            }
+            state.pairIgnored = a != null && b != null && Physics.GetIgnoreCollision(a, b);
+            return state;
+        }
+
+        /// <summary>
+        /// Positions match within 0.0001 m; every other field must be exactly equal. An empty diff
+        /// means the states are the same.
+        /// </summary>
+        static bool SameWorld(T12WorldState x, T12WorldState y, out string diff)
+        {
+            StringBuilder sb = new StringBuilder();
+            if (x.active != y.active) sb.Append(" active " + x.active + "->" + y.active);
+            if (x.timeScale != y.timeScale) sb.Append(" timeScale " + x.timeScale + "->" + y.timeScale);
+            if (x.audioPause != y.audioPause) sb.Append(" AudioListener.pause " + x.audioPause + "->" + y.audioPause);
+            if (x.carKinematic != y.carKinematic) sb.Append(" car.isKinematic " + x.carKinematic + "->" + y.carKinematic);
+            if (x.otherKinematic != y.otherKinematic) sb.Append(" other.isKinematic " + x.otherKinematic + "->" + y.otherKinematic);
+            if (x.propKinematic != y.propKinematic) sb.Append(" prop.isKinematic " + x.propKinematic + "->" + y.propKinematic);
+            if (x.carLocked != y.carLocked) sb.Append(" car.inputLock " + x.carLocked + "->" + y.carLocked);
+            if (x.otherLocked != y.otherLocked) sb.Append(" other.inputLock " + x.otherLocked + "->" + y.otherLocked);
+            if (x.carGate != y.carGate) sb.Append(" car.contactGate " + x.carGate + "->" + y.carGate);
+            if (x.otherGate != y.otherGate) sb.Append(" other.contactGate " + x.otherGate + "->" + y.otherGate);
+            if (x.carFilter != y.carFilter) sb.Append(" car.damageFilter " + x.carFilter + "->" + y.carFilter);
+            if (x.pairIgnored != y.pairIgnored) sb.Append(" IgnoreCollision(car, other) " + x.pairIgnored + "->" + y.pairIgnored);
+            if ((x.carPosition - y.carPosition).magnitude > 0.0001f) sb.Append(" car moved " + (x.carPosition - y.carPosition).magnitude.ToString("G3") + "m");
+            if ((x.otherPosition - y.otherPosition).magnitude > 0.0001f) sb.Append(" other moved " + (x.otherPosition - y.otherPosition).magnitude.ToString("G3") + "m");
+            if ((x.propPosition - y.propPosition).magnitude > 0.0001f) sb.Append(" prop moved " + (x.propPosition - y.propPosition).magnitude.ToString("G3") + "m");
+            diff = sb.ToString();
+            return diff.Length == 0;
+        }
+
+
+
+        /// <summary>
+        /// Four ways a replay can end abruptly. Each must return the world to the snapshot taken
+        /// just before its start.
+        /// </summary>
+        IEnumerator RunLifecycleGates()
+        {
+            RCCP_CarController other = SpawnT12Car(SecondCarTemplate(), new Vector3(9f, 0f, 0f));
+
+            GameObject cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            cube.name = "RCCP_ReplayProbe_T12Cube";
+            cube.transform.position = car.transform.position - car.transform.right * 7f + Vector3.up * 0.6f;
+            Rigidbody cubeBody = cube.AddComponent<Rigidbody>();
+            t12Spawned.Add(cube);
+            // Waits until the second car is captured and at least 2 s are recorded, capped at 8 s.
+            yield return WaitSlotted(other, 2f, 8f);
+
+            Collider carCollider = FirstBodyCollider(car.gameObject);
+            Collider otherCollider = other != null ? FirstBodyCollider(other.gameObject) : null;
+            StringBuilder detail = new StringBuilder("second car slotted=" + (other != null && director.Capture.SlotOf(other) >= 0));
+            bool pass = other != null && director.Capture.SlotOf(other) >= 0;
+
+            string[] cases = { "director disabled", "director destroyed", "OnApplicationQuit", "OnApplicationPause(true)" };
+            for (int c = 0; c < cases.Length; c++)
+            {
+                // The destroy case uses a scratch director so the scene director survives for
+                // later sections. The scene director is disabled first so only the scratch one
+                // captures, and it needs its own wait because its buffer starts empty.
+                RCCP_ReplayDirector target = director;
+                if (c == 1)
+                {
+                    director.enabled = false;
+                    t12DisabledDirector = director;
+                    GameObject scratchObject = new GameObject("RCCP_ReplayProbe_T12ScratchDirector");
+                    t12ScratchDirector = scratchObject.AddComponent<RCCP_ReplayDirector>();
+                    target = t12ScratchDirector;
+                    yield return WaitSlotted(other, 2f, 8f);
+                }
+                else
+                {
+                    yield return WaitGameSeconds(1.5f, false);
+                }
+
+                T12WorldState pre = ReadWorld(other, cubeBody, carCollider, otherCollider);
+                RCCP_ReplayStartResult result = target.StartReplay();
+                yield return null;
+                yield return null;
+                T12WorldState during = ReadWorld(other, cubeBody, carCollider, otherCollider);
+                // A start only counts as frozen when the prop is kinematic, the car is locked and
+                // the collision pair is ignored.
+                bool frozen = during.active && during.propKinematic && during.carLocked && during.pairIgnored;
+
+                string why;
+                bool same;
+                if (c == 0)
+                {
+                    // The world is read in the same call right after disabling, so the restore has
+                    // to happen inside OnDisable itself and not on a later frame.
+                    target.enabled = false;
+                    T12WorldState after = ReadWorld(other, cubeBody, carCollider, otherCollider);
+                    same = SameWorld(pre, after, out why);
+                    target.enabled = true;
+                }
+                else if (c == 1)
+                {
+                    // DestroyImmediate makes the scratch director's OnDestroy run now instead of
+                    // at the end of the frame, so the world read on the next line already reflects
+                    // its restore.
+                    DestroyImmediate(t12ScratchDirector.gameObject);
+                    t12ScratchDirector = null;
+                    T12WorldState after = ReadWorld(other, cubeBody, carCollider, otherCollider);
+                    same = SameWorld(pre, after, out why);
+                    director.enabled = true;
+                    t12DisabledDirector = null;
+                }
+                else if (c == 2)
+                {
+                    // SendMessage invokes the director's own handler without quitting the player,
+                    // which lets the quit path be checked and the session continue.
+                    target.SendMessage("OnApplicationQuit");
+                    T12WorldState after = ReadWorld(other, cubeBody, carCollider, otherCollider);
+                    same = SameWorld(pre, after, out why);
+                }
+                else
+                {
+                    // A pause must set timeScale to 0 while the replay stays active. The resume
+                    // reading is only reported; the world is compared after an explicit
+                    // StopReplay.
+                    target.SendMessage("OnApplicationPause", true);
+                    bool pausedByAppEvent = target.IsPaused && Time.timeScale == 0f && RCCP_ReplayDirector.IsActive;
+                    target.SendMessage("OnApplicationPause", false);
+                    bool pausedAfterResume = target.IsPaused;
+                    target.StopReplay();
+                    T12WorldState after = ReadWorld(other, cubeBody, carCollider, otherCollider);
+                    bool worldSame = SameWorld(pre, after, out why);
+                    same = pausedByAppEvent && worldSame;
+                    why = "paused=" + pausedByAppEvent + " stillPausedAfterResumeFocus=" + pausedAfterResume +
+                          (why.Length > 0 ? " diff:" + why : "");
+                }
+
+                // A restore only counts if the replay actually started and froze the world.
+                same &= result == RCCP_ReplayStartResult.Started && frozen;
+                pass &= same;
+                // (char)('a' + c) labels the cases a to d.
+                detail.Append(" | (" + (char)('a' + c) + ") " + cases[c] +
+                              ": start=" + result + " froze(prop kinematic, input lock, pair ignored)=" + frozen +
+                              " restored=" + same + (why.Length > 0 ? " [" + why + "]" : ""));
+            }
+
+            DestroyTracked(t12Spawned, cube);
+            if (other != null) DestroyTracked(t12Spawned, other.gameObject);
+
+
+
+            Check("replay-lifecycle-restores",
+                pass,
+                detail.ToString(),
+                "OnDisable / OnDestroy / OnApplicationQuit do not run the full world restore (time, " +
+                "input lock, collision pairs, frozen bodies, contact gate, damageFilter, poses), so a " +
+                "scene unload, a disabled director or quitting mid-replay leaves the game frozen or cars " +
+                "locked; or OnApplicationPause(true) does not pause a playing replay.");
+        }
+    }
+}

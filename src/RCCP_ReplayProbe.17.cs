@@ -1,0 +1,940 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace QualeVo
+{
+    public partial class RCCP_ReplayProbe : MonoBehaviour
+    {
+        private sealed partial class fn : IEnumerator<object>, IEnumerator, IDisposable
+        {
+            /// <summary>
+            /// Runs the camera-paused scrub gate once, then always restores the scene and writes
+            /// the report. The setup failure path writes the report without restoring, because
+            /// nothing has been changed yet.
+            /// </summary>
+            bool IEnumerator.MoveNext()
+            {
+                try
+                {
+                    switch (cfw)
+                    {
+                        case 0:
+                            {
+                                cfw = -1;
+                                // Clear the results, timeouts and metrics from any earlier run so
+                                // the report covers only this run.
+                                cfy.results.Clear();
+                                cfy.waitTimeouts.Clear();
+                                cfy.metrics.Clear();
+                                cfy.directorProvisionedByUs = false;
+                                RCCP_SceneManager instance = RCCP_Singleton<RCCP_SceneManager>.Instance;
+                                RCCP_CarController vehicle;
+                                if (instance == null)
+                                {
+                                    vehicle = null;
+                                }
+                                else
+                                {
+                                    vehicle = instance.activePlayerVehicle;
+                                }
+                                cfy.car = vehicle;
+                                if (cfy.car == null || cfy.car.Inputs == null || cfy.car.Rigid == null)
+                                {
+                                    cfy.Check("setup", false, "No player vehicle with RCCP_Input and a Rigidbody in the scene.",
+                                        "Load RCCP_Scene_Blank_Prototype or spawn a vehicle before running the scrub gate.");
+                                    cfy.WriteReport();
+                                    return false;
+                                }
+                                // Store the car's starting pose before any gate moves it, and mark
+                                // it valid so it can be put back afterwards.
+                                cfy.t12HomePosition = cfy.car.Rigid.position;
+                                cfy.t12HomeRotation = cfy.car.Rigid.rotation;
+                                cfy.t12HomeValid = true;
+                                cfy.DisableAIForRun();
+                                cfy.EnsureDirector();
+                                // State -3 marks the body as running a nested coroutine. It is set
+                                // before the call so an exception thrown during setup still counts
+                                // as mid-run.
+                                cfw = -3;
+                                cfx = cfy.RunCameraPausedScrubGate();
+                                cfw = 1;
+                                return true;
+                            }
+                        case 1:
+                            cfw = -3;
+                            cfz();
+                            return false;
+                        default:
+                            return false;
+                    }
+                }
+                catch
+                {
+                    ((IDisposable)this).Dispose();
+                    throw;
+                }
+            }
+
+            /// <summary>
+            /// Resets the state to -1 first so this cleanup runs only once.
+            /// </summary>
+            private void cfz()
+            {
+                cfw = -1;
+                cfy.RestoreAll();
+                cfy.WriteReport();
+            }
+
+            object IEnumerator<object>.Current
+            {
+                [global::System.Diagnostics.DebuggerHidden]
+                get
+                {
+                    return cfx;
+                }
+            }
+
+            [global::System.Diagnostics.DebuggerHidden]
+            void IEnumerator.Reset()
+            {
+                throw new NotSupportedException();
+            }
+
+            object IEnumerator.Current
+            {
+                [global::System.Diagnostics.DebuggerHidden]
+                get
+                {
+                    return cfx;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Clip frame-scale gate, in two phases. Phase A plays the clip at half its recorded step
+        /// and checks interpolation. Phase B plays a copy marked at half the live step and checks
+        /// skipped frames and impacts.
+        /// </summary>
+        private sealed class fs : IEnumerator<object>, IEnumerator, IDisposable
+        {
+            private int state;
+
+            private object current;
+
+            public RCCP_ReplayProbe ckt;
+
+            private dw closure;
+
+            private int slot;
+
+            private float halfStep;
+
+            private float frameScaleA;
+
+            private int peakFrame;
+
+            private float peakSpeed;
+
+            private int seekFrame;
+
+            private int samplesA;
+
+            private bool stepsMatchA;
+
+            private string playheadRange;
+
+            private int interpolatedSteps;
+
+            private float maxInterpolationOffset;
+
+            private float maxPoseError;
+
+            private float maxRotationError;
+
+            private float maxVelocityError;
+
+            private int gearMismatches;
+
+            private RCCP_ReplayClip clipB;
+
+            private int impactEventsB;
+
+            private RCCP_ReplayStartResult resultB;
+
+            private float frameScaleB;
+
+            [global::System.Diagnostics.DebuggerHidden]
+            public fs(int initialState)
+            {
+                state = initialState;
+            }
+
+            [global::System.Diagnostics.DebuggerHidden]
+            void IDisposable.Dispose()
+            {
+            }
+
+            bool IEnumerator.MoveNext()
+            {
+                switch (state)
+                {
+                    default:
+                        return false;
+                    case 0:
+                        state = -1;
+                        closure = new dw();
+                        closure.bxa = ckt;
+                        // All three are required. Without a director or clip there is nothing to
+                        // play, and a replay that is still active would make PlayClip compete with
+                        // it.
+                        if (ckt.director == null || RCCP_ReplayDirector.IsActive || ckt.clipUnderTest == null)
+                        {
+                            ckt.Check("replay-clip-frame-scale", false, "no director / clip under test, or a replay is still active",
+                                "A clip recorded at a different fixed step plays at the wrong speed (clip frames stepped 1:1 instead of mapping playback time t to clip frame t / clip.fixedDeltaTime), the pose / velocity snap to the floor frame instead of interpolating, discrete data is not taken from the floor frame, or impacts on frames a faster mapping skips over are never applied.");
+                            return false;
+                        }
+                        // The car's index in the clip's vehicle list. Vehicle frames are stored
+                        // frame-major, so this index selects the car's column in each frame.
+                        slot = Array.IndexOf(ckt.clipUnderTest.vehicleNames, ckt.car.name);
+                        // Save the live step now, because the next line overwrites the global
+                        // physics step.
+                        ckt.savedFixedDeltaTime = Time.fixedDeltaTime;
+                        // Live step = clip step / 2, so each live step advances the playhead by
+                        // half a clip frame. With a 0.02 s clip that gives a 0.01 s live step and
+                        // FrameScale 0.5, so every other step lands between two frames and has to
+                        // interpolate.
+                        Time.fixedDeltaTime = ckt.clipUnderTest.fixedDeltaTime * 0.5f;
+                        halfStep = Time.fixedDeltaTime;
+                        closure.resultA = ckt.director.PlayClip(ckt.clipUnderTest);
+                        // FrameScale is recorded as 0 when playback did not start, which makes
+                        // passA fail on its scale check.
+                        frameScaleA = ((closure.resultA == RCCP_ReplayStartResult.Started) ? ckt.director.Playback.FrameScale : 0f);
+                        peakFrame = 0;
+                        peakSpeed = 0f;
+                        // Find the frame with the highest horizontal speed, using only frames
+                        // where the car is present. Fast motion gives the largest gap between
+                        // neighbouring frames, so interpolation errors show up there.
+                        for (int frame = 0; frame < ckt.clipUnderTest.frameCount; frame++)
+                        {
+                            RCCP_ReplayVehicleFrame vehicleFrame = ckt.clipUnderTest.vehicleFrames[frame * ckt.clipUnderTest.VehicleCount + slot];
+                            float planarSpeed = Vector3.ProjectOnPlane(vehicleFrame.velocity, Vector3.up).magnitude;
+                            if ((vehicleFrame.flags & RCCP_ReplayVehicleFlags.Present) != 0 && planarSpeed > peakSpeed)
+                            {
+                                peakSpeed = planarSpeed;
+                                peakFrame = frame;
+                            }
+                        }
+                        // Start 30 clip frames before the peak, clamped at 0, so the sampled
+                        // window includes the fast stretch. For example, a peak at frame 12 gives
+                        // seekFrame 0.
+                        seekFrame = Mathf.Max(0, peakFrame - 30);
+                        if (closure.resultA == RCCP_ReplayStartResult.Started)
+                        {
+                            // Seek takes seconds, so the frame number is multiplied by the clip's
+                            // own step, not the live step.
+                            ckt.director.Seek(seekFrame * ckt.clipUnderTest.fixedDeltaTime);
+                        }
+                        ckt.BeginClipSampling(ckt.clipUnderTest, slot);
+                        closure.realStart = Time.realtimeSinceStartup;
+                        closure.stepsA = 0;
+                        current = ckt.RunReplaySteps(closure.bxb(), "replay-clip-frame-scale", "the half-step clip physics step", 10f);
+                        state = 1;
+                        return true;
+                    case 1:
+                        state = -1;
+                        ckt.clipSampling = false;
+                        samplesA = ckt.clipSamplePositions.Count;
+                        // A single sample proves nothing about stepping, so fewer than 2 samples
+                        // counts as a mismatch.
+                        stepsMatchA = samplesA >= 2;
+                        for (int i = 1; i < samplesA; i++)
+                        {
+                            // Each live step must move the playhead by exactly FrameScale clip
+                            // frames. The 1E-09 tolerance only absorbs double rounding.
+                            if (System.Math.Abs(ckt.clipSamplePositions[i] - ckt.clipSamplePositions[i - 1] - frameScaleA) > 1E-09)
+                            {
+                                stepsMatchA = false;
+                            }
+                        }
+                        playheadRange = ((samplesA > 0) ? (ckt.clipSamplePositions[0].ToString("F2") + ".." + ckt.clipSamplePositions[samplesA - 1].ToString("F2")) : "none");
+                        interpolatedSteps = ckt.clipSampleInterpolated;
+                        maxInterpolationOffset = ckt.clipSampleMaxInterpolationOffset;
+                        maxPoseError = ckt.clipSampleMaxPosition;
+                        maxRotationError = ckt.clipSampleMaxRotation;
+                        maxVelocityError = ckt.clipSampleMaxVelocity;
+                        gearMismatches = ckt.clipSampleGearMismatches;
+                        ckt.director.StopReplay();
+                        // Put the live step back before building clip B, because clip B's step is
+                        // derived from Time.fixedDeltaTime.
+                        Time.fixedDeltaTime = ckt.savedFixedDeltaTime;
+                        // -1 marks that no saved step is pending.
+                        ckt.savedFixedDeltaTime = -1f;
+                        current = ckt.WaitGameSeconds(0.2f, false);
+                        state = 2;
+                        return true;
+                    case 2:
+                        {
+                            state = -1;
+                            // Clip B is marked at half the current live step, so FrameScale = live
+                            // / (live * 0.5) = 2. Playback then jumps two frames per step and
+                            // skips every other frame, which tests that impacts on skipped frames
+                            // are still applied.
+                            clipB = RCCP_ReplayProbe.CopyClipWithStep(ckt.clipUnderTest, Time.fixedDeltaTime * 0.5f);
+                            impactEventsB = 0;
+                            // Count the impact events that belong to this car. Phase B expects
+                            // exactly this many to be applied.
+                            for (int i = 0; i < clipB.events.Length; i++)
+                            {
+                                if (clipB.events[i].slot == slot)
+                                {
+                                    ++impactEventsB;
+                                }
+                            }
+                            resultB = ckt.director.PlayClip(clipB);
+                            // Keep the playback object after the run so the applied impacts and
+                            // reached frame can be read from it.
+                            closure.playbackB = ((resultB == RCCP_ReplayStartResult.Started) ? ckt.director.Playback : null);
+                            frameScaleB = ((closure.playbackB != null) ? closure.playbackB.FrameScale : 0f);
+                            ckt.BeginClipSampling(clipB, slot);
+                            closure.realStart = Time.realtimeSinceStartup;
+                            current = ckt.RunReplaySteps(closure.bxc(), "replay-clip-frame-scale", "the double-step clip physics step", 15f);
+                            state = 3;
+                            return true;
+                        }
+                    case 3:
+                        state = -1;
+                        ckt.clipSampling = false;
+                        int samplesB = ckt.clipSamplePositions.Count;
+                        bool stepsMatchB = samplesB >= 2;
+                        for (int step = 1; step < samplesB; step++)
+                        {
+                            double delta = ckt.clipSamplePositions[step] - ckt.clipSamplePositions[step - 1];
+                            // Only the final step may move less than FrameScale, as long as the
+                            // move is positive, because playback stops at the window end. For
+                            // example, a window ending one frame past the last sample gives a
+                            // final delta of 1 where 2 is normal.
+                            if (System.Math.Abs(delta - frameScaleB) > 1E-09 && (step != samplesB - 1 || !(delta > 0.0) || !(delta < frameScaleB)))
+                            {
+                                stepsMatchB = false;
+                            }
+                        }
+                        // -1 and -2 are sentinels used when playback never started, so
+                        // reachedFrame == windowEnd and impactsApplied == impactEventsB both fail.
+                        int impactsApplied = ((closure.playbackB != null) ? closure.playbackB.AppliedImpacts(slot) : (-1));
+                        long reachedFrame = ((closure.playbackB != null) ? closure.playbackB.Frame : (-1));
+                        long windowEnd = ((closure.playbackB != null) ? closure.playbackB.WindowEnd : (-2));
+                        // The replay may already have ended at the window end. StopReplay is only
+                        // called if it is still running.
+                        if (RCCP_ReplayDirector.IsActive)
+                        {
+                            ckt.director.StopReplay();
+                        }
+                        // Phase A passes only if all of these hold. The scale is 0.5, there are at
+                        // least 50 evenly stepped samples, and at least 20 of them fall between
+                        // frames, with the largest offset from the floor frame at least 0.01 m (so
+                        // interpolation actually moved the pose). The pose, rotation and velocity
+                        // errors stay within tight bounds, and gears always match the floor frame.
+                        bool passA = closure.resultA == RCCP_ReplayStartResult.Started && Mathf.Abs(frameScaleA - 0.5f) < 1E-04f && samplesA >= 50 && stepsMatchA && interpolatedSteps >= 20 && maxInterpolationOffset >= 0.01f && maxPoseError <= 1E-04f && maxRotationError <= 1E-05f && maxVelocityError <= 0.001f && gearMismatches == 0;
+                        // Phase B passes only if all of these hold. The scale is 2, playback
+                        // reached the end of the window, and at least one impact existed with
+                        // every one applied despite the skipped frames.
+                        bool passB = resultB == RCCP_ReplayStartResult.Started && Mathf.Abs(frameScaleB - 2f) < 1E-04f && stepsMatchB && reachedFrame == windowEnd && impactEventsB >= 1 && impactsApplied == impactEventsB;
+                        ckt.Check("replay-clip-frame-scale", passA & passB,
+                            "A (clip step " + ckt.clipUnderTest.fixedDeltaTime + " s at live step " + halfStep + " s): result=" + closure.resultA + " frameScale=" + frameScaleA + " steps=" + closure.stepsA + " seek to frame " + seekFrame + " (peak " + (peakSpeed * 3.6f).ToString("F1") + " km/h at frame " + peakFrame + ") samples=" + samplesA + " playhead " + playheadRange + " +frameScale/step=" + stepsMatchA + " interpolatedSteps=" + interpolatedSteps + " maxInterpolationOffsetFromFloorFrame=" + maxInterpolationOffset.ToString("F4") + "m (need >= 0.01) maxPoseError=" + maxPoseError.ToString("G3") + "m rot=" + maxRotationError.ToString("G3") + " vel=" + maxVelocityError.ToString("G3") + "m/s gearMismatches=" + gearMismatches + " pass=" + passA + " | B (clip marked " + clipB.fixedDeltaTime + " s at live " + Time.fixedDeltaTime + " s): result=" + resultB + " frameScale=" + frameScaleB + " samples=" + samplesB + " +frameScale/step=" + stepsMatchB + " reached " + reachedFrame + "/" + windowEnd + " impactsApplied=" + impactsApplied + "/" + impactEventsB + " pass=" + passB,
+                            "A clip recorded at a different fixed step plays at the wrong speed (clip frames stepped 1:1 instead of mapping playback time t to clip frame t / clip.fixedDeltaTime), the pose / velocity snap to the floor frame instead of interpolating, discrete data is not taken from the floor frame, or impacts on frames a faster mapping skips over are never applied.");
+                        return false;
+                }
+            }
+
+            object IEnumerator<object>.Current
+            {
+                [global::System.Diagnostics.DebuggerHidden]
+                get
+                {
+                    return current;
+                }
+            }
+
+            [global::System.Diagnostics.DebuggerHidden]
+            void IEnumerator.Reset()
+            {
+                throw new NotSupportedException();
+            }
+
+            object IEnumerator.Current
+            {
+                [global::System.Diagnostics.DebuggerHidden]
+                get
+                {
+                    return current;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs the clip gates after a 1.5 s settle, then restores and reports.
+        /// </summary>
+        private sealed class gc : IEnumerator<object>, IEnumerator, IDisposable
+        {
+            private int state;
+
+            private object current;
+
+            public RCCP_ReplayProbe cov;
+
+            [global::System.Diagnostics.DebuggerHidden]
+            public gc(int initialState)
+            {
+                state = initialState;
+            }
+
+            [global::System.Diagnostics.DebuggerHidden]
+            void IDisposable.Dispose()
+            {
+                int num = state;
+                // (uint)(num - 1) <= 1 is true only for states 1 and 2. Together with -3, this
+                // means the run is disposed mid-run, so the scene is still restored and the report
+                // still written.
+                if (num == -3 || (uint)(num - 1) <= 1u)
+                {
+                    try
+                    {
+                    }
+                    finally
+                    {
+                        RestoreAndReport();
+                    }
+                }
+            }
+
+            bool IEnumerator.MoveNext()
+            {
+                try
+                {
+                    switch (state)
+                    {
+                        case 0:
+                            {
+                                state = -1;
+                                cov.results.Clear();
+                                cov.waitTimeouts.Clear();
+                                cov.metrics.Clear();
+                                cov.directorProvisionedByUs = false;
+                                RCCP_SceneManager instance = RCCP_Singleton<RCCP_SceneManager>.Instance;
+                                RCCP_CarController vehicle;
+                                if (instance == null)
+                                {
+                                    vehicle = null;
+                                }
+                                else
+                                {
+                                    vehicle = instance.activePlayerVehicle;
+                                }
+                                cov.car = vehicle;
+                                if (cov.car == null || cov.car.Inputs == null || cov.car.Rigid == null)
+                                {
+                                    cov.Check("setup", false, "No player vehicle with RCCP_Input and a Rigidbody in the scene. car=" + ((cov.car != null).ToString()),
+                                        "The scene has no active player vehicle — load RCCP_Scene_Blank_Prototype or spawn one before running the probe.");
+                                    cov.WriteReport();
+                                    return false;
+                                }
+                                cov.DisableAIForRun();
+                                cov.EnsureDirector();
+                                state = -3;
+                                current = cov.WaitGameSeconds(1.5f, false);
+                                state = 1;
+                                return true;
+                            }
+                        case 1:
+                            state = -3;
+                            current = cov.RunClipGates();
+                            state = 2;
+                            return true;
+                        case 2:
+                            state = -3;
+                            RestoreAndReport();
+                            return false;
+                        default:
+                            return false;
+                    }
+                }
+                catch
+                {
+                    ((IDisposable)this).Dispose();
+                    throw;
+                }
+            }
+
+            private void RestoreAndReport()
+            {
+                state = -1;
+                cov.RestoreAll();
+                cov.WriteReport();
+            }
+
+            object IEnumerator<object>.Current
+            {
+                [global::System.Diagnostics.DebuggerHidden]
+                get
+                {
+                    return current;
+                }
+            }
+
+            [global::System.Diagnostics.DebuggerHidden]
+            void IEnumerator.Reset()
+            {
+                throw new NotSupportedException();
+            }
+
+            object IEnumerator.Current
+            {
+                [global::System.Diagnostics.DebuggerHidden]
+                get
+                {
+                    return current;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs the drag-surface, wheel-debris and restore-latch gates in that order, then restores
+        /// and reports.
+        /// </summary>
+        private sealed class gd : IEnumerator<object>, IEnumerator, IDisposable
+        {
+            private int state;
+
+            private object current;
+
+            public RCCP_ReplayProbe coz;
+
+            [global::System.Diagnostics.DebuggerHidden]
+            public gd(int initialState)
+            {
+                state = initialState;
+            }
+
+            [global::System.Diagnostics.DebuggerHidden]
+            void IDisposable.Dispose()
+            {
+                int num = state;
+                // True for states -3 and 1 through 3, which are all the mid-run states of this
+                // three-gate sequence.
+                if (num == -3 || (uint)(num - 1) <= 2u)
+                {
+                    try
+                    {
+                    }
+                    finally
+                    {
+                        RestoreAndReport();
+                    }
+                }
+            }
+
+            bool IEnumerator.MoveNext()
+            {
+                try
+                {
+                    switch (state)
+                    {
+                        case 0:
+                            {
+                                state = -1;
+                                coz.results.Clear();
+                                coz.waitTimeouts.Clear();
+                                coz.metrics.Clear();
+                                coz.directorProvisionedByUs = false;
+                                RCCP_SceneManager instance = RCCP_Singleton<RCCP_SceneManager>.Instance;
+                                RCCP_CarController vehicle;
+                                if (instance == null)
+                                {
+                                    vehicle = null;
+                                }
+                                else
+                                {
+                                    vehicle = instance.activePlayerVehicle;
+                                }
+                                coz.car = vehicle;
+                                if (coz.car == null || coz.car.Inputs == null || coz.car.Rigid == null)
+                                {
+                                    coz.Check("setup", false, "No player vehicle with RCCP_Input and a Rigidbody in the scene.",
+                                        "Load RCCP_Scene_Blank_Prototype or spawn a vehicle first.");
+                                    coz.WriteReport();
+                                    return false;
+                                }
+                                coz.DisableAIForRun();
+                                coz.EnsureDirector();
+                                state = -3;
+                                current = coz.RunDragSurfacePinchRecoveryGate();
+                                state = 1;
+                                return true;
+                            }
+                        case 1:
+                            state = -3;
+                            current = coz.RunWheelDebrisPrunedGate();
+                            state = 2;
+                            return true;
+                        case 2:
+                            state = -3;
+                            current = coz.RunRestoreEmptyLatchesGate();
+                            state = 3;
+                            return true;
+                        case 3:
+                            state = -3;
+                            RestoreAndReport();
+                            return false;
+                        default:
+                            return false;
+                    }
+                }
+                catch
+                {
+                    ((IDisposable)this).Dispose();
+                    throw;
+                }
+            }
+
+            private void RestoreAndReport()
+            {
+                state = -1;
+                coz.RestoreAll();
+                coz.WriteReport();
+            }
+
+            object IEnumerator<object>.Current
+            {
+                [global::System.Diagnostics.DebuggerHidden]
+                get
+                {
+                    return current;
+                }
+            }
+
+            [global::System.Diagnostics.DebuggerHidden]
+            void IEnumerator.Reset()
+            {
+                throw new NotSupportedException();
+            }
+
+            object IEnumerator.Current
+            {
+                [global::System.Diagnostics.DebuggerHidden]
+                get
+                {
+                    return current;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Contact-effects gate. It drives the car into a spawned wall, records, then replays the
+        /// same stretch. The number of crash one-shots during the replay must equal the live count,
+        /// and the replay gate must have swallowed at least one live contact.
+        /// </summary>
+        private sealed class gq : IEnumerator<object>, IEnumerator, IDisposable
+        {
+            private int state;
+
+            private object current;
+
+            public RCCP_ReplayProbe ctp;
+
+            private dq closure;
+
+            private int slot;
+
+            private long recordStart;
+
+            private int liveCrash;
+
+            private bool hitWall;
+
+            private float hitTime;
+
+            private float driveStart;
+
+            private int recordedImpacts;
+
+            private int suppressedBefore;
+
+            private RCCP_ReplayStartResult startResult;
+
+            private bool started;
+
+            private int reappliedImpacts;
+
+            private int swallowedContacts;
+
+            private int impactsBefore;
+
+            [global::System.Diagnostics.DebuggerHidden]
+            public gq(int initialState)
+            {
+                state = initialState;
+            }
+
+            [global::System.Diagnostics.DebuggerHidden]
+            void IDisposable.Dispose()
+            {
+            }
+
+            bool IEnumerator.MoveNext()
+            {
+                bool driveDone = false;
+                bool replayDone = false;
+                switch (state)
+                {
+                    default:
+                        return false;
+                    case 0:
+                        state = -1;
+                        closure = new dq();
+                        closure.bwo = ctp;
+                        closure.audio = ctp.car.Audio;
+                        // The gate needs crash clips on the car, because crash one-shots are
+                        // counted as new AudioSources created for those clips.
+                        if (ctp.director == null || RCCP_ReplayDirector.IsActive || closure.audio == null || closure.audio.crashSound == null || closure.audio.crashSound.audioClips == null || closure.audio.crashSound.audioClips.Length == 0)
+                        {
+                            ctp.Check("replay-no-live-contact-effects", false, "no director, a replay still active, or no crash clips on the car",
+                                "A replay participant's live contacts still reach RCCP_Audio / RCCP_Particles (no replay gate in RCCP_CarController.OnCollisionEnter/Stay): the pinned car re-touches the wall and plays the crash again on top of the recorded impact ApplyRecordedImpact re-applies, so the replay has more crash one-shots than the recording. Also fails when the drive produced no crash sound at all, or the gate swallowed no contact (the scenario did not re-touch the wall).");
+                            return false;
+                        }
+                        // Take control of the inputs so the probe's throttle overrides the player.
+                        // The 1 s wait lets the car settle first.
+                        ctp.controlHandle = ctp.car.Inputs.AcquireControl(ctp, true);
+                        current = ctp.WaitGameSeconds(1f, true);
+                        state = 1;
+                        return true;
+                    case 1:
+                        state = -1;
+                        Vector3 forward = Vector3.ProjectOnPlane(ctp.car.transform.forward, Vector3.up).normalized;
+                        ctp.probeWall = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                        ctp.probeWall.name = "RCCP_ReplayProbe_Wall";
+                        ctp.probeWall.transform.localScale = new Vector3(14f, 3f, 1f);
+                        // The wall is placed DRIVE_SECONDS along the car's forward direction
+                        // flattened onto the ground plane. It is lifted 1.5 m, half of its 3 m
+                        // height, so the bottom sits at the car's origin height and faces back
+                        // toward the car.
+                        ctp.probeWall.transform.SetPositionAndRotation(ctp.car.transform.position + forward * DRIVE_SECONDS + Vector3.up * 1.5f, Quaternion.LookRotation(forward));
+                        // Wait two fixed steps so the new collider exists in the physics scene
+                        // before counting and recording begin.
+                        current = ctp.waitFixed;
+                        state = 2;
+                        return true;
+                    case 2:
+                        state = -1;
+                        current = ctp.waitFixed;
+                        state = 3;
+                        return true;
+                    case 3:
+                        state = -1;
+                        closure.seen = new HashSet<AudioSource>();
+                        // The first call fills the seen set with the crash sources that already
+                        // exist, so only crashes from this drive are counted.
+                        ctp.CountNewCrashSources(closure.seen, closure.audio);
+                        slot = ctp.director.Capture.SlotOf(ctp.car);
+                        // The first buffer frame of this drive. Impact events are counted from
+                        // here, and the replay seeks here.
+                        recordStart = ctp.director.Buffer.NextFrame;
+                        liveCrash = 0;
+                        hitWall = false;
+                        hitTime = -1f;
+                        driveStart = Time.time;
+                        closure.realStart = Time.realtimeSinceStartup;
+                        break;
+                    case 4:
+                        state = -1;
+                        liveCrash += ctp.CountNewCrashSources(closure.seen, closure.audio);
+                        if (!hitWall && liveCrash > 0)
+                        {
+                            hitWall = true;
+                            hitTime = Time.time;
+                        }
+                        // Keep recording for 1.5 s after the first crash so the car's settle
+                        // against the wall is captured too.
+                        driveDone = hitWall && Time.time - hitTime > 1.5f;
+                        break;
+                    case 5:
+                        state = -1;
+                        current = ctp.WaitForReplayStep("replay-no-live-contact-effects", "the final contact-effects physics step");
+                        state = 6;
+                        return true;
+                    case 6:
+                        state = -1;
+                        closure.replayCrash += ctp.CountNewCrashSources(closure.seen, closure.audio);
+                        // Only count the impacts applied after the seek, by subtracting the number
+                        // applied before it.
+                        reappliedImpacts = closure.playback.AppliedImpacts(slot) - impactsBefore;
+                        ctp.director.StopReplay();
+                        replayDone = true;
+                        break;
+                    case 7:
+                        {
+                            state = -1;
+                            ctp.ReleaseControl();
+                            string text = "crash one-shots live=" + liveCrash + " replay=" + closure.replayCrash + " (must be equal, ±0); recorded impact events=" + recordedImpacts + " re-applied in the replay=" + reappliedImpacts + "; live contacts swallowed by the replay gate=" + swallowedContacts + " (> 0 proves the pinned car re-touched the wall); result=" + startResult;
+                            ctp.Check("replay-no-live-contact-effects-start", started, text,
+                                "A replay participant's live contacts still reach RCCP_Audio / RCCP_Particles (no replay gate in RCCP_CarController.OnCollisionEnter/Stay): the pinned car re-touches the wall and plays the crash again on top of the recorded impact ApplyRecordedImpact re-applies, so the replay has more crash one-shots than the recording. Also fails when the drive produced no crash sound at all, or the gate swallowed no contact (the scenario did not re-touch the wall).");
+                            // If there was no live crash, nothing was provoked. That is reported
+                            // as not provoked rather than as a pass or a failure.
+                            if (liveCrash == 0)
+                            {
+                                ctp.CheckNotProvoked("replay-no-live-contact-effects", "NOT PROVOKED (the drive never hit the wall this gate spawns 12 m ahead): " + text,
+                                    "A replay participant's live contacts still reach RCCP_Audio / RCCP_Particles (no replay gate in RCCP_CarController.OnCollisionEnter/Stay): the pinned car re-touches the wall and plays the crash again on top of the recorded impact ApplyRecordedImpact re-applies, so the replay has more crash one-shots than the recording. Also fails when the drive produced no crash sound at all, or the gate swallowed no contact (the scenario did not re-touch the wall).");
+                            }
+                            else
+                            {
+                                // The replay must match the live count exactly, which shows it
+                                // added no extra one-shots. Swallowed contacts above 0 shows the
+                                // gate was actually exercised.
+                                ctp.Check("replay-no-live-contact-effects", closure.replayCrash == liveCrash && swallowedContacts > 0, text,
+                                    "A replay participant's live contacts still reach RCCP_Audio / RCCP_Particles (no replay gate in RCCP_CarController.OnCollisionEnter/Stay): the pinned car re-touches the wall and plays the crash again on top of the recorded impact ApplyRecordedImpact re-applies, so the replay has more crash one-shots than the recording. Also fails when the drive produced no crash sound at all, or the gate swallowed no contact (the scenario did not re-touch the wall).");
+                            }
+                            return false;
+                        }
+                }
+
+                if (!replayDone)
+                {
+                    // The drive stops after the post-crash settle, 6 s of game time, or 25 s of
+                    // real time, whichever comes first. The real-time limit guards against a
+                    // slowed time scale.
+                    if (!driveDone && Time.time - driveStart < 6f && Time.realtimeSinceStartup - closure.realStart < 25f)
+                    {
+                        if (!hitWall)
+                        {
+                            ctp.driveInputs.throttleInput = 0.6f;
+                            ctp.driveInputs.brakeInput = 0f;
+                            ctp.driveInputs.steerInput = 0f;
+                            ctp.driveInputs.handbrakeInput = 0f;
+                            ctp.driveInputs.clutchInput = 0f;
+                            ctp.driveInputs.nosInput = 0f;
+                            if (ctp.controlHandle != null)
+                            {
+                                ctp.controlHandle.Set(ctp.driveInputs);
+                            }
+                        }
+                        else
+                        {
+                            // After the hit, hold the car against the wall instead of
+                            // accelerating, so the recorded contact is steady.
+                            ctp.SetHold();
+                        }
+                        current = ctp.waitFixed;
+                        state = 4;
+                        return true;
+                    }
+
+                    closure.recordEnd = ctp.director.Buffer.NextFrame;
+                    ctp.ReleaseControl();
+                    recordedImpacts = 0;
+                    // Count only this car's events in the half-open range [recordStart,
+                    // recordEnd), which is the drive just recorded.
+                    for (int i = 0; i < ctp.director.Buffer.EventCount; i++)
+                    {
+                        RCCP_ReplayEvent replayEvent = ctp.director.Buffer.EventAt(i);
+                        if (replayEvent.slot == slot && replayEvent.frame >= recordStart && replayEvent.frame < closure.recordEnd)
+                        {
+                            ++recordedImpacts;
+                        }
+                    }
+                    // Snapshot the suppression counter. The difference after the replay gives the
+                    // contacts swallowed by this replay only.
+                    suppressedBefore = ctp.car.replaySuppressedContacts;
+                    startResult = ctp.director.StartReplay();
+                    started = startResult == RCCP_ReplayStartResult.Started;
+                    closure.replayCrash = 0;
+                    reappliedImpacts = 0;
+                    if (started)
+                    {
+                        closure.playback = ctp.director.Playback;
+                        impactsBefore = closure.playback.AppliedImpacts(slot);
+                        // Convert the frame offset from the window start into seconds using the
+                        // buffer's step. For example, an offset of 50 frames at a 0.02 s step
+                        // seeks to 1 s.
+                        ctp.director.Seek((recordStart - closure.playback.WindowStart) * ctp.director.Buffer.StepSeconds);
+                        closure.realStart = Time.realtimeSinceStartup;
+                        current = ctp.RunReplaySteps(closure.bwp(), "replay-no-live-contact-effects", "the contact-effects replay physics step", 25f);
+                        state = 5;
+                        return true;
+                    }
+                }
+
+                // This still runs when the replay did not start. The difference is then 0, and the
+                // check reports the start failure.
+                swallowedContacts = ctp.car.replaySuppressedContacts - suppressedBefore;
+                // Remove the wall before settling so it cannot add contacts after the measurement.
+                UnityEngine.Object.Destroy(ctp.probeWall);
+                ctp.probeWall = null;
+                // Take control again and hold for 1 s so the car settles before control is
+                // released and the report is written.
+                ctp.controlHandle = ctp.car.Inputs.AcquireControl(ctp, true);
+                current = ctp.WaitGameSeconds(1f, true);
+                state = 7;
+                return true;
+            }
+
+            object IEnumerator<object>.Current
+            {
+                [global::System.Diagnostics.DebuggerHidden]
+                get
+                {
+                    return current;
+                }
+            }
+
+            [global::System.Diagnostics.DebuggerHidden]
+            void IEnumerator.Reset()
+            {
+                throw new NotSupportedException();
+            }
+
+            object IEnumerator.Current
+            {
+                [global::System.Diagnostics.DebuggerHidden]
+                get
+                {
+                    return current;
+                }
+            }
+        }
+
+        private sealed partial class gr : IEnumerator<object>, IEnumerator, IDisposable
+        {
+            private int cuf;
+
+            private object cug;
+
+            public RCCP_ReplayProbe cuh;
+
+            private ep cui;
+
+            private RCCP_CarController cuj;
+
+            private Vector3 cuk;
+
+            private float cul;
+
+            private Vector3 cum;
+
+            private RCCP_ReplayStartResult cun;
+
+            private float cuo;
+
+            [global::System.Diagnostics.DebuggerHidden]
+            public gr(int initialState)
+            {
+                cuf = initialState;
+            }
+
+            [global::System.Diagnostics.DebuggerHidden]
+            void IDisposable.Dispose()
+            {
+            }
+        }
+    }
+}

@@ -1,0 +1,534 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace QualeVo
+{
+    public partial class RCCP_ReplayProbe : MonoBehaviour
+    {
+        private sealed partial class gr : IEnumerator<object>, IEnumerator, IDisposable
+        {
+            bool IEnumerator.MoveNext()
+            {
+                RCCP_ReplayProbe probe = cuh;
+                int stage;
+                switch (cuf)
+                {
+                    default:
+                        return false;
+                    case 0:
+                        cuf = -1;
+                        cui = new ep();
+                        cui.byv = cuh;
+                        // A director is required. The check also refuses to start while another
+                        // replay is active, since it must record fresh frames before starting its
+                        // own.
+                        if (probe.director == null || RCCP_ReplayDirector.IsActive)
+                        {
+                            probe.Check("replay-overlap-isolated", false, "no director, or a replay is still active", "Freeze does not apply Physics.IgnoreCollision between every pair of participant colliders across different participants (or Restore/Seek re-enables them), so pinned overlapping cars depenetrate and push each other every step. Also fails when the control pass (collisions re-enabled) does NOT push, i.e. the measurement is blind.");
+                            return false;
+                        }
+                        // The overlap car prefers the demo sedan and falls back to the prototype
+                        // template when there is no sedan.
+                        cuj = FindDemoVehicle("Sedan");
+                        if (cuj == null)
+                        {
+                            cuj = probe.PrototypeTemplate();
+                        }
+                        probe.controlHandle = probe.car.Inputs.AcquireControl(probe, true);
+                        probe.SetHold();
+                        cui.realStart = Time.realtimeSinceStartup;
+                        stage = 0;
+                        break;
+                    case 1:
+                        cuf = -1;
+                        stage = 0;
+                        break;
+                    case 2:
+                        cuf = -1;
+                        stage = 1;
+                        break;
+                    case 3:
+                        cuf = -1;
+                        stage = 2;
+                        break;
+                    case 4:
+                        cuf = -1;
+                        cug = probe.waitFixed;
+                        cuf = 5;
+                        return true;
+                    case 5:
+                        cuf = -1;
+                        // Before replay, the ignore flags the probe set during recording are
+                        // undone. Any isolation seen later must then come from the replay's own
+                        // Freeze, not from the probe.
+                        probe.SetOverlapPairsIgnored(false, false);
+                        probe.overlapIgnoredByProbe = false;
+                        probe.ReleaseControl();
+                        cun = probe.director.StartReplay();
+                        cui.playback = probe.director.Playback;
+                        cui.isolatedMax = -1f;
+                        cui.controlMax = -1f;
+                        cui.isolatedSteps = 0;
+                        cui.controlSteps = 0;
+                        cui.isolatedMaxFrame = -1L;
+                        cui.isolatedOver1cm = 0;
+                        cui.isolatedMaxWho = "";
+                        cui.isolatedMaxRecordedStep = -1f;
+                        cui.excludedSeekSteps = 0;
+                        cui.excludedSeekPushMax = -1f;
+                        cui.controlSettledMax = -1f;
+                        // The check cannot measure anything if the replay did not start, or if the
+                        // frame where the cars were moved together has already dropped out of the
+                        // window. In that case it goes straight to the cleanup and final check,
+                        // where the result gate fails.
+                        if (cun != RCCP_ReplayStartResult.Started || cui.playback == null || cui.movedIn < cui.playback.WindowStart)
+                        {
+                            stage = 3;
+                            break;
+                        }
+                        cuo = probe.director.Buffer.StepSeconds;
+                        // The seek time is a frame offset times the step length. With movedIn 420,
+                        // WindowStart 300 and 0.02 s steps, this seeks to 2.4 s, the frame where
+                        // the overlap began.
+                        probe.director.Seek((cui.movedIn - cui.playback.WindowStart) * cuo);
+                        cui.realStart = Time.realtimeSinceStartup;
+                        cui.firstAfterSeek = true;
+                        cug = probe.RunReplaySteps(cui.byw(), "replay-overlap-isolated", "the isolated overlap physics step", 15f);
+                        cuf = 6;
+                        return true;
+                    case 6:
+                        cuf = -1;
+                        // This seeks back to the same overlap frame so the control pass replays
+                        // identical recorded poses. Only the collision setting differs between the
+                        // two passes.
+                        probe.director.Seek((cui.movedIn - cui.playback.WindowStart) * cuo);
+                        // Collisions between the pairs are turned back on for the control pass. If
+                        // the cars still do not push here, the measurement cannot see a push at
+                        // all, and the check fails through controlMax > 5.
+                        probe.SetOverlapPairsIgnored(false, true);
+                        cui.gameStart = Time.time;
+                        cui.realStart = Time.realtimeSinceStartup;
+                        cui.firstAfterSeek = true;
+                        cug = probe.RunReplaySteps(cui.byx(), "replay-overlap-isolated", "the overlap control physics step", 10f);
+                        cuf = 7;
+                        return true;
+                    case 7:
+                        cuf = -1;
+                        // Restores the probe's ignore state after the control pass. The live world
+                        // goes back to what it was before the measurement.
+                        probe.SetOverlapPairsIgnored(true, true);
+                        stage = 3;
+                        break;
+                }
+
+                if (stage == 0)
+                {
+                    // Waits for the held player car to drop below 1 speed unit, with an 8 s
+                    // real-time cap, so the spawn position next to it is stable.
+                    if (probe.car.speed > 1f && Time.realtimeSinceStartup - cui.realStart < 8f)
+                    {
+                        probe.SetHold();
+                        cug = probe.waitFixed;
+                        cuf = 1;
+                        return true;
+                    }
+                    cuk = probe.car.transform.right;
+                    // The car spawns 10 m to the right and 0.3 m up, clear of the player, so it
+                    // gets slotted before being moved into the overlap.
+                    probe.overlapCar = RCCP.SpawnRCC(cuj, cui.byv.car.transform.position + cuk * 10f + Vector3.up * 0.3f, cui.byv.car.transform.rotation, false, false, true);
+                    if (probe.overlapCar == null)
+                    {
+                        probe.ReleaseControl();
+                        probe.Check("replay-overlap-isolated", false, "SpawnRCC returned null for template " + ((cuj != null) ? cuj.name : "null"), "Freeze does not apply Physics.IgnoreCollision between every pair of participant colliders across different participants (or Restore/Seek re-enables them), so pinned overlapping cars depenetrate and push each other every step. Also fails when the control pass (collisions re-enabled) does NOT push, i.e. the measurement is blind.");
+                        return false;
+                    }
+                    cui.realStart = Time.realtimeSinceStartup;
+                    cui.gameStart = Time.time;
+                    stage = 1;
+                }
+
+                if (stage == 1)
+                {
+                    // Waits until the spawned car has a capture slot and 1.5 game seconds have
+                    // passed. The 8 s real-time cap stops a stalled game from hanging the probe.
+                    if ((probe.director.Capture.SlotOf(probe.overlapCar) < 0 || Time.time - cui.gameStart < 1.5f) && Time.realtimeSinceStartup - cui.realStart < 8f)
+                    {
+                        probe.SetHold();
+                        cug = probe.waitFixed;
+                        cuf = 2;
+                        return true;
+                    }
+                    cui.slotA = probe.director.Capture.SlotOf(probe.car);
+                    cui.slotB = probe.director.Capture.SlotOf(probe.overlapCar);
+                    GatherBodyColliders(probe.car, probe.overlapPairA);
+                    GatherBodyColliders(probe.overlapCar, probe.overlapPairB);
+                    // Collisions are ignored live while the cars overlap during recording.
+                    // Otherwise they would shove apart, and the buffer would not hold an
+                    // overlapping pose to replay.
+                    probe.SetOverlapPairsIgnored(true, false);
+                    probe.overlapIgnoredByProbe = true;
+                    // The offset is the sum of both half widths minus 0.3 m. Placing the second
+                    // car this far along the player's right makes the bodies overlap by 0.3 m. For
+                    // example, half widths of 0.9 m and 0.95 m give an offset of 1.55 m.
+                    cul = HalfWidth(probe.car, probe.overlapPairA) + HalfWidth(probe.overlapCar, probe.overlapPairB) - 0.3f;
+                    cum = probe.car.Rigid.position + cuk * cul;
+                    cum.y = probe.overlapCar.Rigid.position.y;
+                    // This records the frame just before the overlapping placement, which is used
+                    // later as the seek target and as the base for reported frame offsets.
+                    cui.movedIn = probe.director.Buffer.NextFrame;
+                    PlaceBody(probe.overlapCar, cum, probe.car.Rigid.rotation);
+                    cui.gameStart = Time.time;
+                    cui.realStart = Time.realtimeSinceStartup;
+                    stage = 2;
+                }
+
+                if (stage == 2)
+                {
+                    // The overlap is held for 2 game seconds, so the buffer contains many
+                    // overlapping frames to replay.
+                    if (Time.time - cui.gameStart < 2f && Time.realtimeSinceStartup - cui.realStart < 10f)
+                    {
+                        probe.SetHold();
+                        cug = probe.waitFixed;
+                        cuf = 3;
+                        return true;
+                    }
+                    cui.movedOut = probe.director.Buffer.NextFrame;
+                    // Moving the car 10 m further out ends the overlap. movedOut marks the last
+                    // overlapping frame, which is shown in the report.
+                    PlaceBody(probe.overlapCar, cum + cuk * 10f, probe.car.Rigid.rotation);
+                    cug = probe.waitFixed;
+                    cuf = 4;
+                    return true;
+                }
+
+                if (RCCP_ReplayDirector.IsActive)
+                {
+                    probe.director.StopReplay();
+                }
+                // The probe owns the spawned car, so it destroys it and clears the reference after
+                // stopping any active replay.
+                Destroy(probe.overlapCar.gameObject);
+                probe.overlapCar = null;
+                // A push under 5 cm passes. From 5 cm up to 100 cm the note points to wheel
+                // contact queries. Anything larger gets a separate note because it is beyond a
+                // plausible wheel push.
+                bool isolatedClean = cui.isolatedMax < 5f;
+                string note = (cui.isolatedMax < 5f) ? "" : ((cui.isolatedMax < 100f) ? " | WHEEL-CONTACT ISOLATION REGRESSION (R44): a wheel may be querying another participant's body. Check custom-solver contact filtering and participant isolation. The live world is restored on exit." : (" | UNEXPLAINED MAGNITUDE (fix round 2): " + cui.isolatedMax.ToString("F0") + " cm is far beyond a plausible wheel-grounding push (< " + 100f.ToString() + " cm) — this is NOT the R44 mechanism; see task-12-report.md for the closest known occurrence (a city-scene run where the second participant appeared to fall through/off geometry). The live world is still restored exactly on exit."));
+                // Passing needs a started replay, both slots valid, at least one isolated step
+                // measured, an isolated push under 5 cm and a control push over 5 cm.
+                probe.Check("replay-overlap-isolated", cun == RCCP_ReplayStartResult.Started && cui.slotA >= 0 && cui.slotB >= 0 && cui.isolatedSteps > 0 && isolatedClean && cui.controlMax > 5f, "isolatedMaxPush=" + cui.isolatedMax.ToString("F3") + "cm over " + cui.isolatedSteps + " steps (limit < " + 5f.ToString() + ") at frame movedIn+" + (cui.isolatedMaxFrame - cui.movedIn) + " on the " + cui.isolatedMaxWho + ", whose RECORDED move over that same step was " + cui.isolatedMaxRecordedStep.ToString("F3") + "cm; steps over 1cm=" + cui.isolatedOver1cm + "; controlMaxPush(collisions re-enabled)=" + cui.controlMax.ToString("F3") + "cm over " + cui.controlSteps + " steps (must exceed the limit); result=" + cun + " slots=" + cui.slotA + "/" + cui.slotB + " template=" + ((cuj != null) ? cuj.name : "null") + " overlap=" + 0.3f.ToString() + "m offset=" + cul.ToString("F2") + "m frames " + cui.movedIn + ".." + cui.movedOut + " pairs=" + probe.overlapPairA.Count + "x" + probe.overlapPairB.Count + "; isolated pass excluded (ruling R23, first step after the seek)=" + cui.excludedSeekSteps + " step, push on it=" + cui.excludedSeekPushMax.ToString("F3") + "cm (not gated); control max on settled steps only=" + cui.controlSettledMax.ToString("F3") + "cm (diagnostic)" + note, "Freeze does not apply Physics.IgnoreCollision between every pair of participant colliders across different participants (or Restore/Seek re-enables them), so pinned overlapping cars depenetrate and push each other every step. Also fails when the control pass (collisions re-enabled) does NOT push, i.e. the measurement is blind.");
+                return false;
+            }
+
+            object IEnumerator<object>.Current
+            {
+                [System.Diagnostics.DebuggerHidden]
+                get
+                {
+                    return cug;
+                }
+            }
+
+            [System.Diagnostics.DebuggerHidden]
+            void IEnumerator.Reset()
+            {
+                // Reset is unsupported. A fresh instance is needed to run the check again.
+                throw new NotSupportedException();
+            }
+
+            object IEnumerator.Current
+            {
+                [System.Diagnostics.DebuggerHidden]
+                get
+                {
+                    return cug;
+                }
+            }
+        }
+
+        private sealed class gs : IEnumerator<object>, IEnumerator, IDisposable
+        {
+            private int state;
+            private object current;
+            public RCCP_ReplayProbe cur;
+            private ed scope;
+            private long frameBeforeSpawn;
+            private RCCP_CarController secondCar;
+            private int secondSlot;
+            private int playerSlot;
+            private long secondFirstAtSpawn;
+            private long playerFirstBefore;
+            private long teleportFrame;
+            private Vector3 teleportTarget;
+            private long playerFirstAfter;
+            private bool kinematicLive;
+            private RCCP_ReplayStartResult result;
+            private long windowStart;
+            private float stepSeconds;
+            private bool parkedAtWindowStart;
+            private bool parkedBeforeTeleport;
+            private bool pinnedAfterTeleport;
+            private bool parkedAfterRewind;
+            private float depthUnder;
+            private float pinError;
+            private long rewoundFrame;
+
+            [System.Diagnostics.DebuggerHidden]
+            public gs(int initialState)
+            {
+                state = initialState;
+            }
+
+            [System.Diagnostics.DebuggerHidden]
+            void IDisposable.Dispose()
+            {
+            }
+
+            bool IEnumerator.MoveNext()
+            {
+                RCCP_ReplayProbe probe = cur;
+                switch (state)
+                {
+                    default:
+                        return false;
+                    case 0:
+                        state = -1;
+                        scope = new ed();
+                        scope.bxt = cur;
+                        current = probe.WaitGameSeconds(1.5f, false, null);
+                        state = 1;
+                        return true;
+                    case 1:
+                        state = -1;
+                        frameBeforeSpawn = probe.director.Buffer.NextFrame;
+                        secondCar = probe.SpawnT12Car(probe.SecondCarTemplate(), new Vector3(9f, 0f, 6f));
+                        current = probe.WaitSlotted(secondCar, 1.5f, 8f);
+                        state = 2;
+                        return true;
+                    case 2:
+                        state = -1;
+                        // A spawn that returned null is given slot -1, so the check below fails
+                        // instead of dereferencing it.
+                        secondSlot = ((secondCar != null) ? probe.director.Capture.SlotOf(secondCar) : (-1));
+                        playerSlot = probe.director.Capture.SlotOf(probe.car);
+                        if (secondCar == null || secondSlot < 0 || playerSlot < 0)
+                        {
+                            probe.Check("replay-parking-and-teleport", false, "second car not slotted (spawned=" + (secondCar != null) + " slot=" + secondSlot + ")", "A slot absent for part of the window is not parked (it simulates freely, or hangs where it was), is not unparked at its first present frame (or comes back kinematic), or a teleported car cuts the WHOLE buffer (the player's window is truncated) instead of restarting only its own slot; or the parked car is not restored to its live state on exit.");
+                            return false;
+                        }
+                        secondFirstAtSpawn = probe.director.Capture.SlotFirstFrame(secondSlot);
+                        playerFirstBefore = probe.director.Capture.SlotFirstFrame(playerSlot);
+                        teleportFrame = probe.director.Buffer.NextFrame;
+                        teleportTarget = secondCar.Rigid.position + probe.car.transform.right * WALL_TARGET_KMH;
+                        PlaceBody(secondCar, teleportTarget, secondCar.Rigid.rotation);
+                        probe.controlHandle = probe.car.Inputs.AcquireControl(probe, true);
+                        current = probe.WaitGameSeconds(1.5f, true, null);
+                        state = 3;
+                        return true;
+                    case 3:
+                        state = -1;
+                        probe.ReleaseControl();
+                        scope.otherFirstAfter = probe.director.Capture.SlotFirstFrame(secondSlot);
+                        playerFirstAfter = probe.director.Capture.SlotFirstFrame(playerSlot);
+                        // The live kinematic flag is recorded before replay starts, as the
+                        // baseline the exit state must match.
+                        kinematicLive = secondCar.Rigid.isKinematic;
+                        result = probe.director.StartReplay();
+                        scope.playback = probe.director.Playback;
+                        windowStart = ((scope.playback != null) ? scope.playback.WindowStart : (-1));
+                        stepSeconds = probe.director.Buffer.StepSeconds;
+                        parkedAtWindowStart = false;
+                        parkedBeforeTeleport = false;
+                        pinnedAfterTeleport = false;
+                        parkedAfterRewind = false;
+                        depthUnder = 0f;
+                        pinError = -1f;
+                        rewoundFrame = -1L;
+                        if (result == RCCP_ReplayStartResult.Started)
+                        {
+                            // Playback is unpaused and sought to the start of the window, so the
+                            // first awaited step shows the second car before its first frame,
+                            // where it must be parked.
+                            probe.director.SetPaused(false);
+                            probe.director.Seek(0f);
+                            current = probe.WaitForReplayStep("replay-parking-and-teleport", "the parking window-start physics step");
+                            state = 4;
+                            return true;
+                        }
+                        break;
+                    case 4:
+                        state = -1;
+                        // A parked slot is kinematic and moved more than 5000 m below the teleport
+                        // target. Both conditions are required, so a car that just hangs kinematic
+                        // where it was still fails.
+                        parkedAtWindowStart = secondCar.Rigid.isKinematic && secondCar.Rigid.position.y < teleportTarget.y - 5000f;
+                        depthUnder = teleportTarget.y - secondCar.Rigid.position.y;
+                        // The midpoint between the second car's first recorded frame and the
+                        // teleport frame lies inside the stretch where the slot existed under its
+                        // old run but not under its restarted one. With a spawn first frame of 100
+                        // and a teleport at 160, this seeks to frame 130.
+                        long midFrame = (secondFirstAtSpawn + teleportFrame) / 2;
+                        probe.director.Seek(Mathf.Max(0f, (midFrame - windowStart) * stepSeconds));
+                        current = probe.WaitForReplayStep("replay-parking-and-teleport", "the pre-teleport parking physics step");
+                        state = 5;
+                        return true;
+                    case 5:
+                        state = -1;
+                        parkedBeforeTeleport = secondCar.Rigid.isKinematic && secondCar.Rigid.position.y < teleportTarget.y - 5000f;
+                        // This seeks ten frames past the slot's restarted first frame, so the
+                        // second car is present and pinned by then. The Max keeps the seek time
+                        // from going negative if the window starts later.
+                        probe.director.Seek(Mathf.Max(0f, (scope.otherFirstAfter + 10 - windowStart) * stepSeconds));
+                        current = probe.WaitForReplayStep("replay-parking-and-teleport", "the post-teleport physics steps");
+                        state = 6;
+                        return true;
+                    case 6:
+                        state = -1;
+                        current = probe.WaitForReplayStep("replay-parking-and-teleport", "the post-teleport physics steps");
+                        state = 7;
+                        return true;
+                    case 7:
+                        state = -1;
+                        long frame = scope.playback.Frame;
+                        RCCP_ReplayBuffer buffer = probe.director.Buffer;
+                        // The pin error compares against frame + 1 because the step just waited on
+                        // moves the body toward the next recorded frame. The error stays at -1
+                        // when that frame is outside the buffer or the slot is not present in it,
+                        // and -1 fails the pinned test.
+                        if (buffer.Contains(frame + 1))
+                        {
+                            RCCP_ReplayVehicleFrame recorded = buffer.Vehicle(frame + 1, secondSlot);
+                            if ((recorded.flags & RCCP_ReplayVehicleFlags.Present) != 0)
+                            {
+                                pinError = (secondCar.Rigid.position - recorded.position).magnitude * 100f;
+                            }
+                        }
+                        // Being pinned needs the body to be non-kinematic, so a car that comes
+                        // back still parked fails even when its position happens to match.
+                        pinnedAfterTeleport = (!secondCar.Rigid.isKinematic && pinError >= 0f && pinError < 2f);
+                        // Rewinding steps backwards to before the slot restarted. There the car
+                        // must be parked again, which shows that unparking happens in both
+                        // directions.
+                        probe.director.SetRewinding(true);
+                        scope.realStart = Time.realtimeSinceStartup;
+                        current = probe.RunReplaySteps(scope.bxu(), "replay-parking-and-teleport", "the parking rewind physics step", 5f);
+                        state = 8;
+                        return true;
+                    case 8:
+                        state = -1;
+                        current = probe.WaitForReplayStep("replay-parking-and-teleport", "the final parking rewind physics step");
+                        state = 9;
+                        return true;
+                    case 9:
+                        state = -1;
+                        rewoundFrame = scope.playback.Frame;
+                        parkedAfterRewind = secondCar.Rigid.isKinematic && secondCar.Rigid.position.y < teleportTarget.y - 5000f;
+                        probe.director.SetRewinding(false);
+                        probe.director.StopReplay();
+                        break;
+                    case 10:
+                        state = -1;
+                        {
+                            // This is read one fixed step after StopReplay. The value must equal
+                            // the one captured before the replay started, which proves exit
+                            // restored the live state rather than leaving the parking value
+                            // behind.
+                            bool kinematicAfter = secondCar.Rigid.isKinematic;
+                            // The slot counts as restarted only if its first frame moved to the
+                            // teleport frame or up to three frames after it, which allows for the
+                            // capture noticing the jump a step or two late. A first frame that
+                            // stayed at its spawn value means the teleport was recorded as
+                            // ordinary motion.
+                            bool slotRestarted = scope.otherFirstAfter >= teleportFrame && scope.otherFirstAfter <= teleportFrame + 3;
+                            // The player's first frame must not move, and the window must still
+                            // start at or before the frame read before the second car spawned. If
+                            // the teleport had cut the whole buffer, the window would begin after
+                            // the teleport and this would fail.
+                            bool playerWindowKept = playerFirstAfter == playerFirstBefore && windowStart <= frameBeforeSpawn;
+                            DestroyTracked(probe.t12Spawned, secondCar.gameObject);
+                            probe.Check("replay-parking-and-teleport", result == RCCP_ReplayStartResult.Started && slotRestarted && playerWindowKept && parkedAtWindowStart && parkedBeforeTeleport && pinnedAfterTeleport && parkedAfterRewind && kinematicAfter == kinematicLive, "window starts at " + windowStart + " (player recording from " + playerFirstBefore + "->" + playerFirstAfter + ", must not move; window must start <= " + frameBeforeSpawn + ") | second car slot " + secondSlot + ": first frame at spawn " + secondFirstAtSpawn + ", teleported 40 m at " + teleportFrame + " -> slot first frame " + scope.otherFirstAfter + " (per-slot restart=" + slotRestarted + ") | at window start parked=" + parkedAtWindowStart + " (" + depthUnder.ToString("F0") + " m under) | between spawn and teleport parked=" + parkedBeforeTeleport + " | after the teleport present & pinned=" + pinnedAfterTeleport + " (error " + pinError.ToString("F3") + " cm, limit < " + 2f.ToString() + ") | rewound by stepping to frame " + rewoundFrame + " (before the restart) parked=" + parkedAfterRewind + " | isKinematic live " + kinematicLive + " -> after exit " + kinematicAfter + " result=" + result, "A slot absent for part of the window is not parked (it simulates freely, or hangs where it was), is not unparked at its first present frame (or comes back kinematic), or a teleported car cuts the WHOLE buffer (the player's window is truncated) instead of restarting only its own slot; or the parked car is not restored to its live state on exit.");
+                        }
+                        return false;
+                }
+                // Both the normal rewind path and a StartReplay that did not start fall through to
+                // here. They wait one fixed step so the restore has run before the final check
+                // reads it.
+                current = probe.waitFixed;
+                state = 10;
+                return true;
+            }
+
+            object IEnumerator<object>.Current
+            {
+                [System.Diagnostics.DebuggerHidden]
+                get
+                {
+                    return current;
+                }
+            }
+
+            [System.Diagnostics.DebuggerHidden]
+            void IEnumerator.Reset()
+            {
+                throw new NotSupportedException();
+            }
+
+            object IEnumerator.Current
+            {
+                [System.Diagnostics.DebuggerHidden]
+                get
+                {
+                    return current;
+                }
+            }
+        }
+
+        private sealed partial class gv : IEnumerator<object>, IEnumerator, IDisposable
+        {
+            private int cwh;
+            private object cwi;
+            public RCCP_ReplayProbe cwj;
+            private el cwk;
+            private float cwl;
+            private Track cwm;
+            private int cwn;
+            private Rigidbody cwo;
+            private Vector3 cwp;
+            private Quaternion cwq;
+            private Vector3 cwr;
+            private Vector3 cws;
+            private int cwt;
+            private float[] cwu;
+            private bool cwv;
+            private int cww;
+            private float cwx;
+            private bool cwy;
+            private int cwz;
+
+            [System.Diagnostics.DebuggerHidden]
+            public gv(int initialState)
+            {
+                cwh = initialState;
+            }
+
+            [System.Diagnostics.DebuggerHidden]
+            void IDisposable.Dispose()
+            {
+                // Cleanup runs only from the states that hold a resource. State 1 is the suspended
+                // wait, and -3 is used while the body executes.
+                int state = cwh;
+                if (state == -3 || state == 1)
+                {
+                    try { }
+                    finally
+                    {
+                        cxa();
+                    }
+                }
+            }
+        }
+    }
+}
