@@ -1,0 +1,202 @@
+// Stand-in for the engine's API: coroutines and the yield instructions (null, WaitForSeconds scaled,
+// WaitForSecondsRealtime, WaitForFixedUpdate, WaitForEndOfFrame, WaitUntil/WaitWhile, nested enumerators,
+// Coroutine objects and AsyncOperation).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class YieldInstruction { }
+
+    public sealed class Coroutine : YieldInstruction
+    {
+        internal MonoBehaviour owner;
+        internal IEnumerator root;
+        internal string methodName;
+        internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        internal bool done;
+        internal Coroutines.Phase phase;
+        internal long readyAt;
+        internal double resumeTime = double.NegativeInfinity;
+        internal Func<bool> waiting;
+        internal Coroutine() { }
+    }
+
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal readonly float seconds;
+        public WaitForSeconds(float seconds) { this.seconds = seconds; }
+    }
+
+    public sealed class WaitForFixedUpdate : YieldInstruction { }
+    public sealed class WaitForEndOfFrame : YieldInstruction { }
+
+    public abstract class CustomYieldInstruction : IEnumerator
+    {
+        public abstract bool keepWaiting { get; }
+        public object Current => null;
+        public bool MoveNext() => keepWaiting;
+        public virtual void Reset() { }
+    }
+
+    public class WaitForSecondsRealtime : CustomYieldInstruction
+    {
+        double until = -1;
+        public float waitTime { get; set; }
+        public WaitForSecondsRealtime(float time) { waitTime = time; }
+
+        public override bool keepWaiting
+        {
+            get
+            {
+                if (until < 0) until = Time.realtimeSinceStartupAsDouble + waitTime;
+                if (Time.realtimeSinceStartupAsDouble + 1e-9 < until) return true;
+                until = -1;
+                return false;
+            }
+        }
+    }
+
+    public sealed class WaitUntil : CustomYieldInstruction
+    {
+        readonly Func<bool> predicate;
+        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
+        public override bool keepWaiting => !predicate();
+    }
+
+    public sealed class WaitWhile : CustomYieldInstruction
+    {
+        readonly Func<bool> predicate;
+        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
+        public override bool keepWaiting => predicate();
+    }
+
+    internal static class Coroutines
+    {
+        internal enum Phase { Update, FixedUpdate, EndOfFrame }
+
+        static readonly List<Coroutine> running = new List<Coroutine>();
+        static long fixedSteps;
+
+        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine, string name = null)
+        {
+            var co = new Coroutine { owner = owner, root = routine, methodName = name };
+            co.stack.Push(routine);
+            owner.coroutines.Add(co);
+            running.Add(co);
+            Step(co);
+            return co;
+        }
+
+        static void Finish(Coroutine co)
+        {
+            co.done = true;
+            co.stack.Clear();
+            co.owner.coroutines.Remove(co);
+            running.Remove(co);
+        }
+
+        static void Step(Coroutine co)
+        {
+            while (!co.done)
+            {
+                IEnumerator top = co.stack.Peek();
+                bool moved;
+                try { moved = top.MoveNext(); }
+                catch (Exception e)
+                {
+                    Debug.LogException(e, co.owner);
+                    Finish(co);
+                    return;
+                }
+                if (co.done) return;
+                if (!moved)
+                {
+                    co.stack.Pop();
+                    if (co.stack.Count == 0) { Finish(co); return; }
+                    continue;
+                }
+                object y = top.Current;
+                co.waiting = null;
+                co.resumeTime = double.NegativeInfinity;
+                switch (y)
+                {
+                    case IEnumerator nested:
+                        co.stack.Push(nested);
+                        continue;
+                    case WaitForSeconds ws:
+                        co.phase = Phase.Update;
+                        co.readyAt = Time.frameCount + 1;
+                        co.resumeTime = Time.timeAsDouble + ws.seconds;
+                        return;
+                    case WaitForFixedUpdate _:
+                        co.phase = Phase.FixedUpdate;
+                        co.readyAt = fixedSteps + (Time.inFixedTimeStep ? 1 : 0);
+                        return;
+                    case WaitForEndOfFrame _:
+                        co.phase = Phase.EndOfFrame;
+                        co.readyAt = Time.frameCount;
+                        return;
+                    case Coroutine other:
+                        co.phase = Phase.Update;
+                        co.readyAt = Time.frameCount;
+                        co.waiting = () => other.done;
+                        if (other.done) continue;
+                        return;
+                    case AsyncOperation op:
+                        co.phase = Phase.Update;
+                        co.readyAt = Time.frameCount + 1;
+                        co.waiting = () => op.isDone;
+                        return;
+                    default:
+                        co.phase = Phase.Update;
+                        co.readyAt = Time.frameCount + 1;
+                        return;
+                }
+            }
+        }
+
+        internal static void Resume(Phase phase)
+        {
+            if (phase == Phase.FixedUpdate) fixedSteps++;
+            long now = phase == Phase.FixedUpdate ? fixedSteps : Time.frameCount;
+            foreach (Coroutine co in running.ToArray())
+            {
+                if (co.done || co.phase != phase || co.readyAt > now) continue;
+                if (co.owner.destroyed) { Finish(co); continue; }
+                if (co.waiting != null && !co.waiting()) continue;
+                if (Time.timeAsDouble + 1e-9 < co.resumeTime) continue;
+                Step(co);
+            }
+        }
+
+        internal static void Stop(Coroutine co)
+        {
+            if (!co.done) Finish(co);
+        }
+
+        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
+        {
+            foreach (Coroutine co in owner.coroutines.ToArray())
+                if (co.root == routine) Finish(co);
+        }
+
+        internal static void StopByName(MonoBehaviour owner, string name)
+        {
+            foreach (Coroutine co in owner.coroutines.ToArray())
+                if (co.methodName == name) Finish(co);
+        }
+
+        internal static void StopAll(MonoBehaviour owner)
+        {
+            foreach (Coroutine co in owner.coroutines.ToArray()) Finish(co);
+        }
+
+        internal static void Clear()
+        {
+            running.Clear();
+            fixedSteps = 0;
+        }
+    }
+}

@@ -1,0 +1,295 @@
+// Stand-in for the engine's API: scenes and SceneManager over the scenes the host registers (a name, a path and
+// a builder that makes the objects a scene file would hold), LoadScene, LoadSceneAsync with its progress over
+// frames, sceneLoaded, and AsyncOperation.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Events;
+
+namespace UnityEngine
+{
+    public class AsyncOperation : YieldInstruction
+    {
+        internal float progressValue;
+        internal bool done;
+        public bool isDone => done;
+        public float progress => progressValue;
+        public int priority { get; set; }
+        public bool allowSceneActivation { get; set; } = true;
+        public event Action<AsyncOperation> completed;
+
+        internal void Complete()
+        {
+            progressValue = 1f;
+            done = true;
+            completed?.Invoke(this);
+        }
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode { Single, Additive }
+    public enum LocalPhysicsMode { None, Physics2D, Physics3D }
+    public enum UnloadSceneOptions { None, UnloadAllEmbeddedSceneObjects }
+
+    public struct LoadSceneParameters
+    {
+        public LoadSceneMode loadSceneMode;
+        public LocalPhysicsMode localPhysicsMode;
+        public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; localPhysicsMode = LocalPhysicsMode.None; }
+    }
+
+    internal sealed class SceneData
+    {
+        static int nextHandle;
+        public readonly int handle = ++nextHandle;
+        public string name, path;
+        public int buildIndex = -1;
+        public bool isLoaded;
+        public readonly List<GameObject> roots = new List<GameObject>();
+    }
+
+    internal sealed class SceneEntry
+    {
+        public string name, path;
+        public int buildIndex;
+        public Action build;
+    }
+
+    public struct Scene : IEquatable<Scene>
+    {
+        internal readonly SceneData data;
+        internal Scene(SceneData data) { this.data = data; }
+
+        public int handle => data?.handle ?? 0;
+        public string name => data?.name;
+        public string path => data?.path;
+        public int buildIndex => data?.buildIndex ?? -1;
+        public bool isLoaded => data != null && data.isLoaded;
+        public bool isDirty => false;
+        public int rootCount => data?.roots.Count ?? 0;
+        public bool IsValid() => data != null && data.isLoaded;
+
+        public GameObject[] GetRootGameObjects() => data == null ? new GameObject[0] : data.roots.FindAll(g => g).ToArray();
+
+        public void GetRootGameObjects(List<GameObject> rootGameObjects)
+        {
+            rootGameObjects.Clear();
+            if (data != null) rootGameObjects.AddRange(data.roots.FindAll(g => g));
+        }
+
+        public bool Equals(Scene other) => data == other.data;
+        public override bool Equals(object obj) => obj is Scene s && Equals(s);
+        public override int GetHashCode() => handle;
+        public static bool operator ==(Scene a, Scene b) => a.data == b.data;
+        public static bool operator !=(Scene a, Scene b) => a.data != b.data;
+    }
+
+    public static class SceneManager
+    {
+        static readonly List<SceneEntry> entries = new List<SceneEntry>();
+        static readonly List<SceneData> loadedScenes = new List<SceneData>();
+        static SceneData active, building, dontDestroy;
+        static readonly List<(SceneEntry entry, AsyncOperation op, LoadSceneMode mode, int frames)> pending = new List<(SceneEntry, AsyncOperation, LoadSceneMode, int)>();
+        const int AsyncFrames = 3;
+
+        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
+        public static event UnityAction<Scene> sceneUnloaded;
+        public static event UnityAction<Scene, Scene> activeSceneChanged;
+
+        public static int sceneCount => loadedScenes.Count;
+        public static int loadedSceneCount => loadedScenes.Count;
+        public static int sceneCountInBuildSettings => entries.Count;
+
+        /// <summary>Registers a scene the host can build, by name and path.</summary>
+        internal static void Register(string name, string path, Action build)
+        {
+            entries.RemoveAll(e => e.name == name);
+            entries.Add(new SceneEntry { name = name, path = path, build = build, buildIndex = entries.Count });
+        }
+
+        internal static IEnumerable<string> RegisteredNames()
+        {
+            foreach (SceneEntry e in entries) yield return e.name;
+        }
+
+        internal static SceneEntry Find(string nameOrPath)
+        {
+            if (string.IsNullOrEmpty(nameOrPath)) return null;
+            return entries.Find(e => e.name == nameOrPath || e.path == nameOrPath);
+        }
+
+        internal static SceneEntry Find(int index) => index >= 0 && index < entries.Count ? entries[index] : null;
+
+        /// <summary>The scene new objects go into: the one being built, else the active one (made on demand).</summary>
+        internal static SceneData BuildTarget
+        {
+            get
+            {
+                if (building != null) return building;
+                if (active == null)
+                {
+                    active = new SceneData { name = "Untitled", path = string.Empty, isLoaded = true };
+                    loadedScenes.Add(active);
+                }
+                return active;
+            }
+        }
+
+        internal static IEnumerable<SceneData> AllScenes()
+        {
+            var all = new List<SceneData>(loadedScenes);
+            if (dontDestroy != null) all.Add(dontDestroy);
+            return all;
+        }
+
+        internal static void MoveToDontDestroyOnLoad(GameObject root)
+        {
+            if (root.isAsset || root.transform.parent != null) return;
+            if (dontDestroy == null) dontDestroy = new SceneData { name = "DontDestroyOnLoad", path = string.Empty, isLoaded = true };
+            Engine.RemoveRoot(root);
+            Engine.AddRoot(root, dontDestroy);
+        }
+
+        public static Scene GetActiveScene() => new Scene(active);
+
+        public static bool SetActiveScene(Scene scene)
+        {
+            if (!scene.IsValid()) return false;
+            Scene old = GetActiveScene();
+            active = scene.data;
+            activeSceneChanged?.Invoke(old, scene);
+            return true;
+        }
+
+        public static Scene GetSceneAt(int index) => new Scene(loadedScenes[index]);
+        public static Scene GetSceneByName(string name) => new Scene(loadedScenes.Find(s => s.name == name));
+        public static Scene GetSceneByPath(string path) => new Scene(loadedScenes.Find(s => s.path == path));
+        public static Scene GetSceneByBuildIndex(int index) => new Scene(loadedScenes.Find(s => s.buildIndex == index));
+
+        public static void MoveGameObjectToScene(GameObject go, Scene scene)
+        {
+            if (!scene.IsValid() || go.transform.parent != null) return;
+            Engine.RemoveRoot(go);
+            Engine.AddRoot(go, scene.data);
+        }
+
+        public static Scene CreateScene(string name)
+        {
+            var data = new SceneData { name = name, path = string.Empty, isLoaded = true };
+            loadedScenes.Add(data);
+            return new Scene(data);
+        }
+
+        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
+        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
+        public static void LoadScene(string sceneName, LoadSceneMode mode) => Queue(Require(Find(sceneName), sceneName), mode, null);
+        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => Queue(Require(Find(sceneBuildIndex), "#" + sceneBuildIndex), mode, null);
+        public static Scene LoadScene(string sceneName, LoadSceneParameters parameters) { LoadScene(sceneName, parameters.loadSceneMode); return default; }
+
+        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => QueueAsync(Find(sceneName), sceneName, mode);
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => QueueAsync(Find(sceneBuildIndex), "#" + sceneBuildIndex, mode);
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters) => LoadSceneAsync(sceneName, parameters.loadSceneMode);
+
+        public static AsyncOperation UnloadSceneAsync(Scene scene)
+        {
+            var op = new AsyncOperation();
+            if (scene.IsValid()) Unload(scene.data);
+            op.Complete();
+            return op;
+        }
+
+        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
+
+        static SceneEntry Require(SceneEntry entry, string name)
+        {
+            if (entry == null)
+                Debug.LogError("Scene '" + name + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
+            return entry;
+        }
+
+        static void Queue(SceneEntry entry, LoadSceneMode mode, AsyncOperation op)
+        {
+            if (entry != null) pending.Add((entry, op, mode, 0));
+        }
+
+        static AsyncOperation QueueAsync(SceneEntry entry, string name, LoadSceneMode mode)
+        {
+            if (Require(entry, name) == null) return null;
+            var op = new AsyncOperation();
+            pending.Add((entry, op, mode, AsyncFrames));
+            return op;
+        }
+
+        /// <summary>At the end of a frame: advances async loads and loads the scenes that are due.</summary>
+        internal static void ProcessPending()
+        {
+            for (int i = 0; i < pending.Count; i++)
+            {
+                var p = pending[i];
+                if (p.op != null && (p.frames > 0 || !p.op.allowSceneActivation))
+                {
+                    if (p.frames > 0) p.frames--;
+                    p.op.progressValue = 0.9f * (AsyncFrames - p.frames) / AsyncFrames;
+                    pending[i] = p;
+                    continue;
+                }
+                pending.RemoveAt(i);
+                Load(p.entry, p.mode);
+                p.op?.Complete();
+                return;
+            }
+        }
+
+        /// <summary>Loads a registered scene at once, as the host's start and its load command do.</summary>
+        internal static bool LoadNow(string nameOrPath)
+        {
+            SceneEntry entry = Find(nameOrPath);
+            if (entry == null) return false;
+            Load(entry, LoadSceneMode.Single);
+            return true;
+        }
+
+        static void Unload(SceneData scene)
+        {
+            foreach (GameObject go in scene.roots.ToArray()) Engine.DestroyNow(go);
+            scene.isLoaded = false;
+            loadedScenes.Remove(scene);
+            sceneUnloaded?.Invoke(new Scene(scene));
+        }
+
+        static void Load(SceneEntry entry, LoadSceneMode mode)
+        {
+            if (mode == LoadSceneMode.Single)
+                foreach (SceneData old in loadedScenes.ToArray()) Unload(old);
+            var scene = new SceneData { name = entry.name, path = entry.path, buildIndex = entry.buildIndex, isLoaded = true };
+            loadedScenes.Add(scene);
+            Scene previous = GetActiveScene();
+            if (mode == LoadSceneMode.Single || active == null) active = scene;
+            building = scene;
+            Engine.deferDepth++;
+            try { entry.build(); }
+            finally
+            {
+                Engine.deferDepth--;
+                building = null;
+            }
+            Engine.FlushDeferred();
+            Time.LevelLoaded();
+            if (active == scene) activeSceneChanged?.Invoke(previous, new Scene(scene));
+            sceneLoaded?.Invoke(new Scene(scene), mode);
+        }
+
+        internal static void Reset()
+        {
+            loadedScenes.Clear();
+            pending.Clear();
+            active = building = dontDestroy = null;
+            sceneLoaded = null;
+            sceneUnloaded = null;
+            activeSceneChanged = null;
+        }
+    }
+}
