@@ -1,5 +1,14 @@
-// Stand-in for the engine's API: Mesh (skeleton; the physics part fills it with the CPU data).
+// Stand-in for the engine's API: Mesh and MeshFilter (skeleton; the physics part fills Mesh with the CPU data).
 namespace UnityEngine
 {
-    public sealed class Mesh : Object { }
+    public sealed class Mesh : Object
+    {
+        public Bounds bounds { get; set; }
+    }
+
+    public sealed class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
+    }
 }
