@@ -1,0 +1,181 @@
+// Shared scene helpers: the registry of the host's scenes and the pieces every scene builder uses (objects,
+// serialized fields set as the engine's loader would, a canvas with texts and buttons, camera, light, ground).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+namespace QualeVo.Host
+{
+    /// <summary>The host's scenes, registered with the scene manager under a name and a path.</summary>
+    public static class Scenes
+    {
+        public static readonly string[] Names = { "menu", "track", "drag", "drift", "stage", "crawl", "minibus", "stunt", "inspection", "trailer", "winch", "derby", "showroom" };
+
+        public static string PathOf(string name) => "Scenes/" + name + ".unity";
+
+        static readonly Dictionary<string, Action> builders = new Dictionary<string, Action>
+        {
+            { "menu", MenuScene.Build },
+        };
+
+        internal static void Register()
+        {
+            foreach (string name in Names)
+            {
+                Action build = builders.TryGetValue(name, out Action b) ? b : () => EmptyScene.Build(name);
+                SceneManager.Register(name, PathOf(name), build);
+            }
+        }
+
+        /// <summary>Assets that the code loads with Resources.Load and that are made in code, not read from src/Resources.</summary>
+        internal static void RegisterAssets() { }
+
+        internal static void ShowVehicles(TextWriter output) { }
+    }
+
+    /// <summary>A scene not filled yet: ground, a camera and a light.</summary>
+    static class EmptyScene
+    {
+        public static void Build(string name)
+        {
+            global::QualeVo.Host.Build.Ground(new Vector3(200f, 1f, 200f));
+            global::QualeVo.Host.Build.MainCamera(new Vector3(0f, 5f, -10f), Quaternion.Euler(20f, 0f, 0f));
+            global::QualeVo.Host.Build.Sun();
+        }
+    }
+
+    public static class Build
+    {
+        const BindingFlags FieldFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+
+        /// <summary>Sets a serialized field by name, as the engine's loader does for public and [SerializeField] fields.</summary>
+        public static void Set(object target, string field, object value)
+        {
+            for (Type t = target.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(field, FieldFlags | BindingFlags.DeclaredOnly);
+                if (f == null) continue;
+                f.SetValue(target, value);
+                return;
+            }
+            throw new MissingFieldException(target.GetType().Name, field);
+        }
+
+        public static T Get<T>(object target, string field)
+        {
+            for (Type t = target.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(field, FieldFlags | BindingFlags.DeclaredOnly);
+                if (f != null) return (T)f.GetValue(target);
+            }
+            throw new MissingFieldException(target.GetType().Name, field);
+        }
+
+        public static GameObject Object(string name, Transform parent = null, Vector3? localPosition = null, Quaternion? localRotation = null)
+        {
+            var go = new GameObject(name);
+            if (parent != null) go.transform.SetParent(parent, false);
+            if (localPosition.HasValue) go.transform.localPosition = localPosition.Value;
+            if (localRotation.HasValue) go.transform.localRotation = localRotation.Value;
+            return go;
+        }
+
+        public static T Add<T>(GameObject go) where T : Component => go.GetComponent<T>() ?? go.AddComponent<T>();
+
+        public static GameObject Ground(Vector3 size)
+        {
+            GameObject ground = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            ground.name = "Ground";
+            ground.transform.localScale = size;
+            ground.transform.position = new Vector3(0f, -size.y * 0.5f, 0f);
+            return ground;
+        }
+
+        public static Camera MainCamera(Vector3 position, Quaternion rotation)
+        {
+            GameObject go = Object("Main Camera", null, position, rotation);
+            go.tag = "MainCamera";
+            Camera camera = go.AddComponent<Camera>();
+            go.AddComponent<AudioListener>();
+            return camera;
+        }
+
+        public static Light Sun()
+        {
+            GameObject go = Object("Directional Light", null, new Vector3(0f, 10f, 0f), Quaternion.Euler(50f, -30f, 0f));
+            Light light = go.AddComponent<Light>();
+            light.type = LightType.Directional;
+            return light;
+        }
+
+        public static EventSystem EventSystem()
+        {
+            GameObject go = Object("EventSystem");
+            go.AddComponent<StandaloneInputModule>();
+            return go.AddComponent<EventSystem>();
+        }
+
+        // ------------------------------------------------------------------ UI
+
+        public static Canvas Canvas(string name, GameObject existing = null)
+        {
+            GameObject go = existing ?? new GameObject(name, typeof(RectTransform));
+            if (!(go.transform is RectTransform)) go.AddComponent<RectTransform>();
+            Canvas canvas = go.AddComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            go.AddComponent<CanvasScaler>();
+            go.AddComponent<GraphicRaycaster>();
+            return canvas;
+        }
+
+        public static RectTransform Rect(string name, Transform parent, Vector2 position, Vector2 size, Vector2? anchor = null)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            var rt = (RectTransform)go.transform;
+            rt.SetParent(parent, false);
+            rt.anchorMin = rt.anchorMax = anchor ?? new Vector2(0.5f, 0.5f);
+            rt.sizeDelta = size;
+            rt.anchoredPosition = position;
+            return rt;
+        }
+
+        /// <summary>A rectangle that fills its parent.</summary>
+        public static RectTransform Stretch(string name, Transform parent)
+        {
+            RectTransform rt = Rect(name, parent, Vector2.zero, Vector2.zero);
+            rt.anchorMin = Vector2.zero;
+            rt.anchorMax = Vector2.one;
+            return rt;
+        }
+
+        public static Image Image(string name, Transform parent, Vector2 position, Vector2 size, Color? color = null)
+        {
+            Image image = Rect(name, parent, position, size).gameObject.AddComponent<Image>();
+            image.color = color ?? Color.white;
+            return image;
+        }
+
+        public static Text Text(string name, Transform parent, string text, Vector2 position, Vector2 size, int fontSize = 24)
+        {
+            Text t = Rect(name, parent, position, size).gameObject.AddComponent<Text>();
+            t.text = text;
+            t.fontSize = fontSize;
+            return t;
+        }
+
+        /// <summary>A button with an Image as its target graphic and a child Text named <paramref name="labelName"/>.</summary>
+        public static Button Button(string name, Transform parent, string label, Vector2 position, Vector2 size, string labelName = "Text")
+        {
+            Image image = Image(name, parent, position, size, new Color(0.15f, 0.16f, 0.18f, 1f));
+            Button button = image.gameObject.AddComponent<Button>();
+            button.targetGraphic = image;
+            Text(labelName, image.transform, label, Vector2.zero, size);
+            return button;
+        }
+    }
+}
