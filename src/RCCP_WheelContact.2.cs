@@ -150,6 +150,34 @@ namespace QualeVo
         }
 
         /// <summary>
+        /// Validates SampleCount(s) samples from offset into validated, rejected ones too: their compression and normal
+        /// are still read (a wall-facing reject flags a wall, a reject past travel can be higher support). A sample with
+        /// no hit keeps compression 0 and the axis as normal. Returns 1 when any sample is valid.
+        /// </summary>
+        internal static byte ValidateSamples(in RCCP_ContactSettings s, in RCCP_WheelSettingsCache cache,
+                                             in RCCP_ContactFrame f, ReadOnlySpan<RCCP_ContactSample> samples,
+                                             ReadOnlySpan<RCCP_SampleHit> hits, Span<RCCP_ValidatedSample> validated,
+                                             int offset)
+        {
+            int n = SampleCount(s);
+            byte any = 0;
+            for (int i = 0; i < n; i++)
+            {
+                bool valid = IsSampleValid(in cache, in f, in samples[offset + i], in hits[offset + i], i == n / 2,
+                                           out float compression, out Vector3 normal);
+                validated[offset + i] = new RCCP_ValidatedSample
+                {
+                    valid = valid ? (byte)1 : (byte)0, compression = compression, normal = normal
+                };
+                if (valid)
+                {
+                    any = 1;
+                }
+            }
+            return any;
+        }
+
+        /// <summary>
         /// True when the normals differ by at most about 5 degrees and the point lies within
         /// contactMargin (at least 1 mm) of the centre contact's plane.
         /// </summary>
