@@ -16,6 +16,38 @@ namespace QualeVo
     }
 
     /// <summary>
+    /// Base of the components that live under a vehicle: finds the vehicle they belong to.
+    /// </summary>
+    [MovedFrom(true, "", null, null)]
+    public class RCCP_Component : MonoBehaviour
+    {
+        private RCCP_CarController carController;
+
+        /// <summary>
+        /// The vehicle this component belongs to: the first RCCP_CarController on this object or above it, inactive
+        /// included. Looked up on first use and cached, so it works before the vehicle's own Awake.
+        /// </summary>
+        public RCCP_CarController CarController
+        {
+            get
+            {
+                if (carController == null)
+                    carController = GetComponentInParent<RCCP_CarController>(true);
+
+                return carController;
+            }
+        }
+
+        /// <summary>
+        /// Subclasses chain to this. It holds no state, so calling it again (as the wheel solver does on a rebuild) is
+        /// harmless.
+        /// </summary>
+        public virtual void OnEnable() { }
+
+        public virtual void OnDisable() { }
+    }
+
+    /// <summary>
     /// Components that update themselves from a loadout component.
     /// </summary>
     [MovedFrom(true, "", null, null)]

@@ -1,0 +1,59 @@
+using System;
+using UnityEngine;
+using UnityEngine.Scripting.APIUpdating;
+
+namespace QualeVo
+{
+    /// <summary>
+    /// Events about vehicles that any script may listen to without a reference to the vehicle. The owners raise them
+    /// through the Event_ methods.
+    /// </summary>
+    [MovedFrom(true, "", null, null)]
+    public static class RCCP_Events
+    {
+        public delegate void onRCCPCollisionEnter(RCCP_CarController car, Collision collision);
+
+        /// <summary>A vehicle was enabled in the scene.</summary>
+        public static event Action<RCCP_CarController> OnRCCPSpawned;
+
+        /// <summary>A vehicle was disabled or destroyed.</summary>
+        public static event Action<RCCP_CarController> OnRCCPDestroyed;
+
+        /// <summary>The player vehicle changed to the given one.</summary>
+        public static event Action<RCCP_CarController> OnVehicleChangedToVehicle;
+
+        /// <summary>A vehicle's body hit something; raised from its OnCollisionEnter.</summary>
+        public static event onRCCPCollisionEnter OnRCCPCollisionEnter;
+
+        /// <summary>The same hits as OnRCCPCollisionEnter, for listeners that take a plain Action.</summary>
+        public static event Action<RCCP_CarController, Collision> OnRCCPCollision;
+
+        /// <summary>The impulse (N s) of a vehicle's hit, in the same step as the collision events.</summary>
+        public static event Action<RCCP_CarController, float> OnRCCPImpact;
+
+        public static void Event_OnRCCPSpawned(RCCP_CarController car)
+        {
+            OnRCCPSpawned?.Invoke(car);
+        }
+
+        public static void Event_OnRCCPDestroyed(RCCP_CarController car)
+        {
+            OnRCCPDestroyed?.Invoke(car);
+        }
+
+        public static void Event_OnVehicleChangedToVehicle(RCCP_CarController car)
+        {
+            OnVehicleChangedToVehicle?.Invoke(car);
+        }
+
+        /// <summary>
+        /// Raises the collision events for one hit, then the impact with the hit's impulse.
+        /// </summary>
+        public static void Event_OnRCCPCollision(RCCP_CarController car, Collision collision)
+        {
+            OnRCCPCollisionEnter?.Invoke(car, collision);
+            OnRCCPCollision?.Invoke(car, collision);
+            OnRCCPImpact?.Invoke(car, collision.impulse.magnitude);
+        }
+    }
+}

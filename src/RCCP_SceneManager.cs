@@ -1,0 +1,72 @@
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Scripting.APIUpdating;
+
+namespace QualeVo
+{
+    /// <summary>
+    /// Keeps the scene's vehicles and which one the player drives.
+    /// </summary>
+    [MovedFrom(true, "", null, null)]
+    [DefaultExecutionOrder(-50)]
+    public class RCCP_SceneManager : RCCP_Singleton<RCCP_SceneManager>
+    {
+        [Tooltip("The vehicle the player drives now. Set it with RegisterPlayer; keep this field empty in the scene.")]
+        public RCCP_CarController activePlayerVehicle;
+
+        [Tooltip("Every enabled vehicle in the scene. Vehicles add themselves when enabled and leave when disabled.")]
+        public List<RCCP_CarController> allVehicles = new List<RCCP_CarController>();
+
+        private void Awake()
+        {
+            // Vehicles enabled before this manager existed are taken in here; later ones come through the events.
+            foreach (RCCP_CarController vehicle in FindObjectsByType<RCCP_CarController>(FindObjectsSortMode.None))
+                RegisterVehicle(vehicle);
+        }
+
+        private void OnEnable()
+        {
+            RCCP_Events.OnRCCPSpawned += RegisterVehicle;
+            RCCP_Events.OnRCCPDestroyed += DeRegisterVehicle;
+        }
+
+        private void OnDisable()
+        {
+            RCCP_Events.OnRCCPSpawned -= RegisterVehicle;
+            RCCP_Events.OnRCCPDestroyed -= DeRegisterVehicle;
+        }
+
+        private void RegisterVehicle(RCCP_CarController vehicle)
+        {
+            if (vehicle && !allVehicles.Contains(vehicle))
+                allVehicles.Add(vehicle);
+        }
+
+        private void DeRegisterVehicle(RCCP_CarController vehicle)
+        {
+            allVehicles.Remove(vehicle);
+
+            // A player vehicle that goes away leaves the scene without a player vehicle.
+            if (activePlayerVehicle == vehicle)
+                activePlayerVehicle = null;
+        }
+
+        /// <summary>
+        /// Makes the vehicle the one the player drives, and tells the listeners.
+        /// </summary>
+        public void RegisterPlayer(RCCP_CarController playerVehicle)
+        {
+            RegisterVehicle(playerVehicle);
+            activePlayerVehicle = playerVehicle;
+            RCCP_Events.Event_OnVehicleChangedToVehicle(playerVehicle);
+        }
+
+        /// <summary>
+        /// Leaves the scene without a player vehicle.
+        /// </summary>
+        public void DeRegisterPlayer()
+        {
+            activePlayerVehicle = null;
+        }
+    }
+}
