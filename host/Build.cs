@@ -2,6 +2,7 @@
 // serialized fields set as the engine's loader would, a canvas with texts and buttons, camera, light, ground).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
@@ -21,6 +22,7 @@ namespace QualeVo.Host
         static readonly Dictionary<string, Action> builders = new Dictionary<string, Action>
         {
             { "menu", MenuScene.Build },
+            { "track", TrackScene.Build },
         };
 
         internal static void Register()
@@ -35,7 +37,21 @@ namespace QualeVo.Host
         /// <summary>Assets that the code loads with Resources.Load and that are made in code, not read from src/Resources.</summary>
         internal static void RegisterAssets() { }
 
-        internal static void ShowVehicles(TextWriter output) { }
+        /// <summary>One line a vehicle: name, position, signed speed, gear, engine speed and wheels on the ground.</summary>
+        internal static void ShowVehicles(TextWriter output)
+        {
+            var cars = new List<RCCP_CarController>(UnityEngine.Object.FindObjectsByType<RCCP_CarController>(FindObjectsSortMode.InstanceID));
+            foreach (RCCP_CarController car in cars)
+            {
+                Vector3 p = car.transform.position;
+                int grounded = 0, wheels = car.AllWheelColliders.Length;
+                foreach (RCCP_WheelCollider wheel in car.AllWheelColliders)
+                    if (wheel.isActiveAndEnabled && wheel.IsGrounded) grounded++;
+                // Gear and engine speed come with the drivetrain; until a car has one it shows neutral at 0 rpm.
+                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0}: pos ({1:F2}, {2:F2}, {3:F2}) speed {4:F1} km/h gear {5} rpm {6:F0} grounded {7}/{8}",
+                    car.name, p.x, p.y, p.z, car.speed, "N", 0f, grounded, wheels));
+            }
+        }
     }
 
     /// <summary>A scene not filled yet: ground, a camera and a light.</summary>
@@ -118,6 +134,87 @@ namespace QualeVo.Host
             GameObject go = Object("EventSystem");
             go.AddComponent<StandaloneInputModule>();
             return go.AddComponent<EventSystem>();
+        }
+
+        // ------------------------------------------------------------------ vehicles
+
+        /// <summary>
+        /// A car as its prefab holds it: the root with the Rigidbody, the body collider, RCCP_CarController and
+        /// RCCP_WheelSolver; a front (steering) and a rear (driven) RCCP_Axle, each with two RCCP_WheelColliders; the body
+        /// and wheel models. The root sits at ground level when the car rests; it is built inactive and enabled whole,
+        /// as a prefab instance is.
+        /// </summary>
+        public static RCCP_CarController Car(string name, Vector3 position, Quaternion rotation)
+        {
+            const float track = 0.78f, front = 1.35f, rear = -1.3f, top = 0.45f;
+            GameObject root = Object(name, null, position, rotation);
+            root.SetActive(false);
+            Rigidbody body = root.AddComponent<Rigidbody>();
+            BoxCollider shell = root.AddComponent<BoxCollider>();
+            shell.center = new Vector3(0f, 0.8f, 0f);
+            shell.size = new Vector3(1.8f, 1f, 4.4f);
+            body.mass = 1350f;
+            body.centerOfMass = new Vector3(0f, 0.5f, -0.05f);
+            RCCP_CarController car = root.AddComponent<RCCP_CarController>();
+            Model(PrimitiveType.Cube, "Body", root.transform, shell.center, Quaternion.identity, shell.size);
+
+            Transform models = Object("Wheel Models", root.transform).transform;
+            RCCP_Axle Axle(string axleName, float z, bool steer)
+            {
+                RCCP_Axle axle = Object(axleName, root.transform).AddComponent<RCCP_Axle>();
+                axle.isSteer = steer;
+                axle.isPower = !steer;
+                axle.leftWheelCollider = Wheel(axleName[0] + "L", new Vector3(-track, top, z));
+                axle.rightWheelCollider = Wheel(axleName[0] + "R", new Vector3(track, top, z));
+                return axle;
+
+                RCCP_WheelCollider Wheel(string wheelName, Vector3 local)
+                {
+                    RCCP_WheelCollider wheel = Object(wheelName, axle.transform, local).AddComponent<RCCP_WheelCollider>();
+                    RCCP_WheelSettings settings = RCCP_WheelSettings.Default;
+                    settings.radius = 0.33f;
+                    settings.spring = 40000f;
+                    wheel.wheelSettings = settings;
+                    // Saved wheel data, as the setup tool leaves it in a prefab.
+                    Set(wheel, "wheelData", RCCP_WheelConversion.FromLegacy(wheel.ReadLegacyData(), out _));
+                    Set(wheel, "wheelDataVersion", 1);
+                    float rest = settings.suspensionDistance * (1f - settings.targetPosition);
+                    wheel.wheelModel = Object(wheelName + " Model", models, local - new Vector3(0f, rest, 0f)).transform;
+                    Model(PrimitiveType.Cylinder, "Tire", wheel.wheelModel, Vector3.zero, Quaternion.Euler(0f, 0f, 90f),
+                        new Vector3(2f * settings.radius, 0.5f * wheel.width, 2f * settings.radius));
+                    return wheel;
+                }
+            }
+            Axle("Front Axle", front, true);
+            Axle("Rear Axle", rear, false);
+            root.AddComponent<RCCP_WheelSolver>();
+            root.SetActive(true);
+            return car;
+        }
+
+        /// <summary>A placeholder mesh without a collider.</summary>
+        public static GameObject Model(PrimitiveType type, string name, Transform parent, Vector3 localPosition, Quaternion localRotation, Vector3 scale)
+        {
+            GameObject go = GameObject.CreatePrimitive(type);
+            go.name = name;
+            Collider collider = go.GetComponent<Collider>();
+            if (collider) UnityEngine.Object.DestroyImmediate(collider);
+            go.transform.SetParent(parent, false);
+            go.transform.localPosition = localPosition;
+            go.transform.localRotation = localRotation;
+            go.transform.localScale = scale;
+            return go;
+        }
+
+        /// <summary>A static box (with its collider) whose centre is at position.</summary>
+        public static GameObject Box(string name, Vector3 position, Vector3 size, Quaternion? rotation = null)
+        {
+            GameObject go = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            go.name = name;
+            go.transform.position = position;
+            go.transform.rotation = rotation ?? Quaternion.identity;
+            go.transform.localScale = size;
+            return go;
         }
 
         // ------------------------------------------------------------------ UI

@@ -1,0 +1,66 @@
+// Scene "track": flat ground with a few box props and one ramp, and the player car dropped half a metre onto the
+// ground. The spawner puts a fresh car over the ramp's slope or tilted, for the checks of how a car lands and rests.
+using UnityEngine;
+
+namespace QualeVo.Host
+{
+    static class TrackScene
+    {
+        /// <summary>Slope of the ramp in degrees; its low edge meets the ground at z = RampLow.</summary>
+        public const float RampSlope = 10f, RampX = -20f, RampLow = -6f, RampLength = 12f, RampWidth = 8f;
+
+        public static void Build()
+        {
+            Host.Build.Ground(new Vector3(200f, 1f, 200f));
+            Host.Build.Box("Crate A", new Vector3(6f, 0.5f, 12f), Vector3.one);
+            Host.Build.Box("Crate B", new Vector3(-5f, 0.5f, 16f), Vector3.one);
+            Host.Build.Box("Barrier", new Vector3(0f, 0.75f, 35f), new Vector3(12f, 1.5f, 1f));
+            // A thick box turned about x so its top face rises along +z from the ground; the rest of it lies under the
+            // ground.
+            float thickness = 1f, slope = RampSlope * Mathf.Deg2Rad;
+            Quaternion tilt = Quaternion.Euler(-RampSlope, 0f, 0f);
+            Vector3 lowEdge = new Vector3(RampX, 0f, RampLow);
+            Vector3 centre = lowEdge + tilt * new Vector3(0f, -0.5f * thickness, 0.5f * RampLength);
+            Host.Build.Box("Ramp", centre, new Vector3(RampWidth, thickness, RampLength), tilt);
+            Host.Build.MainCamera(new Vector3(0f, 4f, -12f), Quaternion.Euler(12f, 0f, 0f));
+            Host.Build.Sun();
+            Host.Build.Object("Spawner").AddComponent<TrackSpawner>().Spawn("start");
+        }
+    }
+
+    /// <summary>
+    /// Host-side helper of the track scene (what a tester's spawn menu would do): replaces the player car with a fresh
+    /// one at a named place. "start": level, 0.5 m over the ground; "ramp": across the ramp's slope, level, 0.5 m over
+    /// it; "tilted": rolled 20 degrees about its length, 0.5 m over the ground.
+    /// </summary>
+    public class TrackSpawner : MonoBehaviour
+    {
+        public RCCP_CarController car;
+
+        public void Spawn(string place)
+        {
+            Vector3 position;
+            Quaternion rotation;
+            switch (place)
+            {
+                case "ramp":
+                    // Middle of the slope, the car facing +x so its length runs across the slope.
+                    float along = 0.5f * TrackScene.RampLength * Mathf.Cos(TrackScene.RampSlope * Mathf.Deg2Rad);
+                    position = new Vector3(TrackScene.RampX, along * Mathf.Tan(TrackScene.RampSlope * Mathf.Deg2Rad) + 0.5f, TrackScene.RampLow + along);
+                    rotation = Quaternion.Euler(0f, 90f, 0f);
+                    break;
+                case "tilted":
+                    position = new Vector3(0f, 0.5f, 0f);
+                    rotation = Quaternion.Euler(0f, 0f, 20f);
+                    break;
+                default:
+                    position = new Vector3(0f, 0.5f, 0f);
+                    rotation = Quaternion.identity;
+                    break;
+            }
+            if (car) Destroy(car.gameObject);
+            car = Host.Build.Car("Car", position, rotation);
+            RCCP_SceneManager.Instance.RegisterPlayer(car);
+        }
+    }
+}
