@@ -1,0 +1,304 @@
+// Stand-in for the engine's API: AudioSource, AudioClip, AudioListener and AudioSettings, storing their values
+// and advancing play time (unscaled frame time × pitch, held while the listener is paused) at the end of each frame.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Audio;
+
+namespace UnityEngine
+{
+    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioVelocityUpdateMode { Auto, Fixed, Dynamic }
+    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
+    public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory, Streaming }
+
+    public static class AudioSettings
+    {
+        /// <summary>The audio clock: the unscaled time of the frame loop.</summary>
+        public static double dspTime => Time.unscaledTimeAsDouble;
+        public static int outputSampleRate { get; set; } = 48000;
+    }
+
+    public sealed class AudioClip : Object
+    {
+        public delegate void PCMReaderCallback(float[] data);
+        public delegate void PCMSetPositionCallback(int position);
+
+        float[] data;
+
+        public int samples { get; internal set; }
+        public int channels { get; internal set; } = 1;
+        public int frequency { get; internal set; } = 44100;
+        public float length => frequency > 0 ? samples / (float)frequency : 0f;
+        public bool ambisonic { get; internal set; }
+        public bool preloadAudioData { get; internal set; } = true;
+        public bool loadInBackground { get; internal set; }
+        public AudioClipLoadType loadType { get; internal set; }
+        /// <summary>Loaded for made clips; the host may set Unloaded to stand for an asset not yet loaded.</summary>
+        public AudioDataLoadState loadState { get; internal set; } = AudioDataLoadState.Loaded;
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
+            Create(name, lengthSamples, channels, frequency, stream, null, null);
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback) =>
+            Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream,
+            PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
+        {
+            if (lengthSamples <= 0) throw new ArgumentException("Length of created clip must be larger than 0");
+            if (channels <= 0) throw new ArgumentException("Number of channels in created clip must be greater than 0");
+            if (frequency <= 0) throw new ArgumentException("Frequency in created clip must be greater than 0");
+            var clip = new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+            clip.loadType = stream ? AudioClipLoadType.Streaming : AudioClipLoadType.DecompressOnLoad;
+            if (!stream && pcmreadercallback != null)
+            {
+                pcmsetpositioncallback?.Invoke(0);
+                var buffer = new float[lengthSamples * channels];
+                pcmreadercallback(buffer);
+                clip.data = buffer;
+            }
+            return clip;
+        }
+
+        public bool LoadAudioData()
+        {
+            loadState = AudioDataLoadState.Loaded;
+            return true;
+        }
+
+        public bool UnloadAudioData()
+        {
+            loadState = AudioDataLoadState.Unloaded;
+            return true;
+        }
+
+        public bool GetData(float[] data, int offsetSamples)
+        {
+            if (data == null || samples <= 0) return false;
+            int total = samples * channels;
+            for (int i = 0; i < data.Length; i++)
+            {
+                int index = ((offsetSamples * channels + i) % total + total) % total;
+                data[i] = this.data != null ? this.data[index] : 0f;
+            }
+            return true;
+        }
+
+        public bool SetData(float[] data, int offsetSamples)
+        {
+            if (data == null || samples <= 0 || offsetSamples < 0 || offsetSamples >= samples) return false;
+            int total = samples * channels;
+            if (this.data == null) this.data = new float[total];
+            for (int i = 0; i < data.Length; i++) this.data[(offsetSamples * channels + i) % total] = data[i];
+            return true;
+        }
+    }
+
+    public sealed class AudioListener : Behaviour
+    {
+        static float volumeValue = 1f;
+
+        /// <summary>Pauses every source's progress except those with ignoreListenerPause.</summary>
+        public static bool pause { get; set; }
+        public static float volume { get => volumeValue; set => volumeValue = Mathf.Clamp01(value); }
+
+        internal static void ResetStatics()
+        {
+            pause = false;
+            volumeValue = 1f;
+        }
+    }
+
+    public sealed class AudioSource : Behaviour
+    {
+        struct OneShot
+        {
+            public AudioClip clip;
+            public float remaining;
+        }
+
+        static readonly List<AudioSource> active = new List<AudioSource>();
+
+        AudioClip clipValue;
+        float volumeValue = 1f, pitchValue = 1f;
+        [NonSerialized] bool playing, paused, listed;
+        [NonSerialized] double position;
+        [NonSerialized] double scheduledStart = double.NegativeInfinity, scheduledEnd = double.PositiveInfinity;
+        [NonSerialized] readonly List<OneShot> oneShots = new List<OneShot>();
+        /// <summary>Every clip passed to PlayOneShot on this source, in order, and their number (for checks).</summary>
+        [NonSerialized] internal readonly List<AudioClip> oneShotsPlayed = new List<AudioClip>();
+        [NonSerialized] internal int oneShotCount;
+
+        public bool loop, playOnAwake = true, mute, bypassEffects, bypassListenerEffects, bypassReverbZones;
+        public bool ignoreListenerPause, ignoreListenerVolume, spatialize, spatializePostEffects;
+        public float spatialBlend, spread, panStereo, dopplerLevel = 1f, minDistance = 1f, maxDistance = 500f, reverbZoneMix = 1f;
+        public int priority = 128;
+        public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
+        public AudioVelocityUpdateMode velocityUpdateMode = AudioVelocityUpdateMode.Auto;
+        public AudioMixerGroup outputAudioMixerGroup;
+
+        public AudioClip clip
+        {
+            get => clipValue;
+            set
+            {
+                if (ReferenceEquals(clipValue, value)) return;
+                if (playing) StopMain();
+                clipValue = value;
+                position = 0;
+            }
+        }
+
+        public float volume { get => volumeValue; set => volumeValue = Mathf.Clamp01(value); }
+        public float pitch { get => pitchValue; set => pitchValue = Mathf.Clamp(value, -3f, 3f); }
+
+        /// <summary>True while the clip plays or waits for its scheduled start, or while a one-shot sounds.</summary>
+        public bool isPlaying => playing || oneShots.Count > 0;
+
+        public float time
+        {
+            get => clipValue ? (float)position : 0f;
+            set => position = clipValue ? Mathf.Clamp(value, 0f, clipValue.length) : 0f;
+        }
+
+        public int timeSamples
+        {
+            get => clipValue ? (int)(position * clipValue.frequency) : 0;
+            set => position = clipValue ? Mathf.Clamp(value, 0, clipValue.samples) / (double)clipValue.frequency : 0;
+        }
+
+        public void Play() => PlayAt(double.NegativeInfinity);
+        public void Play(ulong delay) => PlayAt(AudioSettings.dspTime + delay / 44100.0);
+        public void PlayDelayed(float delay) => PlayAt(AudioSettings.dspTime + Math.Max(0f, delay));
+        public void PlayScheduled(double time) => PlayAt(time);
+
+        public void SetScheduledStartTime(double time)
+        {
+            if (playing) scheduledStart = time;
+        }
+
+        public void SetScheduledEndTime(double time)
+        {
+            if (playing) scheduledEnd = time;
+        }
+
+        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+
+        public void PlayOneShot(AudioClip clip, float volumeScale)
+        {
+            if (!clip) { Debug.LogWarning("PlayOneShot was called with a null AudioClip."); return; }
+            if (!Playable()) return;
+            oneShotCount++;
+            oneShotsPlayed.Add(clip);
+            oneShots.Add(new OneShot { clip = clip, remaining = clip.length });
+            List();
+        }
+
+        public void Stop()
+        {
+            StopMain();
+            oneShots.Clear();
+        }
+
+        public void Stop(bool stopOneShots)
+        {
+            StopMain();
+            if (stopOneShots) oneShots.Clear();
+        }
+
+        public void Pause()
+        {
+            if (!playing) return;
+            playing = false;
+            paused = true;
+        }
+
+        public void UnPause()
+        {
+            if (!paused) return;
+            paused = false;
+            playing = true;
+            List();
+        }
+
+        void PlayAt(double start)
+        {
+            if (!Playable()) return;
+            if (playing && !paused) position = 0;
+            paused = false;
+            playing = clipValue;
+            scheduledStart = start;
+            scheduledEnd = double.PositiveInfinity;
+            if (playing) List();
+        }
+
+        bool Playable()
+        {
+            if (isActiveAndEnabled) return true;
+            Debug.LogWarning("Can not play a disabled audio source");
+            return false;
+        }
+
+        void StopMain()
+        {
+            playing = paused = false;
+            position = 0;
+            scheduledStart = double.NegativeInfinity;
+            scheduledEnd = double.PositiveInfinity;
+        }
+
+        void List()
+        {
+            if (listed) return;
+            listed = true;
+            active.Add(this);
+        }
+
+        void OnEnable()
+        {
+            if (playOnAwake && clipValue) Play();
+        }
+
+        void OnDisable() => Stop();
+
+        /// <summary>Advances every playing source by the frame's unscaled time × pitch; run at the end of each frame.</summary>
+        internal static void Advance()
+        {
+            double now = AudioSettings.dspTime;
+            float dt = Time.unscaledDeltaTime;
+            for (int i = active.Count - 1; i >= 0; i--)
+            {
+                AudioSource s = active[i];
+                if (s.destroyed || !s.isPlaying)
+                {
+                    s.listed = false;
+                    active.RemoveAt(i);
+                    continue;
+                }
+                if (AudioListener.pause && !s.ignoreListenerPause) continue;
+                s.Step(dt, now);
+            }
+        }
+
+        void Step(float dt, double now)
+        {
+            float rate = dt * pitchValue;
+            for (int i = oneShots.Count - 1; i >= 0; i--)
+            {
+                OneShot o = oneShots[i];
+                o.remaining -= Math.Abs(rate);
+                if (o.remaining <= 0f) oneShots.RemoveAt(i); else oneShots[i] = o;
+            }
+            if (!playing) return;
+            if (now >= scheduledEnd || !clipValue) { StopMain(); return; }
+            if (now < scheduledStart) return;
+            double length = clipValue.length;
+            position += rate;
+            if (position >= 0 && position < length) return;
+            if (loop && length > 0) position = ((position % length) + length) % length;
+            else StopMain();
+        }
+
+        internal static void ResetStatics() => active.Clear();
+    }
+}

@@ -1,0 +1,168 @@
+// Stand-in for the engine's API: ParentConstraint, ConstraintSource and Axis. While active, after Update each frame
+// (before LateUpdate), the constraint moves its transform to the weighted source poses × offsets: the translation
+// offset is a point in the source's space and the rotation offset is composed after the source's rotation.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Animations
+{
+    [Flags]
+    public enum Axis { None = 0, X = 1, Y = 2, Z = 4 }
+
+    [Serializable]
+    public struct ConstraintSource
+    {
+        public Transform sourceTransform;
+        public float weight;
+    }
+
+    public sealed class ParentConstraint : Behaviour
+    {
+        static readonly List<ParentConstraint> enabledConstraints = new List<ParentConstraint>();
+
+        List<ConstraintSource> sources = new List<ConstraintSource>();
+        List<Vector3> translationOffsetList = new List<Vector3>();
+        List<Vector3> rotationOffsetList = new List<Vector3>();
+        float weightValue = 1f;
+
+        public bool constraintActive;
+        public bool locked;
+        public Vector3 translationAtRest, rotationAtRest;
+        public Axis translationAxis = Axis.X | Axis.Y | Axis.Z;
+        public Axis rotationAxis = Axis.X | Axis.Y | Axis.Z;
+
+        public float weight { get => weightValue; set => weightValue = Mathf.Clamp01(value); }
+        public int sourceCount => sources.Count;
+
+        public Vector3[] translationOffsets { get => translationOffsetList.ToArray(); set => SetOffsets(translationOffsetList, value); }
+        public Vector3[] rotationOffsets { get => rotationOffsetList.ToArray(); set => SetOffsets(rotationOffsetList, value); }
+
+        public int AddSource(ConstraintSource source)
+        {
+            sources.Add(source);
+            translationOffsetList.Add(Vector3.zero);
+            rotationOffsetList.Add(Vector3.zero);
+            return sources.Count - 1;
+        }
+
+        public void RemoveSource(int index)
+        {
+            CheckIndex(index);
+            sources.RemoveAt(index);
+            translationOffsetList.RemoveAt(index);
+            rotationOffsetList.RemoveAt(index);
+        }
+
+        public ConstraintSource GetSource(int index)
+        {
+            CheckIndex(index);
+            return sources[index];
+        }
+
+        public void SetSource(int index, ConstraintSource source)
+        {
+            CheckIndex(index);
+            sources[index] = source;
+        }
+
+        public void GetSources(List<ConstraintSource> sources)
+        {
+            if (sources == null) throw new ArgumentNullException(nameof(sources));
+            sources.Clear();
+            sources.AddRange(this.sources);
+        }
+
+        public void SetSources(List<ConstraintSource> sources)
+        {
+            if (sources == null) throw new ArgumentNullException(nameof(sources));
+            this.sources = new List<ConstraintSource>(sources);
+            Resize(translationOffsetList, sources.Count);
+            Resize(rotationOffsetList, sources.Count);
+        }
+
+        public Vector3 GetTranslationOffset(int index) { CheckIndex(index); return translationOffsetList[index]; }
+        public void SetTranslationOffset(int index, Vector3 value) { CheckIndex(index); translationOffsetList[index] = value; }
+        public Vector3 GetRotationOffset(int index) { CheckIndex(index); return rotationOffsetList[index]; }
+        public void SetRotationOffset(int index, Vector3 value) { CheckIndex(index); rotationOffsetList[index] = value; }
+
+        void CheckIndex(int index)
+        {
+            if (index < 0 || index >= sources.Count) throw new ArgumentOutOfRangeException(nameof(index), "Constraint source index out of range.");
+        }
+
+        void SetOffsets(List<Vector3> list, Vector3[] value)
+        {
+            if (value == null || value.Length != sources.Count)
+                throw new ArgumentException("The number of offsets must match the number of sources.");
+            list.Clear();
+            list.AddRange(value);
+        }
+
+        static void Resize(List<Vector3> list, int count)
+        {
+            while (list.Count > count) list.RemoveAt(list.Count - 1);
+            while (list.Count < count) list.Add(Vector3.zero);
+        }
+
+        void OnEnable() => enabledConstraints.Add(this);
+        void OnDisable() => enabledConstraints.Remove(this);
+
+        /// <summary>Evaluates every enabled, active constraint; run after Update each frame.</summary>
+        internal static void EvaluateAll()
+        {
+            for (int i = 0; i < enabledConstraints.Count; i++)
+            {
+                ParentConstraint c = enabledConstraints[i];
+                if (!c.destroyed && c.constraintActive) c.Evaluate();
+            }
+        }
+
+        internal static void ResetStatics() => enabledConstraints.Clear();
+
+        void Evaluate()
+        {
+            float total = 0f;
+            bool first = true;
+            Vector3 position = Vector3.zero;
+            Quaternion rotation = Quaternion.identity;
+            for (int i = 0; i < sources.Count; i++)
+            {
+                ConstraintSource s = sources[i];
+                if (s.weight <= 0f || !s.sourceTransform) continue;
+                Vector3 p = s.sourceTransform.TransformPoint(translationOffsetList[i]);
+                Quaternion r = s.sourceTransform.rotation * Quaternion.Euler(rotationOffsetList[i]);
+                total += s.weight;
+                position += p * s.weight;
+                rotation = first ? r : Quaternion.Slerp(rotation, r, s.weight / total);
+                first = false;
+            }
+            if (total <= 0f) return;
+            position /= total;
+
+            Transform t = transform;
+            Transform parent = t.parent;
+            Vector3 restPosition = parent ? parent.TransformPoint(translationAtRest) : translationAtRest;
+            Quaternion restRotation = (parent ? parent.rotation : Quaternion.identity) * Quaternion.Euler(rotationAtRest);
+            float blend = Mathf.Min(total, 1f) * weightValue;
+            position = Vector3.Lerp(restPosition, position, blend);
+            rotation = Quaternion.Slerp(restRotation, rotation, blend);
+
+            Vector3 localPosition = parent ? parent.InverseTransformPoint(position) : position;
+            Quaternion localRotation = parent ? Quaternion.Inverse(parent.rotation) * rotation : rotation;
+            Vector3 currentPosition = t.localPosition;
+            if ((translationAxis & Axis.X) == 0) localPosition.x = currentPosition.x;
+            if ((translationAxis & Axis.Y) == 0) localPosition.y = currentPosition.y;
+            if ((translationAxis & Axis.Z) == 0) localPosition.z = currentPosition.z;
+            if (rotationAxis != (Axis.X | Axis.Y | Axis.Z))
+            {
+                Vector3 euler = localRotation.eulerAngles, current = t.localEulerAngles;
+                if ((rotationAxis & Axis.X) == 0) euler.x = current.x;
+                if ((rotationAxis & Axis.Y) == 0) euler.y = current.y;
+                if ((rotationAxis & Axis.Z) == 0) euler.z = current.z;
+                localRotation = Quaternion.Euler(euler);
+            }
+            if (!localPosition.Equals(currentPosition)) t.localPosition = localPosition;
+            if (!localRotation.Equals(t.localRotation)) t.localRotation = localRotation;
+        }
+    }
+}
