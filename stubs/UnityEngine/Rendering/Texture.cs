@@ -1,6 +1,237 @@
-// Stand-in for the engine's API: textures (skeleton; the rendering part fills it).
+// Stand-in for the engine's API: textures. Texture2D keeps its pixels on the CPU (Set/GetPixel(s)); RenderTexture
+// stores its settings and created state only. Nothing is uploaded or drawn.
+using System;
+using UnityEngine.Rendering;
+
 namespace UnityEngine
 {
-    public class Texture : Object { }
-    public class Texture2D : Texture { }
+    public enum TextureFormat
+    {
+        Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12,
+        RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20,
+        RG16 = 62, R8 = 63
+    }
+
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+
+    public enum RenderTextureFormat
+    {
+        ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7,
+        ARGB2101010 = 8, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16
+    }
+
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+
+    public class Texture : Object
+    {
+        internal int widthValue, heightValue;
+        TextureWrapMode wrapU, wrapV, wrapW;
+
+        protected Texture() { }
+
+        public virtual int width { get => widthValue; set => widthValue = value; }
+        public virtual int height { get => heightValue; set => heightValue = value; }
+        public virtual TextureDimension dimension { get; set; } = TextureDimension.Tex2D;
+        public virtual bool isReadable => false;
+        public virtual int mipmapCount => 1;
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public int anisoLevel { get; set; } = 1;
+        public float mipMapBias { get; set; }
+        public Vector2 texelSize => new Vector2(widthValue > 0 ? 1f / widthValue : 0f, heightValue > 0 ? 1f / heightValue : 0f);
+
+        public TextureWrapMode wrapMode { get => wrapU; set { wrapU = value; wrapV = value; wrapW = value; } }
+        public TextureWrapMode wrapModeU { get => wrapU; set => wrapU = value; }
+        public TextureWrapMode wrapModeV { get => wrapV; set => wrapV = value; }
+        public TextureWrapMode wrapModeW { get => wrapW; set => wrapW = value; }
+
+        internal static int MipCount(int w, int h)
+        {
+            int size = Math.Max(1, Math.Max(w, h)), count = 1;
+            while (size > 1) { size >>= 1; count++; }
+            return count;
+        }
+    }
+
+    public sealed class Texture2D : Texture
+    {
+        static Texture2D white, black;
+
+        Color[] pixels;
+        bool readable = true;
+        int mips = 1;
+
+        Texture2D() { }
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        {
+            if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive: " + width + " x " + height);
+            widthValue = width;
+            heightValue = height;
+            format = textureFormat;
+            mips = mipChain ? MipCount(width, height) : 1;
+            pixels = new Color[width * height];
+            name = string.Empty;
+        }
+
+        public TextureFormat format { get; private set; }
+        public override bool isReadable => readable;
+        public override int mipmapCount => mips;
+        public override int width { get => widthValue; set => throw new InvalidOperationException("Texture2D width can't be set; use Reinitialize."); }
+        public override int height { get => heightValue; set => throw new InvalidOperationException("Texture2D height can't be set; use Reinitialize."); }
+
+        public static Texture2D whiteTexture => white ??= Filled(Color.white);
+        public static Texture2D blackTexture => black ??= Filled(new Color(0f, 0f, 0f, 0f));
+
+        static Texture2D Filled(Color c)
+        {
+            var t = new Texture2D(4, 4, TextureFormat.RGBA32, false);
+            for (int i = 0; i < t.pixels.Length; i++) t.pixels[i] = c;
+            t.readable = false;
+            return t;
+        }
+
+        void CheckReadable()
+        {
+            if (!readable) throw new InvalidOperationException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts.");
+        }
+
+        int Index(int x, int y)
+        {
+            x = Wrap(x, widthValue, wrapModeU);
+            y = Wrap(y, heightValue, wrapModeV);
+            return y * widthValue + x;
+        }
+
+        static int Wrap(int v, int size, TextureWrapMode mode)
+        {
+            if (mode == TextureWrapMode.Repeat) { v %= size; return v < 0 ? v + size : v; }
+            return v < 0 ? 0 : v >= size ? size - 1 : v;
+        }
+
+        public void SetPixel(int x, int y, Color color)
+        {
+            CheckReadable();
+            if (x < 0 || y < 0 || x >= widthValue || y >= heightValue) return;
+            pixels[y * widthValue + x] = color;
+        }
+
+        public Color GetPixel(int x, int y)
+        {
+            CheckReadable();
+            return pixels[Index(x, y)];
+        }
+
+        public void SetPixels(Color[] colors) => SetPixels(0, 0, widthValue, heightValue, colors);
+
+        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
+        {
+            CheckReadable();
+            if (colors == null || colors.Length < blockWidth * blockHeight) throw new ArgumentException("Array size must be at least width*height");
+            for (int j = 0; j < blockHeight; j++)
+                for (int i = 0; i < blockWidth; i++)
+                    pixels[(y + j) * widthValue + x + i] = colors[j * blockWidth + i];
+        }
+
+        public void SetPixels32(Color32[] colors)
+        {
+            CheckReadable();
+            if (colors == null || colors.Length < pixels.Length) throw new ArgumentException("Array size must be at least width*height");
+            for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i];
+        }
+
+        public Color[] GetPixels()
+        {
+            CheckReadable();
+            return (Color[])pixels.Clone();
+        }
+
+        public Color32[] GetPixels32()
+        {
+            CheckReadable();
+            var result = new Color32[pixels.Length];
+            for (int i = 0; i < pixels.Length; i++) result[i] = pixels[i];
+            return result;
+        }
+
+        public void Apply() => Apply(true, false);
+        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
+
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
+        {
+            CheckReadable();
+            if (makeNoLongerReadable) readable = false;
+        }
+    }
+
+    public class RenderTexture : Texture
+    {
+        [NonSerialized] bool created;
+
+        RenderTexture() { }
+
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
+
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
+        {
+            widthValue = width;
+            heightValue = height;
+            this.depth = depth;
+            this.format = format;
+            name = string.Empty;
+        }
+
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format)
+        {
+            sRGB = readWrite == RenderTextureReadWrite.sRGB;
+        }
+
+        public static RenderTexture active { get; set; }
+
+        public int depth { get; set; }
+        public RenderTextureFormat format { get; set; }
+        public int antiAliasing { get; set; } = 1;
+        public bool useMipMap { get; set; }
+        public bool autoGenerateMips { get; set; } = true;
+        public bool enableRandomWrite { get; set; }
+        public bool sRGB { get; private set; }
+        public int volumeDepth { get; set; } = 1;
+        public override int mipmapCount => useMipMap ? MipCount(widthValue, heightValue) : 1;
+
+        public bool Create()
+        {
+            created = widthValue > 0 && heightValue > 0;
+            return created;
+        }
+
+        public void Release() => created = false;
+        public bool IsCreated() => created;
+        public void DiscardContents() { }
+        public void DiscardContents(bool discardColor, bool discardDepth) { }
+
+        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
+
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
+        {
+            var rt = new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer" };
+            rt.Create();
+            return rt;
+        }
+
+        public static void ReleaseTemporary(RenderTexture temp)
+        {
+            if (ReferenceEquals(temp, null)) return;
+            temp.Release();
+            if (active == temp) active = null;
+        }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
 }
