@@ -131,8 +131,6 @@ namespace UnityEngine
 
         public int pixelWidth => Mathf.RoundToInt(pixelRect.width);
         public int pixelHeight => Mathf.RoundToInt(pixelRect.height);
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
 
         /// <summary>Width over height: the pixel rect's unless set.</summary>
         public float aspect

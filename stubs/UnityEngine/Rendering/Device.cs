@@ -8,17 +8,10 @@ namespace UnityEngine.Device
         public static int height => UnityEngine.Screen.height;
         public static float dpi => UnityEngine.Screen.dpi;
         public static Rect safeArea => UnityEngine.Screen.safeArea;
-        public static ScreenOrientation orientation { get => UnityEngine.Screen.orientation; set => UnityEngine.Screen.orientation = value; }
-        public static bool fullScreen { get => UnityEngine.Screen.fullScreen; set => UnityEngine.Screen.fullScreen = value; }
-        public static Resolution currentResolution => UnityEngine.Screen.currentResolution;
     }
 
     public static class Application
     {
         public static bool isMobilePlatform => UnityEngine.Application.isMobilePlatform;
-        public static RuntimePlatform platform => UnityEngine.Application.platform;
-        public static bool isEditor => UnityEngine.Application.isEditor;
-        public static SystemLanguage systemLanguage => UnityEngine.Application.systemLanguage;
     }
-
 }

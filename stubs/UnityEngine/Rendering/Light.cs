@@ -18,7 +18,6 @@ namespace UnityEngine
         public LightShadows shadows { get; set; } = LightShadows.None;
         public float shadowStrength { get; set; } = 1f;
         public Texture cookie { get; set; }
-        public float cookieSize { get; set; } = 10f;
         public LightRenderMode renderMode { get; set; } = LightRenderMode.Auto;
         public int cullingMask { get; set; } = -1;
         public float bounceIntensity { get; set; } = 1f;

@@ -93,7 +93,6 @@ namespace UnityEngine
 
         public int maximumLOD { get; set; } = -1;
         public static int globalMaximumLOD { get; set; } = int.MaxValue;
-        public bool isSupported => true;
         public int renderQueue { get; internal set; } = 2000;
 
         public static Shader Find(string name)
@@ -202,15 +201,12 @@ namespace UnityEngine
             renderQueueValue = source.renderQueueValue;
             enableInstancing = source.enableInstancing;
             globalIlluminationFlags = source.globalIlluminationFlags;
-            doubleSidedGI = source.doubleSidedGI;
         }
 
         public Shader shader { get => shaderValue; set => shaderValue = value; }
         public int renderQueue { get => renderQueueValue >= 0 ? renderQueueValue : shaderValue != null ? shaderValue.renderQueue : 2000; set => renderQueueValue = value; }
         public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-        public int passCount => 1;
 
         public Color color
         {
@@ -347,8 +343,6 @@ namespace UnityEngine
             if (ReferenceEquals(mat, null)) throw new ArgumentNullException(nameof(mat));
             CopyAll(mat);
         }
-
-        public void CopyMatchingPropertiesFromMaterial(Material mat) => CopyPropertiesFromMaterial(mat);
     }
 
     public sealed class MaterialPropertyBlock

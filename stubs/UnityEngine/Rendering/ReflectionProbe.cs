@@ -40,8 +40,6 @@ namespace UnityEngine
         public Texture bakedTexture { get; set; }
         public Texture customBakedTexture { get; set; }
         public RenderTexture realtimeTexture { get; set; }
-        public Texture texture => mode == ReflectionProbeMode.Realtime ? realtimeTexture : mode == ReflectionProbeMode.Custom ? customBakedTexture : bakedTexture;
-        public Bounds bounds => new Bounds(transform.position + center, size);
 
         public int RenderProbe() => RenderProbe(null);
 

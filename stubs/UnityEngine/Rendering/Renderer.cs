@@ -41,7 +41,6 @@ namespace UnityEngine
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
-        public Transform probeAnchor { get; set; }
 
         // ---------------------------------------------------------------- materials
 
@@ -178,9 +177,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
-        public int subMeshStartIndex => 0;
-
         internal override bool DefaultLocalBounds(out Bounds b)
         {
             Mesh mesh = owner != null && owner.TryGetComponent(out MeshFilter filter) ? filter.sharedMesh : null;
@@ -200,7 +196,6 @@ namespace UnityEngine
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
         public SkinQuality quality { get; set; } = SkinQuality.Auto;
-        public bool skinnedMotionVectors { get; set; } = true;
 
         public Transform[] bones
         {
@@ -253,8 +248,6 @@ namespace UnityEngine
         public int numCornerVertices { get; set; }
         public LineAlignment alignment { get; set; } = LineAlignment.View;
         public LineTextureMode textureMode { get; set; } = LineTextureMode.Stretch;
-        public float shadowBias { get; set; } = 0.5f;
-        public bool generateLightingData { get; set; }
 
         public int positionCount
         {
@@ -364,18 +357,35 @@ namespace UnityEngine
 
     public class LODGroup : Component
     {
-        LOD[] lods = new LOD[0];
+        // Kept as plain arrays so Instantiate maps the renderers into the clone.
+        float[] heights = new float[0];
+        float[] fades = new float[0];
+        Renderer[][] lodRenderers = new Renderer[0][];
 
         public bool enabled { get; set; } = true;
-        public int lodCount => lods.Length;
-        public float size { get; set; } = 1f;
-        public Vector3 localReferencePoint { get; set; }
-        internal int forcedLod = -1;
+        public int lodCount => heights.Length;
 
-        public LOD[] GetLODs() => (LOD[])lods.Clone();
-        public void SetLODs(LOD[] value) => lods = value != null ? (LOD[])value.Clone() : new LOD[0];
-        public void ForceLOD(int index) => forcedLod = index;
-        public void RecalculateBounds() { }
+        public LOD[] GetLODs()
+        {
+            var lods = new LOD[heights.Length];
+            for (int i = 0; i < lods.Length; i++)
+                lods[i] = new LOD(heights[i], (Renderer[])lodRenderers[i]?.Clone()) { fadeTransitionWidth = fades[i] };
+            return lods;
+        }
+
+        public void SetLODs(LOD[] value)
+        {
+            value ??= new LOD[0];
+            heights = new float[value.Length];
+            fades = new float[value.Length];
+            lodRenderers = new Renderer[value.Length][];
+            for (int i = 0; i < value.Length; i++)
+            {
+                heights[i] = value[i].screenRelativeTransitionHeight;
+                fades[i] = value[i].fadeTransitionWidth;
+                lodRenderers[i] = (Renderer[])value[i].renderers?.Clone() ?? new Renderer[0];
+            }
+        }
     }
 }
 

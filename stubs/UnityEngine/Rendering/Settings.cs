@@ -90,10 +90,7 @@ namespace UnityEngine.Rendering
         public static RenderPipelineAsset currentRenderPipeline => QualitySettings.renderPipeline != null ? QualitySettings.renderPipeline : defaultRenderPipeline;
     }
 
-    public abstract class RenderPipelineAsset : ScriptableObject
-    {
-        public virtual string renderPipelineShaderTag => string.Empty;
-    }
+    public abstract class RenderPipelineAsset : ScriptableObject { }
 
     public abstract class RenderPipeline
     {

@@ -37,8 +37,6 @@ namespace UnityEngine
         public virtual int mipmapCount => 1;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public Vector2 texelSize => new Vector2(widthValue > 0 ? 1f / widthValue : 0f, heightValue > 0 ? 1f / heightValue : 0f);
 
         public TextureWrapMode wrapMode { get => wrapU; set { wrapU = value; wrapV = value; wrapW = value; } }
         public TextureWrapMode wrapModeU { get => wrapU; set => wrapU = value; }
@@ -198,7 +196,6 @@ namespace UnityEngine
         public bool autoGenerateMips { get; set; } = true;
         public bool enableRandomWrite { get; set; }
         public bool sRGB { get; private set; }
-        public int volumeDepth { get; set; } = 1;
         public override int mipmapCount => useMipMap ? MipCount(widthValue, heightValue) : 1;
 
         public bool Create()

@@ -15,7 +15,6 @@ namespace UnityEngine.Rendering.Universal
         ScriptableRendererData[] dataList = NoData;
 
         public bool supportsCameraDepthTexture { get; set; }
-        public bool supportsCameraOpaqueTexture { get; set; }
         public int defaultRendererIndex { get; set; }
 
         /// <summary>The renderer data per renderer index; the host sets it to describe a pipeline.</summary>
@@ -88,7 +87,6 @@ namespace UnityEngine.Rendering.Universal
         public Vector3 pivot { get; set; } = new Vector3(0f, 0f, 0.5f);
         public float fadeFactor { get; set; } = 1f;
         public float drawDistance { get; set; } = 1000f;
-        public float fadeScale { get; set; } = 0.9f;
         public float startAngleFade { get; set; } = 180f;
         public float endAngleFade { get; set; } = 180f;
         public Vector2 uvScale { get; set; } = Vector2.one;
