@@ -198,8 +198,8 @@ namespace UnityEngine.Rendering
 
     public enum VertexAttributeFormat { Float32, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
 
-    /// <summary>Recorded commands are not kept: nothing runs on a GPU here. Partial so the profiling part can add its sampler overloads.</summary>
-    public partial class CommandBuffer : IDisposable
+    /// <summary>Recorded commands are not kept: nothing runs on a GPU here.</summary>
+    public class CommandBuffer : IDisposable
     {
         public CommandBuffer() { }
 
@@ -212,6 +212,8 @@ namespace UnityEngine.Rendering
 
         public void BeginSample(string name) { }
         public void EndSample(string name) { }
+        public void BeginSample(UnityEngine.Profiling.CustomSampler sampler) { }
+        public void EndSample(UnityEngine.Profiling.CustomSampler sampler) { }
 
         public void SetComputeIntParam(ComputeShader computeShader, string name, int val) { }
         public void SetComputeIntParam(ComputeShader computeShader, int nameID, int val) { }
