@@ -1,6 +1,6 @@
 // Stand-in for the engine's API: RectTransform, the UI layout rectangle. The rect follows from the parent's
 // rect, the anchors, the size delta and the pivot; anchoredPosition and localPosition stay in step. A root
-// rectangle (a canvas) spans the screen.
+// rectangle has no parent rectangle (its size is its size delta); a root canvas sets it to span the screen.
 using UnityEngine.Events;
 
 namespace UnityEngine
@@ -34,6 +34,7 @@ namespace UnityEngine
                 int i = parentValue.children.IndexOf(t);
                 if (i >= 0) parentValue.children[i] = this;
             }
+            LocalPositionSet();
         }
 
         public Vector2 anchorMin { get => m_AnchorMin; set { m_AnchorMin = value; Relayout(); } }
@@ -53,8 +54,8 @@ namespace UnityEngine
             set { localPositionValue.z = value.z; anchoredPosition = new Vector2(value.x, value.y); }
         }
 
-        /// <summary>The parent's rectangle in its local space; the screen for a root.</summary>
-        Rect ParentRect => parentValue is RectTransform p ? p.rect : new Rect(-Screen.width * 0.5f, -Screen.height * 0.5f, Screen.width, Screen.height);
+        /// <summary>The parent's rectangle in its local space; empty for a root (a root canvas sizes itself to the screen).</summary>
+        Rect ParentRect => parentValue is RectTransform p ? p.rect : default;
 
         bool IsRoot => !(parentValue is RectTransform);
 
@@ -62,7 +63,7 @@ namespace UnityEngine
         {
             get
             {
-                Vector2 size = IsRoot ? new Vector2(Screen.width, Screen.height) : Vector2.Scale(ParentRect.size, m_AnchorMax - m_AnchorMin) + m_SizeDelta;
+                Vector2 size = Vector2.Scale(ParentRect.size, m_AnchorMax - m_AnchorMin) + m_SizeDelta;
                 return new Rect(-m_Pivot.x * size.x, -m_Pivot.y * size.y, size.x, size.y);
             }
         }
@@ -98,25 +99,39 @@ namespace UnityEngine
             return p.position + Vector2.Scale(p.size, m_AnchorMin) + Vector2.Scale(Vector2.Scale(p.size, m_AnchorMax - m_AnchorMin), m_Pivot);
         }
 
+        /// <summary>localPosition as the layout last placed it; a parent change that moved it kept the world position.</summary>
+        Vector3 placedLocalPosition;
+
         internal override void LocalPositionSet()
         {
-            if (IsRoot) return;
             Vector2 anchorRef = AnchorReference();
             m_AnchoredPosition = new Vector2(localPositionValue.x - anchorRef.x, localPositionValue.y - anchorRef.y);
+            placedLocalPosition = localPositionValue;
         }
 
         /// <summary>Places localPosition from the anchors and the anchored position, as the layout does.</summary>
         void Relayout()
         {
-            if (IsRoot) { Changed(); return; }
             Vector2 anchorRef = AnchorReference();
             localPositionValue = new Vector3(anchorRef.x + m_AnchoredPosition.x, anchorRef.y + m_AnchoredPosition.y, localPositionValue.z);
+            placedLocalPosition = localPositionValue;
             Changed();
+            RelayoutChildren();
+        }
+
+        void RelayoutChildren()
+        {
             foreach (Transform c in children)
                 if (c is RectTransform r) r.Relayout();
         }
 
-        internal override void OnParentChanged() => Relayout();
+        /// <summary>SetParent keeping the world position moved localPosition: the anchored position follows it;
+        /// otherwise the anchored layout is kept and localPosition follows the new parent's rectangle.</summary>
+        internal override void OnParentChanged()
+        {
+            if (localPositionValue != placedLocalPosition) { LocalPositionSet(); Changed(); RelayoutChildren(); }
+            else Relayout();
+        }
 
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
         {

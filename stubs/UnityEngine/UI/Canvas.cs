@@ -1,0 +1,221 @@
+// Stand-in for the engine's API: Canvas, CanvasGroup and CanvasRenderer. A root screen-space canvas places its
+// RectTransform over the screen (centre at half the screen size, size = screen / scale factor, scaled by the
+// scale factor), so world coordinates of its UI elements are screen pixels.
+using System;
+using System.Collections.Generic;
+using UnityEngine.UI;
+
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    [Flags]
+    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
+
+    [RequireComponent(typeof(RectTransform))]
+    [DisallowMultipleComponent]
+    public sealed class Canvas : Behaviour
+    {
+        [NonSerialized] internal static readonly List<Canvas> active = new List<Canvas>();
+
+        [SerializeField] RenderMode m_RenderMode = RenderMode.ScreenSpaceOverlay;
+        [SerializeField] Camera m_Camera;
+        [SerializeField] float m_PlaneDistance = 100f;
+        [SerializeField] bool m_PixelPerfect;
+        [SerializeField] bool m_OverrideSorting;
+        [SerializeField] int m_SortingOrder;
+        [SerializeField] int m_TargetDisplay;
+        [SerializeField] int m_SortingLayerID;
+        [SerializeField] float m_ScaleFactor = 1f;
+        [SerializeField] float m_ReferencePixelsPerUnit = 100f;
+        [SerializeField] AdditionalCanvasShaderChannels m_AdditionalShaderChannels;
+
+        public RenderMode renderMode { get => m_RenderMode; set { m_RenderMode = value; PlaceOverScreen(); } }
+        public Camera worldCamera { get => m_Camera; set => m_Camera = value; }
+        public float planeDistance { get => m_PlaneDistance; set => m_PlaneDistance = value; }
+        public bool pixelPerfect { get => m_PixelPerfect; set => m_PixelPerfect = value; }
+        public bool overrideSorting { get => m_OverrideSorting; set => m_OverrideSorting = value; }
+        public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
+        public int targetDisplay { get => m_TargetDisplay; set => m_TargetDisplay = value; }
+        public int sortingLayerID { get => m_SortingLayerID; set => m_SortingLayerID = value; }
+        public string sortingLayerName { get; set; } = "Default";
+        public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
+        public AdditionalCanvasShaderChannels additionalShaderChannels { get => m_AdditionalShaderChannels; set => m_AdditionalShaderChannels = value; }
+        public int renderOrder => active.IndexOf(this);
+        public int cachedSortingLayerValue => 0;
+
+        /// <summary>The root canvas's scale factor (computed by its enabled CanvasScaler); nested canvases share it.</summary>
+        public float scaleFactor
+        {
+            get
+            {
+                Canvas root = rootCanvas;
+                if (root != this) return root.scaleFactor;
+                CanvasScaler scaler = GetComponent<CanvasScaler>();
+                if (scaler && scaler.enabled) scaler.Handle();
+                return m_ScaleFactor;
+            }
+            set
+            {
+                if (value <= 0f || m_ScaleFactor == value) return;
+                m_ScaleFactor = value;
+                PlaceOverScreen();
+            }
+        }
+
+        /// <summary>The outermost canvas among this one and its parents.</summary>
+        public Canvas rootCanvas
+        {
+            get
+            {
+                Canvas root = this;
+                for (Transform t = transform.parent; t != null; t = t.parent)
+                    if (t.GetComponent<Canvas>() is Canvas c && c) root = c;
+                return root;
+            }
+        }
+
+        public bool isRootCanvas
+        {
+            get
+            {
+                for (Transform t = transform.parent; t != null; t = t.parent)
+                    if (t.GetComponent<Canvas>()) return false;
+                return true;
+            }
+        }
+
+        public Rect pixelRect => new Rect(0f, 0f, Screen.width, Screen.height);
+        public Vector2 renderingDisplaySize => new Vector2(Screen.width, Screen.height);
+
+        public static void ForceUpdateCanvases()
+        {
+            RefreshAll();
+            LayoutRebuilder.RebuildPending();
+        }
+
+        public static Material GetDefaultCanvasMaterial() => null;
+        public static Material GetETC1SupportedCanvasMaterial() => null;
+
+        void OnEnable()
+        {
+            if (!active.Contains(this)) active.Add(this);
+            Refresh();
+        }
+
+        void OnDisable() => active.Remove(this);
+
+        internal static void RefreshAll()
+        {
+            foreach (Canvas c in active.ToArray())
+                if (c && c.isActiveAndEnabled) c.Refresh();
+        }
+
+        /// <summary>Runs the scaler of a root canvas and places it over the screen.</summary>
+        internal void Refresh()
+        {
+            if (!isRootCanvas) return;
+            CanvasScaler scaler = GetComponent<CanvasScaler>();
+            if (scaler && scaler.enabled) scaler.Handle();
+            PlaceOverScreen();
+        }
+
+        void PlaceOverScreen()
+        {
+            if (m_RenderMode == RenderMode.WorldSpace || !(transform is RectTransform rt) || !isRootCanvas) return;
+            float s = m_ScaleFactor > 0f ? m_ScaleFactor : 1f;
+            var size = new Vector2(Screen.width / s, Screen.height / s);
+            var centre = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
+            if (rt.anchorMin != Vector2.zero) rt.anchorMin = Vector2.zero;
+            if (rt.anchorMax != Vector2.zero) rt.anchorMax = Vector2.zero;
+            if (rt.pivot != new Vector2(0.5f, 0.5f)) rt.pivot = new Vector2(0.5f, 0.5f);
+            if (rt.localScale != new Vector3(s, s, s)) rt.localScale = new Vector3(s, s, s);
+            if (rt.rotation != Quaternion.identity) rt.rotation = Quaternion.identity;
+            if (rt.position != centre) rt.position = centre;
+            if (rt.sizeDelta != size) rt.sizeDelta = size;
+        }
+    }
+
+    [DisallowMultipleComponent]
+    public sealed class CanvasGroup : Behaviour
+    {
+        [SerializeField] float m_Alpha = 1f;
+        [SerializeField] bool m_Interactable = true;
+        [SerializeField] bool m_BlocksRaycasts = true;
+        [SerializeField] bool m_IgnoreParentGroups;
+
+        public float alpha { get => m_Alpha; set => m_Alpha = Mathf.Clamp01(value); }
+        public bool interactable { get => m_Interactable; set => m_Interactable = value; }
+        public bool blocksRaycasts { get => m_BlocksRaycasts; set => m_BlocksRaycasts = value; }
+        public bool ignoreParentGroups { get => m_IgnoreParentGroups; set => m_IgnoreParentGroups = value; }
+
+        public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => m_BlocksRaycasts;
+
+        /// <summary>Whether the enabled groups on the object and up its parents allow interaction (stopping at ignoreParentGroups).</summary>
+        internal static bool AllowsInteraction(Transform from)
+        {
+            for (Transform t = from; t != null; t = t.parent)
+            {
+                bool stop = false;
+                foreach (CanvasGroup g in t.GetComponents<CanvasGroup>())
+                {
+                    if (!g.enabled) continue;
+                    if (!g.m_Interactable) return false;
+                    if (g.m_IgnoreParentGroups) stop = true;
+                }
+                if (stop) break;
+            }
+            return true;
+        }
+
+        /// <summary>Whether the enabled groups on the object and up its parents let raycasts hit it.</summary>
+        internal static bool AllowsRaycasts(Transform from)
+        {
+            for (Transform t = from; t != null; t = t.parent)
+            {
+                bool stop = false;
+                foreach (CanvasGroup g in t.GetComponents<CanvasGroup>())
+                {
+                    if (!g.enabled) continue;
+                    if (!g.m_BlocksRaycasts) return false;
+                    if (g.m_IgnoreParentGroups) stop = true;
+                }
+                if (stop) break;
+            }
+            return true;
+        }
+    }
+
+    [DisallowMultipleComponent]
+    public sealed class CanvasRenderer : Component
+    {
+        [NonSerialized] Color m_Color = Color.white;
+        [NonSerialized] Material[] m_Materials = new Material[0];
+        [NonSerialized] Texture m_Texture;
+
+        public bool cull { get; set; }
+        public bool cullTransparentMesh { get; set; }
+        public bool hasMoved => false;
+        public bool hasPopInstruction { get; set; }
+        public int absoluteDepth => -1;
+        public int materialCount { get => m_Materials.Length; set => Array.Resize(ref m_Materials, Mathf.Max(0, value)); }
+        public int popMaterialCount { get; set; }
+        public bool hasRectClipping { get; private set; }
+        public Rect clippingRect { get; private set; }
+
+        public void SetColor(Color color) => m_Color = color;
+        public Color GetColor() => m_Color;
+        public float GetAlpha() => m_Color.a;
+        public void SetAlpha(float alpha) => m_Color.a = alpha;
+        public float GetInheritedAlpha() => m_Color.a;
+        public void SetMaterial(Material material, int index) { if (index >= m_Materials.Length) materialCount = index + 1; m_Materials[index] = material; }
+        public void SetMaterial(Material material, Texture texture) { SetMaterial(material, 0); m_Texture = texture; }
+        public Material GetMaterial() => GetMaterial(0);
+        public Material GetMaterial(int index) => index < m_Materials.Length ? m_Materials[index] : null;
+        public void SetTexture(Texture texture) => m_Texture = texture;
+        public void EnableRectClipping(Rect rect) { hasRectClipping = true; clippingRect = rect; }
+        public void DisableRectClipping() { hasRectClipping = false; }
+        public void Clear() { m_Texture = null; }
+        public void SetMesh(Mesh mesh) { }
+    }
+}

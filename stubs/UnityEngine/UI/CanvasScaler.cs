@@ -1,0 +1,173 @@
+// Stand-in for the engine's API: CanvasScaler (the canvas scale factor from the screen size in the engine's
+// three modes) and GraphicRaycaster (hit test of the canvas's raycast-target graphics under a screen point,
+// topmost first, honouring CanvasGroup.blocksRaycasts and masks).
+using System;
+using System.Collections.Generic;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    [RequireComponent(typeof(Canvas))]
+    [DisallowMultipleComponent]
+    public class CanvasScaler : UIBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
+        public enum Unit { Centimeters, Millimeters, Inches, Points, Picas }
+
+        [SerializeField] ScaleMode m_UiScaleMode = ScaleMode.ConstantPixelSize;
+        [SerializeField] protected float m_ReferencePixelsPerUnit = 100f;
+        [SerializeField] protected float m_ScaleFactor = 1f;
+        [SerializeField] protected Vector2 m_ReferenceResolution = new Vector2(800f, 600f);
+        [SerializeField] protected ScreenMatchMode m_ScreenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
+        [SerializeField] protected float m_MatchWidthOrHeight;
+        [SerializeField] protected Unit m_PhysicalUnit = Unit.Points;
+        [SerializeField] protected float m_FallbackScreenDPI = 96f;
+        [SerializeField] protected float m_DefaultSpriteDPI = 96f;
+        [SerializeField] protected float m_DynamicPixelsPerUnit = 1f;
+
+        public ScaleMode uiScaleMode { get => m_UiScaleMode; set => m_UiScaleMode = value; }
+        public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
+        public float scaleFactor { get => m_ScaleFactor; set => m_ScaleFactor = Mathf.Max(0.01f, value); }
+        public Vector2 referenceResolution { get => m_ReferenceResolution; set => m_ReferenceResolution = value; }
+        public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set => m_ScreenMatchMode = value; }
+        public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set => m_MatchWidthOrHeight = value; }
+        public Unit physicalUnit { get => m_PhysicalUnit; set => m_PhysicalUnit = value; }
+        public float fallbackScreenDPI { get => m_FallbackScreenDPI; set => m_FallbackScreenDPI = value; }
+        public float defaultSpriteDPI { get => m_DefaultSpriteDPI; set => m_DefaultSpriteDPI = Mathf.Max(1f, value); }
+        public float dynamicPixelsPerUnit { get => m_DynamicPixelsPerUnit; set => m_DynamicPixelsPerUnit = value; }
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            Canvas canvas = GetComponent<Canvas>();
+            if (canvas) canvas.Refresh();
+        }
+
+        protected override void OnDisable()
+        {
+            Canvas canvas = GetComponent<Canvas>();
+            if (canvas && canvas.isRootCanvas) canvas.scaleFactor = 1f;
+            base.OnDisable();
+        }
+
+        protected virtual void Update() => Handle();
+
+        /// <summary>Computes the scale factor for the current screen and gives it to the root canvas.</summary>
+        internal protected virtual void Handle()
+        {
+            Canvas canvas = GetComponent<Canvas>();
+            if (!canvas || !canvas.isRootCanvas || canvas.renderMode == RenderMode.WorldSpace) return;
+            canvas.referencePixelsPerUnit = m_ReferencePixelsPerUnit;
+            canvas.scaleFactor = ComputeScaleFactor();
+        }
+
+        internal float ComputeScaleFactor()
+        {
+            switch (m_UiScaleMode)
+            {
+                case ScaleMode.ScaleWithScreenSize:
+                {
+                    float w = Screen.width, h = Screen.height;
+                    if (m_ReferenceResolution.x <= 0f || m_ReferenceResolution.y <= 0f) return 1f;
+                    switch (m_ScreenMatchMode)
+                    {
+                        case ScreenMatchMode.Expand: return Mathf.Min(w / m_ReferenceResolution.x, h / m_ReferenceResolution.y);
+                        case ScreenMatchMode.Shrink: return Mathf.Max(w / m_ReferenceResolution.x, h / m_ReferenceResolution.y);
+                        default:
+                            float logWidth = Mathf.Log(w / m_ReferenceResolution.x, 2f);
+                            float logHeight = Mathf.Log(h / m_ReferenceResolution.y, 2f);
+                            return Mathf.Pow(2f, Mathf.Lerp(logWidth, logHeight, m_MatchWidthOrHeight));
+                    }
+                }
+                case ScaleMode.ConstantPhysicalSize:
+                {
+                    float dpi = Screen.dpi > 0f ? Screen.dpi : m_FallbackScreenDPI;
+                    float perInch = m_PhysicalUnit == Unit.Centimeters ? 2.54f : m_PhysicalUnit == Unit.Millimeters ? 25.4f
+                        : m_PhysicalUnit == Unit.Inches ? 1f : m_PhysicalUnit == Unit.Points ? 72f : 6f;
+                    return dpi / perInch;
+                }
+                default:
+                    return m_ScaleFactor;
+            }
+        }
+    }
+
+    [RequireComponent(typeof(Canvas))]
+    public class GraphicRaycaster : BaseRaycaster
+    {
+        public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
+
+        [SerializeField] bool m_IgnoreReversedGraphics = true;
+        [SerializeField] BlockingObjects m_BlockingObjects = BlockingObjects.None;
+
+        [NonSerialized] Canvas m_Canvas;
+
+        public bool ignoreReversedGraphics { get => m_IgnoreReversedGraphics; set => m_IgnoreReversedGraphics = value; }
+        public BlockingObjects blockingObjects { get => m_BlockingObjects; set => m_BlockingObjects = value; }
+
+        Canvas canvas => m_Canvas ? m_Canvas : m_Canvas = GetComponent<Canvas>();
+
+        public override int sortOrderPriority => canvas && canvas.renderMode == RenderMode.ScreenSpaceOverlay ? canvas.sortingOrder : base.sortOrderPriority;
+        public override int renderOrderPriority => canvas && canvas.renderMode == RenderMode.ScreenSpaceOverlay ? canvas.rootCanvas.renderOrder : base.renderOrderPriority;
+
+        public override Camera eventCamera
+        {
+            get
+            {
+                Canvas c = canvas;
+                if (!c || c.renderMode == RenderMode.ScreenSpaceOverlay) return null;
+                return c.worldCamera;
+            }
+        }
+
+        /// <summary>Appends the canvas's raycast-target graphics under the pointer, topmost (last drawn) first.</summary>
+        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
+        {
+            Canvas c = canvas;
+            if (!c || !c.isActiveAndEnabled) return;
+            Camera cam = eventCamera;
+            Vector2 point = eventData.position;
+            var graphics = new List<Graphic>();
+            CollectGraphics(c.transform, c, graphics);
+            var hits = new List<(Graphic graphic, int depth)>();
+            for (int depth = 0; depth < graphics.Count; depth++)
+            {
+                Graphic g = graphics[depth];
+                if (!g.raycastTarget || !g.IsActive() || g.canvasRenderer.cull) continue;
+                if (!RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, point, cam)) continue;
+                if (m_IgnoreReversedGraphics && Vector3.Dot(Vector3.forward, g.transform.forward) <= 0f) continue;
+                if (!g.Raycast(point, cam)) continue;
+                hits.Add((g, depth));
+            }
+            hits.Sort((a, b) => b.depth.CompareTo(a.depth));
+            foreach (var (graphic, depth) in hits)
+            {
+                resultAppendList.Add(new RaycastResult
+                {
+                    gameObject = graphic.gameObject,
+                    module = this,
+                    distance = 0f,
+                    index = resultAppendList.Count,
+                    depth = depth,
+                    sortingLayer = c.sortingLayerID,
+                    sortingOrder = c.sortingOrder,
+                    screenPosition = point,
+                    worldPosition = RectTransformUtility.ScreenPointToWorldPointInRectangle(graphic.rectTransform, point, cam, out Vector3 world) ? world : Vector3.zero,
+                    worldNormal = -graphic.transform.forward,
+                });
+            }
+        }
+
+        /// <summary>The graphics drawn by this canvas in draw order, leaving out those of nested canvases.</summary>
+        static void CollectGraphics(Transform t, Canvas owner, List<Graphic> into)
+        {
+            if (!t.gameObject.activeInHierarchy) return;
+            Canvas own = t.GetComponent<Canvas>();
+            if (own && own != owner && own.enabled) return;
+            foreach (Graphic g in t.GetComponents<Graphic>())
+                if (g.isActiveAndEnabled) into.Add(g);
+            for (int i = 0; i < t.childCount; i++) CollectGraphics(t.GetChild(i), owner, into);
+        }
+    }
+}
