@@ -9,9 +9,6 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
-    [Flags]
-    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
-
     [RequireComponent(typeof(RectTransform))]
     [DisallowMultipleComponent]
     public sealed class Canvas : Behaviour
@@ -28,7 +25,6 @@ namespace UnityEngine
         [SerializeField] int m_SortingLayerID;
         [SerializeField] float m_ScaleFactor = 1f;
         [SerializeField] float m_ReferencePixelsPerUnit = 100f;
-        [SerializeField] AdditionalCanvasShaderChannels m_AdditionalShaderChannels;
 
         public RenderMode renderMode { get => m_RenderMode; set { m_RenderMode = value; PlaceOverScreen(); } }
         public Camera worldCamera { get => m_Camera; set => m_Camera = value; }
@@ -38,11 +34,8 @@ namespace UnityEngine
         public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
         public int targetDisplay { get => m_TargetDisplay; set => m_TargetDisplay = value; }
         public int sortingLayerID { get => m_SortingLayerID; set => m_SortingLayerID = value; }
-        public string sortingLayerName { get; set; } = "Default";
         public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get => m_AdditionalShaderChannels; set => m_AdditionalShaderChannels = value; }
         public int renderOrder => active.IndexOf(this);
-        public int cachedSortingLayerValue => 0;
 
         /// <summary>The root canvas's scale factor (computed by its enabled CanvasScaler); nested canvases share it.</summary>
         public float scaleFactor
@@ -85,17 +78,11 @@ namespace UnityEngine
             }
         }
 
-        public Rect pixelRect => new Rect(0f, 0f, Screen.width, Screen.height);
-        public Vector2 renderingDisplaySize => new Vector2(Screen.width, Screen.height);
-
         public static void ForceUpdateCanvases()
         {
             RefreshAll();
             LayoutRebuilder.RebuildPending();
         }
-
-        public static Material GetDefaultCanvasMaterial() => null;
-        public static Material GetETC1SupportedCanvasMaterial() => null;
 
         void OnEnable()
         {
@@ -190,32 +177,14 @@ namespace UnityEngine
     public sealed class CanvasRenderer : Component
     {
         [NonSerialized] Color m_Color = Color.white;
-        [NonSerialized] Material[] m_Materials = new Material[0];
-        [NonSerialized] Texture m_Texture;
 
         public bool cull { get; set; }
         public bool cullTransparentMesh { get; set; }
-        public bool hasMoved => false;
-        public bool hasPopInstruction { get; set; }
-        public int absoluteDepth => -1;
-        public int materialCount { get => m_Materials.Length; set => Array.Resize(ref m_Materials, Mathf.Max(0, value)); }
-        public int popMaterialCount { get; set; }
-        public bool hasRectClipping { get; private set; }
-        public Rect clippingRect { get; private set; }
 
+        /// <summary>The tint the selectable transitions and cross fades set; the graphic's own colour stays apart.</summary>
         public void SetColor(Color color) => m_Color = color;
         public Color GetColor() => m_Color;
         public float GetAlpha() => m_Color.a;
         public void SetAlpha(float alpha) => m_Color.a = alpha;
-        public float GetInheritedAlpha() => m_Color.a;
-        public void SetMaterial(Material material, int index) { if (index >= m_Materials.Length) materialCount = index + 1; m_Materials[index] = material; }
-        public void SetMaterial(Material material, Texture texture) { SetMaterial(material, 0); m_Texture = texture; }
-        public Material GetMaterial() => GetMaterial(0);
-        public Material GetMaterial(int index) => index < m_Materials.Length ? m_Materials[index] : null;
-        public void SetTexture(Texture texture) => m_Texture = texture;
-        public void EnableRectClipping(Rect rect) { hasRectClipping = true; clippingRect = rect; }
-        public void DisableRectClipping() { hasRectClipping = false; }
-        public void Clear() { m_Texture = null; }
-        public void SetMesh(Mesh mesh) { }
     }
 }

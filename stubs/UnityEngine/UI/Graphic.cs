@@ -1,7 +1,6 @@
 // Stand-in for the engine's API: Graphic and MaskableGraphic (colour, raycast target, canvas, cross fades on the
 // CanvasRenderer at once), Image, RawImage, Mask, RectMask2D and the Shadow / Outline effects. Nothing is drawn.
 using System;
-using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -14,16 +13,13 @@ namespace UnityEngine.UI
         [SerializeField] protected Material m_Material;
         [SerializeField] Color m_Color = Color.white;
         [SerializeField] bool m_RaycastTarget = true;
-        [SerializeField] Vector4 m_RaycastPadding;
 
         public static Material defaultGraphicMaterial => null;
 
         public virtual Color color { get => m_Color; set { if (m_Color == value) return; m_Color = value; SetVerticesDirty(); } }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
-        public Vector4 raycastPadding { get => m_RaycastPadding; set => m_RaycastPadding = value; }
         public virtual Material defaultMaterial => defaultGraphicMaterial;
         public virtual Material material { get => m_Material != null ? m_Material : defaultMaterial; set { m_Material = value; SetMaterialDirty(); } }
-        public virtual Material materialForRendering => material;
         public virtual Texture mainTexture => null;
         public RectTransform rectTransform => transform as RectTransform;
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
@@ -75,10 +71,6 @@ namespace UnityEngine.UI
         public virtual void SetVerticesDirty() { }
         public virtual void SetMaterialDirty() { }
         public virtual void SetNativeSize() { }
-        public virtual void Rebuild(CanvasUpdate update) { }
-        public virtual void LayoutComplete() { }
-        public virtual void GraphicUpdateComplete() { }
-        public virtual void OnCullingChanged() { }
 
         protected override void OnEnable() { base.OnEnable(); SetAllDirty(); }
         protected override void OnDisable() { SetLayoutDirty(); base.OnDisable(); }
@@ -119,24 +111,11 @@ namespace UnityEngine.UI
         public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
     }
 
-    public enum CanvasUpdate { Prelayout = 0, Layout = 1, PostLayout = 2, PreRender = 3, LatePreRender = 4, MaxUpdateValue = 5 }
-
     public abstract class MaskableGraphic : Graphic
     {
-        [Serializable] public class CullStateChangedEvent : UnityEvent<bool> { }
-
         [SerializeField] bool m_Maskable = true;
-        [SerializeField] CullStateChangedEvent m_OnCullStateChanged = new CullStateChangedEvent();
 
         public bool maskable { get => m_Maskable; set => m_Maskable = value; }
-        public bool isMaskingGraphic { get; set; }
-        public CullStateChangedEvent onCullStateChanged { get => m_OnCullStateChanged; set => m_OnCullStateChanged = value; }
-
-        public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
-        public virtual void RecalculateClipping() { }
-        public virtual void RecalculateMasking() { }
-        public virtual void Cull(Rect clipRect, bool validRect) { }
-        public virtual void SetClipRect(Rect clipRect, bool validRect) { }
     }
 
     public class Image : MaskableGraphic, ILayoutElement
@@ -158,9 +137,7 @@ namespace UnityEngine.UI
         [SerializeField] float m_FillAmount = 1f;
         [SerializeField] bool m_FillClockwise = true;
         [SerializeField] int m_FillOrigin;
-        [SerializeField] bool m_UseSpriteMesh;
         [SerializeField] float m_PixelsPerUnitMultiplier = 1f;
-        [SerializeField] float m_AlphaHitTestMinimumThreshold;
 
         public Sprite sprite { get => m_Sprite; set { if (m_Sprite == value) return; m_Sprite = value; SetAllDirty(); } }
         public Sprite overrideSprite { get => m_OverrideSprite != null ? m_OverrideSprite : m_Sprite; set { m_OverrideSprite = value; SetAllDirty(); } }
@@ -171,10 +148,7 @@ namespace UnityEngine.UI
         public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
         public bool fillClockwise { get => m_FillClockwise; set => m_FillClockwise = value; }
         public int fillOrigin { get => m_FillOrigin; set => m_FillOrigin = value; }
-        public bool useSpriteMesh { get => m_UseSpriteMesh; set => m_UseSpriteMesh = value; }
         public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set => m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value); }
-        public float alphaHitTestMinimumThreshold { get => m_AlphaHitTestMinimumThreshold; set => m_AlphaHitTestMinimumThreshold = value; }
-        public bool hasBorder => overrideSprite != null && overrideSprite.border.sqrMagnitude > 0f;
         public override Texture mainTexture => overrideSprite != null ? overrideSprite.texture : null;
 
         /// <summary>Sprite pixels per canvas unit.</summary>
@@ -233,7 +207,6 @@ namespace UnityEngine.UI
         public virtual bool MaskEnabled() => IsActive() && graphic != null;
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) =>
             !isActiveAndEnabled || RectTransformUtility.RectangleContainsScreenPoint(rectTransform, sp, eventCamera);
-        public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
     }
 
     [RequireComponent(typeof(RectTransform))]

@@ -22,13 +22,10 @@ namespace UnityEngine
 
         public Texture2D texture => m_Texture;
         public Rect rect => m_Rect;
-        public Rect textureRect => m_Rect;
-        public Vector2 textureRectOffset => Vector2.zero;
         /// <summary>The pivot in pixels from the rectangle's lower-left corner.</summary>
         public Vector2 pivot => m_Pivot;
         public float pixelsPerUnit => m_PixelsPerUnit;
         public Vector4 border => m_Border;
-        public bool packed => false;
 
         /// <summary>The sprite's extent in world units, centred as the pivot places it.</summary>
         public Bounds bounds
@@ -71,13 +68,7 @@ namespace UnityEngine
         public Font() { Engine.RegisterObject(this); }
         public Font(string name) : this() { this.name = name; }
 
-        public Material material { get; set; }
-        public string[] fontNames { get; set; } = new string[0];
         public bool dynamic { get; internal set; } = true;
         public int fontSize { get; internal set; } = 16;
-        public int ascent => fontSize;
-        public int lineHeight => Mathf.CeilToInt(fontSize * 1.15f);
-
-        public bool HasCharacter(char c) => true;
     }
 }

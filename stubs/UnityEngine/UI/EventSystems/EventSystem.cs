@@ -159,7 +159,8 @@ namespace UnityEngine.EventSystems
         public override string ToString() => "EventSystem, selected: " + m_CurrentSelected;
     }
 
-    [RequireComponent(typeof(EventSystem))]
+    /// <summary>Works with the EventSystem on its object. It doesn't add one itself: with no
+    /// DisallowMultipleComponent check in AddComponent, the host's "module, then EventSystem" would make two.</summary>
     public abstract class BaseInputModule : UIBehaviour
     {
         [NonSerialized] protected List<RaycastResult> m_RaycastResultCache = new List<RaycastResult>();

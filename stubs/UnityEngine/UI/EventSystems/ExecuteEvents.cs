@@ -17,7 +17,6 @@ namespace UnityEngine.EventSystems
 
         static PointerEventData P(BaseEventData d) => ValidateEventData<PointerEventData>(d);
 
-        static readonly EventFunction<IPointerMoveHandler> s_PointerMove = (h, d) => h.OnPointerMove(P(d));
         static readonly EventFunction<IPointerEnterHandler> s_PointerEnter = (h, d) => h.OnPointerEnter(P(d));
         static readonly EventFunction<IPointerExitHandler> s_PointerExit = (h, d) => h.OnPointerExit(P(d));
         static readonly EventFunction<IPointerDownHandler> s_PointerDown = (h, d) => h.OnPointerDown(P(d));
@@ -36,7 +35,6 @@ namespace UnityEngine.EventSystems
         static readonly EventFunction<ISubmitHandler> s_Submit = (h, d) => h.OnSubmit(d);
         static readonly EventFunction<ICancelHandler> s_Cancel = (h, d) => h.OnCancel(d);
 
-        public static EventFunction<IPointerMoveHandler> pointerMoveHandler => s_PointerMove;
         public static EventFunction<IPointerEnterHandler> pointerEnterHandler => s_PointerEnter;
         public static EventFunction<IPointerExitHandler> pointerExitHandler => s_PointerExit;
         public static EventFunction<IPointerDownHandler> pointerDownHandler => s_PointerDown;

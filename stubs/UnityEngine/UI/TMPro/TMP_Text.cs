@@ -16,8 +16,6 @@ namespace TMPro
         Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512,
     }
 
-    public enum FontWeight { Thin = 100, ExtraLight = 200, Light = 300, Regular = 400, Medium = 500, SemiBold = 600, Bold = 700, Heavy = 800, Black = 900 }
-
     /// <summary>Horizontal flags (1 left, 2 centre, 4 right, 8 justified, 16 flush, 32 geometry) plus vertical ones (256 top ... 8192 capline).</summary>
     public enum TextAlignmentOptions
     {
@@ -30,8 +28,6 @@ namespace TMPro
         Converted = 65535,
     }
 
-    public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
-    public enum VerticalAlignmentOptions { Top = 256, Middle = 512, Bottom = 1024, Baseline = 2048, Geometry = 4096, Capline = 8192 }
     public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
     public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
 
@@ -60,12 +56,6 @@ namespace TMPro
     public class TMP_FontAsset : ScriptableObject
     {
         public Material material;
-        public TMP_FontAsset[] fallbackFontAssetTable = new TMP_FontAsset[0];
-
-        public Font sourceFontFile { get; set; }
-
-        public bool HasCharacter(char character) => true;
-        public bool HasCharacters(string text) => true;
     }
 
     public abstract class TMP_Text : MaskableGraphic, ILayoutElement
@@ -78,7 +68,6 @@ namespace TMPro
         [SerializeField] protected float m_fontSizeMax = 72f;
         [SerializeField] protected bool m_enableAutoSizing;
         [SerializeField] protected FontStyles m_fontStyle = FontStyles.Normal;
-        [SerializeField] protected FontWeight m_fontWeight = FontWeight.Regular;
         [SerializeField] protected TextAlignmentOptions m_textAlignment = TextAlignmentOptions.TopLeft;
         [SerializeField] protected bool m_isRichText = true;
         [SerializeField] protected TextWrappingModes m_TextWrappingMode = TextWrappingModes.Normal;
@@ -87,12 +76,9 @@ namespace TMPro
         [SerializeField] protected float m_characterSpacing;
         [SerializeField] protected float m_wordSpacing;
         [SerializeField] protected float m_lineSpacing;
-        [SerializeField] protected float m_paragraphSpacing;
         [SerializeField] protected bool m_isRightToLeft;
         [SerializeField] protected int m_maxVisibleCharacters = 99999;
-        [SerializeField] protected int m_maxVisibleLines = 99999;
         [SerializeField] protected TMP_Style m_TextStyle;
-        [SerializeField] protected bool m_parseCtrlCharacters = true;
 
         /// <summary>The text; null is kept as an empty string.</summary>
         public virtual string text
@@ -110,24 +96,12 @@ namespace TMPro
 
         public TMP_FontAsset font { get => m_fontAsset; set { if (m_fontAsset == value) return; m_fontAsset = value; SetAllDirty(); } }
         public virtual Material fontSharedMaterial { get => m_sharedMaterial != null ? m_sharedMaterial : m_fontAsset != null ? m_fontAsset.material : null; set => m_sharedMaterial = value; }
-        public virtual Material fontMaterial { get => fontSharedMaterial; set => m_sharedMaterial = value; }
         public float fontSize { get => m_fontSize; set { if (m_fontSize == value) return; m_fontSize = value; SetLayoutDirty(); } }
         public float fontSizeMin { get => m_fontSizeMin; set => m_fontSizeMin = value; }
         public float fontSizeMax { get => m_fontSizeMax; set => m_fontSizeMax = value; }
         public bool enableAutoSizing { get => m_enableAutoSizing; set => m_enableAutoSizing = value; }
         public FontStyles fontStyle { get => m_fontStyle; set => m_fontStyle = value; }
-        public FontWeight fontWeight { get => m_fontWeight; set => m_fontWeight = value; }
         public TextAlignmentOptions alignment { get => m_textAlignment; set => m_textAlignment = value; }
-        public HorizontalAlignmentOptions horizontalAlignment
-        {
-            get => (HorizontalAlignmentOptions)((int)m_textAlignment & 0xFF);
-            set => m_textAlignment = (TextAlignmentOptions)(((int)m_textAlignment & 0xFF00) | (int)value);
-        }
-        public VerticalAlignmentOptions verticalAlignment
-        {
-            get => (VerticalAlignmentOptions)((int)m_textAlignment & 0xFF00);
-            set => m_textAlignment = (TextAlignmentOptions)(((int)m_textAlignment & 0xFF) | (int)value);
-        }
         public bool richText { get => m_isRichText; set => m_isRichText = value; }
         public TextWrappingModes textWrappingMode { get => m_TextWrappingMode; set { m_TextWrappingMode = value; SetLayoutDirty(); } }
         public TextOverflowModes overflowMode { get => m_overflowMode; set => m_overflowMode = value; }
@@ -135,11 +109,8 @@ namespace TMPro
         public float characterSpacing { get => m_characterSpacing; set => m_characterSpacing = value; }
         public float wordSpacing { get => m_wordSpacing; set => m_wordSpacing = value; }
         public float lineSpacing { get => m_lineSpacing; set => m_lineSpacing = value; }
-        public float paragraphSpacing { get => m_paragraphSpacing; set => m_paragraphSpacing = value; }
         public bool isRightToLeftText { get => m_isRightToLeft; set => m_isRightToLeft = value; }
         public int maxVisibleCharacters { get => m_maxVisibleCharacters; set => m_maxVisibleCharacters = value; }
-        public int maxVisibleLines { get => m_maxVisibleLines; set => m_maxVisibleLines = value; }
-        public bool parseCtrlCharacters { get => m_parseCtrlCharacters; set => m_parseCtrlCharacters = value; }
         public TMP_Style textStyle { get => m_TextStyle ?? TMP_Style.NormalStyle; set => m_TextStyle = value; }
 
         public float alpha
@@ -153,8 +124,6 @@ namespace TMPro
         // ------------------------------------------------------------------ SetText
 
         public void SetText(string sourceText) => text = sourceText;
-        public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
-        public void SetText(StringBuilder sourceText) => text = sourceText?.ToString();
         public void SetText(string sourceText, float arg0) => text = Format(sourceText, arg0, 0f, 0f);
         public void SetText(string sourceText, float arg0, float arg1) => text = Format(sourceText, arg0, arg1, 0f);
         public void SetText(string sourceText, float arg0, float arg1, float arg2) => text = Format(sourceText, arg0, arg1, arg2);
@@ -216,8 +185,6 @@ namespace TMPro
         public virtual float preferredHeight => Measure(m_text, rectTransform ? rectTransform.rect.width : float.PositiveInfinity).y;
 
         public virtual void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
-        public virtual void UpdateMeshPadding() { }
-        public void Rebuild() { }
     }
 
     [DisallowMultipleComponent]
