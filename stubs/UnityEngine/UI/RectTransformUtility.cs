@@ -1,22 +1,22 @@
 // Stand-in for the engine's API: RectTransformUtility, the conversions between screen points and UI rectangles.
 // With no camera (an overlay canvas) a screen point is the world point; with a camera the conversion goes
-// through the camera's WorldToScreenPoint / ScreenPointToRay once the camera part provides them (see ScreenRay).
+// through the camera's WorldToScreenPoint / ScreenPointToRay.
 namespace UnityEngine
 {
     public static class RectTransformUtility
     {
-        /// <summary>The ray through a screen point: straight into the screen for an overlay (or, for now, any camera).</summary>
+        /// <summary>The ray through a screen point: straight into the screen for an overlay, else the camera's ray.</summary>
         public static Ray ScreenPointToRay(Camera cam, Vector2 screenPos) => ScreenRay(cam, screenPos);
 
         static Ray ScreenRay(Camera cam, Vector2 screenPos)
         {
-            // A camera is treated as an overlay until the camera part gives Camera.ScreenPointToRay.
+            if (cam != null) return cam.ScreenPointToRay(screenPos);
             return new Ray(new Vector3(screenPos.x, screenPos.y, -100f), Vector3.forward);
         }
 
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint)
         {
-            // A camera is treated as an overlay until the camera part gives Camera.WorldToScreenPoint.
+            if (cam != null) return cam.WorldToScreenPoint(worldPoint);
             return new Vector2(worldPoint.x, worldPoint.y);
         }
 
