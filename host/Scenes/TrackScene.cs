@@ -58,7 +58,12 @@ namespace QualeVo.Host
                     rotation = Quaternion.identity;
                     break;
             }
-            if (car) Destroy(car.gameObject);
+            // The old car leaves the physics at once, so the two never share a step.
+            if (car)
+            {
+                car.gameObject.SetActive(false);
+                Destroy(car.gameObject);
+            }
             car = Host.Build.Car("Car", position, rotation);
             RCCP_SceneManager.Instance.RegisterPlayer(car);
         }
