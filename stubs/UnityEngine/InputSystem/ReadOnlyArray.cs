@@ -1,0 +1,80 @@
+// Stand-in for the engine's API: the Input System's ReadOnlyArray, a read-only view of a slice of an array.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine.InputSystem.Utilities
+{
+    public struct ReadOnlyArray<TValue> : IReadOnlyList<TValue>
+    {
+        readonly TValue[] array;
+        readonly int start;
+        readonly int length;
+
+        public ReadOnlyArray(TValue[] array)
+        {
+            this.array = array;
+            start = 0;
+            length = array?.Length ?? 0;
+        }
+
+        public ReadOnlyArray(TValue[] array, int index, int length)
+        {
+            this.array = array;
+            start = index;
+            this.length = length;
+        }
+
+        public int Count => length;
+
+        public TValue this[int index]
+        {
+            get
+            {
+                if (index < 0 || index >= length) throw new ArgumentOutOfRangeException(nameof(index));
+                return array[start + index];
+            }
+        }
+
+        public TValue[] ToArray()
+        {
+            var result = new TValue[length];
+            if (length > 0) Array.Copy(array, start, result, 0, length);
+            return result;
+        }
+
+        public int IndexOf(Predicate<TValue> predicate)
+        {
+            for (int i = 0; i < length; i++)
+                if (predicate(array[start + i])) return i;
+            return -1;
+        }
+
+        public Enumerator GetEnumerator() => new Enumerator(array, start, length);
+        IEnumerator<TValue> IEnumerable<TValue>.GetEnumerator() => GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        public static implicit operator ReadOnlyArray<TValue>(TValue[] array) => new ReadOnlyArray<TValue>(array);
+
+        public struct Enumerator : IEnumerator<TValue>
+        {
+            readonly TValue[] array;
+            readonly int start, end;
+            int index;
+
+            internal Enumerator(TValue[] array, int start, int length)
+            {
+                this.array = array;
+                this.start = start;
+                end = start + length;
+                index = start - 1;
+            }
+
+            public bool MoveNext() => ++index < end;
+            public void Reset() => index = start - 1;
+            public TValue Current => array[index];
+            object IEnumerator.Current => Current;
+            public void Dispose() { }
+        }
+    }
+}

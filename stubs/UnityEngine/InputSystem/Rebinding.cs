@@ -1,0 +1,496 @@
+// Stand-in for the engine's API: the Input System's binding overrides (apply, remove, save to and load from JSON),
+// binding display strings, and interactive rebinding that completes on the next control pressed.
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Text.Json.Nodes;
+using UnityEngine.InputSystem.Controls;
+using UnityEngine.InputSystem.Utilities;
+
+namespace UnityEngine.InputSystem
+{
+    public static class InputActionRebindingExtensions
+    {
+        // ---------------------------------------------------------------- lookups and display
+
+        public static int GetBindingIndex(this InputAction action, InputBinding bindingMask)
+        {
+            if (action == null) throw new ArgumentNullException(nameof(action));
+            for (int i = 0; i < action.bindingIndices.Count; i++)
+                if (bindingMask.Matches(action.map.bindingArray[action.bindingIndices[i]])) return i;
+            return -1;
+        }
+
+        public static int GetBindingIndex(this InputAction action, string group = null, string path = null) =>
+            action.GetBindingIndex(new InputBinding { groups = group, path = path });
+
+        public static int GetBindingIndexForControl(this InputAction action, InputControl control)
+        {
+            for (int i = 0; i < action.bindingIndices.Count; i++)
+                if (Array.IndexOf(action.map.Controls(action.bindingIndices[i]), control) >= 0) return i;
+            return -1;
+        }
+
+        public static string GetBindingDisplayString(this InputAction action, InputBinding.DisplayStringOptions options = 0, string group = null)
+        {
+            var parts = new List<string>();
+            InputBinding[] all = action.map.bindingArray;
+            for (int i = 0; i < action.bindingIndices.Count; i++)
+            {
+                InputBinding b = all[action.bindingIndices[i]];
+                if (b.isPartOfComposite) continue;
+                if (group != null && !InputBinding.MaskByGroup(group).Matches(b)) continue;
+                string text = action.GetBindingDisplayString(i, options);
+                if (text.Length > 0) parts.Add(text);
+            }
+            return string.Join(" | ", parts);
+        }
+
+        public static string GetBindingDisplayString(this InputAction action, InputBinding bindingMask, InputBinding.DisplayStringOptions options = 0)
+        {
+            int index = action.GetBindingIndex(bindingMask);
+            return index < 0 ? string.Empty : action.GetBindingDisplayString(index, options);
+        }
+
+        public static string GetBindingDisplayString(this InputAction action, int bindingIndex, InputBinding.DisplayStringOptions options = 0) =>
+            action.GetBindingDisplayString(bindingIndex, out _, out _, options);
+
+        /// <summary>A composite shows its parts joined by "/", e.g. "S/W" for a 1DAxis.</summary>
+        public static string GetBindingDisplayString(this InputAction action, int bindingIndex, out string deviceLayoutName, out string controlPath,
+            InputBinding.DisplayStringOptions options = 0)
+        {
+            if (action == null) throw new ArgumentNullException(nameof(action));
+            if (bindingIndex < 0 || bindingIndex >= action.bindingIndices.Count) throw new ArgumentOutOfRangeException(nameof(bindingIndex));
+            InputBinding[] all = action.map.bindingArray;
+            int index = action.bindingIndices[bindingIndex];
+            deviceLayoutName = controlPath = null;
+            if (!all[index].isComposite) return all[index].ToDisplayString(out deviceLayoutName, out controlPath, options);
+            var parts = new List<string>();
+            for (int j = index + 1; j < all.Length && all[j].isPartOfComposite; j++)
+            {
+                string text = all[j].ToDisplayString(options);
+                if (text.Length > 0) parts.Add(text);
+            }
+            return string.Join("/", parts);
+        }
+
+        // ---------------------------------------------------------------- overrides
+
+        public static void ApplyBindingOverride(this InputAction action, string newPath, string group = null, string path = null) =>
+            action.ApplyBindingOverride(new InputBinding { overridePath = newPath, groups = group, path = path });
+
+        public static void ApplyBindingOverride(this InputAction action, InputBinding bindingOverride)
+        {
+            var mask = new InputBinding { id = bindingOverride.id, groups = bindingOverride.groups, path = bindingOverride.path, name = bindingOverride.name };
+            for (int i = 0; i < action.bindingIndices.Count; i++)
+            {
+                InputBinding b = action.map.bindingArray[action.bindingIndices[i]];
+                if (b.isComposite || !mask.Matches(b)) continue;
+                action.ApplyBindingOverride(i, bindingOverride);
+                return;
+            }
+        }
+
+        public static void ApplyBindingOverride(this InputAction action, int bindingIndex, string path) =>
+            action.ApplyBindingOverride(bindingIndex, new InputBinding { overridePath = path });
+
+        public static void ApplyBindingOverride(this InputAction action, int bindingIndex, InputBinding bindingOverride)
+        {
+            if (action == null) throw new ArgumentNullException(nameof(action));
+            if (bindingIndex < 0 || bindingIndex >= action.bindingIndices.Count) throw new ArgumentOutOfRangeException(nameof(bindingIndex));
+            int index = action.bindingIndices[bindingIndex];
+            InputBinding b = action.map.bindingArray[index];
+            b.overridePath = bindingOverride.overridePath;
+            b.overrideInteractions = bindingOverride.overrideInteractions;
+            b.overrideProcessors = bindingOverride.overrideProcessors;
+            action.map.SetBinding(index, b);
+        }
+
+        public static void RemoveBindingOverride(this InputAction action, int bindingIndex) =>
+            action.ApplyBindingOverride(bindingIndex, default(InputBinding));
+
+        public static void RemoveBindingOverride(this InputAction action, InputBinding bindingMask)
+        {
+            int index = action.GetBindingIndex(bindingMask);
+            if (index >= 0) action.RemoveBindingOverride(index);
+        }
+
+        public static void RemoveAllBindingOverrides(this InputAction action)
+        {
+            for (int i = 0; i < action.bindingIndices.Count; i++) action.RemoveBindingOverride(i);
+        }
+
+        public static void RemoveAllBindingOverrides(this IInputActionCollection2 actions)
+        {
+            foreach (InputAction a in actions) a.RemoveAllBindingOverrides();
+        }
+
+        public static string SaveBindingOverridesAsJson(this IInputActionCollection2 actions)
+        {
+            var list = new JsonArray();
+            foreach (InputAction a in actions) AddOverrides(a, list);
+            return Write(list);
+        }
+
+        public static string SaveBindingOverridesAsJson(this InputAction action)
+        {
+            var list = new JsonArray();
+            AddOverrides(action, list);
+            return Write(list);
+        }
+
+        static void AddOverrides(InputAction action, JsonArray list)
+        {
+            foreach (int index in action.bindingIndices)
+            {
+                InputBinding b = action.map.bindingArray[index];
+                if (!b.hasOverrides) continue;
+                list.Add(new JsonObject
+                {
+                    ["action"] = action.ToString(),
+                    ["id"] = b.id.ToString(),
+                    ["path"] = b.overridePath,
+                    ["interactions"] = b.overrideInteractions ?? string.Empty,
+                    ["processors"] = b.overrideProcessors ?? string.Empty,
+                });
+            }
+        }
+
+        static string Write(JsonArray list) => new JsonObject { ["bindings"] = list }.ToJsonString(InputActionAsset.WriteOptions(false));
+
+        /// <summary>Throws ArgumentException on text that is not an overrides object; entries naming an unknown binding id are skipped.</summary>
+        public static void LoadBindingOverridesFromJson(this IInputActionCollection2 actions, string json, bool removeExisting = true) =>
+            Load(new List<InputAction>(actions), json, removeExisting);
+
+        public static void LoadBindingOverridesFromJson(this InputAction action, string json, bool removeExisting = true) =>
+            Load(new List<InputAction> { action }, json, removeExisting);
+
+        static void Load(List<InputAction> actions, string json, bool removeExisting)
+        {
+            JsonArray entries = null;
+            if (!string.IsNullOrEmpty(json))
+            {
+                JsonObject root = InputActionAsset.ParseObject(json);
+                JsonNode node = root["bindings"];
+                if (node != null && !(node is JsonArray)) throw new ArgumentException("Binding overrides JSON: 'bindings' must be an array", nameof(json));
+                entries = node as JsonArray;
+                if (entries != null)
+                    foreach (JsonNode entry in entries)
+                        if (!(entry is JsonObject)) throw new ArgumentException("Binding overrides JSON: each binding must be an object", nameof(json));
+            }
+            if (removeExisting)
+                foreach (InputAction a in actions) a.RemoveAllBindingOverrides();
+            if (entries == null) return;
+            foreach (JsonNode entry in entries)
+            {
+                var o = (JsonObject)entry;
+                if (!Guid.TryParse((InputActionAsset.Str(o, "id") ?? string.Empty).Trim('{', '}'), out Guid id) || id == Guid.Empty) continue;
+                foreach (InputAction a in actions)
+                {
+                    int i = a.GetBindingIndex(new InputBinding { id = id });
+                    if (i < 0) continue;
+                    string interactions = InputActionAsset.Str(o, "interactions");
+                    string processors = InputActionAsset.Str(o, "processors");
+                    a.ApplyBindingOverride(i, new InputBinding
+                    {
+                        overridePath = InputActionAsset.Str(o, "path"),
+                        overrideInteractions = string.IsNullOrEmpty(interactions) ? null : interactions,
+                        overrideProcessors = string.IsNullOrEmpty(processors) ? null : processors,
+                    });
+                    break;
+                }
+            }
+        }
+
+        // ---------------------------------------------------------------- interactive rebinding
+
+        public static RebindingOperation PerformInteractiveRebinding(this InputAction action, int bindingIndex = -1)
+        {
+            var operation = new RebindingOperation().WithAction(action);
+            if (bindingIndex >= 0) operation.WithTargetBinding(bindingIndex);
+            return operation;
+        }
+
+        /// <summary>Waits for a control to go over its press point (through the input updates) and applies its path as the override.</summary>
+        public sealed class RebindingOperation : IDisposable
+        {
+            InputAction m_Action;
+            int m_Target = -1;
+            InputBinding? m_Mask;
+            string m_Expected;
+            readonly List<string> m_Excluding = new List<string>();
+            readonly List<string> m_Including = new List<string>();
+            readonly List<string> m_CancelThrough = new List<string>();
+            readonly List<InputControl> m_Candidates = new List<InputControl>();
+            float m_Wait, m_Timeout, m_Magnitude = -1f;
+            bool m_Suppress;
+            double m_StartTime, m_MatchTime = -1;
+            Action<RebindingOperation> m_OnComplete, m_OnCancel, m_OnPotentialMatch;
+            Action<RebindingOperation, string> m_OnApply;
+            Func<InputControl, string> m_OnGeneratePath;
+
+            public InputAction action => m_Action;
+            public InputBinding? bindingMask => m_Mask;
+            public string expectedControlType => m_Expected;
+            public InputControl selectedControl { get; private set; }
+            public ReadOnlyArray<InputControl> candidates => m_Candidates.ToArray();
+            public bool started { get; private set; }
+            public bool completed { get; private set; }
+            public bool canceled { get; private set; }
+            public double startTime => m_StartTime;
+            public float timeout => m_Timeout;
+
+            public RebindingOperation WithAction(InputAction action)
+            {
+                m_Action = action;
+                return this;
+            }
+
+            public RebindingOperation WithTargetBinding(int bindingIndex)
+            {
+                m_Target = bindingIndex;
+                return this;
+            }
+
+            public RebindingOperation WithBindingMask(InputBinding? bindingMask)
+            {
+                m_Mask = bindingMask;
+                return this;
+            }
+
+            public RebindingOperation WithBindingGroup(string group) => WithBindingMask(InputBinding.MaskByGroup(group));
+
+            public RebindingOperation WithExpectedControlType(string layoutName)
+            {
+                m_Expected = layoutName;
+                return this;
+            }
+
+            public RebindingOperation WithExpectedControlType<TControl>() where TControl : InputControl
+            {
+                string n = typeof(TControl).Name;
+                return WithExpectedControlType(n.EndsWith("Control") ? n.Substring(0, n.Length - 7) : n);
+            }
+
+            public RebindingOperation WithControlsExcluding(string path)
+            {
+                m_Excluding.Add(path);
+                return this;
+            }
+
+            public RebindingOperation WithControlsHavingToMatchPath(string path)
+            {
+                m_Including.Add(path);
+                return this;
+            }
+
+            public RebindingOperation WithCancelingThrough(string binding)
+            {
+                m_CancelThrough.Add(binding);
+                return this;
+            }
+
+            public RebindingOperation WithCancelingThrough(InputControl control) => WithCancelingThrough(control.path);
+
+            public RebindingOperation WithMatchingEventsBeingSuppressed(bool value = true)
+            {
+                m_Suppress = value;
+                return this;
+            }
+
+            public RebindingOperation WithMagnitudeHavingToBeGreaterThan(float magnitude)
+            {
+                m_Magnitude = magnitude;
+                return this;
+            }
+
+            public RebindingOperation WithTimeout(float timeInSeconds)
+            {
+                m_Timeout = timeInSeconds;
+                return this;
+            }
+
+            public RebindingOperation OnMatchWaitForAnother(float seconds)
+            {
+                m_Wait = seconds;
+                return this;
+            }
+
+            public RebindingOperation OnPotentialMatch(Action<RebindingOperation> callback)
+            {
+                m_OnPotentialMatch = callback;
+                return this;
+            }
+
+            public RebindingOperation OnComplete(Action<RebindingOperation> callback)
+            {
+                m_OnComplete = callback;
+                return this;
+            }
+
+            public RebindingOperation OnCancel(Action<RebindingOperation> callback)
+            {
+                m_OnCancel = callback;
+                return this;
+            }
+
+            public RebindingOperation OnApplyBinding(Action<RebindingOperation, string> callback)
+            {
+                m_OnApply = callback;
+                return this;
+            }
+
+            public RebindingOperation OnGeneratePath(Func<InputControl, string> callback)
+            {
+                m_OnGeneratePath = callback;
+                return this;
+            }
+
+            public RebindingOperation Start()
+            {
+                if (m_Action == null) throw new InvalidOperationException("Must set action to rebind before starting a rebinding operation");
+                if (m_Action.enabled) throw new InvalidOperationException($"Cannot rebind action '{m_Action}' while it is enabled");
+                if (started) return this;
+                started = true;
+                completed = canceled = false;
+                selectedControl = null;
+                m_Candidates.Clear();
+                m_MatchTime = -1;
+                m_StartTime = InputSystem.currentTime;
+                if (m_Expected == null)
+                {
+                    bool part = m_Target >= 0 && m_Target < m_Action.bindingIndices.Count && m_Action.map.bindingArray[m_Action.bindingIndices[m_Target]].isPartOfComposite;
+                    m_Expected = part ? "Button" : m_Action.expectedControlType;
+                }
+                InputSystem.rebinds.Add(this);
+                return this;
+            }
+
+            public void Cancel()
+            {
+                if (!started) return;
+                started = false;
+                canceled = true;
+                InputSystem.rebinds.Remove(this);
+                m_OnCancel?.Invoke(this);
+            }
+
+            public void Complete()
+            {
+                if (!started) return;
+                if (selectedControl == null)
+                {
+                    Cancel();
+                    return;
+                }
+                string path = m_OnGeneratePath?.Invoke(selectedControl) ?? InputControlPath.ForControl(selectedControl);
+                if (m_OnApply != null) m_OnApply(this, path);
+                else
+                {
+                    int index = m_Target >= 0 ? m_Target : m_Mask.HasValue ? m_Action.GetBindingIndex(m_Mask.Value) : FirstPlainBinding();
+                    if (index >= 0) m_Action.ApplyBindingOverride(index, path);
+                }
+                started = false;
+                completed = true;
+                InputSystem.rebinds.Remove(this);
+                m_OnComplete?.Invoke(this);
+            }
+
+            int FirstPlainBinding()
+            {
+                for (int i = 0; i < m_Action.bindingIndices.Count; i++)
+                    if (!m_Action.map.bindingArray[m_Action.bindingIndices[i]].isComposite) return i;
+                return -1;
+            }
+
+            public void RemoveCandidate(InputControl control)
+            {
+                m_Candidates.Remove(control);
+                if (selectedControl == control) selectedControl = m_Candidates.Count > 0 ? m_Candidates[0] : null;
+                if (selectedControl == null) m_MatchTime = -1;
+            }
+
+            public RebindingOperation Reset()
+            {
+                Dispose();
+                m_Target = -1;
+                m_Mask = null;
+                m_Expected = null;
+                m_Excluding.Clear();
+                m_Including.Clear();
+                m_CancelThrough.Clear();
+                m_Wait = m_Timeout = 0f;
+                m_Magnitude = -1f;
+                m_OnComplete = m_OnCancel = m_OnPotentialMatch = null;
+                m_OnApply = null;
+                m_OnGeneratePath = null;
+                completed = canceled = false;
+                return this;
+            }
+
+            public void Dispose()
+            {
+                started = false;
+                InputSystem.rebinds.Remove(this);
+                m_Candidates.Clear();
+                selectedControl = null;
+            }
+
+            /// <summary>Told of a control that rose past its threshold in an input update; true when the event is consumed.</summary>
+            internal bool Consider(AxisControl changed, float before)
+            {
+                if (!started || changed.synthetic) return false;
+                float threshold = m_Magnitude >= 0f ? m_Magnitude : changed is ButtonControl b ? b.pressPointOrDefault : 0.2f;
+                float after = changed.EvaluateMagnitude();
+                if (!(after >= threshold && before < threshold)) return false;
+                InputControl candidate = changed;
+                string expected = m_Expected?.ToLowerInvariant();
+                if ((expected == "vector2" || expected == "stick" || expected == "dpad") && changed.parent is Vector2Control v) candidate = v;
+                foreach (string p in m_CancelThrough)
+                    if (InputControlPath.Matches(p, candidate))
+                    {
+                        Cancel();
+                        return m_Suppress;
+                    }
+                foreach (string p in m_Excluding)
+                    if (InputControlPath.Matches(p, candidate)) return false;
+                if (m_Including.Count > 0 && !m_Including.Exists(p => InputControlPath.Matches(p, candidate))) return false;
+                if (!OfType(candidate, expected)) return false;
+                m_Candidates.Remove(candidate);
+                m_Candidates.Insert(0, candidate);
+                selectedControl = candidate;
+                m_MatchTime = InputSystem.currentTime;
+                m_OnPotentialMatch?.Invoke(this);
+                if (started && m_Wait <= 0f && selectedControl != null) Complete();
+                return m_Suppress;
+            }
+
+            internal void Tick()
+            {
+                if (!started) return;
+                double now = InputSystem.currentTime;
+                if (selectedControl != null && m_MatchTime >= 0 && now >= m_MatchTime + m_Wait) Complete();
+                else if (selectedControl == null && m_Timeout > 0f && now >= m_StartTime + m_Timeout) Cancel();
+            }
+
+            static bool OfType(InputControl control, string expected)
+            {
+                switch (expected)
+                {
+                    case null:
+                    case "":
+                        return true;
+                    case "button": return control is ButtonControl;
+                    case "key": return control is KeyControl;
+                    case "axis":
+                    case "analog": return control is AxisControl;
+                    case "vector2":
+                    case "stick":
+                    case "dpad": return control is Vector2Control;
+                    case "touch": return control is TouchControl;
+                    default: return true;
+                }
+            }
+        }
+    }
+}
