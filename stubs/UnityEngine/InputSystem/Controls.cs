@@ -2,7 +2,6 @@
 // hold the value the last input update applied and the value before it, so "this frame" edges are computed for real.
 using System;
 using System.Collections.Generic;
-using System.Text;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.Utilities;
 
@@ -23,7 +22,6 @@ namespace UnityEngine.InputSystem
         public InputControl parent => parentControl;
         public InputDevice device => this as InputDevice ?? parentControl?.device;
         public ReadOnlyArray<InputControl> children => childList.ToArray();
-        public bool noisy => false;
         public bool isSynthetic => synthetic;
         public string path => parentControl == null ? "/" + controlName : parentControl.path + "/" + controlName;
         public virtual string layout => GetType().Name.EndsWith("Control") ? GetType().Name.Substring(0, GetType().Name.Length - 7) : GetType().Name;
@@ -31,12 +29,6 @@ namespace UnityEngine.InputSystem
         public abstract object ReadValueAsObject();
         public virtual float EvaluateMagnitude() => 0f;
         public float magnitude => EvaluateMagnitude();
-
-        public bool IsActuated(float threshold = 0f)
-        {
-            float m = EvaluateMagnitude();
-            return threshold == 0f ? m > 0f : m >= threshold;
-        }
 
         public InputControl this[string path] => TryGetChildControl(path) ?? throw new KeyNotFoundException($"Cannot find control '{path}' as child of '{this}'");
 
@@ -51,8 +43,6 @@ namespace UnityEngine.InputSystem
             }
             return current;
         }
-
-        public TControl TryGetChildControl<TControl>(string path) where TControl : InputControl => TryGetChildControl(path) as TControl;
 
         internal InputControl Child(string segment)
         {

@@ -22,7 +22,6 @@ namespace UnityEngine.InputSystem
         public int deviceId => id;
         public bool added => isAdded;
         public bool enabled => isAdded;
-        public bool canRunInBackground => false;
         public double lastUpdateTime => updateTime;
         public bool wasUpdatedThisFrame => updateFrame == InputSystem.updateCount;
         internal int updateFrame = -1;

@@ -126,15 +126,6 @@ namespace UnityEngine.InputSystem
             ResetState(InputActionPhase.Disabled);
         }
 
-        public void Reset()
-        {
-            bool inProgress = currentPhase == InputActionPhase.Started || currentPhase == InputActionPhase.Performed;
-            value = null;
-            actuation = 0f;
-            if (isEnabled && inProgress) Fire(InputActionPhase.Canceled, InputSystem.currentTime);
-            ResetState(isEnabled ? InputActionPhase.Waiting : InputActionPhase.Disabled);
-        }
-
         void ResetState(InputActionPhase to)
         {
             currentPhase = to;
@@ -147,7 +138,6 @@ namespace UnityEngine.InputSystem
 
         public TValue ReadValue<TValue>() where TValue : struct => Convert<TValue>(isEnabled ? value : null);
         public object ReadValueAsObject() => isEnabled ? value : null;
-        public float GetControlMagnitude() => isEnabled ? actuation : 0f;
         public bool IsPressed() => isEnabled && pressed;
         public bool IsInProgress() => currentPhase == InputActionPhase.Started || currentPhase == InputActionPhase.Performed;
         public bool WasPressedThisFrame() => isEnabled && pressedUpdate == InputSystem.updateCount;

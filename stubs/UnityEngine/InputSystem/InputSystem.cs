@@ -86,13 +86,6 @@ namespace UnityEngine.InputSystem
             onDeviceChange?.Invoke(device, InputDeviceChange.Removed);
         }
 
-        public static InputDevice GetDevice(string nameOrLayout)
-        {
-            foreach (InputDevice d in deviceList)
-                if (string.Equals(d.name, nameOrLayout, StringComparison.OrdinalIgnoreCase) || InputControlPath.DeviceMatches(d, nameOrLayout, null)) return d;
-            return null;
-        }
-
         public static TDevice GetDevice<TDevice>() where TDevice : InputDevice
         {
             for (int i = deviceList.Count - 1; i >= 0; i--)

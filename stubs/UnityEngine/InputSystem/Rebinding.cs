@@ -2,7 +2,6 @@
 // binding display strings, and interactive rebinding that completes on the next control pressed.
 using System;
 using System.Collections.Generic;
-using System.Text;
 using System.Text.Json.Nodes;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.Utilities;
@@ -219,15 +218,13 @@ namespace UnityEngine.InputSystem
             InputBinding? m_Mask;
             string m_Expected;
             readonly List<string> m_Excluding = new List<string>();
-            readonly List<string> m_Including = new List<string>();
             readonly List<string> m_CancelThrough = new List<string>();
             readonly List<InputControl> m_Candidates = new List<InputControl>();
-            float m_Wait, m_Timeout, m_Magnitude = -1f;
+            float m_Wait, m_Timeout;
             bool m_Suppress;
             double m_StartTime, m_MatchTime = -1;
             Action<RebindingOperation> m_OnComplete, m_OnCancel, m_OnPotentialMatch;
             Action<RebindingOperation, string> m_OnApply;
-            Func<InputControl, string> m_OnGeneratePath;
 
             public InputAction action => m_Action;
             public InputBinding? bindingMask => m_Mask;
@@ -278,12 +275,6 @@ namespace UnityEngine.InputSystem
                 return this;
             }
 
-            public RebindingOperation WithControlsHavingToMatchPath(string path)
-            {
-                m_Including.Add(path);
-                return this;
-            }
-
             public RebindingOperation WithCancelingThrough(string binding)
             {
                 m_CancelThrough.Add(binding);
@@ -295,12 +286,6 @@ namespace UnityEngine.InputSystem
             public RebindingOperation WithMatchingEventsBeingSuppressed(bool value = true)
             {
                 m_Suppress = value;
-                return this;
-            }
-
-            public RebindingOperation WithMagnitudeHavingToBeGreaterThan(float magnitude)
-            {
-                m_Magnitude = magnitude;
                 return this;
             }
 
@@ -337,12 +322,6 @@ namespace UnityEngine.InputSystem
             public RebindingOperation OnApplyBinding(Action<RebindingOperation, string> callback)
             {
                 m_OnApply = callback;
-                return this;
-            }
-
-            public RebindingOperation OnGeneratePath(Func<InputControl, string> callback)
-            {
-                m_OnGeneratePath = callback;
                 return this;
             }
 
@@ -383,7 +362,7 @@ namespace UnityEngine.InputSystem
                     Cancel();
                     return;
                 }
-                string path = m_OnGeneratePath?.Invoke(selectedControl) ?? InputControlPath.ForControl(selectedControl);
+                string path = InputControlPath.ForControl(selectedControl);
                 if (m_OnApply != null) m_OnApply(this, path);
                 else
                 {
@@ -403,31 +382,6 @@ namespace UnityEngine.InputSystem
                 return -1;
             }
 
-            public void RemoveCandidate(InputControl control)
-            {
-                m_Candidates.Remove(control);
-                if (selectedControl == control) selectedControl = m_Candidates.Count > 0 ? m_Candidates[0] : null;
-                if (selectedControl == null) m_MatchTime = -1;
-            }
-
-            public RebindingOperation Reset()
-            {
-                Dispose();
-                m_Target = -1;
-                m_Mask = null;
-                m_Expected = null;
-                m_Excluding.Clear();
-                m_Including.Clear();
-                m_CancelThrough.Clear();
-                m_Wait = m_Timeout = 0f;
-                m_Magnitude = -1f;
-                m_OnComplete = m_OnCancel = m_OnPotentialMatch = null;
-                m_OnApply = null;
-                m_OnGeneratePath = null;
-                completed = canceled = false;
-                return this;
-            }
-
             public void Dispose()
             {
                 started = false;
@@ -440,7 +394,7 @@ namespace UnityEngine.InputSystem
             internal bool Consider(AxisControl changed, float before)
             {
                 if (!started || changed.synthetic) return false;
-                float threshold = m_Magnitude >= 0f ? m_Magnitude : changed is ButtonControl b ? b.pressPointOrDefault : 0.2f;
+                float threshold = changed is ButtonControl b ? b.pressPointOrDefault : 0.2f;
                 float after = changed.EvaluateMagnitude();
                 if (!(after >= threshold && before < threshold)) return false;
                 InputControl candidate = changed;
@@ -454,7 +408,6 @@ namespace UnityEngine.InputSystem
                     }
                 foreach (string p in m_Excluding)
                     if (InputControlPath.Matches(p, candidate)) return false;
-                if (m_Including.Count > 0 && !m_Including.Exists(p => InputControlPath.Matches(p, candidate))) return false;
                 if (!OfType(candidate, expected)) return false;
                 m_Candidates.Remove(candidate);
                 m_Candidates.Insert(0, candidate);
