@@ -14,7 +14,13 @@ namespace QualeVo.DrivingSandbox {
             None,
             Success,
             Failure,
-            Neutral
+            Neutral,
+            Passed = Success,
+            Complete = Success,
+            Finished = Success,
+            Info = None,
+            InProgress = None,
+            Active = None
         }
 
         public static readonly Color SuccessColor = new Color32(117, 217, 156, 255);

@@ -19,6 +19,7 @@ namespace QualeVo.DrivingSandbox.DestructionDerby
         Ready,
         Countdown,
         Running,
-        Finished
+        Finished,
+        Setup = Ready
     }
 }
