@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 
@@ -16,6 +17,12 @@ namespace QualeVo
 
         [Tooltip("Every enabled vehicle in the scene. Vehicles add themselves when enabled and leave when disabled.")]
         public List<RCCP_CarController> allVehicles = new List<RCCP_CarController>();
+
+        /// <summary>
+        /// Whether scripts may build data on background threads. Only where a synchronization context brings awaited
+        /// work back to the main thread, since the results are applied to engine objects there.
+        /// </summary>
+        public static bool CanUseMultithreading => SynchronizationContext.Current != null;
 
         private void Awake()
         {

@@ -33,6 +33,12 @@ namespace QualeVo
         [Tooltip("Logs the details of what the vehicle systems do.")]
         public bool verboseLog = false;
 
+        [Tooltip("Material a new decal gets, and the one that replaces a decal material named Default.")]
+        public Material defaultDecalMaterial;
+
+        [Tooltip("Material a new neon gets, and the one that replaces a neon material named Default.")]
+        public Material defaultNeonMaterial;
+
         [Tooltip("Drives the player vehicle with the on-screen controls instead of the keyboard or a gamepad.")]
         public bool mobileControllerEnabled = false;
     }
