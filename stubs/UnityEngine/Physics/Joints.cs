@@ -1,0 +1,268 @@
+// Stand-in for the engine's API: Joint, FixedJoint, HingeJoint and ConfigurableJoint with their value types,
+// mapped to Jitter2 constraints (ball socket, fixed angle, hinge angle, twist and cone limits, point on line or
+// plane, distance limit, angular motor); position drives and springs are applied as implicit torques each step.
+using System;
+using System.Collections.Generic;
+using Jitter2.Dynamics.Constraints;
+
+namespace UnityEngine
+{
+    public enum ConfigurableJointMotion { Locked = 0, Limited = 1, Free = 2 }
+    public enum RotationDriveMode { XYAndZ = 0, Slerp = 1 }
+    public enum JointProjectionMode { None = 0, PositionAndRotation = 1, PositionOnly = 2 }
+
+    public struct SoftJointLimit
+    {
+        public float limit { get; set; }
+        public float bounciness { get; set; }
+        public float contactDistance { get; set; }
+    }
+
+    public struct SoftJointLimitSpring
+    {
+        public float spring { get; set; }
+        public float damper { get; set; }
+    }
+
+    public struct JointDrive
+    {
+        public float positionSpring { get; set; }
+        public float positionDamper { get; set; }
+        public float maximumForce { get; set; }
+        public bool useAcceleration { get; set; }
+    }
+
+    public struct JointSpring
+    {
+        public float spring;
+        public float damper;
+        public float targetPosition;
+    }
+
+    public struct JointMotor
+    {
+        public float targetVelocity { get; set; }
+        public float force { get; set; }
+        public bool freeSpin { get; set; }
+    }
+
+    public struct JointLimits
+    {
+        public float min { get; set; }
+        public float max { get; set; }
+        public float bounciness { get; set; }
+        public float bounceMinVelocity { get; set; }
+        public float contactDistance { get; set; }
+    }
+
+    /// <summary>Runtime state of a joint in the physics world.</summary>
+    internal sealed class JointState
+    {
+        public readonly List<Constraint> constraints = new List<Constraint>();
+        public Constraint linear, angular;
+        public bool dirty = true, built, hasReference, broken;
+        public Quaternion reference = Quaternion.identity, frame = Quaternion.identity;
+        public Rigidbody body, connected;
+        public Vector3 force, torque;
+    }
+
+    public class Joint : Component
+    {
+        Rigidbody connectedBodyValue;
+        Vector3 anchorValue;
+        Vector3 connectedAnchorValue;
+        Vector3 axisValue = Vector3.right;
+        bool autoConfigureValue = true;
+        float breakForceValue = float.PositiveInfinity;
+        float breakTorqueValue = float.PositiveInfinity;
+        bool enableCollisionValue;
+        [NonSerialized] internal JointState js = new JointState();
+
+        void Awake() => PhysicsWorld.Register(this);
+
+        public Rigidbody connectedBody { get => connectedBodyValue; set { connectedBodyValue = value; Changed(true); } }
+        public Vector3 anchor { get => anchorValue; set { anchorValue = value; Changed(false); } }
+        public Vector3 connectedAnchor { get => connectedAnchorValue; set { connectedAnchorValue = value; Changed(false); } }
+        public Vector3 axis { get => axisValue; set { axisValue = value; Changed(false); } }
+        public bool autoConfigureConnectedAnchor { get => autoConfigureValue; set { autoConfigureValue = value; Changed(false); } }
+        public float breakForce { get => breakForceValue; set => breakForceValue = value; }
+        public float breakTorque { get => breakTorqueValue; set => breakTorqueValue = value; }
+        public bool enableCollision { get => enableCollisionValue; set => enableCollisionValue = value; }
+        public bool enablePreprocessing { get; set; } = true;
+        public float massScale { get; set; } = 1f;
+        public float connectedMassScale { get; set; } = 1f;
+        public Vector3 currentForce => js.force;
+        public Vector3 currentTorque => js.torque;
+
+        internal void Changed(bool resetReference)
+        {
+            js.dirty = true;
+            if (resetReference) js.hasReference = false;
+        }
+
+        internal void SetAutoConnectedAnchor(Vector3 value) => connectedAnchorValue = value;
+
+        /// <summary>The joint frame (x = axis, y = secondary axis) in the body's space.</summary>
+        internal virtual Quaternion Frame()
+        {
+            Vector3 x = axisValue.sqrMagnitude > 1e-12f ? axisValue.normalized : Vector3.right;
+            Vector3 y = Mathf.Abs(Vector3.Dot(x, Vector3.up)) < 0.999f ? Vector3.up : Vector3.forward;
+            return FrameOf(x, y);
+        }
+
+        internal static Quaternion FrameOf(Vector3 x, Vector3 y)
+        {
+            y = (y - x * Vector3.Dot(x, y)).normalized;
+            Vector3 z = Vector3.Cross(x, y);
+            return Quaternion.LookRotation(z, y);
+        }
+
+        internal virtual void Build(JointBuilder b)
+        {
+            b.BallSocket();
+            b.Fixed();
+        }
+
+        /// <summary>Velocity changes of drives and springs before the step.</summary>
+        internal virtual void Drive(JointBuilder b, float dt) { }
+    }
+
+    public class FixedJoint : Joint { }
+
+    public class HingeJoint : Joint
+    {
+        JointLimits limitsValue;
+        JointMotor motorValue;
+        bool useLimitsValue, useMotorValue;
+
+        public bool useLimits { get => useLimitsValue; set { useLimitsValue = value; Changed(false); } }
+        public JointLimits limits { get => limitsValue; set { limitsValue = value; Changed(false); } }
+        public bool useMotor { get => useMotorValue; set { useMotorValue = value; Changed(false); } }
+        public JointMotor motor { get => motorValue; set { motorValue = value; Changed(false); } }
+        public bool useSpring { get; set; }
+        public JointSpring spring { get; set; }
+        public bool extendedLimits { get; set; }
+        public bool useAcceleration { get; set; }
+
+        /// <summary>The hinge angle in degrees from the pose where the joint was made.</summary>
+        public float angle => PhysicsWorld.JointAngles(this).x;
+        public float velocity => PhysicsWorld.JointAngularVelocity(this).x * Mathf.Rad2Deg;
+
+        internal override void Build(JointBuilder b)
+        {
+            b.BallSocket();
+            b.Hinge(useLimitsValue ? limitsValue.min : float.NegativeInfinity, useLimitsValue ? limitsValue.max : float.PositiveInfinity);
+            if (useMotorValue) b.Motor(motorValue.targetVelocity * Mathf.Deg2Rad, motorValue.force);
+        }
+
+        internal override void Drive(JointBuilder b, float dt)
+        {
+            if (!useSpring) return;
+            JointSpring s = spring;
+            b.Spring(0, (s.targetPosition - angle) * Mathf.Deg2Rad, 0f, s.spring, s.damper, float.PositiveInfinity, dt, false);
+        }
+    }
+
+    public class ConfigurableJoint : Joint
+    {
+        Vector3 secondaryAxisValue = Vector3.up;
+        ConfigurableJointMotion xMotionValue = ConfigurableJointMotion.Free, yMotionValue = ConfigurableJointMotion.Free, zMotionValue = ConfigurableJointMotion.Free;
+        ConfigurableJointMotion angularXMotionValue = ConfigurableJointMotion.Free, angularYMotionValue = ConfigurableJointMotion.Free, angularZMotionValue = ConfigurableJointMotion.Free;
+        SoftJointLimit linearLimitValue, lowAngularXLimitValue, highAngularXLimitValue, angularYLimitValue, angularZLimitValue;
+        bool configuredInWorldSpaceValue, swapBodiesValue;
+
+        public Vector3 secondaryAxis { get => secondaryAxisValue; set { secondaryAxisValue = value; Changed(false); } }
+        public ConfigurableJointMotion xMotion { get => xMotionValue; set { xMotionValue = value; Changed(false); } }
+        public ConfigurableJointMotion yMotion { get => yMotionValue; set { yMotionValue = value; Changed(false); } }
+        public ConfigurableJointMotion zMotion { get => zMotionValue; set { zMotionValue = value; Changed(false); } }
+        public ConfigurableJointMotion angularXMotion { get => angularXMotionValue; set { angularXMotionValue = value; Changed(false); } }
+        public ConfigurableJointMotion angularYMotion { get => angularYMotionValue; set { angularYMotionValue = value; Changed(false); } }
+        public ConfigurableJointMotion angularZMotion { get => angularZMotionValue; set { angularZMotionValue = value; Changed(false); } }
+        public SoftJointLimit linearLimit { get => linearLimitValue; set { linearLimitValue = value; Changed(false); } }
+        public SoftJointLimit lowAngularXLimit { get => lowAngularXLimitValue; set { lowAngularXLimitValue = value; Changed(false); } }
+        public SoftJointLimit highAngularXLimit { get => highAngularXLimitValue; set { highAngularXLimitValue = value; Changed(false); } }
+        public SoftJointLimit angularYLimit { get => angularYLimitValue; set { angularYLimitValue = value; Changed(false); } }
+        public SoftJointLimit angularZLimit { get => angularZLimitValue; set { angularZLimitValue = value; Changed(false); } }
+        public bool configuredInWorldSpace { get => configuredInWorldSpaceValue; set { configuredInWorldSpaceValue = value; Changed(false); } }
+        public bool swapBodies { get => swapBodiesValue; set { swapBodiesValue = value; Changed(false); } }
+
+        public SoftJointLimitSpring linearLimitSpring { get; set; }
+        public SoftJointLimitSpring angularXLimitSpring { get; set; }
+        public SoftJointLimitSpring angularYZLimitSpring { get; set; }
+        public JointDrive xDrive { get; set; } = DefaultDrive;
+        public JointDrive yDrive { get; set; } = DefaultDrive;
+        public JointDrive zDrive { get; set; } = DefaultDrive;
+        public JointDrive angularXDrive { get; set; } = DefaultDrive;
+        public JointDrive angularYZDrive { get; set; } = DefaultDrive;
+        public JointDrive slerpDrive { get; set; } = DefaultDrive;
+        public RotationDriveMode rotationDriveMode { get; set; }
+        public Vector3 targetPosition { get; set; }
+        public Vector3 targetVelocity { get; set; }
+        public Quaternion targetRotation { get; set; } = Quaternion.identity;
+        public Vector3 targetAngularVelocity { get; set; }
+        public JointProjectionMode projectionMode { get; set; }
+        public float projectionDistance { get; set; } = 0.1f;
+        public float projectionAngle { get; set; } = 180f;
+
+        static JointDrive DefaultDrive => new JointDrive { maximumForce = float.MaxValue };
+
+        internal override Quaternion Frame()
+        {
+            Vector3 x = axis.sqrMagnitude > 1e-12f ? axis.normalized : Vector3.right;
+            Vector3 y = secondaryAxisValue;
+            if (y.sqrMagnitude < 1e-12f || Mathf.Abs(Vector3.Dot(x, y.normalized)) > 0.999f)
+                y = Mathf.Abs(Vector3.Dot(x, Vector3.up)) < 0.999f ? Vector3.up : Vector3.forward;
+            return FrameOf(x, y.normalized);
+        }
+
+        internal bool WorldFrame => configuredInWorldSpaceValue;
+
+        internal override void Build(JointBuilder b)
+        {
+            var linear = new[] { xMotionValue, yMotionValue, zMotionValue };
+            int locked = 0, limited = 0, freeAxis = -1, lockedAxis = -1;
+            for (int i = 0; i < 3; i++)
+            {
+                if (linear[i] == ConfigurableJointMotion.Locked) { locked++; lockedAxis = i; }
+                else { freeAxis = i; if (linear[i] == ConfigurableJointMotion.Limited) limited++; }
+            }
+            float reach = Mathf.Max(0f, linearLimitValue.limit);
+            if (locked == 3) b.BallSocket();
+            else if (locked == 2) b.PointOnLine(freeAxis, limited > 0 ? reach : float.PositiveInfinity);
+            else if (locked == 1) { b.PointOnPlane(lockedAxis); if (limited > 0) b.Distance(reach); }
+            else if (limited > 0) b.Distance(reach);
+
+            ConfigurableJointMotion ax = angularXMotionValue, ay = angularYMotionValue, az = angularZMotionValue;
+            bool xLocked = ax == ConfigurableJointMotion.Locked, yLocked = ay == ConfigurableJointMotion.Locked, zLocked = az == ConfigurableJointMotion.Locked;
+            float low = ax == ConfigurableJointMotion.Limited ? lowAngularXLimitValue.limit : float.NegativeInfinity;
+            float high = ax == ConfigurableJointMotion.Limited ? highAngularXLimitValue.limit : float.PositiveInfinity;
+            if (xLocked && yLocked && zLocked) b.Fixed();
+            else if (yLocked && zLocked) b.Hinge(low, high);
+            else
+            {
+                if (xLocked) b.Twist(0f, 0f);
+                else if (ax == ConfigurableJointMotion.Limited) b.Twist(low, high);
+                bool yLimited = ay == ConfigurableJointMotion.Limited, zLimited = az == ConfigurableJointMotion.Limited;
+                if (yLimited || zLimited || yLocked || zLocked)
+                {
+                    float cone = Mathf.Max(yLocked ? 0f : yLimited ? angularYLimitValue.limit : 180f, zLocked ? 0f : zLimited ? angularZLimitValue.limit : 180f);
+                    if (cone < 179f) b.Cone(cone);
+                }
+            }
+        }
+
+        internal override void Drive(JointBuilder b, float dt)
+        {
+            Vector3 error = b.RotationError(targetRotation);
+            Vector3 speed = targetAngularVelocity;
+            var motions = new[] { angularXMotionValue, angularYMotionValue, angularZMotionValue };
+            for (int i = 0; i < 3; i++)
+            {
+                if (motions[i] == ConfigurableJointMotion.Locked) continue;
+                JointDrive d = rotationDriveMode == RotationDriveMode.Slerp ? slerpDrive : i == 0 ? angularXDrive : angularYZDrive;
+                if (d.positionSpring <= 0f && d.positionDamper <= 0f) continue;
+                b.Spring(i, error[i], speed[i], d.positionSpring, d.positionDamper, d.maximumForce, dt, d.useAcceleration);
+            }
+        }
+    }
+}

@@ -1,0 +1,367 @@
+// Stand-in for the engine's API: Physics (settings, layer collision matrix, ignored pairs, SyncTransforms,
+// Simulate) and its queries (ray, sphere, box and capsule casts, overlaps, checks) against every enabled collider,
+// honouring layer masks and triggers, nearest first.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static class Physics
+    {
+        public const int IgnoreRaycastLayer = 1 << 2;
+        public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
+        public const int AllLayers = ~0;
+
+        static Vector3 gravityValue = new Vector3(0f, -9.81f, 0f);
+
+        public static Vector3 gravity
+        {
+            get => gravityValue;
+            set => gravityValue = value;
+        }
+
+        public static int defaultSolverIterations { get; set; } = 6;
+        public static int defaultSolverVelocityIterations { get; set; } = 1;
+        public static float bounceThreshold { get; set; } = 2f;
+        public static float sleepThreshold { get; set; } = 0.005f;
+        public static float defaultContactOffset { get; set; } = 0.01f;
+        public static float defaultMaxDepenetrationVelocity { get; set; } = 10f;
+        public static float defaultMaxAngularSpeed { get; set; } = 7f;
+        public static bool queriesHitTriggers { get; set; } = true;
+        public static bool queriesHitBackfaces { get; set; }
+        public static bool autoSyncTransforms { get; set; }
+        public static bool reuseCollisionCallbacks { get; set; } = true;
+        public static SimulationMode simulationMode { get; set; } = SimulationMode.FixedUpdate;
+
+        internal static void ResetSettings()
+        {
+            gravityValue = new Vector3(0f, -9.81f, 0f);
+            defaultSolverIterations = 6;
+            defaultSolverVelocityIterations = 1;
+            bounceThreshold = 2f;
+            sleepThreshold = 0.005f;
+            defaultContactOffset = 0.01f;
+            defaultMaxAngularSpeed = 7f;
+            queriesHitTriggers = true;
+            queriesHitBackfaces = false;
+            autoSyncTransforms = false;
+            simulationMode = SimulationMode.FixedUpdate;
+        }
+
+        /// <summary>Runs one physics step now (for SimulationMode.Script).</summary>
+        public static void Simulate(float step) => PhysicsWorld.Step(step);
+
+        /// <summary>Pushes moved transforms and changed colliders into the physics world now.</summary>
+        public static void SyncTransforms() => PhysicsWorld.Sync();
+
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
+        {
+            if (collider1 == null || collider2 == null) throw new ArgumentNullException(collider1 == null ? nameof(collider1) : nameof(collider2));
+            PhysicsWorld.IgnoreCollision(collider1, collider2, ignore);
+        }
+
+        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) =>
+            collider1 != null && collider2 != null && PhysicsWorld.GetIgnoreCollision(collider1, collider2);
+
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
+        {
+            if (layer1 < 0 || layer1 > 31 || layer2 < 0 || layer2 > 31) throw new ArgumentException("Layer numbers must be between 0 and 31.");
+            uint[] m = PhysicsWorld.layerIgnore;
+            if (ignore) { m[layer1] |= 1u << layer2; m[layer2] |= 1u << layer1; }
+            else { m[layer1] &= ~(1u << layer2); m[layer2] &= ~(1u << layer1); }
+        }
+
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => !PhysicsWorld.LayersCollide(layer1, layer2);
+
+        // ---------------------------------------------------------------- raycasts
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.Closest(PhysicsQueries.Cast.Ray(origin, direction, 0f, maxDistance), layerMask, queryTriggerInteraction, false, out hitInfo);
+
+        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.All(PhysicsQueries.Cast.Ray(origin, direction, 0f, maxDistance), layerMask, queryTriggerInteraction, false).ToArray();
+
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.Fill(PhysicsQueries.All(PhysicsQueries.Cast.Ray(origin, direction, 0f, maxDistance), layerMask, queryTriggerInteraction, false), results);
+
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Linecast(start, end, out _, layerMask, queryTriggerInteraction);
+
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            Vector3 d = end - start;
+            return Raycast(start, d, out hitInfo, d.magnitude, layerMask, queryTriggerInteraction);
+        }
+
+        // ---------------------------------------------------------------- sphere casts
+
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.Closest(PhysicsQueries.Cast.Ray(origin, direction, radius, maxDistance), layerMask, queryTriggerInteraction, false, out hitInfo);
+
+        public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.All(PhysicsQueries.Cast.Ray(origin, direction, radius, maxDistance), layerMask, queryTriggerInteraction, true).ToArray();
+
+        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.Fill(PhysicsQueries.All(PhysicsQueries.Cast.Ray(origin, direction, radius, maxDistance), layerMask, queryTriggerInteraction, true), results);
+
+        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
+
+        // ---------------------------------------------------------------- box and capsule casts
+
+        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            BoxCast(center, halfExtents, direction, out _, orientation, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.Closest(PhysicsQueries.Cast.Box(center, halfExtents, orientation, direction, maxDistance), layerMask, queryTriggerInteraction, false, out hitInfo);
+
+        public static RaycastHit[] BoxCastAll(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.All(PhysicsQueries.Cast.Box(center, halfExtents, orientation, direction, maxDistance), layerMask, queryTriggerInteraction, true).ToArray();
+
+        public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, RaycastHit[] results, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.Fill(PhysicsQueries.All(PhysicsQueries.Cast.Box(center, halfExtents, orientation, direction, maxDistance), layerMask, queryTriggerInteraction, true), results);
+
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            CapsuleCast(point1, point2, radius, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.Closest(PhysicsQueries.Cast.Capsule(point1, point2, radius, direction, maxDistance), layerMask, queryTriggerInteraction, false, out hitInfo);
+
+        public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.All(PhysicsQueries.Cast.Capsule(point1, point2, radius, direction, maxDistance), layerMask, queryTriggerInteraction, true).ToArray();
+
+        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.Fill(PhysicsQueries.All(PhysicsQueries.Cast.Capsule(point1, point2, radius, direction, maxDistance), layerMask, queryTriggerInteraction, true), results);
+
+        // ---------------------------------------------------------------- overlaps
+
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.Overlap(PhysicsQueries.Cast.Sphere(position, radius), layerMask, queryTriggerInteraction, false).ToArray();
+
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.Fill(PhysicsQueries.Overlap(PhysicsQueries.Cast.Sphere(position, radius), layerMask, queryTriggerInteraction, false), results);
+
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.Overlap(PhysicsQueries.Cast.Sphere(position, radius), layerMask, queryTriggerInteraction, true).Count > 0;
+
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.Overlap(PhysicsQueries.Cast.Box(center, halfExtents, orientation, Vector3.zero, 0f), layerMask, queryTriggerInteraction, false).ToArray();
+
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.Fill(PhysicsQueries.Overlap(PhysicsQueries.Cast.Box(center, halfExtents, orientation, Vector3.zero, 0f), layerMask, queryTriggerInteraction, false), results);
+
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.Overlap(PhysicsQueries.Cast.Box(center, halfExtents, orientation, Vector3.zero, 0f), layerMask, queryTriggerInteraction, true).Count > 0;
+
+        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.Overlap(PhysicsQueries.Cast.Capsule(point0, point1, radius, Vector3.zero, 0f), layerMask, queryTriggerInteraction, false).ToArray();
+
+        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.Fill(PhysicsQueries.Overlap(PhysicsQueries.Cast.Capsule(point0, point1, radius, Vector3.zero, 0f), layerMask, queryTriggerInteraction, false), results);
+
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            PhysicsQueries.Overlap(PhysicsQueries.Cast.Capsule(start, end, radius, Vector3.zero, 0f), layerMask, queryTriggerInteraction, true).Count > 0;
+
+        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation)
+        {
+            Transform t = collider.transform;
+            Vector3 local = Quaternion.Inverse(rotation) * (point - position);
+            Vector3 closest = collider.ClosestPoint(t.position + t.rotation * local);
+            return position + rotation * (Quaternion.Inverse(t.rotation) * (closest - t.position));
+        }
+    }
+
+    /// <summary>The shared query loop: candidates by layer, trigger and bounds, then the exact shape test.</summary>
+    internal static class PhysicsQueries
+    {
+        internal struct Cast
+        {
+            public int kind; // 0 sphere or ray, 1 box, 2 capsule
+            public Vector3 origin, direction, half, a, b;
+            public Quaternion rotation;
+            public float radius, distance;
+
+            public static Cast Ray(Vector3 origin, Vector3 direction, float radius, float distance) =>
+                new Cast { kind = 0, origin = origin, direction = direction, radius = Mathf.Max(0f, radius), distance = distance };
+
+            public static Cast Sphere(Vector3 center, float radius) => Ray(center, Vector3.zero, radius, 0f);
+
+            public static Cast Box(Vector3 center, Vector3 half, Quaternion rotation, Vector3 direction, float distance) =>
+                new Cast { kind = 1, origin = center, half = Vector3.Max(half, Vector3.zero), rotation = Valid(rotation), direction = direction, distance = distance };
+
+            public static Cast Capsule(Vector3 a, Vector3 b, float radius, Vector3 direction, float distance) =>
+                new Cast { kind = 2, a = a, b = b, origin = (a + b) * 0.5f, radius = Mathf.Max(0f, radius), direction = direction, distance = distance };
+
+            static Quaternion Valid(Quaternion q) => q.x == 0f && q.y == 0f && q.z == 0f && q.w == 0f ? Quaternion.identity : Quaternion.Normalize(q);
+
+            public Support ToSupport()
+            {
+                if (kind == 1)
+                    return new Support { kind = 2, c = origin, ax = rotation * new Vector3(half.x, 0f, 0f), ay = rotation * new Vector3(0f, half.y, 0f), az = rotation * new Vector3(0f, 0f, half.z) };
+                if (kind == 2) return new Support { kind = 1, a = a, b = b, r = radius, c = origin };
+                return new Support { kind = 0, c = origin, r = radius };
+            }
+
+            public void Bounds(out Vector3 min, out Vector3 max)
+            {
+                if (kind == 1)
+                {
+                    Support s = ToSupport();
+                    var e = new Vector3(Mathf.Abs(s.ax.x) + Mathf.Abs(s.ay.x) + Mathf.Abs(s.az.x), Mathf.Abs(s.ax.y) + Mathf.Abs(s.ay.y) + Mathf.Abs(s.az.y), Mathf.Abs(s.ax.z) + Mathf.Abs(s.ay.z) + Mathf.Abs(s.az.z));
+                    min = origin - e;
+                    max = origin + e;
+                }
+                else if (kind == 2)
+                {
+                    var r = new Vector3(radius, radius, radius);
+                    min = Vector3.Min(a, b) - r;
+                    max = Vector3.Max(a, b) + r;
+                }
+                else
+                {
+                    var r = new Vector3(radius, radius, radius);
+                    min = origin - r;
+                    max = origin + r;
+                }
+            }
+        }
+
+        static bool HitsTriggers(QueryTriggerInteraction q) => q == QueryTriggerInteraction.UseGlobal ? Physics.queriesHitTriggers : q == QueryTriggerInteraction.Collide;
+
+        static bool Candidate(Collider c, int mask, bool triggers)
+        {
+            GameObject go = c.owner;
+            if (go == null || c.destroyed || !c.enabled || c is WheelCollider) return false;
+            if (((1 << (go.layer & 31)) & mask) == 0) return false;
+            return triggers || !c.isTrigger;
+        }
+
+        internal static RaycastHit ToHit(Collider c, ShapeHit h) => new RaycastHit
+        {
+            m_Collider = c,
+            m_Point = h.point,
+            m_Normal = h.normal,
+            m_Distance = h.t,
+            m_FaceID = c is MeshCollider ? h.face : -1,
+            m_Barycentric = h.bary
+        };
+
+        /// <summary>Hits of a cast with every candidate collider, nearest first. Sweeps that start inside a collider
+        /// give a hit at distance 0 (normal against the sweep) when <paramref name="startHits"/>; rays never do.</summary>
+        internal static List<RaycastHit> All(Cast cast, int mask, QueryTriggerInteraction q, bool startHits, bool backfaces = false)
+        {
+            var hits = new List<RaycastHit>();
+            float length = cast.direction.magnitude;
+            if (!(length > 1e-12f) || float.IsNaN(cast.distance) || cast.distance < 0f) return hits;
+            Vector3 d = cast.direction / length;
+            float maxT = float.IsPositiveInfinity(cast.distance) ? 1e30f : cast.distance;
+            bool triggers = HitsTriggers(q);
+            backfaces |= Physics.queriesHitBackfaces;
+            bool ray = cast.kind == 0 && cast.radius == 0f;
+            cast.Bounds(out Vector3 qMin, out Vector3 qMax);
+            Vector3 end = d * Mathf.Min(maxT, 1e6f);
+            Vector3 sweepMin = Vector3.Min(qMin, qMin + end), sweepMax = Vector3.Max(qMax, qMax + end);
+            Support support = cast.ToSupport();
+            var g = new Vector3(cast.radius, cast.radius, cast.radius);
+            List<(float, int)> keys = null;
+            var found = new List<Collider>();
+            var shapes = new List<Prim>();
+            QueryIndex.Candidates(sweepMin, sweepMax, found, shapes);
+            for (int i = 0; i < found.Count; i++)
+            {
+                Collider c = found[i];
+                Prim p = shapes[i];
+                if (!Candidate(c, mask, triggers)) continue;
+                ShapeHit h;
+                if (cast.kind == 0)
+                {
+                    if (!Geo.RayBox(cast.origin, d, maxT, p.min - g, p.max + g, out _)) continue;
+                    if (!c.owner.activeInHierarchy) continue;
+                    if (!Geo.Sweep(p, cast.origin, d, cast.radius, maxT, backfaces, out h)) continue;
+                }
+                else
+                {
+                    if (!c.owner.activeInHierarchy) continue;
+                    if (!Geo.SweepConvex(p, ref support, qMin, qMax, d, maxT, out h)) continue;
+                }
+                if (h.startInside)
+                {
+                    if (ray || !startHits) continue;
+                    hits.Add(new RaycastHit { m_Collider = c, m_Normal = -d, m_FaceID = -1 });
+                }
+                else hits.Add(ToHit(c, h));
+                (keys ??= new List<(float, int)>()).Add((hits[hits.Count - 1].m_Distance, c.state.order));
+            }
+            if (hits.Count > 1)
+            {
+                (float, int)[] k = keys.ToArray();
+                RaycastHit[] array = hits.ToArray();
+                Array.Sort(k, array);
+                hits.Clear();
+                hits.AddRange(array);
+            }
+            return hits;
+        }
+
+        internal static bool Closest(Cast cast, int mask, QueryTriggerInteraction q, bool startHits, out RaycastHit hit)
+        {
+            List<RaycastHit> hits = All(cast, mask, q, startHits);
+            hit = hits.Count > 0 ? hits[0] : default;
+            return hits.Count > 0;
+        }
+
+        internal static List<Collider> Overlap(Cast shape, int mask, QueryTriggerInteraction q, bool firstOnly)
+        {
+            var result = new List<Collider>();
+            bool triggers = HitsTriggers(q);
+            shape.Bounds(out Vector3 min, out Vector3 max);
+            Support support = shape.ToSupport();
+            var found = new List<Collider>();
+            var shapes = new List<Prim>();
+            QueryIndex.Candidates(min, max, found, shapes);
+            for (int i = 0; i < found.Count; i++)
+            {
+                Collider c = found[i];
+                Prim p = shapes[i];
+                if (!Candidate(c, mask, triggers) || !c.owner.activeInHierarchy) continue;
+                bool hit = shape.kind == 0 ? Geo.OverlapSphere(p, shape.origin, shape.radius) : Geo.Overlap(p, ref support, min, max);
+                if (!hit) continue;
+                result.Add(c);
+                if (firstOnly) break;
+            }
+            return result;
+        }
+
+        internal static int Fill<T>(List<T> found, T[] results)
+        {
+            if (results == null) return 0;
+            int n = Math.Min(found.Count, results.Length);
+            for (int i = 0; i < n; i++) results[i] = found[i];
+            return n;
+        }
+    }
+}
