@@ -658,7 +658,7 @@ namespace UnityEngine
         {
             JQuaternion id = JQuaternion.Identity;
             JVector zero = JVector.Zero;
-            return NarrowPhase.Overlap(ref a, ref b, ref id, ref id, ref zero, ref zero);
+            return NarrowPhase.Overlap(in a, in b, in id, in id, in zero, in zero);
         }
 
         /// <summary>Sweeps a convex support shape along the unit direction d against a prim (GJK time of impact).</summary>
@@ -695,7 +695,7 @@ namespace UnityEngine
             JQuaternion id = JQuaternion.Identity;
             JVector zero = JVector.Zero, sweep = new JVector(d.x, d.y, d.z);
             if (Gjk(ref q, ref p)) { hit.startInside = true; return true; }
-            if (!NarrowPhase.Sweep(ref q, ref p, ref id, ref id, ref zero, ref zero, ref sweep, ref zero,
+            if (!NarrowPhase.Sweep(in q, in p, in id, in id, in zero, in zero, in sweep, in zero,
                     out JVector pa, out JVector pb, out JVector normal, out float lambda)) return false;
             if (lambda < 0f || lambda > maxT) return false;
             hit.t = lambda;

@@ -63,9 +63,10 @@ namespace UnityEngine
         public bool dirty = true, built, hasReference, broken;
         public Quaternion reference = Quaternion.identity, frame = Quaternion.identity;
         public Rigidbody body, connected;
-        public Vector3 force, torque;
+        public Vector3 force, torque, linearImpulse, angularImpulse;
     }
 
+    [RequireComponent(typeof(Rigidbody))]
     public class Joint : Component
     {
         Rigidbody connectedBodyValue;

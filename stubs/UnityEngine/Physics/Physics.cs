@@ -26,7 +26,7 @@ namespace UnityEngine
         public static float sleepThreshold { get; set; } = 0.005f;
         public static float defaultContactOffset { get; set; } = 0.01f;
         public static float defaultMaxDepenetrationVelocity { get; set; } = 10f;
-        public static float defaultMaxAngularSpeed { get; set; } = 7f;
+        public static float defaultMaxAngularSpeed { get; set; } = 50f;
         public static bool queriesHitTriggers { get; set; } = true;
         public static bool queriesHitBackfaces { get; set; }
         public static bool autoSyncTransforms { get; set; }
@@ -41,7 +41,7 @@ namespace UnityEngine
             bounceThreshold = 2f;
             sleepThreshold = 0.005f;
             defaultContactOffset = 0.01f;
-            defaultMaxAngularSpeed = 7f;
+            defaultMaxAngularSpeed = 50f;
             queriesHitTriggers = true;
             queriesHitBackfaces = false;
             autoSyncTransforms = false;

@@ -45,8 +45,10 @@ namespace UnityEngine
         static Dictionary<(Collider, Collider), ContactPair> contactPairs = new Dictionary<(Collider, Collider), ContactPair>();
         static HashSet<(Collider, Collider)> triggerPairs = new HashSet<(Collider, Collider)>();
         static readonly CollisionFilter filter = new CollisionFilter();
+        static readonly List<Rigidbody> forced = new List<Rigidbody>();
         static int order;
         static float substepDt = 0.01f;
+        static int stepIndex;
         const int Substeps = 2;
 
         [ModuleInitializer]
@@ -95,6 +97,10 @@ namespace UnityEngine
             impulses.Clear();
             contactPairs.Clear();
             triggerPairs.Clear();
+            forced.Clear();
+            stepIndex = 0;
+            QueryIndex.stepCount = 0;
+            QueryIndex.MarkDirty();
             Physics.ResetSettings();
         }
 
@@ -167,6 +173,7 @@ namespace UnityEngine
             jb.Tag = rb;
             jb.Damping = (0f, 0f);
             jb.AffectedByGravity = rb.useGravity;
+            jb.EnableCcd = rb.collisionDetectionMode != CollisionDetectionMode.Discrete;
             rb.jb = jb;
             jb.MotionType = rb.isKinematic ? MotionType.Kinematic : MotionType.Dynamic;
             ApplyMotionAxes(rb);
@@ -276,7 +283,7 @@ namespace UnityEngine
             Vector3 ex = r * Vector3.right, ey = r * Vector3.up, ez = r * Vector3.forward;
             float Entry(int i, int j) => d.x * ex[i] * ex[j] + d.y * ey[i] * ey[j] + d.z * ez[i] * ez[j];
             var inertia = new JSymmetricMatrix(Entry(0, 0), Entry(0, 1), Entry(0, 2), Entry(1, 1), Entry(1, 2), Entry(2, 2));
-            rb.jb.SetMassInertia(ref inertia, rb.mass);
+            rb.jb.SetMassInertia(in inertia, rb.mass);
         }
 
         /// <summary>The centre of mass or the automatic inertia changed: the shapes move around the new centre.</summary>
@@ -724,7 +731,9 @@ namespace UnityEngine
             Sync();
             World w = World;
             substepDt = dt / Substeps;
+            stepIndex++;
             w.Gravity = ToJ(Physics.gravity);
+            forced.Clear();
 
             foreach (Rigidbody rb in bodies)
             {
@@ -740,7 +749,7 @@ namespace UnityEngine
             foreach (Joint j in joints)
             {
                 if (j.js.body == null || !j.js.built) continue;
-                j.js.torque = Vector3.zero;
+                j.js.torque = j.js.linearImpulse = j.js.angularImpulse = Vector3.zero;
                 var b = new JointBuilder(j, j.js.body, j.js.connected) { frame = j.js.frame };
                 j.Drive(b, dt);
             }
@@ -831,16 +840,52 @@ namespace UnityEngine
             bool pushed = rb.force != Vector3.zero || rb.impulse != Vector3.zero || rb.torque != Vector3.zero || rb.angularImpulse != Vector3.zero;
             if (pushed)
             {
-                v += (rb.force * dt + rb.impulse) / rb.mass;
-                w += rb.WorldInverseInertia(rb.torque * dt + rb.angularImpulse);
+                v += Frozen(rb, rb.impulse / rb.mass, true);
+                w += Frozen(rb, rb.WorldInverseInertia(rb.angularImpulse), false);
+                // Continuous forces act in every substep, as gravity does, so a body they hold still reads zero velocity.
+                rb.substepVelocity = Frozen(rb, rb.force / rb.mass, true);
+                rb.substepAngularVelocity = Frozen(rb, rb.WorldInverseInertia(rb.torque), false);
+                if (rb.substepVelocity != Vector3.zero || rb.substepAngularVelocity != Vector3.zero) forced.Add(rb);
             }
             if (rb.linearDamping > 0f) v *= 1f / (1f + rb.linearDamping * dt);
             if (rb.angularDamping > 0f) w *= 1f / (1f + rb.angularDamping * dt);
             w = Vector3.ClampMagnitude(w, rb.maxAngularVelocity);
             v = Vector3.ClampMagnitude(v, rb.maxLinearVelocity);
-            if (pushed && !jb.IsActive) jb.SetActivationState(true);
+            // A body pushed in a step does not fall asleep (the engine's AddForce wakes it), even when the forces hold it still.
+            if (pushed)
+            {
+                if (!jb.IsActive) jb.SetActivationState(true);
+                if (!rb.keepAwake) { jb.DeactivationTime = TimeSpan.FromDays(1); rb.keepAwake = true; }
+                rb.lastPush = stepIndex;
+            }
+            else if (rb.keepAwake && stepIndex - rb.lastPush > 1)
+            {
+                jb.DeactivationTime = TimeSpan.FromSeconds(1);
+                rb.keepAwake = false;
+            }
             if (!v.Equals(v0)) jb.Velocity = ToJ(v);
             if (!w.Equals(w0)) jb.AngularVelocity = ToJ(w);
+        }
+
+        static Vector3 Frozen(Rigidbody rb, Vector3 v, bool linear)
+        {
+            RigidbodyConstraints c = rb.constraints;
+            if (c == RigidbodyConstraints.None) return v;
+            if ((c & (linear ? RigidbodyConstraints.FreezePositionX : RigidbodyConstraints.FreezeRotationX)) != 0) v.x = 0f;
+            if ((c & (linear ? RigidbodyConstraints.FreezePositionY : RigidbodyConstraints.FreezeRotationY)) != 0) v.y = 0f;
+            if ((c & (linear ? RigidbodyConstraints.FreezePositionZ : RigidbodyConstraints.FreezeRotationZ)) != 0) v.z = 0f;
+            return v;
+        }
+
+        static void ApplySubstepForces(float h)
+        {
+            foreach (Rigidbody rb in forced)
+            {
+                if (rb.jb == null) continue;
+                ref RigidBodyData d = ref rb.jb.Data;
+                d.Velocity += ToJ(rb.substepVelocity * h);
+                d.AngularVelocity += ToJ(rb.substepAngularVelocity * h);
+            }
         }
 
         static void ClampVelocities(Rigidbody rb)
@@ -858,11 +903,7 @@ namespace UnityEngine
             {
                 JointState js = j.js;
                 if (js.constraints.Count == 0) continue;
-                Vector3 f = Vector3.zero, t = js.torque;
-                if (js.linear is BallSocket bs) f = ToV(bs.Impulse) / substepDt;
-                else if (js.linear is PointOnLine pl) f = ToV(pl.Impulse) / substepDt;
-                if (js.angular is FixedAngle fa) t += ToV(fa.Impulse) / substepDt;
-                else if (js.angular is HingeAngle ha) t += ToV(ha.Impulse) / substepDt;
+                Vector3 f = js.linearImpulse / dt, t = js.torque + js.angularImpulse / dt;
                 js.force = f;
                 js.torque = t;
                 if (f.magnitude > j.breakForce || t.magnitude > j.breakTorque)
@@ -945,6 +986,7 @@ namespace UnityEngine
 
         static void ApplyMaterials(TimeStep step)
         {
+            ApplySubstepForces(step.SubstepDt);
             Span<ContactData> contacts = world.RawData.ActiveContacts;
             for (int i = 0; i < contacts.Length; i++)
             {
@@ -966,6 +1008,15 @@ namespace UnityEngine
 
         static void AccumulateImpulses(TimeStep step)
         {
+            foreach (Joint j in joints)
+            {
+                JointState js = j.js;
+                if (!js.built) continue;
+                if (js.linear is BallSocket bs) js.linearImpulse += ToV(bs.Impulse);
+                else if (js.linear is PointOnLine pl) js.linearImpulse += ToV(pl.Impulse);
+                if (js.angular is FixedAngle fa) js.angularImpulse += ToV(fa.Impulse);
+                else if (js.angular is HingeAngle ha) js.angularImpulse += ToV(ha.Impulse);
+            }
             Span<ContactData> contacts = world.RawData.ActiveContacts;
             for (int i = 0; i < contacts.Length; i++)
             {

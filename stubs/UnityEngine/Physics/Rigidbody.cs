@@ -17,6 +17,7 @@ namespace UnityEngine
         bool isKinematicValue;
         bool detectCollisionsValue = true;
         RigidbodyConstraints constraintsValue;
+        CollisionDetectionMode collisionModeValue;
         float maxAngularVelocityValue = Physics.defaultMaxAngularSpeed;
         float maxLinearVelocityValue = 1e16f;
         float sleepThresholdValue = Physics.sleepThreshold;
@@ -40,6 +41,9 @@ namespace UnityEngine
         [NonSerialized] internal Vector3 unitTensor = Vector3.one;
         [NonSerialized] internal Quaternion unitTensorRotation = Quaternion.identity;
         [NonSerialized] internal Vector3 stepVelocity, stepAngularVelocity, stepCenter;
+        [NonSerialized] internal Vector3 substepVelocity, substepAngularVelocity;
+        [NonSerialized] internal bool keepAwake;
+        [NonSerialized] internal int lastPush;
         [NonSerialized] internal int order;
 
         void Awake() => PhysicsWorld.Register(this);
@@ -67,7 +71,11 @@ namespace UnityEngine
         public int solverIterations { get; set; } = Physics.defaultSolverIterations;
         public int solverVelocityIterations { get; set; } = Physics.defaultSolverVelocityIterations;
         public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        public CollisionDetectionMode collisionDetectionMode
+        {
+            get => collisionModeValue;
+            set { collisionModeValue = value; if (jb != null) jb.EnableCcd = value != CollisionDetectionMode.Discrete; }
+        }
         public bool freezeRotation { get => (constraintsValue & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraintsValue | RigidbodyConstraints.FreezeRotation : constraintsValue & ~RigidbodyConstraints.FreezeRotation; }
 
         public bool useGravity
