@@ -70,8 +70,6 @@ namespace UnityEngine
 
         public Vector2[] uv { get => GetUV2(0); set => SetUVArray(0, value); }
         public Vector2[] uv2 { get => GetUV2(1); set => SetUVArray(1, value); }
-        public Vector2[] uv3 { get => GetUV2(2); set => SetUVArray(2, value); }
-        public Vector2[] uv4 { get => GetUV2(3); set => SetUVArray(3, value); }
 
         public int[] triangles
         {
@@ -172,14 +170,11 @@ namespace UnityEngine
         public void SetColors(List<Color> inColors, int start, int length) => colors = Slice(inColors, start, length);
         public void SetColors(Color32[] inColors) => colors32 = inColors;
         public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
-        public void SetColors(Color32[] inColors, int start, int length) => colors32 = Slice(inColors, start, length);
 
         public void SetUVs(int channel, Vector2[] uvs) => SetUVs(channel, uvs, 0, uvs.Length);
         public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs, 0, uvs.Count);
         public void SetUVs(int channel, Vector2[] uvs, int start, int length) => SetUVs(channel, (IReadOnlyList<Vector2>)uvs, start, length);
         public void SetUVs(int channel, List<Vector2> uvs, int start, int length) => SetUVs(channel, (IReadOnlyList<Vector2>)uvs, start, length);
-        public void SetUVs(int channel, Vector3[] uvs) => SetUVs4(channel, Array.ConvertAll(uvs, v => new Vector4(v.x, v.y, v.z, 0f)));
-        public void SetUVs(int channel, List<Vector3> uvs) => SetUVs4(channel, uvs.ConvertAll(v => new Vector4(v.x, v.y, v.z, 0f)).ToArray());
         public void SetUVs(int channel, Vector4[] uvs) => SetUVs4(channel, (Vector4[])uvs.Clone());
         public void SetUVs(int channel, List<Vector4> uvs) => SetUVs4(channel, uvs.ToArray());
 
@@ -337,10 +332,7 @@ namespace UnityEngine
             version++;
         }
 
-        public void RecalculateUVDistributionMetrics(float uvAreaThreshold = 1e-9f) { }
         public void MarkDynamic() { }
-        public void MarkModified() => version++;
-        public void Optimize() { }
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) readable = false; }
 
         public void Clear() => Clear(true);

@@ -131,7 +131,7 @@ namespace UnityEngine
         public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
 
-        // ---------------------------------------------------------------- box and capsule casts
+        // ---------------------------------------------------------------- box casts
 
         public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             BoxCast(center, halfExtents, direction, out _, orientation, maxDistance, layerMask, queryTriggerInteraction);
@@ -139,23 +139,8 @@ namespace UnityEngine
         public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             PhysicsQueries.Closest(PhysicsQueries.Cast.Box(center, halfExtents, orientation, direction, maxDistance), layerMask, queryTriggerInteraction, false, out hitInfo);
 
-        public static RaycastHit[] BoxCastAll(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQueries.All(PhysicsQueries.Cast.Box(center, halfExtents, orientation, direction, maxDistance), layerMask, queryTriggerInteraction, true).ToArray();
-
         public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, RaycastHit[] results, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             PhysicsQueries.Fill(PhysicsQueries.All(PhysicsQueries.Cast.Box(center, halfExtents, orientation, direction, maxDistance), layerMask, queryTriggerInteraction, true), results);
-
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            CapsuleCast(point1, point2, radius, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQueries.Closest(PhysicsQueries.Cast.Capsule(point1, point2, radius, direction, maxDistance), layerMask, queryTriggerInteraction, false, out hitInfo);
-
-        public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQueries.All(PhysicsQueries.Cast.Capsule(point1, point2, radius, direction, maxDistance), layerMask, queryTriggerInteraction, true).ToArray();
-
-        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQueries.Fill(PhysicsQueries.All(PhysicsQueries.Cast.Capsule(point1, point2, radius, direction, maxDistance), layerMask, queryTriggerInteraction, true), results);
 
         // ---------------------------------------------------------------- overlaps
 
@@ -174,25 +159,6 @@ namespace UnityEngine
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             PhysicsQueries.Fill(PhysicsQueries.Overlap(PhysicsQueries.Cast.Box(center, halfExtents, orientation, Vector3.zero, 0f), layerMask, queryTriggerInteraction, false), results);
 
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQueries.Overlap(PhysicsQueries.Cast.Box(center, halfExtents, orientation, Vector3.zero, 0f), layerMask, queryTriggerInteraction, true).Count > 0;
-
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQueries.Overlap(PhysicsQueries.Cast.Capsule(point0, point1, radius, Vector3.zero, 0f), layerMask, queryTriggerInteraction, false).ToArray();
-
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQueries.Fill(PhysicsQueries.Overlap(PhysicsQueries.Cast.Capsule(point0, point1, radius, Vector3.zero, 0f), layerMask, queryTriggerInteraction, false), results);
-
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQueries.Overlap(PhysicsQueries.Cast.Capsule(start, end, radius, Vector3.zero, 0f), layerMask, queryTriggerInteraction, true).Count > 0;
-
-        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation)
-        {
-            Transform t = collider.transform;
-            Vector3 local = Quaternion.Inverse(rotation) * (point - position);
-            Vector3 closest = collider.ClosestPoint(t.position + t.rotation * local);
-            return position + rotation * (Quaternion.Inverse(t.rotation) * (closest - t.position));
-        }
     }
 
     /// <summary>The shared query loop: candidates by layer, trigger and bounds, then the exact shape test.</summary>
@@ -200,8 +166,8 @@ namespace UnityEngine
     {
         internal struct Cast
         {
-            public int kind; // 0 sphere or ray, 1 box, 2 capsule
-            public Vector3 origin, direction, half, a, b;
+            public int kind; // 0 sphere or ray, 1 box
+            public Vector3 origin, direction, half;
             public Quaternion rotation;
             public float radius, distance;
 
@@ -213,16 +179,12 @@ namespace UnityEngine
             public static Cast Box(Vector3 center, Vector3 half, Quaternion rotation, Vector3 direction, float distance) =>
                 new Cast { kind = 1, origin = center, half = Vector3.Max(half, Vector3.zero), rotation = Valid(rotation), direction = direction, distance = distance };
 
-            public static Cast Capsule(Vector3 a, Vector3 b, float radius, Vector3 direction, float distance) =>
-                new Cast { kind = 2, a = a, b = b, origin = (a + b) * 0.5f, radius = Mathf.Max(0f, radius), direction = direction, distance = distance };
-
             static Quaternion Valid(Quaternion q) => q.x == 0f && q.y == 0f && q.z == 0f && q.w == 0f ? Quaternion.identity : Quaternion.Normalize(q);
 
             public Support ToSupport()
             {
                 if (kind == 1)
                     return new Support { kind = 2, c = origin, ax = rotation * new Vector3(half.x, 0f, 0f), ay = rotation * new Vector3(0f, half.y, 0f), az = rotation * new Vector3(0f, 0f, half.z) };
-                if (kind == 2) return new Support { kind = 1, a = a, b = b, r = radius, c = origin };
                 return new Support { kind = 0, c = origin, r = radius };
             }
 
@@ -234,12 +196,6 @@ namespace UnityEngine
                     var e = new Vector3(Mathf.Abs(s.ax.x) + Mathf.Abs(s.ay.x) + Mathf.Abs(s.az.x), Mathf.Abs(s.ax.y) + Mathf.Abs(s.ay.y) + Mathf.Abs(s.az.y), Mathf.Abs(s.ax.z) + Mathf.Abs(s.ay.z) + Mathf.Abs(s.az.z));
                     min = origin - e;
                     max = origin + e;
-                }
-                else if (kind == 2)
-                {
-                    var r = new Vector3(radius, radius, radius);
-                    min = Vector3.Min(a, b) - r;
-                    max = Vector3.Max(a, b) + r;
                 }
                 else
                 {

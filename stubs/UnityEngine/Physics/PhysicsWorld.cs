@@ -67,8 +67,6 @@ namespace UnityEngine
                 if (world != null) return world;
                 world = new World();
                 world.SubstepCount = Substeps;
-                world.SolverIterations = (Math.Max(1, Physics.defaultSolverIterations), Math.Max(1, Physics.defaultSolverVelocityIterations * 2));
-                world.BroadPhaseFilter = filter;
                 world.NarrowPhaseFilter = filter;
                 world.AllowDeactivation = true;
                 world.Gravity = ToJ(Physics.gravity);
@@ -316,6 +314,8 @@ namespace UnityEngine
                     if (st.inWorld) RemoveCollider(c);
                     continue;
                 }
+                int version = c.transform.version;
+                if (st.inWorld && !st.dirty && version == st.poseVersion && (st.body == null || st.body.jb != null)) continue;
                 Rigidbody body = FindBody(c);
                 if (!st.inWorld || st.body != body || st.dirty)
                 {
@@ -323,8 +323,6 @@ namespace UnityEngine
                     Attach(c, body);
                     continue;
                 }
-                int version = c.transform.version;
-                if (version == st.poseVersion) continue;
                 st.poseVersion = version;
                 if (body != null)
                 {
@@ -333,7 +331,7 @@ namespace UnityEngine
                 else
                 {
                     Transform t = c.transform;
-                    if (t.lossyScale.Equals(st.staticScale))
+                    if (st.staticBody != null && t.lossyScale.Equals(st.staticScale))
                     {
                         st.staticBody.Orientation = ToJ(t.rotation);
                         st.staticBody.Position = ToJ(t.position);
@@ -733,6 +731,7 @@ namespace UnityEngine
             substepDt = dt / Substeps;
             stepIndex++;
             w.Gravity = ToJ(Physics.gravity);
+            w.SolverIterations = (Math.Max(1, Physics.defaultSolverIterations), Math.Max(0, Physics.defaultSolverVelocityIterations * 2));
             forced.Clear();
 
             foreach (Rigidbody rb in bodies)
@@ -957,11 +956,10 @@ namespace UnityEngine
 
         static Collider Owner(IDynamicTreeProxy p) => p is Shape s && owners.TryGetValue(s.ShapeId, out Collider c) ? c : null;
 
-        sealed class CollisionFilter : IBroadPhaseFilter, INarrowPhaseFilter
+        /// <summary>Drops contacts of triggers, ignored pairs and layers, jointed bodies and bodies that detect no collisions.</summary>
+        sealed class CollisionFilter : INarrowPhaseFilter
         {
             readonly TriangleEdgeCollisionFilter edges = new TriangleEdgeCollisionFilter();
-
-            public bool Filter(IDynamicTreeProxy proxyA, IDynamicTreeProxy proxyB) => Allowed(Owner(proxyA), Owner(proxyB));
 
             public bool Filter(RigidBodyShape shapeA, RigidBodyShape shapeB, ref JVector pointA, ref JVector pointB, ref JVector normal, ref float penetration)
             {
