@@ -1,4 +1,5 @@
-// Stand-in for the engine's API: the Unity.Burst attributes, inert (the marked code runs as plain managed code).
+// Stand-in for the engine's API: the burst-compiler attributes (BurstCompile, BurstDiscard), inert; the marked code
+// runs as plain managed code.
 using System;
 
 namespace Unity.Burst

@@ -1,5 +1,5 @@
 // Stand-in for the engine's API: the job types (IJob, IJobParallelFor, IJobFor, JobHandle) and their Schedule /
-// Run extensions, which run the job at once on the calling thread; UnityEngine.Jobs' TransformAccessArray.
+// Run extensions, which run the job at once on the calling thread; TransformAccessArray as a plain list.
 using System;
 using System.Collections.Generic;
 

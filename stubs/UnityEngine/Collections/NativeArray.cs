@@ -1,5 +1,5 @@
-// Stand-in for the engine's API: Unity.Collections NativeArray<T> backed by a managed array (pinned when a
-// pointer is asked for), Allocator, NativeArrayOptions and the container attributes, which are inert.
+// Stand-in for the engine's API: NativeArray<T> backed by a managed array (pinned when a pointer is asked for),
+// Allocator, NativeArrayOptions, UnsafeUtility.SizeOf and the container attributes, which are inert.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,7 +1,10 @@
 // Stand-in for the engine's API: Collider and the Box, Sphere, Capsule, Mesh and Wheel colliders. A collider
 // belongs to the nearest Rigidbody in its parents (as part of a compound body) or is static; the physics world
-// picks up changes at its next step, the queries at once.
+// picks up changes at its next step, the queries at once. ColliderState is its runtime state in the world.
 using System;
+using System.Collections.Generic;
+using Jitter2.Collision.Shapes;
+using JRigidBody = Jitter2.Dynamics.RigidBody;
 
 namespace UnityEngine
 {
@@ -239,4 +242,20 @@ namespace UnityEngine
 
     /// <summary>The engine's wheel collider; the project's own wheel solver does the wheels, so it takes part in nothing.</summary>
     public sealed class WheelCollider : Collider { }
+
+    /// <summary>Runtime state of a collider in the physics world.</summary>
+    internal sealed class ColliderState
+    {
+        public bool registered, inWorld, dirty = true;
+        public int order;
+        public Rigidbody body;
+        public JRigidBody staticBody;
+        public readonly List<RigidBodyShape> shapes = new List<RigidBodyShape>();
+        public Matrix4x4 local;
+        public Vector3 staticScale;
+        public int poseVersion = int.MinValue;
+        public Prim world;
+        public Transform transform;
+        public int geometryVersion = int.MinValue;
+    }
 }

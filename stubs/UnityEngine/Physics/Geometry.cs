@@ -1,6 +1,6 @@
 // Stand-in for the engine's physics queries: the exact shape tests behind them (rays and sphere sweeps against
 // boxes, spheres, capsules and triangles, overlaps, closest points), a triangle tree for meshes, and the
-// support functions that hand box and capsule sweeps and overlaps to Jitter2's GJK.
+// support functions that hand box sweeps and convex overlaps to Jitter2's GJK.
 using System;
 using System.Collections.Generic;
 using Jitter2.Collision;

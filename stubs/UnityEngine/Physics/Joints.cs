@@ -1,9 +1,12 @@
 // Stand-in for the engine's API: Joint, FixedJoint, HingeJoint and ConfigurableJoint with their value types,
 // mapped to Jitter2 constraints (ball socket, fixed angle, hinge angle, twist and cone limits, point on line or
 // plane, distance limit, angular motor); position drives and springs are applied as implicit torques each step.
+// JointBuilder makes the constraints from a joint's anchors and frame.
 using System;
 using System.Collections.Generic;
 using Jitter2.Dynamics.Constraints;
+using Jitter2.LinearMath;
+using JRigidBody = Jitter2.Dynamics.RigidBody;
 
 namespace UnityEngine
 {
@@ -264,6 +267,183 @@ namespace UnityEngine
                 if (d.positionSpring <= 0f && d.positionDamper <= 0f) continue;
                 b.Spring(i, error[i], speed[i], d.positionSpring, d.positionDamper, d.maximumForce, dt, d.useAcceleration);
             }
+        }
+    }
+
+    /// <summary>Makes a joint's Jitter2 constraints and applies its drives, with the joint's frames and anchors.</summary>
+    internal sealed class JointBuilder
+    {
+        const float HingeSign = 1f;
+        const float AngularSoftness = 1e-5f;
+        readonly Joint joint;
+        readonly Rigidbody body, connected;
+        readonly JRigidBody b1, b2;
+        internal Quaternion frame = Quaternion.identity;
+
+        public JointBuilder(Joint joint, Rigidbody body, Rigidbody connected)
+        {
+            this.joint = joint;
+            this.body = body;
+            this.connected = connected;
+            b2 = body.jb;
+            b1 = connected != null ? connected.jb : PhysicsWorld.World.NullBody;
+        }
+
+        public Quaternion ConnectedRotation => connected != null ? connected.rotation : Quaternion.identity;
+
+        Vector3 AnchorWorld => body.transform.TransformPoint(joint.anchor);
+        Vector3 ConnectedAnchorWorld => connected != null ? connected.transform.TransformPoint(joint.connectedAnchor) : joint.connectedAnchor;
+
+        Vector3 Axis(int i, Quaternion bodyRotation)
+        {
+            Vector3 unit = i == 0 ? Vector3.right : i == 1 ? Vector3.up : Vector3.forward;
+            return bodyRotation * (frame * unit);
+        }
+
+        T Add<T>(bool angular) where T : Constraint, new()
+        {
+            T c = PhysicsWorld.World.CreateConstraint<T>(b1, b2);
+            joint.js.constraints.Add(c);
+            if (angular) joint.js.angular ??= c; else joint.js.linear ??= c;
+            return c;
+        }
+
+        /// <summary>Runs an angular constraint's set-up with the body turned to the joint's reference pose.</summary>
+        void AtReference(Action<Quaternion> init)
+        {
+            Quaternion reference = ConnectedRotation * joint.js.reference;
+            Quaternion current = body.rotation;
+            bool turn = Quaternion.Angle(reference, current) > 0.01f;
+            if (turn) b2.Orientation = PhysicsWorld.ToJ(reference);
+            try { init(reference); }
+            finally { if (turn) b2.Orientation = PhysicsWorld.ToJ(current); }
+        }
+
+        public void BallSocket()
+        {
+            var c = Add<BallSocket>(false);
+            c.Initialize(PhysicsWorld.ToJ(AnchorWorld));
+            c.Anchor1 = PhysicsWorld.ToJ(ConnectedAnchorWorld);
+            c.Anchor2 = PhysicsWorld.ToJ(AnchorWorld);
+        }
+
+        public void Fixed() => AtReference(_ =>
+        {
+            var c = Add<FixedAngle>(true);
+            c.Initialize();
+            c.Softness = AngularSoftness;
+        });
+
+        public void Hinge(float lowDegrees, float highDegrees)
+        {
+            AtReference(r =>
+            {
+                AngularLimit limit = float.IsInfinity(lowDegrees) || float.IsInfinity(highDegrees)
+                    ? AngularLimit.Full
+                    : HingeSign > 0f ? AngularLimit.FromDegree(lowDegrees, highDegrees) : AngularLimit.FromDegree(-highDegrees, -lowDegrees);
+                var c = Add<HingeAngle>(true);
+                c.Initialize(PhysicsWorld.ToJ(Axis(0, r)), limit);
+                c.Softness = AngularSoftness;
+                c.LimitSoftness = AngularSoftness;
+                c.LimitBias = 0.2f;
+            });
+        }
+
+        public void Twist(float lowDegrees, float highDegrees)
+        {
+            AtReference(r =>
+            {
+                JVector axis = PhysicsWorld.ToJ(Axis(0, r));
+                var c = Add<TwistAngle>(true);
+                if (lowDegrees == 0f && highDegrees == 0f) c.Initialize(axis, axis);
+                else c.Initialize(axis, axis, HingeSign > 0f ? AngularLimit.FromDegree(lowDegrees, highDegrees) : AngularLimit.FromDegree(-highDegrees, -lowDegrees));
+                c.Softness = AngularSoftness;
+            });
+        }
+
+        public void Cone(float degrees)
+        {
+            AtReference(r =>
+            {
+                var c = Add<ConeLimit>(true);
+                c.Initialize(PhysicsWorld.ToJ(Axis(0, r)), AngularLimit.FromDegree(0f, Mathf.Clamp(degrees, 0.5f, 179f)));
+                c.Softness = AngularSoftness;
+            });
+        }
+
+        public void Motor(float targetVelocity, float maximumTorque)
+        {
+            var c = Add<AngularMotor>(false);
+            c.Initialize(PhysicsWorld.ToJ(Axis(0, body.rotation)));
+            c.TargetVelocity = targetVelocity * HingeSign;
+            c.MaximumTorque = Mathf.Max(0f, maximumTorque);
+        }
+
+        public void PointOnLine(int axis, float reach)
+        {
+            var c = Add<PointOnLine>(false);
+            LinearLimit limit = float.IsInfinity(reach) ? LinearLimit.Full : new LinearLimit(-reach, reach);
+            c.Initialize(PhysicsWorld.ToJ(Axis(axis, body.rotation)), PhysicsWorld.ToJ(ConnectedAnchorWorld), PhysicsWorld.ToJ(AnchorWorld), limit);
+        }
+
+        public void PointOnPlane(int axis)
+        {
+            var c = Add<PointOnPlane>(false);
+            c.Initialize(PhysicsWorld.ToJ(Axis(axis, body.rotation)), PhysicsWorld.ToJ(ConnectedAnchorWorld), PhysicsWorld.ToJ(AnchorWorld));
+        }
+
+        public void Distance(float reach)
+        {
+            var c = Add<DistanceLimit>(false);
+            float d0 = (ConnectedAnchorWorld - AnchorWorld).magnitude;
+            c.Initialize(PhysicsWorld.ToJ(ConnectedAnchorWorld), PhysicsWorld.ToJ(AnchorWorld), new LinearLimit(-d0, Mathf.Max(0f, reach - d0)));
+        }
+
+        /// <summary>Rotation vector (radians, joint axes) that turns the body from its pose to the target relative to the reference.</summary>
+        public Vector3 RotationError(Quaternion target)
+        {
+            Quaternion relative = Quaternion.Inverse(ConnectedRotation) * body.rotation;
+            Quaternion delta = Quaternion.Inverse(joint.js.reference) * relative;
+            Quaternion inJoint = Quaternion.Inverse(frame) * delta * frame;
+            Quaternion e = Quaternion.Inverse(inJoint) * target;
+            if (e.w < 0f) e = new Quaternion(-e.x, -e.y, -e.z, -e.w);
+            var v = new Vector3(e.x, e.y, e.z);
+            float s = v.magnitude;
+            if (s < 1e-9f) return Vector3.zero;
+            float angle = 2f * Mathf.Atan2(s, e.w);
+            return v / s * angle;
+        }
+
+        public Vector3 RelativeAngularVelocityInFrame()
+        {
+            Vector3 w = body.angularVelocity - (connected != null ? connected.angularVelocity : Vector3.zero);
+            return Quaternion.Inverse(body.rotation * frame) * w;
+        }
+
+        /// <summary>Implicit spring-damper about joint axis i: turns the bodies toward the error, with the torque capped.</summary>
+        public void Spring(int axisIndex, float error, float targetSpeed, float spring, float damper, float maximumTorque, float dt, bool useAcceleration)
+        {
+            Vector3 u = Axis(axisIndex, body.rotation);
+            float inverse = Vector3.Dot(u, body.WorldInverseInertia(u)) + (connected != null ? Vector3.Dot(u, connected.WorldInverseInertia(u)) : 0f);
+            if (!(inverse > 0f)) return;
+            float effective = 1f / inverse;
+            if (useAcceleration) { spring *= effective; damper *= effective; }
+            Vector3 relative = body.angularVelocity - (connected != null ? connected.angularVelocity : Vector3.zero);
+            float w = Vector3.Dot(relative, u);
+            float dw = dt * (spring * (error - dt * w) + damper * (targetSpeed - w)) / (effective + dt * (spring * dt + damper));
+            float torque = dw * effective / dt;
+            if (Mathf.Abs(torque) > maximumTorque) torque = Mathf.Sign(torque) * maximumTorque;
+            Vector3 angular = u * (torque * dt);
+            Push(body, body.WorldInverseInertia(angular));
+            if (connected != null) Push(connected, -connected.WorldInverseInertia(angular));
+            joint.js.torque += u * torque;
+        }
+
+        static void Push(Rigidbody rb, Vector3 dw)
+        {
+            if (rb.jb == null || rb.isKinematic || dw.sqrMagnitude == 0f) return;
+            rb.jb.AngularVelocity = PhysicsWorld.ToJ(PhysicsWorld.ToV(rb.jb.AngularVelocity) + dw);
+            if (!rb.jb.IsActive) rb.jb.SetActivationState(true);
         }
     }
 }

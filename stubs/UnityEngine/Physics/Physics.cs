@@ -1,6 +1,6 @@
 // Stand-in for the engine's API: Physics (settings, layer collision matrix, ignored pairs, SyncTransforms,
-// Simulate) and its queries (ray, sphere, box and capsule casts, overlaps, checks) against every enabled collider,
-// honouring layer masks and triggers, nearest first.
+// Simulate) and its queries (ray, sphere and box casts, sphere and box overlaps, CheckSphere) against every enabled
+// collider, honouring layer masks and triggers, nearest first.
 using System;
 using System.Collections.Generic;
 
