@@ -822,11 +822,10 @@ namespace UnityEngine
             bool pushed = rb.force != Vector3.zero || rb.impulse != Vector3.zero || rb.torque != Vector3.zero || rb.angularImpulse != Vector3.zero;
             if (pushed)
             {
-                v += Frozen(rb, rb.impulse / rb.mass, true);
-                w += Frozen(rb, rb.WorldInverseInertia(rb.angularImpulse), false);
-                // Continuous forces act in every substep, as gravity does, so a body they hold still reads zero velocity.
-                rb.substepVelocity = Frozen(rb, rb.force / rb.mass, true);
-                rb.substepAngularVelocity = Frozen(rb, rb.WorldInverseInertia(rb.torque), false);
+                // Continuous forces and impulses (as a force over the step) act in every substep, as gravity does, so a
+                // body they hold still reads zero velocity; the velocity change by the end of the step is the same.
+                rb.substepVelocity = Frozen(rb, (rb.force + rb.impulse / dt) / rb.mass, true);
+                rb.substepAngularVelocity = Frozen(rb, rb.WorldInverseInertia(rb.torque + rb.angularImpulse / dt), false);
                 if (rb.substepVelocity != Vector3.zero || rb.substepAngularVelocity != Vector3.zero) forced.Add(rb);
             }
             if (rb.linearDamping > 0f) v *= 1f / (1f + rb.linearDamping * dt);
