@@ -9,7 +9,6 @@ namespace QualeVo
     /// Keeps the scene's vehicles and which one the player drives.
     /// </summary>
     [MovedFrom(true, "", null, null)]
-    [DefaultExecutionOrder(-50)]
     public class RCCP_SceneManager : RCCP_Singleton<RCCP_SceneManager>
     {
         [Tooltip("The vehicle the player drives now. Set it with RegisterPlayer; keep this field empty in the scene.")]
