@@ -1,6 +1,7 @@
-// Stand-in for the engine's API: the legacy Dropdown, as TMP_Dropdown with Text captions: options, value
-// notifying onValueChanged only on a change (SetValueWithoutNotify never), Show() building the open list from
-// the template (CreateDropdownList, the items, CreateBlocker) and Hide() removing it.
+// Stand-in for the engine's API: Dropdown and TMP_Dropdown's shared part, DropdownBase<TText> over the caption
+// text type, and the legacy Dropdown with Text captions: options, value notifying onValueChanged only on a change
+// (SetValueWithoutNotify never), Show() building the open list from the template (CreateDropdownList, one item per
+// option, then the blocker under the root canvas, CreateBlocker) and Hide() removing it.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -9,17 +10,23 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
+    public class Dropdown : DropdownBase<Text>
+    {
+        private protected override void SetLabel(Text label, string text) => label.text = text;
+    }
+
+    /// <summary>Dropdown and TMP_Dropdown, told apart only by the text type of their caption and items.</summary>
     [RequireComponent(typeof(RectTransform))]
-    public class Dropdown : Selectable, IPointerClickHandler, ISubmitHandler, ICancelHandler
+    public abstract class DropdownBase<TText> : Selectable, IPointerClickHandler, ISubmitHandler, ICancelHandler where TText : Graphic
     {
         protected internal class DropdownItem : MonoBehaviour, IPointerEnterHandler, ICancelHandler
         {
-            [SerializeField] Text m_Text;
+            [SerializeField] TText m_Text;
             [SerializeField] Image m_Image;
             [SerializeField] RectTransform m_RectTransform;
             [SerializeField] Toggle m_Toggle;
 
-            public Text text { get => m_Text; set => m_Text = value; }
+            public TText text { get => m_Text; set => m_Text = value; }
             public Image image { get => m_Image; set => m_Image = value; }
             public RectTransform rectTransform { get => m_RectTransform; set => m_RectTransform = value; }
             public Toggle toggle { get => m_Toggle; set => m_Toggle = value; }
@@ -28,7 +35,7 @@ namespace UnityEngine.UI
 
             public virtual void OnCancel(BaseEventData eventData)
             {
-                Dropdown dropdown = GetComponentInParent<Dropdown>();
+                DropdownBase<TText> dropdown = GetComponentInParent<DropdownBase<TText>>();
                 if (dropdown) dropdown.Hide();
             }
         }
@@ -62,10 +69,10 @@ namespace UnityEngine.UI
         [Serializable] public class DropdownEvent : UnityEvent<int> { }
 
         [SerializeField] RectTransform m_Template;
-        [SerializeField] Text m_CaptionText;
+        [SerializeField] TText m_CaptionText;
         [SerializeField] Image m_CaptionImage;
         [SerializeField] Graphic m_Placeholder;
-        [SerializeField] Text m_ItemText;
+        [SerializeField] TText m_ItemText;
         [SerializeField] Image m_ItemImage;
         [SerializeField] int m_Value;
         [SerializeField] OptionDataList m_Options = new OptionDataList();
@@ -80,10 +87,10 @@ namespace UnityEngine.UI
         static readonly OptionData s_NoOptionData = new OptionData();
 
         public RectTransform template { get => m_Template; set { m_Template = value; RefreshShownValue(); } }
-        public Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
+        public TText captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
         public Image captionImage { get => m_CaptionImage; set { m_CaptionImage = value; RefreshShownValue(); } }
         public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; RefreshShownValue(); } }
-        public Text itemText { get => m_ItemText; set { m_ItemText = value; RefreshShownValue(); } }
+        public TText itemText { get => m_ItemText; set { m_ItemText = value; RefreshShownValue(); } }
         public Image itemImage { get => m_ItemImage; set { m_ItemImage = value; RefreshShownValue(); } }
         public List<OptionData> options { get => m_Options.options; set { m_Options.options = value; RefreshShownValue(); } }
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
@@ -91,6 +98,8 @@ namespace UnityEngine.UI
         public bool IsExpanded => m_Dropdown != null;
 
         public int value { get => m_Value; set => SetValue(value); }
+
+        private protected abstract void SetLabel(TText label, string text);
 
         public void SetValueWithoutNotify(int input) => SetValue(input, false);
 
@@ -128,7 +137,7 @@ namespace UnityEngine.UI
         {
             OptionData data = s_NoOptionData;
             if (options.Count > 0 && m_Value >= 0) data = options[Mathf.Clamp(m_Value, 0, options.Count - 1)];
-            if (m_CaptionText) m_CaptionText.text = data != null && data.text != null ? data.text : string.Empty;
+            if (m_CaptionText) SetLabel(m_CaptionText, data != null && data.text != null ? data.text : string.Empty);
             if (m_CaptionImage)
             {
                 m_CaptionImage.sprite = data?.image;
@@ -293,7 +302,7 @@ namespace UnityEngine.UI
             item.gameObject.SetActive(true);
             item.gameObject.name = "Item " + items.Count + (data.text != null ? ": " + data.text : string.Empty);
             if (item.toggle != null) item.toggle.SetIsOnWithoutNotify(false);
-            if (item.text) item.text.text = data.text;
+            if (item.text) SetLabel(item.text, data.text);
             if (item.image)
             {
                 item.image.sprite = data.image;

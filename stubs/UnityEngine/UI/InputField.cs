@@ -1,7 +1,7 @@
-// Stand-in for the engine's API: the legacy InputField, as TMP_InputField with a Text label: text notifying
-// onValueChanged only on a change (SetTextWithoutNotify never), the character limit and single-line rule
-// applied on set, label and placeholder kept in step, focus by selection or click with onEndEdit when editing
-// ends. No keyboard typing.
+// Stand-in for the engine's API: InputField and TMP_InputField's shared part, InputFieldBase<TText> over the label
+// text type, and the legacy InputField with a Text label: text notifying onValueChanged only on a change
+// (SetTextWithoutNotify never), the character limit and single-line rule applied on set, label and placeholder kept
+// in step, focus by selection or click with onEndEdit when editing ends. No keyboard typing.
 using System;
 using UnityEngine;
 using UnityEngine.Events;
@@ -9,16 +9,25 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public class InputField : Selectable, IPointerClickHandler, ISubmitHandler, ICancelHandler
+    public class InputField : InputFieldBase<Text>
+    {
+        public delegate char OnValidateInput(string text, int charIndex, char addedChar);
+
+        public OnValidateInput onValidateInput { get; set; }
+
+        private protected override void SetLabel(Text label, string text) => label.text = text;
+    }
+
+    /// <summary>InputField and TMP_InputField, told apart only by the text type of their label (and TMP's select events).</summary>
+    public abstract class InputFieldBase<TText> : Selectable, IPointerClickHandler, ISubmitHandler, ICancelHandler where TText : Graphic
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
 
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
-        public delegate char OnValidateInput(string text, int charIndex, char addedChar);
 
-        [SerializeField] protected Text m_TextComponent;
+        [SerializeField] protected TText m_TextComponent;
         [SerializeField] protected Graphic m_Placeholder;
         [SerializeField] ContentType m_ContentType = ContentType.Standard;
         [SerializeField] LineType m_LineType = LineType.SingleLine;
@@ -32,7 +41,7 @@ namespace UnityEngine.UI
         [NonSerialized] bool m_Focused;
         [NonSerialized] int m_CaretPosition;
 
-        public Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
+        public TText textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
         public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
         public ContentType contentType { get => m_ContentType; set => m_ContentType = value; }
         public LineType lineType { get => m_LineType; set => m_LineType = value; }
@@ -42,12 +51,13 @@ namespace UnityEngine.UI
         public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
         public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
-        public OnValidateInput onValidateInput { get; set; }
         public bool isFocused => m_Focused;
         public int caretPosition { get => m_CaretPosition; set => m_CaretPosition = Mathf.Clamp(value, 0, m_Text.Length); }
         public int stringPosition { get => caretPosition; set => caretPosition = value; }
 
         public string text { get => m_Text; set => SetText(value, true); }
+
+        private protected abstract void SetLabel(TText label, string text);
 
         public void SetTextWithoutNotify(string input) => SetText(input, false);
 
@@ -65,7 +75,7 @@ namespace UnityEngine.UI
 
         protected void UpdateLabel()
         {
-            if (m_TextComponent) m_TextComponent.text = m_ContentType == ContentType.Password || m_ContentType == ContentType.Pin ? new string('*', m_Text.Length) : m_Text;
+            if (m_TextComponent) SetLabel(m_TextComponent, m_ContentType == ContentType.Password || m_ContentType == ContentType.Pin ? new string('*', m_Text.Length) : m_Text);
             if (m_Placeholder) m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
         }
 

@@ -1,6 +1,5 @@
-// Stand-in for the engine's API: TMP_InputField. text notifying onValueChanged only on a change
-// (SetTextWithoutNotify never), the character limit and single-line rule applied on set, the label and
-// placeholder kept in step, focus by selection or click with onEndEdit when editing ends. No keyboard typing.
+// Stand-in for the engine's API: TMP_InputField, the shared InputFieldBase (UI/InputField.cs) with a TMP_Text label,
+// plus onSelect / onDeselect sent when the field gains or loses the selection.
 using System;
 using UnityEngine;
 using UnityEngine.Events;
@@ -9,100 +8,22 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public class TMP_InputField : Selectable, IPointerClickHandler, ISubmitHandler, ICancelHandler
+    public class TMP_InputField : InputFieldBase<TMP_Text>
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-
-        [Serializable] public class OnChangeEvent : UnityEvent<string> { }
-        [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [Serializable] public class SelectionEvent : UnityEvent<string> { }
 
-        [SerializeField] protected TMP_Text m_TextComponent;
-        [SerializeField] protected Graphic m_Placeholder;
-        [SerializeField] ContentType m_ContentType = ContentType.Standard;
-        [SerializeField] LineType m_LineType = LineType.SingleLine;
-        [SerializeField] int m_CharacterLimit;
-        [SerializeField] bool m_ReadOnly;
-        [SerializeField] protected string m_Text = string.Empty;
-        [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
-        [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
-        [SerializeField] SubmitEvent m_OnSubmit = new SubmitEvent();
         [SerializeField] SelectionEvent m_OnSelect = new SelectionEvent();
         [SerializeField] SelectionEvent m_OnDeselect = new SelectionEvent();
 
-        [NonSerialized] bool m_Focused;
-        [NonSerialized] int m_CaretPosition;
-
-        public TMP_Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
-        public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
-        public ContentType contentType { get => m_ContentType; set => m_ContentType = value; }
-        public LineType lineType { get => m_LineType; set => m_LineType = value; }
-        public bool multiLine => m_LineType != LineType.SingleLine;
-        public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); SetText(m_Text, false); } }
-        public bool readOnly { get => m_ReadOnly; set => m_ReadOnly = value; }
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
-        public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
         public SelectionEvent onSelect { get => m_OnSelect; set => m_OnSelect = value; }
         public SelectionEvent onDeselect { get => m_OnDeselect; set => m_OnDeselect = value; }
-        public bool isFocused => m_Focused;
-        public int caretPosition { get => m_CaretPosition; set => m_CaretPosition = Mathf.Clamp(value, 0, m_Text.Length); }
-        public int stringPosition { get => caretPosition; set => caretPosition = value; }
 
-        public string text { get => m_Text; set => SetText(value, true); }
-
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
-
-        protected virtual void SetText(string value, bool sendCallback)
-        {
-            value ??= string.Empty;
-            if (m_LineType == LineType.SingleLine) value = value.Replace("\n", string.Empty).Replace("\r", string.Empty).Replace("\t", string.Empty);
-            if (m_CharacterLimit > 0 && value.Length > m_CharacterLimit) value = value.Substring(0, m_CharacterLimit);
-            if (m_Text == value) return;
-            m_Text = value;
-            if (m_CaretPosition > m_Text.Length) m_CaretPosition = m_Text.Length;
-            UpdateLabel();
-            if (sendCallback) m_OnValueChanged.Invoke(m_Text);
-        }
-
-        protected void UpdateLabel()
-        {
-            if (m_TextComponent) m_TextComponent.text = m_ContentType == ContentType.Password || m_ContentType == ContentType.Pin ? new string('*', m_Text.Length) : m_Text;
-            if (m_Placeholder) m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
-        }
-
-        protected override void Start()
-        {
-            base.Start();
-            UpdateLabel();
-        }
-
-        protected override void OnDisable()
-        {
-            if (m_Focused) m_Focused = false;
-            base.OnDisable();
-        }
-
-        public void ActivateInputField()
-        {
-            if (!IsActive() || !IsInteractable() || m_Focused) return;
-            m_Focused = true;
-            m_CaretPosition = m_Text.Length;
-        }
-
-        public void DeactivateInputField(bool clearSelection = false)
-        {
-            if (!m_Focused) return;
-            m_Focused = false;
-            m_OnEndEdit.Invoke(m_Text);
-        }
+        private protected override void SetLabel(TMP_Text label, string text) => label.text = text;
 
         public override void OnSelect(BaseEventData eventData)
         {
             base.OnSelect(eventData);
             m_OnSelect.Invoke(m_Text);
-            ActivateInputField();
         }
 
         public override void OnDeselect(BaseEventData eventData)
@@ -111,21 +32,5 @@ namespace TMPro
             m_OnDeselect.Invoke(m_Text);
             base.OnDeselect(eventData);
         }
-
-        public virtual void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left) return;
-            ActivateInputField();
-        }
-
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
-            if (!IsActive() || !IsInteractable()) return;
-            if (!m_Focused) { ActivateInputField(); return; }
-            m_OnSubmit.Invoke(m_Text);
-            DeactivateInputField();
-        }
-
-        public virtual void OnCancel(BaseEventData eventData) => DeactivateInputField();
     }
 }
