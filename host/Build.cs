@@ -35,7 +35,13 @@ namespace QualeVo.Host
         }
 
         /// <summary>Assets that the code loads with Resources.Load and that are made in code, not read from src/Resources.</summary>
-        internal static void RegisterAssets() { }
+        internal static void RegisterAssets()
+        {
+            var inputActions = ScriptableObject.CreateInstance<RCCP_InputActions>();
+            inputActions.name = "RCCP_InputActions";
+            inputActions.inputActions = Resources.Load<UnityEngine.InputSystem.InputActionAsset>("RCCP_Controls");
+            Resources.Register("RCCP_InputActions", inputActions);
+        }
 
         /// <summary>One line a vehicle: name, position, signed speed, gear, engine speed and wheels on the ground.</summary>
         internal static void ShowVehicles(TextWriter output)
@@ -47,10 +53,17 @@ namespace QualeVo.Host
                 int grounded = 0, wheels = car.AllWheelColliders.Length;
                 foreach (RCCP_WheelCollider wheel in car.AllWheelColliders)
                     if (wheel.isActiveAndEnabled && wheel.IsGrounded) grounded++;
-                // Gear and engine speed come with the drivetrain; until a car has one it shows neutral at 0 rpm.
-                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0}: pos ({1:F2}, {2:F2}, {3:F2}) speed {4:F1} km/h gear {5} rpm {6:F0} grounded {7}/{8}",
-                    car.name, p.x, p.y, p.z, car.speed, "N", 0f, grounded, wheels));
+                string gear = car.direction < 0 ? "R" : car.NGearNow ? "N" : (car.currentGear + 1).ToString(CultureInfo.InvariantCulture);
+                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0}: pos ({1}, {2}, {3}) speed {4} km/h gear {5} rpm {6:F0} grounded {7}/{8}",
+                    car.name, Number(p.x, "F2"), Number(p.y, "F2"), Number(p.z, "F2"), Number(car.speed, "F1"), gear, car.engineRPM, grounded, wheels));
             }
+        }
+
+        // A value that rounds to zero prints without a sign.
+        static string Number(float value, string format)
+        {
+            string text = value.ToString(format, CultureInfo.InvariantCulture);
+            return text.StartsWith("-") && text.Trim('-', '0', '.').Length == 0 ? text.Substring(1) : text;
         }
     }
 
@@ -140,9 +153,10 @@ namespace QualeVo.Host
 
         /// <summary>
         /// A car as its prefab holds it: the root with the Rigidbody, the body collider, RCCP_CarController and
-        /// RCCP_WheelSolver; a front (steering) and a rear (driven) RCCP_Axle, each with two RCCP_WheelColliders; the body
-        /// and wheel models. The root sits at ground level when the car rests; it is built inactive and enabled whole,
-        /// as a prefab instance is.
+        /// RCCP_WheelSolver; the drivetrain children (inputs, engine, clutch, gearbox, differential, stability,
+        /// aerodynamics, other add-ons with the fuel tank and the NOS); a front (steering, braking harder) and a rear
+        /// (driven, with the handbrake) RCCP_Axle, each with two RCCP_WheelColliders; the body and wheel models. The root
+        /// sits at ground level when the car rests; it is built inactive and enabled whole, as a prefab instance is.
         /// </summary>
         public static RCCP_CarController Car(string name, Vector3 position, Quaternion rotation)
         {
@@ -185,8 +199,22 @@ namespace QualeVo.Host
                     return wheel;
                 }
             }
-            Axle("Front Axle", front, true);
-            Axle("Rear Axle", rear, false);
+            RCCP_Axle frontAxle = Axle("Front Axle", front, true);
+            RCCP_Axle rearAxle = Axle("Rear Axle", rear, false);
+            frontAxle.maxBrakeTorque = 2400f;
+            rearAxle.maxBrakeTorque = 1400f;
+            rearAxle.isHandbrake = true;
+
+            Object("Inputs", root.transform).AddComponent<RCCP_Input>();
+            Object("Engine", root.transform).AddComponent<RCCP_Engine>();
+            Object("Clutch", root.transform).AddComponent<RCCP_Clutch>();
+            Object("Gearbox", root.transform).AddComponent<RCCP_Gearbox>();
+            Object("Differential", root.transform).AddComponent<RCCP_Differential>().connectedAxle = rearAxle;
+            Object("Stability", root.transform).AddComponent<RCCP_Stability>();
+            Object("Aerodynamics", root.transform).AddComponent<RCCP_AeroDynamics>();
+            Transform addons = Object("Other Addons", root.transform).AddComponent<RCCP_OtherAddons>().transform;
+            Object("Fuel Tank", addons).AddComponent<RCCP_FuelTank>();
+            Object("NOS", addons).AddComponent<RCCP_Nos>();
             root.AddComponent<RCCP_WheelSolver>();
             root.SetActive(true);
             return car;

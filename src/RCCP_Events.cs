@@ -12,6 +12,8 @@ namespace QualeVo
     public static class RCCP_Events
     {
         public delegate void onRCCPCollisionEnter(RCCP_CarController car, Collision collision);
+        public delegate void onRCCPRepaired(RCCP_CarController car);
+        public delegate void onRCCPFuelEmpty(RCCP_CarController car);
 
         /// <summary>A vehicle was enabled in the scene.</summary>
         public static event Action<RCCP_CarController> OnRCCPSpawned;
@@ -30,6 +32,15 @@ namespace QualeVo
 
         /// <summary>The impulse (N s) of a vehicle's hit, in the same step as the collision events.</summary>
         public static event Action<RCCP_CarController, float> OnRCCPImpact;
+
+        /// <summary>A vehicle was repaired.</summary>
+        public static event onRCCPRepaired OnRCCPRepaired;
+
+        /// <summary>A vehicle's fuel tank ran empty.</summary>
+        public static event onRCCPFuelEmpty OnRCCPFuelEmpty;
+
+        /// <summary>A vehicle's nitrous bottle ran empty.</summary>
+        public static event Action<RCCP_CarController> OnRCCPNosEmpty;
 
         public static void Event_OnRCCPSpawned(RCCP_CarController car)
         {
@@ -54,6 +65,21 @@ namespace QualeVo
             OnRCCPCollisionEnter?.Invoke(car, collision);
             OnRCCPCollision?.Invoke(car, collision);
             OnRCCPImpact?.Invoke(car, collision.impulse.magnitude);
+        }
+
+        public static void Event_OnRCCPRepaired(RCCP_CarController car)
+        {
+            OnRCCPRepaired?.Invoke(car);
+        }
+
+        public static void Event_OnRCCPFuelEmpty(RCCP_CarController car)
+        {
+            OnRCCPFuelEmpty?.Invoke(car);
+        }
+
+        public static void Event_OnRCCPNosEmpty(RCCP_CarController car)
+        {
+            OnRCCPNosEmpty?.Invoke(car);
         }
     }
 }

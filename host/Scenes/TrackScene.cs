@@ -1,5 +1,6 @@
-// Scene "track": flat ground with a few box props and one ramp, and the player car dropped half a metre onto the
-// ground. The spawner puts a fresh car over the ramp's slope or tilted, for the checks of how a car lands and rests.
+// Scene "track": wide flat ground with a few box props and one ramp, the input manager, and the player car dropped half a
+// metre onto the ground; the keys drive it. The spawner puts a fresh car over the ramp's slope or tilted, for the
+// checks of how a car lands and rests.
 using UnityEngine;
 
 namespace QualeVo.Host
@@ -11,10 +12,12 @@ namespace QualeVo.Host
 
         public static void Build()
         {
-            Host.Build.Ground(new Vector3(200f, 1f, 200f));
-            Host.Build.Box("Crate A", new Vector3(6f, 0.5f, 12f), Vector3.one);
-            Host.Build.Box("Crate B", new Vector3(-5f, 0.5f, 16f), Vector3.one);
-            Host.Build.Box("Barrier", new Vector3(0f, 0.75f, 35f), new Vector3(12f, 1.5f, 1f));
+            // A kilometre of ground each way, and the props off to the right, so the car has the room to run up through
+            // its gears, brake and turn left from the start.
+            Host.Build.Ground(new Vector3(2000f, 1f, 2000f));
+            Host.Build.Box("Crate A", new Vector3(10f, 0.5f, 12f), Vector3.one);
+            Host.Build.Box("Crate B", new Vector3(14f, 0.5f, 16f), Vector3.one);
+            Host.Build.Box("Barrier", new Vector3(20f, 0.75f, 35f), new Vector3(12f, 1.5f, 1f));
             // A thick box turned about x so its top face rises along +z from the ground; the rest of it lies under the
             // ground.
             float thickness = 1f, slope = RampSlope * Mathf.Deg2Rad;
@@ -24,6 +27,7 @@ namespace QualeVo.Host
             Host.Build.Box("Ramp", centre, new Vector3(RampWidth, thickness, RampLength), tilt);
             Host.Build.MainCamera(new Vector3(0f, 4f, -12f), Quaternion.Euler(12f, 0f, 0f));
             Host.Build.Sun();
+            Host.Build.Object("RCCP_InputManager").AddComponent<RCCP_InputManager>();
             Host.Build.Object("Spawner").AddComponent<TrackSpawner>().Spawn("start");
         }
     }

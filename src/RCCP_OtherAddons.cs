@@ -1,0 +1,44 @@
+using UnityEngine;
+using UnityEngine.Scripting.APIUpdating;
+
+namespace QualeVo
+{
+    /// <summary>
+    /// Holds the vehicle's optional add-ons as its children and finds them.
+    /// </summary>
+    [MovedFrom(true, "", null, null)]
+    [DisallowMultipleComponent]
+    public class RCCP_OtherAddons : RCCP_Component
+    {
+        private RCCP_FuelTank fuelTank;
+        private RCCP_Nos nos;
+
+        /// <summary>
+        /// The fuel tank, or null.
+        /// </summary>
+        public RCCP_FuelTank FuelTank
+        {
+            get
+            {
+                if (fuelTank == null)
+                    fuelTank = GetComponentInChildren<RCCP_FuelTank>(true);
+
+                return fuelTank;
+            }
+        }
+
+        /// <summary>
+        /// The nitrous, or null.
+        /// </summary>
+        public RCCP_Nos Nos
+        {
+            get
+            {
+                if (nos == null)
+                    nos = GetComponentInChildren<RCCP_Nos>(true);
+
+                return nos;
+            }
+        }
+    }
+}
