@@ -256,6 +256,7 @@ public class RCCP_CarController : MonoBehaviour
             float traction = Active(Stability) ? Stability.TractionControl(dt, throttleInput_V) : 1f;
             float net = motor.NetTorque(dt, box && box.shiftingNow ? 0f : throttleInput_V * traction, boost, absoluteSpeed, !tank || tank.HasFuel);
 
+            // Without a clutch the engine turns free and drives nothing.
             if (plate)
                 gearboxTorque = plate.Step(motor, net, ratio * finalDrive, diff, control * clutchInput_P, dt) * ratio;
             else

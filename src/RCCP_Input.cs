@@ -123,6 +123,7 @@ namespace QualeVo
             RCCP_Inputs source = null;
             bool player = false;
 
+            // A replay drives the vehicle: no input at all.
             if (ReplayLocked)
                 source = null;
             else if (overriding)
