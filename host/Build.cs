@@ -23,6 +23,7 @@ namespace QualeVo.Host
         {
             { "menu", MenuScene.Build },
             { "track", TrackScene.Build },
+            { "minibus", MinibusScene.Build },
         };
 
         internal static void Register()
