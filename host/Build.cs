@@ -24,6 +24,7 @@ namespace QualeVo.Host
             { "menu", MenuScene.Build },
             { "track", TrackScene.Build },
             { "minibus", MinibusScene.Build },
+            { "stunt", StuntScene.Build },
         };
 
         internal static void Register()
