@@ -23,6 +23,7 @@ namespace QualeVo.Host
         {
             { "menu", MenuScene.Build },
             { "track", TrackScene.Build },
+            { "inspection", InspectionScene.Build },
         };
 
         internal static void Register()
@@ -156,7 +157,9 @@ namespace QualeVo.Host
             body.mass = 1350f;
             body.centerOfMass = new Vector3(0f, 0.5f, -0.05f);
             RCCP_CarController car = root.AddComponent<RCCP_CarController>();
-            Model(PrimitiveType.Cube, "Body", root.transform, shell.center, Quaternion.identity, shell.size);
+            Model(PrimitiveType.Cube, "Body", root.transform, shell.center, Quaternion.identity, shell.size)
+                .GetComponent<MeshFilter>().sharedMesh = GridBox(12);
+            BodyParts(root.transform, body);
 
             Transform models = Object("Wheel Models", root.transform).transform;
             RCCP_Axle Axle(string axleName, float z, bool steer)
@@ -188,8 +191,80 @@ namespace QualeVo.Host
             Axle("Front Axle", front, true);
             Axle("Rear Axle", rear, false);
             root.AddComponent<RCCP_WheelSolver>();
+            GameObject damage = Object("Damage", root.transform);
+            damage.AddComponent<RCCP_Damage>();
+            damage.AddComponent<RCCP_DeformationSolver>();
+            RCCP_BrokenPartEffect broken = damage.AddComponent<RCCP_BrokenPartEffect>();
+            broken.headLight = Object("Headlight", root.transform, new Vector3(0.6f, 0.85f, 2.2f)).AddComponent<Light>();
+            broken.headLight.type = LightType.Spot;
+            broken.exhaust = Model(PrimitiveType.Cylinder, "Exhaust", root.transform, new Vector3(0.45f, 0.35f, -2.25f), Quaternion.Euler(90f, 0f, 0f), new Vector3(0.08f, 0.15f, 0.08f)).transform;
             root.SetActive(true);
             return car;
+        }
+
+        /// <summary>
+        /// The body's hood, doors and trunk: each a body of its own on a ConfigurableJoint to the car, locked at start,
+        /// with an RCCP_DetachablePart. The hood and trunk hinge about the car's width, the doors about the vertical at
+        /// their front edge; angular X is the hinge, limited to 70 degrees on the side each opens to.
+        /// </summary>
+        static void BodyParts(Transform root, Rigidbody chassis)
+        {
+            Part("Hood", new Vector3(0f, 1.33f, 1.55f), new Vector3(1.6f, 0.06f, 1.1f), new Vector3(0f, 0f, -0.55f), Vector3.right, -70f, 0f, 15f);
+            Part("Trunk", new Vector3(0f, 1.33f, -1.75f), new Vector3(1.6f, 0.06f, 0.8f), new Vector3(0f, 0f, 0.4f), Vector3.right, 0f, 70f, 12f);
+            Part("Door FL", new Vector3(-0.93f, 0.85f, 0.35f), new Vector3(0.06f, 0.7f, 1.2f), new Vector3(0f, 0f, 0.6f), Vector3.up, 0f, 70f, 20f);
+            Part("Door FR", new Vector3(0.93f, 0.85f, 0.35f), new Vector3(0.06f, 0.7f, 1.2f), new Vector3(0f, 0f, 0.6f), Vector3.up, -70f, 0f, 20f);
+
+            void Part(string name, Vector3 local, Vector3 size, Vector3 hinge, Vector3 axis, float low, float high, float mass)
+            {
+                GameObject go = Object(name, root, local);
+                Rigidbody body = go.AddComponent<Rigidbody>();
+                body.mass = mass;
+                go.AddComponent<BoxCollider>().size = size;
+                Model(PrimitiveType.Cube, name + " Model", go.transform, Vector3.zero, Quaternion.identity, size)
+                    .GetComponent<MeshFilter>().sharedMesh = GridBox(6);
+                ConfigurableJoint joint = go.AddComponent<ConfigurableJoint>();
+                joint.connectedBody = chassis;
+                joint.anchor = hinge;
+                joint.axis = axis;
+                joint.xMotion = joint.yMotion = joint.zMotion = ConfigurableJointMotion.Locked;
+                joint.angularYMotion = joint.angularZMotion = ConfigurableJointMotion.Locked;
+                joint.angularXMotion = ConfigurableJointMotion.Limited;
+                joint.lowAngularXLimit = new SoftJointLimit { limit = low };
+                joint.highAngularXLimit = new SoftJointLimit { limit = high };
+                go.AddComponent<RCCP_DetachablePart>();
+            }
+        }
+
+        /// <summary>A readable unit cube whose faces are split into n x n quads, so a dent moves only the vertices near it.</summary>
+        public static Mesh GridBox(int n)
+        {
+            var vertices = new List<Vector3>();
+            var triangles = new List<int>();
+            for (int axis = 0; axis < 3; axis++)
+                for (int side = -1; side <= 1; side += 2)
+                {
+                    Vector3 normal = Vector3.zero, u = Vector3.zero, w = Vector3.zero;
+                    normal[axis] = side;
+                    u[(axis + 1) % 3] = 1f;
+                    w[(axis + 2) % 3] = 1f;
+                    if (Vector3.Dot(Vector3.Cross(w, u), normal) < 0f) (u, w) = (w, u);
+                    int start = vertices.Count;
+                    for (int i = 0; i <= n; i++)
+                        for (int j = 0; j <= n; j++)
+                            vertices.Add(normal * 0.5f + u * (i / (float)n - 0.5f) + w * (j / (float)n - 0.5f));
+                    for (int i = 0; i < n; i++)
+                        for (int j = 0; j < n; j++)
+                        {
+                            int a = start + i * (n + 1) + j, b = a + n + 1;
+                            triangles.AddRange(new[] { a, a + 1, b + 1, a, b + 1, b });
+                        }
+                }
+            var mesh = new Mesh { name = "Grid Box" };
+            mesh.SetVertices(vertices);
+            mesh.SetTriangles(triangles, 0);
+            mesh.RecalculateNormals();
+            mesh.RecalculateBounds();
+            return mesh;
         }
 
         /// <summary>A placeholder mesh without a collider.</summary>

@@ -14,6 +14,9 @@ public class RCCP_CarController : MonoBehaviour
     private RCCP_WheelSolver wheelSolver;
     private RCCP_Input inputs;
     private RCCP_WheelCollider[] allWheelColliders;
+    private RCCP_Damage damage;
+    private RCCP_DeformationSolver deformationSolver;
+    private RCCP_BrokenPartEffect brokenPartEffect;
 
     [Tooltip("Whether the vehicle takes input now. Change it with SetCanControl.")]
     public bool canControl = true;
@@ -51,6 +54,21 @@ public class RCCP_CarController : MonoBehaviour
     /// The input stage below the vehicle, or null.
     /// </summary>
     public RCCP_Input Inputs => Find(ref inputs);
+
+    /// <summary>
+    /// The collision damage below the vehicle, or null.
+    /// </summary>
+    public RCCP_Damage Damage => Find(ref damage);
+
+    /// <summary>
+    /// The deformation solver below the vehicle, or null.
+    /// </summary>
+    public RCCP_DeformationSolver DeformationSolver => Find(ref deformationSolver);
+
+    /// <summary>
+    /// The broken-part effects below the vehicle, or null.
+    /// </summary>
+    public RCCP_BrokenPartEffect BrokenPartEffect => Find(ref brokenPartEffect);
 
     /// <summary>
     /// Every wheel below the vehicle, inactive ones included, in hierarchy order.

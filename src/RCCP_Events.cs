@@ -13,6 +13,8 @@ namespace QualeVo
     {
         public delegate void onRCCPCollisionEnter(RCCP_CarController car, Collision collision);
 
+        public delegate void onRCCPRepaired(RCCP_CarController car);
+
         /// <summary>A vehicle was enabled in the scene.</summary>
         public static event Action<RCCP_CarController> OnRCCPSpawned;
 
@@ -31,6 +33,18 @@ namespace QualeVo
         /// <summary>The impulse (N s) of a vehicle's hit, in the same step as the collision events.</summary>
         public static event Action<RCCP_CarController, float> OnRCCPImpact;
 
+        /// <summary>A vehicle was repaired: its body, parts and wheels are back as built.</summary>
+        public static event onRCCPRepaired OnRCCPRepaired;
+
+        /// <summary>A detachable part broke off a vehicle.</summary>
+        public static event Action<RCCP_CarController, RCCP_DetachablePart> OnRCCPPartDetached;
+
+        /// <summary>A wheel was knocked off a vehicle.</summary>
+        public static event Action<RCCP_CarController, RCCP_WheelCollider> OnRCCPWheelDetached;
+
+        /// <summary>A vehicle's engine end caught fire.</summary>
+        public static event Action<RCCP_CarController> OnRCCPCaughtFire;
+
         public static void Event_OnRCCPSpawned(RCCP_CarController car)
         {
             OnRCCPSpawned?.Invoke(car);
@@ -44,6 +58,26 @@ namespace QualeVo
         public static void Event_OnVehicleChangedToVehicle(RCCP_CarController car)
         {
             OnVehicleChangedToVehicle?.Invoke(car);
+        }
+
+        public static void Event_OnRCCPRepaired(RCCP_CarController car)
+        {
+            OnRCCPRepaired?.Invoke(car);
+        }
+
+        public static void Event_OnRCCPPartDetached(RCCP_CarController car, RCCP_DetachablePart part)
+        {
+            OnRCCPPartDetached?.Invoke(car, part);
+        }
+
+        public static void Event_OnRCCPWheelDetached(RCCP_CarController car, RCCP_WheelCollider wheel)
+        {
+            OnRCCPWheelDetached?.Invoke(car, wheel);
+        }
+
+        public static void Event_OnRCCPCaughtFire(RCCP_CarController car)
+        {
+            OnRCCPCaughtFire?.Invoke(car);
         }
 
         /// <summary>

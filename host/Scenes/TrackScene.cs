@@ -1,5 +1,5 @@
-// Scene "track": flat ground with a few box props and one ramp, and the player car dropped half a metre onto the
-// ground. The spawner puts a fresh car over the ramp's slope or tilted, for the checks of how a car lands and rests.
+// Scene "track": flat ground with a few box props, one ramp and a crash wall, and the player car dropped half a metre
+// onto the ground. The spawner puts a fresh car over the ramp's slope, tilted, or in the lane of the wall.
 using UnityEngine;
 
 namespace QualeVo.Host
@@ -9,12 +9,17 @@ namespace QualeVo.Host
         /// <summary>Slope of the ramp in degrees; its low edge meets the ground at z = RampLow.</summary>
         public const float RampSlope = 10f, RampX = -20f, RampLow = -6f, RampLength = 12f, RampWidth = 8f;
 
+        /// <summary>The lane of the crash wall: the wall stands across it at z = 49.5 (its near face).</summary>
+        public const float WallX = 30f;
+
         public static void Build()
         {
             Host.Build.Ground(new Vector3(200f, 1f, 200f));
             Host.Build.Box("Crate A", new Vector3(6f, 0.5f, 12f), Vector3.one);
             Host.Build.Box("Crate B", new Vector3(-5f, 0.5f, 16f), Vector3.one);
             Host.Build.Box("Barrier", new Vector3(0f, 0.75f, 35f), new Vector3(12f, 1.5f, 1f));
+            // The crash wall, across a clear lane 50 m ahead of the "wall" spawn.
+            Host.Build.Box("Wall", new Vector3(WallX, 1.25f, 50f), new Vector3(16f, 2.5f, 1f));
             // A thick box turned about x so its top face rises along +z from the ground; the rest of it lies under the
             // ground.
             float thickness = 1f, slope = RampSlope * Mathf.Deg2Rad;
@@ -31,7 +36,8 @@ namespace QualeVo.Host
     /// <summary>
     /// Host-side helper of the track scene (what a tester's spawn menu would do): replaces the player car with a fresh
     /// one at a named place. "start": level, 0.5 m over the ground; "ramp": across the ramp's slope, level, 0.5 m over
-    /// it; "tilted": rolled 20 degrees about its length, 0.5 m over the ground.
+    /// it; "tilted": rolled 20 degrees about its length, 0.5 m over the ground; "wall": level, 0.5 m over the ground,
+    /// 49.5 m short of the crash wall.
     /// </summary>
     public class TrackSpawner : MonoBehaviour
     {
@@ -48,6 +54,10 @@ namespace QualeVo.Host
                     float along = 0.5f * TrackScene.RampLength * Mathf.Cos(TrackScene.RampSlope * Mathf.Deg2Rad);
                     position = new Vector3(TrackScene.RampX, along * Mathf.Tan(TrackScene.RampSlope * Mathf.Deg2Rad) + 0.5f, TrackScene.RampLow + along);
                     rotation = Quaternion.Euler(0f, 90f, 0f);
+                    break;
+                case "wall":
+                    position = new Vector3(TrackScene.WallX, 0.5f, 0f);
+                    rotation = Quaternion.identity;
                     break;
                 case "tilted":
                     position = new Vector3(0f, 0.5f, 0f);
