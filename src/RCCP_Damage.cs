@@ -598,7 +598,7 @@ namespace QualeVo
         }
 
         /// <summary>
-        /// Flags the vehicle as damaged, so the next repair has work to do.
+        /// Flags the vehicle as damaged, so the next repair writes the meshes back.
         /// </summary>
         public void MarkDamaged()
         {
@@ -643,6 +643,7 @@ namespace QualeVo
         {
             Initialize();
 
+            // Meshes are written back only when a dent has touched them.
             if (damaged)
             {
                 for (int m = 0; m < meshes.Length; m++)
@@ -654,14 +655,15 @@ namespace QualeVo
 
                 foreach (RCCP_SkinnedVertexDamage skinned in skinnedMeshes)
                     skinned.Repair();
+            }
 
-                RepairWheels();
+            // Parts can be hit on their own, so they and the wheels are always put back.
+            RepairWheels();
 
-                foreach (RCCP_DetachablePart part in parts)
-                {
-                    if (part)
-                        part.OnRepair();
-                }
+            foreach (RCCP_DetachablePart part in parts)
+            {
+                if (part)
+                    part.OnRepair();
             }
 
             for (int i = 0; i < zoneHealth.Length; i++)
