@@ -12,8 +12,8 @@ namespace QualeVo
     public static class RCCP_Events
     {
         public delegate void onRCCPCollisionEnter(RCCP_CarController car, Collision collision);
-
         public delegate void onRCCPRepaired(RCCP_CarController car);
+        public delegate void onRCCPFuelEmpty(RCCP_CarController car);
 
         /// <summary>A vehicle was enabled in the scene.</summary>
         public static event Action<RCCP_CarController> OnRCCPSpawned;
@@ -45,6 +45,12 @@ namespace QualeVo
         /// <summary>A vehicle's engine end caught fire.</summary>
         public static event Action<RCCP_CarController> OnRCCPCaughtFire;
 
+        /// <summary>A vehicle's fuel tank ran empty.</summary>
+        public static event onRCCPFuelEmpty OnRCCPFuelEmpty;
+
+        /// <summary>A vehicle's nitrous bottle ran empty.</summary>
+        public static event Action<RCCP_CarController> OnRCCPNosEmpty;
+
         public static void Event_OnRCCPSpawned(RCCP_CarController car)
         {
             OnRCCPSpawned?.Invoke(car);
@@ -58,11 +64,6 @@ namespace QualeVo
         public static void Event_OnVehicleChangedToVehicle(RCCP_CarController car)
         {
             OnVehicleChangedToVehicle?.Invoke(car);
-        }
-
-        public static void Event_OnRCCPRepaired(RCCP_CarController car)
-        {
-            OnRCCPRepaired?.Invoke(car);
         }
 
         public static void Event_OnRCCPPartDetached(RCCP_CarController car, RCCP_DetachablePart part)
@@ -88,6 +89,21 @@ namespace QualeVo
             OnRCCPCollisionEnter?.Invoke(car, collision);
             OnRCCPCollision?.Invoke(car, collision);
             OnRCCPImpact?.Invoke(car, collision.impulse.magnitude);
+        }
+
+        public static void Event_OnRCCPRepaired(RCCP_CarController car)
+        {
+            OnRCCPRepaired?.Invoke(car);
+        }
+
+        public static void Event_OnRCCPFuelEmpty(RCCP_CarController car)
+        {
+            OnRCCPFuelEmpty?.Invoke(car);
+        }
+
+        public static void Event_OnRCCPNosEmpty(RCCP_CarController car)
+        {
+            OnRCCPNosEmpty?.Invoke(car);
         }
     }
 }
