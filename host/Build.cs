@@ -222,6 +222,7 @@ namespace QualeVo.Host
             GameObject damage = Object("Damage", root.transform);
             damage.AddComponent<RCCP_Damage>();
             damage.AddComponent<RCCP_DeformationSolver>();
+            damage.AddComponent<RCCP_DamageMechanics>();
             RCCP_BrokenPartEffect broken = damage.AddComponent<RCCP_BrokenPartEffect>();
             broken.headLight = Object("Headlight", root.transform, new Vector3(0.6f, 0.85f, 2.2f)).AddComponent<Light>();
             broken.headLight.type = LightType.Spot;

@@ -88,12 +88,18 @@ namespace QualeVo
         }
 
         /// <summary>
-        /// Repairs the vehicle: its parts that listen to RCCP_Events.OnRCCPRepaired restore themselves.
+        /// Repairs the vehicle: its damage (body meshes, parts, wheels, side health) is put back, then its parts that
+        /// listen to RCCP_Events.OnRCCPRepaired restore themselves.
         /// </summary>
         public static void Repair(RCCP_CarController car)
         {
-            if (car)
-                RCCP_Events.Event_OnRCCPRepaired(car);
+            if (!car)
+                return;
+
+            if (car.Damage)
+                car.Damage.Repair();
+
+            RCCP_Events.Event_OnRCCPRepaired(car);
         }
     }
 }

@@ -80,8 +80,9 @@ namespace QualeVo
                 if (!wheel)
                     return;
 
-                wheel.solverSteerDeg = angle;
-                wheel.solverBrake = torque;
+                // A bent wheel's toe error and a flat tire's drag come on top.
+                wheel.solverSteerDeg = angle + wheel.damageSteerBias;
+                wheel.solverBrake = torque + wheel.TakeAddedBrakeTorque();
                 wheel.solverDrive = 0f;
             }
         }

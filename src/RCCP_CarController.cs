@@ -27,6 +27,7 @@ public class RCCP_CarController : MonoBehaviour
     private RCCP_Axle frontAxle, rearAxle;
     private RCCP_Damage damage;
     private RCCP_DeformationSolver deformationSolver;
+    private RCCP_DamageMechanics damageMechanics;
     private RCCP_BrokenPartEffect brokenPartEffect;
 
     [Tooltip("Whether the vehicle takes input now. Change it with SetCanControl.")]
@@ -138,6 +139,11 @@ public class RCCP_CarController : MonoBehaviour
     /// The deformation solver below the vehicle, or null.
     /// </summary>
     public RCCP_DeformationSolver DeformationSolver => Find(ref deformationSolver);
+
+    /// <summary>
+    /// The damage mechanics add-on below the vehicle, or null.
+    /// </summary>
+    public RCCP_DamageMechanics DamageMechanics => Find(ref damageMechanics);
 
     /// <summary>
     /// The broken-part effects below the vehicle, or null.

@@ -301,7 +301,7 @@ namespace QualeVo
             if (repairNow)
             {
                 repairNow = false;
-                Repair();
+                RCCP.Repair(CarController);
             }
 
             if (deformingNow)
@@ -637,7 +637,8 @@ namespace QualeVo
         }
 
         /// <summary>
-        /// Puts the vehicle back as built: meshes, zone health, wheels and parts, then raises the repaired event.
+        /// Puts the vehicle's damage back as built: meshes, zone health, wheels and parts. RCCP.Repair calls it before
+        /// it raises the repaired event for the other parts.
         /// </summary>
         public void Repair()
         {
@@ -672,8 +673,6 @@ namespace QualeVo
             damaged = false;
             deformingNow = false;
             deformed = true;
-
-            RCCP_Events.Event_OnRCCPRepaired(CarController);
         }
 
         private void RepairWheels()
@@ -687,6 +686,8 @@ namespace QualeVo
 
                 if (!wheels[i])
                     continue;
+
+                wheels[i].Inflate();
 
                 wheels[i].transform.position = root.TransformPoint(originalWheelData[i].wheelPosition);
 

@@ -109,6 +109,33 @@ namespace QualeVo
         /// </summary>
         [NonSerialized] public float publishedPeakGripLongitudinal, publishedPeakGripLateral, publishedPeakSlipLateral;
 
+        /// <summary>
+        /// Steer angle in degrees that a bent wheel adds to its steering; RCCP_DamageMechanics sets it.
+        /// </summary>
+        [NonSerialized] public float damageSteerBias;
+
+        /// <summary>
+        /// Wobble of a flat wheel's model as it turns, in degrees at full flat.
+        /// </summary>
+        [NonSerialized] public float deflationWobble;
+
+        /// <summary>
+        /// True from the start of a leak until the wheel is inflated again.
+        /// </summary>
+        [NonSerialized] public bool deflated;
+
+        /// <summary>
+        /// How flat the tire is: 0 full, 1 flat.
+        /// </summary>
+        [NonSerialized] public float deflationT;
+
+        /// <summary>
+        /// Share of the grip a fully flat tire loses.
+        /// </summary>
+        private const float FlatGripLoss = 0.4f;
+
+        private float deflationRate, addedBrakeTorque;
+
         public int WheelDataVersion => wheelDataVersion;
 
         /// <summary>
@@ -271,6 +298,53 @@ namespace QualeVo
             solverResetRequested = true;
         }
 
+        /// <summary>
+        /// Starts a leak that leaves the tire flat after the given seconds (at once for 0).
+        /// </summary>
+        public void Deflate(float duration)
+        {
+            deflated = true;
+            deflationRate = duration > 0f ? 1f / duration : float.PositiveInfinity;
+        }
+
+        /// <summary>
+        /// Gives the tire its full pressure and grip back.
+        /// </summary>
+        public void Inflate()
+        {
+            deflated = false;
+            deflationT = deflationRate = 0f;
+            solverMuLongitudinal = solverMuLateral = 1f;
+        }
+
+        /// <summary>
+        /// Adds brake torque (N m) to the next step only, on top of what the axle brakes.
+        /// </summary>
+        public void AddBrakeTorque(float torque)
+        {
+            addedBrakeTorque += Mathf.Max(0f, torque);
+        }
+
+        /// <summary>
+        /// The brake torque added since the last step; cleared by reading it.
+        /// </summary>
+        internal float TakeAddedBrakeTorque()
+        {
+            float torque = addedBrakeTorque;
+            addedBrakeTorque = 0f;
+            return torque;
+        }
+
+        private void FixedUpdate()
+        {
+            if (!deflated)
+                return;
+
+            // A flat tire grips less.
+            deflationT = Mathf.MoveTowards(deflationT, 1f, deflationRate * Time.fixedDeltaTime);
+            solverMuLongitudinal = solverMuLateral = 1f - FlatGripLoss * deflationT;
+        }
+
         private void LateUpdate()
         {
             // A wheel the solver does not drive keeps its model where the scene put it.
@@ -278,6 +352,11 @@ namespace QualeVo
                 return;
 
             GetWheelPose(out Vector3 position, out Quaternion rotation);
+
+            // A flat wheel's model wobbles once a turn.
+            if (deflationT > 0f)
+                rotation *= Quaternion.Euler(0f, Mathf.Sin(published.spinAngleDeg * Mathf.Deg2Rad) * deflationWobble * deflationT, 0f);
+
             wheelModel.SetPositionAndRotation(position, rotation);
         }
     }

@@ -19,6 +19,40 @@ namespace QualeVo.Tests
         }
 
         [Fact]
+        public void WallHitDentsTheFrontInwardsAndLowersItsHealthAndRepairRestoresThem()
+        {
+            using var session = new Session("track", DataPath());
+            // The car runs 49 m into the wall at about 70 km/h, 4.6 s after the throttle opens.
+            session.Run("call Spawner Spawn wall", "wait 1", "hold W", "wait 6", "release W", "wait 1");
+            var car = UnityEngine.Object.FindFirstObjectByType<RCCP_CarController>();
+            Mesh body = car.transform.Find("Body").GetComponent<MeshFilter>().sharedMesh;
+            Vector3[] built = Build.GridBox(12).vertices, now = body.vertices;
+
+            // Front face vertices (local z = 0.5 of the 4.4 m body) near the middle are pushed back; the rear face is
+            // untouched.
+            int dented = 0;
+            for (int i = 0; i < built.Length; i++)
+            {
+                if (built[i].z > 0.49f && now[i].z < built[i].z - 0.05f && Mathf.Abs(now[i].x - built[i].x) < 0.01f)
+                    dented++;
+                if (built[i].z < -0.49f)
+                    Assert.Equal(built[i], now[i]);
+            }
+            Assert.True(dented > 5, dented + " dented");
+            Assert.InRange(car.Damage.GetZoneHealth(RCCP_DamageZone.Front), 0.3f, 0.8f);
+            Assert.Equal(1f, car.Damage.GetZoneHealth(RCCP_DamageZone.Rear));
+            Assert.True(Find<RCCP_DetachablePart>("Hood").strength < 100f);
+            // The crushed engine end costs power.
+            Assert.True(car.Engine.damageTorqueMultiplier < 0.9f, car.Engine.damageTorqueMultiplier.ToString());
+
+            session.Run("call Spawner Repair", "wait 0.1");
+            Assert.Equal(built, body.vertices);
+            Assert.Equal(0f, car.Damage.GetOverallDamageRatio());
+            Assert.Equal(100f, Find<RCCP_DetachablePart>("Hood").strength);
+            Assert.Equal(1f, car.Engine.damageTorqueMultiplier);
+        }
+
+        [Fact]
         public void HoodLoosensThenBreaksOffPastItsStrengthAndRepairPutsItBack()
         {
             using var session = new Session("track", DataPath());
@@ -56,7 +90,7 @@ namespace QualeVo.Tests
                 RCCP_Events.OnRCCPPartDetached -= onDetached;
             }
 
-            session.Run("call Damage Repair", "wait 1");
+            session.Run("call Spawner Repair", "wait 1");
             Assert.False(hood.Broken || hood.Loose);
             Assert.Equal(100f, hood.strength);
             Assert.Equal(car.transform, hood.transform.parent);

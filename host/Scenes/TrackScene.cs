@@ -81,5 +81,11 @@ namespace QualeVo.Host
             car = Host.Build.Car("Car", position, rotation);
             RCCP_SceneManager.Instance.RegisterPlayer(car);
         }
+
+        /// <summary>The tester's repair button: RCCP.Repair on the current car.</summary>
+        public void Repair()
+        {
+            RCCP.Repair(car);
+        }
     }
 }
