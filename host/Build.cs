@@ -24,6 +24,7 @@ namespace QualeVo.Host
             { "menu", MenuScene.Build },
             { "track", TrackScene.Build },
             { "inspection", InspectionScene.Build },
+            { "derby", DerbyScene.Build },
         };
 
         internal static void Register()

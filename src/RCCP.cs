@@ -101,5 +101,13 @@ namespace QualeVo
 
             RCCP_Events.Event_OnRCCPRepaired(car);
         }
+
+        /// <summary>
+        /// Ends a crash-camera sequence, so it does not hold the screen through a pause. The crash camera is not in
+        /// the build yet, so there is no sequence to end.
+        /// </summary>
+        public static void CancelCrashCam()
+        {
+        }
     }
 }

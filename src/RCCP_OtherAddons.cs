@@ -12,6 +12,7 @@ namespace QualeVo
     {
         private RCCP_FuelTank fuelTank;
         private RCCP_Nos nos;
+        private RCCP_AI ai;
 
         /// <summary>
         /// The fuel tank, or null.
@@ -38,6 +39,20 @@ namespace QualeVo
                     nos = GetComponentInChildren<RCCP_Nos>(true);
 
                 return nos;
+            }
+        }
+
+        /// <summary>
+        /// The AI driver, or null.
+        /// </summary>
+        public RCCP_AI AI
+        {
+            get
+            {
+                if (ai == null)
+                    ai = GetComponentInChildren<RCCP_AI>(true);
+
+                return ai;
             }
         }
     }
