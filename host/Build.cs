@@ -157,8 +157,10 @@ namespace QualeVo.Host
         /// A car as its prefab holds it: the root with the Rigidbody, the body collider, RCCP_CarController and
         /// RCCP_WheelSolver; the drivetrain children (inputs, engine, clutch, gearbox, differential, stability,
         /// aerodynamics, other add-ons with the fuel tank and the NOS); a front (steering, braking harder) and a rear
-        /// (driven, with the handbrake) RCCP_Axle, each with two RCCP_WheelColliders; the body and wheel models. The root
-        /// sits at ground level when the car rests; it is built inactive and enabled whole, as a prefab instance is.
+        /// (driven, with the handbrake) RCCP_Axle, each with two RCCP_WheelColliders; the body (a readable mesh) and wheel
+        /// models; the hood, doors and trunk as detachable parts; the damage child (damage, deformation solver, damage
+        /// mechanics, broken-part effects with a headlight and an exhaust). The root sits at ground level when the car
+        /// rests; it is built inactive and enabled whole, as a prefab instance is.
         /// </summary>
         public static RCCP_CarController Car(string name, Vector3 position, Quaternion rotation)
         {
