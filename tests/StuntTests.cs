@@ -33,14 +33,14 @@ namespace QualeVo.Tests
         }
 
         [Fact]
-        public void SlowHopIsTooShortAndOvershootingThePadMissesIt()
+        public void SlowHopIsTooShortAndFallingShortOfTheGapMissesThePad()
         {
             using var session = new Session("stunt", MenuTests.TempData());
             Assert.EndsWith("Jump too short</color>", Status(session.Run("wait 1", "hold W", "wait 2", "release W", "wait 8", "show")));
             Assert.Equal(0, Arena.Score);
 
-            // Flat out, the car leaves the second ramp far faster than the first and flies past the end of its pad.
-            string missed = Status(session.Run("click Retry", "wait 1", "hold W", "wait 13", "show"));
+            // Slowed by the brake after the first landing, the car drops into the gap before the second pad.
+            string missed = Status(session.Run("click Retry", "wait 1", "hold W", "wait 6", "release W", "wait 3", "hold S", "wait 0.7", "release S", "wait 8", "show"));
             Assert.Equal(StuntLandingResult.MissedPad, Arena.LastResult);
             Assert.EndsWith("Land on the marked pad</color>", missed);
             Assert.Equal(1, Arena.LandingsCompleted);

@@ -1,5 +1,5 @@
 // Scene "stunt": a straight run-up with two kicker ramps in a row, each followed by its marked landing pad (a low
-// solid box starting just past the lip) with a bonus target on it; the player car at the start, the arena challenge,
+// solid box, right past the first lip and 10 m past the second: a gap jump) with a bonus target on it; the player car at the start, the arena challenge,
 // its HUD with a Retry button, and the banner.
 using QualeVo.DrivingSandbox.StuntArena;
 using UnityEngine;
@@ -9,10 +9,10 @@ namespace QualeVo.Host
 {
     static class StuntScene
     {
-        /// <summary>Lip position along the run (z), lip height and slope of each ramp.</summary>
-        public static readonly (float lip, float height, float slope)[] Ramps = { (60f, 1.2f, 15f), (200f, 1.2f, 15f) };
+        /// <summary>Lip position along the run (z), lip height, slope of each ramp and the gap from its lip to its pad.</summary>
+        public static readonly (float lip, float height, float slope, float gap)[] Ramps = { (60f, 1.2f, 15f, 0f), (200f, 1.2f, 15f, 10f) };
 
-        /// <summary>Height of the pads' tops, their width and length, and where along each pad its target lies.</summary>
+        /// <summary>Height of the pads' tops, their width and length, and where past the lip each target lies.</summary>
         public const float PadTop = 0.7f, PadWidth = 8f, PadLength = 40f, TargetAt = 25f;
 
         public static void Build()
@@ -20,7 +20,7 @@ namespace QualeVo.Host
             Host.Build.Ground(new Vector3(2000f, 1f, 2000f));
             var ramps = new StuntRamp[Ramps.Length];
             for (int i = 0; i < Ramps.Length; i++)
-                ramps[i] = Ramp("Ramp " + (i + 1), Ramps[i].lip, Ramps[i].height, Ramps[i].slope);
+                ramps[i] = Ramp("Ramp " + (i + 1), Ramps[i].lip, Ramps[i].height, Ramps[i].slope, Ramps[i].gap);
 
             RCCP_CarController car = Host.Build.Car("Car", new Vector3(0f, 0.5f, 0f), Quaternion.identity);
             RCCP_SceneManager.Instance.RegisterPlayer(car);
@@ -49,16 +49,16 @@ namespace QualeVo.Host
 
         /// <summary>
         /// A kicker whose top face rises along +z at the given slope to its lip (the StuntRamp's origin, facing +z), its
-        /// takeoff collider; the landing pad from the lip on, with a 4 x 6 m bonus target worth 50 points on it.
+        /// takeoff collider; the landing pad from the gap past the lip on, with a 4 x 6 m bonus target worth 50 points.
         /// </summary>
-        static StuntRamp Ramp(string name, float lip, float height, float slope)
+        static StuntRamp Ramp(string name, float lip, float height, float slope, float gap)
         {
             float thickness = 1f, length = height / Mathf.Sin(slope * Mathf.Deg2Rad);
             Quaternion tilt = Quaternion.Euler(-slope, 0f, 0f);
             Vector3 lipPoint = new Vector3(0f, height, lip);
             GameObject kicker = Host.Build.Box(name + " Kicker", lipPoint + tilt * new Vector3(0f, -0.5f * thickness, -0.5f * length),
                 new Vector3(6f, thickness, length), tilt);
-            GameObject pad = Host.Build.Box(name + " Pad", new Vector3(0f, 0.5f * PadTop, lip + 0.5f * PadLength), new Vector3(PadWidth, PadTop, PadLength));
+            GameObject pad = Host.Build.Box(name + " Pad", new Vector3(0f, 0.5f * PadTop, lip + gap + 0.5f * PadLength), new Vector3(PadWidth, PadTop, PadLength));
             Transform target = Host.Build.Object(name + " Target", null, new Vector3(0f, PadTop, lip + TargetAt)).transform;
             Host.Build.Model(PrimitiveType.Cube, "Paint", target, new Vector3(0f, 0.005f, 0f), Quaternion.identity, new Vector3(4f, 0.01f, 6f));
 
