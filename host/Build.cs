@@ -162,9 +162,10 @@ namespace QualeVo.Host
         /// (driven, with the handbrake) RCCP_Axle, each with two RCCP_WheelColliders; the body (a readable mesh) and wheel
         /// models; the hood, doors and trunk as detachable parts; the damage child (damage, deformation solver, damage
         /// mechanics, broken-part effects with a headlight and an exhaust). The root sits at ground level when the car
-        /// rests; it is built inactive and enabled whole, as a prefab instance is.
+        /// rests; it is built inactive and enabled whole, as a prefab instance is. A variant's builder changes the
+        /// inactive root (<paramref name="variant"/>) before that.
         /// </summary>
-        public static RCCP_CarController Car(string name, Vector3 position, Quaternion rotation)
+        public static RCCP_CarController Car(string name, Vector3 position, Quaternion rotation, Action<GameObject> variant = null)
         {
             const float track = 0.78f, front = 1.35f, rear = -1.3f, top = 0.45f;
             GameObject root = Object(name, null, position, rotation);
@@ -232,6 +233,7 @@ namespace QualeVo.Host
             broken.headLight = Object("Headlight", root.transform, new Vector3(0.6f, 0.85f, 2.2f)).AddComponent<Light>();
             broken.headLight.type = LightType.Spot;
             broken.exhaust = Model(PrimitiveType.Cylinder, "Exhaust", root.transform, new Vector3(0.45f, 0.35f, -2.25f), Quaternion.Euler(90f, 0f, 0f), new Vector3(0.08f, 0.15f, 0.08f)).transform;
+            variant?.Invoke(root);
             root.SetActive(true);
             return car;
         }

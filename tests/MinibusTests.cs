@@ -12,7 +12,7 @@ namespace QualeVo.Tests
         // Full throttle for 2 s, a coast and a second of braking stop the bus inside the first bay; from there the same
         // with a longer coast stop it inside the second.
         static readonly string[] ToFirstBay = { "wait 1", "hold W", "wait 2", "release W", "wait 3.5", "hold S", "wait 1", "release S" };
-        static readonly string[] ToSecondBay = { "hold W", "wait 2", "release W", "wait 8.5", "hold S", "wait 1", "release S" };
+        static readonly string[] ToSecondBay = { "hold W", "wait 2", "release W", "wait 10.5", "hold S", "wait 1", "release S" };
 
         static string Status(string shown) => Regex.Match(shown, @"HUD/Status: (.*)").Groups[1].Value;
 
@@ -53,6 +53,28 @@ namespace QualeVo.Tests
             int coasting = ComfortAfter("wait 0");
             int braking = ComfortAfter("hold S");
             Assert.True(braking < coasting - 5, $"braking {braking}, coasting {coasting}");
+        }
+
+        [Fact]
+        public void BoardingHoldsTheStopUntilThePassengersSitAndTheDoorsLatch()
+        {
+            using var session = new Session("minibus", MenuTests.TempData());
+            var challenge = Object.FindFirstObjectByType<MinibusRouteChallenge>();
+            var door = Bus.transform.Find("Door_Rear_L").GetComponent<ConfigurableJoint>();
+            session.Run(ToFirstBay);
+            // Three boarders after nobody got off: the doors open 0.6 s, two 0.9 s intervals, a 2.5 s walk and a
+            // 0.8 s step, then 1.15 s of closing; far past the route's plain 2 s.
+            Assert.Equal(6.85f, challenge.DwellDuration, 3);
+
+            Assert.StartsWith("BOARDING  3.", Status(session.Run("wait 3", "show")));
+            Assert.Equal(ConfigurableJointMotion.Limited, door.angularXMotion);
+            Assert.True(GameObject.Find("Stop 1 Passenger 3").transform.position.z < Bus.transform.position.z - 2.5f, "the last boarder is still behind the bus");
+
+            session.Run("wait 4.5");
+            Assert.Equal(1, challenge.StopsServed);
+            Assert.Equal(ConfigurableJointMotion.Locked, door.angularXMotion);
+            Vector3 seat = Bus.transform.InverseTransformPoint(GameObject.Find("Stop 1 Passenger 3").transform.position);
+            Assert.True(Vector3.Distance(new Vector3(0f, -0.133f, -1.54f), seat) < 0.01f, "seated: " + seat);
         }
 
         [Fact]
