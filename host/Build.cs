@@ -25,6 +25,7 @@ namespace QualeVo.Host
             { "track", TrackScene.Build },
             { "minibus", MinibusScene.Build },
             { "stunt", StuntScene.Build },
+            { "trailer", TrailerScene.Build },
             { "inspection", InspectionScene.Build },
             { "derby", DerbyScene.Build },
         };

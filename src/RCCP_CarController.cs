@@ -102,6 +102,11 @@ public class RCCP_CarController : MonoBehaviour
     public RCCP_OtherAddons OtherAddonsManager => Find(ref otherAddons);
 
     /// <summary>
+    /// The trailer hitched to the vehicle's trailer attacher, or null.
+    /// </summary>
+    public RCCP_TrailerController ConnectedTrailer => OtherAddonsManager && OtherAddonsManager.TrailAttacher ? OtherAddonsManager.TrailAttacher.attachedTrailer : null;
+
+    /// <summary>
     /// The engine's maximum RPM, or 0 without an engine.
     /// </summary>
     public float maxEngineRPM => Engine ? Engine.maxEngineRPM : 0f;

@@ -12,6 +12,7 @@ namespace QualeVo
     {
         private RCCP_FuelTank fuelTank;
         private RCCP_Nos nos;
+        private RCCP_TrailerAttacher trailAttacher;
         private RCCP_AI ai;
 
         /// <summary>
@@ -39,6 +40,20 @@ namespace QualeVo
                     nos = GetComponentInChildren<RCCP_Nos>(true);
 
                 return nos;
+            }
+        }
+
+        /// <summary>
+        /// The trailer hitch, or null.
+        /// </summary>
+        public RCCP_TrailerAttacher TrailAttacher
+        {
+            get
+            {
+                if (trailAttacher == null)
+                    trailAttacher = GetComponentInChildren<RCCP_TrailerAttacher>(true);
+
+                return trailAttacher;
             }
         }
 
