@@ -100,8 +100,8 @@ namespace QualeVo.Host
                 {
                     case "wait": Wait(Number(words, 1)); break;
                     case "press": Key(words, HostKeyboard.Press); break;
-                    case "hold": Key(words, HostKeyboard.Hold); break;
-                    case "release": Key(words, HostKeyboard.Release); break;
+                    case "hold": if (!Pointer(Arg(words, 1), true)) Key(words, HostKeyboard.Hold); break;
+                    case "release": if (!Pointer(Arg(words, 1), false)) Key(words, HostKeyboard.Release); break;
                     case "click": Click(Arg(words, 1)); break;
                     case "drag": Drag(Arg(words, 1), (float)Number(words, 2), (float)Number(words, 3)); break;
                     case "set": SetValue(Arg(words, 1), Arg(words, 2)); break;
@@ -160,6 +160,35 @@ namespace QualeVo.Host
         void Key(List<string> words, Func<string, bool> action)
         {
             if (!action(Arg(words, 1))) Refuse("no key '" + words[1] + "'");
+        }
+
+        readonly Dictionary<GameObject, PointerEventData> heldPointers = new Dictionary<GameObject, PointerEventData>();
+
+        /// <summary>
+        /// hold / release on an active UI object (by name or path) that takes pointer presses: the pointer goes down on
+        /// it and stays down until release. False when NAME is no such object (it is then taken as a key).
+        /// </summary>
+        bool Pointer(string name, bool down)
+        {
+            GameObject target = null;
+            foreach (GameObject go in All())
+                if (go.activeInHierarchy && (go.name == name || PathOf(go.transform) == name) && go.transform is RectTransform) { target = go; break; }
+            GameObject press = target != null ? ExecuteEvents.GetEventHandler<IPointerDownHandler>(target) : null;
+            if (press == null) return false;
+            if (down && !heldPointers.ContainsKey(press))
+            {
+                Vector2 at = ScreenPoint(target.transform);
+                var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = at, pressPosition = at, pointerPress = press };
+                data.pointerCurrentRaycast = data.pointerPressRaycast = new RaycastResult { gameObject = target, screenPosition = at };
+                heldPointers[press] = data;
+                ExecuteEvents.Execute(press, data, ExecuteEvents.pointerDownHandler);
+            }
+            else if (!down && heldPointers.TryGetValue(press, out PointerEventData data))
+            {
+                heldPointers.Remove(press);
+                ExecuteEvents.Execute(press, data, ExecuteEvents.pointerUpHandler);
+            }
+            return true;
         }
 
         // ------------------------------------------------------------------ finding objects
