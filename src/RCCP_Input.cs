@@ -26,7 +26,19 @@ namespace QualeVo
         /// <summary>
         /// The controls this step, as the vehicle receives them.
         /// </summary>
-        [System.NonSerialized] public float throttleInput, brakeInput, steerInput, handbrakeInput, clutchInput, nosInput;
+        [System.NonSerialized] public float throttleInput, brakeInput, steerInput, clutchInput, nosInput;
+
+        /// <summary>
+        /// The handbrake this step. A script may set it between steps to hold the vehicle (the winch challenge parks its
+        /// truck so, every frame): what it set is applied in the next step too, with the source's handbrake.
+        /// </summary>
+        public float handbrakeInput
+        {
+            get => handbrake;
+            set => handbrake = heldHandbrake = value;
+        }
+
+        private float handbrake, heldHandbrake;
 
         /// <summary>
         /// True while a replay drives the vehicle. No input reaches the vehicle then, and scripted inputs are ignored.
@@ -138,13 +150,14 @@ namespace QualeVo
 
             if (source == null)
             {
-                throttleInput = brakeInput = steerInput = handbrakeInput = clutchInput = nosInput = 0f;
+                throttleInput = brakeInput = steerInput = handbrake = heldHandbrake = clutchInput = nosInput = 0f;
                 return;
             }
 
             throttleInput = Mathf.Clamp01(source.throttleInput);
             brakeInput = Mathf.Clamp01(source.brakeInput);
-            handbrakeInput = Mathf.Clamp01(source.handbrakeInput);
+            handbrake = Mathf.Max(Mathf.Clamp01(source.handbrakeInput), Mathf.Clamp01(heldHandbrake));
+            heldHandbrake = 0f;
             clutchInput = Mathf.Clamp01(source.clutchInput);
             nosInput = Mathf.Clamp01(source.nosInput);
 
