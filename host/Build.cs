@@ -121,6 +121,31 @@ namespace QualeVo.Host
             return camera;
         }
 
+        /// <summary>
+        /// The player camera as a driving scene holds it: the rig "Main Camera" with RCCP_Camera, its Pivot, and under
+        /// that the rendered camera (tagged MainCamera, with the audio listener); beside it the cinematic camera rig with
+        /// its FOV driver.
+        /// </summary>
+        public static RCCP_Camera PlayerCamera(Vector3 position, Quaternion rotation)
+        {
+            GameObject rig = Object("Main Camera", null, position, rotation);
+            rig.SetActive(false);
+            GameObject pivot = Object("Pivot", rig.transform);
+            GameObject view = Object("Camera", pivot.transform);
+            view.tag = "MainCamera";
+            Camera camera = view.AddComponent<Camera>();
+            view.AddComponent<AudioListener>();
+            RCCP_Camera player = rig.AddComponent<RCCP_Camera>();
+            player.pivot = pivot;
+            player.actualCamera = camera;
+            rig.SetActive(true);
+
+            GameObject cinematic = Object("Cinematic Camera");
+            cinematic.AddComponent<RCCP_CinematicCamera>();
+            Object("FOV", cinematic.transform).AddComponent<RCCP_FOVForCinematicCamera>();
+            return player;
+        }
+
         public static Light Sun()
         {
             GameObject go = Object("Directional Light", null, new Vector3(0f, 10f, 0f), Quaternion.Euler(50f, -30f, 0f));
@@ -185,6 +210,11 @@ namespace QualeVo.Host
                     return wheel;
                 }
             }
+            // Camera mounts: the hood view over the bonnet and a low view along the front left wheel.
+            GameObject mounts = Object("Exterior Cameras", root.transform);
+            mounts.AddComponent<RCCP_Exterior_Cameras>();
+            Object("Hood Camera", mounts.transform, new Vector3(0f, 1.35f, 0.6f)).AddComponent<RCCP_HoodCamera>();
+            Object("Wheel Camera", mounts.transform, new Vector3(-1.1f, 0.35f, -0.2f), Quaternion.Euler(0f, 10f, 0f)).AddComponent<RCCP_WheelCamera>();
             Axle("Front Axle", front, true);
             Axle("Rear Axle", rear, false);
             root.AddComponent<RCCP_WheelSolver>();

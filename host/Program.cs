@@ -314,7 +314,16 @@ namespace QualeVo.Host
                     .Where(x => x.Name == method && x.GetParameters().Length == (argument == null ? 0 : 1))
                     .OrderBy(x => x.GetParameters().Length == 1 && x.GetParameters()[0].ParameterType == typeof(string) ? 1 : 0)
                     .FirstOrDefault();
-                if (m == null) continue;
+                if (m == null)
+                {
+                    // A public field or property is printed (a value an inspector would show).
+                    MemberInfo member = argument == null ? c.GetType().GetMember(method, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
+                        .FirstOrDefault(x => x is FieldInfo || x is PropertyInfo p && p.GetIndexParameters().Length == 0) : null;
+                    if (member == null) continue;
+                    object value = member is FieldInfo fi ? fi.GetValue(c) : ((PropertyInfo)member).GetValue(c);
+                    output.WriteLine(method + ": " + Format(value));
+                    return;
+                }
                 object[] args = argument == null ? null : new[] { Convert(argument, m.GetParameters()[0].ParameterType) };
                 object result;
                 try { result = m.Invoke(c, args); }

@@ -55,5 +55,33 @@ namespace QualeVo
             OnRCCPCollision?.Invoke(car, collision);
             OnRCCPImpact?.Invoke(car, collision.impulse.magnitude);
         }
+
+        /// <summary>The crash camera started a slow-motion shot of the vehicle's impact at the point.</summary>
+        public static event Action<RCCP_CarController, Vector3> OnRCCPCrashCamStarted;
+
+        /// <summary>The crash camera's shot of the vehicle ended.</summary>
+        public static event Action<RCCP_CarController> OnRCCPCrashCamEnded;
+
+        /// <summary>Asks a scene-wide time-scale override to hand the time scale and fixed step back.</summary>
+        public static event Action OnReleaseSceneTimeOverride;
+
+        public static void Event_OnRCCPCrashCamStarted(RCCP_CarController car, Vector3 impactPoint)
+        {
+            OnRCCPCrashCamStarted?.Invoke(car, impactPoint);
+        }
+
+        public static void Event_OnRCCPCrashCamEnded(RCCP_CarController car)
+        {
+            OnRCCPCrashCamEnded?.Invoke(car);
+        }
+
+        /// <summary>
+        /// Tells any scene-wide time-scale override (a slow-motion zone, a pause) to give Time.timeScale and
+        /// Time.fixedDeltaTime back, so the caller reads the game's own values as its baseline.
+        /// </summary>
+        public static void ReleaseSceneTimeOverride()
+        {
+            OnReleaseSceneTimeOverride?.Invoke();
+        }
     }
 }

@@ -14,6 +14,12 @@ namespace QualeVo
         [Tooltip("The vehicle the player drives now. Set it with RegisterPlayer; keep this field empty in the scene.")]
         public RCCP_CarController activePlayerVehicle;
 
+        [Tooltip("The player camera. The camera sets it when enabled; keep this field empty in the scene.")]
+        public RCCP_Camera activePlayerCamera;
+
+        [Tooltip("The camera that renders the player's view: the player camera's own camera. Effects fade and cull by their distance to it.")]
+        public Camera activeMainCamera;
+
         [Tooltip("Every enabled vehicle in the scene. Vehicles add themselves when enabled and leave when disabled.")]
         public List<RCCP_CarController> allVehicles = new List<RCCP_CarController>();
 

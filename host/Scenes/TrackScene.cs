@@ -22,8 +22,10 @@ namespace QualeVo.Host
             Vector3 lowEdge = new Vector3(RampX, 0f, RampLow);
             Vector3 centre = lowEdge + tilt * new Vector3(0f, -0.5f * thickness, 0.5f * RampLength);
             Host.Build.Box("Ramp", centre, new Vector3(RampWidth, thickness, RampLength), tilt);
-            Host.Build.MainCamera(new Vector3(0f, 4f, -12f), Quaternion.Euler(12f, 0f, 0f));
+            Host.Build.PlayerCamera(new Vector3(0f, 4f, -12f), Quaternion.Euler(12f, 0f, 0f));
             Host.Build.Sun();
+            // The camera probes, as a tester's scene holds them: `call Probes RunAll`.
+            Host.Build.Object("Probes").AddComponent<RCCP_CameraModeProbe>();
             Host.Build.Object("Spawner").AddComponent<TrackSpawner>().Spawn("start");
         }
     }
