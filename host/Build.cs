@@ -35,7 +35,10 @@ namespace QualeVo.Host
         }
 
         /// <summary>Assets that the code loads with Resources.Load and that are made in code, not read from src/Resources.</summary>
-        internal static void RegisterAssets() { }
+        internal static void RegisterAssets()
+        {
+            Build.VisualAssets();
+        }
 
         /// <summary>One line a vehicle: name, position, signed speed, gear, engine speed and wheels on the ground.</summary>
         internal static void ShowVehicles(TextWriter output)
@@ -206,7 +209,7 @@ namespace QualeVo.Host
                     float rest = settings.suspensionDistance * (1f - settings.targetPosition);
                     wheel.wheelModel = Object(wheelName + " Model", models, local - new Vector3(0f, rest, 0f)).transform;
                     Model(PrimitiveType.Cylinder, "Tire", wheel.wheelModel, Vector3.zero, Quaternion.Euler(0f, 0f, 90f),
-                        new Vector3(2f * settings.radius, 0.5f * wheel.width, 2f * settings.radius));
+                        new Vector3(2f * settings.radius, 0.5f * wheel.width, 2f * settings.radius)).GetComponent<Renderer>().sharedMaterial = Material("Tire");
                     return wheel;
                 }
             }
@@ -217,6 +220,7 @@ namespace QualeVo.Host
             Object("Wheel Camera", mounts.transform, new Vector3(-1.1f, 0.35f, -0.2f), Quaternion.Euler(0f, 10f, 0f)).AddComponent<RCCP_WheelCamera>();
             Axle("Front Axle", front, true);
             Axle("Rear Axle", rear, false);
+            CarVisuals(root);
             root.AddComponent<RCCP_WheelSolver>();
             root.SetActive(true);
             return car;
@@ -245,6 +249,127 @@ namespace QualeVo.Host
             go.transform.rotation = rotation ?? Quaternion.identity;
             go.transform.localScale = size;
             return go;
+        }
+
+        // ------------------------------------------------------------------ vehicle visuals and audio
+
+        /// <summary>A blank material with a name (the tire squash finds the rubber by its material's name).</summary>
+        public static Material Material(string name) => new Material(Shader.Find("Standard")) { name = name };
+
+        /// <summary>A silent placeholder clip of the given length.</summary>
+        public static AudioClip Clip(string name, float seconds) => AudioClip.Create(name, Mathf.Max(1, (int)(seconds * 44100f)), 1, 44100, false);
+
+        /// <summary>
+        /// The car's lamps, light beams, audio, fake shadow, tire squash, wheel blur, calipers, the mechanical rig of
+        /// the front uprights, the dashboard with its steering wheel, and the level of detail.
+        /// </summary>
+        static void CarVisuals(GameObject root)
+        {
+            Transform car = root.transform;
+            GameObject lights = Object("Lights", car);
+            Object("Light Cones", lights.transform).AddComponent<RCCP_LightCones>();
+            lights.AddComponent<RCCP_Lights>();
+            void Lamp(string name, RCCP_Light.LightType type, Vector3 at, Color color, float intensity)
+            {
+                bool front = at.z > 0f;
+                GameObject go = Object(name, lights.transform, at, front ? Quaternion.Euler(5f, 0f, 0f) : Quaternion.Euler(0f, 180f, 0f));
+                Light light = go.AddComponent<Light>();
+                light.type = type == RCCP_Light.LightType.Headlight_LowBeam || type == RCCP_Light.LightType.Headlight_HighBeam ? LightType.Spot : LightType.Point;
+                light.color = color;
+                light.intensity = 0f;
+                light.range = light.type == LightType.Spot ? 40f : 3f;
+                RCCP_Light lamp = go.AddComponent<RCCP_Light>();
+                lamp.lightType = type;
+                lamp.intensity = intensity;
+                lamp.emissiveColor = color;
+                lamp.emissiveRenderer = Model(PrimitiveType.Cube, name + " Lens", go.transform, Vector3.zero, Quaternion.identity, new Vector3(0.3f, 0.12f, 0.04f)).GetComponent<Renderer>();
+            }
+            foreach (float side in new[] { -1f, 1f })
+            {
+                string s = side < 0f ? "L" : "R";
+                Lamp("Low Beam " + s, RCCP_Light.LightType.Headlight_LowBeam, new Vector3(0.6f * side, 0.8f, 2.21f), Color.white, 2f);
+                Lamp("High Beam " + s, RCCP_Light.LightType.Headlight_HighBeam, new Vector3(0.4f * side, 0.8f, 2.21f), Color.white, 3f);
+                Lamp("Indicator Front " + s, side < 0f ? RCCP_Light.LightType.IndicatorLeftLight : RCCP_Light.LightType.IndicatorRightLight, new Vector3(0.82f * side, 0.65f, 2.21f), new Color(1f, 0.5f, 0f), 1f);
+                Lamp("Brake " + s, RCCP_Light.LightType.Brakelight, new Vector3(0.65f * side, 0.9f, -2.21f), Color.red, 1f);
+                Lamp("Tail " + s, RCCP_Light.LightType.Taillight, new Vector3(0.65f * side, 0.75f, -2.21f), Color.red, 0.4f);
+                Lamp("Reverse " + s, RCCP_Light.LightType.Reverselight, new Vector3(0.35f * side, 0.75f, -2.21f), Color.white, 1f);
+                Lamp("Indicator Rear " + s, side < 0f ? RCCP_Light.LightType.IndicatorLeftLight : RCCP_Light.LightType.IndicatorRightLight, new Vector3(0.82f * side, 0.9f, -2.21f), new Color(1f, 0.5f, 0f), 1f);
+            }
+
+            RCCP_Audio audio = Object("Audio", car).AddComponent<RCCP_Audio>();
+            audio.skidSound.audioClip = Clip("Skid", 1f);
+            audio.crashSound.audioClips = new[] { Clip("Crash 1", 0.6f), Clip("Crash 2", 0.8f) };
+
+            Object("Fake Shadow", car).AddComponent<RCCP_FakeShadow>();
+            RCCP_TireDeformation squash = Object("Tire Deformation", car).AddComponent<RCCP_TireDeformation>();
+            squash.useGpu = false;
+            Object("LOD", car).AddComponent<RCCP_Lod>();
+
+            // A blur disc in each wheel model, calipers behind the front hubs, and uprights with a lower arm each for the
+            // front wheels in the rig's own visual root.
+            GameObject mechanics = Object("Mechanics", car);
+            RCCP_MechanicalVisualRig rig = root.AddComponent<RCCP_MechanicalVisualRig>();
+            var uprights = new List<RCCP_MechanicalVisualRig.WheelBinding>();
+            var links = new List<RCCP_MechanicalVisualRig.Link>();
+            foreach (RCCP_WheelCollider wheel in root.GetComponentsInChildren<RCCP_WheelCollider>(true))
+            {
+                float radius = wheel.wheelSettings.radius;
+                GameObject blur = Model(PrimitiveType.Cylinder, "Blur", wheel.wheelModel, Vector3.zero, Quaternion.Euler(0f, 0f, 90f), new Vector3(1.5f * radius, 0.26f * wheel.width, 1.5f * radius));
+                blur.AddComponent<RCCP_WheelBlur>().wheelCollider = wheel;
+                if (!wheel.GetComponentInParent<RCCP_Axle>(true).isSteer) continue;
+                float side = wheel.transform.localPosition.x < 0f ? -1f : 1f;
+                Vector3 hub = wheel.wheelModel.localPosition;
+                GameObject caliper = Model(PrimitiveType.Cube, "Caliper " + wheel.name, car, hub + new Vector3(-0.15f * side, 0.05f, -0.18f), Quaternion.identity, new Vector3(0.06f, 0.15f, 0.1f));
+                caliper.AddComponent<RCCP_Caliper>().wheelCollider = wheel;
+                Transform upright = Model(PrimitiveType.Cube, "Upright " + wheel.name, mechanics.transform, hub - new Vector3(0.2f * side, 0f, 0f), Quaternion.identity, new Vector3(0.05f, 0.3f, 0.08f)).transform;
+                uprights.Add(new RCCP_MechanicalVisualRig.WheelBinding { wheel = wheel, upright = upright, positionOffset = new Vector3(-0.2f * side, 0f, 0f) });
+                Transform start = Object("Arm Mount " + wheel.name, mechanics.transform, hub + new Vector3(-0.65f * side, -0.1f, 0f)).transform;
+                Transform end = Object("Arm End " + wheel.name, upright, new Vector3(0f, -0.33f, 0f)).transform;
+                GameObject arm = Model(PrimitiveType.Cube, "Lower Arm " + wheel.name, mechanics.transform, start.localPosition, Quaternion.identity, new Vector3(0.45f, 0.04f, 0.06f));
+                links.Add(new RCCP_MechanicalVisualRig.Link { part = arm.transform, start = start, end = end, localAxis = new Vector3(side, 0f, 0f) });
+            }
+            rig.visualRoot = mechanics.transform;
+            rig.wheels = uprights.ToArray();
+            rig.links = links.ToArray();
+
+            // The dashboard turns the steering wheel in front of the driver's seat.
+            RCCP_Visual_Dashboard dashboard = Object("Dashboard", car).AddComponent<RCCP_Visual_Dashboard>();
+            dashboard.steeringWheel = Object("Steering Wheel", dashboard.transform, new Vector3(-0.37f, 1.05f, 0.55f), Quaternion.Euler(-20f, 0f, 0f)).transform;
+            Model(PrimitiveType.Cylinder, "Rim", dashboard.steeringWheel, Vector3.zero, Quaternion.Euler(90f, 0f, 0f), new Vector3(0.38f, 0.01f, 0.38f));
+        }
+
+        /// <summary>
+        /// Assets the visuals and audio load: the audio mixer in the settings (a group per audio category, with the
+        /// pitch, volume and category volumes exposed), the ground materials with their skidmarks prefab, and the
+        /// prototype vehicle list.
+        /// </summary>
+        internal static void VisualAssets()
+        {
+            var mixer = UnityEngine.Audio.AudioMixer.Create("RCCP_AudioMixer", Enum.GetNames(typeof(RCCP_AudioCategory)));
+            mixer.Expose("RCCP_Pitch", 1f).Expose("volume", 0f);
+            foreach (RCCP_AudioCategory category in Enum.GetValues(typeof(RCCP_AudioCategory)))
+                mixer.Expose(RCCP_AudioCategories.VolumeParameter(category), 0f);
+            RCCP_Settings settings = RCCP_Settings.Instance;
+            if (settings) settings.audioMixer = mixer.FindMatchingGroups("Master")[0];
+
+            Engine.prefabDepth++;
+            try
+            {
+                GameObject marks = Object("RCCP_Skidmarks");
+                marks.AddComponent<MeshFilter>().sharedMesh = new Mesh();
+                marks.AddComponent<MeshRenderer>().sharedMaterial = Material("Skidmarks");
+                var ground = ScriptableObject.CreateInstance<RCCP_GroundMaterials>();
+                ground.frictions = new[] { new RCCP_GroundMaterials.GroundMaterialFrictions { groundSound = Clip("Asphalt Skid", 1f), skidmark = marks.AddComponent<RCCP_Skidmarks>() } };
+                Resources.Register("RCCP_GroundMaterials", ground);
+
+                var prototypes = ScriptableObject.CreateInstance<RCCP_PrototypeContent>();
+                prototypes.vehicles = new[] { Car("Prototype Car", Vector3.zero, Quaternion.identity) };
+                Resources.Register("RCCP_PrototypeContent", prototypes);
+            }
+            finally
+            {
+                Engine.prefabDepth--;
+            }
         }
 
         // ------------------------------------------------------------------ UI

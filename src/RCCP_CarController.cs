@@ -14,6 +14,8 @@ public class RCCP_CarController : MonoBehaviour
     private RCCP_WheelSolver wheelSolver;
     private RCCP_Input inputs;
     private RCCP_WheelCollider[] allWheelColliders;
+    private RCCP_Lights lights;
+    private RCCP_Audio audio;
 
     [Tooltip("Whether the vehicle takes input now. Change it with SetCanControl.")]
     public bool canControl = true;
@@ -51,6 +53,16 @@ public class RCCP_CarController : MonoBehaviour
     /// The input stage below the vehicle, or null.
     /// </summary>
     public RCCP_Input Inputs => Find(ref inputs);
+
+    /// <summary>
+    /// The light switches below the vehicle, or null.
+    /// </summary>
+    public RCCP_Lights Lights => Find(ref lights);
+
+    /// <summary>
+    /// The vehicle sounds below the vehicle, or null.
+    /// </summary>
+    public RCCP_Audio Audio => Find(ref audio);
 
     /// <summary>
     /// Every wheel below the vehicle, inactive ones included, in hierarchy order.

@@ -31,6 +31,11 @@ namespace QualeVo
 
         private void Awake()
         {
+            // The reflection probe that follows the player vehicle lives beside this manager.
+            if (!GetComponent<RCCP_RealtimeReflections>())
+                gameObject.AddComponent<RCCP_RealtimeReflections>();
+
+
             // Vehicles enabled before this manager existed are taken in here; later ones come through the events.
             foreach (RCCP_CarController vehicle in FindObjectsByType<RCCP_CarController>(FindObjectsSortMode.None))
                 RegisterVehicle(vehicle);

@@ -32,6 +32,9 @@ namespace QualeVo
         [Min(0f)]
         public float width = 0.25f;
 
+        [Tooltip("Lays skidmarks where the wheel skids, on the skidmarks of the surface under it (RCCP_GroundMaterials).")]
+        public bool drawSkid = true;
+
         [Tooltip("Simulates camber, caster and toe in the wheel solver. When off, they only pose the wheel model.")]
         public bool physicalAlignment = false;
 
@@ -269,6 +272,47 @@ namespace QualeVo
         public void ResetWheelState()
         {
             solverResetRequested = true;
+        }
+
+        /// <summary>
+        /// The tire is flat; the tire squash leaves a flat tire alone.
+        /// </summary>
+        [NonSerialized] public bool deflated;
+
+        /// <summary>
+        /// The entry of RCCP_GroundMaterials under the wheel; -1 while airborne or without the asset.
+        /// </summary>
+        [NonSerialized] public int groundIndex = -1;
+
+        /// <summary>
+        /// How far the tire slips past the skid slip of the surface; 0 while it grips.
+        /// </summary>
+        [NonSerialized] public float skidAmount;
+
+        // The last skidmark section this wheel laid, so the next one joins it; -1 starts a new strip.
+        private int lastSkidmark = -1;
+
+        private void FixedUpdate()
+        {
+            // The surface sets the grip of the next solver step, and the slip of this one decides the skid.
+            RCCP_GroundMaterials ground = RCCP_GroundMaterials.Instance;
+            groundIndex = ground && IsLive && IsGrounded ? ground.FrictionIndex(published.contactCollider) : -1;
+            if (groundIndex < 0)
+            {
+                skidAmount = 0f;
+                lastSkidmark = -1;
+                return;
+            }
+
+            RCCP_GroundMaterials.GroundMaterialFrictions surface = ground.frictions[groundIndex];
+            solverMuLongitudinal = surface.forwardStiffness;
+            solverMuLateral = surface.sidewaysStiffness;
+
+            float slip = new Vector2(published.forwardSlipLegacy, published.sidewaysSlipLegacy).magnitude;
+            skidAmount = Mathf.Max(0f, slip - surface.slip);
+
+            RCCP_Skidmarks skidmarks = drawSkid && skidAmount > 0f ? ground.Skidmarks(groundIndex) : null;
+            lastSkidmark = skidmarks ? skidmarks.AddSkidMark(published.contactPoint, published.contactNormal, Mathf.Clamp01(skidAmount), width, lastSkidmark) : -1;
         }
 
         private void LateUpdate()

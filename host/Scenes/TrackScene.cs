@@ -26,7 +26,31 @@ namespace QualeVo.Host
             Host.Build.Sun();
             // The camera probes, as a tester's scene holds them: `call Probes RunAll`.
             Host.Build.Object("Probes").AddComponent<RCCP_CameraModeProbe>();
+            PoliceCar(new Vector3(10f, 0.05f, 4f), Quaternion.Euler(0f, -30f, 0f));
             Host.Build.Object("Spawner").AddComponent<TrackSpawner>().Spawn("start");
+        }
+
+        /// <summary>A parked car with a police light bar on its roof: red and blue lamps flashing in turn.</summary>
+        static RCCP_CarController PoliceCar(Vector3 position, Quaternion rotation)
+        {
+            RCCP_CarController car = Host.Build.Car("Police", position, rotation);
+            GameObject bar = Host.Build.Object("Light Bar", car.transform, new Vector3(0f, 1.38f, -0.2f));
+            RCCP_PoliceLights police = bar.AddComponent<RCCP_PoliceLights>();
+            Light Lamp(string name, float x, Color color, out Renderer bulb)
+            {
+                GameObject go = Host.Build.Object(name, bar.transform, new Vector3(x, 0f, 0f));
+                Light light = go.AddComponent<Light>();
+                light.color = color;
+                light.range = 8f;
+                bulb = Host.Build.Model(PrimitiveType.Cube, name + " Bulb", go.transform, Vector3.zero, Quaternion.identity, new Vector3(0.5f, 0.12f, 0.2f)).GetComponent<Renderer>();
+                return light;
+            }
+            police.redLights = new[] { Lamp("Red", -0.3f, Color.red, out Renderer red) };
+            police.blueLights = new[] { Lamp("Blue", 0.3f, Color.blue, out Renderer blue) };
+            police.redBulbs = new[] { red };
+            police.blueBulbs = new[] { blue };
+            police.sirenMode = RCCP_PoliceLights.SirenMode.On;
+            return car;
         }
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for the engine's runtime: clears the rendering part's statics (cameras, shader globals, settings)
-// when the engine resets.
+// when the engine resets, and gives a primitive its MeshRenderer with the default material.
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -12,7 +12,12 @@ namespace UnityEngine
         internal static void Register()
         {
             Engine.onReset += ResetState;
+            GameObject.primitiveBuilder += (go, type) => go.AddComponent<MeshRenderer>().sharedMaterial = DefaultMaterial;
         }
+
+        static Material defaultMaterial;
+
+        static Material DefaultMaterial => defaultMaterial ?? (defaultMaterial = new Material(Shader.Find("Standard")) { name = "Default-Material" });
 
         static void ResetState()
         {
