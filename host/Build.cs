@@ -323,6 +323,8 @@ namespace QualeVo.Host
             }
 
             RCCP_Audio audio = Object("Audio", car).AddComponent<RCCP_Audio>();
+            audio.engineSound.audioClip = Clip("Engine", 2f);
+            audio.gearShiftingSound.audioClips = new[] { Clip("Gear", 0.3f) };
             audio.skidSound.audioClip = Clip("Skid", 1f);
             audio.crashSound.audioClips = new[] { Clip("Crash 1", 0.6f), Clip("Crash 2", 0.8f) };
 
@@ -362,6 +364,51 @@ namespace QualeVo.Host
             RCCP_Visual_Dashboard dashboard = Object("Dashboard", car).AddComponent<RCCP_Visual_Dashboard>();
             dashboard.steeringWheel = Object("Steering Wheel", dashboard.transform, new Vector3(-0.37f, 1.05f, 0.55f), Quaternion.Euler(-20f, 0f, 0f)).transform;
             Model(PrimitiveType.Cylinder, "Rim", dashboard.steeringWheel, Vector3.zero, Quaternion.Euler(90f, 0f, 0f), new Vector3(0.38f, 0.01f, 0.38f));
+            root.AddComponent<RCCP_BodyShellToggle>();
+            Driver(car, dashboard);
+        }
+
+        /// <summary>
+        /// A placeholder driver on the left seat: a chest, neck and head, and two arms of upper arm, forearm and hand
+        /// bones reaching for grips on the steering wheel rim; a gear lever with its grip. RCCP_SeatedDriver poses it.
+        /// </summary>
+        static void Driver(Transform car, RCCP_Visual_Dashboard dashboard)
+        {
+            Transform seat = Object("Driver Seat", car, new Vector3(-0.37f, 0.6f, -0.1f)).transform;
+            Transform Bone(string name, Transform parent, Vector3 local, Vector3 size)
+            {
+                Transform bone = Object(name, parent, local).transform;
+                Model(PrimitiveType.Cube, name + " Mesh", bone, Vector3.zero, Quaternion.identity, size);
+                return bone;
+            }
+            Transform chest = Bone("Upper Chest", seat, new Vector3(0f, 0.35f, 0f), new Vector3(0.36f, 0.3f, 0.2f));
+            Transform neck = Bone("Neck", chest, new Vector3(0f, 0.22f, 0f), new Vector3(0.08f, 0.1f, 0.08f));
+            Transform head = Bone("Head", neck, new Vector3(0f, 0.15f, 0f), new Vector3(0.18f, 0.22f, 0.2f));
+            RCCP_SeatedDriver driver = Object("Driver", car).AddComponent<RCCP_SeatedDriver>();
+            foreach (float side in new[] { -1f, 1f })
+            {
+                string s = side < 0f ? "left" : "right", name = side < 0f ? "Left" : "Right";
+                Transform upper = Bone(name + " Upper Arm", chest, new Vector3(0.2f * side, 0.12f, 0.02f), new Vector3(0.08f, 0.08f, 0.08f));
+                Transform fore = Bone(name + " Forearm", upper, new Vector3(0.02f * side, -0.2f, 0.2f), new Vector3(0.07f, 0.07f, 0.07f));
+                Transform hand = Bone(name + " Hand", fore, new Vector3(-0.02f * side, 0.08f, 0.26f), new Vector3(0.06f, 0.08f, 0.03f));
+                Transform grip = Object(name + " Wheel Grip", dashboard.steeringWheel, new Vector3(0.17f * side, 0f, 0f), Quaternion.Euler(0f, 0f, -90f * side)).transform;
+                Set(driver, s + "UpperArm", upper);
+                Set(driver, s + "Forearm", fore);
+                Set(driver, s + "Hand", hand);
+                Set(driver, s + "WheelGrip", grip);
+            }
+            Transform lever = Object("Gear Lever", car, new Vector3(0f, 0.65f, 0.15f)).transform;
+            Model(PrimitiveType.Cube, "Knob", lever, new Vector3(0f, 0.12f, 0f), Quaternion.identity, new Vector3(0.04f, 0.24f, 0.04f));
+            Set(driver, "seatMount", seat);
+            Set(driver, "dashboard", dashboard);
+            Set(driver, "gearbox", car.GetComponentInChildren<RCCP_Gearbox>(true));
+            Set(driver, "shifterPivot", lever);
+            Set(driver, "shiftGrip", Object("Shift Grip", lever, new Vector3(0f, 0.24f, 0f)).transform);
+            Set(driver, "wheelGripSource", dashboard.steeringWheel);
+            Set(driver, "upperChest", chest);
+            Set(driver, "neck", neck);
+            Set(driver, "head", head);
+            Set(driver, "fpsHeadRenderers", new[] { head.GetComponentInChildren<Renderer>() });
         }
 
         /// <summary>

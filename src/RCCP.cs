@@ -8,7 +8,7 @@ namespace QualeVo
     /// engine, moving a vehicle and repairing it.
     /// </summary>
     [MovedFrom(true, "", null, null)]
-    public static class RCCP
+    public static partial class RCCP
     {
         /// <summary>
         /// True while a replay plays; the replay sets it. Scripts leave the vehicles alone meanwhile.
@@ -94,6 +94,27 @@ namespace QualeVo
         {
             if (car)
                 RCCP_Events.Event_OnRCCPRepaired(car);
+        }
+
+        /// <summary>
+        /// Freezes the game in photo mode, through the scene's RCCP_PhotoMode (made when the scene has none).
+        /// </summary>
+        public static void EnterPhotoMode()
+        {
+            RCCP_PhotoMode photoMode = Object.FindAnyObjectByType<RCCP_PhotoMode>(FindObjectsInactive.Include);
+            if (!photoMode)
+                photoMode = new GameObject("RCCP_PhotoMode").AddComponent<RCCP_PhotoMode>();
+
+            photoMode.EnterPhotoMode();
+        }
+
+        /// <summary>
+        /// Leaves photo mode, bringing back the time scale from before it.
+        /// </summary>
+        public static void ExitPhotoMode()
+        {
+            foreach (RCCP_PhotoMode photoMode in Object.FindObjectsByType<RCCP_PhotoMode>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+                photoMode.ExitPhotoMode();
         }
     }
 }

@@ -7,13 +7,53 @@ namespace QualeVo
 {
     /// <summary>
     /// The sounds of a vehicle, each on its own 3D audio source routed to the mixer group of its category: the engine
-    /// (pitch and volume follow the engine speed and throttle), gear shifts, tire skids (the surface's skid sound, as
+    /// (pitch follows the engine speed, volume the throttle), gear changes, tire skids (the surface's skid sound, as
     /// loud as the wheels skid) and crashes (one-shots as loud as the hit is hard).
     /// </summary>
     [MovedFrom(true, "", null, null)]
     [DisallowMultipleComponent]
     public class RCCP_Audio : RCCP_Component
     {
+        /// <summary>
+        /// The engine loop: its pitch follows the engine speed and its volume the throttle.
+        /// </summary>
+        [Serializable]
+        public class EngineSound
+        {
+            [Tooltip("The engine loop.")]
+            public AudioClip audioClip;
+
+            [Tooltip("Sets the pitch at the engine's idle speed.")]
+            [Range(0.1f, 3f)]
+            public float minPitch = 0.8f;
+
+            [Tooltip("Sets the pitch at the engine's maximum speed.")]
+            [Range(0.1f, 3f)]
+            public float maxPitch = 2f;
+
+            [Tooltip("Sets the volume with the throttle released.")]
+            [Range(0f, 1f)]
+            public float minVolume = 0.4f;
+
+            [Tooltip("Sets the volume at full throttle.")]
+            [Range(0f, 1f)]
+            public float maxVolume = 1f;
+        }
+
+        /// <summary>
+        /// The clunk of a gear change.
+        /// </summary>
+        [Serializable]
+        public class GearSound
+        {
+            [Tooltip("The gear change clips. A change plays one at random.")]
+            public AudioClip[] audioClips = new AudioClip[0];
+
+            [Tooltip("Sets the volume of a gear change.")]
+            [Range(0f, 1f)]
+            public float volume = 0.5f;
+        }
+
         /// <summary>
         /// A set of crash clips; a hit plays one of them.
         /// </summary>
@@ -49,13 +89,21 @@ namespace QualeVo
         [Tooltip("The master group of the mixer for this vehicle's sounds. If empty, the code uses the audio mixer of RCCP_Settings.")]
         public AudioMixerGroup audioMixer;
 
+        [Tooltip("The engine loop.")]
+        public EngineSound engineSound = new EngineSound();
+
+        [Tooltip("The gear change one-shots.")]
+        public GearSound gearShiftingSound = new GearSound();
+
         [Tooltip("The crash one-shots.")]
         public CrashSound crashSound = new CrashSound();
 
         [Tooltip("The tires' skid loop.")]
         public SkidSound skidSound = new SkidSound();
 
-        private AudioSource skidSource;
+        private AudioSource engineSource, skidSource;
+        private int lastGear;
+        private bool hasGear;
 
         /// <summary>
         /// The mixer group of the category under this vehicle's mixer.
@@ -92,12 +140,54 @@ namespace QualeVo
 
         private void Start()
         {
+            engineSource = RCCP_AudioSource.NewAudioSource(GroupFor(RCCP_AudioCategory.Engine), gameObject, "Engine Sound", 5f, 100f, 0f, engineSound.audioClip, true, false, false, 128);
             skidSource = RCCP_AudioSource.NewAudioSource(GroupFor(RCCP_AudioCategory.Tires), gameObject, "Skid Sound", 2f, 50f, 0f, skidSound.audioClip, true, false, false, 128);
         }
 
         private void Update()
         {
+            UpdateEngine();
+            UpdateGear();
             UpdateSkid();
+        }
+
+        // The loop plays while the engine runs, pitched by the engine speed between idle and maximum.
+        private void UpdateEngine()
+        {
+            RCCP_Engine engine = CarController ? CarController.Engine : null;
+            if (!engine || !engineSource)
+                return;
+
+            if (!engine.engineRunning)
+            {
+                if (engineSource.isPlaying)
+                    engineSource.Stop();
+                return;
+            }
+
+            float rpm01 = Mathf.InverseLerp(engine.minEngineRPM, engine.maxEngineRPM, engine.engineRPM);
+            engineSource.pitch = Mathf.Lerp(engineSound.minPitch, engineSound.maxPitch, rpm01);
+            engineSource.volume = Mathf.Lerp(engineSound.minVolume, engineSound.maxVolume, CarController.throttleInput_V);
+            if (engineSound.audioClip && !engineSource.isPlaying)
+                engineSource.Play();
+        }
+
+        // A one-shot on every change of gear, reverse included.
+        private void UpdateGear()
+        {
+            RCCP_Gearbox gearbox = CarController ? CarController.Gearbox : null;
+            if (!gearbox)
+                return;
+
+            int gear = gearbox.IsInReverseGear ? -1 : gearbox.currentGear;
+            if (hasGear && gear != lastGear && gearShiftingSound.audioClips.Length > 0)
+            {
+                AudioClip clip = gearShiftingSound.audioClips[UnityEngine.Random.Range(0, gearShiftingSound.audioClips.Length)];
+                RCCP_AudioSource.NewAudioSource(GroupFor(RCCP_AudioCategory.Other), gameObject, "Gear Shifting Sound", 1f, 10f, gearShiftingSound.volume, clip, false, true, true, 128);
+            }
+
+            lastGear = gear;
+            hasGear = true;
         }
 
         // The loop follows the wheel that skids most, with its surface's sound and volume.

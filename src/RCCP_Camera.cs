@@ -163,6 +163,9 @@ namespace QualeVo
         private CameraMode lastCameraMode;
         private bool initialized;
 
+        // Held by the look-back key: TPS looks at the vehicle from the front.
+        private bool lookBack;
+
         // The heading the rig has turned to, and the drag orbit on top of it.
         private float currentYaw, orbitX, orbitY;
 
@@ -195,6 +198,8 @@ namespace QualeVo
 
             RCCP_Events.OnVehicleChangedToVehicle += SetTarget;
             RCCP_Events.OnRCCPCollision += OnCollision;
+            RCCP_InputManager.OnChangedCamera += ChangeCamera;
+            RCCP_InputManager.OnLookBack += LookBack;
             initialized = false;
         }
 
@@ -202,6 +207,13 @@ namespace QualeVo
         {
             RCCP_Events.OnVehicleChangedToVehicle -= SetTarget;
             RCCP_Events.OnRCCPCollision -= OnCollision;
+            RCCP_InputManager.OnChangedCamera -= ChangeCamera;
+            RCCP_InputManager.OnLookBack -= LookBack;
+        }
+
+        private void LookBack(bool state)
+        {
+            lookBack = state;
         }
 
         private void SetTarget(RCCP_CarController vehicle)
@@ -385,7 +397,7 @@ namespace QualeVo
                         orbitX = Mathf.Lerp(orbitX, 0f, dt * 2f);
                         orbitY = Mathf.Lerp(orbitY, 0f, dt * 2f);
                     }
-                    Quaternion rotation = Quaternion.Euler(tpsPitch + orbitY, currentYaw + orbitX, 0f);
+                    Quaternion rotation = Quaternion.Euler(tpsPitch + orbitY, currentYaw + orbitX + (lookBack ? 180f : 0f), 0f);
                     Vector3 focus = vehicle.transform.position + Vector3.up * tpsHeight;
                     transform.SetPositionAndRotation(focus - rotation * Vector3.forward * tpsDistance, rotation);
                     break;

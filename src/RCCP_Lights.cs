@@ -54,13 +54,74 @@ namespace QualeVo
         /// <summary>
         /// True while the vehicle is in reverse gear.
         /// </summary>
-        public bool ReverseLightsOn => false;
+        public bool ReverseLightsOn => CarController && CarController.Gearbox && CarController.Gearbox.IsInReverseGear;
 
         private float indicatorTimer;
 
         private void Awake()
         {
             LightCones = CarController ? CarController.GetComponentInChildren<RCCP_LightCones>(true) : null;
+        }
+
+        public override void OnEnable()
+        {
+            base.OnEnable();
+            RCCP_InputManager.OnLowBeamHeadlights += LowBeamKey;
+            RCCP_InputManager.OnHighBeamHeadlights += HighBeamKey;
+            RCCP_InputManager.OnIndicatorLeft += IndicatorLeftKey;
+            RCCP_InputManager.OnIndicatorRight += IndicatorRightKey;
+            RCCP_InputManager.OnIndicatorHazard += IndicatorHazardKey;
+        }
+
+        public override void OnDisable()
+        {
+            base.OnDisable();
+            RCCP_InputManager.OnLowBeamHeadlights -= LowBeamKey;
+            RCCP_InputManager.OnHighBeamHeadlights -= HighBeamKey;
+            RCCP_InputManager.OnIndicatorLeft -= IndicatorLeftKey;
+            RCCP_InputManager.OnIndicatorRight -= IndicatorRightKey;
+            RCCP_InputManager.OnIndicatorHazard -= IndicatorHazardKey;
+        }
+
+        // The keys switch the lights of the vehicle the player drives.
+        private bool PlayerKeys => CarController && CarController.IsControllableByPlayer();
+
+        private void LowBeamKey()
+        {
+            if (PlayerKeys)
+                lowBeamHeadlights = !lowBeamHeadlights;
+        }
+
+        private void HighBeamKey()
+        {
+            if (PlayerKeys)
+                highBeamHeadlights = !highBeamHeadlights;
+        }
+
+        // An indicator switched on switches the others off.
+        private void IndicatorLeftKey()
+        {
+            if (PlayerKeys)
+                SetIndicators(!indicatorsLeft, false, false);
+        }
+
+        private void IndicatorRightKey()
+        {
+            if (PlayerKeys)
+                SetIndicators(false, !indicatorsRight, false);
+        }
+
+        private void IndicatorHazardKey()
+        {
+            if (PlayerKeys)
+                SetIndicators(false, false, !indicatorsAll);
+        }
+
+        private void SetIndicators(bool left, bool right, bool all)
+        {
+            indicatorsLeft = left;
+            indicatorsRight = right;
+            indicatorsAll = all;
         }
 
         private void Update()

@@ -139,6 +139,7 @@ namespace QualeVo
             if (steeringWheel)
                 steeringWheel.localRotation = restRotation * Quaternion.AngleAxis(angle, LocalAxis);
 
+            rpmNeedle.Show(car.Engine ? car.Engine.engineRPM : 0f);
             speedNeedle.Show(car.absoluteSpeed);
         }
     }

@@ -29,13 +29,13 @@ namespace QualeVo.Tests
 
             foreach (RCCP_Camera.CameraMode mode in new[] { RCCP_Camera.CameraMode.FPS, RCCP_Camera.CameraMode.WHEEL, RCCP_Camera.CameraMode.TOP, RCCP_Camera.CameraMode.CINEMATIC, RCCP_Camera.CameraMode.TPS })
             {
-                session.Run("call \"Main Camera\" ChangeCamera", "wait 1");
+                session.Run("press C", "wait 1");
                 Assert.Equal(mode, camera.cameraMode);
                 Vector3 expected = mode == RCCP_Camera.CameraMode.TOP ? new Vector3(0f, 0f, -camera.topCameraDistance) : Vector3.zero;
                 Assert.True(Vector3.Distance(camera.pivot.transform.localPosition, expected) < 0.01f, mode + " " + camera.pivot.transform.localPosition);
             }
             Vector3 hood = camera.cameraTarget.HoodCamera.transform.position;
-            session.Run("call \"Main Camera\" ChangeCamera", "wait 0.1");
+            session.Run("press C", "wait 0.1");
             Assert.True(Vector3.Distance(camera.actualCamera.transform.position, hood) < 0.05f);
 
             // A shake moves the pivot off its base, and the spring brings it back.
@@ -63,16 +63,15 @@ namespace QualeVo.Tests
             using var session = new Session("track", DataPath());
             session.Run("wait 2");
             Time.timeScale = 0.5f;
-            var photo = new GameObject("Photo").AddComponent<RCCP_PhotoMode>();
-            photo.EnterPhotoMode();
+            RCCP.EnterPhotoMode();
             float gameTime = Time.time;
             session.Run("wait 1");
-            Assert.True(RCCP_PhotoMode.IsActive && photo.InPhotoMode);
+            Assert.True(RCCP_PhotoMode.IsActive && UnityEngine.Object.FindFirstObjectByType<RCCP_PhotoMode>().InPhotoMode);
             Assert.Equal(0f, Time.timeScale);
             Assert.True(AudioListener.pause);
             Assert.Equal(gameTime, Time.time);
 
-            photo.ExitPhotoMode();
+            RCCP.ExitPhotoMode();
             Assert.False(RCCP_PhotoMode.IsActive);
             Assert.Equal(0.5f, Time.timeScale);
             Assert.False(AudioListener.pause);
