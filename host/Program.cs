@@ -353,6 +353,7 @@ namespace QualeVo.Host
         void Show()
         {
             output.WriteLine("scene: " + SceneManager.GetActiveScene().name);
+            if (Time.timeScale != 1f) output.WriteLine("time scale: " + Format(Time.timeScale));
             foreach (GameObject go in All())
             {
                 if (!go.activeInHierarchy) continue;

@@ -1,6 +1,7 @@
-// Scene "track": wide flat ground with a few box props and one ramp, the input manager, and the player car dropped half a
-// metre onto the ground; the keys drive it. The spawner puts a fresh car over the ramp's slope or tilted, for the
-// checks of how a car lands and rests.
+// Scene "track": wide flat ground with a few box props, one ramp and a wall, the input manager, the player camera, a
+// parked police car with its light bar flashing, and the player car dropped half a metre onto the ground; the keys
+// drive it. The spawner puts a fresh car over the ramp's slope, tilted, or facing the wall, for the checks of how a car
+// lands and rests and of hitting the wall.
 using UnityEngine;
 
 namespace QualeVo.Host
@@ -17,6 +18,8 @@ namespace QualeVo.Host
             Host.Build.Ground(new Vector3(2000f, 1f, 2000f));
             Host.Build.Box("Crate A", new Vector3(10f, 0.5f, 12f), Vector3.one);
             Host.Build.Box("Crate B", new Vector3(14f, 0.5f, 16f), Vector3.one);
+            // A wall far off to the left, with a 100 m run-up from the spawner's "wall" place.
+            Host.Build.Box("Wall", new Vector3(-50f, 1.5f, 150f), new Vector3(20f, 3f, 1f));
             Host.Build.Box("Barrier", new Vector3(20f, 0.75f, 35f), new Vector3(12f, 1.5f, 1f));
             // A thick box turned about x so its top face rises along +z from the ground; the rest of it lies under the
             // ground.
@@ -61,7 +64,8 @@ namespace QualeVo.Host
     /// <summary>
     /// Host-side helper of the track scene (what a tester's spawn menu would do): replaces the player car with a fresh
     /// one at a named place. "start": level, 0.5 m over the ground; "ramp": across the ramp's slope, level, 0.5 m over
-    /// it; "tilted": rolled 20 degrees about its length, 0.5 m over the ground.
+    /// it; "tilted": rolled 20 degrees about its length, 0.5 m over the ground; "wall" and "nearwall": facing the wall,
+    /// 100 m or 8 m before it, 0.5 m over the ground.
     /// </summary>
     public class TrackSpawner : MonoBehaviour
     {
@@ -78,6 +82,12 @@ namespace QualeVo.Host
                     float along = 0.5f * TrackScene.RampLength * Mathf.Cos(TrackScene.RampSlope * Mathf.Deg2Rad);
                     position = new Vector3(TrackScene.RampX, along * Mathf.Tan(TrackScene.RampSlope * Mathf.Deg2Rad) + 0.5f, TrackScene.RampLow + along);
                     rotation = Quaternion.Euler(0f, 90f, 0f);
+                    break;
+                case "wall":
+                case "nearwall":
+                    // Facing the wall, 100 m or 8 m before it.
+                    position = new Vector3(-50f, 0.5f, place == "wall" ? 47.3f : 139.3f);
+                    rotation = Quaternion.identity;
                     break;
                 case "tilted":
                     position = new Vector3(0f, 0.5f, 0f);

@@ -25,6 +25,8 @@ namespace UnityEngine
         static readonly HashSet<(int, int)> jointPairs = new HashSet<(int, int)>();
         internal static readonly uint[] layerIgnore = new uint[32];
         static readonly Dictionary<ArbiterKey, Vector3[]> impulses = new Dictionary<ArbiterKey, Vector3[]>();
+        // The contacts that pushed in a substep of this step: a fast hit can part again before the step ends.
+        static readonly Dictionary<ArbiterKey, ContactData> stepContacts = new Dictionary<ArbiterKey, ContactData>();
         static Dictionary<(Collider, Collider), ContactPair> contactPairs = new Dictionary<(Collider, Collider), ContactPair>();
         static HashSet<(Collider, Collider)> triggerPairs = new HashSet<(Collider, Collider)>();
         static readonly CollisionFilter filter = new CollisionFilter();
@@ -76,6 +78,7 @@ namespace UnityEngine
             jointPairs.Clear();
             Array.Clear(layerIgnore, 0, layerIgnore.Length);
             impulses.Clear();
+            stepContacts.Clear();
             contactPairs.Clear();
             triggerPairs.Clear();
             forced.Clear();
@@ -737,6 +740,7 @@ namespace UnityEngine
             }
 
             impulses.Clear();
+            stepContacts.Clear();
             w.Step(dt, false);
 
             var written = new List<Rigidbody>();
@@ -1004,6 +1008,7 @@ namespace UnityEngine
                 uint used = (cd.UsageMask | cd.UsageMask >> 4) & 0xF;
                 if (used == 0) continue;
                 if (!impulses.TryGetValue(cd.Key, out Vector3[] sums)) impulses[cd.Key] = sums = new Vector3[4];
+                stepContacts[cd.Key] = cd;
                 if ((used & 1) != 0) sums[0] += ToV(cd.Contact0.Normal) * cd.Contact0.Impulse;
                 if ((used & 2) != 0) sums[1] += ToV(cd.Contact1.Normal) * cd.Contact1.Impulse;
                 if ((used & 4) != 0) sums[2] += ToV(cd.Contact2.Normal) * cd.Contact2.Impulse;
@@ -1025,12 +1030,17 @@ namespace UnityEngine
         static void SendContacts()
         {
             var current = new Dictionary<(Collider, Collider), ContactPair>();
-            Span<ContactData> all = world.RawData.Contacts;
-            for (int i = 0; i < all.Length; i++)
+            var touching = new List<ContactData>();
+            var seen = new HashSet<ArbiterKey>();
+            foreach (ContactData contactData in world.RawData.Contacts)
+                if ((contactData.UsageMask & 0xF) != 0 && seen.Add(contactData.Key)) touching.Add(contactData);
+            // A hit that parted within the step's substeps still touched in this step.
+            foreach (var kv in stepContacts)
+                if (seen.Add(kv.Key)) touching.Add(kv.Value);
+            for (int i = 0; i < touching.Count; i++)
             {
-                ref ContactData cd = ref all[i];
+                ContactData cd = touching[i];
                 uint valid = cd.UsageMask & 0xF;
-                if (valid == 0) continue;
                 if (!owners.TryGetValue(cd.Key.Key1, out Collider c1) || !owners.TryGetValue(cd.Key.Key2, out Collider c2)) continue;
                 if (c1 == c2) continue;
                 JRigidBody j1 = JitterBodyOf(c1);
