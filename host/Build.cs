@@ -138,7 +138,7 @@ namespace QualeVo.Host
         /// <summary>
         /// The player camera as a driving scene holds it: the rig "Main Camera" with RCCP_Camera, its Pivot, and under
         /// that the rendered camera (tagged MainCamera, with the audio listener); beside it the cinematic camera rig with
-        /// its FOV driver.
+        /// its FOV driver, the crash camera and the audio time scale.
         /// </summary>
         public static RCCP_Camera PlayerCamera(Vector3 position, Quaternion rotation)
         {
@@ -157,7 +157,20 @@ namespace QualeVo.Host
             GameObject cinematic = Object("Cinematic Camera");
             cinematic.AddComponent<RCCP_CinematicCamera>();
             Object("FOV", cinematic.transform).AddComponent<RCCP_FOVForCinematicCamera>();
+            IfBuilt("RCCP_CrashCamera", "RCCP_CrashCamera");
+            IfBuilt("Audio Time Scale", "RCCP_AudioTimeScale");
             return player;
+        }
+
+        /// <summary>
+        /// An object with the component of the named project type, when that type is in the build; null otherwise. The
+        /// crash camera, the audio time scale and the crash camera probe wait out of the build for the replay director
+        /// they read, and join the scenes once they compile.
+        /// </summary>
+        public static Component IfBuilt(string objectName, string typeName)
+        {
+            Type type = typeof(RCCP_Camera).Assembly.GetType("QualeVo." + typeName);
+            return type != null ? Object(objectName).AddComponent(type) : null;
         }
 
         public static Light Sun()

@@ -31,8 +31,9 @@ namespace QualeVo.Host
             Host.Build.PlayerCamera(new Vector3(0f, 4f, -12f), Quaternion.Euler(12f, 0f, 0f));
             Host.Build.Sun();
             Host.Build.Object("RCCP_InputManager").AddComponent<RCCP_InputManager>();
-            // The camera probes, as a tester's scene holds them: `call Probes RunAll`.
+            // The camera probes, as a tester's scene holds them: `call Probes RunAll`, `call CrashProbe RunAll`.
             Host.Build.Object("Probes").AddComponent<RCCP_CameraModeProbe>();
+            Host.Build.IfBuilt("CrashProbe", "RCCP_CrashCamProbe");
             PoliceCar(new Vector3(10f, 0.05f, 4f), Quaternion.Euler(0f, -30f, 0f));
             Host.Build.Object("Spawner").AddComponent<TrackSpawner>().Spawn("start");
         }
