@@ -38,7 +38,7 @@ namespace QualeVo.Host
             Host.Build.Object("Spawner").AddComponent<TrackSpawner>().Spawn("start");
         }
 
-        /// <summary>A parked car with a police light bar on its roof: red and blue lamps flashing in turn.</summary>
+        /// <summary>A parked car with a police light bar on its roof (red and blue lamps flashing in turn) and a spotlight.</summary>
         static RCCP_CarController PoliceCar(Vector3 position, Quaternion rotation)
         {
             RCCP_CarController car = Host.Build.Car("Police", position, rotation);
@@ -58,6 +58,11 @@ namespace QualeVo.Host
             police.redBulbs = new[] { red };
             police.blueBulbs = new[] { blue };
             police.sirenMode = RCCP_PoliceLights.SirenMode.On;
+            // The spotlight by the driver's mirror, with its flare settings.
+            GameObject spot = Host.Build.Object("Spotlight", car.transform, new Vector3(-0.95f, 1.2f, 0.6f));
+            Light beam = spot.AddComponent<Light>();
+            beam.type = LightType.Spot;
+            spot.AddComponent<RCCP_PoliceFlare>().source = beam;
             return car;
         }
     }
