@@ -22,10 +22,7 @@ namespace QualeVo
             return RCCP_CrashCamera.Instance.BeginSequence(car, body.position + body.forward * 2f, -body.forward);
         }
 
-        /// <summary>
-        /// Ends a running crash shot and gives the time scale back at once, so the caller may take over time.
-        /// </summary>
-        public static void CancelCrashCam()
+        static partial void EndCrashShot()
         {
             if (RCCP_CrashCamera.IsActive || RCCP_CrashCamera.OwnsTimeNow)
                 RCCP_CrashCamera.Instance.EndSequenceImmediate();
