@@ -32,7 +32,8 @@ namespace QualeVo.Tests
 
             session.Run("wait 3.5");
             Assert.False(crash.InSequence);
-            Assert.Equal("duration", crash.LastExitReason);
+            // The body settles after the hit, which ends the shot once its minimum time has passed.
+            Assert.Equal("settled", crash.LastExitReason);
             Assert.Equal(1f, Time.timeScale);
             Assert.Equal(0.02f, Time.fixedDeltaTime);
             Assert.Equal(RCCP_Camera.CameraMode.TPS, camera.cameraMode);

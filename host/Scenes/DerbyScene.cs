@@ -41,7 +41,7 @@ namespace QualeVo.Host
             Host.Build.Set(match, "rivals", rivals);
             Host.Build.Set(match, "arenaFloor", floor.GetComponent<BoxCollider>());
 
-            Host.Build.MainCamera(new Vector3(0f, 45f, -40f), Quaternion.Euler(50f, 0f, 0f));
+            Host.Build.PlayerCamera(new Vector3(0f, 45f, -40f), Quaternion.Euler(50f, 0f, 0f));
             Host.Build.Sun();
             Host.Build.EventSystem();
             Hud(match);
