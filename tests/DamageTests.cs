@@ -13,8 +13,10 @@ namespace QualeVo.Tests
 
         static T Find<T>(string name) where T : Component
         {
+            // On the player car when there is one: the track also holds a parked car.
+            RCCP_CarController player = RCCP_SceneManager.Instance.activePlayerVehicle;
             foreach (T c in UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.InstanceID))
-                if (c.name == name) return c;
+                if (c.name == name && (!player || c.transform.IsChildOf(player.transform))) return c;
             throw new InvalidOperationException("no " + typeof(T).Name + " on " + name);
         }
 
@@ -24,7 +26,7 @@ namespace QualeVo.Tests
             using var session = new Session("track", DataPath());
             // The car runs 49 m into the wall at about 70 km/h, 4.6 s after the throttle opens.
             session.Run("call Spawner Spawn wall", "wait 1", "hold W", "wait 6", "release W", "wait 1");
-            var car = UnityEngine.Object.FindFirstObjectByType<RCCP_CarController>();
+            var car = RCCP_SceneManager.Instance.activePlayerVehicle;
             Mesh body = car.transform.Find("Body").GetComponent<MeshFilter>().sharedMesh;
             Vector3[] built = Build.GridBox(12).vertices, now = body.vertices;
 
@@ -57,7 +59,7 @@ namespace QualeVo.Tests
         {
             using var session = new Session("track", DataPath());
             session.Run("wait 1");
-            var car = UnityEngine.Object.FindFirstObjectByType<RCCP_CarController>();
+            var car = RCCP_SceneManager.Instance.activePlayerVehicle;
             RCCP_DetachablePart hood = Find<RCCP_DetachablePart>("Hood");
             var joint = hood.GetComponent<ConfigurableJoint>();
             RCCP_DetachablePart detached = null;
@@ -66,19 +68,19 @@ namespace QualeVo.Tests
             try
             {
                 // 4 strength per 1000 N s: 10000 N s takes 40 of 100, above the loose point of 35.
-                session.Run("call Hood OnCollision 10000");
+                session.Run("call Car/Hood OnCollision 10000");
                 Assert.Equal(60f, hood.strength, 3);
                 Assert.False(hood.Loose);
                 Assert.Equal(ConfigurableJointMotion.Locked, joint.angularXMotion);
 
                 // Below the loose point the hinge gets its authored limited swing back, still on the car.
-                session.Run("call Hood OnCollision 10000", "wait 0.5");
+                session.Run("call Car/Hood OnCollision 10000", "wait 0.5");
                 Assert.True(hood.Loose && !hood.Broken);
                 Assert.Equal(ConfigurableJointMotion.Limited, joint.angularXMotion);
                 Assert.Equal(car.transform, hood.transform.parent);
 
                 // At zero strength it breaks off, leaves the car and falls.
-                session.Run("call Hood OnCollision 10000", "wait 1");
+                session.Run("call Car/Hood OnCollision 10000", "wait 1");
                 Assert.True(hood.Broken);
                 Assert.Same(hood, detached);
                 Assert.Null(hood.transform.parent);
