@@ -26,6 +26,7 @@ namespace QualeVo.Host
             { "minibus", MinibusScene.Build },
             { "stunt", StuntScene.Build },
             { "trailer", TrailerScene.Build },
+            { "winch", WinchScene.Build },
             { "inspection", InspectionScene.Build },
             { "derby", DerbyScene.Build },
         };
