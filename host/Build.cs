@@ -23,6 +23,8 @@ namespace QualeVo.Host
         {
             { "menu", MenuScene.Build },
             { "track", TrackScene.Build },
+            { "drag", DragScene.Build },
+            { "drift", DriftScene.Build },
         };
 
         internal static void Register()
@@ -218,6 +220,28 @@ namespace QualeVo.Host
             root.AddComponent<RCCP_WheelSolver>();
             root.SetActive(true);
             return car;
+        }
+
+        /// <summary>
+        /// What every challenge scene holds around its course: the ground, a camera, a light, the EventSystem, the input
+        /// manager and the player car (registered as the player); returns the car.
+        /// </summary>
+        public static RCCP_CarController ChallengeBase(Vector3 groundSize, Vector3 carPosition, Quaternion carRotation)
+        {
+            Ground(groundSize);
+            MainCamera(carPosition + carRotation * new Vector3(0f, 4f, -12f), carRotation * Quaternion.Euler(12f, 0f, 0f));
+            Sun();
+            EventSystem();
+            Object("RCCP_InputManager").AddComponent<RCCP_InputManager>();
+            RCCP_CarController car = Car("Car", carPosition, carRotation);
+            RCCP_SceneManager.Instance.RegisterPlayer(car);
+            return car;
+        }
+
+        /// <summary>A blank material, named for the inspector.</summary>
+        public static Material Material(string name, Color color)
+        {
+            return new Material(Shader.Find("Standard")) { name = name, color = color };
         }
 
         /// <summary>A placeholder mesh without a collider.</summary>
