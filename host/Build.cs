@@ -25,6 +25,8 @@ namespace QualeVo.Host
             { "track", TrackScene.Build },
             { "drag", DragScene.Build },
             { "drift", DriftScene.Build },
+            { "stage", StageScene.Build },
+            { "crawl", CrawlScene.Build },
         };
 
         internal static void Register()

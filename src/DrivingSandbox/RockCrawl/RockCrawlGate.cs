@@ -49,7 +49,7 @@ namespace QualeVo.DrivingSandbox.RockCrawl
             fraction = 0f;
             // Only a move from the +Z side to z at or below zero counts, so backing through a gate
             // or touching the plane without crossing does not.
-            if (previousLocal.z > 0f || currentLocal.z <= 0f)
+            if (previousLocal.z <= 0f || currentLocal.z > 0f)
             {
                 return false;
             }
