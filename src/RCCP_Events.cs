@@ -33,8 +33,17 @@ namespace QualeVo
         /// <summary>The impulse (N s) of a vehicle's hit, in the same step as the collision events.</summary>
         public static event Action<RCCP_CarController, float> OnRCCPImpact;
 
-        /// <summary>A vehicle was repaired.</summary>
+        /// <summary>A vehicle was repaired: its body, parts and wheels are back as built.</summary>
         public static event onRCCPRepaired OnRCCPRepaired;
+
+        /// <summary>A detachable part broke off a vehicle.</summary>
+        public static event Action<RCCP_CarController, RCCP_DetachablePart> OnRCCPPartDetached;
+
+        /// <summary>A wheel was knocked off a vehicle.</summary>
+        public static event Action<RCCP_CarController, RCCP_WheelCollider> OnRCCPWheelDetached;
+
+        /// <summary>A vehicle's engine end caught fire.</summary>
+        public static event Action<RCCP_CarController> OnRCCPCaughtFire;
 
         /// <summary>A vehicle's fuel tank ran empty.</summary>
         public static event onRCCPFuelEmpty OnRCCPFuelEmpty;
@@ -55,6 +64,21 @@ namespace QualeVo
         public static void Event_OnVehicleChangedToVehicle(RCCP_CarController car)
         {
             OnVehicleChangedToVehicle?.Invoke(car);
+        }
+
+        public static void Event_OnRCCPPartDetached(RCCP_CarController car, RCCP_DetachablePart part)
+        {
+            OnRCCPPartDetached?.Invoke(car, part);
+        }
+
+        public static void Event_OnRCCPWheelDetached(RCCP_CarController car, RCCP_WheelCollider wheel)
+        {
+            OnRCCPWheelDetached?.Invoke(car, wheel);
+        }
+
+        public static void Event_OnRCCPCaughtFire(RCCP_CarController car)
+        {
+            OnRCCPCaughtFire?.Invoke(car);
         }
 
         /// <summary>
@@ -80,6 +104,34 @@ namespace QualeVo
         public static void Event_OnRCCPNosEmpty(RCCP_CarController car)
         {
             OnRCCPNosEmpty?.Invoke(car);
+        }
+
+        /// <summary>The crash camera started a slow-motion shot of the vehicle's impact at the point.</summary>
+        public static event Action<RCCP_CarController, Vector3> OnRCCPCrashCamStarted;
+
+        /// <summary>The crash camera's shot of the vehicle ended.</summary>
+        public static event Action<RCCP_CarController> OnRCCPCrashCamEnded;
+
+        /// <summary>Asks a scene-wide time-scale override to hand the time scale and fixed step back.</summary>
+        public static event Action OnReleaseSceneTimeOverride;
+
+        public static void Event_OnRCCPCrashCamStarted(RCCP_CarController car, Vector3 impactPoint)
+        {
+            OnRCCPCrashCamStarted?.Invoke(car, impactPoint);
+        }
+
+        public static void Event_OnRCCPCrashCamEnded(RCCP_CarController car)
+        {
+            OnRCCPCrashCamEnded?.Invoke(car);
+        }
+
+        /// <summary>
+        /// Tells any scene-wide time-scale override (a slow-motion zone, a pause) to give Time.timeScale and
+        /// Time.fixedDeltaTime back, so the caller reads the game's own values as its baseline.
+        /// </summary>
+        public static void ReleaseSceneTimeOverride()
+        {
+            OnReleaseSceneTimeOverride?.Invoke();
         }
     }
 }

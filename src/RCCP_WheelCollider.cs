@@ -32,6 +32,9 @@ namespace QualeVo
         [Min(0f)]
         public float width = 0.25f;
 
+        [Tooltip("Lays skidmarks where the wheel skids, on the skidmarks of the surface under it (RCCP_GroundMaterials).")]
+        public bool drawSkid = true;
+
         [Tooltip("Simulates camber, caster and toe in the wheel solver. When off, they only pose the wheel model.")]
         public bool physicalAlignment = false;
 
@@ -108,6 +111,33 @@ namespace QualeVo
         /// Peak grips scaled by the surface, and the lateral peak slip, written with the results.
         /// </summary>
         [NonSerialized] public float publishedPeakGripLongitudinal, publishedPeakGripLateral, publishedPeakSlipLateral;
+
+        /// <summary>
+        /// Steer angle in degrees that a bent wheel adds to its steering; RCCP_DamageMechanics sets it.
+        /// </summary>
+        [NonSerialized] public float damageSteerBias;
+
+        /// <summary>
+        /// Wobble of a flat wheel's model as it turns, in degrees at full flat.
+        /// </summary>
+        [NonSerialized] public float deflationWobble;
+
+        /// <summary>
+        /// True from the start of a leak until the wheel is inflated again.
+        /// </summary>
+        [NonSerialized] public bool deflated;
+
+        /// <summary>
+        /// How flat the tire is: 0 full, 1 flat.
+        /// </summary>
+        [NonSerialized] public float deflationT;
+
+        /// <summary>
+        /// Share of the grip a fully flat tire loses.
+        /// </summary>
+        private const float FlatGripLoss = 0.4f;
+
+        private float deflationRate, addedBrakeTorque;
 
         public int WheelDataVersion => wheelDataVersion;
 
@@ -271,6 +301,86 @@ namespace QualeVo
             solverResetRequested = true;
         }
 
+        /// <summary>
+        /// Starts a leak that leaves the tire flat after the given seconds (at once for 0).
+        /// </summary>
+        public void Deflate(float duration)
+        {
+            deflated = true;
+            deflationRate = duration > 0f ? 1f / duration : float.PositiveInfinity;
+        }
+
+        /// <summary>
+        /// Gives the tire its full pressure and grip back.
+        /// </summary>
+        public void Inflate()
+        {
+            deflated = false;
+            deflationT = deflationRate = 0f;
+            solverMuLongitudinal = solverMuLateral = 1f;
+        }
+
+        /// <summary>
+        /// Adds brake torque (N m) to the next step only, on top of what the axle brakes.
+        /// </summary>
+        public void AddBrakeTorque(float torque)
+        {
+            addedBrakeTorque += Mathf.Max(0f, torque);
+        }
+
+        /// <summary>
+        /// The brake torque added since the last step; cleared by reading it.
+        /// </summary>
+        internal float TakeAddedBrakeTorque()
+        {
+            float torque = addedBrakeTorque;
+            addedBrakeTorque = 0f;
+            return torque;
+        }
+
+        /// <summary>
+        /// The entry of RCCP_GroundMaterials under the wheel; -1 while airborne or without the asset.
+        /// </summary>
+        [NonSerialized] public int groundIndex = -1;
+
+        /// <summary>
+        /// How far the tire slips past the skid slip of the surface; 0 while it grips.
+        /// </summary>
+        [NonSerialized] public float skidAmount;
+
+        // The last skidmark section this wheel laid, so the next one joins it; -1 starts a new strip.
+        private int lastSkidmark = -1;
+
+        private void FixedUpdate()
+        {
+            // A flat tire grips less.
+            if (deflated)
+                deflationT = Mathf.MoveTowards(deflationT, 1f, deflationRate * Time.fixedDeltaTime);
+            float flatGrip = deflated ? 1f - FlatGripLoss * deflationT : 1f;
+
+            // The surface sets the grip of the next solver step, and the slip of this one decides the skid.
+            RCCP_GroundMaterials ground = RCCP_GroundMaterials.Instance;
+            groundIndex = ground && IsLive && IsGrounded ? ground.FrictionIndex(published.contactCollider) : -1;
+            if (groundIndex < 0)
+            {
+                if (deflated)
+                    solverMuLongitudinal = solverMuLateral = flatGrip;
+                skidAmount = 0f;
+                lastSkidmark = -1;
+                return;
+            }
+
+            RCCP_GroundMaterials.GroundMaterialFrictions surface = ground.frictions[groundIndex];
+            solverMuLongitudinal = surface.forwardStiffness * flatGrip;
+            solverMuLateral = surface.sidewaysStiffness * flatGrip;
+
+            float slip = new Vector2(published.forwardSlipLegacy, published.sidewaysSlipLegacy).magnitude;
+            skidAmount = Mathf.Max(0f, slip - surface.slip);
+
+            RCCP_Skidmarks skidmarks = drawSkid && skidAmount > 0f ? ground.Skidmarks(groundIndex) : null;
+            lastSkidmark = skidmarks ? skidmarks.AddSkidMark(published.contactPoint, published.contactNormal, Mathf.Clamp01(skidAmount), width, lastSkidmark) : -1;
+        }
+
         private void LateUpdate()
         {
             // A wheel the solver does not drive keeps its model where the scene put it.
@@ -278,6 +388,11 @@ namespace QualeVo
                 return;
 
             GetWheelPose(out Vector3 position, out Quaternion rotation);
+
+            // A flat wheel's model wobbles once a turn.
+            if (deflationT > 0f)
+                rotation *= Quaternion.Euler(0f, Mathf.Sin(published.spinAngleDeg * Mathf.Deg2Rad) * deflationWobble * deflationT, 0f);
+
             wheelModel.SetPositionAndRotation(position, rotation);
         }
     }

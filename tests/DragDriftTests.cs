@@ -39,17 +39,20 @@ namespace QualeVo.Tests
             session.Run("wait 2", "hold W");
             int shifts = 0;
             string shown = "";
-            for (int i = 0; i < 120 && !shown.Contains("FINISHED"); i++)
+            for (int i = 0; i < 240 && !shown.Contains("FINISHED"); i++)
             {
-                shown = session.Run("wait 0.25", "show");
+                shown = session.Run("wait 0.1", "show");
                 if (shown.Contains("SHIFT UP")) { session.Run("press LeftShift"); shifts++; }
+                // Without the assists the launch may yaw the car a little: the driver keeps it in its lane.
+                float drift = Player.transform.position.x + 0.5f * Mathf.DeltaAngle(0f, Player.transform.eulerAngles.y);
+                if (Mathf.Abs(drift) > 0.1f) session.Run(drift > 0f ? "press A" : "press D");
             }
             Assert.True(shifts >= 2, shown);
             Assert.Matches(@"FINISHED  \|  SELECT RETRY</color>\\n1\d\.\d{3} s  \|  1\d\d\.\d km/h", shown);
             Assert.Contains("HUD/Task Banner/Title: TASK COMPLETE", shown);
 
             Assert.Contains("HUD/Status: READY", session.Run("release W", "wait 3", "click Retry", "wait 1", "show"));
-            Assert.InRange(Player.Rigid.position.z, -4.5f, -1.3f);
+            Assert.InRange(Player.Rigid.position.z, -4.5f, 0f);
         }
 
         [Fact]

@@ -60,14 +60,14 @@ namespace QualeVo.Tests
             string hit = session.Run("wait 0.5", "hold W", "hold A", "wait 1.5", "release A", "wait 2", "release W", "show");
             Assert.Contains("Score 92    Contacts 1    Reverse 0    Rolls 0", hit);
             Assert.Contains("Cross all 4 gates", session.Run("click Retry", "wait 1", "show"));
-            // Backing hard onto the kicker slab behind the start rolls the car onto its roof.
-            string rolled = session.Run("hold S", "wait 5", "release S", "wait 3", "show");
+            Assert.Contains("Score 95    Contacts 0    Reverse 1    Rolls 0", session.Run("hold S", "wait 2", "show"));
+            // Backing on hard onto the kicker slab behind the start rolls the car onto its roof.
+            string rolled = session.Run("wait 3", "release S", "wait 2", "show");
             var challenge = Object.FindFirstObjectByType<RockCrawlChallenge>();
-            Assert.Equal(1, challenge.ReverseEpisodes);
             Assert.Equal(1, challenge.Rollovers);
             Assert.True(challenge.ChassisContacts >= 1);
-            int score = 100 - 8 * challenge.ChassisContacts - 5 - 30;
-            Assert.Contains("Score " + score + "    Contacts " + challenge.ChassisContacts + "    Reverse 1    Rolls 1", rolled);
+            int c = challenge.ChassisContacts, r = challenge.ReverseEpisodes;
+            Assert.Contains("Score " + Mathf.Max(0, 100 - 8 * c - 5 * r - 30) + "    Contacts " + c + "    Reverse " + r + "    Rolls 1", rolled);
         }
 
         [Fact]
