@@ -8,7 +8,7 @@ namespace QualeVo
     /// engine, moving a vehicle and repairing it.
     /// </summary>
     [MovedFrom(true, "", null, null)]
-    public static class RCCP
+    public static partial class RCCP
     {
         /// <summary>
         /// True while a replay plays; the replay sets it. Scripts leave the vehicles alone meanwhile.
@@ -88,12 +88,53 @@ namespace QualeVo
         }
 
         /// <summary>
-        /// Repairs the vehicle: its parts that listen to RCCP_Events.OnRCCPRepaired restore themselves.
+        /// Repairs the vehicle: its damage (body meshes, parts, wheels, side health) is put back, then its parts that
+        /// listen to RCCP_Events.OnRCCPRepaired restore themselves.
         /// </summary>
         public static void Repair(RCCP_CarController car)
         {
-            if (car)
-                RCCP_Events.Event_OnRCCPRepaired(car);
+            if (!car)
+                return;
+
+            if (car.Damage)
+                car.Damage.Repair();
+
+            RCCP_Events.Event_OnRCCPRepaired(car);
+        }
+
+        /// <summary>
+        /// Ends a crash-camera sequence and gives the time scale back at once, so it does not hold the screen through a
+        /// pause.
+        /// </summary>
+        public static void CancelCrashCam()
+        {
+            EndCrashShot();
+        }
+
+        /// <summary>
+        /// Ends a running crash shot at once; the crash camera's part of this class supplies it.
+        /// </summary>
+        static partial void EndCrashShot();
+
+        /// <summary>
+        /// Freezes the game in photo mode, through the scene's RCCP_PhotoMode (made when the scene has none).
+        /// </summary>
+        public static void EnterPhotoMode()
+        {
+            RCCP_PhotoMode photoMode = Object.FindAnyObjectByType<RCCP_PhotoMode>(FindObjectsInactive.Include);
+            if (!photoMode)
+                photoMode = new GameObject("RCCP_PhotoMode").AddComponent<RCCP_PhotoMode>();
+
+            photoMode.EnterPhotoMode();
+        }
+
+        /// <summary>
+        /// Leaves photo mode, bringing back the time scale from before it.
+        /// </summary>
+        public static void ExitPhotoMode()
+        {
+            foreach (RCCP_PhotoMode photoMode in Object.FindObjectsByType<RCCP_PhotoMode>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+                photoMode.ExitPhotoMode();
         }
     }
 }

@@ -18,7 +18,7 @@ namespace QualeVo.Tests
             return (float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), m.Groups[2].Value, float.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture));
         }
 
-        static RCCP_CarController Player => Object.FindFirstObjectByType<RCCP_CarController>();
+        static RCCP_CarController Player => RCCP_SceneManager.Instance.activePlayerVehicle;
 
         [Fact]
         public void ThrottleAcceleratesAndShiftsUp()
