@@ -21,6 +21,22 @@ namespace QualeVo
         /// <summary>A vehicle was disabled or destroyed.</summary>
         public static event Action<RCCP_CarController> OnRCCPDestroyed;
 
+        /// <summary>An AI vehicle was disabled or destroyed.</summary>
+        public static event Action<RCCP_CarController> OnRCCPAIDestroyed;
+
+        /// <summary>A message for the player, shown by the driving canvas.</summary>
+        public static event Action<string> OnRCCPUIInformer;
+
+        public static void Event_OnRCCPAIDestroyed(RCCP_CarController car)
+        {
+            OnRCCPAIDestroyed?.Invoke(car);
+        }
+
+        public static void Event_OnRCCPUIInformer(string message)
+        {
+            OnRCCPUIInformer?.Invoke(message);
+        }
+
         /// <summary>The player vehicle changed to the given one.</summary>
         public static event Action<RCCP_CarController> OnVehicleChangedToVehicle;
 

@@ -54,6 +54,7 @@ namespace QualeVo
         private readonly RCCP_Inputs inputs = new RCCP_Inputs();
         private InputActionMap vehicleActions;
         private InputAction throttle, brake, steer, handbrake, clutch, nos;
+        private RCCP_UI_Joystick joystick;
 
         private void Awake()
         {
@@ -118,6 +119,23 @@ namespace QualeVo
             inputs.handbrakeInput = Read(handbrake);
             inputs.clutchInput = Read(clutch);
             inputs.nosInput = Read(nos);
+
+            // With the on-screen controls on, the joystick steers and its up and down give throttle and brake.
+            RCCP_Settings settings = RCCP_Settings.Instance;
+
+            if (settings && settings.mobileControllerEnabled)
+            {
+                if (!joystick || !joystick.isActiveAndEnabled)
+                    joystick = FindAnyObjectByType<RCCP_UI_Joystick>();
+
+                if (joystick && joystick.isActiveAndEnabled)
+                {
+                    inputs.steerInput = Mathf.Clamp(inputs.steerInput + joystick.inputHorizontal, -1f, 1f);
+                    inputs.throttleInput = Mathf.Max(inputs.throttleInput, joystick.inputVertical);
+                    inputs.brakeInput = Mathf.Max(inputs.brakeInput, -joystick.inputVertical);
+                }
+            }
+
             return inputs;
         }
 
