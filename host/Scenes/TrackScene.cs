@@ -31,8 +31,9 @@ namespace QualeVo.Host
             Vector3 centre = lowEdge + tilt * new Vector3(0f, -0.5f * thickness, 0.5f * RampLength);
             Host.Build.Box("Ramp", centre, new Vector3(RampWidth, thickness, RampLength), tilt);
             Host.Build.PlayerCamera(new Vector3(0f, 4f, -12f), Quaternion.Euler(12f, 0f, 0f));
-            Host.Build.Sun();
+            Light sun = Host.Build.Sun();
             Host.Build.Object("RCCP_InputManager").AddComponent<RCCP_InputManager>();
+            DashboardUI.Build(sun);
             // The camera probes, as a tester's scene holds them: `call Probes RunAll`, `call CrashProbe RunAll`.
             Host.Build.Object("Probes").AddComponent<RCCP_CameraModeProbe>();
             Host.Build.IfBuilt("CrashProbe", "RCCP_CrashCamProbe");
