@@ -104,8 +104,11 @@ namespace UnityEngine.SceneManagement
         /// <summary>Registers a scene the host can build, by name and path.</summary>
         internal static void Register(string name, string path, Action build)
         {
-            entries.RemoveAll(e => e.name == name);
-            entries.Add(new SceneEntry { name = name, path = path, build = build, buildIndex = entries.Count });
+            // A scene registered again keeps its build index (a second host session registers every scene anew).
+            int at = entries.FindIndex(e => e.name == name);
+            var entry = new SceneEntry { name = name, path = path, build = build, buildIndex = at >= 0 ? at : entries.Count };
+            if (at >= 0) entries[at] = entry;
+            else entries.Add(entry);
         }
 
         internal static IEnumerable<string> RegisteredNames()
