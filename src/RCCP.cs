@@ -65,6 +65,22 @@ namespace QualeVo
         }
 
         /// <summary>
+        /// Makes a live copy of the vehicle prefab at the pose. With registerAsPlayerVehicle it becomes the player's
+        /// vehicle; control and the engine are set as given either way.
+        /// </summary>
+        public static RCCP_CarController SpawnRCC(RCCP_CarController vehiclePrefab, Vector3 position, Quaternion rotation, bool registerAsPlayerVehicle, bool isControllable, bool isEngineRunning)
+        {
+            RCCP_CarController spawned = Object.Instantiate(vehiclePrefab, position, rotation);
+
+            if (registerAsPlayerVehicle)
+                RegisterPlayerVehicle(spawned);
+
+            SetControl(spawned, isControllable);
+            SetEngine(spawned, isEngineRunning);
+            return spawned;
+        }
+
+        /// <summary>
         /// Moves the vehicle to the pose at once. With resetVelocity it arrives at rest; the wheels start afresh either
         /// way.
         /// </summary>

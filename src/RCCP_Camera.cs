@@ -301,6 +301,17 @@ namespace QualeVo
         }
 
         /// <summary>
+        /// Follows the vehicle with the orbit turned to the angles (x: yaw, y: pitch, in degrees), as an activity opens;
+        /// the orbit eases back behind the vehicle as usual.
+        /// </summary>
+        public void ApplyActivityOpeningOrbit(RCCP_CarController vehicle, Vector2 orbit)
+        {
+            SetTarget(vehicle);
+            orbitX = orbit.x;
+            orbitY = Mathf.Clamp(orbit.y, -tpsPitch, 80f - tpsPitch);
+        }
+
+        /// <summary>
         /// Orbits the TPS view by a pointer drag.
         /// </summary>
         public void OnDrag(PointerEventData data)

@@ -25,6 +25,7 @@ public class RCCP_CarController : MonoBehaviour
     private RCCP_OtherAddons otherAddons;
     private RCCP_Axle[] axles;
     private RCCP_Axle frontAxle, rearAxle;
+    private RCCP_Customizer customizer;
     private RCCP_Damage damage;
     private RCCP_DeformationSolver deformationSolver;
     private RCCP_DamageMechanics damageMechanics;
@@ -131,6 +132,11 @@ public class RCCP_CarController : MonoBehaviour
             return rearAxle;
         }
     }
+
+    /// <summary>
+    /// The customization below the vehicle, or null.
+    /// </summary>
+    public RCCP_Customizer Customizer => Find(ref customizer);
 
     /// <summary>
     /// The collision damage below the vehicle, or null.
