@@ -23,6 +23,7 @@ namespace QualeVo.Host
         {
             { "menu", MenuScene.Build },
             { "track", TrackScene.Build },
+            { "showroom", ShowroomScene.Build },
             { "inspection", InspectionScene.Build },
             { "derby", DerbyScene.Build },
         };

@@ -8,7 +8,7 @@ namespace QualeVo
     /// <summary>
     /// The vehicle's customization: finds the decal, neon, siren, spoiler, wheel and upgrade managers below it, keeps
     /// the choices in a loadout saved to the player preferences under the vehicle's save key, and puts the saved
-    /// choices back on the vehicle when it starts. Two live vehicles never share a save key: the second one of the
+    /// choices back on the vehicle when it starts. Two enabled vehicles never share a save key: the second one of the
     /// same key keeps its choices for the session only.
     /// </summary>
     [MovedFrom(true, "", null, null)]
@@ -39,6 +39,7 @@ namespace QualeVo
 
         private static readonly Dictionary<string, RCCP_Customizer> keyOwners = new Dictionary<string, RCCP_Customizer>();
         private string claimedKey;
+        private bool started;
         private RCCP_VehicleUpgrade_DecalManager decalManager;
         private RCCP_VehicleUpgrade_NeonManager neonManager;
         private RCCP_VehicleUpgrade_SirenManager sirenManager;
@@ -66,38 +67,45 @@ namespace QualeVo
             return cached;
         }
 
+        private void OnEnable()
+        {
+            // The first enabled vehicle of a key owns it; the saved choices come back only to the owner. A pooled
+            // vehicle enabled again takes the key when the vehicle that held it is gone.
+            string key = PrefsKey;
+
+            if (keyOwners.TryGetValue(key, out RCCP_Customizer owner) && owner && owner != this)
+                return;
+
+            keyOwners[key] = this;
+            claimedKey = key;
+            string saved = PlayerPrefs.GetString(key, "");
+
+            if (saved.Length > 0)
+            {
+                try
+                {
+                    JsonUtility.FromJsonOverwrite(saved, loadout);
+                }
+                catch (ArgumentException)
+                {
+                    Debug.LogWarning("RCCP_Customizer: the saved loadout of '" + CarController.name + "' cannot be read; the vehicle starts stock.", this);
+                }
+            }
+
+            if (started)
+                Apply();
+        }
+
         private void Start()
         {
             foreach (IRCCP_UpgradeComponent upgrade in GetComponentsInChildren<IRCCP_UpgradeComponent>(true))
                 upgrade.Initialize(CarController);
 
-            // The first live vehicle of a key owns it; the saved choices come back only to the owner.
-            string key = PrefsKey;
-
-            if (!keyOwners.TryGetValue(key, out RCCP_Customizer owner) || !owner)
-            {
-                keyOwners[key] = this;
-                claimedKey = key;
-
-                string saved = PlayerPrefs.GetString(key, "");
-
-                if (saved.Length > 0)
-                {
-                    try
-                    {
-                        JsonUtility.FromJsonOverwrite(saved, loadout);
-                    }
-                    catch (ArgumentException)
-                    {
-                        Debug.LogWarning("RCCP_Customizer: the saved loadout of '" + CarController.name + "' cannot be read; the vehicle starts stock.", this);
-                    }
-                }
-            }
-
+            started = true;
             Apply();
         }
 
-        private void OnDestroy()
+        private void OnDisable()
         {
             ReleaseSaveKey();
         }

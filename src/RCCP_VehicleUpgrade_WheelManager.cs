@@ -59,7 +59,7 @@ namespace QualeVo
                     return false;
             }
 
-            Renderer wheelRenderer = wheel ? wheel.GetComponentInChildren<Renderer>() : null;
+            Renderer wheelRenderer = wheel ? wheel.GetComponentInChildren<Renderer>(true) : null;
 
             foreach (RCCP_WheelCollider wheelCollider in CarController.AllWheelColliders)
             {
