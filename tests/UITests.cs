@@ -39,6 +39,9 @@ namespace QualeVo.Tests
             Assert.Equal("7", Shown(show, "HUD/Cluster/Gauge Radial/Tick_7/Label"));
             float ratio = Mathf.Clamp01(Player.engineRPM / 7000f);
             Assert.Equal((60f + ratio * 240f) / 360f, Find("RPM Fill").GetComponent<Image>().fillAmount, 3);
+            Assert.Equal(0f, Mathf.DeltaAngle(120f - 240f * ratio, Find("Needle").transform.localEulerAngles.z), 1);
+            Assert.Equal(Mathf.RoundToInt(Player.Damage.GetOverallDamageRatio() * 100f) + "%", Shown(show, "HUD/Status/Damage/Percent"));
+            Assert.Equal(Mathf.RoundToInt(Player.OtherAddonsManager.FuelTank.fuelTankFillAmount * 100f) + "%", Shown(show, "HUD/Status/Fuel/Percent"));
 
             RCCP_Settings.Instance.useMPH = true;
             try
@@ -51,6 +54,8 @@ namespace QualeVo.Tests
             {
                 RCCP_Settings.Instance.useMPH = false;
             }
+            show = session.Run("hold S", "wait 8", "show");
+            Assert.Equal("R", Shown(show, "HUD/Cluster/Gear"));
         }
 
         [Fact]
