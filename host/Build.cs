@@ -176,6 +176,15 @@ namespace QualeVo.Host
             return type != null ? Object(objectName).AddComponent(type) : null;
         }
 
+        /// <summary>
+        /// The driving canvas of host/Scenes/DashboardUI.cs, with the scene's customization panel. The dashboard reads
+        /// the replay director, so the canvas waits out of the host build with it and joins the scenes once it compiles.
+        /// </summary>
+        public static void Dashboard(Light sun, GameObject customization = null)
+        {
+            Type.GetType("QualeVo.Host.DashboardUI")?.GetMethod("Build")?.Invoke(null, new object[] { sun, customization });
+        }
+
         public static Light Sun()
         {
             GameObject go = Object("Directional Light", null, new Vector3(0f, 10f, 0f), Quaternion.Euler(50f, -30f, 0f));

@@ -20,9 +20,6 @@ namespace QualeVo
         [Tooltip("The camera that renders the player's view: the player camera's own camera. Effects fade and cull by their distance to it.")]
         public Camera activeMainCamera;
 
-        [Tooltip("The player's driving canvas. The canvas sets it when enabled; keep this field empty in the scene.")]
-        public RCCP_UIManager activePlayerCanvas;
-
         [Tooltip("Hides the driving HUD while there is no player vehicle to drive.")]
         public bool disableUIWhenNoPlayerVehicle = false;
 

@@ -23,8 +23,11 @@ namespace QualeVo.Host
             return sprites[name] = sprite;
         }
 
-        /// <summary>Builds the canvas "RCCP Canvas" with the dashboard; the sun light is the time of day's.</summary>
-        public static RCCP_UI_ModernDashboard Build(Light sun)
+        /// <summary>
+        /// Builds the canvas "RCCP Canvas" with the dashboard; the sun light is the time of day's. A scene's own
+        /// customization panel replaces the empty one.
+        /// </summary>
+        public static RCCP_UI_ModernDashboard Build(Light sun, GameObject customization = null)
         {
             var timeOfDay = Host.Build.Object("Time Of Day").AddComponent<RCCP_TimeOfDay>();
             timeOfDay.sun = sun;
@@ -148,7 +151,7 @@ namespace QualeVo.Host
 
             // ------------------------------------------------------------ settings, feature lab, customization
             dashboard.settings = Settings(canvas, dashboard, features, themes, layout, out RCCP_UI_SettingsLayout sheet);
-            dashboard.customization = Panel("Customization", canvas, "CUSTOMIZATION", dashboard.CloseCustomization).gameObject;
+            dashboard.customization = customization ? customization : Panel("Customization", canvas, "CUSTOMIZATION", dashboard.CloseCustomization).gameObject;
             dashboard.customization.SetActive(false);
             features.featureLab = FeatureLab(canvas);
             dashboard.informerText = Text("Informer", canvas, "", new Vector2(0f, 300f), new Vector2(900f, 40f), 24);

@@ -52,7 +52,6 @@ namespace QualeVo.Host
             var selection = demo.gameObject.AddComponent<RCCP_CarSelectionExample>();
             selection.demo = demo;
 
-            RCCP_UI_ModernDashboard dashboard = DashboardUI.Build(sun);
             Transform canvas = Host.Build.Canvas("Showroom Canvas").transform;
             for (int i = 0; i < registry.vehicles.Length; i++)
             {
@@ -77,7 +76,14 @@ namespace QualeVo.Host
             loading.progressFill.type = UnityEngine.UI.Image.Type.Filled;
             loading.progressLabel = Text("Progress Label", panel, "", Vector2.zero, new Vector2(600f, 40f));
 
-            Customization(dashboard.customization.transform);
+            // The customization panel opens from here and from the dashboard's Customize button.
+            RectTransform customization = Host.Build.Stretch("Customization", canvas);
+            Text("Title", customization, "CUSTOMIZATION", new Vector2(0f, 320f), new Vector2(600f, 50f));
+            Button("Close Customization", customization, "CLOSE", new Vector2(0f, -420f), () => customization.gameObject.SetActive(false));
+            Button("Customize", canvas, "CUSTOMIZE", new Vector2(180f, 500f), () => customization.gameObject.SetActive(true));
+            Customization(customization);
+            customization.gameObject.SetActive(false);
+            Host.Build.Dashboard(sun, customization.gameObject);
         }
 
         /// <summary>The dashboard's customization panel: one row of buttons a kind.</summary>

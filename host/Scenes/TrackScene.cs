@@ -33,7 +33,7 @@ namespace QualeVo.Host
             Host.Build.PlayerCamera(new Vector3(0f, 4f, -12f), Quaternion.Euler(12f, 0f, 0f));
             Light sun = Host.Build.Sun();
             Host.Build.Object("RCCP_InputManager").AddComponent<RCCP_InputManager>();
-            DashboardUI.Build(sun);
+            Host.Build.Dashboard(sun);
             // The camera probes, as a tester's scene holds them: `call Probes RunAll`, `call CrashProbe RunAll`.
             Host.Build.Object("Probes").AddComponent<RCCP_CameraModeProbe>();
             Host.Build.IfBuilt("CrashProbe", "RCCP_CrashCamProbe");
