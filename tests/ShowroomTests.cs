@@ -43,7 +43,7 @@ namespace QualeVo.Tests
             string data = MenuTests.TempData();
             using (var session = new Session("showroom", data))
             {
-                string show = session.Run("wait 0.5", "click Customize", "click \"Upgrade Engine\"", "show");
+                string show = session.Run("wait 0.5", "click \"Open Customization\"", "click \"Upgrade Engine\"", "show");
                 Assert.Contains("Customization/Upgrade Engine/Stat: 364 > 378 Nm", show);
                 Assert.Equal(364f, Player.Engine.maximumTorqueAsNM, 2);
             }
@@ -61,7 +61,7 @@ namespace QualeVo.Tests
             string data = MenuTests.TempData();
             using (var session = new Session("showroom", data))
             {
-                session.Run("wait 0.5", "click Customize", "click Sport", "click Back", "click Flames", "click \"Neon Blue\"", "click \"Spoiler 2\"", "click \"Upgrade Speed\"");
+                session.Run("wait 0.5", "click \"Open Customization\"", "click Sport", "click Back", "click Flames", "click \"Neon Blue\"", "click \"Spoiler 2\"", "click \"Upgrade Speed\"");
                 RCCP_WheelCollider wheel = Player.AllWheelColliders[0];
                 Assert.NotNull(wheel.wheelModel.Find("Custom Wheel"));
                 Assert.False(wheel.wheelModel.Find("Tire").GetComponent<Renderer>().enabled);

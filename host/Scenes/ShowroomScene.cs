@@ -80,7 +80,7 @@ namespace QualeVo.Host
             RectTransform customization = Host.Build.Stretch("Customization", canvas);
             Text("Title", customization, "CUSTOMIZATION", new Vector2(0f, 320f), new Vector2(600f, 50f));
             Button("Close Customization", customization, "CLOSE", new Vector2(0f, -420f), () => customization.gameObject.SetActive(false));
-            Button("Customize", canvas, "CUSTOMIZE", new Vector2(180f, 500f), () => customization.gameObject.SetActive(true));
+            Button("Open Customization", canvas, "CUSTOMIZE", new Vector2(180f, 500f), () => customization.gameObject.SetActive(true));
             Customization(customization);
             customization.gameObject.SetActive(false);
             Host.Build.Dashboard(sun, customization.gameObject);
