@@ -60,6 +60,17 @@ public class RCCP_CarController : MonoBehaviour
     [System.NonSerialized] public bool NGearNow = true;
 
     /// <summary>
+    /// Set while a replay drives the vehicle: its live contacts reach no listener (sounds, damage, effects), they are
+    /// only counted in replaySuppressedContacts.
+    /// </summary>
+    [System.NonSerialized] public bool replaySuppressLiveContacts;
+
+    /// <summary>
+    /// How many live contacts a replay has kept from the listeners.
+    /// </summary>
+    [System.NonSerialized] public int replaySuppressedContacts;
+
+    /// <summary>
     /// The vehicle's body.
     /// </summary>
     public Rigidbody Rigid
@@ -344,6 +355,12 @@ public class RCCP_CarController : MonoBehaviour
 
     private void OnCollisionEnter(Collision collision)
     {
+        if (replaySuppressLiveContacts)
+        {
+            replaySuppressedContacts++;
+            return;
+        }
+
         RCCP_Events.Event_OnRCCPCollision(this, collision);
     }
 }

@@ -81,5 +81,37 @@ namespace QualeVo
         {
             OnRCCPNosEmpty?.Invoke(car);
         }
+
+        /// <summary>A replay started playing.</summary>
+        public static event Action OnRCCPReplayStarted;
+
+        /// <summary>A replay ended, with the world given back (raised after OnRCCPReplayResumed on a resume too).</summary>
+        public static event Action OnRCCPReplayEnded;
+
+        /// <summary>A replay ended with the player driving on from the replay's moment.</summary>
+        public static event Action OnRCCPReplayResumed;
+
+        /// <summary>A short message for the player (the UI informer shows it).</summary>
+        public static event Action<string> OnRCCPUIInformer;
+
+        public static void Event_OnRCCPReplayStarted()
+        {
+            OnRCCPReplayStarted?.Invoke();
+        }
+
+        public static void Event_OnRCCPReplayEnded()
+        {
+            OnRCCPReplayEnded?.Invoke();
+        }
+
+        public static void Event_OnRCCPReplayResumed()
+        {
+            OnRCCPReplayResumed?.Invoke();
+        }
+
+        public static void Event_OnRCCPUIInformer(string message)
+        {
+            OnRCCPUIInformer?.Invoke(message);
+        }
     }
 }

@@ -49,6 +49,14 @@ namespace QualeVo
         }
 
         /// <summary>
+        /// Lets the next time the tank runs dry raise its empty event again (after the fuel was put back from outside).
+        /// </summary>
+        internal void ClearEmptyLatch()
+        {
+            _fuelEmptyFired = false;
+        }
+
+        /// <summary>
         /// Burns this step's fuel for the engine.
         /// </summary>
         internal void Step(RCCP_Engine engine, float dt)

@@ -29,9 +29,15 @@ namespace QualeVo
         [System.NonSerialized] public float throttleInput, brakeInput, steerInput, handbrakeInput, clutchInput, nosInput;
 
         /// <summary>
-        /// True while a replay drives the vehicle. No input reaches the vehicle then, and scripted inputs are ignored.
+        /// True while a replay drives the vehicle. Only the replay's recorded controls reach the vehicle then; the
+        /// player's and scripted inputs are ignored.
         /// </summary>
         public bool ReplayLocked { get; internal set; }
+
+        /// <summary>
+        /// The recorded controls a replay feeds the vehicle while it is locked.
+        /// </summary>
+        internal readonly RCCP_Inputs replayInputs = new RCCP_Inputs();
 
         /// <summary>
         /// True while scripted inputs replace the player's: OverrideInputs, or a handle acquired to override them.
@@ -123,9 +129,9 @@ namespace QualeVo
             RCCP_Inputs source = null;
             bool player = false;
 
-            // A replay drives the vehicle: no input at all.
+            // A replay drives the vehicle with the controls it recorded.
             if (ReplayLocked)
-                source = null;
+                source = replayInputs;
             else if (overriding)
                 source = overrideInputs;
             else if (handle != null && (handle.overridePlayer || !CarController.IsControllableByPlayer()))

@@ -81,5 +81,14 @@ namespace QualeVo
 
             return used ? torqueMultiplier : 1f;
         }
+
+        /// <summary>
+        /// Lets the next time the bottle runs empty raise its empty event again (after the bottle was refilled from
+        /// outside).
+        /// </summary>
+        internal void ClearEmptyLatch()
+        {
+            _nosEmptyFired = false;
+        }
     }
 }

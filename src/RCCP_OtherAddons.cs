@@ -12,6 +12,7 @@ namespace QualeVo
     {
         private RCCP_FuelTank fuelTank;
         private RCCP_Nos nos;
+        private RCCP_Recorder recorder;
 
         /// <summary>
         /// The fuel tank, or null.
@@ -39,6 +40,21 @@ namespace QualeVo
 
                 return nos;
             }
+        }
+
+        /// <summary>
+        /// The input recorder, or null. Set it when a recorder is added or removed at runtime.
+        /// </summary>
+        public RCCP_Recorder Recorder
+        {
+            get
+            {
+                if (recorder == null)
+                    recorder = GetComponentInChildren<RCCP_Recorder>(true);
+
+                return recorder;
+            }
+            set => recorder = value;
         }
     }
 }

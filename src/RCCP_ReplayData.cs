@@ -47,7 +47,9 @@ namespace QualeVo
         AlreadyActive,
         PhotoModeActive,
         LegacyRecorderBusy,
-        Failed
+        Failed,
+        Pending,
+        IncompatibleCapture
     }
 
     /// <summary>

@@ -103,6 +103,9 @@ namespace QualeVo
         /// <summary>Raised after the replay state changes (play, pause, rewind, seek, shot change).</summary>
         public static event Action<RCCP_ReplayDirector> OnStateChanged;
 
+        /// <summary>True while the current director records the live game (no replay runs and recording is not gated off).</summary>
+        public static bool IsRecording { get { return Current != null && Current.isActiveAndEnabled && Current.State == ReplayState.Recording && Current.ShouldRecord(); } }
+
         #endregion
 
         /// <summary>
@@ -1481,6 +1484,32 @@ namespace QualeVo
         internal void NotifyReachedEnd() { SetPaused(true); }
 
         /// <summary>
+        /// Steps the history back by the given number of frames, one frame per rendered frame (a replay opens at the
+        /// current moment first when none runs), then drives on from there as a resume does. It yields once per frame,
+        /// as the paused replay takes no physics steps.
+        /// </summary>
+        public System.Collections.IEnumerator StepBackward(int steps)
+        {
+            if (State != ReplayState.Replaying)
+            {
+                if (StartReplay() != RCCP_ReplayStartResult.Started) yield break;
+                Seek(TimelineLength);
+            }
+
+            SetPaused(true);
+            long target = Math.Max(playback.WindowStart, playback.Frame - steps);
+            while (State == ReplayState.Replaying && playback.Frame > target)
+            {
+                playback.SeekTo(playback.Frame - 1);
+                ResetReplayWheels();
+                Physics.SyncTransforms();
+                yield return null;
+            }
+
+            if (State == ReplayState.Replaying && !ResumeFromReplay()) StopReplay();
+        }
+
+        /// <summary>
         /// At the start, rewind ends first, so the pause holds; while rewinding the replay keeps
         /// stepping.
         /// </summary>
@@ -1507,6 +1536,7 @@ namespace QualeVo
         {
             Recording = 0,
             Replaying = 1,
+            Idle = Recording,
         }
     }
 }
