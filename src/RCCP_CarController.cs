@@ -25,6 +25,10 @@ public class RCCP_CarController : MonoBehaviour
     private RCCP_OtherAddons otherAddons;
     private RCCP_Axle[] axles;
     private RCCP_Axle frontAxle, rearAxle;
+    private RCCP_Damage damage;
+    private RCCP_DeformationSolver deformationSolver;
+    private RCCP_DamageMechanics damageMechanics;
+    private RCCP_BrokenPartEffect brokenPartEffect;
 
     [Tooltip("Whether the vehicle takes input now. Change it with SetCanControl.")]
     public bool canControl = true;
@@ -136,6 +140,26 @@ public class RCCP_CarController : MonoBehaviour
             return rearAxle;
         }
     }
+
+    /// <summary>
+    /// The collision damage below the vehicle, or null.
+    /// </summary>
+    public RCCP_Damage Damage => Find(ref damage);
+
+    /// <summary>
+    /// The deformation solver below the vehicle, or null.
+    /// </summary>
+    public RCCP_DeformationSolver DeformationSolver => Find(ref deformationSolver);
+
+    /// <summary>
+    /// The damage mechanics add-on below the vehicle, or null.
+    /// </summary>
+    public RCCP_DamageMechanics DamageMechanics => Find(ref damageMechanics);
+
+    /// <summary>
+    /// The broken-part effects below the vehicle, or null.
+    /// </summary>
+    public RCCP_BrokenPartEffect BrokenPartEffect => Find(ref brokenPartEffect);
 
     /// <summary>
     /// Every wheel below the vehicle, inactive ones included, in hierarchy order.

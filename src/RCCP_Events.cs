@@ -33,8 +33,17 @@ namespace QualeVo
         /// <summary>The impulse (N s) of a vehicle's hit, in the same step as the collision events.</summary>
         public static event Action<RCCP_CarController, float> OnRCCPImpact;
 
-        /// <summary>A vehicle was repaired.</summary>
+        /// <summary>A vehicle was repaired: its body, parts and wheels are back as built.</summary>
         public static event onRCCPRepaired OnRCCPRepaired;
+
+        /// <summary>A detachable part broke off a vehicle.</summary>
+        public static event Action<RCCP_CarController, RCCP_DetachablePart> OnRCCPPartDetached;
+
+        /// <summary>A wheel was knocked off a vehicle.</summary>
+        public static event Action<RCCP_CarController, RCCP_WheelCollider> OnRCCPWheelDetached;
+
+        /// <summary>A vehicle's engine end caught fire.</summary>
+        public static event Action<RCCP_CarController> OnRCCPCaughtFire;
 
         /// <summary>A vehicle's fuel tank ran empty.</summary>
         public static event onRCCPFuelEmpty OnRCCPFuelEmpty;
@@ -55,6 +64,21 @@ namespace QualeVo
         public static void Event_OnVehicleChangedToVehicle(RCCP_CarController car)
         {
             OnVehicleChangedToVehicle?.Invoke(car);
+        }
+
+        public static void Event_OnRCCPPartDetached(RCCP_CarController car, RCCP_DetachablePart part)
+        {
+            OnRCCPPartDetached?.Invoke(car, part);
+        }
+
+        public static void Event_OnRCCPWheelDetached(RCCP_CarController car, RCCP_WheelCollider wheel)
+        {
+            OnRCCPWheelDetached?.Invoke(car, wheel);
+        }
+
+        public static void Event_OnRCCPCaughtFire(RCCP_CarController car)
+        {
+            OnRCCPCaughtFire?.Invoke(car);
         }
 
         /// <summary>

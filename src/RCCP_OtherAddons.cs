@@ -12,6 +12,7 @@ namespace QualeVo
     {
         private RCCP_FuelTank fuelTank;
         private RCCP_Nos nos;
+        private RCCP_AI ai;
         private RCCP_Recorder recorder;
 
         /// <summary>
@@ -39,6 +40,20 @@ namespace QualeVo
                     nos = GetComponentInChildren<RCCP_Nos>(true);
 
                 return nos;
+            }
+        }
+
+        /// <summary>
+        /// The AI driver, or null.
+        /// </summary>
+        public RCCP_AI AI
+        {
+            get
+            {
+                if (ai == null)
+                    ai = GetComponentInChildren<RCCP_AI>(true);
+
+                return ai;
             }
         }
 
