@@ -29,6 +29,8 @@ public class RCCP_CarController : MonoBehaviour
     private RCCP_DeformationSolver deformationSolver;
     private RCCP_DamageMechanics damageMechanics;
     private RCCP_BrokenPartEffect brokenPartEffect;
+    private RCCP_Lights lights;
+    private RCCP_Audio audio;
 
     [Tooltip("Whether the vehicle takes input now. Change it with SetCanControl.")]
     public bool canControl = true;
@@ -160,6 +162,16 @@ public class RCCP_CarController : MonoBehaviour
     /// The broken-part effects below the vehicle, or null.
     /// </summary>
     public RCCP_BrokenPartEffect BrokenPartEffect => Find(ref brokenPartEffect);
+
+    /// <summary>
+    /// The light switches below the vehicle, or null.
+    /// </summary>
+    public RCCP_Lights Lights => Find(ref lights);
+
+    /// <summary>
+    /// The vehicle sounds below the vehicle, or null.
+    /// </summary>
+    public RCCP_Audio Audio => Find(ref audio);
 
     /// <summary>
     /// Every wheel below the vehicle, inactive ones included, in hierarchy order.

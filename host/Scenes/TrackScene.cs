@@ -1,6 +1,6 @@
-// Scene "track": wide flat ground with a few box props, one ramp and a crash wall, the input manager, and the player
-// car dropped half a metre onto the ground; the keys drive it. The spawner puts a fresh car over the ramp's slope,
-// tilted, or in the lane of the wall.
+// Scene "track": wide flat ground with a few box props, one ramp and a crash wall, the input manager, the player
+// camera, a parked police car with its light bar flashing, and the player car dropped half a metre onto the ground; the
+// keys drive it. The spawner puts a fresh car over the ramp's slope, tilted, or in the lane of the wall.
 using UnityEngine;
 
 namespace QualeVo.Host
@@ -30,10 +30,42 @@ namespace QualeVo.Host
             Vector3 lowEdge = new Vector3(RampX, 0f, RampLow);
             Vector3 centre = lowEdge + tilt * new Vector3(0f, -0.5f * thickness, 0.5f * RampLength);
             Host.Build.Box("Ramp", centre, new Vector3(RampWidth, thickness, RampLength), tilt);
-            Host.Build.MainCamera(new Vector3(0f, 4f, -12f), Quaternion.Euler(12f, 0f, 0f));
+            Host.Build.PlayerCamera(new Vector3(0f, 4f, -12f), Quaternion.Euler(12f, 0f, 0f));
             Host.Build.Sun();
             Host.Build.Object("RCCP_InputManager").AddComponent<RCCP_InputManager>();
+            // The camera probes, as a tester's scene holds them: `call Probes RunAll`, `call CrashProbe RunAll`.
+            Host.Build.Object("Probes").AddComponent<RCCP_CameraModeProbe>();
+            Host.Build.IfBuilt("CrashProbe", "RCCP_CrashCamProbe");
+            PoliceCar(new Vector3(10f, 0.05f, 4f), Quaternion.Euler(0f, -30f, 0f));
             Host.Build.Object("Spawner").AddComponent<TrackSpawner>().Spawn("start");
+        }
+
+        /// <summary>A parked car with a police light bar on its roof (red and blue lamps flashing in turn) and a spotlight.</summary>
+        static RCCP_CarController PoliceCar(Vector3 position, Quaternion rotation)
+        {
+            RCCP_CarController car = Host.Build.Car("Police", position, rotation);
+            GameObject bar = Host.Build.Object("Light Bar", car.transform, new Vector3(0f, 1.38f, -0.2f));
+            RCCP_PoliceLights police = bar.AddComponent<RCCP_PoliceLights>();
+            Light Lamp(string name, float x, Color color, out Renderer bulb)
+            {
+                GameObject go = Host.Build.Object(name, bar.transform, new Vector3(x, 0f, 0f));
+                Light light = go.AddComponent<Light>();
+                light.color = color;
+                light.range = 8f;
+                bulb = Host.Build.Model(PrimitiveType.Cube, name + " Bulb", go.transform, Vector3.zero, Quaternion.identity, new Vector3(0.5f, 0.12f, 0.2f)).GetComponent<Renderer>();
+                return light;
+            }
+            police.redLights = new[] { Lamp("Red", -0.3f, Color.red, out Renderer red) };
+            police.blueLights = new[] { Lamp("Blue", 0.3f, Color.blue, out Renderer blue) };
+            police.redBulbs = new[] { red };
+            police.blueBulbs = new[] { blue };
+            police.sirenMode = RCCP_PoliceLights.SirenMode.On;
+            // The spotlight by the driver's mirror, with its flare settings.
+            GameObject spot = Host.Build.Object("Spotlight", car.transform, new Vector3(-0.95f, 1.2f, 0.6f));
+            Light beam = spot.AddComponent<Light>();
+            beam.type = LightType.Spot;
+            spot.AddComponent<RCCP_PoliceFlare>().source = beam;
+            return car;
         }
     }
 
@@ -41,7 +73,7 @@ namespace QualeVo.Host
     /// Host-side helper of the track scene (what a tester's spawn menu would do): replaces the player car with a fresh
     /// one at a named place. "start": level, 0.5 m over the ground; "ramp": across the ramp's slope, level, 0.5 m over
     /// it; "tilted": rolled 20 degrees about its length, 0.5 m over the ground; "wall": level, 0.5 m over the ground,
-    /// 49.5 m short of the crash wall.
+    /// 49.5 m short of the crash wall; "nearwall": the same, 8 m short of it.
     /// </summary>
     public class TrackSpawner : MonoBehaviour
     {
@@ -60,7 +92,8 @@ namespace QualeVo.Host
                     rotation = Quaternion.Euler(0f, 90f, 0f);
                     break;
                 case "wall":
-                    position = new Vector3(TrackScene.WallX, 0.5f, 0f);
+                case "nearwall":
+                    position = new Vector3(TrackScene.WallX, 0.5f, place == "wall" ? 0f : 39.3f);
                     rotation = Quaternion.identity;
                     break;
                 case "tilted":
