@@ -11,9 +11,9 @@ namespace QualeVo
     public static partial class RCCP
     {
         /// <summary>
-        /// True while a replay plays; the replay sets it. Scripts leave the vehicles alone meanwhile.
+        /// True while a replay plays. Scripts leave the vehicles alone meanwhile.
         /// </summary>
-        public static bool IsReplayActive { get; internal set; }
+        public static bool IsReplayActive => RCCP_ReplayDirector.IsActive;
 
         /// <summary>
         /// Makes the vehicle the player's.
@@ -135,6 +135,119 @@ namespace QualeVo
         {
             foreach (RCCP_PhotoMode photoMode in Object.FindObjectsByType<RCCP_PhotoMode>(FindObjectsInactive.Include, FindObjectsSortMode.None))
                 photoMode.ExitPhotoMode();
+        }
+
+        /// <summary>
+        /// True when the vehicle carries no damage: every side whole, no dent in its body, no wheel knocked off and no
+        /// part broken or loose. A vehicle without damage is always repaired.
+        /// </summary>
+        public static bool IsRepaired(RCCP_CarController car)
+        {
+            RCCP_Damage damage = car ? car.Damage : null;
+            if (!damage || damage.zoneHealth == null)
+                return true;
+
+            foreach (float health in damage.zoneHealth)
+                if (health < 1f)
+                    return false;
+
+            foreach (bool detached in damage.WheelDetached)
+                if (detached)
+                    return false;
+
+            foreach (RCCP_DetachablePart part in damage.Parts)
+                if (part && (part.Broken || part.Loose))
+                    return false;
+
+            for (int m = 0; m < damage.damagedMeshData.Length; m++)
+            {
+                Vector3[] dented = damage.damagedMeshData[m].meshVerts, original = damage.originalMeshData[m].meshVerts;
+                for (int v = 0; v < dented.Length; v++)
+                    if (dented[v] != original[v])
+                        return false;
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Makes a vehicle from the prefab at the pose. As the player's, it becomes the player vehicle; otherwise it takes
+        /// input and runs its engine as asked.
+        /// </summary>
+        public static RCCP_CarController SpawnRCC(RCCP_CarController vehiclePrefab, Vector3 position, Quaternion rotation, bool registerAsPlayerVehicle, bool isControllable, bool isEngineRunning)
+        {
+            if (!vehiclePrefab)
+                return null;
+
+            RCCP_CarController car = Object.Instantiate(vehiclePrefab, position, rotation);
+            car.gameObject.SetActive(true);
+
+            if (registerAsPlayerVehicle)
+                RegisterPlayerVehicle(car, isControllable, isEngineRunning);
+            else
+            {
+                SetControl(car, isControllable);
+                SetEngine(car, isEngineRunning);
+            }
+
+            return car;
+        }
+
+        /// <summary>
+        /// Starts a replay of the recent driving through the scene's replay director. NoDirector, with a warning, when the
+        /// scene has none.
+        /// </summary>
+        public static RCCP_ReplayStartResult StartReplay()
+        {
+            RCCP_ReplayDirector director = RCCP_ReplayDirector.Current;
+            if (director == null)
+            {
+                Debug.LogWarning("RCCP: StartReplay needs an enabled RCCP_ReplayDirector in the scene.");
+                return RCCP_ReplayStartResult.NoDirector;
+            }
+
+            return director.StartReplay();
+        }
+
+        /// <summary>
+        /// Ends a running replay and returns to the moment it started. Nothing happens without one.
+        /// </summary>
+        public static void StopReplay()
+        {
+            if (RCCP_ReplayDirector.Current != null)
+                RCCP_ReplayDirector.Current.StopReplay();
+        }
+
+        /// <summary>
+        /// Ends a running replay and drives on from its current moment. False when that is not possible.
+        /// </summary>
+        public static bool ResumeFromReplay()
+        {
+            return RCCP_ReplayDirector.Current != null && RCCP_ReplayDirector.Current.ResumeFromReplay();
+        }
+
+        /// <summary>
+        /// Saves the replay window (or the recent driving) as a clip file. False when there is nothing to save.
+        /// </summary>
+        public static bool SaveReplayClip(string clipName)
+        {
+            return RCCP_ReplayDirector.Current != null && RCCP_ReplayDirector.Current.SaveClip(clipName);
+        }
+
+        /// <summary>
+        /// The saved clip files, newest first.
+        /// </summary>
+        public static string[] ListReplayClips()
+        {
+            return RCCP_ReplayClipIO.List();
+        }
+
+        /// <summary>
+        /// Plays a saved clip through the scene's replay director.
+        /// </summary>
+        public static RCCP_ReplayStartResult PlayReplayClip(RCCP_ReplayClip clip)
+        {
+            return RCCP_ReplayDirector.Current != null ? RCCP_ReplayDirector.Current.PlayClip(clip) : RCCP_ReplayStartResult.NoDirector;
         }
     }
 }

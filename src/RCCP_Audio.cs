@@ -225,17 +225,26 @@ namespace QualeVo
 
         private void OnCollision(RCCP_CarController car, Collision collision)
         {
-            if (car != CarController || !car.Rigid || car.Rigid.mass <= 0f || crashSound.audioClips.Length == 0)
+            if (car == CarController)
+                PlayCrash(collision.impulse.magnitude, collision.contactCount > 0 ? collision.GetContact(0).point : transform.position);
+        }
+
+        /// <summary>
+        /// Plays a crash one-shot for a hit of the impulse (N s) at the point, as loud as the hit is hard; a replay
+        /// plays its recorded hits through it.
+        /// </summary>
+        internal void PlayCrash(float impulse, Vector3 point)
+        {
+            if (!CarController || !CarController.Rigid || CarController.Rigid.mass <= 0f || crashSound.audioClips.Length == 0)
                 return;
 
-            float volume = Mathf.Clamp01(collision.impulse.magnitude / car.Rigid.mass / crashSound.fullVolumeDeltaV);
+            float volume = Mathf.Clamp01(impulse / CarController.Rigid.mass / crashSound.fullVolumeDeltaV);
             if (volume < crashSound.minimumVolume)
                 return;
 
             AudioClip clip = crashSound.audioClips[UnityEngine.Random.Range(0, crashSound.audioClips.Length)];
             AudioSource source = RCCP_AudioSource.NewAudioSource(GroupFor(RCCP_AudioCategory.Impacts), gameObject, "Crash Sound", 5f, 100f, volume, clip, false, true, true, 128);
-            if (collision.contactCount > 0)
-                source.transform.position = collision.GetContact(0).point;
+            source.transform.position = point;
         }
     }
 }

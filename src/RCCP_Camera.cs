@@ -223,10 +223,15 @@ namespace QualeVo
         }
 
         /// <summary>
-        /// Switches to the next mode of the cycle that the vehicle supports: TPS, FPS, WHEEL, TOP, CINEMATIC.
+        /// Switches to the next mode of the cycle that the vehicle supports: TPS, FPS, WHEEL, TOP, CINEMATIC. Nothing
+        /// happens while a replay plays.
         /// </summary>
         public void ChangeCamera()
         {
+            // The replay's camera director owns the camera while a replay plays.
+            if (RCCP_ReplayDirector.IsActive)
+                return;
+
             CameraMode next = cameraMode;
             for (int i = 0; i < 5; i++)
             {
@@ -384,7 +389,9 @@ namespace QualeVo
                     break;
 
                 case CameraMode.REPLAY:
-                    // The replay's camera rig places the camera.
+                    // The replay's camera rig places the camera and sets its field of view.
+                    if (actualCamera)
+                        targetFieldOfView = actualCamera.fieldOfView;
                     break;
 
                 default:

@@ -160,6 +160,11 @@ namespace QualeVo
         internal RCCP_DetachablePart[] Parts => parts;
 
         /// <summary>
+        /// The vehicle's sounds, which play its crashes.
+        /// </summary>
+        public RCCP_Audio Audio => CarController ? CarController.Audio : null;
+
+        /// <summary>
         /// The dent helpers of the boneless skinned meshes.
         /// </summary>
         internal RCCP_SkinnedVertexDamage[] SkinnedMeshes => skinnedMeshes;
@@ -620,6 +625,7 @@ namespace QualeVo
             MarkDamaged();
             wheelDetached[index] = true;
             wheel.enabled = false;
+            wheel.solverLive = false;
 
             if (wheel.wheelModel)
             {
@@ -631,6 +637,8 @@ namespace QualeVo
                     body.linearVelocity = CarController.Rigid.GetPointVelocity(model.position);
                 SphereCollider sphere = model.gameObject.AddComponent<SphereCollider>();
                 sphere.radius = wheel.Radius / Mathf.Max(1e-4f, model.lossyScale.y);
+                wheel.detachedDebris.RemoveAll(piece => piece == null);
+                wheel.detachedDebris.Add(model.gameObject);
             }
 
             RCCP_Events.Event_OnRCCPWheelDetached(CarController, wheel);
@@ -703,8 +711,10 @@ namespace QualeVo
                         model.SetParent(wheelModelParents[i], false);
                         model.localPosition = wheelModelLocalPositions[i];
                         model.localRotation = Quaternion.identity;
+                        wheels[i].detachedDebris.Remove(model.gameObject);
                     }
                     wheels[i].enabled = true;
+                    wheels[i].solverLive = true;
                 }
             }
         }

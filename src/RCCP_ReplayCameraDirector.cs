@@ -52,7 +52,7 @@ namespace QualeVo
         int focusSlot = -1, focusBeforeCrash = -1;
         int autoIndex;
         float autoTimer;
-        int crashImpact = -1, lastCrashImpact = -1;
+        int crashImpact = -1, lastCrashImpact = -1, impactPlanned = -1;
         Vector3 impactPosition, impactTarget;
         float orbitYaw, orbitPitch = 15f, orbitDistance = 8f;
         Vector3 freePosition;
@@ -136,6 +136,7 @@ namespace QualeVo
             if (!IsShotAvailable(shot)) return;
             EndCrash(false);
             selected = shot;
+            impactPlanned = -1;
             if (shot == RCCP_ReplayDirector.ReplayShot.Auto) autoTimer = NextHold();
             if (shot == RCCP_ReplayDirector.ReplayShot.Free && FocusCar() != null)
             {
@@ -211,9 +212,16 @@ namespace QualeVo
             freePosition += Quaternion.Euler(freePitch, freeYaw, 0f) * move;
         }
 
-        /// <summary>Puts the camera on the current shot at once (after a seek, also while paused).</summary>
+        /// <summary>
+        /// Puts the camera on the current shot at once (after a seek, also while paused). A seek back before the last
+        /// slowed crash lets it slow the replay again.
+        /// </summary>
         public void ForceCameraUpdate()
         {
+            if (crashImpact < 0 && lastCrashImpact >= 0 && lastCrashImpact < director.Playback.ImpactCount
+                && director.TimelinePosition < director.Playback.ImpactTime(lastCrashImpact) - CrashLeadSeconds)
+                lastCrashImpact = -1;
+            impactPlanned = -1;
             Refresh(true);
         }
 
@@ -332,8 +340,16 @@ namespace QualeVo
                 : selected;
             if (shot == RCCP_ReplayDirector.ReplayShot.TV && !TvCovers(director.Playback.Frame)) shot = RCCP_ReplayDirector.ReplayShot.Chase;
             if (shot == RCCP_ReplayDirector.ReplayShot.Hood && !IsShotAvailable(shot)) shot = RCCP_ReplayDirector.ReplayShot.Chase;
+            // The picked Impact shot frames the nearest impact; it is planned again only when that changes.
             if (shot == RCCP_ReplayDirector.ReplayShot.Impact && crashImpact < 0 && director.Playback.ImpactCount > 0 && selected == RCCP_ReplayDirector.ReplayShot.Impact)
-                PlanImpact(director.Playback.ImpactEventIndex(NearestImpact()));
+            {
+                int nearest = NearestImpact();
+                if (nearest != impactPlanned)
+                {
+                    impactPlanned = nearest;
+                    PlanImpact(director.Playback.ImpactEventIndex(nearest));
+                }
+            }
             if (shot == RCCP_ReplayDirector.ReplayShot.Cinematic && !IsShotAvailable(shot)) shot = RCCP_ReplayDirector.ReplayShot.Chase;
 
             bool changed = shot != active;

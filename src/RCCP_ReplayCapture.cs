@@ -292,12 +292,14 @@ namespace QualeVo
                 row.velocity = rb.linearVelocity;
                 row.angularVelocity = rb.angularVelocity;
 
+                // A gap, or a jump the vehicle's wheel solver took for a teleport in the last step, starts a new run:
+                // from the frame the jumped pose was first written in.
                 if (slotFirstFrames[s] < frame && buffer.Contains(frame - 1))
                 {
-                    RCCP_ReplayVehicleFrame previous = buffer.Vehicle(frame - 1, s);
-                    if ((previous.flags & RCCP_ReplayVehicleFlags.Present) == 0
-                        || RCCP_WheelSolverMath.IsTeleport(previous.position, previous.velocity, row.position, row.velocity, buffer.StepSeconds))
+                    if ((buffer.Vehicle(frame - 1, s).flags & RCCP_ReplayVehicleFlags.Present) == 0)
                         slotFirstFrames[s] = frame;
+                    else if (car.WheelSolver != null && car.WheelSolver.TeleportDetectedLastStep && slotFirstFrames[s] < frame - 1)
+                        slotFirstFrames[s] = frame - 1;
                 }
 
                 row.throttleP = car.throttleInput_P;

@@ -434,6 +434,7 @@ namespace QualeVo
                 // state.
                 worldState.Capture(Capture);
                 worldState.Freeze(Capture);
+                CountBrokenPartEffects();
                 // State and IsActive are set before playback.Begin and the seek, since playback
                 // and camera code check State.
                 State = ReplayState.Replaying;
@@ -850,6 +851,7 @@ namespace QualeVo
             if (Buffer != null) Buffer.MarkCut(Buffer.NextFrame);
 
             RCCP_InputManager.OnReplay += InputManager_OnReplay;
+            Application.logMessageReceived += OnLogMessage;
         }
 
         void InputManager_OnReplay()
@@ -877,6 +879,7 @@ namespace QualeVo
         protected virtual void OnDisable()
         {
             RCCP_InputManager.OnReplay -= InputManager_OnReplay;
+            Application.logMessageReceived -= OnLogMessage;
             // Stops a running replay before overrides are released and Current is cleared; outside
             // a replay this does nothing.
             StopReplay();
@@ -1482,6 +1485,41 @@ namespace QualeVo
         internal bool HasDamageSnapshotFor(RCCP_CarController car) { return Capture != null && Capture.HasSnapshotFor(car); }
 
         internal void NotifyReachedEnd() { SetPaused(true); }
+
+        /// <summary>Warnings the replay code logged (prefixed "RCCP_ReplayDirector:") while this director was enabled.</summary>
+        public long WarningCount { get; private set; }
+
+        /// <summary>The last of those warnings, or empty.</summary>
+        public string LastWarning { get; private set; } = "";
+
+        /// <summary>Frames in the buffer now.</summary>
+        public int storedFrameCount { get { return Buffer != null ? Buffer.Count : 0; } }
+
+        /// <summary>Broken-part effects on the vehicles of the last replay: they follow the replay's time, held while it is paused.</summary>
+        public int BrokenPartsMadeOfflineLastStart { get; private set; }
+
+        /// <summary>Of those, the ones on vehicles with no damage snapshot yet, which show their live damage during the replay.</summary>
+        public int BrokenPartsConversionDeferredByLastStart { get; private set; }
+
+        void OnLogMessage(string condition, string stackTrace, LogType type)
+        {
+            if (type != LogType.Warning || condition == null || !condition.StartsWith("RCCP_ReplayDirector:", StringComparison.Ordinal)) return;
+            WarningCount++;
+            LastWarning = condition;
+        }
+
+        void CountBrokenPartEffects()
+        {
+            BrokenPartsMadeOfflineLastStart = 0;
+            BrokenPartsConversionDeferredByLastStart = 0;
+            for (int i = 0; i < Capture.Slots.Length; i++)
+            {
+                RCCP_CarController car = Capture.Slots[i];
+                if (car == null || car.BrokenPartEffect == null) continue;
+                BrokenPartsMadeOfflineLastStart++;
+                if (!Capture.HasSnapshotFor(car)) BrokenPartsConversionDeferredByLastStart++;
+            }
+        }
 
         /// <summary>
         /// Steps the history back by the given number of frames, one frame per rendered frame (a replay opens at the

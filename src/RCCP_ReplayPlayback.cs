@@ -209,7 +209,11 @@ namespace QualeVo
                 int index = FirstDamagingEvent(slot, windowStart, windowEnd);
                 if (index < 0) continue;
                 baseSnapshots[slot] = capture.GetSnapshot(buffer.EventAt(index).snapshotId);
-                if (baseSnapshots[slot] != null) RestoreDamage(car, baseSnapshots[slot]);
+                if (baseSnapshots[slot] == null) continue;
+
+                // An instant repair first, then the damage from before the window's first dent.
+                RCCP.Repair(car);
+                RestoreDamage(car, baseSnapshots[slot]);
             }
 
             BuildTimeline();
@@ -278,14 +282,15 @@ namespace QualeVo
         {
             if (!active) return;
 
-            bool atEnd = false, atStart = false;
-            framePosition += Rewinding ? -frameScale : frameScale;
-            if (framePosition >= windowEnd) { framePosition = windowEnd; atEnd = !Rewinding; }
-            if (framePosition <= windowStart) { framePosition = windowStart; atStart = Rewinding; }
+            // At a window end the step holds its last frame and tells the director, which pauses.
+            bool atEnd = !Rewinding && framePosition >= windowEnd, atStart = Rewinding && framePosition <= windowStart;
+            if (!atEnd && !atStart) framePosition += Rewinding ? -frameScale : frameScale;
+            if (framePosition >= windowEnd) framePosition = windowEnd;
+            if (framePosition <= windowStart) framePosition = windowStart;
 
             frame = (long)Math.Floor(framePosition);
             Apply(frame, (float)(framePosition - frame), Rewinding);
-            SyncDamage(Rewinding ? frame : frame + 1);
+            SyncDamage(Rewinding ? frame : frame + 1, !Rewinding);
 
             if (atEnd && director != null) director.NotifyReachedEnd();
             else if (atStart && director != null) director.NotifyReachedStart();
@@ -332,7 +337,7 @@ namespace QualeVo
             frame = Math.Max(windowStart, Math.Min(windowEnd, target));
             framePosition = frame;
             Apply(frame, 0f, Rewinding);
-            SyncDamage(frame);
+            SyncDamage(frame, false);
         }
 
         /// <summary>
@@ -384,7 +389,7 @@ namespace QualeVo
                 // A frame holds the controls and the gear of the step before it, so the step from this frame takes them
                 // from the next one.
                 RCCP_ReplayVehicleFrame step = !backwards && IsSlotPresent(slot, at + 1) ? buffer.Vehicle(at + 1, slot) : row;
-                Drive(car, row, step);
+                Drive(car, row, step, backwards);
             }
 
             Rigidbody[] props = capture.Props;
@@ -423,38 +428,40 @@ namespace QualeVo
         }
 
         /// <summary>
-        /// Feeds the vehicle the recorded controls of the step, holds its gearbox in the recorded gear and sets its
-        /// engine to the recorded speed.
+        /// Feeds the vehicle the recorded controls of the step, and holds its gearbox and its engine in the frame's gear
+        /// and speed (discrete data comes from the frame the playhead is on).
         /// </summary>
-        static void Drive(RCCP_CarController car, RCCP_ReplayVehicleFrame row, RCCP_ReplayVehicleFrame step)
+        static void Drive(RCCP_CarController car, RCCP_ReplayVehicleFrame row, RCCP_ReplayVehicleFrame step, bool backwards)
         {
             RCCP_Input input = car.Inputs;
             if (input != null)
             {
+                // Rewinding, the wheels roll back with the body: the steering follows the recording, nothing drives
+                // or brakes them and the clutch is held open.
                 RCCP_Inputs values = input.replayInputs;
-                values.throttleInput = step.throttleP;
-                values.brakeInput = step.brakeP;
+                values.throttleInput = backwards ? 0f : step.throttleP;
+                values.brakeInput = backwards ? 0f : step.brakeP;
                 values.steerInput = step.steerP;
-                values.handbrakeInput = step.handbrakeP;
-                values.clutchInput = step.clutchP;
-                values.nosInput = step.nosP;
+                values.handbrakeInput = backwards ? 0f : step.handbrakeP;
+                values.clutchInput = backwards ? 1f : step.clutchP;
+                values.nosInput = backwards ? 0f : step.nosP;
             }
 
             RCCP_Gearbox box = car.Gearbox;
             if (box != null)
             {
                 box.overrideGear = true;
-                RCCP_Gearbox.CurrentGearState.GearState state = (RCCP_Gearbox.CurrentGearState.GearState)step.gearState;
+                RCCP_Gearbox.CurrentGearState.GearState state = (RCCP_Gearbox.CurrentGearState.GearState)row.gearState;
                 box.currentGearState.gearState = state;
-                box.currentGear = step.gear;
+                box.currentGear = row.gear;
 
                 // A shift under way is started over each step, so it never ends before the recording says it did.
                 box.shiftingNow = false;
-                if ((step.flags & RCCP_ReplayVehicleFlags.Shifting) != 0)
+                if ((row.flags & RCCP_ReplayVehicleFlags.Shifting) != 0)
                 {
-                    box.ShiftToGear(state == RCCP_Gearbox.CurrentGearState.GearState.InReverseGear ? -1 : step.gear);
+                    box.ShiftToGear(state == RCCP_Gearbox.CurrentGearState.GearState.InReverseGear ? -1 : row.gear);
                     box.currentGearState.gearState = state;
-                    box.currentGear = step.gear;
+                    box.currentGear = row.gear;
                 }
             }
 
@@ -484,21 +491,24 @@ namespace QualeVo
         }
 
         /// <summary>
-        /// Brings the slots' damage to the state before the impacts of the target frame: impacts up to it are applied
-        /// once; going back first puts the base (the window's or the clip's start) back and applies the impacts again.
+        /// Brings the slots' damage to the state before the impacts of the target frame: each recorded impact up to it
+        /// is applied once (with its crash sound when the replay plays through it); going back past a dent first puts the
+        /// base (the window's or the clip's start) back and applies the impacts again.
         /// </summary>
-        void SyncDamage(long target)
+        void SyncDamage(long target, bool audible)
         {
             for (int slot = 0; slot < buffer.MaxVehicles; slot++)
             {
                 RCCP_CarController car = SlotVehicle(slot);
-                if (car == null || car.Damage == null) continue;
+                if (car == null) continue;
 
                 if (target < damageUpTo[slot])
                 {
+                    if (!HasDamagingEvent(slot, target, damageUpTo[slot] - 1)) { damageUpTo[slot] = target; continue; }
+
                     RCCP_DamageData.RCCP_DamageSnapshot start = ClipMode ? (clipBaseSnapshots != null ? clipBaseSnapshots[slot] : null) : baseSnapshots[slot];
                     // Without a base the dents stay as they are, and nothing is applied twice.
-                    if (start == null || !HasDamagingEvent(slot, target, damageUpTo[slot] - 1)) continue;
+                    if (start == null) continue;
 
                     if (!RestoreDamage(car, start))
                     {
@@ -511,13 +521,14 @@ namespace QualeVo
                     }
 
                     damageUpTo[slot] = windowStart;
+                    audible = false;
                 }
 
                 for (int e = 0; e < buffer.EventCount; e++)
                 {
                     RCCP_ReplayEvent ev = buffer.EventAt(e);
-                    if (ev.slot != slot || ev.frame < damageUpTo[slot] || ev.frame >= target || !IsDamaging(ev)) continue;
-                    Dent(car, ev);
+                    if (ev.slot != slot || ev.frame < damageUpTo[slot] || ev.frame >= target) continue;
+                    ApplyRecordedImpact(car, ev, audible);
                     appliedImpacts[slot]++;
                 }
 
@@ -530,11 +541,18 @@ namespace QualeVo
             return FirstDamagingEvent(slot, from, to) >= 0;
         }
 
-        /// <summary>Dents the vehicle with a recorded impact, as its damage does with a live one.</summary>
-        static void Dent(RCCP_CarController car, RCCP_ReplayEvent ev)
+        /// <summary>
+        /// Applies a recorded impact as the live one was: its dent (by the damage's own rule) and, playing through it,
+        /// its crash sound.
+        /// </summary>
+        static void ApplyRecordedImpact(RCCP_CarController car, RCCP_ReplayEvent ev, bool audible)
         {
-            RCCP_Damage damage = car.Damage;
             Transform t = car.transform;
+            if (audible && car.Audio != null)
+                car.Audio.PlayCrash(ev.localImpulse.magnitude, t.TransformPoint(ev.localPoint));
+
+            RCCP_Damage damage = car.Damage;
+            if (damage == null || !damage.isActiveAndEnabled) return;
             Vector3 point = t.TransformPoint(ev.localPoint);
             Vector3 normal = t.TransformDirection(ev.localNormal);
             Vector3 toCentre = car.Rigid.worldCenterOfMass - point;

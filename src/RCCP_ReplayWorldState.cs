@@ -52,7 +52,8 @@ namespace QualeVo
         readonly List<PropRecord> props = new List<PropRecord>();
         readonly List<Collider> ignoredA = new List<Collider>(), ignoredB = new List<Collider>();
         readonly List<RCCP_CarController> transient = new List<RCCP_CarController>();
-        readonly List<RCCP_CarController> pendingRelease = new List<RCCP_CarController>();
+        readonly List<Rigidbody> pendingBodies = new List<Rigidbody>();
+        readonly List<RigidbodyInterpolation> pendingModes = new List<RigidbodyInterpolation>();
         int releaseSteps;
 
         public RCCP_ReplayWorldState(RCCP_ReplayDirector director)
@@ -250,7 +251,11 @@ namespace QualeVo
 
                 Rigidbody rb = record.rb;
                 rb.isKinematic = record.isKinematic;
-                rb.interpolation = record.interpolation;
+                // The interpolation comes back a couple of steps later, so the body is not drawn blending from its
+                // replay pose to its restored one.
+                rb.interpolation = RigidbodyInterpolation.None;
+                pendingBodies.Add(rb);
+                pendingModes.Add(record.interpolation);
                 if (!keep)
                 {
                     rb.position = record.position;
@@ -328,10 +333,8 @@ namespace QualeVo
                 for (int w = 0; w < wheels.Length && w < record.drawSkid.Length; w++)
                     if (wheels[w] != null) wheels[w].drawSkid = record.drawSkid[w];
 
+                car.replaySuppressLiveContacts = false;
                 RCCP_WheelSolver.ResetWheels(car);
-
-                // Live contacts come back a couple of steps later, once the bodies settled where they were put.
-                if (!pendingRelease.Contains(car)) pendingRelease.Add(car);
             }
 
             for (int p = 0; p < props.Count; p++)
@@ -359,19 +362,20 @@ namespace QualeVo
             Physics.SyncTransforms();
         }
 
-        /// <summary>Lets go of what a restore still holds (the vehicles' muted live contacts) at once.</summary>
+        /// <summary>Gives the restored bodies their interpolation back at once.</summary>
         public void ReleaseOverrides()
         {
-            for (int i = 0; i < pendingRelease.Count; i++)
-                if (pendingRelease[i] != null) pendingRelease[i].replaySuppressLiveContacts = false;
-            pendingRelease.Clear();
+            for (int i = 0; i < pendingBodies.Count; i++)
+                if (pendingBodies[i] != null) pendingBodies[i].interpolation = pendingModes[i];
+            pendingBodies.Clear();
+            pendingModes.Clear();
             releaseSteps = 0;
         }
 
-        /// <summary>Counts a physics step toward letting go of what a restore still holds.</summary>
+        /// <summary>Counts a physics step toward giving the restored bodies their interpolation back.</summary>
         public void TickPendingRelease()
         {
-            if (pendingRelease.Count == 0 || RCCP_ReplayDirector.IsActive) return;
+            if (pendingBodies.Count == 0 || RCCP_ReplayDirector.IsActive) return;
             if (--releaseSteps <= 0) ReleaseOverrides();
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 
@@ -304,10 +305,33 @@ namespace QualeVo
         /// <summary>
         /// Starts a leak that leaves the tire flat after the given seconds (at once for 0).
         /// </summary>
-        public void Deflate(float duration)
+        public void Deflate(float duration = 0f)
         {
             deflated = true;
             deflationRate = duration > 0f ? 1f / duration : float.PositiveInfinity;
+        }
+
+        /// <summary>
+        /// The loose pieces this wheel left behind when it was knocked off (its model as a body of its own); a piece
+        /// destroyed since counts as gone.
+        /// </summary>
+        [NonSerialized] public List<GameObject> detachedDebris = new List<GameObject>();
+
+        /// <summary>
+        /// The slip the skid follows: forward and sideways slip together.
+        /// </summary>
+        public float TotalSlip => new Vector2(published.forwardSlipLegacy, published.sidewaysSlipLegacy).magnitude;
+
+        /// <summary>
+        /// The wheel's part of a repair: the wheel carries the vehicle again, the tire gets its pressure back, and debris
+        /// destroyed since leaves the list.
+        /// </summary>
+        public void OnRepair()
+        {
+            enabled = true;
+            solverLive = true;
+            Inflate();
+            detachedDebris.RemoveAll(piece => piece == null);
         }
 
         /// <summary>

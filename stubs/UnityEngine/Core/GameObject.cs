@@ -218,6 +218,7 @@ namespace UnityEngine
                 if (name.Contains("/"))
                 {
                     string path = name.TrimStart('/');
+                    if (go.transform.parent == null && path == go.name) return go;
                     if (go.transform.parent == null && path.StartsWith(go.name + "/"))
                     {
                         Transform t = go.transform.Find(path.Substring(go.name.Length + 1));

@@ -290,14 +290,20 @@ namespace UnityEngine
             return hits.Count > 0;
         }
 
+        // Reused by every overlap, so the NonAlloc queries allocate nothing; callers copy the result out at once.
+        static readonly List<Collider> overlapResult = new List<Collider>(), overlapFound = new List<Collider>();
+        static readonly List<Prim> overlapShapes = new List<Prim>();
+
         internal static List<Collider> Overlap(Cast shape, int mask, QueryTriggerInteraction q, bool firstOnly)
         {
-            var result = new List<Collider>();
+            List<Collider> result = overlapResult, found = overlapFound;
+            List<Prim> shapes = overlapShapes;
+            result.Clear();
+            found.Clear();
+            shapes.Clear();
             bool triggers = HitsTriggers(q);
             shape.Bounds(out Vector3 min, out Vector3 max);
             Support support = shape.ToSupport();
-            var found = new List<Collider>();
-            var shapes = new List<Prim>();
             QueryIndex.Candidates(min, max, found, shapes);
             for (int i = 0; i < found.Count; i++)
             {
