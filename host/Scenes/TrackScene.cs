@@ -1,6 +1,7 @@
 // Scene "track": wide flat ground with a few box props, one ramp and a crash wall, the input manager, the player
-// camera, a parked police car with its light bar flashing, and the player car dropped half a metre onto the ground; the
-// keys drive it. The spawner puts a fresh car over the ramp's slope, tilted, or in the lane of the wall.
+// camera, a parked police car with its light bar flashing, the player car dropped half a metre onto the ground, and the
+// replay (director, bar, clip shelf, probe); the keys drive it. The spawner puts a fresh car over the ramp's slope,
+// tilted, or in the lane of the wall.
 using UnityEngine;
 
 namespace QualeVo.Host
@@ -38,6 +39,9 @@ namespace QualeVo.Host
             Host.Build.IfBuilt("CrashProbe", "RCCP_CrashCamProbe");
             PoliceCar(new Vector3(10f, 0.05f, 4f), Quaternion.Euler(0f, -30f, 0f));
             Host.Build.Object("Spawner").AddComponent<TrackSpawner>().Spawn("start");
+            // The replay: its director, bar and clip shelf, and the replay probe (`call "Replay Probe" RunAll`).
+            ReplayCanvas.Build();
+            Host.Build.IfBuilt("Replay Probe", "RCCP_ReplayProbe");
         }
 
         /// <summary>A parked car with a police light bar on its roof (red and blue lamps flashing in turn) and a spotlight.</summary>
