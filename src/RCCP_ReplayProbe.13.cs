@@ -807,5 +807,311 @@ namespace QualeVo
                 "scene unload, a disabled director or quitting mid-replay leaves the game frozen or cars " +
                 "locked; or OnApplicationPause(true) does not pause a playing replay.");
         }
+
+        /// <summary>
+        /// A loose prop near the car (a pillar knocked over) is recorded and replayed: on every
+        /// replayed step it is held kinematic on its recorded pose (even frames compared), and the
+        /// exit gives it back its live pose and its non-kinematic body.
+        /// </summary>
+        IEnumerator RunPropPosingGate()
+        {
+            GameObject pillar = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            pillar.name = "RCCP_ReplayProbe_Pillar";
+            pillar.transform.localScale = new Vector3(0.5f, 2f, 0.5f);
+            pillar.transform.position = car.transform.position + car.transform.forward * 6f + car.transform.right * 3f + Vector3.up * 1f;
+            Rigidbody pillarBody = pillar.AddComponent<Rigidbody>();
+            pillarBody.mass = 20f;
+            t12Spawned.Add(pillar);
+            // A push at its top topples it, so the recorded frames move.
+            yield return WaitGameSeconds(1.2f, false);
+            pillarBody.AddForceAtPosition(car.transform.forward * 150f, pillar.transform.position + Vector3.up, ForceMode.Impulse);
+            yield return WaitGameSeconds(2f, false);
+
+            int propIndex = System.Array.IndexOf(director.Capture.Props, pillarBody);
+            Vector3 livePosition = pillarBody.position;
+            RCCP_ReplayStartResult result = director.StartReplay();
+            int steps = 0, kinematicSteps = 0, compared = 0;
+            float maxError = 0f;
+            if (result == RCCP_ReplayStartResult.Started && propIndex >= 0)
+            {
+                RCCP_ReplayPlayback playback = director.Playback;
+                long endFrame = playback.WindowEnd;
+                director.Seek(Mathf.Max(0f, director.TimelineLength - 2.5f));
+                director.SetPaused(false);
+                float realStart = Time.realtimeSinceStartup;
+                while (RCCP_ReplayDirector.IsActive && playback.Frame < endFrame - 2L && !director.IsPaused && Time.realtimeSinceStartup - realStart < 20f)
+                {
+                    // Read before the step's physics, right after the playback posed the prop.
+                    yield return waitFixed;
+                    steps++;
+                    if (pillarBody.isKinematic)
+                        kinematicSteps++;
+                    long frame = playback.Frame;
+                    if (frame % 2L != 0L || !director.Buffer.Contains(frame))
+                        continue;
+                    RCCP_ReplayPropFrame recorded = director.Buffer.Prop(frame, propIndex);
+                    if (!recorded.present)
+                        continue;
+                    maxError = Mathf.Max(maxError, (pillarBody.position - recorded.position).magnitude * 100f);
+                    compared++;
+                }
+            }
+
+            if (RCCP_ReplayDirector.IsActive)
+                director.StopReplay();
+            bool restored = !pillarBody.isKinematic && (pillarBody.position - livePosition).magnitude < 0.001f;
+            DestroyTracked(t12Spawned, pillar);
+
+            // The posed prop is checked where it stands after the step's physics, so a kinematic
+            // body held on the recorded even frame differs from it by less than a centimetre.
+            Check("replay-prop-posing",
+                result == RCCP_ReplayStartResult.Started && propIndex >= 0 && compared > 0 && maxError < 1f && kinematicSteps == steps && restored,
+                "result=" + result + " propIndex=" + propIndex + " steps=" + steps + " kinematic=" + kinematicSteps +
+                " even frames compared=" + compared + " maxError=" + maxError.ToString("F3") + "cm (limit < 1) | exit: live pose and body back=" + restored,
+                "A recorded prop is not posed from its frames during the replay (it falls or drifts by its own physics), is not held kinematic while posed, or does not get its live pose and its dynamic body back on exit.");
+        }
+
+        /// <summary>
+        /// Stepping a running replay allocates nothing: many playback steps (early, late and held)
+        /// in one frame must stay within ALLOC_TOLERANCE_BYTES of the quiet frames.
+        /// </summary>
+        IEnumerator RunPlayingAllocGate()
+        {
+            yield return WaitGameSeconds(1.5f, false);
+            RCCP_ReplayStartResult result = director.StartReplay();
+            if (result != RCCP_ReplayStartResult.Started)
+            {
+                Check("replay-playing-alloc-free", false, "result=" + result + " '" + director.LastStartMessage + "'", "StartReplay refused, so playback allocations could not be measured.");
+                yield break;
+            }
+
+            RCCP_ReplayPlayback playback = director.Playback;
+            director.SetPaused(true);
+            Unity.Profiling.ProfilerRecorder recorder = Unity.Profiling.ProfilerRecorder.StartNew(Unity.Profiling.ProfilerCategory.Memory, "GC Allocated In Frame", 1, Unity.Profiling.ProfilerRecorderOptions.Default);
+            long quiet = long.MaxValue, control = long.MaxValue, stepping = long.MaxValue;
+            try
+            {
+                yield return null;
+                yield return null;
+                for (int i = 0; i < ALLOC_BASELINE_FRAMES; i++)
+                {
+                    yield return null;
+                    quiet = System.Math.Min(quiet, recorder.LastValue);
+                }
+
+                for (int i = 0; i < ALLOC_REPEATS; i++)
+                {
+                    RunPositiveControl();
+                    yield return null;
+                    control = System.Math.Min(control, recorder.LastValue);
+                }
+
+                // Each batch plays a stretch without recorded impacts (re-applying a dent is not a
+                // per-step cost), from a seek in a frame of its own (a seek raises the state events),
+                // short of the window's end (reaching it pauses the replay).
+                int batch = (int)System.Math.Min(200L, playback.WindowEnd - playback.WindowStart - 2L);
+                long from = playback.WindowStart;
+                for (int e = 0; e < director.Buffer.EventCount; e++)
+                {
+                    long eventFrame = director.Buffer.EventAt(e).frame;
+                    if (eventFrame >= from && eventFrame <= from + batch)
+                        from = eventFrame + 1L;
+                }
+
+                batch = (int)System.Math.Max(0L, System.Math.Min(batch, playback.WindowEnd - from - 2L));
+                for (int i = 0; i < ALLOC_REPEATS; i++)
+                {
+                    director.Seek((from - playback.WindowStart) * director.Buffer.StepSeconds);
+                    yield return null;
+                    for (int s = 0; s < batch; s++)
+                    {
+                        playback.EarlyStep();
+                        playback.LateStep();
+                        playback.HoldStep();
+                    }
+
+                    yield return null;
+                    stepping = System.Math.Min(stepping, recorder.LastValue);
+                }
+            }
+            finally
+            {
+                recorder.Dispose();
+                System.Array.Clear(controlSink, 0, controlSink.Length);
+            }
+
+            director.StopReplay();
+            bool alive = (control - quiet) / (float)ALLOC_CONTROL_OBJECTS >= 8f;
+            Check("replay-playing-alloc-free", alive && stepping <= quiet + ALLOC_TOLERANCE_BYTES && stepping != long.MaxValue,
+                "quiet=" + quiet + " B control=" + control + " B (alive=" + alive + ") impact-free early+late+hold steps per frame=" + stepping + " B (limit " + (quiet + ALLOC_TOLERANCE_BYTES) + " B)",
+                "The playback step allocates (a GetComponent, a list, a closure or boxing per step), so a replay feeds the garbage collector every physics step.");
+        }
+
+        /// <summary>
+        /// A car that joins while a replay plays is left alone (not recorded, not frozen, not locked),
+        /// and a participant destroyed mid-replay neither stops the replay nor breaks its exit.
+        /// </summary>
+        IEnumerator RunMidReplayJoinGate()
+        {
+            RCCP_CarController doomed = SpawnT12Car(SecondCarTemplate(), new Vector3(9f, 0f, 0f));
+            yield return WaitSlotted(doomed, 1.5f, 8f);
+            bool doomedSlotted = doomed != null && director.Capture.SlotOf(doomed) >= 0;
+            int errorsBefore = t12Errors;
+
+            RCCP_ReplayStartResult result = director.StartReplay();
+            bool started = result == RCCP_ReplayStartResult.Started;
+            RCCP_CarController joined = null;
+            bool joinedFree = false, joinedUnrecorded = false, keptPlaying = false;
+            if (started)
+            {
+                director.Seek(0f);
+                director.SetPaused(false);
+                joined = SpawnT12Car(SecondCarTemplate(), new Vector3(-9f, 0f, 0f));
+                yield return WaitGameSeconds(0.5f, false);
+                joinedUnrecorded = joined != null && director.Capture.SlotOf(joined) < 0;
+                joinedFree = joined != null && !joined.Rigid.isKinematic && !joined.Inputs.ReplayLocked && !joined.replaySuppressLiveContacts;
+
+                if (doomed != null)
+                    DestroyTracked(t12Spawned, doomed.gameObject);
+                yield return null;
+                float before = director.TimelinePosition;
+                yield return WaitGameSeconds(0.5f, false);
+                keptPlaying = RCCP_ReplayDirector.IsActive && director.TimelinePosition > before;
+                director.StopReplay();
+            }
+
+            yield return waitFixed;
+            bool carLive = !car.Rigid.isKinematic && !car.Inputs.ReplayLocked && !RCCP_ReplayDirector.IsActive;
+            int errors = t12Errors - errorsBefore;
+            if (joined != null)
+                DestroyTracked(t12Spawned, joined.gameObject);
+
+            Check("replay-mid-replay-join",
+                started && doomedSlotted && joinedUnrecorded && joinedFree && keptPlaying && carLive && errors == 0,
+                "result=" + result + " participant slotted=" + doomedSlotted + " | joined mid-replay: unrecorded=" + joinedUnrecorded + " live (not kinematic, not locked, contacts on)=" + joinedFree +
+                " | participant destroyed mid-replay: replay kept playing=" + keptPlaying + " | after exit the player car is live=" + carLive + " errors=" + errors,
+                "A car spawned during a replay is taken into it (slotted, frozen or locked), or a participant destroyed mid-replay throws in playback, stops the replay or breaks its restore.");
+        }
+
+        /// <summary>
+        /// Two cars collide under a tiny damage snapshot budget: each keeps its own newest snapshot
+        /// (the floor), and the over-budget warning latches once. Then a start that fails half way
+        /// (a repair listener throws during the damage restore) is rolled back: the world is as
+        /// before, no replay runs.
+        /// </summary>
+        IEnumerator RunSnapshotPerCarAndRollbackGates()
+        {
+            float savedBudget = director.damageSnapshotBudgetMB;
+            RCCP_CarController other = SpawnT12Car(SecondCarTemplate(), new Vector3(0f, 0f, 14f));
+            yield return WaitSlotted(other, 1f, 8f);
+            director.damageSnapshotBudgetMB = TRIM_PROBE_BUDGET_MB;
+
+            // The player drives into the parked car ahead until they touch, then holds.
+            liveImpacts = 0;
+            countImpacts = true;
+            RCCP_Events.OnRCCPCollisionEnter += OnProbeCollisionEnter;
+            controlHandle = car.Inputs.AcquireControl(this, true);
+            float gameStart = Time.time, realStart = Time.realtimeSinceStartup;
+            while (liveImpacts == 0 && Time.time - gameStart < 6f && Time.realtimeSinceStartup - realStart < 20f)
+            {
+                driveInputs.Reset();
+                driveInputs.throttleInput = 1f;
+                controlHandle.Set(driveInputs);
+                yield return waitFixed;
+            }
+
+            RCCP_Events.OnRCCPCollisionEnter -= OnProbeCollisionEnter;
+            countImpacts = false;
+            yield return WaitGameSeconds(1.5f, true);
+            ReleaseControl();
+
+            bool playerKept = director.Capture.HasSnapshotFor(car);
+            bool otherKept = other != null && director.Capture.HasSnapshotFor(other);
+            System.Reflection.FieldInfo latch = typeof(RCCP_ReplayCapture).GetField("budgetExceededByFloorWarned", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            bool latched = latch != null && (bool)latch.GetValue(director.Capture);
+            director.damageSnapshotBudgetMB = savedBudget;
+            Check("replay-snapshot-per-car",
+                liveImpacts > 0 && playerKept && otherKept && latched,
+                "impacts=" + liveImpacts + " snapshots=" + director.Capture.SnapshotCount + " (" + director.Capture.SnapshotBytes + " B, budget " + TRIM_PROBE_BUDGET_MB + " MB) player kept=" + playerKept + " other kept=" + otherKept + " over-budget warning latched=" + latched,
+                "The budget eviction drops a vehicle's only (newest) snapshot, so its pre-impact damage can no longer be replayed, or the floor over the budget is not reported once.");
+
+            // The rollback: a repair listener that throws makes the start fail while it restores
+            // the window's damage base.
+            Collider carCollider = FirstBodyCollider(car.gameObject);
+            Collider otherCollider = other != null ? FirstBodyCollider(other.gameObject) : null;
+            RCCP_DeformationSolver solver = car.DeformationSolver;
+            if (solver != null && solver.enabled)
+            {
+                solver.enabled = false;
+                t12DisabledSolver = solver;
+            }
+
+            t12ThrowingHandler = vehicle => throw new System.InvalidOperationException(T12_INJECTED_MARKER + " (repair listener)");
+            RCCP_Events.OnRCCPRepaired += t12ThrowingHandler;
+            T12WorldState pre = ReadWorld(other, null, carCollider, otherCollider);
+            RCCP_ReplayStartResult result = director.StartReplay();
+            T12WorldState after = ReadWorld(other, null, carCollider, otherCollider);
+            RCCP_Events.OnRCCPRepaired -= t12ThrowingHandler;
+            t12ThrowingHandler = null;
+            if (t12DisabledSolver != null)
+            {
+                t12DisabledSolver.enabled = true;
+                t12DisabledSolver = null;
+            }
+
+            bool same = SameWorld(pre, after, out string why);
+            Check("replay-failed-start-rollback",
+                result == RCCP_ReplayStartResult.Failed && !RCCP_ReplayDirector.IsActive && same && director.LastStartMessage.Contains(T12_INJECTED_MARKER),
+                "result=" + result + " '" + director.LastStartMessage + "' world as before=" + same + (why.Length > 0 ? " [" + why + "]" : ""),
+                "An exception during StartReplay leaves the world frozen (time, input lock, collision pairs, kinematic bodies, contact gate) or a replay half running, instead of rolling back to the live state and returning Failed.");
+
+            if (other != null)
+                DestroyTracked(t12Spawned, other.gameObject);
+            RCCP.Repair(car);
+        }
+
+        /// <summary>
+        /// A recorded prop destroyed mid-replay is dropped from the replay without an error, the
+        /// exit restores everything else, and the next discovery no longer lists it.
+        /// </summary>
+        IEnumerator RunPropPurgeGate()
+        {
+            GameObject box = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            box.name = "RCCP_ReplayProbe_PurgedProp";
+            box.transform.position = car.transform.position + car.transform.right * 5f + Vector3.up * 0.6f;
+            Rigidbody body = box.AddComponent<Rigidbody>();
+            t12Spawned.Add(box);
+            yield return WaitGameSeconds(2f, false);
+
+            bool listed = System.Array.IndexOf(director.Capture.Props, body) >= 0;
+            int errorsBefore = t12Errors;
+            RCCP_ReplayStartResult result = director.StartReplay();
+            bool keptPlaying = false;
+            if (result == RCCP_ReplayStartResult.Started)
+            {
+                director.Seek(0f);
+                director.SetPaused(false);
+                yield return WaitGameSeconds(0.3f, false);
+                DestroyTracked(t12Spawned, box);
+                yield return null;
+                float before = director.TimelinePosition;
+                yield return WaitGameSeconds(0.5f, false);
+                keptPlaying = RCCP_ReplayDirector.IsActive && director.TimelinePosition > before;
+                director.StopReplay();
+            }
+
+            // A discovery pass runs once a second.
+            yield return WaitGameSeconds(1.2f, false);
+            bool purged = true;
+            for (int p = 0; p < director.Capture.Props.Length; p++)
+                if (ReferenceEquals(director.Capture.Props[p], body)) purged = false;
+            int errors = t12Errors - errorsBefore;
+            bool carLive = !car.Rigid.isKinematic && !car.Inputs.ReplayLocked;
+
+            Check("replay-prop-purge",
+                result == RCCP_ReplayStartResult.Started && listed && keptPlaying && purged && carLive && errors == 0,
+                "result=" + result + " prop listed=" + listed + " replay kept playing after the prop was destroyed=" + keptPlaying + " purged from the props=" + purged + " car live after exit=" + carLive + " errors=" + errors,
+                "A recorded prop destroyed during a replay throws in playback or in the restore, stops the replay, or stays listed (a dead reference) in the capture's props.");
+        }
     }
 }

@@ -72,6 +72,16 @@ namespace QualeVo
             public readonly int[] gear;
             public readonly bool[] blowOut;
 
+            /// <summary>One body state (CopyState), for runs that compare a single moment.</summary>
+            public Vector3 Position;
+            public Quaternion Rotation;
+            public Vector3 Velocity;
+            public Vector3 AngularVelocity;
+
+            public Track() : this(1)
+            {
+            }
+
             public Track(int steps)
             {
                 this.steps = steps;
@@ -93,6 +103,8 @@ namespace QualeVo
 
         sealed class ReplayStepWait
         {
+            public float deadline;
+            public float start;
             public float lastProgress;
             public bool completed;
         }
@@ -421,6 +433,16 @@ namespace QualeVo
 
             yield return WaitGameSeconds(1f, true, null);
             ReleaseControl();
+        }
+
+        /// <summary>
+        /// Plays forward until the playhead reaches the frame, the replay pauses or ends, or
+        /// WALL_DISTANCE real seconds pass.
+        /// </summary>
+        IEnumerator SpanSteps(long to, RCCP_ReplayPlayback playback, float realStart)
+        {
+            while (RCCP_ReplayDirector.IsActive && playback.Frame < to && !director.IsPaused && Time.realtimeSinceStartup - realStart < WALL_DISTANCE)
+                yield return waitFixed;
         }
 
         /// <summary>

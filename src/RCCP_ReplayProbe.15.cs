@@ -6,6 +6,12 @@ namespace QualeVo {
     public partial class RCCP_ReplayProbe : MonoBehaviour {
         // Waits the given game seconds (bounded in real time), holding the car if asked.
         private sealed partial class WaitState {
+            public RCCP_ReplayProbe probe;
+            public float seconds;
+            public bool hold;
+            public float start;
+            public float realStart;
+
             internal IEnumerator Run() {
                 // Loop ends when the requested game time has passed, or after seconds * 4 + 5 real
                 // seconds, so a stalled or slowed clock cannot hang the probe; for 2 seconds the

@@ -51,6 +51,14 @@ namespace QualeVo
                     // 13 s.
                     yield return RunReplaySteps(StepMidShiftReplay(), "replay-restore-mid-shift-replay-run", "the mid-shift replay physics step", wait * 4f + 5f);
 
+                    // Plays until the window's end, a pause or the end of the replay, or wait * 4
+                    // + 5 real seconds.
+                    IEnumerator StepMidShiftReplay()
+                    {
+                        while (RCCP_ReplayDirector.IsActive && !director.IsPaused && playback.Frame < playback.WindowEnd && Time.realtimeSinceStartup - replayRealStart < wait * 4f + 5f)
+                            yield return waitFixed;
+                    }
+
                     int slot = director.Capture.SlotOf(car);
                     long frame = playback.Frame;
                     // A negative slot means the car was not captured. The frame must also still be
@@ -109,7 +117,7 @@ namespace QualeVo
         /// Plays the rewind through RunReplaySteps, then logs per-wheel flip counts and mean brake
         /// torque, motor torque and |rpm|, plus how often ESP and ABS engaged.
         /// </summary>
-        private IEnumerator RunRewindExperiment(long probeStart, int steps, Track live, RCCP_Stability stability, string label)
+        private IEnumerator RewindLog(string label, Track live, long probeStart, int steps, RCCP_Stability stability)
         {
             director.SetPaused(false);
             director.SetRewinding(true);
@@ -130,6 +138,45 @@ namespace QualeVo
             float realStart = Time.realtimeSinceStartup;
 
             yield return RunReplaySteps(StepRewind(), "experiment-start", "the rewind experiment physics step", 20f);
+
+            // Samples the assists, the wheel torques and the wheels' turning direction on each
+            // rewound step, for at most 3 game seconds (20 real), after a half second settle.
+            IEnumerator StepRewind()
+            {
+                while (RCCP_ReplayDirector.IsActive && director.IsRewinding && Time.time - gameStart < 3f && Time.realtimeSinceStartup - realStart < 20f)
+                {
+                    yield return waitFixed;
+                    if (Time.time - gameStart < 0.5f)
+                        continue;
+
+                    int step = (int)(playback.Frame - probeStart);
+                    if (step < 0 || step >= steps || !live.valid[step])
+                        continue;
+
+                    samples++;
+                    if (stability != null && stability.ESPEngaged) espSteps++;
+                    if (stability != null && stability.ABSEngaged) absSteps++;
+
+                    for (int w = 0; w < wheelCount; w++)
+                    {
+                        RCCP_WheelCollider wheel = probeWheels[w];
+                        if (wheel == null)
+                            continue;
+
+                        brake[w] += wheel.AppliedBrakeTorque;
+                        motor[w] += wheel.AppliedMotorTorque;
+                        absRpm[w] += Mathf.Abs(wheel.Rpm);
+                        float liveRpm = live.wheelRpm[step * 8 + w];
+                        // Near standstill the sign is noise, so slow live wheels are not counted.
+                        if (Mathf.Abs(liveRpm) > REWIND_MIN_RPM)
+                        {
+                            counted[w]++;
+                            if (wheel.Rpm * liveRpm < 0f)
+                                flipped[w]++;
+                        }
+                    }
+                }
+            }
 
             // Rewinding is switched off only after the steps finish, so later gates start in
             // forward playback.
@@ -321,6 +368,32 @@ namespace QualeVo
 
                 yield return RunReplaySteps(StepBrokenPartReplay(), "replay-broken-part-not-frozen", "the detached part replay physics step", 8f);
 
+                // For 1.2 game seconds (8 real): whether the loose part is ever kinematic, and how
+                // far the part's car drifts from the frame playback applies next.
+                IEnumerator StepBrokenPartReplay()
+                {
+                    while (RCCP_ReplayDirector.IsActive && !director.IsPaused && Time.time - gameStart < 1.2f && Time.realtimeSinceStartup - realStart < 8f)
+                    {
+                        yield return waitFixed;
+                        samples++;
+                        if (partBody != null && partBody.isKinematic)
+                            kinematicSteps++;
+
+                        long next = playback.Frame + 1L;
+                        if (partSlot < 0 || partCar == null || !buffer.Contains(next))
+                            continue;
+
+                        RCCP_ReplayVehicleFrame frame = buffer.Vehicle(next, partSlot);
+                        if ((frame.flags & RCCP_ReplayVehicleFlags.Present) == 0)
+                            continue;
+
+                        float drift = (partCar.Rigid.position - frame.position).magnitude * 100f;
+                        driftSum += drift;
+                        driftMax = Mathf.Max(driftMax, drift);
+                        driftCount++;
+                    }
+                }
+
                 director.StopReplay();
             }
 
@@ -356,7 +429,7 @@ namespace QualeVo
         /// Runs only the camera gates, after letting the scene settle for 1.5 game seconds. Setup
         /// and cleanup match RunProbe.
         /// </summary>
-        private IEnumerator RunCameraSection()
+        private IEnumerator RunCameraRoutine()
         {
             results.Clear();
             waitTimeouts.Clear();

@@ -7,8 +7,47 @@ namespace QualeVo
 {
     public partial class RCCP_ReplayProbe : MonoBehaviour
     {
+        /// <summary>
+        /// Runs only the camera-paused scrub gate, then restores the scene and writes the report (the state machine fn).
+        /// </summary>
+        private IEnumerator RunCameraScrubOnlyRoutine()
+        {
+            return new fn(0) { cfy = this };
+        }
+
         private sealed partial class fn : IEnumerator<object>, IEnumerator, IDisposable
         {
+            private int cfw;
+
+            private object cfx;
+
+            public RCCP_ReplayProbe cfy;
+
+            [global::System.Diagnostics.DebuggerHidden]
+            public fn(int initialState)
+            {
+                cfw = initialState;
+            }
+
+            /// <summary>
+            /// Disposed mid-run (the gate still running, or suspended on it), the scene is still
+            /// restored and the report written.
+            /// </summary>
+            [global::System.Diagnostics.DebuggerHidden]
+            void IDisposable.Dispose()
+            {
+                if (cfw == -3 || cfw == 1)
+                {
+                    try
+                    {
+                    }
+                    finally
+                    {
+                        cfz();
+                    }
+                }
+            }
+
             /// <summary>
             /// Runs the camera-paused scrub gate once, then always restores the scene and writes
             /// the report. The setup failure path writes the report without restoring, because
@@ -110,6 +149,14 @@ namespace QualeVo
                     return cfx;
                 }
             }
+        }
+
+        /// <summary>
+        /// The clip frame-scale gate (the state machine fs).
+        /// </summary>
+        private IEnumerator RunClipFrameScaleGate()
+        {
+            return new fs(0) { ckt = this };
         }
 
         /// <summary>
@@ -374,6 +421,14 @@ namespace QualeVo
         }
 
         /// <summary>
+        /// Runs the clip gates with their own setup, then restores the scene and writes the report (the state machine gc).
+        /// </summary>
+        private IEnumerator RunClipsRoutine()
+        {
+            return new gc(0) { cov = this };
+        }
+
+        /// <summary>
         /// Runs the clip gates after a 1.5 s settle, then restores and reports.
         /// </summary>
         private sealed class gc : IEnumerator<object>, IEnumerator, IDisposable
@@ -497,6 +552,14 @@ namespace QualeVo
                     return current;
                 }
             }
+        }
+
+        /// <summary>
+        /// Runs only the drag-surface, wheel-debris and restore-latch gates, then restores and reports (the state machine gd).
+        /// </summary>
+        private IEnumerator RunCodexRound3OnlyRoutine()
+        {
+            return new gd(0) { coz = this };
         }
 
         /// <summary>
@@ -628,6 +691,52 @@ namespace QualeVo
                     return current;
                 }
             }
+        }
+
+        /// <summary>
+        /// The frame-scale gate's shared state: the first clip's start result and step count, the
+        /// second clip's playback, and the two playback waits.
+        /// </summary>
+        private sealed class dw
+        {
+            public RCCP_ReplayProbe bxa;
+            public RCCP_ReplayStartResult resultA;
+            public float realStart;
+            public int stepsA;
+            public RCCP_ReplayPlayback playbackB;
+
+            /// <summary>
+            /// Phase A: plays the half-step clip for at most 61 physics steps (10 real seconds),
+            /// while it plays.
+            /// </summary>
+            internal IEnumerator bxb()
+            {
+                while (resultA == RCCP_ReplayStartResult.Started && RCCP_ReplayDirector.IsActive && !bxa.director.IsPaused && stepsA < 61 && Time.realtimeSinceStartup - realStart < 10f)
+                {
+                    yield return bxa.waitFixed;
+                    stepsA++;
+                }
+            }
+
+            /// <summary>
+            /// Phase B: plays the double-step clip until it pauses at its end (15 real seconds at
+            /// most). Ends at once without a second playback.
+            /// </summary>
+            internal IEnumerator bxc()
+            {
+                while (playbackB != null && RCCP_ReplayDirector.IsActive && !bxa.director.IsPaused && Time.realtimeSinceStartup - realStart < 15f)
+                {
+                    yield return bxa.waitFixed;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The contact-effects gate (the state machine gq).
+        /// </summary>
+        private IEnumerator RunNoLiveContactEffectsGate()
+        {
+            return new gq(0) { ctp = this };
         }
 
         /// <summary>
@@ -901,6 +1010,42 @@ namespace QualeVo
                     return current;
                 }
             }
+        }
+
+        /// <summary>
+        /// The contact-effects gate's shared state: the car's audio, the crash sources already
+        /// seen, the replayed stretch and its crash count.
+        /// </summary>
+        private sealed class dq
+        {
+            public RCCP_ReplayProbe bwo;
+            public RCCP_Audio audio;
+            public HashSet<AudioSource> seen;
+            public float realStart;
+            public long recordEnd;
+            public int replayCrash;
+            public RCCP_ReplayPlayback playback;
+
+            /// <summary>
+            /// Counts the new crash one-shots each replayed step, until the replay reaches the last
+            /// recorded frame of the drive, pauses or stops (25 real seconds at most).
+            /// </summary>
+            internal IEnumerator bwp()
+            {
+                while (RCCP_ReplayDirector.IsActive && playback.Frame < recordEnd - 1L && !bwo.director.IsPaused && Time.realtimeSinceStartup - realStart < 25f)
+                {
+                    yield return bwo.waitFixed;
+                    replayCrash += bwo.CountNewCrashSources(seen, audio);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The overlap isolation gate (the state machine gr).
+        /// </summary>
+        private IEnumerator RunOverlapGate()
+        {
+            return new gr(0) { cuh = this };
         }
 
         private sealed partial class gr : IEnumerator<object>, IEnumerator, IDisposable

@@ -249,6 +249,104 @@ namespace QualeVo
             }
         }
 
+        /// <summary>
+        /// The overlap gate's shared state: the overlapping stretch, the two slots and what each
+        /// pass measured.
+        /// </summary>
+        private sealed class ep
+        {
+            public RCCP_ReplayProbe byv;
+            public float realStart;
+            public float gameStart;
+            public RCCP_ReplayPlayback playback;
+            public long movedIn;
+            public long movedOut;
+            public long isolatedMaxFrame;
+            public int slotA;
+            public int slotB;
+            public int isolatedSteps;
+            public int controlSteps;
+            public int isolatedOver1cm;
+            public int excludedSeekSteps;
+            public float isolatedMax;
+            public float controlMax;
+            public float controlSettledMax;
+            public float excludedSeekPushMax;
+            public float isolatedMaxRecordedStep;
+            public string isolatedMaxWho;
+            public bool firstAfterSeek;
+
+            /// <summary>
+            /// The isolated pass: samples the push on each replayed step until two frames before
+            /// the overlap ended (15 real seconds at most). The first step after the seek is kept
+            /// apart.
+            /// </summary>
+            internal IEnumerator byw()
+            {
+                while (RCCP_ReplayDirector.IsActive && playback.Frame < movedOut - 2L && Time.realtimeSinceStartup - realStart < 15f)
+                {
+                    yield return byv.waitFixed;
+                    float push = byv.MaxPush(playback.Frame, slotA, slotB, movedIn, movedOut);
+                    if (firstAfterSeek)
+                    {
+                        firstAfterSeek = false;
+                        excludedSeekSteps++;
+                        excludedSeekPushMax = Mathf.Max(excludedSeekPushMax, push);
+                        continue;
+                    }
+
+                    // A negative push means nothing could be measured on this frame.
+                    if (push >= 0f)
+                    {
+                        if (push > isolatedMax)
+                        {
+                            isolatedMax = push;
+                            isolatedMaxFrame = playback.Frame;
+                            isolatedMaxWho = byv.overlapMaxWho;
+                            isolatedMaxRecordedStep = byv.overlapMaxRecordedStep;
+                        }
+
+                        if (push > 1f)
+                            isolatedOver1cm++;
+                        isolatedSteps++;
+                    }
+
+                    if (byv.director.IsPaused)
+                        break;
+                }
+            }
+
+            /// <summary>
+            /// The control pass, collisions back on: samples the push for 0.3 game seconds (10
+            /// real seconds at most).
+            /// </summary>
+            internal IEnumerator byx()
+            {
+                while (RCCP_ReplayDirector.IsActive && Time.time - gameStart < 0.3f && Time.realtimeSinceStartup - realStart < 10f)
+                {
+                    yield return byv.waitFixed;
+                    float push = byv.MaxPush(playback.Frame, slotA, slotB, movedIn, movedOut);
+                    if (push >= 0f)
+                    {
+                        controlMax = Mathf.Max(controlMax, push);
+                        controlSteps++;
+                        if (!firstAfterSeek)
+                            controlSettledMax = Mathf.Max(controlSettledMax, push);
+                    }
+
+                    firstAfterSeek = false;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The parking and teleport gate (the state machine gs).
+        /// </summary>
+        private IEnumerator RunParkingTeleportGate()
+        {
+            return new gs(0) { cur = this };
+        }
+
         private sealed class gs : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
@@ -486,6 +584,37 @@ namespace QualeVo
             }
         }
 
+        /// <summary>
+        /// The parking gate's shared state: the second car's restarted first frame and the rewind
+        /// back past it.
+        /// </summary>
+        private sealed class ed
+        {
+            public RCCP_ReplayProbe bxt;
+            public long otherFirstAfter;
+            public RCCP_ReplayPlayback playback;
+            public float realStart;
+
+            /// <summary>
+            /// Rewinds until five frames before the second car's restart (5 real seconds at most).
+            /// </summary>
+            internal IEnumerator bxu()
+            {
+                while (RCCP_ReplayDirector.IsActive && bxt.director.IsRewinding && playback.Frame > otherFirstAfter - 5L && Time.realtimeSinceStartup - realStart < 5f)
+                {
+                    yield return bxt.waitFixed;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The playback fidelity gates (the state machine gv).
+        /// </summary>
+        private IEnumerator RunPlaybackGates()
+        {
+            return new gv(0) { cwj = this };
+        }
+
         private sealed partial class gv : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int cwh;
@@ -527,6 +656,222 @@ namespace QualeVo
                     {
                         cxa();
                     }
+                }
+            }
+
+            /// <summary>
+            /// The playback gates: drives the fixed control script live for DRIVE_SECONDS and
+            /// samples it step by step, then replays the same stretch from its first frame and
+            /// samples it again, and judges the replay against the live run (pose, wheels,
+            /// suspension, ground contact, inputs, engine pitch, skid sound, events); then rewinds
+            /// from there (the rewind spin gate). The car is put back where the gate found it.
+            /// </summary>
+            bool IEnumerator.MoveNext()
+            {
+                RCCP_ReplayProbe probe = cwj;
+                try
+                {
+                    switch (cwh)
+                    {
+                        case 0:
+                            cwh = -1;
+                            cwk = new el();
+                            cwk.probe = probe;
+                            if (probe.director == null || RCCP_ReplayDirector.IsActive)
+                            {
+                                probe.Check("replay-pose-drift", false, "no director, or a replay is still active",
+                                    "Playback does not pin rb.position/rotation/velocity to the recorded frame each early phase, pins the wrong frame (off by one), negates velocity outside rewind, or a collision / other writer moves the car during the replayed step.");
+                                return false;
+                            }
+
+                            probe.probeWheels = probe.car.AllWheelColliders;
+                            probe.CollectAudioSources();
+                            cwl = probe.director.Buffer.StepSeconds;
+                            cwn = Mathf.RoundToInt(DRIVE_SECONDS / cwl);
+                            cwm = new Track(cwn);
+                            // The body's state before the drive, to put the car back afterwards,
+                            // and its damage, to repair what the drive dented.
+                            cwo = probe.car.Rigid;
+                            cwp = cwo.position;
+                            cwq = cwo.rotation;
+                            cwr = cwo.linearVelocity;
+                            cws = cwo.angularVelocity;
+                            cwu = CopyZones(probe.car);
+                            cwk.probeStart = -1L;
+                            probe.liveImpacts = 0;
+                            probe.countImpacts = true;
+                            RCCP_Events.OnRCCPCollisionEnter += probe.OnProbeCollisionEnter;
+                            cwy = true;
+                            probe.controlHandle = probe.car.Inputs.AcquireControl(probe, true);
+                            probe.SetDrive(0f);
+                            cwx = Time.realtimeSinceStartup;
+                            cwi = probe.waitFixed;
+                            cwh = 1;
+                            return true;
+
+                        case 1:
+                            cwh = -3;
+                            // The live drive: one sample per recorded frame, keyed by the frame
+                            // the director recorded in this step.
+                            long frame = probe.director.currentFrame;
+                            if (Time.realtimeSinceStartup - cwx < 70f && (frame < 0L || cwk.probeStart < 0L || frame - cwk.probeStart < cwn))
+                            {
+                                if (frame >= 0L)
+                                {
+                                    if (cwk.probeStart < 0L)
+                                        cwk.probeStart = frame;
+                                    int index = (int)(frame - cwk.probeStart);
+                                    probe.SampleTrack(cwm, index);
+                                    // The input is set for the next step, so the sample at index
+                                    // reflects the input applied before it.
+                                    probe.SetDrive((index + 1) * cwl);
+                                }
+
+                                cwi = probe.waitFixed;
+                                cwh = 1;
+                                return true;
+                            }
+
+                            cxa();
+                            cww = probe.liveImpacts;
+                            RCCP_ReplayStartResult result = probe.director.StartReplay();
+                            cwv = result == RCCP_ReplayStartResult.Started;
+                            cwk.steps = cwn;
+                            cwk.replay = new Track(cwn);
+                            cwk.replayContacts = new int[cwn];
+                            for (int i = 0; i < cwn; i++)
+                                cwk.replayContacts[i] = -1;
+                            cwt = probe.director.Capture.SlotOf(probe.car);
+                            if (!cwv || cwk.probeStart < 0L)
+                            {
+                                probe.AddMetric("playback.start", "result=" + result + " '" + probe.director.LastStartMessage + "' probeStart=" + cwk.probeStart);
+                                cwh = 2;
+                                goto case 2;
+                            }
+
+                            // From the first live frame, playing forward at speed 1 with the chase
+                            // shot, so no crash slow motion changes the pacing.
+                            cwk.playback = probe.director.Playback;
+                            cwz = cwk.playback.AppliedImpacts(cwt);
+                            probe.director.SelectShot(RCCP_ReplayDirector.ReplayShot.Chase);
+                            probe.director.SetPlaybackSpeed(1f);
+                            probe.director.Seek((cwk.probeStart - cwk.playback.WindowStart) * cwl);
+                            probe.director.SetPaused(false);
+                            cwk.realStart = Time.realtimeSinceStartup;
+                            cwi = probe.RunReplaySteps(cwk.Sample(), "replay-pose-drift", "the replayed drive physics step", 70f);
+                            cwh = 2;
+                            return true;
+
+                        case 2:
+                            cwh = -1;
+                            int replayImpacts = cwv && cwk.playback != null ? cwk.playback.AppliedImpacts(cwt) - cwz : 0;
+                            probe.liveImpacts = cww;
+                            probe.AddMetric("playback.drive", "steps=" + cwn + " probeStart=" + cwk.probeStart + " slot=" + cwt + " liveImpacts=" + cww + " replayImpacts=" + replayImpacts);
+                            probe.EvaluateDriveGates(cwm, cwk.replay, cwk.probeStart, cwt, cwn, replayImpacts, cwk.replayContacts);
+                            cwi = probe.RewindSpinGate(cwk.probeStart, cwn, cwm);
+                            cwh = 3;
+                            return true;
+
+                        case 3:
+                            cwh = -1;
+                            if (RCCP_ReplayDirector.IsActive)
+                                probe.director.StopReplay();
+
+                            // Back where the gate found the car, repaired if the drive dented it.
+                            if (MaxZoneDifference(CopyZones(probe.car), cwu) > 0f)
+                                RCCP.Repair(probe.car);
+                            PlaceBody(probe.car, cwp, cwq);
+                            cwo.linearVelocity = cwr;
+                            cwo.angularVelocity = cws;
+                            RCCP_WheelSolver.ResetWheels(probe.car);
+                            cwi = probe.WaitGameSeconds(1f, false);
+                            cwh = 4;
+                            return true;
+
+                        default:
+                            return false;
+                    }
+                }
+                catch
+                {
+                    ((IDisposable)this).Dispose();
+                    throw;
+                }
+            }
+
+            /// <summary>
+            /// Ends the live drive: the control goes back and the collision counter is unhooked.
+            /// Runs once.
+            /// </summary>
+            private void cxa()
+            {
+                cwh = -1;
+                cwj.ReleaseControl();
+                cwj.countImpacts = false;
+                if (cwy)
+                {
+                    RCCP_Events.OnRCCPCollisionEnter -= cwj.OnProbeCollisionEnter;
+                    cwy = false;
+                }
+            }
+
+            object IEnumerator<object>.Current
+            {
+                [System.Diagnostics.DebuggerHidden]
+                get
+                {
+                    return cwi;
+                }
+            }
+
+            [System.Diagnostics.DebuggerHidden]
+            void IEnumerator.Reset()
+            {
+                throw new NotSupportedException();
+            }
+
+            object IEnumerator.Current
+            {
+                [System.Diagnostics.DebuggerHidden]
+                get
+                {
+                    return cwi;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The playback gates' shared state: the replayed stretch, its track and the contacts the
+        /// replay swallowed per step.
+        /// </summary>
+        private sealed class el
+        {
+            public RCCP_ReplayProbe probe;
+            public RCCP_ReplayPlayback playback;
+            public long probeStart;
+            public int steps;
+            public Track replay;
+            public int[] replayContacts;
+            public float realStart;
+
+            /// <summary>
+            /// Samples the replayed car after each step at the step's offset from the first live
+            /// frame, until the last live step, a pause, or 70 real seconds.
+            /// </summary>
+            internal IEnumerator Sample()
+            {
+                while (RCCP_ReplayDirector.IsActive && Time.realtimeSinceStartup - realStart < 70f)
+                {
+                    yield return probe.waitFixed;
+                    int step = (int)(playback.Frame - probeStart);
+                    if (step >= 0 && step < steps)
+                    {
+                        probe.SampleTrack(replay, step);
+                        replayContacts[step] = probe.car.replaySuppressedContacts;
+                    }
+
+                    if (step >= steps - 1 || probe.director.IsPaused)
+                        break;
                 }
             }
         }

@@ -12,7 +12,7 @@ namespace QualeVo
         /// starts the replay at the clip's last frame and rewinds it twice, once with
         /// the stability assists as authored and once with ESP off.
         /// </summary>
-        IEnumerator RunRewindExperiment()
+        IEnumerator RunRewindExperimentRoutine()
         {
             results.Clear();
             waitTimeouts.Clear();
@@ -209,7 +209,7 @@ namespace QualeVo
         /// on which steps the skid sound is audible, live against each replay and
         /// replay against replay.
         /// </summary>
-        IEnumerator RunSkidPacingExperiment(bool fixedPacing, bool assistsOff)
+        IEnumerator RunSkidPacingExperimentRoutine(bool fixedPacing, bool assistsOff)
         {
             SkidPacingRun pacing = new SkidPacingRun();
             pacing.probe = this;
@@ -523,6 +523,95 @@ namespace QualeVo
                 pacingStability = null;
                 RestoreAll();
                 WriteReport();
+            }
+        }
+
+        /// <summary>
+        /// The rewind spin gate's run: the rewound stretch, the live track it is judged against and
+        /// the wheel-steps counted and flipped.
+        /// </summary>
+        sealed class RewindSpinRun
+        {
+            public RCCP_ReplayProbe probe;
+            public RCCP_ReplayPlayback playback;
+            public long probeStart;
+            public int steps;
+            public Track live;
+            public float gameStart;
+            public float realStart;
+            public int counted;
+            public int flipped;
+            public int wheelCount;
+
+            /// <summary>
+            /// Counts, on each rewound step after a half second settle (3 game seconds, 20 real at
+            /// most), the wheels that turn against their live direction where the live wheel turned
+            /// faster than REWIND_MIN_RPM.
+            /// </summary>
+            internal IEnumerator Steps()
+            {
+                while (RCCP_ReplayDirector.IsActive && probe.director.IsRewinding && Time.time - gameStart < REWIND_SECONDS && Time.realtimeSinceStartup - realStart < 20f)
+                {
+                    yield return probe.waitFixed;
+                    if (Time.time - gameStart < REWIND_SETTLE_SECONDS)
+                        continue;
+
+                    int step = (int)(playback.Frame - probeStart);
+                    if (step < 0 || step >= steps || !live.valid[step])
+                        continue;
+
+                    for (int w = 0; w < wheelCount; w++)
+                    {
+                        float liveRpm = live.wheelRpm[step * 8 + w];
+                        if (Mathf.Abs(liveRpm) <= REWIND_MIN_RPM || probe.probeWheels[w] == null)
+                            continue;
+
+                        counted++;
+                        probe.rewindWheelCounted[w]++;
+                        if (probe.probeWheels[w].Rpm * liveRpm < 0f)
+                        {
+                            flipped++;
+                            probe.rewindWheelFlipped[w]++;
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The skid pacing experiment's run: one row per run (0 live, 1 and 2 the replays) of raw
+        /// and filtered slip, skid audibility and the rendered frame of each step.
+        /// </summary>
+        sealed class SkidPacingRun
+        {
+            public RCCP_ReplayProbe probe;
+            public long probeStart;
+            public int steps;
+            public float[][] raw;
+            public float[][] filtered;
+            public bool[][] audible;
+            public int[][] frameOf;
+            public bool[][] valid;
+            public int wheelCount;
+            public float realStart;
+            public int replayIndex;
+
+            /// <summary>
+            /// Samples the replay run replayIndex on each step, until its last step, a pause, or
+            /// 106 real seconds.
+            /// </summary>
+            internal IEnumerator Steps()
+            {
+                while (RCCP_ReplayDirector.IsActive && Time.realtimeSinceStartup - realStart < 106f)
+                {
+                    yield return probe.waitFixed;
+                    int step = (int)(probe.director.Playback.Frame - probeStart);
+                    if (step >= 0 && step < steps)
+                        probe.SamplePacing(raw[replayIndex], filtered[replayIndex], audible[replayIndex], frameOf[replayIndex], valid[replayIndex], step, wheelCount);
+
+                    if (step >= steps - 1 || probe.director.IsPaused)
+                        break;
+                }
             }
         }
     }

@@ -37,7 +37,7 @@ namespace QualeVo {
 			public Vector3 propPosition;
 		}
 
-		IEnumerator RunAll() {
+		IEnumerator RunUIRoutine() {
 			results.Clear();
 			waitTimeouts.Clear();
 			metrics.Clear();
@@ -65,7 +65,7 @@ namespace QualeVo {
 				WriteReport();
 			}
 		}
-		IEnumerator RunTask12() {
+		IEnumerator RunTask12Routine() {
 			results.Clear();
 			waitTimeouts.Clear();
 			metrics.Clear();

@@ -225,7 +225,7 @@ namespace QualeVo
         /// does not count as progress. It gives up after 3 real seconds overall, or 3 real seconds
         /// without a physics step. For example, 1.5 s at a 0.02 s fixed step takes 75 steps.
         /// </summary>
-        private IEnumerator WaitGameSeconds(float seconds, bool hold, string gate = null)
+        private IEnumerator WaitGameSeconds(float seconds, bool hold = false, string gate = null)
         {
             float deadline = Time.realtimeSinceStartup + 3f;
             float elapsed = 0f;
@@ -280,7 +280,7 @@ namespace QualeVo
         {
             if (director == null || RCCP_ReplayDirector.IsActive)
             {
-                Check("replay-photomode-timescale", fail: false, "no director, or a replay is still active", "StopReplay restores Time.timeScale while photo mode is still active, so photo mode's own exit later writes back the replay's paused timeScale (0) and the game stays frozen after the replay; or SetPaused writes Time.timeScale while photo mode owns it; or AudioListener.pause is not captured at start and restored at exit.");
+                Check("replay-photomode-timescale", pass: false, "no director, or a replay is still active", "StopReplay restores Time.timeScale while photo mode is still active, so photo mode's own exit later writes back the replay's paused timeScale (0) and the game stays frozen after the replay; or SetPaused writes Time.timeScale while photo mode owns it; or AudioListener.pause is not captured at start and restored at exit.");
                 yield break;
             }
             yield return WaitGameSeconds(1.5f, hold: false);
@@ -346,7 +346,7 @@ namespace QualeVo
             RCCP_Gearbox gearbox = car.Gearbox;
             if (director == null || gearbox == null || RCCP_ReplayDirector.IsActive)
             {
-                Check("replay-restore-mid-shift", fail: false, "no director / gearbox, or a replay is still active", "Restore writes back a captured shiftingNow = true. The ShiftTo coroutine that owned the flag finished during the replay, so nothing clears it again, the gearbox parks in Neutral and RCCP_Clutch holds the clutch pressed — no drive after the replay. Judged against a no-replay control run of the same car (ruling R22): the post-replay full-throttle second must gain what the control gains, within tolerance. Also fails when the control itself did not drive (not provoked).");
+                Check("replay-restore-mid-shift", pass: false, "no director / gearbox, or a replay is still active", "Restore writes back a captured shiftingNow = true. The ShiftTo coroutine that owned the flag finished during the replay, so nothing clears it again, the gearbox parks in Neutral and RCCP_Clutch holds the clutch pressed — no drive after the replay. Judged against a no-replay control run of the same car (ruling R22): the post-replay full-throttle second must gain what the control gains, within tolerance. Also fails when the control itself did not drive (not provoked).");
                 yield break;
             }
             // Aims for gear 1, clamped into the ratio table, so a gearbox with a single ratio uses
@@ -404,7 +404,7 @@ namespace QualeVo
             yield return WaitForControllerReady(car, 1f, "midshift-" + withReplay.ToString() + "-after-gear");
             if (!sel || g.currentGear != startGear)
             {
-                Check("replay-restore-mid-shift-seed-" + withReplay.ToString(), fail: false, "gear request did not settle (sel=" + sel.ToString() + " gear=" + g.currentGear.ToString() + " want=" + startGear.ToString() + ")", "The probe could not seed the stated start gear, so the experiment would judge the wrong gear.");
+                Check("replay-restore-mid-shift-seed-" + withReplay.ToString(), pass: false, "gear request did not settle (sel=" + sel.ToString() + " gear=" + g.currentGear.ToString() + " want=" + startGear.ToString() + ")", "The probe could not seed the stated start gear, so the experiment would judge the wrong gear.");
                 ReleaseControl();
                 yield break;
             }
@@ -428,7 +428,7 @@ namespace QualeVo
             // would not start from the seeded gear.
             if (g.currentGear != startGear)
             {
-                Check("replay-restore-mid-shift-preshift-" + withReplay.ToString(), fail: false, "gear changed while the shift was being provoked (" + startGear.ToString() + " -> " + g.currentGear.ToString() + "); the provocation touched the throttle while the gearbox was still neutralised", "The experiment could not put the gearbox back into a clean first-gear state.");
+                Check("replay-restore-mid-shift-preshift-" + withReplay.ToString(), pass: false, "gear changed while the shift was being provoked (" + startGear.ToString() + " -> " + g.currentGear.ToString() + "); the provocation touched the throttle while the gearbox was still neutralised", "The experiment could not put the gearbox back into a clean first-gear state.");
                 ReleaseControl();
                 yield break;
             }
@@ -520,6 +520,80 @@ namespace QualeVo
         }
 
         /// <summary>
+        /// Waits at least one physics step, then until the car takes input again: enabled, in
+        /// control, its engine running and no shift under way. Records a timeout for the gate
+        /// after the given real seconds.
+        /// </summary>
+        private IEnumerator WaitForControllerReady(RCCP_CarController vehicle, float timeout, string gate)
+        {
+            float realStart = Time.realtimeSinceStartup;
+            yield return WaitForReplayStep(gate, "the car's next physics step");
+            while (vehicle != null && !(vehicle.isActiveAndEnabled && vehicle.canControl && (vehicle.Engine == null || vehicle.Engine.engineRunning) && (vehicle.Gearbox == null || !vehicle.Gearbox.shiftingNow)))
+            {
+                if (Time.realtimeSinceStartup - realStart > timeout)
+                {
+                    RecordWaitTimeout(gate, "the car to take input again (no shift under way, engine running)", Time.realtimeSinceStartup - realStart);
+                    yield break;
+                }
+
+                yield return WaitForReplayStep(gate, "the car's next physics step");
+            }
+        }
+
+        /// <summary>
+        /// Waits until the next physics step has run (the director's step boundary), or records a
+        /// timeout for the gate after the given real seconds.
+        /// </summary>
+        private IEnumerator WaitForDirectorStepBoundary(float timeout, string gate)
+        {
+            float previousFixedTime = Time.fixedTime;
+            float realStart = Time.realtimeSinceStartup;
+            while (Time.fixedTime == previousFixedTime)
+            {
+                if (Time.realtimeSinceStartup - realStart > timeout)
+                {
+                    RecordWaitTimeout(gate, "the director's next physics step", Time.realtimeSinceStartup - realStart);
+                    yield break;
+                }
+
+                yield return null;
+            }
+        }
+
+        /// <summary>
+        /// Waits until the director has stepped past the given recording frame: a later frame
+        /// recorded, or a replay step run. Records a timeout for the gate after the given real
+        /// seconds.
+        /// </summary>
+        private IEnumerator WaitForDirectorStepProgress(long lastProgress, float timeout, string gate)
+        {
+            float realStart = Time.realtimeSinceStartup;
+            do
+            {
+                yield return WaitForDirectorStepBoundary(timeout, gate);
+                if (waitTimeouts.ContainsKey(gate))
+                    yield break;
+            }
+            while (!RCCP_ReplayDirector.IsActive && director.currentFrame <= lastProgress && Time.realtimeSinceStartup - realStart <= timeout);
+
+            if (!RCCP_ReplayDirector.IsActive && director.currentFrame <= lastProgress)
+                RecordWaitTimeout(gate, "the director to record past frame " + lastProgress, Time.realtimeSinceStartup - realStart);
+        }
+
+        /// <summary>
+        /// Plays the running replay forward (unpaused) until its position reaches the given seconds,
+        /// it stops at its end, or the real seconds run out; yields once per frame.
+        /// </summary>
+        private IEnumerator DriveReplayUntilAtLeast(float seconds, float timeout)
+        {
+            float realStart = Time.realtimeSinceStartup;
+            if (RCCP_ReplayDirector.IsActive)
+                director.SetPaused(false);
+            while (RCCP_ReplayDirector.IsActive && director.TimelinePosition < seconds && !director.IsPaused && Time.realtimeSinceStartup - realStart < timeout)
+                yield return null;
+        }
+
+        /// <summary>
         /// The broken-part effects are switched off, a paused replay is run, and then after a
         /// second of live throttle the effects must be simulating again and not paused.
         /// </summary>
@@ -527,7 +601,7 @@ namespace QualeVo
         {
             if (director == null || RCCP_ReplayDirector.IsActive || car.BrokenPartEffect == null)
             {
-                Check("replay-broken-part-effect-restore", fail: false, "no director / BrokenPartEffect, or a replay is still active", "The broken-part effects are made offline for a replay and must be switched back on for the live drive afterwards; if they stay paused or disabled, the exhaust and broken headlight never run again after the replay.");
+                Check("replay-broken-part-effect-restore", pass: false, "no director / BrokenPartEffect, or a replay is still active", "The broken-part effects are made offline for a replay and must be switched back on for the live drive afterwards; if they stay paused or disabled, the exhaust and broken headlight never run again after the replay.");
                 yield break;
             }
             bool partsPresent = car.BrokenPartEffect.headLight != null && car.BrokenPartEffect.exhaust != null;
@@ -549,10 +623,10 @@ namespace QualeVo
                     car.BrokenPartEffect.headLight.enabled = true;
                     car.BrokenPartEffect.exhaust.gameObject.SetActive(value: true);
                 }
-                Check("replay-broken-part-effect-restore", fail: false, pillarDetail + " — replay did not start", "The broken-part effects are made offline for a replay and must be switched back on for the live drive afterwards; if they stay paused or disabled, the exhaust and broken headlight never run again after the replay.");
+                Check("replay-broken-part-effect-restore", pass: false, pillarDetail + " — replay did not start", "The broken-part effects are made offline for a replay and must be switched back on for the live drive afterwards; if they stay paused or disabled, the exhaust and broken headlight never run again after the replay.");
                 yield break;
             }
-            director.SetPaused(paused: true);
+            director.SetPaused(pause: true);
             bool simWhilePaused = car.BrokenPartEffect.simulatePause;
             yield return WaitGameSeconds(1f, hold: false);
             director.StopReplay();
@@ -585,12 +659,12 @@ namespace QualeVo
         /// A wall is placed 24 m ahead of the car during a one-second replay. Any new crash audio
         /// source or collision event raised during playback fails the gate.
         /// </summary>
-        private IEnumerator RunNoLiveContactEffectsGate()
+        private IEnumerator RunNoLiveContactEffectsDamageAudioGate()
         {
             RCCP_CarController target = car;
             if (director == null || RCCP_ReplayDirector.IsActive || target == null || target.Damage == null || target.Damage.Audio == null || target.Damage.Audio.crashSound == null || target.Damage.Audio.crashSound.audioClips == null)
             {
-                Check("replay-no-live-contact-effects", fail: false, "no director / damage collision effects, or a replay is still active", "Contacts that only happen in playback fire live crash effects: the probe placed a wall in the replayed car's path and counted new pooled crash audio sources and collision events during a 1 s replay.");
+                Check("replay-no-live-contact-effects", pass: false, "no director / damage collision effects, or a replay is still active", "Contacts that only happen in playback fire live crash effects: the probe placed a wall in the replayed car's path and counted new pooled crash audio sources and collision events during a 1 s replay.");
                 yield break;
             }
             HashSet<AudioSource> sources = new HashSet<AudioSource>();
@@ -669,7 +743,7 @@ namespace QualeVo
         {
             if (director == null || RCCP_ReplayDirector.IsActive || car.Damage == null)
             {
-                Check("replay-trim-terminates", fail: false, "no director / RCCP_Damage, or a replay is still active", "ResolveBaseSnapshots never terminates (WindowStart clamped to WindowEnd and the same evicted event found again) when the first damaging impact's snapshot is gone and the impact sits on the last recorded frame — StartReplay hangs; or StartReplay returns Started with a zero-length window. Also fails when the provocation (a damaging impact with an evicted snapshot on the newest frame) never happened.");
+                Check("replay-trim-terminates", pass: false, "no director / RCCP_Damage, or a replay is still active", "ResolveBaseSnapshots never terminates (WindowStart clamped to WindowEnd and the same evicted event found again) when the first damaging impact's snapshot is gone and the impact sits on the last recorded frame — StartReplay hangs; or StartReplay returns Started with a zero-length window. Also fails when the provocation (a damaging impact with an evicted snapshot on the newest frame) never happened.");
                 yield break;
             }
             trimSavedBudget = director.damageSnapshotBudgetMB;
@@ -867,7 +941,7 @@ namespace QualeVo
             StartCoroutine(RunRewindExperimentRoutine());
         }
 
-        private IEnumerator RunRewindExperimentRoutine()
+        private IEnumerator RunRewindToOriginRoutine()
         {
             if (!(director != null) || !(car != null) || !(car.Rigid != null))
             {
@@ -907,7 +981,7 @@ namespace QualeVo
             {
                 yield break;
             }
-            yield return RewindLog("F0", live, probeStart, steps, stability);
+            yield return RewindToOriginLog("F0", live, probeStart, steps, stability);
         }
 
         /// <summary>
@@ -915,7 +989,7 @@ namespace QualeVo
         /// on the starting frame, no new director warnings appear, and the rigidbody state matches
         /// the origin exactly.
         /// </summary>
-        private IEnumerator RewindLog(string label, Track live, long probeStart, int steps, RCCP_Stability stability)
+        private IEnumerator RewindToOriginLog(string label, Track live, long probeStart, int steps, RCCP_Stability stability)
         {
             long warningsBefore = director.WarningCount;
             yield return StartCoroutine(RunReplaySteps(director.StepBackward(steps), "replay-rewind-" + label, "rewind step " + label, 5f));
@@ -930,7 +1004,7 @@ namespace QualeVo
             long attentionFrames = director.WarningCount - warningsBefore;
             if (restoredFrame < probeStart)
             {
-                Check("replay-rewind-underflow-" + label, fail: false, "rewound past the replay origin: currentFrame=" + restoredFrame + " < probeStart=" + probeStart + " (storedFrameCount=" + director.storedFrameCount + ")", "The replay cursor underflowed before user input returned.");
+                Check("replay-rewind-underflow-" + label, pass: false, "rewound past the replay origin: currentFrame=" + restoredFrame + " < probeStart=" + probeStart + " (storedFrameCount=" + director.storedFrameCount + ")", "The replay cursor underflowed before user input returned.");
                 yield break;
             }
             Track restored = new Track();
@@ -942,12 +1016,22 @@ namespace QualeVo
             Check("replay-rewind-origin-exact", restored.Position == live.Position && restored.Rotation == live.Rotation && restored.Velocity == live.Velocity && restored.AngularVelocity == live.AngularVelocity, "restored rigidbody vs origin: pos=" + restored.Position + " vs " + live.Position + ", rot=" + restored.Rotation + " vs " + live.Rotation + ", vel=" + restored.Velocity + " vs " + live.Velocity + ", angVel=" + restored.AngularVelocity + " vs " + live.AngularVelocity, "Rewind restored a different origin state than the original drive applied.");
         }
 
+        /// <summary>Copies the car's body state (pose and velocities) into the track's single state.</summary>
+        private static void CopyState(Track track, RCCP_CarController vehicle)
+        {
+            Rigidbody rigid = vehicle.Rigid;
+            track.Position = rigid.position;
+            track.Rotation = rigid.rotation;
+            track.Velocity = rigid.linearVelocity;
+            track.AngularVelocity = rigid.angularVelocity;
+        }
+
         public void RunClips()
         {
             StartCoroutine(RunClipsRoutine());
         }
 
-        private IEnumerator RunClipsRoutine()
+        private IEnumerator RunClipsWithoutSetup()
         {
             if (!(director != null) || !(car != null) || !(car.Rigid != null))
             {
@@ -983,7 +1067,7 @@ namespace QualeVo
         {
             if (director == null || RCCP_ReplayDirector.IsActive || RCCP_PhotoMode.IsActive)
             {
-                Check("replay-photomode-inactive-host", fail: false, "no director, or a replay / photo mode is still active", "StopReplay looks photo mode up with FindAnyObjectByType<RCCP_PhotoMode>(), which skips inactive objects: with the photo-mode host deactivated while the static RCCP_PhotoMode.IsActive is still true, the forced exit is skipped, photo mode stays on after the replay and its own later exit writes back the paused replay's timeScale (0) — the game stays frozen.");
+                Check("replay-photomode-inactive-host", pass: false, "no director, or a replay / photo mode is still active", "StopReplay looks photo mode up with FindAnyObjectByType<RCCP_PhotoMode>(), which skips inactive objects: with the photo-mode host deactivated while the static RCCP_PhotoMode.IsActive is still true, the forced exit is skipped, photo mode stays on after the replay and its own later exit writes back the paused replay's timeScale (0) — the game stays frozen.");
                 yield break;
             }
             yield return WaitGameSeconds(1.5f, hold: false);
@@ -997,7 +1081,7 @@ namespace QualeVo
             bool hostInactive = false;
             if (started)
             {
-                director.SetPaused(paused: true);
+                director.SetPaused(pause: true);
                 photo.EnterPhotoMode();
                 entered = RCCP_PhotoMode.IsActive && photo.InPhotoMode;
                 // The host is deactivated after photo mode is entered, so the static active flag

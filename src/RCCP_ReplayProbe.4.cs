@@ -806,6 +806,43 @@ namespace QualeVo
 			StartCoroutine(RunPlayerRestartWindowOnlyRoutine());
 		}
 
+		/// <summary>
+		/// Runs only the player-restart window gate after a 1.5 s settle, then restores the scene and
+		/// writes the report.
+		/// </summary>
+		System.Collections.IEnumerator RunPlayerRestartWindowOnlyRoutine()
+		{
+			results.Clear();
+			waitTimeouts.Clear();
+			metrics.Clear();
+			directorProvisionedByUs = false;
+			RCCP_SceneManager sceneManager = RCCP_Singleton<RCCP_SceneManager>.Instance;
+			car = sceneManager != null ? sceneManager.activePlayerVehicle : null;
+			if (car == null || car.Inputs == null || car.Rigid == null)
+			{
+				Check("setup", false, "No player vehicle with RCCP_Input and a Rigidbody in the scene. car=" + (car != null),
+					"The scene has no active player vehicle — load RCCP_Scene_Blank_Prototype or spawn one before running the probe.");
+				WriteReport();
+				yield break;
+			}
+
+			t12HomePosition = car.Rigid.position;
+			t12HomeRotation = car.Rigid.rotation;
+			t12HomeValid = true;
+			DisableAIForRun();
+			EnsureDirector();
+			try
+			{
+				yield return WaitGameSeconds(1.5f);
+				yield return RunPlayerRestartWindowGate();
+			}
+			finally
+			{
+				RestoreAll();
+				WriteReport();
+			}
+		}
+
 		public void RunCodexRound3Only()
 		{
 			StartCoroutine(RunCodexRound3OnlyRoutine());

@@ -406,6 +406,110 @@ namespace QualeVo
 
 		public void RunSkidShotComparison() { StartCoroutine(RunSkidShotComparisonRoutine()); }
 
+		/// <summary>
+		/// Skid tail vs shot: records the control script's drive (its handbrake skid), then replays
+		/// the same stretch twice, under the Chase shot and under the Auto shot, sampling the wheel
+		/// slip and the skid sound each step. The skid sound must follow the replayed wheels, not the
+		/// camera: both passes are audible on the same steps.
+		/// </summary>
+		IEnumerator RunSkidShotComparisonRoutine()
+		{
+			results.Clear();
+			waitTimeouts.Clear();
+			metrics.Clear();
+			directorProvisionedByUs = false;
+			RCCP_SceneManager sm = RCCP_Singleton<RCCP_SceneManager>.Instance;
+			car = sm != null ? sm.activePlayerVehicle : null;
+			if (car == null || car.Inputs == null || car.Rigid == null)
+			{
+				Check("setup", false, "no player vehicle", "The scene has no active player vehicle.");
+				WriteReport();
+				yield break;
+			}
+
+			DisableAIForRun();
+			EnsureDirector();
+			probeWheels = car.AllWheelColliders;
+			try
+			{
+				yield return WaitGameSeconds(1.5f, false);
+				CollectAudioSources();
+				float step = director.Buffer.StepSeconds;
+				SkidSoundSampler sampler = new SkidSoundSampler();
+				sampler.probe = this;
+				sampler.steps = Mathf.RoundToInt(DRIVE_SECONDS / step);
+				sampler.slip = new float[2][];
+				sampler.playing = new bool[2][];
+				sampler.loud = new bool[2][];
+				sampler.audible = new bool[2][];
+				for (int n = 0; n < 2; n++)
+				{
+					sampler.slip[n] = new float[sampler.steps];
+					sampler.playing[n] = new bool[sampler.steps];
+					sampler.loud[n] = new bool[sampler.steps];
+					sampler.audible[n] = new bool[sampler.steps];
+				}
+
+				// The live drive, keyed by recorded frame.
+				controlHandle = car.Inputs.AcquireControl(this, true);
+				SetDrive(0f);
+				sampler.probeStart = -1L;
+				float realStart = Time.realtimeSinceStartup;
+				while (Time.realtimeSinceStartup - realStart < 70f)
+				{
+					yield return waitFixed;
+					long frame = director.currentFrame;
+					if (frame < 0L)
+						continue;
+					if (sampler.probeStart < 0L)
+						sampler.probeStart = frame;
+					int index = (int)(frame - sampler.probeStart);
+					if (index >= sampler.steps)
+						break;
+					SetDrive((index + 1) * step);
+				}
+
+				ReleaseControl();
+				if (director.StartReplay() != RCCP_ReplayStartResult.Started)
+				{
+					Check("replay-skid-shot-independent", false, "StartReplay refused: " + director.LastStartMessage, "The skid comparison could not start its replay.");
+					yield break;
+				}
+
+				RCCP_ReplayDirector.ReplayShot[] shots = { RCCP_ReplayDirector.ReplayShot.Chase, RCCP_ReplayDirector.ReplayShot.Auto };
+				for (sampler.p = 0; sampler.p < 2; sampler.p++)
+				{
+					director.SetPaused(true);
+					director.SetPlaybackSpeed(1f);
+					director.SelectShot(shots[sampler.p]);
+					director.Seek((sampler.probeStart - director.Playback.WindowStart) * step);
+					yield return null;
+					director.SetPaused(false);
+					sampler.realStart = Time.realtimeSinceStartup;
+					yield return RunReplaySteps(sampler.Sample(), "replay-skid-shot-independent", "the skid comparison replay physics step", 70f);
+				}
+
+				director.StopReplay();
+				int audibleChase = 0, audibleAuto = 0, differ = 0, sampled = 0;
+				for (int s = 0; s < sampler.steps; s++)
+				{
+					if (sampler.audible[0][s]) audibleChase++;
+					if (sampler.audible[1][s]) audibleAuto++;
+					if (sampler.slip[0][s] > 0f || sampler.slip[1][s] > 0f) sampled++;
+					if (sampler.audible[0][s] != sampler.audible[1][s]) differ++;
+				}
+
+				Check("replay-skid-shot-independent", audibleChase > 0 && differ <= Mathf.Max(1, audibleChase / 10),
+					"skid audible steps: Chase=" + audibleChase + " Auto=" + audibleAuto + " differing=" + differ + " of " + sampler.steps + " (steps with slip sampled " + sampled + ", skid sources " + skidSources.Length + ")",
+					"The replayed skid sound depends on the camera shot (it follows the camera's distance or the shot's time scale instead of the pinned wheels), or the drive provoked no audible skid.");
+			}
+			finally
+			{
+				RestoreAll();
+				WriteReport();
+			}
+		}
+
 		#endregion
 
 		/// <summary>

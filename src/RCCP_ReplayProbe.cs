@@ -10,8 +10,6 @@ using UnityEngine.Scripting.APIUpdating;
 namespace QualeVo
 {
 
-    [MovedFrom(true)]
-    [DefaultExecutionOrder(-12)]
     public partial class RCCP_ReplayProbe : MonoBehaviour
     {
         private const int RECORDING_MIN_FRAMES = 90;
@@ -217,6 +215,12 @@ namespace QualeVo
         public void RunAll()
         {
             StartCoroutine(RunAllRoutine());
+        }
+
+        /// <summary>Every gate in order (RunProbe).</summary>
+        private IEnumerator RunAllRoutine()
+        {
+            return RunProbe();
         }
 
         private void Check(string name, bool pass, string detail, string whatFails)
