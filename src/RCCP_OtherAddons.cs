@@ -14,6 +14,7 @@ namespace QualeVo
         private RCCP_Nos nos;
         private RCCP_TrailerAttacher trailAttacher;
         private RCCP_AI ai;
+        private RCCP_Recorder recorder;
 
         /// <summary>
         /// The fuel tank, or null.
@@ -69,6 +70,21 @@ namespace QualeVo
 
                 return ai;
             }
+        }
+
+        /// <summary>
+        /// The input recorder, or null. Set it when a recorder is added or removed at runtime.
+        /// </summary>
+        public RCCP_Recorder Recorder
+        {
+            get
+            {
+                if (recorder == null)
+                    recorder = GetComponentInChildren<RCCP_Recorder>(true);
+
+                return recorder;
+            }
+            set => recorder = value;
         }
     }
 }

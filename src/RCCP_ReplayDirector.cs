@@ -103,6 +103,9 @@ namespace QualeVo
         /// <summary>Raised after the replay state changes (play, pause, rewind, seek, shot change).</summary>
         public static event Action<RCCP_ReplayDirector> OnStateChanged;
 
+        /// <summary>True while the current director records the live game (no replay runs and recording is not gated off).</summary>
+        public static bool IsRecording { get { return Current != null && Current.isActiveAndEnabled && Current.State == ReplayState.Recording && Current.ShouldRecord(); } }
+
         #endregion
 
         /// <summary>
@@ -431,6 +434,7 @@ namespace QualeVo
                 // state.
                 worldState.Capture(Capture);
                 worldState.Freeze(Capture);
+                CountBrokenPartEffects();
                 // State and IsActive are set before playback.Begin and the seek, since playback
                 // and camera code check State.
                 State = ReplayState.Replaying;
@@ -847,6 +851,7 @@ namespace QualeVo
             if (Buffer != null) Buffer.MarkCut(Buffer.NextFrame);
 
             RCCP_InputManager.OnReplay += InputManager_OnReplay;
+            Application.logMessageReceived += OnLogMessage;
         }
 
         void InputManager_OnReplay()
@@ -874,6 +879,7 @@ namespace QualeVo
         protected virtual void OnDisable()
         {
             RCCP_InputManager.OnReplay -= InputManager_OnReplay;
+            Application.logMessageReceived -= OnLogMessage;
             // Stops a running replay before overrides are released and Current is cleared; outside
             // a replay this does nothing.
             StopReplay();
@@ -1480,6 +1486,67 @@ namespace QualeVo
 
         internal void NotifyReachedEnd() { SetPaused(true); }
 
+        /// <summary>Warnings the replay code logged (prefixed "RCCP_ReplayDirector:") while this director was enabled.</summary>
+        public long WarningCount { get; private set; }
+
+        /// <summary>The last of those warnings, or empty.</summary>
+        public string LastWarning { get; private set; } = "";
+
+        /// <summary>Frames in the buffer now.</summary>
+        public int storedFrameCount { get { return Buffer != null ? Buffer.Count : 0; } }
+
+        /// <summary>Broken-part effects on the vehicles of the last replay: they follow the replay's time, held while it is paused.</summary>
+        public int BrokenPartsMadeOfflineLastStart { get; private set; }
+
+        /// <summary>Of those, the ones on vehicles with no damage snapshot yet, which show their live damage during the replay.</summary>
+        public int BrokenPartsConversionDeferredByLastStart { get; private set; }
+
+        void OnLogMessage(string condition, string stackTrace, LogType type)
+        {
+            if (type != LogType.Warning || condition == null || !condition.StartsWith("RCCP_ReplayDirector:", StringComparison.Ordinal)) return;
+            WarningCount++;
+            LastWarning = condition;
+        }
+
+        void CountBrokenPartEffects()
+        {
+            BrokenPartsMadeOfflineLastStart = 0;
+            BrokenPartsConversionDeferredByLastStart = 0;
+            for (int i = 0; i < Capture.Slots.Length; i++)
+            {
+                RCCP_CarController car = Capture.Slots[i];
+                if (car == null || car.BrokenPartEffect == null) continue;
+                BrokenPartsMadeOfflineLastStart++;
+                if (!Capture.HasSnapshotFor(car)) BrokenPartsConversionDeferredByLastStart++;
+            }
+        }
+
+        /// <summary>
+        /// Steps the history back by the given number of frames, one frame per rendered frame (a replay opens at the
+        /// current moment first when none runs), then drives on from there as a resume does. It yields once per frame,
+        /// as the paused replay takes no physics steps.
+        /// </summary>
+        public System.Collections.IEnumerator StepBackward(int steps)
+        {
+            if (State != ReplayState.Replaying)
+            {
+                if (StartReplay() != RCCP_ReplayStartResult.Started) yield break;
+                Seek(TimelineLength);
+            }
+
+            SetPaused(true);
+            long target = Math.Max(playback.WindowStart, playback.Frame - steps);
+            while (State == ReplayState.Replaying && playback.Frame > target)
+            {
+                playback.SeekTo(playback.Frame - 1);
+                ResetReplayWheels();
+                Physics.SyncTransforms();
+                yield return null;
+            }
+
+            if (State == ReplayState.Replaying && !ResumeFromReplay()) StopReplay();
+        }
+
         /// <summary>
         /// At the start, rewind ends first, so the pause holds; while rewinding the replay keeps
         /// stepping.
@@ -1507,6 +1574,7 @@ namespace QualeVo
         {
             Recording = 0,
             Replaying = 1,
+            Idle = Recording,
         }
     }
 }

@@ -1,24 +1,22 @@
 using System;
+using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Scripting.APIUpdating;
 
 namespace QualeVo
 {
     /// <summary>
-    /// An on-screen button held with the pointer: isPressing is true while it is held, and PressChanged tells of each
-    /// press and release.
+    /// A hold-to-press control: isPressing is true while a pointer holds it down, and PressChanged is raised when it is
+    /// pressed and when it is let go (also when it is disabled while held).
     /// </summary>
     [MovedFrom(true, "", null, null)]
+    [DisallowMultipleComponent]
     public class RCCP_UIController : RCCP_UIComponent, IPointerDownHandler, IPointerUpHandler
     {
-        /// <summary>
-        /// True while the pointer holds the button.
-        /// </summary>
-        public bool isPressing;
+        /// <summary>True while a pointer holds the control down.</summary>
+        [NonSerialized] public bool isPressing;
 
-        /// <summary>
-        /// Raised when the button is pressed or released.
-        /// </summary>
+        /// <summary>Raised when the control is pressed or let go.</summary>
         public event Action PressChanged;
 
         public void OnPointerDown(PointerEventData eventData)
@@ -33,7 +31,6 @@ namespace QualeVo
 
         private void OnDisable()
         {
-            // A button hidden while held does not stay held.
             SetPressing(false);
         }
 

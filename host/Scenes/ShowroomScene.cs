@@ -83,7 +83,7 @@ namespace QualeVo.Host
             Button("Open Customization", canvas, "CUSTOMIZE", new Vector2(180f, 500f), () => customization.gameObject.SetActive(true));
             Customization(customization);
             customization.gameObject.SetActive(false);
-            Host.Build.Dashboard(sun, customization.gameObject);
+            DashboardUI.Build(sun, customization.gameObject);
         }
 
         /// <summary>The dashboard's customization panel: one row of buttons a kind.</summary>
