@@ -44,7 +44,23 @@ namespace QualeVo
             entries.Add(new RCCP_FeatureLabToggle("units-mph", "Miles per hour", RCCP_FeatureLabCategory.Systems, c => RCCP_Settings.Instance, c => RCCP_Settings.Instance.useMPH, (c, on) => RCCP_Settings.Instance.useMPH = on));
             entries.Add(new RCCP_FeatureLabToggle("mobile-controls", "On-screen controls", RCCP_FeatureLabCategory.Systems, c => RCCP_Settings.Instance, c => RCCP_Settings.Instance.mobileControllerEnabled, (c, on) => RCCP_Settings.Instance.mobileControllerEnabled = on));
 
+            const RCCP_FeatureLabCategory systems = RCCP_FeatureLabCategory.Systems;
+            entries.Add(new RCCP_FeatureLabReadout("recorder-mode", "Recorder", systems, HasRecorder, c => RecorderState(Recorder(c).mode)));
+            entries.Add(new RCCP_FeatureLabAction("recorder-record", "Record a drive", systems, HasRecorder, c => Recorder(c).mode = RCCP_Recorder.RecorderMode.Record, c => Recorder(c).mode == RCCP_Recorder.RecorderMode.Record ? "Recording" : ""));
+            entries.Add(new RCCP_FeatureLabAction("recorder-replay", "Play the last drive", systems, HasRecorder, c => Recorder(c).mode = RCCP_Recorder.RecorderMode.Play, c => Recorder(c).recorded != null ? (Recorder(c).recorded.inputs.Length * Time.fixedDeltaTime).ToString("0.0") + " s" : ""));
+            entries.Add(new RCCP_FeatureLabAction("recorder-stop", "Stop the recorder", systems, HasRecorder, c => Recorder(c).mode = RCCP_Recorder.RecorderMode.Neutral));
+            entries.Add(new RCCP_FeatureLabToggle("replay-open-at-current-moment", "Open the replay at the current moment", systems, c => RCCP_ReplayDirector.Current, c => RCCP_ReplayDirector.Current.openAtCurrentMoment, (c, on) => RCCP_ReplayDirector.Current.openAtCurrentMoment = on));
+
             return entries;
+        }
+
+        private static RCCP_Recorder Recorder(RCCP_FeatureLabContext c) => c.V.OtherAddonsManager.Recorder;
+
+        private static bool HasRecorder(RCCP_FeatureLabContext c) => c.V && c.V.OtherAddonsManager && c.V.OtherAddonsManager.Recorder;
+
+        private static string RecorderState(RCCP_Recorder.RecorderMode mode)
+        {
+            return mode == RCCP_Recorder.RecorderMode.Record ? "Recording" : mode == RCCP_Recorder.RecorderMode.Play ? "Playing" : "Idle";
         }
 
         private static bool HasStability(RCCP_FeatureLabContext c) => c.V && c.V.Stability;

@@ -194,5 +194,23 @@ namespace QualeVo.Tests
             session.Run("wait 0.5", "hold W", "wait 2", "release W", "press Escape", "wait 0.1", "click RestartButton", "wait 0.1");
             Assert.True(Player.transform.position.z < 0.5f, Player.transform.position.ToString());
         }
+
+        [Fact]
+        public void InstantReplayToggleCreatesTheDirector()
+        {
+            using var session = new Session("track", MenuTests.TempData());
+            string show = session.Run("wait 0.5", "press Escape", "wait 0.1", "click Category_Replay", "wait 0.2", "show");
+            Assert.Null(RCCP_ReplayDirector.Current);
+            Assert.Equal("Enable Instant Replay, then drive to record recent history.", Shown(show, "Settings/Sheet/Viewport/Content/Page_Replay/ReplayStatus"));
+            Assert.False(Find("Replay Button").GetComponent<Button>().interactable);
+
+            session.Run("set \"InstantReplay Toggle\" on");
+            RCCP_ReplayDirector director = RCCP_ReplayDirector.Current;
+            Assert.NotNull(director);
+            Assert.Equal("RCCP Replay Director", director.name);
+            show = session.Run("click CloseButton", "hold W", "wait 2", "release W", "press Escape", "wait 0.2", "show");
+            Assert.Matches(@"^Recorded history  \d\.\d s$", Shown(show, "Settings/Sheet/Viewport/Content/Page_Replay/ReplayStatus"));
+            Assert.True(Find("Replay Button").GetComponent<Button>().interactable);
+        }
     }
 }

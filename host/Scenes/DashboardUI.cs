@@ -203,7 +203,7 @@ namespace QualeVo.Host
             ("Vehicle", new[] { ("Engine", "Engine running", "engine-running", 't'), ("Torque", "Maximum torque", "engine-torque", 's'), ("EngineSpeed", "Engine speed", "engine-rpm", 'r'), ("ManualGearbox", "Manual gearbox", "gearbox-manual", 't'), ("Downforce", "Downforce", "aero-downforce", 's'), ("Headlights", "Headlights", "lights-low-beam", 't') }),
             ("Damage", new[] { ("Repair", "Repair", "damage-repair", 'a'), ("Deflate", "Deflate the tires", "wheels-deflate", 'a'), ("Inflate", "Inflate the tires", "wheels-inflate", 'a'), ("Refuel", "Refill the tank", "fuel-refill", 'a') }),
             ("Display", new[] { ("Units", "Miles per hour", "units-mph", 't'), ("MobileControls", "On-screen controls", "mobile-controls", 't') }),
-            ("Replay", new (string, string, string, char)[0]),
+            ("Replay", new[] { ("RecorderMode", "Recorder", "recorder-mode", 'r'), ("Record", "Record a drive", "recorder-record", 'a'), ("Play", "Play the last drive", "recorder-replay", 'a'), ("Stop", "Stop the recorder", "recorder-stop", 'a'), ("OpenAtCurrentMoment", "Open the replay at the current moment", "replay-open-at-current-moment", 't') }),
         };
 
         static GameObject Settings(Transform canvas, RCCP_UI_ModernDashboard dashboard, RCCP_UI_FeatureSettings features, RCCP_UI_ThemeApplier themes, RCCP_UI_MobileLayoutManager mobileLayout, out RCCP_UI_SettingsLayout layout)
