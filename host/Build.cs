@@ -274,7 +274,6 @@ namespace QualeVo.Host
             Transform addons = Object("Other Addons", root.transform).AddComponent<RCCP_OtherAddons>().transform;
             Object("Fuel Tank", addons).AddComponent<RCCP_FuelTank>();
             Object("NOS", addons).AddComponent<RCCP_Nos>();
-            Object("Recorder", addons).AddComponent<RCCP_Recorder>();
             CarVisuals(root);
             root.AddComponent<RCCP_WheelSolver>();
             GameObject damage = Object("Damage", root.transform);

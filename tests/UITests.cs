@@ -196,21 +196,34 @@ namespace QualeVo.Tests
         }
 
         [Fact]
-        public void InstantReplayToggleCreatesTheDirector()
+        public void InstantReplayToggleTurnsTheDirectorOffAndOn()
         {
             using var session = new Session("track", MenuTests.TempData());
-            string show = session.Run("wait 0.5", "press Escape", "wait 0.1", "click Category_Replay", "wait 0.2", "show");
+            session.Run("wait 0.5", "press Escape", "wait 0.1", "click Category_Replay");
+            RCCP_ReplayDirector director = RCCP_ReplayDirector.Current;
+            Assert.NotNull(director);
+            string show = session.Run("set \"InstantReplay Toggle\" off", "wait 0.2", "show");
             Assert.Null(RCCP_ReplayDirector.Current);
             Assert.Equal("Enable Instant Replay, then drive to record recent history.", Shown(show, "Settings/Sheet/Viewport/Content/Page_Replay/ReplayStatus"));
             Assert.False(Find("Replay Button").GetComponent<Button>().interactable);
+            // The car has no recorder of its own: its rows are blocked with the shared notice.
+            Assert.Equal("This vehicle has no Recorder module.", Shown(show, "Settings/Sheet/Viewport/Content/Page_Replay/RecorderStatus"));
 
             session.Run("set \"InstantReplay Toggle\" on");
-            RCCP_ReplayDirector director = RCCP_ReplayDirector.Current;
-            Assert.NotNull(director);
-            Assert.Equal("RCCP Replay Director", director.name);
+            Assert.Equal(director, RCCP_ReplayDirector.Current);
             show = session.Run("click CloseButton", "hold W", "wait 2", "release W", "press Escape", "wait 0.2", "show");
             Assert.Matches(@"^Recorded history  \d\.\d s$", Shown(show, "Settings/Sheet/Viewport/Content/Page_Replay/ReplayStatus"));
             Assert.True(Find("Replay Button").GetComponent<Button>().interactable);
+        }
+
+        [Fact]
+        public void InstantReplayToggleCreatesADirectorWhereTheSceneHasNone()
+        {
+            using var session = new Session("showroom", MenuTests.TempData());
+            session.Run("wait 0.5", "press Escape", "wait 0.1", "click Category_Replay");
+            Assert.Null(Object.FindAnyObjectByType<RCCP_ReplayDirector>(FindObjectsInactive.Include));
+            session.Run("set \"InstantReplay Toggle\" on");
+            Assert.Equal("RCCP Replay Director", RCCP_ReplayDirector.Current.name);
         }
     }
 }
