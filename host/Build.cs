@@ -508,7 +508,8 @@ namespace QualeVo.Host
             Transform chest = Bone("Upper Chest", seat, new Vector3(0f, 0.35f, 0f), new Vector3(0.36f, 0.3f, 0.2f));
             Transform neck = Bone("Neck", chest, new Vector3(0f, 0.22f, 0f), new Vector3(0.08f, 0.1f, 0.08f));
             Transform head = Bone("Head", neck, new Vector3(0f, 0.15f, 0f), new Vector3(0.18f, 0.22f, 0.2f));
-            RCCP_SeatedDriver driver = Object("Driver", car).AddComponent<RCCP_SeatedDriver>();
+            // On the seat, so the driver's meshes are below it (the driver camera previews a driver it can see).
+            RCCP_SeatedDriver driver = seat.gameObject.AddComponent<RCCP_SeatedDriver>();
             foreach (float side in new[] { -1f, 1f })
             {
                 string s = side < 0f ? "left" : "right", name = side < 0f ? "Left" : "Right";
