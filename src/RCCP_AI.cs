@@ -86,6 +86,8 @@ namespace QualeVo
 
             if (CarController && CarController.Inputs)
                 CarController.Inputs.DisableOverrideInputs();
+
+            RCCP_Events.Event_OnRCCPAIDestroyed(CarController);
         }
 
         /// <summary>
