@@ -25,6 +25,7 @@ public class RCCP_CarController : MonoBehaviour
     private RCCP_OtherAddons otherAddons;
     private RCCP_Axle[] axles;
     private RCCP_Axle frontAxle, rearAxle;
+    private RCCP_Customizer customizer;
     private RCCP_Damage damage;
     private RCCP_DeformationSolver deformationSolver;
     private RCCP_DamageMechanics damageMechanics;
@@ -64,6 +65,17 @@ public class RCCP_CarController : MonoBehaviour
     /// True while the gearbox is in neutral or park.
     /// </summary>
     [System.NonSerialized] public bool NGearNow = true;
+
+    /// <summary>
+    /// Set while a replay drives the vehicle: its live contacts reach no listener (sounds, damage, effects), they are
+    /// only counted in replaySuppressedContacts.
+    /// </summary>
+    [System.NonSerialized] public bool replaySuppressLiveContacts;
+
+    /// <summary>
+    /// How many live contacts a replay has kept from the listeners.
+    /// </summary>
+    [System.NonSerialized] public int replaySuppressedContacts;
 
     /// <summary>
     /// The vehicle's body.
@@ -136,6 +148,11 @@ public class RCCP_CarController : MonoBehaviour
             return rearAxle;
         }
     }
+
+    /// <summary>
+    /// The customization below the vehicle, or null.
+    /// </summary>
+    public RCCP_Customizer Customizer => Find(ref customizer);
 
     /// <summary>
     /// The collision damage below the vehicle, or null.
@@ -385,6 +402,12 @@ public class RCCP_CarController : MonoBehaviour
 
     private void OnCollisionEnter(Collision collision)
     {
+        if (replaySuppressLiveContacts)
+        {
+            replaySuppressedContacts++;
+            return;
+        }
+
         RCCP_Events.Event_OnRCCPCollision(this, collision);
     }
 }

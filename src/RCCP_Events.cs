@@ -21,6 +21,14 @@ namespace QualeVo
         /// <summary>A vehicle was disabled or destroyed.</summary>
         public static event Action<RCCP_CarController> OnRCCPDestroyed;
 
+        /// <summary>An AI vehicle was disabled or destroyed.</summary>
+        public static event Action<RCCP_CarController> OnRCCPAIDestroyed;
+
+        public static void Event_OnRCCPAIDestroyed(RCCP_CarController car)
+        {
+            OnRCCPAIDestroyed?.Invoke(car);
+        }
+
         /// <summary>The player vehicle changed to the given one.</summary>
         public static event Action<RCCP_CarController> OnVehicleChangedToVehicle;
 
@@ -104,6 +112,38 @@ namespace QualeVo
         public static void Event_OnRCCPNosEmpty(RCCP_CarController car)
         {
             OnRCCPNosEmpty?.Invoke(car);
+        }
+
+        /// <summary>A replay started playing.</summary>
+        public static event Action OnRCCPReplayStarted;
+
+        /// <summary>A replay ended, with the world given back (raised after OnRCCPReplayResumed on a resume too).</summary>
+        public static event Action OnRCCPReplayEnded;
+
+        /// <summary>A replay ended with the player driving on from the replay's moment.</summary>
+        public static event Action OnRCCPReplayResumed;
+
+        /// <summary>A short message for the player (the UI informer shows it).</summary>
+        public static event Action<string> OnRCCPUIInformer;
+
+        public static void Event_OnRCCPReplayStarted()
+        {
+            OnRCCPReplayStarted?.Invoke();
+        }
+
+        public static void Event_OnRCCPReplayEnded()
+        {
+            OnRCCPReplayEnded?.Invoke();
+        }
+
+        public static void Event_OnRCCPReplayResumed()
+        {
+            OnRCCPReplayResumed?.Invoke();
+        }
+
+        public static void Event_OnRCCPUIInformer(string message)
+        {
+            OnRCCPUIInformer?.Invoke(message);
         }
 
         /// <summary>The crash camera started a slow-motion shot of the vehicle's impact at the point.</summary>
