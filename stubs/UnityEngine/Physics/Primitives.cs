@@ -11,7 +11,6 @@ namespace UnityEngine
         internal static void Build(GameObject go, PrimitiveType type)
         {
             go.AddComponent<MeshFilter>().sharedMesh = MeshOf(type);
-            go.AddComponent<MeshRenderer>();
             switch (type)
             {
                 case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
