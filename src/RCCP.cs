@@ -8,7 +8,7 @@ namespace QualeVo
     /// engine, moving a vehicle and repairing it.
     /// </summary>
     [MovedFrom(true, "", null, null)]
-    public static partial class RCCP
+    public static class RCCP
     {
         /// <summary>
         /// True while a replay plays. Scripts leave the vehicles alone meanwhile.
@@ -108,13 +108,24 @@ namespace QualeVo
         /// </summary>
         public static void CancelCrashCam()
         {
-            EndCrashShot();
+            if (RCCP_CrashCamera.IsActive || RCCP_CrashCamera.OwnsTimeNow)
+                RCCP_CrashCamera.Instance.EndSequenceImmediate();
         }
 
         /// <summary>
-        /// Ends a running crash shot at once; the crash camera's part of this class supplies it.
+        /// Starts the crash camera's shot of the player vehicle at once, whatever the last impact was: anchored 2 m ahead
+        /// of the vehicle's origin, facing back. Returns whether the shot started (not during a replay, nor without a
+        /// player vehicle, a player camera in crash mode or a clear viewpoint).
         /// </summary>
-        static partial void EndCrashShot();
+        public static bool TriggerCrashCam()
+        {
+            RCCP_CarController car = RCCP_SceneManager.Instance.activePlayerVehicle;
+            if (!car)
+                return false;
+
+            Transform body = car.transform;
+            return RCCP_CrashCamera.Instance.BeginSequence(car, body.position + body.forward * 2f, -body.forward);
+        }
 
         /// <summary>
         /// Freezes the game in photo mode, through the scene's RCCP_PhotoMode (made when the scene has none).

@@ -12,7 +12,7 @@ namespace QualeVo
     /// </summary>
     [MovedFrom(true, "", null, null)]
     [DisallowMultipleComponent]
-    public partial class RCCP_Camera : MonoBehaviour
+    public class RCCP_Camera : MonoBehaviour
     {
         /// <summary>
         /// Camera modes. The cycle of ChangeCamera() runs TPS, FPS, WHEEL, TOP, CINEMATIC; the other modes are set by the
@@ -423,9 +423,15 @@ namespace QualeVo
         }
 
         /// <summary>
-        /// Places the rig on the crash camera's shot; the crash camera's part of this class supplies it.
+        /// Places the rig on the crash camera's shot: the crash camera places its own transform on the shot and turns it
+        /// toward the impact each frame.
         /// </summary>
-        partial void CrashShot();
+        void CrashShot()
+        {
+            RCCP_CrashCamera crashCamera = RCCP_CrashCamera.Instance;
+            targetFieldOfView = crashCamera.crashFOV;
+            transform.SetPositionAndRotation(crashCamera.transform.position, crashCamera.transform.rotation);
+        }
 
         // Turns the rig's heading toward the vehicle's; at a zero dt it snaps.
         private void Follow(RCCP_CarController vehicle, float dt)

@@ -10,7 +10,7 @@ namespace QualeVo
     /// </summary>
     [MovedFrom(true, "", null, null)]
     [DisallowMultipleComponent]
-    public partial class RCCP_PhotoMode : MonoBehaviour
+    public class RCCP_PhotoMode : MonoBehaviour
     {
         /// <summary>
         /// True while an instance is in photo mode.
@@ -73,9 +73,14 @@ namespace QualeVo
         }
 
         /// <summary>
-        /// Ends a running crash shot at once; the crash camera's part of this class supplies it.
+        /// Ends a running crash shot at once: a shot or its ease back to normal time gives the time scale back before
+        /// photo mode keeps it.
         /// </summary>
-        partial void EndCrashShot();
+        void EndCrashShot()
+        {
+            if (RCCP_CrashCamera.IsActive || RCCP_CrashCamera.OwnsTimeNow)
+                RCCP_CrashCamera.Instance.EndSequenceImmediate();
+        }
 
         private void Update()
         {
