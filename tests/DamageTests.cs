@@ -43,6 +43,10 @@ namespace QualeVo.Tests
             Assert.True(dented > 5, dented + " dented");
             Assert.InRange(car.Damage.GetZoneHealth(RCCP_DamageZone.Front), 0.3f, 0.8f);
             Assert.Equal(1f, car.Damage.GetZoneHealth(RCCP_DamageZone.Rear));
+            // The sporty damage HUD shows it: the front glow grows more opaque with the damage, the rear stays plain.
+            Transform hud = GameObject.Find("RCCP Canvas/Sporty Damage/Damage HUD").transform;
+            Assert.Equal(Mathf.Lerp(0.85f, 0.15f, car.Damage.GetZoneHealth(RCCP_DamageZone.Front)), hud.Find("Front").GetComponent<UnityEngine.UI.Image>().color.a, 3);
+            Assert.Equal(Color.white, hud.Find("Rear").GetComponent<UnityEngine.UI.Image>().color);
             Assert.True(Find<RCCP_DetachablePart>("Hood").strength < 100f);
             // The crushed engine end costs power.
             Assert.True(car.Engine.damageTorqueMultiplier < 0.9f, car.Engine.damageTorqueMultiplier.ToString());

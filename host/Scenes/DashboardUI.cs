@@ -165,6 +165,45 @@ namespace QualeVo.Host
             return dashboard;
         }
 
+        /// <summary>
+        /// The sporty damage HUD under the canvas (the track's): a glow per damage zone around a car outline, a flat-tire
+        /// icon per wheel, the engine heat bar and the engine fire badge with its progress bar. Built inactive, then
+        /// shown, as a scene file holds it.
+        /// </summary>
+        public static RCCP_SportyDamageUI SportyDamage(Transform canvas)
+        {
+            RectTransform root = Host.Build.Rect("Sporty Damage", canvas, new Vector2(760f, -300f), new Vector2(260f, 320f));
+            root.gameObject.SetActive(false);
+            var hud = root.gameObject.AddComponent<RCCP_SportyDamageUI>();
+            RectTransform panel = Host.Build.Stretch("Damage HUD", root);
+            hud.canvasGroup = panel.gameObject.AddComponent<CanvasGroup>();
+            Img("Car Outline", panel, Vector2.zero, new Vector2(80f, 160f), "car_outline");
+            hud.frontZoneGlow = Img("Front", panel, new Vector2(0f, 95f), new Vector2(90f, 24f), "zone_glow");
+            hud.rearZoneGlow = Img("Rear", panel, new Vector2(0f, -95f), new Vector2(90f, 24f), "zone_glow");
+            hud.leftZoneGlow = Img("Left", panel, new Vector2(-55f, 0f), new Vector2(24f, 170f), "zone_glow");
+            hud.rightZoneGlow = Img("Right", panel, new Vector2(55f, 0f), new Vector2(24f, 170f), "zone_glow");
+            string[] wheels = { "FL", "FR", "RL", "RR" };
+            hud.wheelFlatIcons = new Image[wheels.Length];
+            for (int i = 0; i < wheels.Length; i++)
+            {
+                hud.wheelFlatIcons[i] = Img("Flat " + wheels[i], panel, new Vector2(i % 2 == 0 ? -95f : 95f, i < 2 ? 60f : -60f), new Vector2(32f, 32f), "tire_flat");
+                hud.wheelFlatIcons[i].gameObject.SetActive(false);
+            }
+            RectTransform heat = Host.Build.Rect("Engine Heat", panel, new Vector2(0f, -135f), new Vector2(240f, 30f));
+            Text("Label", heat, "HEAT", new Vector2(-95f, 0f), new Vector2(60f, 24f), 16);
+            hud.tempSlider = Slider("Bar", heat);
+            hud.tempGaugeFill = hud.tempSlider.fillRect.GetComponent<Image>();
+            Image fire = Img("Engine Fire", panel, new Vector2(0f, 140f), new Vector2(120f, 30f), "fire_badge");
+            Text("Label", fire.transform, "FIRE", Vector2.zero, new Vector2(120f, 30f), 18);
+            fire.gameObject.SetActive(false);
+            hud.fireWarningBadge = fire.gameObject;
+            hud.fireIntensitySlider = Slider("Fire Progress", panel);
+            hud.fireIntensitySlider.GetComponent<RectTransform>().anchoredPosition = new Vector2(0f, 115f);
+            hud.fireIntensitySlider.gameObject.SetActive(false);
+            root.gameObject.SetActive(true);
+            return hud;
+        }
+
         static RectTransform Tick(string name, Transform parent)
         {
             // 120 from the needle's pivot: the dashboard keeps that radius for the ticks it lays out and clones.

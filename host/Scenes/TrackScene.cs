@@ -34,7 +34,7 @@ namespace QualeVo.Host
             Host.Build.PlayerCamera(new Vector3(0f, 4f, -12f), Quaternion.Euler(12f, 0f, 0f));
             Light sun = Host.Build.Sun();
             Host.Build.Object("RCCP_InputManager").AddComponent<RCCP_InputManager>();
-            DashboardUI.Build(sun);
+            DashboardUI.SportyDamage(DashboardUI.Build(sun).transform);
             // The camera probes, as a tester's scene holds them: `call Probes RunAll`, `call CrashProbe RunAll`.
             Host.Build.Object("Probes").AddComponent<RCCP_CameraModeProbe>();
             Host.Build.IfBuilt("CrashProbe", "RCCP_CrashCamProbe");
