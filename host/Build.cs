@@ -201,15 +201,20 @@ namespace QualeVo.Host
 
         // ------------------------------------------------------------------ vehicles
 
+        /// <summary>Height of the car helper's root over the ground when the car rests: inside the hull, at the centre of mass.</summary>
+        public const float Pivot = 0.5f;
+
         /// <summary>
         /// A car as its prefab holds it: the root with the Rigidbody, the body collider, RCCP_CarController and
         /// RCCP_WheelSolver; the drivetrain children (inputs, engine, clutch, gearbox, differential, stability,
         /// aerodynamics, other add-ons with the fuel tank and the NOS); a front (steering, braking harder) and a rear
         /// (driven, with the handbrake) RCCP_Axle, each with two RCCP_WheelColliders; the body (a readable mesh) and wheel
         /// models; the hood, doors and trunk as detachable parts; the damage child (damage, deformation solver, damage
-        /// mechanics, broken-part effects with a headlight and an exhaust). The root sits at ground level when the car
-        /// rests; it is built inactive and enabled whole, as a prefab instance is. A variant's builder changes the
-        /// inactive root (<paramref name="variant"/>) before that.
+        /// mechanics, broken-part effects with a headlight and an exhaust). The root sits inside the hull, at the centre
+        /// of mass's height (<see cref="Pivot"/> over the ground when the car rests), as a vehicle prefab's root does: the
+        /// parts are laid out from the ground plane under it and then lowered by that height. It is built inactive and
+        /// enabled whole, as a prefab instance is. A variant's builder changes the inactive root
+        /// (<paramref name="variant"/>) before that, in the root's own space.
         /// </summary>
         public static RCCP_CarController Car(string name, Vector3 position, Quaternion rotation, Action<GameObject> variant = null)
         {
@@ -285,6 +290,11 @@ namespace QualeVo.Host
             broken.headLight = Object("Headlight", root.transform, new Vector3(0.6f, 0.85f, 2.2f)).AddComponent<Light>();
             broken.headLight.type = LightType.Spot;
             broken.exhaust = Model(PrimitiveType.Cylinder, "Exhaust", root.transform, new Vector3(0.45f, 0.35f, -2.25f), Quaternion.Euler(90f, 0f, 0f), new Vector3(0.08f, 0.15f, 0.08f)).transform;
+            // The root rises into the hull: the parts, the body collider and the centre of mass go down by as much.
+            foreach (Transform child in root.transform)
+                child.localPosition -= Vector3.up * Pivot;
+            shell.center -= Vector3.up * Pivot;
+            body.centerOfMass -= Vector3.up * Pivot;
             variant?.Invoke(root);
             root.SetActive(true);
             return car;
@@ -297,7 +307,7 @@ namespace QualeVo.Host
         public static RCCP_CarController ChallengeBase(Vector3 groundSize, Vector3 carPosition, Quaternion carRotation)
         {
             Ground(groundSize);
-            MainCamera(carPosition + carRotation * new Vector3(0f, 4f, -12f), carRotation * Quaternion.Euler(12f, 0f, 0f));
+            MainCamera(carPosition + carRotation * new Vector3(0f, 4f - Pivot, -12f), carRotation * Quaternion.Euler(12f, 0f, 0f));
             Sun();
             EventSystem();
             Object("RCCP_InputManager").AddComponent<RCCP_InputManager>();

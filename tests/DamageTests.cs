@@ -101,7 +101,7 @@ namespace QualeVo.Tests
             Assert.Equal(100f, hood.strength);
             Assert.Equal(car.transform, hood.transform.parent);
             Assert.Equal(ConfigurableJointMotion.Locked, joint.angularXMotion);
-            Assert.True((hood.transform.localPosition - new Vector3(0f, 1.33f, 1.55f)).magnitude < 0.05f, hood.transform.localPosition.ToString());
+            Assert.True((hood.transform.localPosition - new Vector3(0f, 1.33f - Build.Pivot, 1.55f)).magnitude < 0.05f, hood.transform.localPosition.ToString());
         }
 
         [Fact]

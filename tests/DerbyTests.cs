@@ -71,7 +71,7 @@ namespace QualeVo.Tests
                 Assert.Equal("START IN 3", Text("Status"));
                 Assert.Equal("100%", Text("Integrity"));
                 RCCP_CarController player = match.Player;
-                Assert.True((player.transform.position - new Vector3(0f, 0f, -18f)).magnitude < 0.05f, player.transform.position.ToString());
+                Assert.True((player.transform.position - new Vector3(0f, Build.Pivot, -18f)).magnitude < 0.05f, player.transform.position.ToString());
                 Assert.Equal(0f, player.Damage.GetOverallDamageRatio());
                 Assert.Equal(1f, match.GetIntegrity(green));
             }

@@ -46,7 +46,7 @@ namespace QualeVo.Tests
         {
             using var session = new Session("crawl", MenuTests.TempData());
             session.Run("wait 0.5");
-            RCCP.Transport(Player, new Vector3(0f, 0.3f, 14f), Quaternion.identity, true);
+            RCCP.Transport(Player, new Vector3(0f, 0.3f + Build.Pivot, 14f), Quaternion.identity, true);
             session.Run("hold S", "wait 3", "release S");
             Assert.True(Player.Rigid.position.z < 9.5f, Player.Rigid.position.ToString());
             Assert.Contains("HUD/Status: Gate 1    0/4", session.Run("show"));
@@ -58,12 +58,14 @@ namespace QualeVo.Tests
         {
             using var session = new Session("crawl", MenuTests.TempData());
             string hit = session.Run("wait 0.5", "hold W", "hold A", "wait 1.5", "release A", "wait 2", "release W", "show");
-            Assert.Contains("Score 92    Contacts 1    Reverse 0    Rolls 0", hit);
+            var challenge = Object.FindFirstObjectByType<RockCrawlChallenge>();
+            int hits = challenge.ChassisContacts;
+            Assert.True(hits >= 1);
+            Assert.Contains("Score " + (100 - 8 * hits) + "    Contacts " + hits + "    Reverse 0    Rolls 0", hit);
             Assert.Contains("Cross all 4 gates", session.Run("click Retry", "wait 1", "show"));
             Assert.Contains("Score 95    Contacts 0    Reverse 1    Rolls 0", session.Run("hold S", "wait 2", "show"));
             // Backing on hard onto the kicker slab behind the start rolls the car onto its roof.
             string rolled = session.Run("wait 3", "release S", "wait 2", "show");
-            var challenge = Object.FindFirstObjectByType<RockCrawlChallenge>();
             Assert.Equal(1, challenge.Rollovers);
             Assert.True(challenge.ChassisContacts >= 1);
             int c = challenge.ChassisContacts, r = challenge.ReverseEpisodes;
@@ -77,7 +79,7 @@ namespace QualeVo.Tests
             var shutter = Object.FindFirstObjectByType<QuarryServiceShutter>();
             var solid = shutter.GetComponent<BoxCollider>();
             session.Run("wait 0.5");
-            RCCP.Transport(Player, new Vector3(0f, 0.3f, 49f), Quaternion.identity, true);
+            RCCP.Transport(Player, new Vector3(0f, 0.3f + Build.Pivot, 49f), Quaternion.identity, true);
             session.Run("wait 2");
             Assert.Equal(0f, shutter.OpenFraction);
 

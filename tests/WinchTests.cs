@@ -36,7 +36,7 @@ namespace QualeVo.Tests
             Assert.StartsWith("<color=#75D99C>Load recovered.", Status(done));
             Assert.Contains("HUD/Task Banner/Title: TASK COMPLETE", done);
             // The truck stayed parked on its handbrake while it pulled.
-            Assert.True(Challenge.Equipment.transform.position.magnitude < 0.2f, Challenge.Equipment.transform.position.ToString());
+            Assert.True((Challenge.Equipment.transform.position - Vector3.up * Build.Pivot).magnitude < 0.2f, Challenge.Equipment.transform.position.ToString());
         }
 
         [Fact]

@@ -17,8 +17,8 @@ namespace QualeVo.Host
 
         public static void Build()
         {
-            RCCP_CarController car = Host.Build.ChallengeBase(new Vector3(200f, 1f, 300f), new Vector3(0f, 0.3f, 0f), Quaternion.identity);
-            Transform spawn = Host.Build.Object("Crawl Spawn", null, new Vector3(0f, 0.3f, 0f)).transform;
+            RCCP_CarController car = Host.Build.ChallengeBase(new Vector3(200f, 1f, 300f), new Vector3(0f, 0.3f + Host.Build.Pivot, 0f), Quaternion.identity);
+            Transform spawn = Host.Build.Object("Crawl Spawn", null, new Vector3(0f, 0.3f + Host.Build.Pivot, 0f)).transform;
 
             var gates = new RockCrawlGate[4];
             for (int i = 0; i < gates.Length; i++)

@@ -21,13 +21,13 @@ namespace QualeVo.Host
             Host.Build.Box("Wall E", new Vector3(edge, 0.75f, 0f), new Vector3(1f, 1.5f, ArenaSize));
             Host.Build.Box("Wall W", new Vector3(-edge, 0.75f, 0f), new Vector3(1f, 1.5f, ArenaSize));
 
-            RCCP_CarController player = Host.Build.Car("Player", new Vector3(0f, 0f, -18f), Quaternion.identity);
+            RCCP_CarController player = Host.Build.Car("Player", new Vector3(0f, Host.Build.Pivot, -18f), Quaternion.identity);
             RCCP_SceneManager.Instance.RegisterPlayer(player);
             RCCP_AI[] rivals =
             {
-                Rival("Rival Red", new Vector3(-16f, 0f, 12f), 135f),
-                Rival("Rival Blue", new Vector3(16f, 0f, 12f), 225f),
-                Rival("Rival Green", new Vector3(0f, 0f, 20f), 180f),
+                Rival("Rival Red", new Vector3(-16f, Host.Build.Pivot, 12f), 135f),
+                Rival("Rival Blue", new Vector3(16f, Host.Build.Pivot, 12f), 225f),
+                Rival("Rival Green", new Vector3(0f, Host.Build.Pivot, 20f), 180f),
             };
 
             var settings = ScriptableObject.CreateInstance<DerbySettings>();

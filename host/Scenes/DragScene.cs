@@ -14,7 +14,7 @@ namespace QualeVo.Host
 
         public static void Build()
         {
-            RCCP_CarController car = Host.Build.ChallengeBase(new Vector3(60f, 1f, 1200f), new Vector3(0f, 0.3f, SpawnZ), Quaternion.identity);
+            RCCP_CarController car = Host.Build.ChallengeBase(new Vector3(60f, 1f, 1200f), new Vector3(0f, 0.3f + Host.Build.Pivot, SpawnZ), Quaternion.identity);
             Material off = Host.Build.Material("Lamp Off", Color.gray), amber = Host.Build.Material("Lamp Amber", new Color(1f, 0.7f, 0f)),
                 green = Host.Build.Material("Lamp Green", Color.green), red = Host.Build.Material("Lamp Red", Color.red);
 
@@ -57,7 +57,7 @@ namespace QualeVo.Host
             Host.Build.Model(PrimitiveType.Cube, "Line", start, new Vector3(0f, 0.01f, 0f), Quaternion.identity, new Vector3(5f, 0.02f, 0.2f));
             Host.Build.Model(PrimitiveType.Cube, "Staging Box", start, new Vector3(0f, 0.01f, -0.6f), Quaternion.identity, new Vector3(5f, 0.01f, 1.2f));
             Host.Build.Model(PrimitiveType.Cube, "Finish Line", start, new Vector3(0f, 0.01f, 400f), Quaternion.identity, new Vector3(5f, 0.02f, 0.2f));
-            spawn = Host.Build.Object(name + " Retry Spawn", null, new Vector3(x, 0.3f, index == 0 ? SpawnZ : StagedZ)).transform;
+            spawn = Host.Build.Object(name + " Retry Spawn", null, new Vector3(x, 0.3f + Host.Build.Pivot, index == 0 ? SpawnZ : StagedZ)).transform;
 
             Transform tree = Host.Build.Object(name + " Lights", null, new Vector3(x - 3f, 0f, 1f)).transform;
             Renderer Lamp(string lamp, float y) =>

@@ -11,8 +11,8 @@ namespace QualeVo.Host
     {
         public static void Build()
         {
-            RCCP_CarController car = Host.Build.ChallengeBase(new Vector3(400f, 1f, 400f), new Vector3(0f, 0.3f, -150f), Quaternion.identity);
-            Transform spawn = Host.Build.Object("Drift Spawn", null, new Vector3(0f, 0.3f, -150f)).transform;
+            RCCP_CarController car = Host.Build.ChallengeBase(new Vector3(400f, 1f, 400f), new Vector3(0f, 0.3f + Host.Build.Pivot, -150f), Quaternion.identity);
+            Transform spawn = Host.Build.Object("Drift Spawn", null, new Vector3(0f, 0.3f + Host.Build.Pivot, -150f)).transform;
 
             var settings = ScriptableObject.CreateInstance<DriftSettings>();
             settings.name = "Drift Pad Settings";

@@ -12,7 +12,7 @@ namespace QualeVo.Host
         public static void Build()
         {
             Host.Build.Ground(new Vector3(40f, 1f, 40f));
-            RCCP_CarController car = Host.Build.Car("Car", Vector3.zero, Quaternion.identity);
+            RCCP_CarController car = Host.Build.Car("Car", Vector3.up * Host.Build.Pivot, Quaternion.identity);
 
             Transform views = Host.Build.Object("Views").transform;
             Transform[] poses =

@@ -31,7 +31,7 @@ namespace QualeVo.Host
                 stops[i] = stop;
             }
 
-            RCCP_CarController bus = Minibus(new Vector3(0f, 0.5f, 0f));
+            RCCP_CarController bus = Minibus(new Vector3(0f, 0.5f + Host.Build.Pivot, 0f));
             RCCP_SceneManager.Instance.RegisterPlayer(bus);
 
             GameObject route = Host.Build.Object("Minibus Route");
@@ -72,7 +72,7 @@ namespace QualeVo.Host
             return Host.Build.Car("Minibus", position, Quaternion.identity, root =>
             {
                 var shell = root.GetComponent<BoxCollider>();
-                shell.center = new Vector3(0f, 1.15f, 0f);
+                shell.center = new Vector3(0f, 1.15f - Host.Build.Pivot, 0f);
                 shell.size = new Vector3(2f, 1.7f, 5f);
                 Transform body = root.transform.Find("Body");
                 body.localPosition = shell.center;
@@ -86,7 +86,7 @@ namespace QualeVo.Host
 
                 void Door(string name, float side, float limit)
                 {
-                    GameObject go = Host.Build.Object(name, root.transform, new Vector3(0.5f * side, 1.05f, -2.53f));
+                    GameObject go = Host.Build.Object(name, root.transform, new Vector3(0.5f * side, 1.05f - Host.Build.Pivot, -2.53f));
                     Vector3 size = new Vector3(0.98f, 1.4f, 0.05f);
                     go.AddComponent<Rigidbody>().mass = 18f;
                     go.AddComponent<BoxCollider>().size = size;

@@ -45,7 +45,7 @@ namespace QualeVo.Host
             selectionCamera.gameObject.AddComponent<RCCP_CameraCarSelection>().target = turntable;
 
             RCCP_DemoVehicles registry = RCCP_DemoVehicles.Instance;
-            RCCP.SpawnRCC(registry.vehicles[0], new Vector3(0f, 0.5f, 0f), Quaternion.identity, true, true, true);
+            RCCP.SpawnRCC(registry.vehicles[0], new Vector3(0f, 0.5f + Host.Build.Pivot, 0f), Quaternion.identity, true, true, true);
 
             var demo = Host.Build.Object("Demo").AddComponent<RCCP_Demo>();
             demo.cameraMode = RCCP_Camera.CameraMode.TPS;
@@ -203,11 +203,11 @@ namespace QualeVo.Host
         /// <summary>A registry car: the car helper's car with its customization parts, as a prefab template.</summary>
         static RCCP_CarController Template(string name, float torque, float topSpeed) => AsPrefab(() =>
         {
-            RCCP_CarController car = Host.Build.Car(name, Vector3.zero, Quaternion.identity);
+            RCCP_CarController car = Host.Build.Car(name, Vector3.up * Host.Build.Pivot, Quaternion.identity);
             car.Engine.maximumTorqueAsNM = torque;
             car.Engine.maximumSpeed = topSpeed;
 
-            Transform parts = Host.Build.Object("Customizer", car.transform).transform;
+            Transform parts = Host.Build.Object("Customizer", car.transform, Vector3.down * Host.Build.Pivot).transform;
             parts.gameObject.AddComponent<RCCP_Customizer>();
 
             var decals = Host.Build.Object("Decals", parts).AddComponent<RCCP_VehicleUpgrade_DecalManager>();

@@ -11,8 +11,8 @@ namespace QualeVo.Host
     {
         public static void Build()
         {
-            RCCP_CarController car = Host.Build.ChallengeBase(new Vector3(200f, 1f, 600f), new Vector3(0f, 0.3f, 0f), Quaternion.identity);
-            Transform spawn = Host.Build.Object("Stage Spawn", null, new Vector3(0f, 0.3f, 0f)).transform;
+            RCCP_CarController car = Host.Build.ChallengeBase(new Vector3(200f, 1f, 600f), new Vector3(0f, 0.3f + Host.Build.Pivot, 0f), Quaternion.identity);
+            Transform spawn = Host.Build.Object("Stage Spawn", null, new Vector3(0f, 0.3f + Host.Build.Pivot, 0f)).transform;
             TimedStageGate Gate(string name, float z)
             {
                 var gate = Host.Build.Object(name, null, new Vector3(0f, 1.5f, z)).AddComponent<TimedStageGate>();

@@ -22,7 +22,7 @@ namespace QualeVo.Host
             for (int i = 0; i < Ramps.Length; i++)
                 ramps[i] = Ramp("Ramp " + (i + 1), Ramps[i].lip, Ramps[i].height, Ramps[i].slope, Ramps[i].gap);
 
-            RCCP_CarController car = Host.Build.Car("Car", new Vector3(0f, 0.5f, 0f), Quaternion.identity);
+            RCCP_CarController car = Host.Build.Car("Car", new Vector3(0f, 0.5f + Host.Build.Pivot, 0f), Quaternion.identity);
             RCCP_SceneManager.Instance.RegisterPlayer(car);
 
             GameObject arena = Host.Build.Object("Stunt Arena");

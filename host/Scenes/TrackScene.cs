@@ -38,7 +38,7 @@ namespace QualeVo.Host
             // The camera probes, as a tester's scene holds them: `call Probes RunAll`, `call CrashProbe RunAll`.
             Host.Build.Object("Probes").AddComponent<RCCP_CameraModeProbe>();
             Host.Build.IfBuilt("CrashProbe", "RCCP_CrashCamProbe");
-            PoliceCar(new Vector3(10f, 0.05f, 4f), Quaternion.Euler(0f, -30f, 0f));
+            PoliceCar(new Vector3(10f, 0.05f + Host.Build.Pivot, 4f), Quaternion.Euler(0f, -30f, 0f));
             Host.Build.Object("Spawner").AddComponent<TrackSpawner>().Spawn("start");
             // The replay: its director, bar and clip shelf, and the replay probe (`call "Replay Probe" RunAll`).
             ReplayCanvas.Build();
@@ -49,7 +49,7 @@ namespace QualeVo.Host
         static RCCP_CarController PoliceCar(Vector3 position, Quaternion rotation)
         {
             RCCP_CarController car = Host.Build.Car("Police", position, rotation);
-            GameObject bar = Host.Build.Object("Light Bar", car.transform, new Vector3(0f, 1.38f, -0.2f));
+            GameObject bar = Host.Build.Object("Light Bar", car.transform, new Vector3(0f, 1.38f - Host.Build.Pivot, -0.2f));
             RCCP_PoliceLights police = bar.AddComponent<RCCP_PoliceLights>();
             Light Lamp(string name, float x, Color color, out Renderer bulb)
             {
@@ -66,7 +66,7 @@ namespace QualeVo.Host
             police.blueBulbs = new[] { blue };
             police.sirenMode = RCCP_PoliceLights.SirenMode.On;
             // The spotlight by the driver's mirror, with its flare settings.
-            GameObject spot = Host.Build.Object("Spotlight", car.transform, new Vector3(-0.95f, 1.2f, 0.6f));
+            GameObject spot = Host.Build.Object("Spotlight", car.transform, new Vector3(-0.95f, 1.2f - Host.Build.Pivot, 0.6f));
             Light beam = spot.AddComponent<Light>();
             beam.type = LightType.Spot;
             spot.AddComponent<RCCP_PoliceFlare>().source = beam;
@@ -93,20 +93,21 @@ namespace QualeVo.Host
                 case "ramp":
                     // Middle of the slope, the car facing +x so its length runs across the slope.
                     float along = 0.5f * TrackScene.RampLength * Mathf.Cos(TrackScene.RampSlope * Mathf.Deg2Rad);
-                    position = new Vector3(TrackScene.RampX, along * Mathf.Tan(TrackScene.RampSlope * Mathf.Deg2Rad) + 0.5f, TrackScene.RampLow + along);
+                    position = new Vector3(TrackScene.RampX, along * Mathf.Tan(TrackScene.RampSlope * Mathf.Deg2Rad) + 0.5f + Host.Build.Pivot, TrackScene.RampLow + along);
                     rotation = Quaternion.Euler(0f, 90f, 0f);
                     break;
                 case "wall":
                 case "nearwall":
-                    position = new Vector3(TrackScene.WallX, 0.5f, place == "wall" ? 0f : 39.3f);
+                    position = new Vector3(TrackScene.WallX, 0.5f + Host.Build.Pivot, place == "wall" ? 0f : 39.3f);
                     rotation = Quaternion.identity;
                     break;
                 case "tilted":
-                    position = new Vector3(0f, 0.5f, 0f);
+                    // Rolled about the car's bottom, not its root, so the wheels clear the ground as before.
                     rotation = Quaternion.Euler(0f, 0f, 20f);
+                    position = new Vector3(0f, 0.5f, 0f) + rotation * Vector3.up * Host.Build.Pivot;
                     break;
                 default:
-                    position = new Vector3(0f, 0.5f, 0f);
+                    position = new Vector3(0f, 0.5f + Host.Build.Pivot, 0f);
                     rotation = Quaternion.identity;
                     break;
             }

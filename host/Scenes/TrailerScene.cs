@@ -16,7 +16,7 @@ namespace QualeVo.Host
         public static void Build()
         {
             Host.Build.Ground(new Vector3(400f, 1f, 400f));
-            RCCP_CarController car = Host.Build.Car("Car", new Vector3(0f, 0.5f, 0f), Quaternion.identity, root =>
+            RCCP_CarController car = Host.Build.Car("Car", new Vector3(0f, 0.5f + Host.Build.Pivot, 0f), Quaternion.identity, root =>
             {
                 Transform addons = root.transform.Find("Other Addons");
                 Hitch("Trailer Attacher", addons, CarHitch);

@@ -15,7 +15,7 @@ namespace QualeVo.Host
         {
             Host.Build.Ground(new Vector3(400f, 1f, 400f));
             WinchRecoveryEquipment equipment = null;
-            RCCP_CarController truck = Host.Build.Car("Recovery Truck", new Vector3(0f, 0.5f, 0f), Quaternion.identity, root => equipment = Rig(root));
+            RCCP_CarController truck = Host.Build.Car("Recovery Truck", new Vector3(0f, 0.5f + Host.Build.Pivot, 0f), Quaternion.identity, root => equipment = Rig(root));
             RCCP_SceneManager.Instance.RegisterPlayer(truck);
 
             // The sled's front face is 8 m behind the truck's origin; the line lies 2 m nearer the truck.
@@ -69,6 +69,8 @@ namespace QualeVo.Host
         static WinchRecoveryEquipment Rig(GameObject root)
         {
             Transform truck = root.transform;
+            // Heights over the ground plane; the truck's root sits Pivot above it.
+            const float lift = Host.Build.Pivot;
             Transform Part(string name, Transform parent, Vector3 position, Vector3 size, PrimitiveType shape = PrimitiveType.Cube, Vector3 modelOffset = default)
             {
                 Transform part = Host.Build.Object(name, parent, position).transform;
@@ -77,16 +79,16 @@ namespace QualeVo.Host
                 return part;
             }
 
-            Transform boom = Part("Boom", truck, new Vector3(0f, 1.45f, -1.2f), new Vector3(0.22f, 0.22f, 1.9f), modelOffset: new Vector3(0f, 0f, -0.95f));
+            Transform boom = Part("Boom", truck, new Vector3(0f, 1.45f - lift, -1.2f), new Vector3(0.22f, 0.22f, 1.9f), modelOffset: new Vector3(0f, 0f, -0.95f));
             Transform guide = Part("Boom Cable Guide", boom, new Vector3(0f, 0.15f, 0f), Vector3.zero);
             Transform exit = Part("Boom Cable Exit", boom, new Vector3(0f, 0f, -1.9f), Vector3.zero);
             Transform boomPin = Part("Boom Pin", boom, new Vector3(0f, -0.12f, -0.8f), Vector3.zero);
-            Transform basePin = Part("Base Pin", truck, new Vector3(0f, 1.05f, -0.4f), Vector3.zero);
+            Transform basePin = Part("Base Pin", truck, new Vector3(0f, 1.05f - lift, -0.4f), Vector3.zero);
             Transform barrel = Part("Barrel", truck, basePin.localPosition, new Vector3(0.5f, 0.1f, 0.1f), modelOffset: new Vector3(-0.25f, 0f, 0f));
             Transform rod = Part("Rod", boom, boomPin.localPosition, new Vector3(0.4f, 0.06f, 0.06f), modelOffset: new Vector3(-0.2f, 0f, 0f));
-            Transform underlift = Part("Underlift", truck, new Vector3(0f, 0.45f, -2.15f), new Vector3(1.2f, 0.12f, 0.5f), modelOffset: new Vector3(0f, 0f, -0.25f));
-            Transform drum = Part("Drum", truck, new Vector3(0f, 1.5f, -0.2f), new Vector3(0.46f, 0.5f, 0.46f), PrimitiveType.Cylinder);
-            Transform cableStart = Part("Winch Cable Exit", truck, new Vector3(0f, 0.6f, -2.3f), Vector3.zero);
+            Transform underlift = Part("Underlift", truck, new Vector3(0f, 0.45f - lift, -2.15f), new Vector3(1.2f, 0.12f, 0.5f), modelOffset: new Vector3(0f, 0f, -0.25f));
+            Transform drum = Part("Drum", truck, new Vector3(0f, 1.5f - lift, -0.2f), new Vector3(0.46f, 0.5f, 0.46f), PrimitiveType.Cylinder);
+            Transform cableStart = Part("Winch Cable Exit", truck, new Vector3(0f, 0.6f - lift, -2.3f), Vector3.zero);
             Transform hookPark = Part("Hook Park", exit, new Vector3(0f, -0.3f, 0f), Vector3.zero);
             MeshRenderer hook = Host.Build.Add<MeshRenderer>(Host.Build.Model(PrimitiveType.Cube, "Hook", hookPark, Vector3.zero, Quaternion.identity, new Vector3(0.08f, 0.15f, 0.05f)));
 
