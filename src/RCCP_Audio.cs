@@ -140,7 +140,7 @@ namespace QualeVo
 
         private void Start()
         {
-            engineSource = RCCP_AudioSource.NewAudioSource(GroupFor(RCCP_AudioCategory.Engine), gameObject, "Engine Sound", 5f, 100f, 0f, engineSound.audioClip, true, false, false, 128);
+            engineSource = RCCP_AudioSource.NewAudioSource(GroupFor(RCCP_AudioCategory.Engine), gameObject, "Engine_Sound", 5f, 100f, 0f, engineSound.audioClip, true, false, false, 128);
             skidSource = RCCP_AudioSource.NewAudioSource(GroupFor(RCCP_AudioCategory.Tires), gameObject, "Skid Sound", 2f, 50f, 0f, skidSound.audioClip, true, false, false, 128);
         }
 

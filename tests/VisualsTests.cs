@@ -74,7 +74,7 @@ namespace QualeVo.Tests
             session.Run("wait 2");
             RCCP_Engine engine = Player.Engine;
             RCCP_Audio audio = Player.Audio;
-            AudioSource source = audio.transform.Find("Engine Sound").GetComponent<AudioSource>();
+            AudioSource source = audio.transform.Find("Engine_Sound").GetComponent<AudioSource>();
             float Expected() => Mathf.Lerp(audio.engineSound.minPitch, audio.engineSound.maxPitch, Mathf.InverseLerp(engine.minEngineRPM, engine.maxEngineRPM, engine.engineRPM));
             Assert.True(source.isPlaying);
             float idle = source.pitch;
