@@ -61,8 +61,13 @@ namespace QualeVo
                 float sum = 0f;
                 int count = 0;
 
-                foreach (RCCP_WheelCollider wheel in Wheels())
+                for (int i = 0; i < 2; i++)
                 {
+                    RCCP_WheelCollider wheel = Wheel(i);
+
+                    if (wheel == null)
+                        continue;
+
                     sum += wheel.Rpm;
                     count++;
                 }
@@ -80,8 +85,13 @@ namespace QualeVo
             {
                 float sum = 0f;
 
-                foreach (RCCP_WheelCollider wheel in Wheels())
-                    sum += 0.5f * wheel.wheelSettings.mass * wheel.Radius * wheel.Radius;
+                for (int i = 0; i < 2; i++)
+                {
+                    RCCP_WheelCollider wheel = Wheel(i);
+
+                    if (wheel != null)
+                        sum += 0.5f * wheel.wheelSettings.mass * wheel.Radius * wheel.Radius;
+                }
 
                 return sum;
             }
@@ -97,8 +107,13 @@ namespace QualeVo
             {
                 float sum = 0f;
 
-                foreach (RCCP_WheelCollider wheel in Wheels())
-                    sum += wheel.published.longitudinalForce * wheel.Radius;
+                for (int i = 0; i < 2; i++)
+                {
+                    RCCP_WheelCollider wheel = Wheel(i);
+
+                    if (wheel != null)
+                        sum += wheel.published.longitudinalForce * wheel.Radius;
+                }
 
                 return sum;
             }
@@ -111,10 +126,8 @@ namespace QualeVo
         {
             get
             {
-                foreach (RCCP_WheelCollider wheel in Wheels())
-                    return wheel.Radius;
-
-                return 0.35f;
+                RCCP_WheelCollider wheel = Wheel(0) ?? Wheel(1);
+                return wheel != null ? wheel.Radius : 0.35f;
             }
         }
 
@@ -156,18 +169,18 @@ namespace QualeVo
             right.solverDrive += 0.5f * torque + transfer;
         }
 
-        private System.Collections.Generic.IEnumerable<RCCP_WheelCollider> Wheels()
+        /// <summary>
+        /// The driven axle's left (0) or right (1) wheel when it takes part in the solve, else null; a plain lookup, so
+        /// the per-step sums allocate nothing.
+        /// </summary>
+        private RCCP_WheelCollider Wheel(int side)
         {
             RCCP_Axle axle = Axle;
 
             if (axle == null)
-                yield break;
+                return null;
 
-            if (Live(axle.leftWheelCollider) != null)
-                yield return axle.leftWheelCollider;
-
-            if (Live(axle.rightWheelCollider) != null)
-                yield return axle.rightWheelCollider;
+            return Live(side == 0 ? axle.leftWheelCollider : axle.rightWheelCollider);
         }
 
         private static RCCP_WheelCollider Live(RCCP_WheelCollider wheel) => wheel && wheel.isActiveAndEnabled && wheel.IsLive ? wheel : null;

@@ -161,7 +161,25 @@ namespace UnityEngine
         {
             if (phase == Phase.FixedUpdate) fixedSteps++;
             long now = phase == Phase.FixedUpdate ? fixedSteps : Time.frameCount;
-            foreach (Coroutine co in running.ToArray())
+            // The copy of the running list is reused unless a resume runs inside another.
+            bool reuse = !resuming;
+            List<Coroutine> copy = reuse ? resumeCopy : new List<Coroutine>();
+            copy.Clear();
+            copy.AddRange(running);
+            resuming = true;
+            try { Resume(phase, now, copy); }
+            finally
+            {
+                if (reuse) { resuming = false; copy.Clear(); }
+            }
+        }
+
+        static readonly List<Coroutine> resumeCopy = new List<Coroutine>();
+        static bool resuming;
+
+        static void Resume(Phase phase, long now, List<Coroutine> copy)
+        {
+            foreach (Coroutine co in copy)
             {
                 if (co.done || co.phase != phase || co.readyAt > now) continue;
                 if (co.owner.destroyed) { Finish(co); continue; }

@@ -423,11 +423,30 @@ namespace UnityEngine
             }
         }
 
+        // The loop's copy of the ordered list, reused while no loop runs inside another, so a frame allocates nothing.
+        static Component[] loopBuffer = new Component[0];
+        static bool loopBusy;
+
         static void RunLoop(int which)
         {
-            var snapshot = ordered.ToArray();
-            foreach (Component c in snapshot)
+            int count = ordered.Count;
+            bool reuse = !loopBusy;
+            Component[] snapshot = reuse ? loopBuffer : new Component[count];
+            if (snapshot.Length < count) snapshot = loopBuffer = new Component[count * 2];
+            ordered.CopyTo(snapshot);
+            loopBusy = true;
+            try { RunLoop(which, snapshot, count); }
+            finally
             {
+                if (reuse) { loopBusy = false; Array.Clear(snapshot, 0, count); }
+            }
+        }
+
+        static void RunLoop(int which, Component[] snapshot, int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                Component c = snapshot[i];
                 if (c.destroyed || !states.TryGetValue(c, out State s) || !s.started || !s.enableCalled) continue;
                 Action a = which == 0 ? s.fixedUpdate : which == 1 ? s.update : s.lateUpdate;
                 if (a == null) continue;
@@ -439,13 +458,21 @@ namespace UnityEngine
             }
         }
 
+        // Copies of the invokers and of one invoker's calls, reused (invokes never run inside one another).
+        static readonly List<MonoBehaviour> invokersCopy = new List<MonoBehaviour>();
+        static readonly List<InvokeCall> callsCopy = new List<InvokeCall>();
+
         static void RunInvokes()
         {
-            foreach (MonoBehaviour mb in invokers.ToArray())
+            invokersCopy.Clear();
+            invokersCopy.AddRange(invokers);
+            foreach (MonoBehaviour mb in invokersCopy)
             {
                 if (mb.destroyed || mb.invokes.Count == 0) { invokers.Remove(mb); continue; }
                 if (!mb.owner.activeInHierarchy) continue;
-                foreach (InvokeCall call in mb.invokes.ToArray())
+                callsCopy.Clear();
+                callsCopy.AddRange(mb.invokes);
+                foreach (InvokeCall call in callsCopy)
                 {
                     if (Time.timeAsDouble + 1e-9 < call.due) continue;
                     if (call.repeat > 0f) call.due += call.repeat; else mb.invokes.Remove(call);

@@ -96,9 +96,16 @@ namespace UnityEngine
 
         public T[] GetComponents<T>()
         {
-            var list = new List<T>();
-            GetComponents(list);
-            return list.ToArray();
+            // Only the result is allocated (none when nothing matches).
+            int count = 0;
+            foreach (Component c in components)
+                if (!c.destroyed && c is T) count++;
+            if (count == 0) return Array.Empty<T>();
+            var result = new T[count];
+            count = 0;
+            foreach (Component c in components)
+                if (!c.destroyed && c is T t) result[count++] = t;
+            return result;
         }
 
         public Component[] GetComponents(Type type)

@@ -105,20 +105,25 @@ namespace UnityEngine.InputSystem
             updateCount++;
             foreach (InputDevice d in deviceList)
                 foreach (AxisControl a in d.axes) a.previous = a.ReadValue();
-            var resets = new List<AxisControl>();
+            // An update with no input to reset, no queued event and no action to check allocates nothing.
+            List<AxisControl> resets = null;
             foreach (InputDevice d in deviceList)
                 foreach (AxisControl a in d.axes)
-                    if (a.resetEachUpdate && a.stored != 0f) resets.Add(a);
-            if (resets.Count > 0) Process(resets.ToArray(), new float[resets.Count]);
-            var due = pending.FindAll(e => e.due <= updateCount);
-            pending.RemoveAll(e => e.due <= updateCount);
-            foreach (InputEvent e in due) Process(e.controls, e.values);
-            foreach (InputAction a in enabledActions.ToArray())
+                    if (a.resetEachUpdate && a.stored != 0f) (resets ??= new List<AxisControl>()).Add(a);
+            if (resets != null) Process(resets.ToArray(), new float[resets.Count]);
+            if (pending.Count > 0)
             {
-                if (!a.enabled || !a.needsInitialCheck) continue;
-                a.needsInitialCheck = false;
-                a.Evaluate(true);
+                var due = pending.FindAll(e => e.due <= updateCount);
+                pending.RemoveAll(e => e.due <= updateCount);
+                foreach (InputEvent e in due) Process(e.controls, e.values);
             }
+            if (enabledActions.Exists(a => a.needsInitialCheck))
+                foreach (InputAction a in enabledActions.ToArray())
+                {
+                    if (!a.enabled || !a.needsInitialCheck) continue;
+                    a.needsInitialCheck = false;
+                    a.Evaluate(true);
+                }
             foreach (var op in rebinds.ToArray()) op.Tick();
         }
 

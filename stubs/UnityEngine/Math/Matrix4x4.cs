@@ -174,19 +174,25 @@ namespace UnityEngine
             }
         }
 
-        public float determinant => (float)Determinant(ToArray());
+        public float determinant
+        {
+            get
+            {
+                Span<double> a = stackalloc double[16];
+                Fill(a);
+                return (float)Determinant(a);
+            }
+        }
         public static float Determinant(Matrix4x4 m) => m.determinant;
 
-        double[] ToArray()
+        void Fill(Span<double> a)
         {
-            var a = new double[16];
             for (int r = 0; r < 4; r++)
                 for (int c = 0; c < 4; c++)
                     a[r * 4 + c] = this[r, c];
-            return a;
         }
 
-        static double Determinant(double[] a)
+        static double Determinant(Span<double> a)
         {
             double s0 = a[0] * a[5] - a[4] * a[1], s1 = a[0] * a[6] - a[4] * a[2], s2 = a[0] * a[7] - a[4] * a[3];
             double s3 = a[1] * a[6] - a[5] * a[2], s4 = a[1] * a[7] - a[5] * a[3], s5 = a[2] * a[7] - a[6] * a[3];
@@ -200,7 +206,9 @@ namespace UnityEngine
         {
             get
             {
-                double[] a = ToArray();
+                // On the stack, so the transforms' inverse conversions allocate nothing.
+                Span<double> a = stackalloc double[16];
+                Fill(a);
                 double s0 = a[0] * a[5] - a[4] * a[1], s1 = a[0] * a[6] - a[4] * a[2], s2 = a[0] * a[7] - a[4] * a[3];
                 double s3 = a[1] * a[6] - a[5] * a[2], s4 = a[1] * a[7] - a[5] * a[3], s5 = a[2] * a[7] - a[6] * a[3];
                 double c5 = a[10] * a[15] - a[14] * a[11], c4 = a[9] * a[15] - a[13] * a[11], c3 = a[9] * a[14] - a[13] * a[10];
@@ -208,7 +216,7 @@ namespace UnityEngine
                 double det = s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
                 if (det == 0.0 || double.IsNaN(det)) return zero;
                 double k = 1.0 / det;
-                var b = new double[16];
+                Span<double> b = stackalloc double[16];
                 b[0] = (a[5] * c5 - a[6] * c4 + a[7] * c3) * k;
                 b[1] = (-a[1] * c5 + a[2] * c4 - a[3] * c3) * k;
                 b[2] = (a[13] * s5 - a[14] * s4 + a[15] * s3) * k;

@@ -108,7 +108,9 @@ namespace UnityEngine
             if (owner == null) return null;
             Transform t = state.transform ??= owner.transform;
             if (state.geometryVersion == t.version) return state.world;
-            var p = new Prim();
+            // A moved box, sphere or capsule is redescribed in its own prim (the query index keeps copies); a mesh
+            // gets new arrays anyway.
+            Prim p = state.world != null && !(this is MeshCollider) ? state.world : new Prim();
             Describe(p, t.localToWorldMatrix);
             state.geometryVersion = t.version;
             if (p.kind == PrimKind.None) { state.world = null; return null; }

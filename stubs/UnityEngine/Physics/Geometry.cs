@@ -60,6 +60,12 @@ namespace UnityEngine
 
         public TriangleTree Tree => tree ??= new TriangleTree(verts, tris);
 
+        public void CopyFrom(Prim o)
+        {
+            kind = o.kind; center = o.center; rotation = o.rotation; half = o.half; radius = o.radius; a = o.a; b = o.b;
+            verts = o.verts; tris = o.tris; convex = o.convex; tree = o.tree; min = o.min; max = o.max;
+        }
+
         public Support ToSupport()
         {
             var s = new Support { c = center, r = radius, a = a, b = b };

@@ -259,10 +259,9 @@ namespace UnityEngine
         {
             Vector3 error = b.RotationError(targetRotation);
             Vector3 speed = targetAngularVelocity;
-            var motions = new[] { angularXMotionValue, angularYMotionValue, angularZMotionValue };
             for (int i = 0; i < 3; i++)
             {
-                if (motions[i] == ConfigurableJointMotion.Locked) continue;
+                if ((i == 0 ? angularXMotionValue : i == 1 ? angularYMotionValue : angularZMotionValue) == ConfigurableJointMotion.Locked) continue;
                 JointDrive d = rotationDriveMode == RotationDriveMode.Slerp ? slerpDrive : i == 0 ? angularXDrive : angularYZDrive;
                 if (d.positionSpring <= 0f && d.positionDamper <= 0f) continue;
                 b.Spring(i, error[i], speed[i], d.positionSpring, d.positionDamper, d.maximumForce, dt, d.useAcceleration);
@@ -275,18 +274,25 @@ namespace UnityEngine
     {
         const float HingeSign = 1f;
         const float AngularSoftness = 1e-5f;
-        readonly Joint joint;
-        readonly Rigidbody body, connected;
-        readonly JRigidBody b1, b2;
+        Joint joint;
+        Rigidbody body, connected;
+        JRigidBody b1, b2;
         internal Quaternion frame = Quaternion.identity;
 
-        public JointBuilder(Joint joint, Rigidbody body, Rigidbody connected)
+        public JointBuilder(Joint joint, Rigidbody body, Rigidbody connected) => Set(joint, body, connected);
+
+        internal JointBuilder() { }
+
+        /// <summary>Points the builder at a joint (the step drives every joint with one builder).</summary>
+        internal JointBuilder Set(Joint joint, Rigidbody body, Rigidbody connected)
         {
             this.joint = joint;
             this.body = body;
             this.connected = connected;
             b2 = body.jb;
             b1 = connected != null ? connected.jb : PhysicsWorld.World.NullBody;
+            frame = Quaternion.identity;
+            return this;
         }
 
         public Quaternion ConnectedRotation => connected != null ? connected.rotation : Quaternion.identity;

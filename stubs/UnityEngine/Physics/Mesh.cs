@@ -58,9 +58,9 @@ namespace UnityEngine
             set => SetVertexArray(value ?? Array.Empty<Vector3>(), 0, value?.Length ?? 0);
         }
 
-        public Vector3[] normals { get => (Vector3[])normalData.Clone(); set { normalData = Sized(value); version++; } }
-        public Vector4[] tangents { get => (Vector4[])tangentData.Clone(); set { tangentData = Sized(value); version++; } }
-        public Color[] colors { get => (Color[])colorData.Clone(); set { colorData = Sized(value); version++; } }
+        public Vector3[] normals { get => (Vector3[])normalData.Clone(); set { normalData = Sized(value, normalData); version++; } }
+        public Vector4[] tangents { get => (Vector4[])tangentData.Clone(); set { tangentData = Sized(value, tangentData); version++; } }
+        public Color[] colors { get => (Color[])colorData.Clone(); set { colorData = Sized(value, colorData); version++; } }
 
         public Color32[] colors32
         {
@@ -91,12 +91,16 @@ namespace UnityEngine
 
         public Matrix4x4[] bindposes { get => (Matrix4x4[])bindposeData.Clone(); set => bindposeData = value == null ? Array.Empty<Matrix4x4>() : (Matrix4x4[])value.Clone(); }
 
-        T[] Sized<T>(T[] value)
+        /// <summary>A copy of the value in the mesh's own array: the one it holds when the length is the same (the
+        /// engine keeps the data natively, so a set allocates nothing).</summary>
+        T[] Sized<T>(T[] value, T[] current)
         {
             if (value == null || value.Length == 0) return Array.Empty<T>();
             if (value.Length != vertexData.Length)
                 Debug.LogError("Mesh.normals/tangents/colors/uv: the supplied array needs to be the same size as the Mesh.vertices array.");
-            return (T[])value.Clone();
+            T[] data = current.Length == value.Length ? current : new T[value.Length];
+            Array.Copy(value, data, value.Length);
+            return data;
         }
 
         int[] CheckIndices(int[] indices)
@@ -109,8 +113,9 @@ namespace UnityEngine
 
         void SetVertexArray(IReadOnlyList<Vector3> source, int start, int length)
         {
-            var data = new Vector3[length];
-            for (int i = 0; i < length; i++) data[i] = source[start + i];
+            Vector3[] data = length == vertexData.Length && length > 0 ? vertexData : new Vector3[length];
+            if (source is Vector3[] array) Array.Copy(array, start, data, 0, length);
+            else for (int i = 0; i < length; i++) data[i] = source[start + i];
             if (data.Length != vertexData.Length)
             {
                 if (normalData.Length > 0) Array.Resize(ref normalData, data.Length);
@@ -261,7 +266,8 @@ namespace UnityEngine
 
         public void RecalculateNormals()
         {
-            var sum = new Vector3[vertexData.Length];
+            Vector3[] sum = normalData.Length == vertexData.Length ? normalData : new Vector3[vertexData.Length];
+            Array.Clear(sum, 0, sum.Length);
             for (int s = 0; s < subMeshes.Count; s++)
             {
                 if (topologies[s] != MeshTopology.Triangles) continue;
@@ -284,13 +290,17 @@ namespace UnityEngine
             version++;
         }
 
+        // The sums of RecalculateTangents, reused: the tangents in [0, n), the bitangents in [n, 2n).
+        static Vector3[] tangentSums = Array.Empty<Vector3>();
+
         public void RecalculateTangents()
         {
             int n = vertexData.Length;
             if (normalData.Length != n) RecalculateNormals();
             Vector4[] uv0 = uvData[0];
-            var tan = new Vector3[n];
-            var bit = new Vector3[n];
+            if (tangentSums.Length < 2 * n) tangentSums = new Vector3[2 * n];
+            Vector3[] tan = tangentSums;
+            Array.Clear(tan, 0, 2 * n);
             for (int s = 0; s < subMeshes.Count; s++)
             {
                 if (topologies[s] != MeshTopology.Triangles) continue;
@@ -315,17 +325,17 @@ namespace UnityEngine
                         tdir = (e2 * du1 - e1 * du2) * r;
                     }
                     tan[i0] += sdir; tan[i1] += sdir; tan[i2] += sdir;
-                    bit[i0] += tdir; bit[i1] += tdir; bit[i2] += tdir;
+                    tan[n + i0] += tdir; tan[n + i1] += tdir; tan[n + i2] += tdir;
                 }
             }
-            var result = new Vector4[n];
+            Vector4[] result = tangentData.Length == n ? tangentData : new Vector4[n];
             for (int i = 0; i < n; i++)
             {
                 Vector3 nrm = normalData[i];
                 Vector3 t = tan[i] - nrm * Vector3.Dot(nrm, tan[i]);
                 if (t.sqrMagnitude < 1e-20f) t = Vector3.Cross(nrm, Mathf.Abs(nrm.x) < 0.9f ? Vector3.right : Vector3.up);
                 t = t.normalized;
-                float w = Vector3.Dot(Vector3.Cross(nrm, t), bit[i]) < 0f ? -1f : 1f;
+                float w = Vector3.Dot(Vector3.Cross(nrm, t), tan[n + i]) < 0f ? -1f : 1f;
                 result[i] = new Vector4(t.x, t.y, t.z, w);
             }
             tangentData = result;

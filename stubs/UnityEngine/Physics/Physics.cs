@@ -226,11 +226,18 @@ namespace UnityEngine
             m_Barycentric = h.bary
         };
 
+        // Reused by every cast, so the NonAlloc and command queries allocate nothing; callers copy the result out at once.
+        static readonly List<RaycastHit> castHits = new List<RaycastHit>();
+        static readonly List<(float, int)> castKeys = new List<(float, int)>();
+        static readonly List<Collider> castFound = new List<Collider>();
+        static readonly List<Prim> castShapes = new List<Prim>();
+
         /// <summary>Hits of a cast with every candidate collider, nearest first. Sweeps that start inside a collider
         /// give a hit at distance 0 (normal against the sweep) when <paramref name="startHits"/>; rays never do.</summary>
         internal static List<RaycastHit> All(Cast cast, int mask, QueryTriggerInteraction q, bool startHits, bool backfaces = false)
         {
-            var hits = new List<RaycastHit>();
+            List<RaycastHit> hits = castHits;
+            hits.Clear();
             float length = cast.direction.magnitude;
             if (!(length > 1e-12f) || float.IsNaN(cast.distance) || cast.distance < 0f) return hits;
             Vector3 d = cast.direction / length;
@@ -243,9 +250,10 @@ namespace UnityEngine
             Vector3 sweepMin = Vector3.Min(qMin, qMin + end), sweepMax = Vector3.Max(qMax, qMax + end);
             Support support = cast.ToSupport();
             var g = new Vector3(cast.radius, cast.radius, cast.radius);
-            List<(float, int)> keys = null;
-            var found = new List<Collider>();
-            var shapes = new List<Prim>();
+            List<(float, int)> keys = castKeys;
+            keys.Clear();
+            List<Collider> found = castFound;
+            List<Prim> shapes = castShapes;
             QueryIndex.Candidates(sweepMin, sweepMax, found, shapes);
             for (int i = 0; i < found.Count; i++)
             {
@@ -270,15 +278,22 @@ namespace UnityEngine
                     hits.Add(new RaycastHit { m_Collider = c, m_Normal = -d, m_FaceID = -1 });
                 }
                 else hits.Add(ToHit(c, h));
-                (keys ??= new List<(float, int)>()).Add((hits[hits.Count - 1].m_Distance, c.state.order));
+                keys.Add((hits[hits.Count - 1].m_Distance, c.state.order));
             }
-            if (hits.Count > 1)
+            // Nearest first (then registration order), sorted in place.
+            for (int i = 1; i < hits.Count; i++)
             {
-                (float, int)[] k = keys.ToArray();
-                RaycastHit[] array = hits.ToArray();
-                Array.Sort(k, array);
-                hits.Clear();
-                hits.AddRange(array);
+                (float, int) key = keys[i];
+                RaycastHit hit = hits[i];
+                int j = i - 1;
+                while (j >= 0 && keys[j].CompareTo(key) > 0)
+                {
+                    keys[j + 1] = keys[j];
+                    hits[j + 1] = hits[j];
+                    j--;
+                }
+                keys[j + 1] = key;
+                hits[j + 1] = hit;
             }
             return hits;
         }

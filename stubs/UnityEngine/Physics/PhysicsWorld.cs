@@ -31,6 +31,11 @@ namespace UnityEngine
         static HashSet<(Collider, Collider)> triggerPairs = new HashSet<(Collider, Collider)>();
         static readonly CollisionFilter filter = new CollisionFilter();
         static readonly List<Rigidbody> forced = new List<Rigidbody>();
+        // Reused by every step, so a step with nothing new allocates nothing.
+        static readonly List<Rigidbody> bodiesCopy = new List<Rigidbody>(), writtenBodies = new List<Rigidbody>();
+        static readonly List<Joint> jointsCopy = new List<Joint>(), syncedJoints = new List<Joint>();
+        static readonly List<Vector3[]> impulseSums = new List<Vector3[]>();
+        static readonly JointBuilder driveBuilder = new JointBuilder();
         static int order;
         static float substepDt = 0.01f;
         static int stepIndex;
@@ -284,7 +289,9 @@ namespace UnityEngine
         {
             World w = World;
             QueryIndex.MarkDirty();
-            foreach (Rigidbody rb in bodies.ToArray())
+            bodiesCopy.Clear();
+            bodiesCopy.AddRange(bodies);
+            foreach (Rigidbody rb in bodiesCopy)
             {
                 bool active = !rb.destroyed && rb.owner != null && rb.owner.activeInHierarchy;
                 if (active && rb.jb == null) CreateBody(rb);
@@ -641,7 +648,9 @@ namespace UnityEngine
         static void SyncJoints()
         {
             jointPairs.Clear();
-            foreach (Joint j in joints.ToArray())
+            syncedJoints.Clear();
+            syncedJoints.AddRange(joints);
+            foreach (Joint j in syncedJoints)
             {
                 JointState js = j.js;
                 if (js.broken) continue;
@@ -735,15 +744,18 @@ namespace UnityEngine
             {
                 if (j.js.body == null || !j.js.built) continue;
                 j.js.torque = j.js.linearImpulse = j.js.angularImpulse = Vector3.zero;
-                var b = new JointBuilder(j, j.js.body, j.js.connected) { frame = j.js.frame };
+                JointBuilder b = driveBuilder.Set(j, j.js.body, j.js.connected);
+                b.frame = j.js.frame;
                 j.Drive(b, dt);
             }
 
+            foreach (Vector3[] sums in impulses.Values) impulseSums.Add(sums);
             impulses.Clear();
             stepContacts.Clear();
             w.Step(dt, false);
 
-            var written = new List<Rigidbody>();
+            List<Rigidbody> written = writtenBodies;
+            written.Clear();
             foreach (Rigidbody rb in bodies)
             {
                 JRigidBody jb = rb.jb;
@@ -884,7 +896,9 @@ namespace UnityEngine
 
         static void CheckJointBreaks(float dt)
         {
-            foreach (Joint j in joints.ToArray())
+            jointsCopy.Clear();
+            jointsCopy.AddRange(joints);
+            foreach (Joint j in jointsCopy)
             {
                 JointState js = j.js;
                 if (js.constraints.Count == 0) continue;
@@ -990,6 +1004,15 @@ namespace UnityEngine
             }
         }
 
+        static Vector3[] RentSums()
+        {
+            if (impulseSums.Count == 0) return new Vector3[4];
+            Vector3[] sums = impulseSums[impulseSums.Count - 1];
+            impulseSums.RemoveAt(impulseSums.Count - 1);
+            Array.Clear(sums, 0, sums.Length);
+            return sums;
+        }
+
         static void AccumulateImpulses(TimeStep step)
         {
             foreach (Joint j in joints)
@@ -1007,7 +1030,7 @@ namespace UnityEngine
                 ref ContactData cd = ref contacts[i];
                 uint used = (cd.UsageMask | cd.UsageMask >> 4) & 0xF;
                 if (used == 0) continue;
-                if (!impulses.TryGetValue(cd.Key, out Vector3[] sums)) impulses[cd.Key] = sums = new Vector3[4];
+                if (!impulses.TryGetValue(cd.Key, out Vector3[] sums)) impulses[cd.Key] = sums = RentSums();
                 stepContacts[cd.Key] = cd;
                 if ((used & 1) != 0) sums[0] += ToV(cd.Contact0.Normal) * cd.Contact0.Impulse;
                 if ((used & 2) != 0) sums[1] += ToV(cd.Contact1.Normal) * cd.Contact1.Impulse;
@@ -1027,16 +1050,61 @@ namespace UnityEngine
 
         static JRigidBody JitterBodyOf(Collider c) => c.state.body != null ? c.state.body.jb : c.state.staticBody;
 
+        /// <summary>A collision or trigger message for one collider. A collision's argument is made only when a
+        /// script takes it, so contacts that no script listens to allocate nothing.</summary>
+        struct Message
+        {
+            public Collider self;
+            public string name;
+            public object argument;
+            public ContactPair pair;
+            public bool sideA, exit;
+            public Vector3 relative;
+
+            public object Argument()
+            {
+                if (argument != null || pair == null) return argument;
+                argument = exit ? new Collision { m_Collider = sideA ? pair.b : pair.a } : MakeCollision(pair, sideA, relative);
+                return argument;
+            }
+        }
+
+        // Reused by every step: the last step's pairs go back to the pool once their exits are sent.
+        static Dictionary<(Collider, Collider), ContactPair> spareContactPairs = new Dictionary<(Collider, Collider), ContactPair>();
+        static HashSet<(Collider, Collider)> spareTriggerPairs = new HashSet<(Collider, Collider)>();
+        static readonly List<ContactPair> pairPool = new List<ContactPair>();
+        static readonly List<ContactData> touching = new List<ContactData>();
+        static readonly HashSet<ArbiterKey> seenContacts = new HashSet<ArbiterKey>();
+        static readonly List<Collider> triggerFound = new List<Collider>();
+        static readonly List<Prim> triggerShapes = new List<Prim>();
+        static readonly List<Message> messages = new List<Message>();
+        static readonly List<MonoBehaviour> receivers = new List<MonoBehaviour>(), bodyReceivers = new List<MonoBehaviour>();
+
+        static ContactPair RentPair(Collider a, Collider b)
+        {
+            ContactPair pair;
+            if (pairPool.Count > 0)
+            {
+                pair = pairPool[pairPool.Count - 1];
+                pairPool.RemoveAt(pairPool.Count - 1);
+            }
+            else pair = new ContactPair();
+            pair.a = a;
+            pair.b = b;
+            return pair;
+        }
+
         static void SendContacts()
         {
-            var current = new Dictionary<(Collider, Collider), ContactPair>();
-            var touching = new List<ContactData>();
-            var seen = new HashSet<ArbiterKey>();
+            Dictionary<(Collider, Collider), ContactPair> current = spareContactPairs;
+            current.Clear();
+            touching.Clear();
+            seenContacts.Clear();
             foreach (ContactData contactData in world.RawData.Contacts)
-                if ((contactData.UsageMask & 0xF) != 0 && seen.Add(contactData.Key)) touching.Add(contactData);
+                if ((contactData.UsageMask & 0xF) != 0 && seenContacts.Add(contactData.Key)) touching.Add(contactData);
             // A hit that parted within the step's substeps still touched in this step.
             foreach (var kv in stepContacts)
-                if (seen.Add(kv.Key)) touching.Add(kv.Value);
+                if (seenContacts.Add(kv.Key)) touching.Add(kv.Value);
             for (int i = 0; i < touching.Count; i++)
             {
                 ContactData cd = touching[i];
@@ -1050,7 +1118,7 @@ namespace UnityEngine
                 bool flip = c1.state.order > c2.state.order;
                 Collider a = flip ? c2 : c1, b = flip ? c1 : c2;
                 var key = (a, b);
-                if (!current.TryGetValue(key, out ContactPair pair)) current[key] = pair = new ContactPair { a = a, b = b };
+                if (!current.TryGetValue(key, out ContactPair pair)) current[key] = pair = RentPair(a, b);
                 impulses.TryGetValue(cd.Key, out Vector3[] sums);
                 JVector p1 = cd.Body1.Data.Position, p2 = cd.Body2.Data.Position;
                 for (int k = 0; k < 4; k++)
@@ -1069,7 +1137,7 @@ namespace UnityEngine
                 }
             }
 
-            var events = new List<(Collider self, string message, object argument)>();
+            messages.Clear();
             foreach (var kv in current)
             {
                 ContactPair pair = kv.Value;
@@ -1077,18 +1145,29 @@ namespace UnityEngine
                 string message = contactPairs.ContainsKey(kv.Key) ? "OnCollisionStay" : "OnCollisionEnter";
                 Vector3 at = pair.points[0].point;
                 Vector3 va = StepPointVelocity(pair.a, at), vb = StepPointVelocity(pair.b, at);
-                events.Add((pair.a, message, MakeCollision(pair, true, vb - va)));
-                events.Add((pair.b, message, MakeCollision(pair, false, va - vb)));
+                messages.Add(new Message { self = pair.a, name = message, pair = pair, sideA = true, relative = vb - va });
+                messages.Add(new Message { self = pair.b, name = message, pair = pair, sideA = false, relative = va - vb });
             }
             foreach (var kv in contactPairs)
             {
                 if (current.ContainsKey(kv.Key)) continue;
                 ContactPair pair = kv.Value;
-                events.Add((pair.a, "OnCollisionExit", new Collision { m_Collider = pair.b }));
-                events.Add((pair.b, "OnCollisionExit", new Collision { m_Collider = pair.a }));
+                messages.Add(new Message { self = pair.a, name = "OnCollisionExit", pair = pair, sideA = true, exit = true });
+                messages.Add(new Message { self = pair.b, name = "OnCollisionExit", pair = pair, sideA = false, exit = true });
             }
+            Dictionary<(Collider, Collider), ContactPair> last = contactPairs;
             contactPairs = current;
-            Dispatch(events);
+            spareContactPairs = last;
+            Dispatch(messages);
+            foreach (ContactPair pair in last.Values)
+            {
+                pair.a = pair.b = null;
+                pair.points.Clear();
+                pair.impulse = Vector3.zero;
+                pairPool.Add(pair);
+            }
+            last.Clear();
+            messages.Clear();
         }
 
         static Vector3 StepPointVelocity(Collider c, Vector3 point)
@@ -1124,9 +1203,10 @@ namespace UnityEngine
 
         static void SendTriggers()
         {
-            var current = new HashSet<(Collider, Collider)>();
-            var found = new List<Collider>();
-            var shapes = new List<Prim>();
+            HashSet<(Collider, Collider)> current = spareTriggerPairs;
+            current.Clear();
+            List<Collider> found = triggerFound;
+            List<Prim> shapes = triggerShapes;
             foreach (Collider t in colliders)
             {
                 ColliderState ts = t.state;
@@ -1148,38 +1228,51 @@ namespace UnityEngine
                     current.Add(ts.order < cs.order ? (t, c) : (c, t));
                 }
             }
-            var events = new List<(Collider self, string message, object argument)>();
+            messages.Clear();
             foreach (var pair in current)
             {
                 string message = triggerPairs.Contains(pair) ? "OnTriggerStay" : "OnTriggerEnter";
-                events.Add((pair.Item1, message, pair.Item2));
-                events.Add((pair.Item2, message, pair.Item1));
+                messages.Add(new Message { self = pair.Item1, name = message, argument = pair.Item2 });
+                messages.Add(new Message { self = pair.Item2, name = message, argument = pair.Item1 });
             }
             foreach (var pair in triggerPairs)
             {
                 if (current.Contains(pair)) continue;
-                events.Add((pair.Item1, "OnTriggerExit", pair.Item2));
-                events.Add((pair.Item2, "OnTriggerExit", pair.Item1));
+                messages.Add(new Message { self = pair.Item1, name = "OnTriggerExit", argument = pair.Item2 });
+                messages.Add(new Message { self = pair.Item2, name = "OnTriggerExit", argument = pair.Item1 });
             }
+            spareTriggerPairs = triggerPairs;
             triggerPairs = current;
-            Dispatch(events);
+            Dispatch(messages);
+            messages.Clear();
         }
 
         /// <summary>Sends each message to the scripts of the collider's GameObject and of its Rigidbody's GameObject.</summary>
-        static void Dispatch(List<(Collider self, string message, object argument)> events)
+        static void Dispatch(List<Message> list)
         {
-            var receivers = new List<MonoBehaviour>();
-            foreach (var (self, message, argument) in events)
+            for (int e = 0; e < list.Count; e++)
             {
+                Message m = list[e];
+                Collider self = m.self;
                 if (self == null || self.owner == null) continue;
-                if (argument is Object o && ReferenceEquals(o, null)) continue;
-                receivers.Clear();
-                receivers.AddRange(self.owner.GetComponents<MonoBehaviour>());
+                if (m.argument is Object o && ReferenceEquals(o, null)) continue;
+                self.owner.GetComponents(receivers);
                 Rigidbody rb = self.attachedRigidbody;
-                if (rb != null && rb.owner != self.owner) receivers.AddRange(rb.owner.GetComponents<MonoBehaviour>());
-                foreach (MonoBehaviour mb in receivers)
-                    if (!mb.destroyed) Engine.CallMessage(mb, message, argument, true);
+                if (rb != null && rb.owner != self.owner)
+                {
+                    rb.owner.GetComponents(bodyReceivers);
+                    receivers.AddRange(bodyReceivers);
+                }
+                for (int i = 0; i < receivers.Count; i++)
+                {
+                    MonoBehaviour mb = receivers[i];
+                    if (mb.destroyed) continue;
+                    object argument = Engine.FindMethod(mb.GetType(), m.name, 1) != null ? m.Argument() : null;
+                    Engine.CallMessage(mb, m.name, argument, true);
+                }
             }
+            receivers.Clear();
+            bodyReceivers.Clear();
         }
     }
 }

@@ -15,6 +15,7 @@ namespace UnityEngine
         static readonly List<Collider> entries = new List<Collider>();
         static readonly List<Prim> prims = new List<Prim>();
         static readonly List<int> large = new List<int>();
+        static readonly List<Prim> copies = new List<Prim>();
         static int[] seen = new int[0];
         static int queryStamp;
         static bool dirty = true;
@@ -41,7 +42,7 @@ namespace UnityEngine
                 if (p == null) continue;
                 int index = entries.Count;
                 entries.Add(c);
-                prims.Add(p);
+                prims.Add(p.kind == PrimKind.Mesh ? p : Copy(index, p));
                 int x0 = Floor(p.min.x), x1 = Floor(p.max.x), z0 = Floor(p.min.z), z1 = Floor(p.max.z);
                 if (x1 - x0 >= MaxSpan || z1 - z0 >= MaxSpan) { large.Add(index); continue; }
                 for (int x = x0; x <= x1; x++)
@@ -53,6 +54,15 @@ namespace UnityEngine
                     }
             }
             if (seen.Length < entries.Count) seen = new int[entries.Count * 2];
+        }
+
+        /// <summary>The index's own copy of a collider's shape as it was at the refresh (the collider redescribes its
+        /// shape in place when it moves); the copies are reused.</summary>
+        static Prim Copy(int index, Prim p)
+        {
+            while (copies.Count <= index) copies.Add(new Prim());
+            copies[index].CopyFrom(p);
+            return copies[index];
         }
 
         static int Floor(float v) => v < -1e9f ? -125000000 : v > 1e9f ? 125000000 : (int)System.Math.Floor(v / Cell);

@@ -43,8 +43,10 @@ namespace UnityEngine
         {
             get
             {
-                foreach (Camera c in Live())
-                    if (c.enabled && c.gameObject.activeInHierarchy && c.CompareTag("MainCamera")) return c;
+                // The list in place (nothing here changes it), so the lookup scripts make every frame allocates nothing.
+                cameras.RemoveAll(c => c.destroyed);
+                foreach (Camera c in cameras)
+                    if (c.gameObject != null && !c.gameObject.isAsset && c.enabled && c.gameObject.activeInHierarchy && c.CompareTag("MainCamera")) return c;
                 return null;
             }
         }

@@ -69,7 +69,9 @@ namespace UnityEngine
 
         internal void CopyFrom(PropertyTable other)
         {
-            values = new List<ShaderValue>(other.values);
+            if (ReferenceEquals(values, other.values)) return;
+            values.Clear();
+            values.AddRange(other.values);
         }
     }
 

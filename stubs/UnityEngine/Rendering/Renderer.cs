@@ -107,7 +107,7 @@ namespace UnityEngine
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             if (properties == null) { block = null; return; }
-            block = new MaterialPropertyBlock();
+            block ??= new MaterialPropertyBlock();
             block.properties.CopyFrom(properties.properties);
         }
 

@@ -94,9 +94,15 @@ namespace UnityEngine
 
         internal static void RefreshAll()
         {
-            foreach (Canvas c in active.ToArray())
+            // A copy, reused each frame: a refresh may add or remove canvases.
+            refreshing.Clear();
+            refreshing.AddRange(active);
+            foreach (Canvas c in refreshing)
                 if (c && c.isActiveAndEnabled) c.Refresh();
+            refreshing.Clear();
         }
+
+        static readonly List<Canvas> refreshing = new List<Canvas>();
 
         /// <summary>Runs the scaler of a root canvas and places it over the screen.</summary>
         internal void Refresh()

@@ -55,8 +55,9 @@ namespace UnityEngine.EventSystems
         public void UpdateModules()
         {
             m_CurrentInputModule = null;
-            foreach (BaseInputModule module in GetComponents<BaseInputModule>())
-                if (module.isActiveAndEnabled && module.IsModuleSupported()) { m_CurrentInputModule = module; break; }
+            // The components in place, as the engine's own list, so the update every frame allocates nothing.
+            foreach (Component c in gameObject.components)
+                if (!c.destroyed && c is BaseInputModule module && module.isActiveAndEnabled && module.IsModuleSupported()) { m_CurrentInputModule = module; break; }
         }
 
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, baseEventDataCache);
