@@ -1,7 +1,7 @@
 // The player's driving canvas as a scene holds it: the modern dashboard with its five gauge styles, the ABS/ESP/TCS
 // indicators, the damage, fuel and NOS bars, the settings sheet (category pages with rows bound to the feature lab,
-// the gauge style, theme and time-of-day rows, the instant-replay row), the feature lab, the driver camera preview,
-// the customization panel and the on-screen controls. Used by the driving scenes and the showroom.
+// the gauge style, theme and time-of-day rows, the instant-replay rows), the feature lab, the driver camera preview,
+// the customization panel, the on-screen controls and the replay bar. Used by the driving scenes and the showroom.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -42,6 +42,7 @@ namespace QualeVo.Host
             var features = root.AddComponent<RCCP_UI_FeatureSettings>();
             var themes = root.AddComponent<RCCP_UI_ThemeApplier>();
             root.AddComponent<RCCP_UI_ButtonTransition>();
+            var replay = root.AddComponent<RCCP_UI_ReplayPanel>();
 
             // ------------------------------------------------------------ cluster: the four classic styles
             RectTransform hud = Host.Build.Stretch("HUD", canvas);
@@ -111,8 +112,8 @@ namespace QualeVo.Host
             dashboard.replayingIndicator = Text("Replaying", hud, "REPLAY", new Vector2(860f, 440f), new Vector2(160f, 40f), 28).gameObject;
             dashboard.recordingIndicator.SetActive(false);
             dashboard.replayingIndicator.SetActive(false);
-            dashboard.gearUpButton = Btn("Gear Up", hud, "+", new Vector2(820f, -200f), new Vector2(80f, 80f), null).gameObject;
-            dashboard.gearDownButton = Btn("Gear Down", hud, "-", new Vector2(820f, -300f), new Vector2(80f, 80f), null).gameObject;
+            dashboard.gearUpButton = Btn("GearUpButton", hud, "+", new Vector2(820f, -200f), new Vector2(80f, 80f), null).gameObject;
+            dashboard.gearDownButton = Btn("GearDownButton", hud, "-", new Vector2(820f, -300f), new Vector2(80f, 80f), null).gameObject;
             dashboard.dnrpSelector = Host.Build.Rect("DNRP", hud, new Vector2(720f, -250f), new Vector2(60f, 240f)).gameObject;
             foreach (string position in new[] { "D", "N", "R", "P" })
                 Text(position, dashboard.dnrpSelector.transform, position, Vector2.zero, new Vector2(60f, 60f), 28);
@@ -150,12 +151,16 @@ namespace QualeVo.Host
             driverButton.onClick.AddListener(driverCamera.Toggle);
 
             // ------------------------------------------------------------ settings, feature lab, customization
-            dashboard.settings = Settings(canvas, dashboard, features, themes, layout, out RCCP_UI_SettingsLayout sheet);
+            dashboard.settings = Settings(canvas, dashboard, features, themes, layout, replay, out RCCP_UI_SettingsLayout sheet);
             dashboard.customization = customization ? customization : Panel("Customization", canvas, "CUSTOMIZATION", dashboard.CloseCustomization).gameObject;
             dashboard.customization.SetActive(false);
             features.featureLab = FeatureLab(canvas);
             dashboard.informerText = Text("Informer", canvas, "", new Vector2(0f, 300f), new Vector2(900f, 40f), 24);
             dashboard.informerText.gameObject.SetActive(false);
+
+            // ------------------------------------------------------------ replay bar, over the driving HUD it hides
+            ReplayCanvas.Overlay(replay, canvas);
+            replay.hideWhileReplaying = new[] { cluster.gameObject, telemetry.gameObject, utility.gameObject, status.gameObject, dashboard.gearUpButton, dashboard.gearDownButton, dashboard.dnrpSelector, dashboard.recordingIndicator };
 
             // ------------------------------------------------------------ themes
             themes.themes = new[] { Theme("Carbon", "gauge_radial", "gauge_analog", "gauge_digital", "gauge_minimal", "panel", "bar"), Theme("Sport", "gauge_radial", "gauge_analog", "panel") };
@@ -175,6 +180,9 @@ namespace QualeVo.Host
             RectTransform root = Host.Build.Rect("Sporty Damage", canvas, new Vector2(760f, -300f), new Vector2(260f, 320f));
             root.gameObject.SetActive(false);
             var hud = root.gameObject.AddComponent<RCCP_SportyDamageUI>();
+            // The damage widget is one of the HUD roots the replay bar hides.
+            RCCP_UI_ReplayPanel replay = canvas.GetComponent<RCCP_UI_ReplayPanel>();
+            replay.hideWhileReplaying = new List<GameObject>(replay.hideWhileReplaying) { root.gameObject }.ToArray();
             RectTransform panel = Host.Build.Stretch("Damage HUD", root);
             hud.canvasGroup = panel.gameObject.AddComponent<CanvasGroup>();
             Img("Car Outline", panel, Vector2.zero, new Vector2(80f, 160f), "car_outline");
@@ -245,7 +253,7 @@ namespace QualeVo.Host
             ("Replay", new[] { ("RecorderMode", "Recorder", "recorder-mode", 'r'), ("Record", "Record a drive", "recorder-record", 'a'), ("Play", "Play the last drive", "recorder-replay", 'a'), ("Stop", "Stop the recorder", "recorder-stop", 'a'), ("OpenAtCurrentMoment", "Open the replay at the current moment", "replay-open-at-current-moment", 't') }),
         };
 
-        static GameObject Settings(Transform canvas, RCCP_UI_ModernDashboard dashboard, RCCP_UI_FeatureSettings features, RCCP_UI_ThemeApplier themes, RCCP_UI_MobileLayoutManager mobileLayout, out RCCP_UI_SettingsLayout layout)
+        static GameObject Settings(Transform canvas, RCCP_UI_ModernDashboard dashboard, RCCP_UI_FeatureSettings features, RCCP_UI_ThemeApplier themes, RCCP_UI_MobileLayoutManager mobileLayout, RCCP_UI_ReplayPanel replayPanel, out RCCP_UI_SettingsLayout layout)
         {
             RectTransform settings = Host.Build.Stretch("Settings", canvas);
             settings.gameObject.AddComponent<CanvasGroup>();
@@ -317,7 +325,13 @@ namespace QualeVo.Host
             Row(replay, "InstantReplay", "Instant replay", out RectTransform instantValue);
             features.instantReplayToggle = Toggle("InstantReplay Toggle", instantValue);
             Row(replay, "Replay", "Replay the last moments", out RectTransform replayValue);
-            features.replayButton = Btn("Replay Button", replayValue, "REPLAY", Vector2.zero, new Vector2(140f, 44f), features.StartReplay);
+            features.replayButton = Btn("Replay Button", replayValue, "REPLAY", Vector2.zero, new Vector2(140f, 44f), dashboard.CloseSettings);
+            features.replayButton.onClick.AddListener(replayPanel.StartReplayFromSettings);
+            replayPanel.settingsReplayButton = features.replayButton.gameObject;
+            TMP_Dropdown slowMo = DropdownRow(replay, "CrashSlowMo", "Crash slow motion", "Off", "0.25x", "0.5x", "0.75x");
+            slowMo.onValueChanged.AddListener(replayPanel.SetCrashSlowMoFromSettings);
+            replayPanel.settingsSlowMoDropdown = slowMo;
+            replayPanel.settingsSlowMoRow = slowMo.transform.parent.parent.gameObject;
             features.replayStatus = Text("ReplayStatus", replay, "", Vector2.zero, new Vector2(800f, 32f), 14);
             Host.Build.Set(features, "recorderAvailabilityStatus", Text("RecorderStatus", replay, "", Vector2.zero, new Vector2(800f, 32f), 14));
 

@@ -1,7 +1,6 @@
-// The replay's UI as a scene holds it (shared by the scenes that play replays): the replay bar canvas with
-// RCCP_UI_ReplayPanel wired to its buttons, timeline and labels (a desktop bar and a mobile layout), the drag surface,
-// the settings' Replay button and crash slow-motion dropdown, a driving HUD root the bar hides, the demo hint, and the
-// clip shelf a tester uses to list, play and delete saved clips.
+// The replay's UI as a scene holds it (shared by the scenes that play replays): the replay bar that the dashboard
+// canvas carries (RCCP_UI_ReplayPanel wired to its buttons, timeline and labels, a desktop bar and a mobile layout, the
+// drag surface), the demo hint, and the clip shelf a tester uses to list, play and delete saved clips.
 using System.IO;
 using TMPro;
 using UnityEngine;
@@ -15,23 +14,26 @@ namespace QualeVo.Host
         static readonly string[] ShotNames = { "Auto", "TV", "Chase", "Orbit", "Free", "Hood" };
 
         /// <summary>
-        /// The replay director and its UI: the canvas "Replay UI" holding the panel, the settings row and the hint, and
-        /// the object "Replay Clips" with the clip shelf.
+        /// The replay director, the object "Replay Clips" with the clip shelf, and the demo hint on the dashboard's canvas.
         /// </summary>
-        public static RCCP_UI_ReplayPanel Build()
+        public static void Build(Transform canvas)
         {
             Host.Build.Object("Replay Director").AddComponent<RCCP_ReplayDirector>();
             Host.Build.Object("Replay Clips").AddComponent<ReplayClipShelf>();
-            if (!Object.FindAnyObjectByType<UnityEngine.EventSystems.EventSystem>()) Host.Build.EventSystem();
 
-            Canvas canvas = Host.Build.Canvas("Replay UI");
-            Transform root = canvas.transform;
-            RectTransform hud = Host.Build.Stretch("Driving HUD", root);
-            Label("Hint", hud, "P: replay", new Vector2(0f, 500f), new Vector2(600f, 40f));
+            // The demo hint: a prompt while driving and the replay's refusals.
+            RCCP_UI_ReplayDemoHint hint = Host.Build.Rect("Replay Hint", canvas, new Vector2(0f, 440f), new Vector2(900f, 50f)).gameObject.AddComponent<RCCP_UI_ReplayDemoHint>();
+            hint.hintRoot = Label("Replay Prompt", hint.transform, "Press P to watch the replay", Vector2.zero, new Vector2(900f, 50f)).gameObject;
+            hint.statusText = Label("Replay Status", hint.transform, "", new Vector2(0f, -50f), new Vector2(900f, 50f));
+        }
 
-            // The panel's own object stays active, so it can show and hide its overlay.
-            RCCP_UI_ReplayPanel panel = Host.Build.Stretch("Replay Panel", root).gameObject.AddComponent<RCCP_UI_ReplayPanel>();
-            RectTransform overlay = Host.Build.Stretch("Replay Overlay", panel.transform);
+        /// <summary>
+        /// The replay bar of a canvas, on the panel (the canvas's own component, so it stays active): the inactive
+        /// overlay with the drag surface, the desktop bar and the mobile layout, and the reveal blocker.
+        /// </summary>
+        public static void Overlay(RCCP_UI_ReplayPanel panel, Transform canvas)
+        {
+            RectTransform overlay = Host.Build.Stretch("Replay Overlay", canvas);
             panel.panelRoot = overlay.gameObject;
             panel.canvasGroup = overlay.gameObject.AddComponent<CanvasGroup>();
             overlay.gameObject.AddComponent<RCCP_UI_PageFader>();
@@ -50,23 +52,6 @@ namespace QualeVo.Host
             Fill(panel.revealBlocker.rectTransform);
             panel.revealBlocker.gameObject.SetActive(false);
             overlay.gameObject.SetActive(false);
-            panel.hideWhileReplaying = new[] { hud.gameObject };
-
-            // The settings row: the Replay button and the crash slow-motion choice.
-            RectTransform settings = Host.Build.Rect("Settings", root, new Vector2(760f, 420f), new Vector2(360f, 200f));
-            Button replay = TextButton("Replay", settings, "REPLAY", new Vector2(0f, 50f), new Vector2(300f, 60f));
-            replay.onClick.AddListener(panel.StartReplayFromSettings);
-            panel.settingsReplayButton = replay.gameObject;
-            TMP_Dropdown slowMo = Host.Build.Image("Crash Slow-Mo", settings, new Vector2(0f, -40f), new Vector2(300f, 60f)).gameObject.AddComponent<TMP_Dropdown>();
-            slowMo.captionText = Label("Label", slowMo.transform, "", Vector2.zero, new Vector2(300f, 60f));
-            slowMo.onValueChanged.AddListener(panel.SetCrashSlowMoFromSettings);
-            panel.settingsSlowMoDropdown = slowMo;
-
-            // The demo hint: a prompt while driving and the replay's refusals.
-            RCCP_UI_ReplayDemoHint hint = Host.Build.Rect("Replay Hint", root, new Vector2(0f, 440f), new Vector2(900f, 50f)).gameObject.AddComponent<RCCP_UI_ReplayDemoHint>();
-            hint.hintRoot = Label("Replay Prompt", hint.transform, "Press P to watch the replay", Vector2.zero, new Vector2(900f, 50f)).gameObject;
-            hint.statusText = Label("Replay Status", hint.transform, "", new Vector2(0f, -50f), new Vector2(900f, 50f));
-            return panel;
         }
 
         /// <summary>One layout's controls, named with the prefix, wired to the panel as its scene file would be.</summary>
@@ -80,7 +65,7 @@ namespace QualeVo.Host
             c.rewindButton = TextButton(prefix + "Rewind", bar, "<<", new Vector2(-720f, 40f), new Vector2(90f, 70f));
             c.speedButton = TextButton(prefix + "Speed", bar, "1x", new Vector2(-620f, 40f), new Vector2(90f, 70f));
             c.speedButton.onClick.AddListener(panel.CycleSpeed);
-            c.speedLabel = c.speedButton.GetComponentInChildren<TextMeshProUGUI>();
+            c.speedLabel = c.speedButton.GetComponentInChildren<TextMeshProUGUI>(true);
             c.timeLabel = Label(prefix + "Time", bar, "0:00", new Vector2(-520f, 40f), new Vector2(100f, 40f));
             c.lengthLabel = Label(prefix + "Length", bar, "0:00", new Vector2(620f, 40f), new Vector2(100f, 40f));
 
@@ -106,7 +91,7 @@ namespace QualeVo.Host
             c.exitButton.onClick.AddListener(panel.ExitReplay);
             c.resumeButton = TextButton(prefix + "Resume", bar, "RESUME", new Vector2(720f, -50f), new Vector2(230f, 70f));
             c.resumeButton.onClick.AddListener(panel.ResumeReplay);
-            c.resumeLabel = c.resumeButton.GetComponentInChildren<TextMeshProUGUI>();
+            c.resumeLabel = c.resumeButton.GetComponentInChildren<TextMeshProUGUI>(true);
 
             // The shot buttons; the mobile layout keeps them in a popup.
             Transform shots = bar;
@@ -114,7 +99,7 @@ namespace QualeVo.Host
             {
                 c.shotPopupButton = TextButton(prefix + "Shots", bar, "AUTO", new Vector2(-300f, -50f), new Vector2(160f, 70f));
                 c.shotPopupButton.onClick.AddListener(panel.ToggleShotPopup);
-                c.shotPopupLabel = c.shotPopupButton.GetComponentInChildren<TextMeshProUGUI>();
+                c.shotPopupLabel = c.shotPopupButton.GetComponentInChildren<TextMeshProUGUI>(true);
                 c.shotPopupRoot = Host.Build.Rect(prefix + "Shot Popup", bar, new Vector2(-300f, 200f), new Vector2(700f, 80f)).gameObject;
                 shots = c.shotPopupRoot.transform;
             }

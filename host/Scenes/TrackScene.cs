@@ -34,14 +34,16 @@ namespace QualeVo.Host
             Host.Build.PlayerCamera(new Vector3(0f, 4f, -12f), Quaternion.Euler(12f, 0f, 0f));
             Light sun = Host.Build.Sun();
             Host.Build.Object("RCCP_InputManager").AddComponent<RCCP_InputManager>();
-            DashboardUI.SportyDamage(DashboardUI.Build(sun).transform);
+            Transform canvas = DashboardUI.Build(sun).transform;
+            DashboardUI.SportyDamage(canvas);
             // The camera probes, as a tester's scene holds them: `call Probes RunAll`, `call CrashProbe RunAll`.
             Host.Build.Object("Probes").AddComponent<RCCP_CameraModeProbe>();
             Host.Build.IfBuilt("CrashProbe", "RCCP_CrashCamProbe");
             PoliceCar(new Vector3(10f, 0.05f + Host.Build.Pivot, 4f), Quaternion.Euler(0f, -30f, 0f));
             Host.Build.Object("Spawner").AddComponent<TrackSpawner>().Spawn("start");
-            // The replay: its director, bar and clip shelf, and the replay probe (`call "Replay Probe" RunAll`).
-            ReplayCanvas.Build();
+            // The replay: its director, hint and clip shelf (the bar is the canvas's), and the replay probe
+            // (`call "Replay Probe" RunAll`).
+            ReplayCanvas.Build(canvas);
             Host.Build.IfBuilt("Replay Probe", "RCCP_ReplayProbe");
         }
 
