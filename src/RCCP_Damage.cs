@@ -150,8 +150,6 @@ namespace QualeVo
         private RCCP_SkinnedVertexDamage[] skinnedMeshes;
         private RCCP_DetachablePart[] parts;
         private bool[] wheelDetached;
-        private Vector3[] wheelModelLocalPositions;
-        private Transform[] wheelModelParents;
         private Bounds bodyBounds;
 
         /// <summary>
@@ -282,18 +280,11 @@ namespace QualeVo
             originalWheelData = new DamageData.WheelData[wheels.Length];
             damagedWheelData = new DamageData.WheelData[wheels.Length];
             wheelDetached = new bool[wheels.Length];
-            wheelModelLocalPositions = new Vector3[wheels.Length];
-            wheelModelParents = new Transform[wheels.Length];
             for (int i = 0; i < wheels.Length; i++)
             {
                 Vector3 position = wheels[i] ? root.InverseTransformPoint(wheels[i].transform.position) : Vector3.zero;
                 originalWheelData[i] = new DamageData.WheelData { wheelPosition = position };
                 damagedWheelData[i] = new DamageData.WheelData { wheelPosition = position };
-                if (wheels[i] && wheels[i].wheelModel)
-                {
-                    wheelModelParents[i] = wheels[i].wheelModel.parent;
-                    wheelModelLocalPositions[i] = wheels[i].wheelModel.localPosition;
-                }
             }
 
             parts = root.GetComponentsInChildren<RCCP_DetachablePart>(true);
@@ -611,15 +602,16 @@ namespace QualeVo
         }
 
         /// <summary>
-        /// Knocks a wheel off: the wheel stops carrying the vehicle, its model falls away as a loose body, and the
-        /// wheel-detached event is raised.
+        /// Knocks a wheel off: the wheel stops carrying the vehicle, a copy of its model falls away as a loose body (the
+        /// model itself hides until a repair), and the wheel-detached event is raised. A wheel its own OnRepair put back
+        /// can come off again.
         /// </summary>
         public void DetachWheel(RCCP_WheelCollider wheel)
         {
             Initialize();
 
             int index = Array.IndexOf(CarController.AllWheelColliders, wheel);
-            if (index < 0 || wheelDetached[index])
+            if (index < 0 || (wheelDetached[index] && !wheel.IsLive))
                 return;
 
             MarkDamaged();
@@ -630,15 +622,18 @@ namespace QualeVo
             if (wheel.wheelModel)
             {
                 Transform model = wheel.wheelModel;
-                model.SetParent(null, true);
-                Rigidbody body = model.gameObject.AddComponent<Rigidbody>();
+                GameObject debris = Instantiate(model.gameObject, model.position, model.rotation);
+                debris.name = model.name;
+                debris.transform.localScale = model.lossyScale;
+                Rigidbody body = debris.AddComponent<Rigidbody>();
                 body.mass = Mathf.Max(1f, wheel.wheelSettings.mass);
                 if (CarController.Rigid)
                     body.linearVelocity = CarController.Rigid.GetPointVelocity(model.position);
-                SphereCollider sphere = model.gameObject.AddComponent<SphereCollider>();
+                SphereCollider sphere = debris.AddComponent<SphereCollider>();
                 sphere.radius = wheel.Radius / Mathf.Max(1e-4f, model.lossyScale.y);
+                model.gameObject.SetActive(false);
                 wheel.detachedDebris.RemoveAll(piece => piece == null);
-                wheel.detachedDebris.Add(model.gameObject);
+                wheel.detachedDebris.Add(debris);
             }
 
             RCCP_Events.Event_OnRCCPWheelDetached(CarController, wheel);
@@ -702,19 +697,7 @@ namespace QualeVo
                 if (wheelDetached[i])
                 {
                     wheelDetached[i] = false;
-                    Transform model = wheels[i].wheelModel;
-                    if (model)
-                    {
-                        // The loose body goes at once, so the model is no longer a body of its own on the next step.
-                        DestroyImmediate(model.GetComponent<Collider>());
-                        DestroyImmediate(model.GetComponent<Rigidbody>());
-                        model.SetParent(wheelModelParents[i], false);
-                        model.localPosition = wheelModelLocalPositions[i];
-                        model.localRotation = Quaternion.identity;
-                        wheels[i].detachedDebris.Remove(model.gameObject);
-                    }
-                    wheels[i].enabled = true;
-                    wheels[i].solverLive = true;
+                    wheels[i].OnRepair();
                 }
             }
         }

@@ -312,7 +312,7 @@ namespace QualeVo
         }
 
         /// <summary>
-        /// The loose pieces this wheel left behind when it was knocked off (its model as a body of its own); a piece
+        /// The loose pieces this wheel left behind when it was knocked off (a copy of its model as a body of its own); a piece
         /// destroyed since counts as gone.
         /// </summary>
         [NonSerialized] public List<GameObject> detachedDebris = new List<GameObject>();
@@ -323,13 +323,15 @@ namespace QualeVo
         public float TotalSlip => new Vector2(published.forwardSlipLegacy, published.sidewaysSlipLegacy).magnitude;
 
         /// <summary>
-        /// The wheel's part of a repair: the wheel carries the vehicle again, the tire gets its pressure back, and debris
-        /// destroyed since leaves the list.
+        /// The wheel's part of a repair: the wheel carries the vehicle again with its model shown, the tire gets its
+        /// pressure back, and debris destroyed since leaves the list.
         /// </summary>
         public void OnRepair()
         {
             enabled = true;
             solverLive = true;
+            if (wheelModel)
+                wheelModel.gameObject.SetActive(true);
             Inflate();
             detachedDebris.RemoveAll(piece => piece == null);
         }
