@@ -572,7 +572,9 @@ namespace QualeVo.Host
                 Resources.Register("RCCP_GroundMaterials", ground);
 
                 var prototypes = ScriptableObject.CreateInstance<RCCP_PrototypeContent>();
-                prototypes.vehicles = new[] { Car("Prototype Car", Vector3.zero, Quaternion.identity) };
+                // Another model than the player's car: its body mesh is finer, so its damage data does not fit that car.
+                prototypes.vehicles = new[] { Car("Prototype Car", Vector3.zero, Quaternion.identity,
+                    root => root.transform.Find("Body").GetComponent<MeshFilter>().sharedMesh = GridBox(14)) };
                 Resources.Register("RCCP_PrototypeContent", prototypes);
             }
             finally

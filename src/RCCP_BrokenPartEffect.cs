@@ -38,7 +38,8 @@ namespace QualeVo
         public float swingPerAcceleration = 2f;
 
         /// <summary>
-        /// True while a broken part is being animated this frame.
+        /// True while the effect runs live this frame: time runs and at least one of its parts is switched on, following
+        /// the vehicle's damage.
         /// </summary>
         public bool isSimulating { get; private set; }
 
@@ -73,7 +74,7 @@ namespace QualeVo
 
             bool lightBroken = headLight && damage.GetZoneHealth(RCCP_DamageZone.Front) < headLightBreakHealth;
             bool exhaustLoose = exhaust && damage.GetZoneHealth(RCCP_DamageZone.Rear) < exhaustBreakHealth;
-            isSimulating = lightBroken || exhaustLoose;
+            isSimulating = (headLight && headLight.enabled && headLight.gameObject.activeInHierarchy) || (exhaust && exhaust.gameObject.activeInHierarchy);
 
             if (headLight)
             {

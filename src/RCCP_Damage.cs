@@ -90,9 +90,9 @@ namespace QualeVo
         [Tooltip("If on, each hit lowers the health of the side it landed on (front, rear, left, right). RCCP_DamageMechanics reads it for engine damage and fire, the damage HUDs show it.")]
         public bool trackZoneHealth = true;
 
-        [Tooltip("The share of a side's health that a dent as deep as Maximum damage takes. At 0.6, two such hits wreck the side.")]
+        [Tooltip("The share of a side's health that a dent as deep as Maximum damage takes. At 0.3, the fourth such hit wrecks the side.")]
         [Min(0f)]
-        public float zoneDamageMultiplier = 0.6f;
+        public float zoneDamageMultiplier = 0.3f;
 
         [Tooltip("If on, hits push the wheels near them out of position.")]
         public bool wheelDamage = true;

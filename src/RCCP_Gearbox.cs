@@ -170,22 +170,25 @@ namespace QualeVo
         }
 
         /// <summary>
-        /// Shifts into the gear as a driver picks it; the same timed shift as ShiftToGear.
+        /// Shifts into the gear as a driver picks it; the same timed shift as ShiftToGear. The automatic takes over
+        /// again from there if an outside selection held it.
         /// </summary>
         public void selectGear(int gear)
         {
+            overrideGear = false;
             ShiftToGear(gear);
         }
 
         /// <summary>
-        /// A gear chosen from outside (-1 is reverse): at once, or as a timed shift. False when the gear does not exist
-        /// or another shift is under way.
+        /// A gear chosen from outside (-1 is reverse): at once, or as a timed shift. The gearbox holds it (overrideGear)
+        /// until a driver picks a gear. False when the gear does not exist or another shift is under way.
         /// </summary>
         public bool SelectGearExternally(int gear, bool immediate)
         {
             if (gear < -1 || gear >= gearRatios.Length || (shiftingNow && !immediate))
                 return false;
 
+            overrideGear = true;
             automaticGearSelector = gear < 0 ? SemiAutomaticDNRPGear.R : SemiAutomaticDNRPGear.D;
             shiftingNow = false;
             ShiftToGear(gear);

@@ -25,6 +25,10 @@ namespace QualeVo
 
         const int WheelStride = RCCP_ReplayDirector.MaxWheelsPerVehicle;
 
+        // A jump shorter than this (a car set down beside another, a reset on the spot) stays in its run and plays back
+        // as a jump; a longer one (a respawn, a transport elsewhere) starts the slot over.
+        const float RestartJump = 20f;
+
         readonly RCCP_ReplayDirector director;
         readonly RCCP_ReplayBuffer buffer;
         readonly RCCP_CarController[] slots;
@@ -292,13 +296,14 @@ namespace QualeVo
                 row.velocity = rb.linearVelocity;
                 row.angularVelocity = rb.angularVelocity;
 
-                // A gap, or a jump the vehicle's wheel solver took for a teleport in the last step, starts a new run:
-                // from the frame the jumped pose was first written in.
+                // A gap, or a long jump the vehicle's wheel solver took for a teleport in the last step, starts a new
+                // run: from the frame the jumped pose was first written in.
                 if (slotFirstFrames[s] < frame && buffer.Contains(frame - 1))
                 {
                     if ((buffer.Vehicle(frame - 1, s).flags & RCCP_ReplayVehicleFlags.Present) == 0)
                         slotFirstFrames[s] = frame;
-                    else if (car.WheelSolver != null && car.WheelSolver.TeleportDetectedLastStep && slotFirstFrames[s] < frame - 1)
+                    else if (car.WheelSolver != null && car.WheelSolver.TeleportDetectedLastStep && slotFirstFrames[s] < frame - 1 && buffer.Contains(frame - 2)
+                             && (buffer.Vehicle(frame - 1, s).position - buffer.Vehicle(frame - 2, s).position).magnitude > RestartJump)
                         slotFirstFrames[s] = frame - 1;
                 }
 

@@ -97,7 +97,14 @@ namespace UnityEngine
             running.Remove(co);
         }
 
+        // Coroutines resume in the order they last yielded: one started by another runs before it on later frames.
         static void Step(Coroutine co)
+        {
+            Advance(co);
+            if (!co.done && running.Remove(co)) running.Add(co);
+        }
+
+        static void Advance(Coroutine co)
         {
             while (!co.done)
             {
