@@ -46,7 +46,7 @@ namespace UnityEngine
                 // The list in place (nothing here changes it), so the lookup scripts make every frame allocates nothing.
                 cameras.RemoveAll(c => c.destroyed);
                 foreach (Camera c in cameras)
-                    if (c.gameObject != null && !c.gameObject.isAsset && c.enabled && c.gameObject.activeInHierarchy && c.CompareTag("MainCamera")) return c;
+                    if (Active(c) && c.CompareTag("MainCamera")) return c;
                 return null;
             }
         }
@@ -55,21 +55,14 @@ namespace UnityEngine
         {
             get
             {
-                var list = new List<Camera>();
-                foreach (Camera c in Live())
-                    if (c.enabled && c.gameObject.activeInHierarchy) list.Add(c);
-                return list.ToArray();
+                cameras.RemoveAll(c => c.destroyed);
+                return cameras.FindAll(Active).ToArray();
             }
         }
 
         public static int allCamerasCount => allCameras.Length;
 
-        static IEnumerable<Camera> Live()
-        {
-            cameras.RemoveAll(c => c.destroyed);
-            foreach (Camera c in cameras.ToArray())
-                if (c.gameObject != null && !c.gameObject.isAsset) yield return c;
-        }
+        static bool Active(Camera c) => c.gameObject != null && !c.gameObject.isAsset && c.enabled && c.gameObject.activeInHierarchy;
 
         internal static void ResetState() => cameras.Clear();
 
