@@ -1,7 +1,8 @@
 // Stand-in for the engine's API: Joint, FixedJoint, HingeJoint and ConfigurableJoint with their value types,
 // mapped to Jitter2 constraints (ball socket, fixed angle, hinge angle, twist and cone limits, point on line or
-// plane, distance limit, angular motor); position drives and springs are applied as implicit torques each step.
-// JointBuilder makes the constraints from a joint's anchors and frame.
+// plane, distance limit, angular motor); position drives and springs are applied as implicit torques each step, and a
+// ConfigurableJoint's projection sets a strayed body back on its locked axes. JointBuilder makes the constraints from a
+// joint's anchors and frame.
 using System;
 using System.Collections.Generic;
 using Jitter2.Dynamics.Constraints;
@@ -220,6 +221,30 @@ namespace UnityEngine
         }
 
         internal bool WorldFrame => configuredInWorldSpaceValue;
+
+        /// <summary>
+        /// Projection, before the step: with the linear axes locked, a body whose anchor strays from the connected
+        /// anchor by more than projectionDistance is moved back onto it; with PositionAndRotation and the angular axes
+        /// locked too, a body turned from its joint pose by more than projectionAngle is turned back. Poses only, as
+        /// the engine's projection, so a connected body set somewhere else brings its locked parts along.
+        /// </summary>
+        internal void Project()
+        {
+            Rigidbody rb = js.body, other = js.connected;
+            if (projectionMode == JointProjectionMode.None || !js.built || !js.hasReference || rb == null || rb.jb == null || rb.isKinematic) return;
+            if (xMotionValue != ConfigurableJointMotion.Locked || yMotionValue != ConfigurableJointMotion.Locked || zMotionValue != ConfigurableJointMotion.Locked) return;
+            bool moved = false;
+            if (projectionMode == JointProjectionMode.PositionAndRotation && angularXMotionValue == ConfigurableJointMotion.Locked
+                && angularYMotionValue == ConfigurableJointMotion.Locked && angularZMotionValue == ConfigurableJointMotion.Locked)
+            {
+                Quaternion target = (other != null ? other.rot : Quaternion.identity) * js.reference;
+                if (Quaternion.Angle(rb.rot, target) > projectionAngle) { rb.rot = target; moved = true; }
+            }
+            Vector3 connectedAnchorWorld = other != null ? other.pos + other.rot * Vector3.Scale(other.transform.lossyScale, connectedAnchor) : connectedAnchor;
+            Vector3 error = connectedAnchorWorld - (rb.pos + rb.rot * Vector3.Scale(transform.lossyScale, anchor));
+            if (error.magnitude > projectionDistance) { rb.pos += error; moved = true; }
+            if (moved) PhysicsWorld.PushPose(rb);
+        }
 
         internal override void Build(JointBuilder b)
         {

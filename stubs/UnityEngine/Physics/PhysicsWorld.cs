@@ -728,6 +728,8 @@ namespace UnityEngine
             w.Gravity = ToJ(Physics.gravity);
             w.SolverIterations = (Math.Max(1, Physics.defaultSolverIterations), Math.Max(0, Physics.defaultSolverVelocityIterations * 2));
             forced.Clear();
+            foreach (Joint j in joints)
+                if (j is ConfigurableJoint cj) cj.Project();
 
             foreach (Rigidbody rb in bodies)
             {
