@@ -755,6 +755,7 @@ namespace UnityEngine
             impulses.Clear();
             stepContacts.Clear();
             w.Step(dt, false);
+            Depenetrate(dt);
 
             List<Rigidbody> written = writtenBodies;
             written.Clear();
@@ -1038,6 +1039,42 @@ namespace UnityEngine
                 if ((used & 2) != 0) sums[1] += ToV(cd.Contact1.Normal) * cd.Contact1.Impulse;
                 if ((used & 4) != 0) sums[2] += ToV(cd.Contact2.Normal) * cd.Contact2.Impulse;
                 if ((used & 8) != 0) sums[3] += ToV(cd.Contact3.Normal) * cd.Contact3.Impulse;
+            }
+        }
+
+        /// <summary>
+        /// Jitter2 parts overlapping bodies by a fifth of their overlap a step; the engine pushes the whole overlap out
+        /// in the step, no faster than maxDepenetrationVelocity. The rest is moved here, shared by inverse mass (poses only).
+        /// </summary>
+        static void Depenetrate(float dt)
+        {
+            Span<ContactData> contacts = world.RawData.ActiveContacts;
+            for (int i = 0; i < contacts.Length; i++)
+            {
+                ref ContactData cd = ref contacts[i];
+                uint valid = cd.UsageMask & 0xF;
+                if (valid == 0 || !owners.TryGetValue(cd.Key.Key1, out Collider c1) || !owners.TryGetValue(cd.Key.Key2, out Collider c2)) continue;
+                ref RigidBodyData d1 = ref cd.Body1.Data;
+                ref RigidBodyData d2 = ref cd.Body2.Data;
+                float m1 = d1.MotionType == MotionType.Dynamic ? d1.InverseMassVector.X : 0f;
+                float m2 = d2.MotionType == MotionType.Dynamic ? d2.InverseMassVector.X : 0f;
+                if (!(m1 + m2 > 0f)) continue;
+                float depth = 0f;
+                JVector normal = JVector.Zero;
+                for (int k = 0; k < 4; k++)
+                {
+                    if ((valid & (1u << k)) == 0) continue;
+                    ref ContactData.Contact contact = ref k == 0 ? ref cd.Contact0 : ref k == 1 ? ref cd.Contact1 : ref k == 2 ? ref cd.Contact2 : ref cd.Contact3;
+                    // The normal points from body 1 to body 2; body 1's point past body 2's along it is overlap.
+                    float d = JVector.Dot(d1.Position + contact.RelativePosition1 - d2.Position - contact.RelativePosition2, contact.Normal);
+                    if (d > depth) { depth = d; normal = contact.Normal; }
+                }
+                Rigidbody r1 = c1.state.body, r2 = c2.state.body;
+                float limit = Mathf.Min(r1 != null ? r1.maxDepenetrationVelocity : float.PositiveInfinity, r2 != null ? r2.maxDepenetrationVelocity : float.PositiveInfinity);
+                float push = Mathf.Min(depth - ContactData.Contact.AllowedPenetration, limit * dt);
+                if (!(push > 0f)) continue;
+                d1.Position -= normal * (push * m1 / (m1 + m2));
+                d2.Position += normal * (push * m2 / (m1 + m2));
             }
         }
 

@@ -67,7 +67,7 @@ namespace UnityEngine
         public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public float maxAngularVelocity { get => maxAngularVelocityValue; set => maxAngularVelocityValue = Mathf.Max(0f, value); }
         public float maxLinearVelocity { get => maxLinearVelocityValue; set => maxLinearVelocityValue = Mathf.Max(0f, value); }
-        public float maxDepenetrationVelocity { get; set; } = 1e32f;
+        public float maxDepenetrationVelocity { get; set; } = Physics.defaultMaxDepenetrationVelocity;
         public int solverIterations { get; set; } = Physics.defaultSolverIterations;
         public int solverVelocityIterations { get; set; } = Physics.defaultSolverVelocityIterations;
         public RigidbodyInterpolation interpolation { get; set; }
