@@ -1,6 +1,7 @@
 // Stand-in for the engine's physics scene: the Jitter2 world behind Rigidbody, Collider and Joint. Before each
-// step it takes the transforms' poses and the colliders' changes, applies the deferred forces and the joint
-// drives; after it writes the poses back and sends the collision and trigger messages.
+// step it takes the transforms' poses and the colliders' changes, projects strayed jointed bodies, applies the deferred
+// forces and the joint drives; after it pushes overlapping bodies apart, writes the poses back and sends the collision
+// and trigger messages.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
