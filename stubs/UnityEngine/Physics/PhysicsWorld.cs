@@ -1065,7 +1065,7 @@ namespace UnityEngine
                 for (int k = 0; k < 4; k++)
                 {
                     if ((valid & (1u << k)) == 0) continue;
-                    ref ContactData.Contact contact = ref k == 0 ? ref cd.Contact0 : ref k == 1 ? ref cd.Contact1 : ref k == 2 ? ref cd.Contact2 : ref cd.Contact3;
+                    ref ContactData.Contact contact = ref ContactAt(ref cd, k);
                     // The normal points from body 1 to body 2; body 1's point past body 2's along it is overlap.
                     float d = JVector.Dot(d1.Position + contact.RelativePosition1 - d2.Position - contact.RelativePosition2, contact.Normal);
                     if (d > depth) { depth = d; normal = contact.Normal; }
@@ -1077,6 +1077,12 @@ namespace UnityEngine
                 d1.Position -= normal * (push * m1 / (m1 + m2));
                 d2.Position += normal * (push * m2 / (m1 + m2));
             }
+        }
+
+        /// <summary>Contact k (0 to 3) of an arbiter's manifold.</summary>
+        static ref ContactData.Contact ContactAt(ref ContactData cd, int k)
+        {
+            return ref k == 0 ? ref cd.Contact0 : ref k == 1 ? ref cd.Contact1 : ref k == 2 ? ref cd.Contact2 : ref cd.Contact3;
         }
 
         // ---------------------------------------------------------------- collision and trigger messages
@@ -1164,7 +1170,7 @@ namespace UnityEngine
                 for (int k = 0; k < 4; k++)
                 {
                     if ((valid & (1u << k)) == 0) continue;
-                    ref ContactData.Contact contact = ref k == 0 ? ref cd.Contact0 : ref k == 1 ? ref cd.Contact1 : ref k == 2 ? ref cd.Contact2 : ref cd.Contact3;
+                    ref ContactData.Contact contact = ref ContactAt(ref cd, k);
                     Vector3 w1 = ToV(p1) + ToV(contact.RelativePosition1), w2 = ToV(p2) + ToV(contact.RelativePosition2);
                     // Jitter's normal points from body 1 to body 2 and a positive impulse pushes body 2 along it.
                     Vector3 n = ToV(contact.Normal);
