@@ -65,8 +65,8 @@ namespace QualeVo
         }
 
         /// <summary>
-        /// Moves the vehicle to the pose at once. With resetVelocity it arrives at rest; the wheels start afresh either
-        /// way.
+        /// Moves the vehicle to the pose at once. With resetVelocity it arrives at rest: every body of it (the parts on
+        /// their joints too) stopped and a running engine back at idle. The wheels start afresh either way.
         /// </summary>
         public static void Transport(RCCP_CarController car, Vector3 position, Quaternion rotation, bool resetVelocity)
         {
@@ -77,8 +77,14 @@ namespace QualeVo
 
             if (resetVelocity)
             {
-                rigid.linearVelocity = Vector3.zero;
-                rigid.angularVelocity = Vector3.zero;
+                foreach (Rigidbody body in car.GetComponentsInChildren<Rigidbody>())
+                {
+                    body.linearVelocity = Vector3.zero;
+                    body.angularVelocity = Vector3.zero;
+                }
+
+                if (car.Engine)
+                    car.Engine.engineRPM = car.Engine.engineRunning ? car.Engine.minEngineRPM : 0f;
             }
 
             rigid.position = position;

@@ -51,8 +51,11 @@ namespace QualeVo.Tests
             Assert.Matches(@"FINISHED  \|  SELECT RETRY</color>\\n1\d\.\d{3} s  \|  1\d\d\.\d km/h", shown);
             Assert.Contains("HUD/Task Banner/Title: TASK COMPLETE", shown);
 
-            Assert.Contains("HUD/Status: READY", session.Run("release W", "wait 3", "click Retry", "wait 1", "show"));
-            Assert.InRange(Player.Rigid.position.z, -4.5f, 0f);
+            // A Retry of the moving car leaves it standing at the spawn, and the next attempt stages as a fresh one.
+            string retried = session.Run("release W", "wait 3", "click Retry", "wait 2", "show");
+            Assert.Contains("HUD/Status: READY", retried);
+            Assert.Matches(@"Car: pos \(0\.00, 0\.\d\d, -4\.\d\d\) speed 0\.0 km/h", retried);
+            Assert.Contains("HUD/Status: STAGED\\nGREEN IN", Stage(session, true));
         }
 
         [Fact]
