@@ -44,7 +44,7 @@ namespace QualeVo.Host
         {
             this.output = output ?? new StringWriter();
             Debug.sink = (type, text) => this.output.WriteLine(Debug.Prefix(type) + text);
-            Application.persistentPath = dataPath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QualeVo");
+            Application.persistentPath = dataPath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "QualeVo");
             Directory.CreateDirectory(Application.persistentPath);
             Application.quitRequested = () => Quit = true;
             Resources.folders.Clear();

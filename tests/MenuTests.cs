@@ -8,7 +8,7 @@ using Xunit;
 
 namespace QualeVo.Tests
 {
-    /// <summary>The demo hub's menu and the task banner.</summary>
+    /// <summary>The program's data folder, the demo hub's menu and the task banner.</summary>
     public class MenuTests
     {
         internal static string TempData() => Directory.CreateTempSubdirectory("qualevo-test-").FullName;
@@ -32,6 +32,24 @@ namespace QualeVo.Tests
             Assert.Contains("scene: menu", back);
             Assert.Contains("Demo Hub/Menu/Preview/Title: DRIFT", back);
             Assert.Single(Object.FindObjectsByType<SandboxDemoHub>(FindObjectsSortMode.None));
+        }
+
+        [Fact]
+        public void SavedDataGoToTheUsersDataFolderOnANewAccount()
+        {
+            string home = TempData(), previousHome = System.Environment.GetEnvironmentVariable("HOME"), previousData = System.Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            System.Environment.SetEnvironmentVariable("HOME", home);
+            System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+            try
+            {
+                using var session = new Session("menu");
+                Assert.Equal(Path.Combine(home, ".local", "share", "QualeVo"), Application.persistentDataPath);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("HOME", previousHome);
+                System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousData);
+            }
         }
 
         [Fact]

@@ -64,6 +64,8 @@ namespace QualeVo.Tests
             string data = MenuTests.TempData();
             using (var session = new Session("track", data))
             {
+                string telemetry = session.Run("press Escape", "wait 0.1", "click Category_Display", "set \"GaugeStyle Dropdown\" Telemetry", "click CloseButton", "wait 0.5", "show");
+                Assert.Equal("7", Shown(telemetry, "HUD/Telemetry/Tick_7"));
                 session.Run("press Escape", "wait 0.1", "click Category_Display", "set \"GaugeStyle Dropdown\" Digital", "click CloseButton", "wait 0.5");
                 Assert.True(Find("Gauge Digital").activeSelf);
                 Assert.False(Find("Gauge Radial").activeSelf);

@@ -86,7 +86,8 @@ namespace QualeVo.Host
             Image telemetryFill = Img("RPM Bar", telemetry, new Vector2(0f, 70f), new Vector2(600f, 16f), "bar");
             telemetryFill.type = Image.Type.Filled;
             dashboard.telemetryRpmFill = telemetryFill;
-            dashboard.telemetryTicks = new[] { Tick("Tick", telemetry) };
+            // The bar's scale labels are texts themselves: the dashboard writes a telemetry tick's own text.
+            dashboard.telemetryTicks = new[] { Text("Tick", telemetry, "0", Vector2.zero, new Vector2(40f, 24f), 16).rectTransform };
             dashboard.telemetryAbsIndicator = new Graphic[] { Img("ABS", telemetry, new Vector2(200f, 20f), new Vector2(48f, 24f), "indicator") };
             dashboard.telemetryEspIndicator = new Graphic[] { Img("ESP", telemetry, new Vector2(200f, -10f), new Vector2(48f, 24f), "indicator") };
             dashboard.telemetryTcsIndicator = new Graphic[] { Img("TCS", telemetry, new Vector2(200f, -40f), new Vector2(48f, 24f), "indicator") };
