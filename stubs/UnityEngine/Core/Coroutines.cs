@@ -26,7 +26,6 @@ namespace UnityEngine
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
     public sealed class WaitForFixedUpdate : YieldInstruction { }
@@ -61,14 +60,12 @@ namespace UnityEngine
     public sealed class WaitUntil : CustomYieldInstruction
     {
         readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
         public override bool keepWaiting => !predicate();
     }
 
     public sealed class WaitWhile : CustomYieldInstruction
     {
         readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
         public override bool keepWaiting => predicate();
     }
 
@@ -205,12 +202,6 @@ namespace UnityEngine
         {
             foreach (Coroutine co in owner.coroutines.ToArray())
                 if (co.root == routine) Finish(co);
-        }
-
-        internal static void StopByName(MonoBehaviour owner, string name)
-        {
-            foreach (Coroutine co in owner.coroutines.ToArray())
-                if (co.methodName == name) Finish(co);
         }
 
         internal static void StopAll(MonoBehaviour owner)

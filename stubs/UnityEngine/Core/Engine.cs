@@ -395,12 +395,6 @@ namespace UnityEngine
         /// <summary>Told of each destroyed component, so other parts of the stand-in can drop it (physics bodies, colliders).</summary>
         internal static Action<Component> componentDestroyed;
 
-        internal static void AddInvoke(MonoBehaviour mb, string method, float time, float repeat)
-        {
-            mb.invokes.Add(new InvokeCall { method = method, due = Time.timeAsDouble + time, repeat = repeat });
-            if (!invokers.Contains(mb)) invokers.Add(mb);
-        }
-
         static readonly List<MonoBehaviour> invokers = new List<MonoBehaviour>();
 
         // ---------------------------------------------------------------- frame loop

@@ -8,31 +8,16 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
-    public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
 
     [Serializable]
     public abstract class UnityEventBase
     {
         [NonSerialized] internal List<Delegate> calls = new List<Delegate>();
 
-        public int GetPersistentEventCount() => 0;
-        public string GetPersistentMethodName(int index) => string.Empty;
-        public Object GetPersistentTarget(int index) => null;
         public void RemoveAllListeners() => calls.Clear();
 
         protected void Add(Delegate d) { if (d != null) calls.Add(d); }
         protected void Remove(Delegate d) { int i = calls.LastIndexOf(d); if (i >= 0) calls.RemoveAt(i); }
-        internal int ListenerCount => calls.Count;
-
-        protected void Call(params object[] args)
-        {
-            foreach (Delegate d in calls.ToArray())
-            {
-                try { d.DynamicInvoke(args); }
-                catch (System.Reflection.TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-            }
-        }
     }
 
     [Serializable]
@@ -65,21 +50,5 @@ namespace UnityEngine.Events
                 catch (Exception e) { Debug.LogException(e); }
             }
         }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1> call) => Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => Remove(call);
-        public void Invoke(T0 arg0, T1 arg1) => Call(arg0, arg1);
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1, T2> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1, T2> call) => Add(call);
-        public void RemoveListener(UnityAction<T0, T1, T2> call) => Remove(call);
-        public void Invoke(T0 arg0, T1 arg1, T2 arg2) => Call(arg0, arg1, arg2);
     }
 }

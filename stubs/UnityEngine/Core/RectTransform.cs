@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public sealed class RectTransform : Transform
     {
-        public enum Edge { Left, Right, Top, Bottom }
         public enum Axis { Horizontal, Vertical }
 
         [SerializeField] Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
@@ -15,9 +14,6 @@ namespace UnityEngine
         [SerializeField] Vector2 m_AnchoredPosition;
         [SerializeField] Vector2 m_SizeDelta = new Vector2(100f, 100f);
         [SerializeField] Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
-
-        public static event ReapplyDrivenProperties reapplyDrivenProperties;
-        public delegate void ReapplyDrivenProperties(RectTransform driven);
 
         internal RectTransform() { }
 
@@ -48,16 +44,8 @@ namespace UnityEngine
             set { m_AnchoredPosition = value; Relayout(); }
         }
 
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, localPositionValue.z);
-            set { localPositionValue.z = value.z; anchoredPosition = new Vector2(value.x, value.y); }
-        }
-
         /// <summary>The parent's rectangle in its local space; empty for a root (a root canvas sizes itself to the screen).</summary>
         Rect ParentRect => parentValue is RectTransform p ? p.rect : default;
-
-        bool IsRoot => !(parentValue is RectTransform);
 
         public Rect rect
         {
@@ -141,18 +129,6 @@ namespace UnityEngine
             sizeDelta = d;
         }
 
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            Vector2 min = m_AnchorMin, max = m_AnchorMax, pos = m_AnchoredPosition, delta = m_SizeDelta;
-            min[axis] = max[axis] = end ? 1f : 0f;
-            delta[axis] = size;
-            pos[axis] = end ? -inset - size * (1f - m_Pivot[axis]) : inset + size * m_Pivot[axis];
-            m_AnchorMin = min; m_AnchorMax = max; m_SizeDelta = delta; m_AnchoredPosition = pos;
-            Relayout();
-        }
-
         public void GetLocalCorners(Vector3[] corners)
         {
             Rect r = rect;
@@ -168,7 +144,5 @@ namespace UnityEngine
             Matrix4x4 m = localToWorldMatrix;
             for (int i = 0; i < 4; i++) corners[i] = m.MultiplyPoint(corners[i]);
         }
-
-        public void ForceUpdateRectTransforms() => Relayout();
     }
 }

@@ -11,16 +11,7 @@ namespace UnityEngine
         readonly string content;
         public TextAsset() : this(string.Empty) { }
         public TextAsset(string text) { content = text ?? string.Empty; }
-        public string text => content;
-        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(content);
-        public long dataSize => bytes.Length;
         public override string ToString() => content;
-    }
-
-    public class ResourceRequest : AsyncOperation
-    {
-        internal Object result;
-        public Object asset => result;
     }
 
     public static class Resources
@@ -53,30 +44,6 @@ namespace UnityEngine
             if (asset != null) loaded[(path, type)] = asset;
             return asset;
         }
-
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            var list = new List<T>();
-            foreach (var pair in registered)
-                if ((path.Length == 0 || pair.Key.StartsWith(path)) && pair.Value is T t) list.Add(t);
-            return list.ToArray();
-        }
-
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object
-        {
-            var request = new ResourceRequest { result = Load<T>(path) };
-            request.Complete();
-            return request;
-        }
-
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            var op = new AsyncOperation();
-            op.Complete();
-            return op;
-        }
-
-        public static void UnloadAsset(Object asset) { }
 
         static string FindFile(string path)
         {

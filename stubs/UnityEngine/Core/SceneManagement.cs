@@ -13,7 +13,6 @@ namespace UnityEngine
         internal bool done;
         public bool isDone => done;
         public float progress => progressValue;
-        public int priority { get; set; }
         public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed;
 
@@ -29,15 +28,6 @@ namespace UnityEngine
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
-    public enum LocalPhysicsMode { None, Physics2D, Physics3D }
-    public enum UnloadSceneOptions { None, UnloadAllEmbeddedSceneObjects }
-
-    public struct LoadSceneParameters
-    {
-        public LoadSceneMode loadSceneMode;
-        public LocalPhysicsMode localPhysicsMode;
-        public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; localPhysicsMode = LocalPhysicsMode.None; }
-    }
 
     internal sealed class SceneData
     {
@@ -66,17 +56,7 @@ namespace UnityEngine.SceneManagement
         public string path => data?.path;
         public int buildIndex => data?.buildIndex ?? -1;
         public bool isLoaded => data != null && data.isLoaded;
-        public bool isDirty => false;
-        public int rootCount => data?.roots.Count ?? 0;
         public bool IsValid() => data != null && data.isLoaded;
-
-        public GameObject[] GetRootGameObjects() => data == null ? new GameObject[0] : data.roots.FindAll(g => g).ToArray();
-
-        public void GetRootGameObjects(List<GameObject> rootGameObjects)
-        {
-            rootGameObjects.Clear();
-            if (data != null) rootGameObjects.AddRange(data.roots.FindAll(g => g));
-        }
 
         public bool Equals(Scene other) => data == other.data;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
@@ -96,10 +76,6 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene> sceneUnloaded;
         public static event UnityAction<Scene, Scene> activeSceneChanged;
-
-        public static int sceneCount => loadedScenes.Count;
-        public static int loadedSceneCount => loadedScenes.Count;
-        public static int sceneCountInBuildSettings => entries.Count;
 
         /// <summary>Registers a scene the host can build, by name and path.</summary>
         internal static void Register(string name, string path, Action build)
@@ -156,20 +132,6 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => new Scene(active);
 
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.IsValid()) return false;
-            Scene old = GetActiveScene();
-            active = scene.data;
-            activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
-
-        public static Scene GetSceneAt(int index) => new Scene(loadedScenes[index]);
-        public static Scene GetSceneByName(string name) => new Scene(loadedScenes.Find(s => s.name == name));
-        public static Scene GetSceneByPath(string path) => new Scene(loadedScenes.Find(s => s.path == path));
-        public static Scene GetSceneByBuildIndex(int index) => new Scene(loadedScenes.Find(s => s.buildIndex == index));
-
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
             if (!scene.IsValid() || go.transform.parent != null) return;
@@ -177,34 +139,10 @@ namespace UnityEngine.SceneManagement
             Engine.AddRoot(go, scene.data);
         }
 
-        public static Scene CreateScene(string name)
-        {
-            var data = new SceneData { name = name, path = string.Empty, isLoaded = true };
-            loadedScenes.Add(data);
-            return new Scene(data);
-        }
-
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => Queue(Require(Find(sceneName), sceneName), mode, null);
         public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => Queue(Require(Find(sceneBuildIndex), "#" + sceneBuildIndex), mode, null);
-        public static Scene LoadScene(string sceneName, LoadSceneParameters parameters) { LoadScene(sceneName, parameters.loadSceneMode); return default; }
 
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => QueueAsync(Find(sceneName), sceneName, mode);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => QueueAsync(Find(sceneBuildIndex), "#" + sceneBuildIndex, mode);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters) => LoadSceneAsync(sceneName, parameters.loadSceneMode);
-
-        public static AsyncOperation UnloadSceneAsync(Scene scene)
-        {
-            var op = new AsyncOperation();
-            if (scene.IsValid()) Unload(scene.data);
-            op.Complete();
-            return op;
-        }
-
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
 
         static SceneEntry Require(SceneEntry entry, string name)
         {

@@ -12,29 +12,20 @@ namespace UnityEngine
         public static float timeScale { get => scale; set => scale = value < 0f ? 0f : value; }
         public static float fixedDeltaTime { get => fixedDelta; set => fixedDelta = value > 1e-4f ? value : 1e-4f; }
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static float maximumParticleDeltaTime { get; set; } = 0.03f;
         public static float captureDeltaTime { get; set; }
-        public static int captureFramerate { get; set; }
 
         public static bool inFixedTimeStep => inFixed;
         public static float deltaTime => inFixed ? fixedDelta : (float)frameDelta;
         public static float unscaledDeltaTime => inFixed ? fixedDelta : (float)frameUnscaledDelta;
-        public static float fixedUnscaledDeltaTime => fixedDelta;
-        public static float smoothDeltaTime => (float)frameDelta;
         public static float time => (float)timeAsDouble;
         public static double timeAsDouble => inFixed ? fixedTimeValue : frameTime;
         public static float fixedTime => (float)fixedTimeValue;
         public static double fixedTimeAsDouble => fixedTimeValue;
-        public static float fixedUnscaledTime => (float)fixedUnscaledTimeValue;
-        public static double fixedUnscaledTimeAsDouble => fixedUnscaledTimeValue;
         public static float unscaledTime => (float)frameUnscaledTime;
         public static double unscaledTimeAsDouble => frameUnscaledTime;
         public static float realtimeSinceStartup => (float)frameUnscaledTime;
         public static double realtimeSinceStartupAsDouble => frameUnscaledTime;
-        public static float timeSinceLevelLoad => (float)(frameTime - levelLoadTime);
-        public static double timeSinceLevelLoadAsDouble => frameTime - levelLoadTime;
         public static int frameCount => frames;
-        public static int renderedFrameCount => frames;
 
         static double levelLoadTime;
 

@@ -17,32 +17,13 @@ namespace UnityEngine.InputSystem
         internal bool synthetic;
 
         public string name => controlName;
-        public string displayName => display ?? controlName;
-        public string shortDisplayName => displayName;
         public InputControl parent => parentControl;
         public InputDevice device => this as InputDevice ?? parentControl?.device;
-        public ReadOnlyArray<InputControl> children => childList.ToArray();
-        public bool isSynthetic => synthetic;
         public string path => parentControl == null ? "/" + controlName : parentControl.path + "/" + controlName;
         public virtual string layout => GetType().Name.EndsWith("Control") ? GetType().Name.Substring(0, GetType().Name.Length - 7) : GetType().Name;
         public abstract Type valueType { get; }
         public abstract object ReadValueAsObject();
         public virtual float EvaluateMagnitude() => 0f;
-        public float magnitude => EvaluateMagnitude();
-
-        public InputControl this[string path] => TryGetChildControl(path) ?? throw new KeyNotFoundException($"Cannot find control '{path}' as child of '{this}'");
-
-        public InputControl TryGetChildControl(string path)
-        {
-            InputControl current = this;
-            foreach (string segment in path.Split('/'))
-            {
-                if (segment.Length == 0) continue;
-                current = current.Child(segment);
-                if (current == null) return null;
-            }
-            return current;
-        }
 
         internal InputControl Child(string segment)
         {
@@ -112,9 +93,6 @@ namespace UnityEngine.InputSystem.Controls
         public override float ReadValue() => source != null ? source() : stored;
         public override float ReadValueFromPreviousFrame() => previous;
         public override float EvaluateMagnitude() => Mathf.Abs(ReadValue());
-
-        /// <summary>For tests: the control takes this value at the next input update (next frame or InputSystem.Update()).</summary>
-        internal void SetValue(float value) => InputSystem.Queue(new[] { this }, new[] { value }, 1);
     }
 
     public class ButtonControl : AxisControl
@@ -123,17 +101,11 @@ namespace UnityEngine.InputSystem.Controls
         public float pressPointOrDefault => pressPoint > 0f ? pressPoint : InputSystem.settings.defaultButtonPressPoint;
         public bool isPressed => ReadValue() >= pressPointOrDefault;
         public bool wasPressedThisFrame => isPressed && !(previous >= pressPointOrDefault);
-        public bool wasReleasedThisFrame => !isPressed && previous >= pressPointOrDefault;
-
-        /// <summary>For tests: pressed or released at the next input update.</summary>
-        internal void SetPressed(bool pressed) => SetValue(pressed ? 1f : 0f);
     }
 
     public class KeyControl : ButtonControl
     {
         internal Key key;
-        public Key keyCode => key;
-        public int scanCode => (int)key;
     }
 
     public class AnyKeyControl : ButtonControl
@@ -213,7 +185,6 @@ namespace UnityEngine.InputSystem.Controls
             delta.x.resetEachUpdate = delta.y.resetEachUpdate = true;
         }
 
-        public bool isInProgress => press.isPressed;
         public override Type valueType => typeof(Vector2);
         public override object ReadValueAsObject() => position.ReadValue();
         public override float EvaluateMagnitude() => press.ReadValue();

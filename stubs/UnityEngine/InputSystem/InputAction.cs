@@ -19,10 +19,6 @@ namespace UnityEngine.InputSystem
         Disabled, Waiting, Started, Performed, Canceled
     }
 
-    public interface IInputInteraction
-    {
-    }
-
     public sealed class InputAction
     {
         internal string actionName;
@@ -40,21 +36,6 @@ namespace UnityEngine.InputSystem
         internal int pressedUpdate = -1, releasedUpdate = -1, performedUpdate = -1, canceledUpdate = -1;
         internal double startTime;
 
-        public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null,
-            string interactions = null, string processors = null, string expectedControlType = null)
-        {
-            actionName = name;
-            actionType = type;
-            this.interactions = interactions;
-            this.processors = processors;
-            this.expectedControlType = expectedControlType;
-            // A stand-alone action lives in a map of its own, as in the engine.
-            map = new InputActionMap();
-            map.actionList.Add(this);
-            if (binding != null) map.bindingArray = new[] { new InputBinding(binding, name) { id = Guid.NewGuid() } };
-            map.Setup();
-        }
-
         internal InputAction(InputActionMap map, string name, InputActionType type)
         {
             this.map = map;
@@ -71,10 +52,6 @@ namespace UnityEngine.InputSystem
         public bool wantsInitialStateCheck { get; set; }
         public InputActionMap actionMap => map != null && map.owner == null && map.name == null ? null : map;
         public bool enabled => isEnabled;
-        public InputActionPhase phase => currentPhase;
-        public bool triggered => WasPerformedThisFrame();
-        public InputControl activeControl => isEnabled ? active : null;
-        public Type activeValueType => isEnabled ? value?.GetType() : null;
 
         public event Action<CallbackContext> started;
         public event Action<CallbackContext> performed;
@@ -137,13 +114,9 @@ namespace UnityEngine.InputSystem
         }
 
         public TValue ReadValue<TValue>() where TValue : struct => Convert<TValue>(isEnabled ? value : null);
-        public object ReadValueAsObject() => isEnabled ? value : null;
         public bool IsPressed() => isEnabled && pressed;
         public bool IsInProgress() => currentPhase == InputActionPhase.Started || currentPhase == InputActionPhase.Performed;
-        public bool WasPressedThisFrame() => isEnabled && pressedUpdate == InputSystem.updateCount;
-        public bool WasReleasedThisFrame() => isEnabled && releasedUpdate == InputSystem.updateCount;
         public bool WasPerformedThisFrame() => isEnabled && performedUpdate == InputSystem.updateCount;
-        public bool WasCompletedThisFrame() => isEnabled && canceledUpdate == InputSystem.updateCount && performedUpdate <= canceledUpdate && performedUpdate >= 0;
 
         public override string ToString()
         {
@@ -353,18 +326,8 @@ namespace UnityEngine.InputSystem
             public InputAction action => m_Action;
             public InputControl control => m_Control;
             public InputActionPhase phase => m_Phase;
-            public bool started => m_Phase == InputActionPhase.Started;
-            public bool performed => m_Phase == InputActionPhase.Performed;
-            public bool canceled => m_Phase == InputActionPhase.Canceled;
             public double time => m_Time;
-            public double startTime => m_StartTime;
             public double duration => m_Time - m_StartTime;
-            public IInputInteraction interaction => null;
-            public Type valueType => m_Value?.GetType();
-
-            public TValue ReadValue<TValue>() where TValue : struct => Convert<TValue>(m_Value);
-            public object ReadValueAsObject() => m_Value;
-            public bool ReadValueAsButton() => Convert<bool>(m_Value);
 
             public override string ToString() => $"{{ action={m_Action} phase={m_Phase} time={m_Time} control={m_Control} value={m_Value} }}";
         }

@@ -12,7 +12,6 @@ namespace UnityEngine.InputSystem
 {
     public interface IInputActionCollection : IEnumerable<InputAction>
     {
-        bool Contains(InputAction action);
         void Enable();
         void Disable();
     }
@@ -42,7 +41,6 @@ namespace UnityEngine.InputSystem
 
         public string name => mapName;
         public Guid id => mapId;
-        public InputActionAsset asset => owner;
         public ReadOnlyArray<InputAction> actions => actionList.ToArray();
         public ReadOnlyArray<InputBinding> bindings => bindingArray;
         IEnumerable<InputBinding> IInputActionCollection2.bindings => bindingArray;
@@ -83,8 +81,6 @@ namespace UnityEngine.InputSystem
             return found;
         }
 
-        public InputAction FindAction(Guid id) => actionList.Find(a => a.actionId == id);
-
         InputAction Find(string nameOrId)
         {
             string trimmed = nameOrId.Trim('{', '}');
@@ -93,8 +89,6 @@ namespace UnityEngine.InputSystem
                 if (string.Equals(a.actionName, nameOrId, StringComparison.OrdinalIgnoreCase) || isId && a.actionId == guid) return a;
             return null;
         }
-
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId) ?? throw new KeyNotFoundException($"Cannot find action '{actionNameOrId}' in '{this}'");
 
         public int FindBinding(InputBinding mask, out InputAction action)
         {
@@ -109,7 +103,6 @@ namespace UnityEngine.InputSystem
             return -1;
         }
 
-        public bool Contains(InputAction action) => action != null && action.map == this;
         public IEnumerator<InputAction> GetEnumerator() => actionList.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public override string ToString() => owner != null ? owner.name + ":" + mapName : mapName ?? "<Unnamed Action Map>";
@@ -174,8 +167,6 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public ReadOnlyArray<InputActionMap> actionMaps => Maps.ToArray();
-
         public IEnumerable<InputBinding> bindings
         {
             get
@@ -226,18 +217,6 @@ namespace UnityEngine.InputSystem
             return null;
         }
 
-        public InputAction FindAction(Guid guid)
-        {
-            foreach (InputActionMap m in Maps)
-            {
-                InputAction a = m.FindAction(guid);
-                if (a != null) return a;
-            }
-            return null;
-        }
-
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId) ?? throw new KeyNotFoundException($"Cannot find action '{actionNameOrId}' in '{this}'");
-
         public int FindBinding(InputBinding mask, out InputAction action)
         {
             foreach (InputActionMap m in Maps)
@@ -248,8 +227,6 @@ namespace UnityEngine.InputSystem
             action = null;
             return -1;
         }
-
-        public bool Contains(InputAction action) => action?.map != null && Maps.Contains(action.map);
 
         public IEnumerator<InputAction> GetEnumerator()
         {
@@ -320,48 +297,6 @@ namespace UnityEngine.InputSystem
             controlSchemesJson = root["controlSchemes"]?.ToJsonString();
             sourceJson = json;
             InputSystem.bindingsVersion++;
-        }
-
-        public string ToJson()
-        {
-            var maps = new JsonArray();
-            foreach (InputActionMap m in Maps)
-            {
-                var actions = new JsonArray();
-                foreach (InputAction a in m.actionList)
-                    actions.Add(new JsonObject
-                    {
-                        ["name"] = a.actionName,
-                        ["type"] = a.actionType.ToString(),
-                        ["id"] = a.actionId.ToString(),
-                        ["expectedControlType"] = a.expectedControlType ?? string.Empty,
-                        ["processors"] = a.processors ?? string.Empty,
-                        ["interactions"] = a.interactions ?? string.Empty,
-                        ["initialStateCheck"] = a.wantsInitialStateCheck,
-                    });
-                var bindingNodes = new JsonArray();
-                foreach (InputBinding b in m.bindingArray)
-                    bindingNodes.Add(new JsonObject
-                    {
-                        ["name"] = b.name ?? string.Empty,
-                        ["id"] = b.id.ToString(),
-                        ["path"] = b.path ?? string.Empty,
-                        ["interactions"] = b.interactions ?? string.Empty,
-                        ["processors"] = b.processors ?? string.Empty,
-                        ["groups"] = b.groups ?? string.Empty,
-                        ["action"] = b.action ?? string.Empty,
-                        ["isComposite"] = b.isComposite,
-                        ["isPartOfComposite"] = b.isPartOfComposite,
-                    });
-                maps.Add(new JsonObject { ["name"] = m.mapName, ["id"] = m.mapId.ToString(), ["actions"] = actions, ["bindings"] = bindingNodes });
-            }
-            var root = new JsonObject
-            {
-                ["name"] = name,
-                ["maps"] = maps,
-                ["controlSchemes"] = controlSchemesJson != null ? JsonNode.Parse(controlSchemesJson) : new JsonArray(),
-            };
-            return root.ToJsonString(WriteOptions(true));
         }
 
         internal static JsonSerializerOptions WriteOptions(bool indented) =>

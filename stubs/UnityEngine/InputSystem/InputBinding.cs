@@ -8,15 +8,6 @@ namespace UnityEngine.InputSystem
 {
     public struct InputBinding : IEquatable<InputBinding>
     {
-        [Flags]
-        public enum DisplayStringOptions
-        {
-            DontUseShortDisplayNames = 1 << 0,
-            DontOmitDevice = 1 << 1,
-            DontIncludeInteractions = 1 << 2,
-            IgnoreBindingOverrides = 1 << 3,
-        }
-
         public const char Separator = ';';
 
         public string name { get; set; }
@@ -32,27 +23,9 @@ namespace UnityEngine.InputSystem
         public bool isComposite { get; set; }
         public bool isPartOfComposite { get; set; }
 
-        public InputBinding(string path, string action = null, string groups = null, string processors = null,
-            string interactions = null, string name = null)
-        {
-            this.path = path;
-            this.action = action;
-            this.groups = groups;
-            this.processors = processors;
-            this.interactions = interactions;
-            this.name = name;
-            id = Guid.Empty;
-            overridePath = overrideInteractions = overrideProcessors = null;
-            isComposite = isPartOfComposite = false;
-        }
-
         public string effectivePath => overridePath ?? path;
-        public string effectiveInteractions => overrideInteractions ?? interactions;
         public string effectiveProcessors => overrideProcessors ?? processors;
         public bool hasOverrides => overridePath != null || overrideInteractions != null || overrideProcessors != null;
-
-        public static InputBinding MaskByGroup(string group) => new InputBinding { groups = group };
-        public static InputBinding MaskByGroups(params string[] groups) => new InputBinding { groups = string.Join(";", groups) };
 
         /// <summary>True when every field set in this mask matches the binding (id, path or effective path, action, name, groups).</summary>
         public bool Matches(InputBinding binding)
@@ -75,26 +48,6 @@ namespace UnityEngine.InputSystem
 
         static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
-        public string ToDisplayString(DisplayStringOptions options = 0, InputControl control = null) =>
-            ToDisplayString(out _, out _, options, control);
-
-        public string ToDisplayString(out string deviceLayoutName, out string controlPath, DisplayStringOptions options = 0, InputControl control = null)
-        {
-            string p = (options & DisplayStringOptions.IgnoreBindingOverrides) != 0 ? path : effectivePath;
-            deviceLayoutName = null;
-            controlPath = null;
-            if (string.IsNullOrEmpty(p)) return string.Empty;
-            if (InputControlPath.Parse(p, out string layout, out _, out string[] segments))
-            {
-                deviceLayoutName = layout;
-                controlPath = string.Join("/", segments);
-            }
-            var readable = (options & DisplayStringOptions.DontOmitDevice) != 0
-                ? InputControlPath.HumanReadableStringOptions.None
-                : InputControlPath.HumanReadableStringOptions.OmitDevice;
-            return InputControlPath.ToHumanReadableString(p, readable, control);
-        }
-
         public bool Equals(InputBinding other) =>
             id == other.id && path == other.path && overridePath == other.overridePath && action == other.action &&
             name == other.name && groups == other.groups && interactions == other.interactions && processors == other.processors &&
@@ -115,14 +68,6 @@ namespace UnityEngine.InputSystem
 
     public static class InputControlPath
     {
-        [Flags]
-        public enum HumanReadableStringOptions
-        {
-            None = 0,
-            OmitDevice = 1 << 1,
-            UseShortNames = 1 << 2,
-        }
-
         static readonly Dictionary<string, InputDevice> templates = new Dictionary<string, InputDevice>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>"&lt;Keyboard&gt;/w" gives layout "Keyboard" and ["w"]; "/Keyboard/w" gives the device name instead.</summary>
@@ -211,24 +156,6 @@ namespace UnityEngine.InputSystem
         {
             InputDevice device = control.device;
             return "<" + device.layout + ">/" + control.RelativePath();
-        }
-
-        public static string ToHumanReadableString(string path, HumanReadableStringOptions options = HumanReadableStringOptions.None, InputControl control = null)
-        {
-            if (string.IsNullOrEmpty(path)) return string.Empty;
-            if (!Parse(path, out string layout, out string deviceName, out string[] segments)) return path;
-            string deviceText = layout ?? deviceName;
-            InputDevice template = Template(deviceText);
-            var parts = new List<string>();
-            InputControl c = template;
-            foreach (string s in segments)
-            {
-                c = c?.Child(s);
-                parts.Add(c != null ? c.displayName : Words(s));
-            }
-            string text = string.Join("/", parts);
-            if ((options & HumanReadableStringOptions.OmitDevice) != 0 || deviceText == null || deviceText == "*") return text;
-            return text.Length == 0 ? deviceText : text + " [" + deviceText + "]";
         }
 
         static InputDevice Template(string layout)

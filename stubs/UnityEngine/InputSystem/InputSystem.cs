@@ -44,8 +44,6 @@ namespace UnityEngine.InputSystem
             set => settingsValue = value ?? throw new ArgumentNullException(nameof(value));
         }
 
-        public static ReadOnlyArray<InputDevice> devices => deviceList.ToArray();
-
         public static event Action<InputDevice, InputDeviceChange> onDeviceChange;
 
         public static TDevice AddDevice<TDevice>(string name = null) where TDevice : InputDevice
@@ -84,13 +82,6 @@ namespace UnityEngine.InputSystem
             foreach (InputAction a in enabledActions.ToArray())
                 if (a.enabled) a.Evaluate(true);
             onDeviceChange?.Invoke(device, InputDeviceChange.Removed);
-        }
-
-        public static TDevice GetDevice<TDevice>() where TDevice : InputDevice
-        {
-            for (int i = deviceList.Count - 1; i >= 0; i--)
-                if (deviceList[i] is TDevice d) return d;
-            return null;
         }
 
         /// <summary>Queues new values for controls, applied at the input update <paramref name="delay"/> updates from now.</summary>

@@ -18,13 +18,6 @@ namespace UnityEngine.InputSystem.Utilities
             length = array?.Length ?? 0;
         }
 
-        public ReadOnlyArray(TValue[] array, int index, int length)
-        {
-            this.array = array;
-            start = index;
-            this.length = length;
-        }
-
         public int Count => length;
 
         public TValue this[int index]
@@ -34,20 +27,6 @@ namespace UnityEngine.InputSystem.Utilities
                 if (index < 0 || index >= length) throw new ArgumentOutOfRangeException(nameof(index));
                 return array[start + index];
             }
-        }
-
-        public TValue[] ToArray()
-        {
-            var result = new TValue[length];
-            if (length > 0) Array.Copy(array, start, result, 0, length);
-            return result;
-        }
-
-        public int IndexOf(Predicate<TValue> predicate)
-        {
-            for (int i = 0; i < length; i++)
-                if (predicate(array[start + i])) return i;
-            return -1;
         }
 
         public Enumerator GetEnumerator() => new Enumerator(array, start, length);

@@ -20,75 +20,7 @@ namespace UnityEngine.InputSystem
             return -1;
         }
 
-        public static int GetBindingIndex(this InputAction action, string group = null, string path = null) =>
-            action.GetBindingIndex(new InputBinding { groups = group, path = path });
-
-        public static int GetBindingIndexForControl(this InputAction action, InputControl control)
-        {
-            for (int i = 0; i < action.bindingIndices.Count; i++)
-                if (Array.IndexOf(action.map.Controls(action.bindingIndices[i]), control) >= 0) return i;
-            return -1;
-        }
-
-        public static string GetBindingDisplayString(this InputAction action, InputBinding.DisplayStringOptions options = 0, string group = null)
-        {
-            var parts = new List<string>();
-            InputBinding[] all = action.map.bindingArray;
-            for (int i = 0; i < action.bindingIndices.Count; i++)
-            {
-                InputBinding b = all[action.bindingIndices[i]];
-                if (b.isPartOfComposite) continue;
-                if (group != null && !InputBinding.MaskByGroup(group).Matches(b)) continue;
-                string text = action.GetBindingDisplayString(i, options);
-                if (text.Length > 0) parts.Add(text);
-            }
-            return string.Join(" | ", parts);
-        }
-
-        public static string GetBindingDisplayString(this InputAction action, InputBinding bindingMask, InputBinding.DisplayStringOptions options = 0)
-        {
-            int index = action.GetBindingIndex(bindingMask);
-            return index < 0 ? string.Empty : action.GetBindingDisplayString(index, options);
-        }
-
-        public static string GetBindingDisplayString(this InputAction action, int bindingIndex, InputBinding.DisplayStringOptions options = 0) =>
-            action.GetBindingDisplayString(bindingIndex, out _, out _, options);
-
-        /// <summary>A composite shows its parts joined by "/", e.g. "S/W" for a 1DAxis.</summary>
-        public static string GetBindingDisplayString(this InputAction action, int bindingIndex, out string deviceLayoutName, out string controlPath,
-            InputBinding.DisplayStringOptions options = 0)
-        {
-            if (action == null) throw new ArgumentNullException(nameof(action));
-            if (bindingIndex < 0 || bindingIndex >= action.bindingIndices.Count) throw new ArgumentOutOfRangeException(nameof(bindingIndex));
-            InputBinding[] all = action.map.bindingArray;
-            int index = action.bindingIndices[bindingIndex];
-            deviceLayoutName = controlPath = null;
-            if (!all[index].isComposite) return all[index].ToDisplayString(out deviceLayoutName, out controlPath, options);
-            var parts = new List<string>();
-            for (int j = index + 1; j < all.Length && all[j].isPartOfComposite; j++)
-            {
-                string text = all[j].ToDisplayString(options);
-                if (text.Length > 0) parts.Add(text);
-            }
-            return string.Join("/", parts);
-        }
-
         // ---------------------------------------------------------------- overrides
-
-        public static void ApplyBindingOverride(this InputAction action, string newPath, string group = null, string path = null) =>
-            action.ApplyBindingOverride(new InputBinding { overridePath = newPath, groups = group, path = path });
-
-        public static void ApplyBindingOverride(this InputAction action, InputBinding bindingOverride)
-        {
-            var mask = new InputBinding { id = bindingOverride.id, groups = bindingOverride.groups, path = bindingOverride.path, name = bindingOverride.name };
-            for (int i = 0; i < action.bindingIndices.Count; i++)
-            {
-                InputBinding b = action.map.bindingArray[action.bindingIndices[i]];
-                if (b.isComposite || !mask.Matches(b)) continue;
-                action.ApplyBindingOverride(i, bindingOverride);
-                return;
-            }
-        }
 
         public static void ApplyBindingOverride(this InputAction action, int bindingIndex, string path) =>
             action.ApplyBindingOverride(bindingIndex, new InputBinding { overridePath = path });
@@ -108,33 +40,15 @@ namespace UnityEngine.InputSystem
         public static void RemoveBindingOverride(this InputAction action, int bindingIndex) =>
             action.ApplyBindingOverride(bindingIndex, default(InputBinding));
 
-        public static void RemoveBindingOverride(this InputAction action, InputBinding bindingMask)
-        {
-            int index = action.GetBindingIndex(bindingMask);
-            if (index >= 0) action.RemoveBindingOverride(index);
-        }
-
         public static void RemoveAllBindingOverrides(this InputAction action)
         {
             for (int i = 0; i < action.bindingIndices.Count; i++) action.RemoveBindingOverride(i);
-        }
-
-        public static void RemoveAllBindingOverrides(this IInputActionCollection2 actions)
-        {
-            foreach (InputAction a in actions) a.RemoveAllBindingOverrides();
         }
 
         public static string SaveBindingOverridesAsJson(this IInputActionCollection2 actions)
         {
             var list = new JsonArray();
             foreach (InputAction a in actions) AddOverrides(a, list);
-            return Write(list);
-        }
-
-        public static string SaveBindingOverridesAsJson(this InputAction action)
-        {
-            var list = new JsonArray();
-            AddOverrides(action, list);
             return Write(list);
         }
 
@@ -160,9 +74,6 @@ namespace UnityEngine.InputSystem
         /// <summary>Throws ArgumentException on text that is not an overrides object; entries naming an unknown binding id are skipped.</summary>
         public static void LoadBindingOverridesFromJson(this IInputActionCollection2 actions, string json, bool removeExisting = true) =>
             Load(new List<InputAction>(actions), json, removeExisting);
-
-        public static void LoadBindingOverridesFromJson(this InputAction action, string json, bool removeExisting = true) =>
-            Load(new List<InputAction> { action }, json, removeExisting);
 
         static void Load(List<InputAction> actions, string json, bool removeExisting)
         {
@@ -203,13 +114,6 @@ namespace UnityEngine.InputSystem
 
         // ---------------------------------------------------------------- interactive rebinding
 
-        public static RebindingOperation PerformInteractiveRebinding(this InputAction action, int bindingIndex = -1)
-        {
-            var operation = new RebindingOperation().WithAction(action);
-            if (bindingIndex >= 0) operation.WithTargetBinding(bindingIndex);
-            return operation;
-        }
-
         /// <summary>Waits for a control to go over its press point (through the input updates) and applies its path as the override.</summary>
         public sealed class RebindingOperation : IDisposable
         {
@@ -227,103 +131,11 @@ namespace UnityEngine.InputSystem
             Action<RebindingOperation, string> m_OnApply;
 
             public InputAction action => m_Action;
-            public InputBinding? bindingMask => m_Mask;
             public string expectedControlType => m_Expected;
             public InputControl selectedControl { get; private set; }
-            public ReadOnlyArray<InputControl> candidates => m_Candidates.ToArray();
             public bool started { get; private set; }
             public bool completed { get; private set; }
             public bool canceled { get; private set; }
-            public double startTime => m_StartTime;
-            public float timeout => m_Timeout;
-
-            public RebindingOperation WithAction(InputAction action)
-            {
-                m_Action = action;
-                return this;
-            }
-
-            public RebindingOperation WithTargetBinding(int bindingIndex)
-            {
-                m_Target = bindingIndex;
-                return this;
-            }
-
-            public RebindingOperation WithBindingMask(InputBinding? bindingMask)
-            {
-                m_Mask = bindingMask;
-                return this;
-            }
-
-            public RebindingOperation WithBindingGroup(string group) => WithBindingMask(InputBinding.MaskByGroup(group));
-
-            public RebindingOperation WithExpectedControlType(string layoutName)
-            {
-                m_Expected = layoutName;
-                return this;
-            }
-
-            public RebindingOperation WithExpectedControlType<TControl>() where TControl : InputControl
-            {
-                string n = typeof(TControl).Name;
-                return WithExpectedControlType(n.EndsWith("Control") ? n.Substring(0, n.Length - 7) : n);
-            }
-
-            public RebindingOperation WithControlsExcluding(string path)
-            {
-                m_Excluding.Add(path);
-                return this;
-            }
-
-            public RebindingOperation WithCancelingThrough(string binding)
-            {
-                m_CancelThrough.Add(binding);
-                return this;
-            }
-
-            public RebindingOperation WithCancelingThrough(InputControl control) => WithCancelingThrough(control.path);
-
-            public RebindingOperation WithMatchingEventsBeingSuppressed(bool value = true)
-            {
-                m_Suppress = value;
-                return this;
-            }
-
-            public RebindingOperation WithTimeout(float timeInSeconds)
-            {
-                m_Timeout = timeInSeconds;
-                return this;
-            }
-
-            public RebindingOperation OnMatchWaitForAnother(float seconds)
-            {
-                m_Wait = seconds;
-                return this;
-            }
-
-            public RebindingOperation OnPotentialMatch(Action<RebindingOperation> callback)
-            {
-                m_OnPotentialMatch = callback;
-                return this;
-            }
-
-            public RebindingOperation OnComplete(Action<RebindingOperation> callback)
-            {
-                m_OnComplete = callback;
-                return this;
-            }
-
-            public RebindingOperation OnCancel(Action<RebindingOperation> callback)
-            {
-                m_OnCancel = callback;
-                return this;
-            }
-
-            public RebindingOperation OnApplyBinding(Action<RebindingOperation, string> callback)
-            {
-                m_OnApply = callback;
-                return this;
-            }
 
             public RebindingOperation Start()
             {

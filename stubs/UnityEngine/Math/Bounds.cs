@@ -60,31 +60,6 @@ namespace UnityEngine
 
         public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
 
-        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
-
-        /// <summary>Slab test; distance is where the ray enters the box (0 when it starts inside).</summary>
-        public bool IntersectRay(Ray ray, out float distance)
-        {
-            Vector3 lo = min, hi = max, o = ray.origin, d = ray.direction;
-            float enter = 0f, exit = float.PositiveInfinity;
-            for (int axis = 0; axis < 3; axis++)
-            {
-                if (Math.Abs(d[axis]) < 1e-12f)
-                {
-                    if (o[axis] < lo[axis] || o[axis] > hi[axis]) { distance = 0f; return false; }
-                    continue;
-                }
-                float inv = 1f / d[axis];
-                float t0 = (lo[axis] - o[axis]) * inv, t1 = (hi[axis] - o[axis]) * inv;
-                if (t0 > t1) (t0, t1) = (t1, t0);
-                enter = Math.Max(enter, t0);
-                exit = Math.Min(exit, t1);
-                if (enter > exit) { distance = 0f; return false; }
-            }
-            distance = enter;
-            return true;
-        }
-
         public static bool operator ==(Bounds lhs, Bounds rhs) => lhs.center == rhs.center && lhs.extents == rhs.extents;
         public static bool operator !=(Bounds lhs, Bounds rhs) => !(lhs == rhs);
 
@@ -93,7 +68,6 @@ namespace UnityEngine
         public override int GetHashCode() => center.GetHashCode() ^ (extents.GetHashCode() << 2);
 
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider formatProvider)
         {
             if (string.IsNullOrEmpty(format)) format = "F2";

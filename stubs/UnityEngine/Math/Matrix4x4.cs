@@ -12,14 +12,6 @@ namespace UnityEngine
         public float m02, m12, m22, m32;
         public float m03, m13, m23, m33;
 
-        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
-        {
-            m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
-            m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
-            m02 = column2.x; m12 = column2.y; m22 = column2.z; m32 = column2.w;
-            m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
-        }
-
         public float this[int row, int column]
         {
             get => this[row + column * 4];
@@ -57,16 +49,6 @@ namespace UnityEngine
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
         public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-        public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-        public void SetColumn(int index, Vector4 column)
-        {
-            this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w;
-        }
-        public void SetRow(int index, Vector4 row)
-        {
-            this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w;
-        }
-        public Vector3 GetPosition() => new Vector3(m03, m13, m23);
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
@@ -119,8 +101,6 @@ namespace UnityEngine
         public static Matrix4x4 Scale(Vector3 vector)
             => new Matrix4x4 { m00 = vector.x, m11 = vector.y, m22 = vector.z, m33 = 1f };
 
-        public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
-
         /// <summary>Translation * rotation * scale.</summary>
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
@@ -136,11 +116,6 @@ namespace UnityEngine
             };
             return m;
         }
-
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) => this = TRS(pos, q, s);
-
-        /// <summary>Object transform at from, whose z axis looks at to, with y as close to up as possible.</summary>
-        public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up) => TRS(from, Quaternion.LookRotation(to - from, up), Vector3.one);
 
         public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
         {
@@ -174,31 +149,11 @@ namespace UnityEngine
             }
         }
 
-        public float determinant
-        {
-            get
-            {
-                Span<double> a = stackalloc double[16];
-                Fill(a);
-                return (float)Determinant(a);
-            }
-        }
-        public static float Determinant(Matrix4x4 m) => m.determinant;
-
         void Fill(Span<double> a)
         {
             for (int r = 0; r < 4; r++)
                 for (int c = 0; c < 4; c++)
                     a[r * 4 + c] = this[r, c];
-        }
-
-        static double Determinant(Span<double> a)
-        {
-            double s0 = a[0] * a[5] - a[4] * a[1], s1 = a[0] * a[6] - a[4] * a[2], s2 = a[0] * a[7] - a[4] * a[3];
-            double s3 = a[1] * a[6] - a[5] * a[2], s4 = a[1] * a[7] - a[5] * a[3], s5 = a[2] * a[7] - a[6] * a[3];
-            double c5 = a[10] * a[15] - a[14] * a[11], c4 = a[9] * a[15] - a[13] * a[11], c3 = a[9] * a[14] - a[13] * a[10];
-            double c2 = a[8] * a[15] - a[12] * a[11], c1 = a[8] * a[14] - a[12] * a[10], c0 = a[8] * a[13] - a[12] * a[9];
-            return s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
         }
 
         /// <summary>General inverse; zero when the matrix is singular.</summary>
@@ -240,10 +195,6 @@ namespace UnityEngine
                 return r;
             }
         }
-        public static Matrix4x4 Inverse(Matrix4x4 m) => m.inverse;
-        public static Matrix4x4 Transpose(Matrix4x4 m) => m.transpose;
-
-        public bool isIdentity => this == identity;
 
         /// <summary>Rotation part of a TRS matrix (z column as forward, y column as up).</summary>
         public Quaternion rotation
@@ -252,32 +203,6 @@ namespace UnityEngine
             {
                 return Quaternion.LookRotation(new Vector3(m02, m12, m22), new Vector3(m01, m11, m21));
             }
-        }
-
-        /// <summary>Scale of a TRS matrix along its own rotated axes.</summary>
-        public Vector3 lossyScale
-        {
-            get
-            {
-                Quaternion r = rotation;
-                return new Vector3(
-                    Vector3.Dot(new Vector3(m00, m10, m20), r * Vector3.right),
-                    Vector3.Dot(new Vector3(m01, m11, m21), r * Vector3.up),
-                    Vector3.Dot(new Vector3(m02, m12, m22), r * Vector3.forward));
-            }
-        }
-
-        /// <summary>True when the bottom row is (0, 0, 0, 1) and the first three columns are finite, non-zero and mutually orthogonal.</summary>
-        public bool ValidTRS()
-        {
-            if (m30 != 0f || m31 != 0f || m32 != 0f || m33 != 1f) return false;
-            Vector3 a = new Vector3(m00, m10, m20), b = new Vector3(m01, m11, m21), c = new Vector3(m02, m12, m22);
-            for (int i = 0; i < 16; i++) if (!float.IsFinite(this[i])) return false;
-            float la = a.magnitude, lb = b.magnitude, lc = c.magnitude;
-            if (la < 1e-6f || lb < 1e-6f || lc < 1e-6f) return false;
-            const float tolerance = 1e-4f;
-            return Math.Abs(Vector3.Dot(a, b)) <= tolerance * la * lb && Math.Abs(Vector3.Dot(a, c)) <= tolerance * la * lc
-                && Math.Abs(Vector3.Dot(b, c)) <= tolerance * lb * lc;
         }
 
         public bool Equals(Matrix4x4 other)
@@ -290,7 +215,6 @@ namespace UnityEngine
             => GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
 
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider formatProvider)
         {
             if (string.IsNullOrEmpty(format)) format = "F5";

@@ -12,14 +12,8 @@ namespace UnityEngine
 
         public Pose(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 
-        public static Pose identity => new Pose(Vector3.zero, Quaternion.identity);
-
-        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
-
-        /// <summary>This pose, taken as local to lhs, in lhs's parent space.</summary>
-        public Pose GetTransformedBy(Pose lhs) => new Pose(lhs.position + lhs.rotation * position, lhs.rotation * rotation);
 
         public static bool operator ==(Pose a, Pose b) => a.position == b.position && a.rotation == b.rotation;
         public static bool operator !=(Pose a, Pose b) => !(a == b);
@@ -29,7 +23,6 @@ namespace UnityEngine
         public override int GetHashCode() => position.GetHashCode() ^ (rotation.GetHashCode() << 1);
 
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider formatProvider)
         {
             formatProvider ??= CultureInfo.InvariantCulture.NumberFormat;

@@ -46,9 +46,6 @@ namespace UnityEngine
         /// <summary>A float in [0, 1], both ends included.</summary>
         public static float value => (NextUInt() & 0x7FFFFFu) / 8388607f;
 
-        /// <summary>A float in [minInclusive, maxInclusive].</summary>
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-
         /// <summary>An int in [minInclusive, maxExclusive); min when both are equal; the bounds are swapped when min is the larger.</summary>
         public static int Range(int minInclusive, int maxExclusive)
         {
@@ -56,16 +53,6 @@ namespace UnityEngine
             if (minInclusive > maxExclusive) (minInclusive, maxExclusive) = (maxExclusive, minInclusive);
             ulong span = (ulong)((long)maxExclusive - minInclusive);
             return (int)(minInclusive + (long)(NextUInt() % span));
-        }
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                float angle = value * 2f * MathF.PI;
-                float radius = MathF.Sqrt(value);
-                return new Vector2(MathF.Cos(angle) * radius, MathF.Sin(angle) * radius);
-            }
         }
 
         public static Vector3 onUnitSphere
@@ -79,8 +66,6 @@ namespace UnityEngine
             }
         }
 
-        public static Vector3 insideUnitSphere => onUnitSphere * MathF.Cbrt(value);
-
         /// <summary>A uniformly distributed rotation.</summary>
         public static Quaternion rotation
         {
@@ -90,15 +75,6 @@ namespace UnityEngine
                 float a = MathF.Sqrt(1f - u1), b = MathF.Sqrt(u1);
                 return new Quaternion(a * MathF.Sin(u2), a * MathF.Cos(u2), b * MathF.Sin(u3), b * MathF.Cos(u3));
             }
-        }
-        public static Quaternion rotationUniform => rotation;
-
-        public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax, float alphaMin, float alphaMax)
-        {
-            Color c = Color.HSVToRGB(Mathf.Lerp(hueMin, hueMax, value), Mathf.Lerp(saturationMin, saturationMax, value), Mathf.Lerp(valueMin, valueMax, value), true);
-            c.a = Mathf.Lerp(alphaMin, alphaMax, value);
-            return c;
         }
     }
 }

@@ -50,17 +50,12 @@ namespace UnityEngine
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
         public static Vector3 back => new Vector3(0f, 0f, -1f);
         public static Vector3 positiveInfinity => new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-        public static Vector3 negativeInfinity => new Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
-
-        public void Set(float newX, float newY, float newZ) { x = newX; y = newY; z = newZ; }
 
         public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
         public float sqrMagnitude => x * x + y * y + z * z;
         public Vector3 normalized => Normalize(this);
         public void Normalize() => this = Normalize(this);
 
-        public static float Magnitude(Vector3 v) => v.magnitude;
-        public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
         public static Vector3 Normalize(Vector3 value)
         {
             float mag = value.magnitude;
@@ -95,22 +90,12 @@ namespace UnityEngine
             return current + d / MathF.Sqrt(sqr) * maxDistanceDelta;
         }
 
-        public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-        {
-            float sqr = Dot(onNormal, onNormal);
-            if (sqr < Mathf.Epsilon) return zero;
-            return onNormal * (Dot(vector, onNormal) / sqr);
-        }
-
         public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
         {
             float sqr = Dot(planeNormal, planeNormal);
             if (sqr < Mathf.Epsilon) return vector;
             return vector - planeNormal * (Dot(vector, planeNormal) / sqr);
         }
-
-        public static Vector3 Reflect(Vector3 inDirection, Vector3 inNormal)
-            => inDirection - 2f * Dot(inNormal, inDirection) * inNormal;
 
         /// <summary>Unsigned angle in degrees, 0..180.</summary>
         public static float Angle(Vector3 from, Vector3 to)
@@ -121,67 +106,11 @@ namespace UnityEngine
             return MathF.Acos(dot) * Mathf.Rad2Deg;
         }
 
-        /// <summary>Angle in degrees, positive when the turn from->to is clockwise seen along axis.</summary>
-        public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis)
-            => Angle(from, to) * Mathf.Sign(Dot(axis, Cross(from, to)));
-
-        public static void OrthoNormalize(ref Vector3 normal, ref Vector3 tangent)
-        {
-            normal = Normalize(normal);
-            if (normal == zero) normal = right;
-            tangent = Normalize(tangent - normal * Dot(tangent, normal));
-            if (tangent == zero) tangent = AnyPerpendicular(normal);
-        }
-
-        public static void OrthoNormalize(ref Vector3 normal, ref Vector3 tangent, ref Vector3 binormal)
-        {
-            OrthoNormalize(ref normal, ref tangent);
-            binormal = binormal - normal * Dot(binormal, normal) - tangent * Dot(binormal, tangent);
-            binormal = Normalize(binormal);
-            if (binormal == zero) binormal = Cross(normal, tangent);
-        }
-
         internal static Vector3 AnyPerpendicular(Vector3 unit)
         {
             Vector3 other = Math.Abs(unit.x) < 0.9f ? right : up;
             return Normalize(Cross(unit, other));
         }
-
-        /// <summary>Turns unit vector a towards unit vector b by fraction t of the angle between them.</summary>
-        static Vector3 TurnUnit(Vector3 a, Vector3 b, float t)
-        {
-            float dot = Mathf.Clamp(Dot(a, b), -1f, 1f);
-            float angle = MathF.Acos(dot);
-            if (angle < 1e-6f) return Normalize(LerpUnclamped(a, b, t));
-            Vector3 axis = Cross(a, b);
-            if (axis.sqrMagnitude < 1e-12f) axis = AnyPerpendicular(a);
-            else axis = Normalize(axis);
-            float phi = angle * t;
-            return a * MathF.Cos(phi) + Cross(axis, a) * MathF.Sin(phi);
-        }
-
-        public static Vector3 Slerp(Vector3 a, Vector3 b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-        public static Vector3 SlerpUnclamped(Vector3 a, Vector3 b, float t)
-        {
-            float ma = a.magnitude, mb = b.magnitude;
-            if (ma < kEpsilon || mb < kEpsilon) return LerpUnclamped(a, b, t);
-            return TurnUnit(a / ma, b / mb, t) * (ma + (mb - ma) * t);
-        }
-
-        public static Vector3 RotateTowards(Vector3 current, Vector3 target, float maxRadiansDelta, float maxMagnitudeDelta)
-        {
-            float mc = current.magnitude, mt = target.magnitude;
-            if (mc < kEpsilon || mt < kEpsilon) return MoveTowards(current, target, maxMagnitudeDelta);
-            Vector3 a = current / mc, b = target / mt;
-            float angle = MathF.Acos(Mathf.Clamp(Dot(a, b), -1f, 1f));
-            Vector3 dir = angle <= 1e-6f || angle <= maxRadiansDelta ? b : TurnUnit(a, b, maxRadiansDelta / angle);
-            return dir * Mathf.MoveTowards(mc, mt, maxMagnitudeDelta);
-        }
-
-        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime)
-            => SmoothDamp(current, target, ref currentVelocity, smoothTime, Mathf.Infinity, Time.deltaTime);
-        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed)
-            => SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
 
         /// <summary>Critically damped spring towards target, with the change clamped to maxSpeed * smoothTime.</summary>
         public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed, float deltaTime)

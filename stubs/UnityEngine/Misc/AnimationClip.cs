@@ -18,9 +18,6 @@ namespace UnityEngine
         }
 
         public float length { get; internal set; }
-        public float frameRate { get; set; } = 60f;
-        public WrapMode wrapMode { get; set; }
-        public bool legacy { get; set; }
         public bool isLooping { get; internal set; }
         public bool empty => curves.Count == 0;
 

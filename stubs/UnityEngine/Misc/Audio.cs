@@ -6,8 +6,6 @@ using UnityEngine.Audio;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioVelocityUpdateMode { Auto, Fixed, Dynamic }
     public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
     public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory, Streaming }
 
@@ -15,7 +13,6 @@ namespace UnityEngine
     {
         /// <summary>The audio clock: the unscaled time of the frame loop.</summary>
         public static double dspTime => Time.unscaledTimeAsDouble;
-        public static int outputSampleRate { get; set; } = 48000;
     }
 
     public sealed class AudioClip : Object
@@ -29,18 +26,12 @@ namespace UnityEngine
         public int channels { get; internal set; } = 1;
         public int frequency { get; internal set; } = 44100;
         public float length => frequency > 0 ? samples / (float)frequency : 0f;
-        public bool ambisonic { get; internal set; }
-        public bool preloadAudioData { get; internal set; } = true;
-        public bool loadInBackground { get; internal set; }
         public AudioClipLoadType loadType { get; internal set; }
         /// <summary>Loaded for made clips; the host may set Unloaded to stand for an asset not yet loaded.</summary>
         public AudioDataLoadState loadState { get; internal set; } = AudioDataLoadState.Loaded;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             Create(name, lengthSamples, channels, frequency, stream, null, null);
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback) =>
-            Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream,
             PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
@@ -63,33 +54,6 @@ namespace UnityEngine
         public bool LoadAudioData()
         {
             loadState = AudioDataLoadState.Loaded;
-            return true;
-        }
-
-        public bool UnloadAudioData()
-        {
-            loadState = AudioDataLoadState.Unloaded;
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || samples <= 0) return false;
-            int total = samples * channels;
-            for (int i = 0; i < data.Length; i++)
-            {
-                int index = ((offsetSamples * channels + i) % total + total) % total;
-                data[i] = this.data != null ? this.data[index] : 0f;
-            }
-            return true;
-        }
-
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            if (data == null || samples <= 0 || offsetSamples < 0 || offsetSamples >= samples) return false;
-            int total = samples * channels;
-            if (this.data == null) this.data = new float[total];
-            for (int i = 0; i < data.Length; i++) this.data[(offsetSamples * channels + i) % total] = data[i];
             return true;
         }
     }
@@ -125,16 +89,11 @@ namespace UnityEngine
         [NonSerialized] double position;
         [NonSerialized] double scheduledStart = double.NegativeInfinity, scheduledEnd = double.PositiveInfinity;
         [NonSerialized] readonly List<OneShot> oneShots = new List<OneShot>();
-        /// <summary>Every clip passed to PlayOneShot on this source, in order, and their number (for checks).</summary>
-        [NonSerialized] internal readonly List<AudioClip> oneShotsPlayed = new List<AudioClip>();
-        [NonSerialized] internal int oneShotCount;
 
-        public bool loop, playOnAwake = true, mute, bypassEffects, bypassListenerEffects, bypassReverbZones;
-        public bool ignoreListenerPause, ignoreListenerVolume, spatialize, spatializePostEffects;
-        public float spatialBlend, spread, panStereo, dopplerLevel = 1f, minDistance = 1f, maxDistance = 500f, reverbZoneMix = 1f;
+        public bool loop, playOnAwake = true;
+        public bool ignoreListenerPause;
+        public float spatialBlend, dopplerLevel = 1f, minDistance = 1f, maxDistance = 500f;
         public int priority = 128;
-        public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
-        public AudioVelocityUpdateMode velocityUpdateMode = AudioVelocityUpdateMode.Auto;
         public AudioMixerGroup outputAudioMixerGroup;
 
         public AudioClip clip
@@ -155,12 +114,6 @@ namespace UnityEngine
         /// <summary>True while the clip plays or waits for its scheduled start, or while a one-shot sounds.</summary>
         public bool isPlaying => playing || oneShots.Count > 0;
 
-        public float time
-        {
-            get => clipValue ? (float)position : 0f;
-            set => position = clipValue ? Mathf.Clamp(value, 0f, clipValue.length) : 0f;
-        }
-
         public int timeSamples
         {
             get => clipValue ? (int)(position * clipValue.frequency) : 0;
@@ -169,30 +122,6 @@ namespace UnityEngine
 
         public void Play() => PlayAt(double.NegativeInfinity);
         public void Play(ulong delay) => PlayAt(AudioSettings.dspTime + delay / 44100.0);
-        public void PlayDelayed(float delay) => PlayAt(AudioSettings.dspTime + Math.Max(0f, delay));
-        public void PlayScheduled(double time) => PlayAt(time);
-
-        public void SetScheduledStartTime(double time)
-        {
-            if (playing) scheduledStart = time;
-        }
-
-        public void SetScheduledEndTime(double time)
-        {
-            if (playing) scheduledEnd = time;
-        }
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-
-        public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-            if (!clip) { Debug.LogWarning("PlayOneShot was called with a null AudioClip."); return; }
-            if (!Playable()) return;
-            oneShotCount++;
-            oneShotsPlayed.Add(clip);
-            oneShots.Add(new OneShot { clip = clip, remaining = clip.length });
-            List();
-        }
 
         public void Stop()
         {
@@ -204,21 +133,6 @@ namespace UnityEngine
         {
             StopMain();
             if (stopOneShots) oneShots.Clear();
-        }
-
-        public void Pause()
-        {
-            if (!playing) return;
-            playing = false;
-            paused = true;
-        }
-
-        public void UnPause()
-        {
-            if (!paused) return;
-            paused = false;
-            playing = true;
-            List();
         }
 
         void PlayAt(double start)

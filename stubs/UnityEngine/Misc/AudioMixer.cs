@@ -5,8 +5,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Audio
 {
-    public enum AudioMixerUpdateMode { Normal, UnscaledTime }
-
     public class AudioMixerGroup : Object
     {
         internal string path;
@@ -17,11 +15,6 @@ namespace UnityEngine.Audio
     public class AudioMixerSnapshot : Object
     {
         public AudioMixer audioMixer { get; internal set; }
-
-        public void TransitionTo(float timeToReach)
-        {
-            if (audioMixer != null) audioMixer.currentSnapshot = this;
-        }
     }
 
     public class AudioMixer : Object
@@ -31,9 +24,6 @@ namespace UnityEngine.Audio
         [NonSerialized] readonly Dictionary<string, float> authored = new Dictionary<string, float>();
         [NonSerialized] readonly Dictionary<string, float> values = new Dictionary<string, float>();
         internal AudioMixerSnapshot currentSnapshot;
-
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public AudioMixerUpdateMode updateMode { get; set; }
 
         /// <summary>Makes a mixer with a "Master" group, the given groups (paths below Master, "Engine" or
         /// "Master/Engine/Idle"; missing parents are added) and a snapshot named "Snapshot".</summary>
@@ -123,7 +113,5 @@ namespace UnityEngine.Audio
             int slash = path.IndexOf('/', start);
             return slash < 0 ? -1 : slash + 1;
         }
-
-        public AudioMixerSnapshot FindSnapshot(string name) => snapshots.Find(s => s.name == name);
     }
 }

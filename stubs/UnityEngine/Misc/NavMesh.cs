@@ -15,9 +15,7 @@ namespace UnityEngine.AI
         public int agentTypeID;
         public float agentRadius, agentHeight, agentSlope, agentClimb, ledgeDropHeight, maxJumpAcrossDistance;
         public float minRegionArea, voxelSize;
-        public bool overrideVoxelSize, overrideTileSize, buildHeightMesh;
         public int tileSize;
-        public uint maxJobWorkers;
     }
 
     public struct NavMeshBuildSource
@@ -27,8 +25,6 @@ namespace UnityEngine.AI
         public Matrix4x4 transform;
         public int area;
         public Object sourceObject;
-        public Component component;
-        public bool generateLinks;
     }
 
     public struct NavMeshHit
@@ -46,13 +42,6 @@ namespace UnityEngine.AI
 
         public Vector3[] corners => (Vector3[])cornerList.Clone();
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-
-        public int GetCornersNonAlloc(Vector3[] results)
-        {
-            int n = Math.Min(results.Length, cornerList.Length);
-            Array.Copy(cornerList, results, n);
-            return n;
-        }
 
         public void ClearCorners()
         {
@@ -142,11 +131,6 @@ namespace UnityEngine.AI
         internal int id;
 
         public bool valid => NavMesh.IsActive(id);
-        public Object owner
-        {
-            get => NavMesh.OwnerOf(id);
-            set => NavMesh.SetOwner(id, value);
-        }
 
         public void Remove() => NavMesh.RemoveInstance(id);
     }
@@ -203,7 +187,6 @@ namespace UnityEngine.AI
         {
             public int id;
             public NavMeshData data;
-            public Object owner;
             public NavFace[] faces;
         }
 
@@ -219,12 +202,6 @@ namespace UnityEngine.AI
 
         public static int GetSettingsCount() => settings.Count;
         public static NavMeshBuildSettings GetSettingsByIndex(int index) => settings[index];
-
-        public static NavMeshBuildSettings GetSettingsByID(int agentTypeID)
-        {
-            foreach (NavMeshBuildSettings s in settings) if (s.agentTypeID == agentTypeID) return s;
-            return new NavMeshBuildSettings { agentTypeID = -1 };
-        }
 
         public static NavMeshDataInstance AddNavMeshData(NavMeshData navMeshData)
         {
@@ -243,18 +220,8 @@ namespace UnityEngine.AI
             return new NavMeshDataInstance { id = instance.id };
         }
 
-        public static void RemoveNavMeshData(NavMeshDataInstance handle) => RemoveInstance(handle.id);
-
         internal static void RemoveInstance(int id) => instances.RemoveAll(i => i.id == id);
         internal static bool IsActive(int id) => Find(id) != null;
-        internal static Object OwnerOf(int id) => Find(id)?.owner;
-
-        internal static void SetOwner(int id, Object owner)
-        {
-            Instance instance = Find(id);
-            if (instance == null) throw new InvalidOperationException("The NavMesh data instance is not valid.");
-            instance.owner = owner;
-        }
 
         static Instance Find(int id)
         {

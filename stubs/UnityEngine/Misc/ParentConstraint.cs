@@ -26,16 +26,9 @@ namespace UnityEngine.Animations
         float weightValue = 1f;
 
         public bool constraintActive;
-        public bool locked;
         public Vector3 translationAtRest, rotationAtRest;
         public Axis translationAxis = Axis.X | Axis.Y | Axis.Z;
         public Axis rotationAxis = Axis.X | Axis.Y | Axis.Z;
-
-        public float weight { get => weightValue; set => weightValue = Mathf.Clamp01(value); }
-        public int sourceCount => sources.Count;
-
-        public Vector3[] translationOffsets { get => translationOffsetList.ToArray(); set => SetOffsets(translationOffsetList, value); }
-        public Vector3[] rotationOffsets { get => rotationOffsetList.ToArray(); set => SetOffsets(rotationOffsetList, value); }
 
         public int AddSource(ConstraintSource source)
         {
@@ -45,63 +38,11 @@ namespace UnityEngine.Animations
             return sources.Count - 1;
         }
 
-        public void RemoveSource(int index)
-        {
-            CheckIndex(index);
-            sources.RemoveAt(index);
-            translationOffsetList.RemoveAt(index);
-            rotationOffsetList.RemoveAt(index);
-        }
-
-        public ConstraintSource GetSource(int index)
-        {
-            CheckIndex(index);
-            return sources[index];
-        }
-
-        public void SetSource(int index, ConstraintSource source)
-        {
-            CheckIndex(index);
-            sources[index] = source;
-        }
-
-        public void GetSources(List<ConstraintSource> sources)
-        {
-            if (sources == null) throw new ArgumentNullException(nameof(sources));
-            sources.Clear();
-            sources.AddRange(this.sources);
-        }
-
-        public void SetSources(List<ConstraintSource> sources)
-        {
-            if (sources == null) throw new ArgumentNullException(nameof(sources));
-            this.sources = new List<ConstraintSource>(sources);
-            Resize(translationOffsetList, sources.Count);
-            Resize(rotationOffsetList, sources.Count);
-        }
-
-        public Vector3 GetTranslationOffset(int index) { CheckIndex(index); return translationOffsetList[index]; }
         public void SetTranslationOffset(int index, Vector3 value) { CheckIndex(index); translationOffsetList[index] = value; }
-        public Vector3 GetRotationOffset(int index) { CheckIndex(index); return rotationOffsetList[index]; }
-        public void SetRotationOffset(int index, Vector3 value) { CheckIndex(index); rotationOffsetList[index] = value; }
 
         void CheckIndex(int index)
         {
             if (index < 0 || index >= sources.Count) throw new ArgumentOutOfRangeException(nameof(index), "Constraint source index out of range.");
-        }
-
-        void SetOffsets(List<Vector3> list, Vector3[] value)
-        {
-            if (value == null || value.Length != sources.Count)
-                throw new ArgumentException("The number of offsets must match the number of sources.");
-            list.Clear();
-            list.AddRange(value);
-        }
-
-        static void Resize(List<Vector3> list, int count)
-        {
-            while (list.Count > count) list.RemoveAt(list.Count - 1);
-            while (list.Count < count) list.Add(Vector3.zero);
         }
 
         void OnEnable() => enabledConstraints.Add(this);

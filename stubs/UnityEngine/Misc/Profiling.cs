@@ -30,17 +30,14 @@ namespace Unity.Profiling
 
         public static ProfilerCategory Render => new ProfilerCategory("Render");
         public static ProfilerCategory Scripts => new ProfilerCategory("Scripts");
-        public static ProfilerCategory Gui => new ProfilerCategory("GUI");
         public static ProfilerCategory Physics => new ProfilerCategory("Physics");
         public static ProfilerCategory Animation => new ProfilerCategory("Animation");
-        public static ProfilerCategory Ai => new ProfilerCategory("AI");
         public static ProfilerCategory Audio => new ProfilerCategory("Audio");
         public static ProfilerCategory Video => new ProfilerCategory("Video");
         public static ProfilerCategory Particles => new ProfilerCategory("Particles");
         public static ProfilerCategory Lighting => new ProfilerCategory("Lighting");
         public static ProfilerCategory Network => new ProfilerCategory("Network");
         public static ProfilerCategory Loading => new ProfilerCategory("Loading");
-        public static ProfilerCategory Vr => new ProfilerCategory("VR");
         public static ProfilerCategory Input => new ProfilerCategory("Input");
         public static ProfilerCategory Memory => new ProfilerCategory("Memory");
         public static ProfilerCategory Internal => new ProfilerCategory("Internal");
@@ -62,9 +59,6 @@ namespace Unity.Profiling
 
         readonly Recording recording;
 
-        public ProfilerRecorder(string statName, int capacity = 1, ProfilerRecorderOptions options = ProfilerRecorderOptions.Default)
-            : this(ProfilerCategory.Internal, statName, capacity, options) { }
-
         public ProfilerRecorder(ProfilerCategory category, string statName, int capacity = 1, ProfilerRecorderOptions options = ProfilerRecorderOptions.Default)
         {
             recording = new Recording { supported = statName == GcAllocatedInFrame, samples = new long[Math.Max(1, capacity)] };
@@ -78,21 +72,12 @@ namespace Unity.Profiling
             return recorder;
         }
 
-        public static ProfilerRecorder StartNew(string statName, int capacity = 1, ProfilerRecorderOptions options = ProfilerRecorderOptions.Default) =>
-            StartNew(ProfilerCategory.Internal, statName, capacity, options);
-
         public bool Valid => recording != null && !recording.disposed && recording.supported;
-        public bool IsRunning => Valid && recording.running;
         public int Capacity => recording?.samples.Length ?? 0;
         public int Count => Valid ? recording.count : 0;
 
         /// <summary>The bytes allocated during the last completed frame recorded.</summary>
         public long LastValue => Count > 0 ? recording.samples[(recording.next - 1 + recording.samples.Length) % recording.samples.Length] : 0;
-        public double LastValueAsDouble => LastValue;
-
-        /// <summary>The bytes allocated so far in the current frame.</summary>
-        public long CurrentValue => IsRunning && frameStartBytes >= 0 ? GC.GetAllocatedBytesForCurrentThread() - frameStartBytes : 0;
-        public double CurrentValueAsDouble => CurrentValue;
 
         public void Start()
         {
@@ -145,28 +130,6 @@ namespace Unity.Profiling
             lastFrameBytes = 0;
         }
     }
-
-    public readonly struct ProfilerMarker
-    {
-        readonly string markerName;
-
-        public ProfilerMarker(string name) { markerName = name; }
-        public ProfilerMarker(ProfilerCategory category, string name) { markerName = name; }
-
-        public void Begin() { }
-        public void Begin(UnityEngine.Object contextUnityObject) { }
-        public void End() { }
-        public AutoScope Auto() => new AutoScope(this);
-
-        public readonly struct AutoScope : IDisposable
-        {
-            readonly ProfilerMarker marker;
-
-            internal AutoScope(ProfilerMarker marker) { this.marker = marker; marker.Begin(); }
-
-            public void Dispose() => marker.End();
-        }
-    }
 }
 
 namespace UnityEngine.Profiling
@@ -180,15 +143,10 @@ namespace UnityEngine.Profiling
     public class Sampler
     {
         public string name { get; internal set; }
-        public bool isValid => true;
     }
 
     public sealed class CustomSampler : Sampler
     {
         public static CustomSampler Create(string name, bool collectGpuData = false) => new CustomSampler { name = name };
-
-        public void Begin() { }
-        public void Begin(Object targetObject) { }
-        public void End() { }
     }
 }

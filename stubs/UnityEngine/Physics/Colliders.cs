@@ -22,35 +22,11 @@ namespace UnityEngine
         public bool enabled { get => enabledValue; set { if (enabledValue != value) { enabledValue = value; Changed(); } } }
         public bool isTrigger { get => isTriggerValue; set { if (isTriggerValue != value) { isTriggerValue = value; Changed(); } } }
         public float contactOffset { get => contactOffsetValue; set => contactOffsetValue = Mathf.Max(value, 0f); }
-        public bool providesContacts { get; set; }
-        public bool hasModifiableContacts { get; set; }
 
         public PhysicsMaterial sharedMaterial
         {
             get => sharedMaterialValue;
             set { sharedMaterialValue = value; instanceMaterial = null; }
-        }
-
-        /// <summary>The engine's instancing: the first read makes an own copy of the shared material.</summary>
-        public PhysicsMaterial material
-        {
-            get
-            {
-                if (instanceMaterial != null && ReferenceEquals(instanceMaterial, sharedMaterialValue)) return instanceMaterial;
-                PhysicsMaterial source = sharedMaterialValue;
-                var copy = new PhysicsMaterial((source != null ? source.name : "Default") + " (Instance)");
-                if (source != null)
-                {
-                    copy.dynamicFriction = source.dynamicFriction;
-                    copy.staticFriction = source.staticFriction;
-                    copy.bounciness = source.bounciness;
-                    copy.frictionCombine = source.frictionCombine;
-                    copy.bounceCombine = source.bounceCombine;
-                }
-                sharedMaterialValue = instanceMaterial = copy;
-                return copy;
-            }
-            set => sharedMaterial = value;
         }
 
         public Rigidbody attachedRigidbody
@@ -75,14 +51,6 @@ namespace UnityEngine
                 return p == null ? new Bounds(transform.position, Vector3.zero) : p.Bounds;
             }
         }
-
-        public Vector3 ClosestPoint(Vector3 position)
-        {
-            Prim p = WorldPrim();
-            return p == null ? position : Geo.ClosestPoint(p, position, out _);
-        }
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         /// <summary>Casts a ray against this collider only (front faces of meshes); the origin inside gives no hit.</summary>
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
@@ -154,7 +122,6 @@ namespace UnityEngine
         Vector3 centerValue;
         float radiusValue = 0.5f;
 
-        public Vector3 center { get => centerValue; set { centerValue = value; Changed(); } }
         public float radius { get => radiusValue; set { radiusValue = value; Changed(); } }
 
         internal override void Describe(Prim p, Matrix4x4 m)
@@ -173,9 +140,6 @@ namespace UnityEngine
         float heightValue = 2f;
         int directionValue = 1;
 
-        public Vector3 center { get => centerValue; set { centerValue = value; Changed(); } }
-        public float radius { get => radiusValue; set { radiusValue = value; Changed(); } }
-        public float height { get => heightValue; set { heightValue = value; Changed(); } }
         /// <summary>The axis of the capsule: 0 X, 1 Y, 2 Z.</summary>
         public int direction { get => directionValue; set { directionValue = value; Changed(); } }
 
@@ -215,7 +179,6 @@ namespace UnityEngine
         }
 
         public bool convex { get => convexValue; set { convexValue = value; Changed(); } }
-        public MeshColliderCookingOptions cookingOptions { get; set; } = MeshColliderCookingOptions.CookForFasterSimulation | MeshColliderCookingOptions.EnableMeshCleaning | MeshColliderCookingOptions.WeldColocatedVertices | MeshColliderCookingOptions.UseFastMidphase;
 
         internal override void Describe(Prim p, Matrix4x4 m)
         {
@@ -234,12 +197,6 @@ namespace UnityEngine
             p.convex = convexValue;
             p.center = m.MultiplyPoint3x4(meshValue.bounds.center);
         }
-    }
-
-    [Flags]
-    public enum MeshColliderCookingOptions
-    {
-        None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16
     }
 
     /// <summary>The engine's wheel collider; the project's own wheel solver does the wheels, so it takes part in nothing.</summary>

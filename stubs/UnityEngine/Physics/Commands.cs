@@ -21,12 +21,6 @@ namespace UnityEngine
             this.queryParameters = queryParameters;
         }
 
-        public RaycastCommand(Vector3 from, Vector3 direction, float distance = float.MaxValue, int layerMask = Physics.DefaultRaycastLayers)
-            : this(from, direction, new QueryParameters(layerMask), distance) { }
-
-        public static JobHandle ScheduleBatch(NativeArray<RaycastCommand> commands, NativeArray<RaycastHit> results, int minCommandsPerJob, JobHandle dependsOn = default) =>
-            ScheduleBatch(commands, results, minCommandsPerJob, 1, dependsOn);
-
         public static JobHandle ScheduleBatch(NativeArray<RaycastCommand> commands, NativeArray<RaycastHit> results, int minCommandsPerJob, int maxHits, JobHandle dependsOn = default)
         {
             for (int i = 0; i < commands.Length; i++)
@@ -56,12 +50,6 @@ namespace UnityEngine
             this.distance = distance;
             this.queryParameters = queryParameters;
         }
-
-        public SpherecastCommand(Vector3 origin, float radius, Vector3 direction, float distance = float.MaxValue, int layerMask = Physics.DefaultRaycastLayers)
-            : this(origin, radius, direction, new QueryParameters(layerMask), distance) { }
-
-        public static JobHandle ScheduleBatch(NativeArray<SpherecastCommand> commands, NativeArray<RaycastHit> results, int minCommandsPerJob, JobHandle dependsOn = default) =>
-            ScheduleBatch(commands, results, minCommandsPerJob, 1, dependsOn);
 
         public static JobHandle ScheduleBatch(NativeArray<SpherecastCommand> commands, NativeArray<RaycastHit> results, int minCommandsPerJob, int maxHits, JobHandle dependsOn = default)
         {

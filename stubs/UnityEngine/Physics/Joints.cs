@@ -18,14 +18,6 @@ namespace UnityEngine
     public struct SoftJointLimit
     {
         public float limit { get; set; }
-        public float bounciness { get; set; }
-        public float contactDistance { get; set; }
-    }
-
-    public struct SoftJointLimitSpring
-    {
-        public float spring { get; set; }
-        public float damper { get; set; }
     }
 
     public struct JointDrive
@@ -47,16 +39,12 @@ namespace UnityEngine
     {
         public float targetVelocity { get; set; }
         public float force { get; set; }
-        public bool freeSpin { get; set; }
     }
 
     public struct JointLimits
     {
         public float min { get; set; }
         public float max { get; set; }
-        public float bounciness { get; set; }
-        public float bounceMinVelocity { get; set; }
-        public float contactDistance { get; set; }
     }
 
     /// <summary>Runtime state of a joint in the physics world.</summary>
@@ -93,11 +81,6 @@ namespace UnityEngine
         public float breakForce { get => breakForceValue; set => breakForceValue = value; }
         public float breakTorque { get => breakTorqueValue; set => breakTorqueValue = value; }
         public bool enableCollision { get => enableCollisionValue; set => enableCollisionValue = value; }
-        public bool enablePreprocessing { get; set; } = true;
-        public float massScale { get; set; } = 1f;
-        public float connectedMassScale { get; set; } = 1f;
-        public Vector3 currentForce => js.force;
-        public Vector3 currentTorque => js.torque;
 
         internal void Changed(bool resetReference)
         {
@@ -132,22 +115,14 @@ namespace UnityEngine
         internal virtual void Drive(JointBuilder b, float dt) { }
     }
 
-    public class FixedJoint : Joint { }
-
     public class HingeJoint : Joint
     {
         JointLimits limitsValue;
         JointMotor motorValue;
         bool useLimitsValue, useMotorValue;
 
-        public bool useLimits { get => useLimitsValue; set { useLimitsValue = value; Changed(false); } }
-        public JointLimits limits { get => limitsValue; set { limitsValue = value; Changed(false); } }
-        public bool useMotor { get => useMotorValue; set { useMotorValue = value; Changed(false); } }
-        public JointMotor motor { get => motorValue; set { motorValue = value; Changed(false); } }
         public bool useSpring { get; set; }
         public JointSpring spring { get; set; }
-        public bool extendedLimits { get; set; }
-        public bool useAcceleration { get; set; }
 
         /// <summary>The hinge angle in degrees from the pose where the joint was made.</summary>
         public float angle => PhysicsWorld.JointAngles(this).x;
@@ -174,9 +149,8 @@ namespace UnityEngine
         ConfigurableJointMotion xMotionValue = ConfigurableJointMotion.Free, yMotionValue = ConfigurableJointMotion.Free, zMotionValue = ConfigurableJointMotion.Free;
         ConfigurableJointMotion angularXMotionValue = ConfigurableJointMotion.Free, angularYMotionValue = ConfigurableJointMotion.Free, angularZMotionValue = ConfigurableJointMotion.Free;
         SoftJointLimit linearLimitValue, lowAngularXLimitValue, highAngularXLimitValue, angularYLimitValue, angularZLimitValue;
-        bool configuredInWorldSpaceValue, swapBodiesValue;
+        bool configuredInWorldSpaceValue;
 
-        public Vector3 secondaryAxis { get => secondaryAxisValue; set { secondaryAxisValue = value; Changed(false); } }
         public ConfigurableJointMotion xMotion { get => xMotionValue; set { xMotionValue = value; Changed(false); } }
         public ConfigurableJointMotion yMotion { get => yMotionValue; set { yMotionValue = value; Changed(false); } }
         public ConfigurableJointMotion zMotion { get => zMotionValue; set { zMotionValue = value; Changed(false); } }
@@ -189,20 +163,11 @@ namespace UnityEngine
         public SoftJointLimit angularYLimit { get => angularYLimitValue; set { angularYLimitValue = value; Changed(false); } }
         public SoftJointLimit angularZLimit { get => angularZLimitValue; set { angularZLimitValue = value; Changed(false); } }
         public bool configuredInWorldSpace { get => configuredInWorldSpaceValue; set { configuredInWorldSpaceValue = value; Changed(false); } }
-        public bool swapBodies { get => swapBodiesValue; set { swapBodiesValue = value; Changed(false); } }
 
-        public SoftJointLimitSpring linearLimitSpring { get; set; }
-        public SoftJointLimitSpring angularXLimitSpring { get; set; }
-        public SoftJointLimitSpring angularYZLimitSpring { get; set; }
-        public JointDrive xDrive { get; set; } = DefaultDrive;
-        public JointDrive yDrive { get; set; } = DefaultDrive;
-        public JointDrive zDrive { get; set; } = DefaultDrive;
         public JointDrive angularXDrive { get; set; } = DefaultDrive;
         public JointDrive angularYZDrive { get; set; } = DefaultDrive;
         public JointDrive slerpDrive { get; set; } = DefaultDrive;
         public RotationDriveMode rotationDriveMode { get; set; }
-        public Vector3 targetPosition { get; set; }
-        public Vector3 targetVelocity { get; set; }
         public Quaternion targetRotation { get; set; } = Quaternion.identity;
         public Vector3 targetAngularVelocity { get; set; }
         public JointProjectionMode projectionMode { get; set; }

@@ -62,14 +62,7 @@ namespace UnityEngine
         public Vector4[] tangents { get => (Vector4[])tangentData.Clone(); set { tangentData = Sized(value, tangentData); version++; } }
         public Color[] colors { get => (Color[])colorData.Clone(); set { colorData = Sized(value, colorData); version++; } }
 
-        public Color32[] colors32
-        {
-            get => Array.ConvertAll(colorData, c => (Color32)c);
-            set { colorData = value == null ? Array.Empty<Color>() : Array.ConvertAll(value, c => (Color)c); version++; }
-        }
-
         public Vector2[] uv { get => GetUV2(0); set => SetUVArray(0, value); }
-        public Vector2[] uv2 { get => GetUV2(1); set => SetUVArray(1, value); }
 
         public int[] triangles
         {
@@ -154,34 +147,20 @@ namespace UnityEngine
 
         // ---------------------------------------------------------------- setters with lists and ranges
 
-        public void SetVertices(Vector3[] inVertices) => SetVertexArray(inVertices, 0, inVertices.Length);
         public void SetVertices(List<Vector3> inVertices) => SetVertexArray(inVertices, 0, inVertices.Count);
         public void SetVertices(Vector3[] inVertices, int start, int length) => SetVertexArray(inVertices, start, length);
-        public void SetVertices(List<Vector3> inVertices, int start, int length) => SetVertexArray(inVertices, start, length);
 
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
         public void SetNormals(Vector3[] inNormals, int start, int length) => normals = Slice(inNormals, start, length);
-        public void SetNormals(List<Vector3> inNormals, int start, int length) => normals = Slice(inNormals, start, length);
 
-        public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
         public void SetTangents(List<Vector4> inTangents) => tangents = inTangents.ToArray();
         public void SetTangents(Vector4[] inTangents, int start, int length) => tangents = Slice(inTangents, start, length);
-        public void SetTangents(List<Vector4> inTangents, int start, int length) => tangents = Slice(inTangents, start, length);
 
-        public void SetColors(Color[] inColors) => colors = inColors;
-        public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
         public void SetColors(Color[] inColors, int start, int length) => colors = Slice(inColors, start, length);
-        public void SetColors(List<Color> inColors, int start, int length) => colors = Slice(inColors, start, length);
-        public void SetColors(Color32[] inColors) => colors32 = inColors;
-        public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
 
-        public void SetUVs(int channel, Vector2[] uvs) => SetUVs(channel, uvs, 0, uvs.Length);
         public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs, 0, uvs.Count);
         public void SetUVs(int channel, Vector2[] uvs, int start, int length) => SetUVs(channel, (IReadOnlyList<Vector2>)uvs, start, length);
         public void SetUVs(int channel, List<Vector2> uvs, int start, int length) => SetUVs(channel, (IReadOnlyList<Vector2>)uvs, start, length);
-        public void SetUVs(int channel, Vector4[] uvs) => SetUVs4(channel, (Vector4[])uvs.Clone());
-        public void SetUVs(int channel, List<Vector4> uvs) => SetUVs4(channel, uvs.ToArray());
 
         void SetUVs(int channel, IReadOnlyList<Vector2> uvs, int start, int length)
         {
@@ -197,40 +176,18 @@ namespace UnityEngine
             version++;
         }
 
-        public void GetUVs(int channel, List<Vector2> uvs)
-        {
-            uvs.Clear();
-            if (uvData[channel] != null) foreach (Vector4 v in uvData[channel]) uvs.Add(new Vector2(v.x, v.y));
-        }
-
-        public void GetUVs(int channel, List<Vector4> uvs)
-        {
-            uvs.Clear();
-            if (uvData[channel] != null) uvs.AddRange(uvData[channel]);
-        }
-
         public void GetVertices(List<Vector3> result) { result.Clear(); result.AddRange(vertexData); }
-        public void GetNormals(List<Vector3> result) { result.Clear(); result.AddRange(normalData); }
-        public void GetTangents(List<Vector4> result) { result.Clear(); result.AddRange(tangentData); }
-        public void GetColors(List<Color> result) { result.Clear(); result.AddRange(colorData); }
 
         // ---------------------------------------------------------------- sub-meshes
 
-        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, 0, triangles.Length, submesh, true, 0);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetTriangles(triangles, 0, triangles.Length, submesh, calculateBounds, 0);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex) => SetTriangles(triangles, 0, triangles.Length, submesh, calculateBounds, baseVertex);
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), 0, triangles.Count, submesh, true, 0);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles.ToArray(), 0, triangles.Count, submesh, calculateBounds, 0);
-        public void SetTriangles(List<int> triangles, int trianglesStart, int trianglesLength, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetTriangles(triangles.ToArray(), trianglesStart, trianglesLength, submesh, calculateBounds, baseVertex);
 
         public void SetTriangles(int[] triangles, int trianglesStart, int trianglesLength, int submesh, bool calculateBounds = true, int baseVertex = 0)
         {
             if (trianglesLength % 3 != 0) throw new ArgumentException("Mesh.SetTriangles: the index count must be a multiple of 3.");
             SetIndices(triangles, trianglesStart, trianglesLength, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
         }
-
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetIndices(indices, 0, indices.Length, topology, submesh, calculateBounds, baseVertex);
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetIndices(indices.ToArray(), 0, indices.Count, topology, submesh, calculateBounds, baseVertex);
 
         public void SetIndices(int[] indices, int indicesStart, int indicesLength, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0)
         {
@@ -243,12 +200,7 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
 
-        public int[] GetTriangles(int submesh) => topologies[submesh] == MeshTopology.Triangles ? (int[])subMeshes[submesh].Clone() : Array.Empty<int>();
-        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
         public int[] GetIndices(int submesh) => (int[])subMeshes[submesh].Clone();
-        public void GetIndices(List<int> indices, int submesh) { indices.Clear(); indices.AddRange(subMeshes[submesh]); }
-        public uint GetIndexCount(int submesh) => (uint)subMeshes[submesh].Length;
-        public MeshTopology GetTopology(int submesh) => topologies[submesh];
 
         /// <summary>Every triangle index of the mesh (all triangle sub-meshes), without copying when there is one.</summary>
         internal IReadOnlyList<int> TriangleIndices() => subMeshes.Count == 1 && topologies[0] == MeshTopology.Triangles ? subMeshes[0] : triangles;
@@ -362,11 +314,9 @@ namespace UnityEngine
         // ---------------------------------------------------------------- blend shapes
 
         public int blendShapeCount => blendShapes.Count;
-        public string GetBlendShapeName(int shapeIndex) => blendShapes[shapeIndex].name;
         public int GetBlendShapeIndex(string blendShapeName) => blendShapes.FindIndex(b => b.name == blendShapeName);
         public int GetBlendShapeFrameCount(int shapeIndex) => blendShapes[shapeIndex].weights.Count;
         public float GetBlendShapeFrameWeight(int shapeIndex, int frameIndex) => blendShapes[shapeIndex].weights[frameIndex];
-        public void ClearBlendShapes() => blendShapes.Clear();
 
         public void GetBlendShapeFrameVertices(int shapeIndex, int frameIndex, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
         {
@@ -374,16 +324,6 @@ namespace UnityEngine
             b.deltaVertices[frameIndex]?.CopyTo(deltaVertices, 0);
             if (deltaNormals != null) b.deltaNormals[frameIndex]?.CopyTo(deltaNormals, 0);
             if (deltaTangents != null) b.deltaTangents[frameIndex]?.CopyTo(deltaTangents, 0);
-        }
-
-        public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
-        {
-            BlendShape b = blendShapes.Find(x => x.name == shapeName);
-            if (b == null) { b = new BlendShape { name = shapeName }; blendShapes.Add(b); }
-            b.weights.Add(frameWeight);
-            b.deltaVertices.Add((Vector3[])deltaVertices?.Clone());
-            b.deltaNormals.Add((Vector3[])deltaNormals?.Clone());
-            b.deltaTangents.Add((Vector3[])deltaTangents?.Clone());
         }
     }
 

@@ -30,7 +30,6 @@ namespace UnityEngine
         public static bool queriesHitTriggers { get; set; } = true;
         public static bool queriesHitBackfaces { get; set; }
         public static bool autoSyncTransforms { get; set; }
-        public static bool reuseCollisionCallbacks { get; set; } = true;
         public static SimulationMode simulationMode { get; set; } = SimulationMode.FixedUpdate;
 
         internal static void ResetSettings()
@@ -48,9 +47,6 @@ namespace UnityEngine
             simulationMode = SimulationMode.FixedUpdate;
         }
 
-        /// <summary>Runs one physics step now (for SimulationMode.Script).</summary>
-        public static void Simulate(float step) => PhysicsWorld.Step(step);
-
         /// <summary>Pushes moved transforms and changed colliders into the physics world now.</summary>
         public static void SyncTransforms() => PhysicsWorld.Sync();
 
@@ -63,41 +59,15 @@ namespace UnityEngine
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) =>
             collider1 != null && collider2 != null && PhysicsWorld.GetIgnoreCollision(collider1, collider2);
 
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            if (layer1 < 0 || layer1 > 31 || layer2 < 0 || layer2 > 31) throw new ArgumentException("Layer numbers must be between 0 and 31.");
-            uint[] m = PhysicsWorld.layerIgnore;
-            if (ignore) { m[layer1] |= 1u << layer2; m[layer2] |= 1u << layer1; }
-            else { m[layer1] &= ~(1u << layer2); m[layer2] &= ~(1u << layer1); }
-        }
-
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => !PhysicsWorld.LayersCollide(layer1, layer2);
 
         // ---------------------------------------------------------------- raycasts
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             PhysicsQueries.Closest(PhysicsQueries.Cast.Ray(origin, direction, 0f, maxDistance), layerMask, queryTriggerInteraction, false, out hitInfo);
 
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQueries.All(PhysicsQueries.Cast.Ray(origin, direction, 0f, maxDistance), layerMask, queryTriggerInteraction, false).ToArray();
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             PhysicsQueries.Fill(PhysicsQueries.All(PhysicsQueries.Cast.Ray(origin, direction, 0f, maxDistance), layerMask, queryTriggerInteraction, false), results);
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Linecast(start, end, out _, layerMask, queryTriggerInteraction);
@@ -110,55 +80,18 @@ namespace UnityEngine
 
         // ---------------------------------------------------------------- sphere casts
 
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQueries.Closest(PhysicsQueries.Cast.Ray(origin, direction, radius, maxDistance), layerMask, queryTriggerInteraction, false, out hitInfo);
-
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQueries.All(PhysicsQueries.Cast.Ray(origin, direction, radius, maxDistance), layerMask, queryTriggerInteraction, true).ToArray();
-
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQueries.Fill(PhysicsQueries.All(PhysicsQueries.Cast.Ray(origin, direction, radius, maxDistance), layerMask, queryTriggerInteraction, true), results);
-
-        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-
         // ---------------------------------------------------------------- box casts
-
-        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            BoxCast(center, halfExtents, direction, out _, orientation, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQueries.Closest(PhysicsQueries.Cast.Box(center, halfExtents, orientation, direction, maxDistance), layerMask, queryTriggerInteraction, false, out hitInfo);
 
         public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, RaycastHit[] results, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             PhysicsQueries.Fill(PhysicsQueries.All(PhysicsQueries.Cast.Box(center, halfExtents, orientation, direction, maxDistance), layerMask, queryTriggerInteraction, true), results);
 
         // ---------------------------------------------------------------- overlaps
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQueries.Overlap(PhysicsQueries.Cast.Sphere(position, radius), layerMask, queryTriggerInteraction, false).ToArray();
-
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             PhysicsQueries.Fill(PhysicsQueries.Overlap(PhysicsQueries.Cast.Sphere(position, radius), layerMask, queryTriggerInteraction, false), results);
 
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             PhysicsQueries.Overlap(PhysicsQueries.Cast.Sphere(position, radius), layerMask, queryTriggerInteraction, true).Count > 0;
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQueries.Overlap(PhysicsQueries.Cast.Box(center, halfExtents, orientation, Vector3.zero, 0f), layerMask, queryTriggerInteraction, false).ToArray();
-
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQueries.Fill(PhysicsQueries.Overlap(PhysicsQueries.Cast.Box(center, halfExtents, orientation, Vector3.zero, 0f), layerMask, queryTriggerInteraction, false), results);
-
     }
 
     /// <summary>The shared query loop: candidates by layer, trigger and bounds, then the exact shape test.</summary>

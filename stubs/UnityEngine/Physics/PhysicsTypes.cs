@@ -44,8 +44,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask mask) => mask.mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { mask = intVal };
 
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] : string.Empty;
-
         public static int NameToLayer(string layerName)
         {
             if (string.IsNullOrEmpty(layerName)) return -1;
@@ -66,18 +64,6 @@ namespace UnityEngine
             return result;
         }
 
-        /// <summary>Names a user layer (8..31) for the host's scenes: returns its index, or the existing one.</summary>
-        internal static int AddLayer(string layerName)
-        {
-            int existing = NameToLayer(layerName);
-            if (existing >= 0) return existing;
-            for (int i = 8; i < 32; i++)
-                if (names[i].Length == 0) { names[i] = layerName; return i; }
-            throw new InvalidOperationException("No free layer for " + layerName);
-        }
-
-        internal static void SetLayerName(int layer, string layerName) => names[layer] = layerName ?? string.Empty;
-
         public override string ToString() => mask.ToString();
     }
 
@@ -91,37 +77,11 @@ namespace UnityEngine
         internal Collider m_Collider;
 
         public Collider collider => m_Collider;
-        public int colliderInstanceID => m_Collider != null ? m_Collider.GetInstanceID() : 0;
         public Vector3 point { get => m_Point; set => m_Point = value; }
         public Vector3 normal { get => m_Normal; set => m_Normal = value; }
         public float distance { get => m_Distance; set => m_Distance = value; }
-        public Vector3 barycentricCoordinate { get => m_Barycentric; set => m_Barycentric = value; }
         public int triangleIndex => m_FaceID;
         public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-
-        public Transform transform
-        {
-            get
-            {
-                Rigidbody body = rigidbody;
-                if (body != null) return body.transform;
-                return m_Collider != null ? m_Collider.transform : null;
-            }
-        }
-
-        public Vector2 textureCoord => UV(0);
-        public Vector2 textureCoord2 => UV(1);
-
-        Vector2 UV(int channel)
-        {
-            if (!(m_Collider is MeshCollider mc) || mc.sharedMesh == null || m_FaceID < 0) return Vector2.zero;
-            Mesh mesh = mc.sharedMesh;
-            Vector2[] uvs = channel == 0 ? mesh.uv : mesh.uv2;
-            IReadOnlyList<int> t = mesh.TriangleIndices();
-            int i = m_FaceID * 3;
-            if (uvs.Length == 0 || i + 2 >= t.Count) return Vector2.zero;
-            return uvs[t[i]] * m_Barycentric.x + uvs[t[i + 1]] * m_Barycentric.y + uvs[t[i + 2]] * m_Barycentric.z;
-        }
     }
 
     public struct ContactPoint
@@ -132,10 +92,8 @@ namespace UnityEngine
 
         public Vector3 point => m_Point;
         public Vector3 normal => m_Normal;
-        public Vector3 impulse => m_Impulse;
         public Collider thisCollider => m_This;
         public Collider otherCollider => m_Other;
-        public float separation => m_Separation;
     }
 
     /// <summary>A contact between two colliders as one side of it sees it (other collider, its body, the contact points).</summary>
@@ -145,48 +103,20 @@ namespace UnityEngine
         internal Vector3 m_Impulse, m_RelativeVelocity;
         internal ContactPoint[] m_Contacts = Array.Empty<ContactPoint>();
 
-        public Collider collider => m_Collider;
         public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public Rigidbody body => rigidbody;
         public GameObject gameObject => m_Collider != null ? m_Collider.gameObject : null;
-
-        public Transform transform
-        {
-            get
-            {
-                Rigidbody rb = rigidbody;
-                return rb != null ? rb.transform : m_Collider != null ? m_Collider.transform : null;
-            }
-        }
 
         public Vector3 impulse => m_Impulse;
         public Vector3 relativeVelocity => m_RelativeVelocity;
         public int contactCount => m_Contacts.Length;
-        public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
         public ContactPoint GetContact(int index) => m_Contacts[index];
-
-        public int GetContacts(ContactPoint[] contacts)
-        {
-            int n = Math.Min(contacts.Length, m_Contacts.Length);
-            Array.Copy(m_Contacts, contacts, n);
-            return n;
-        }
-
-        public int GetContacts(List<ContactPoint> contacts)
-        {
-            contacts.Clear();
-            contacts.AddRange(m_Contacts);
-            return m_Contacts.Length;
-        }
     }
 
     public class PhysicsMaterial : Object
     {
         public PhysicsMaterial() { name = string.Empty; }
-        public PhysicsMaterial(string name) { this.name = name; }
 
         public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
         public float bounciness { get; set; }
         public PhysicsMaterialCombine frictionCombine { get; set; } = PhysicsMaterialCombine.Average;
         public PhysicsMaterialCombine bounceCombine { get; set; } = PhysicsMaterialCombine.Average;

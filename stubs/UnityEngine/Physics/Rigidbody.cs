@@ -64,19 +64,15 @@ namespace UnityEngine
         public float linearDamping { get => linearDampingValue; set => linearDampingValue = Mathf.Max(0f, value); }
         public float angularDamping { get => angularDampingValue; set => angularDampingValue = Mathf.Max(0f, value); }
         public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public float maxAngularVelocity { get => maxAngularVelocityValue; set => maxAngularVelocityValue = Mathf.Max(0f, value); }
         public float maxLinearVelocity { get => maxLinearVelocityValue; set => maxLinearVelocityValue = Mathf.Max(0f, value); }
         public float maxDepenetrationVelocity { get; set; } = Physics.defaultMaxDepenetrationVelocity;
-        public int solverIterations { get; set; } = Physics.defaultSolverIterations;
-        public int solverVelocityIterations { get; set; } = Physics.defaultSolverVelocityIterations;
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode
         {
             get => collisionModeValue;
             set { collisionModeValue = value; if (jb != null) jb.EnableCcd = value != CollisionDetectionMode.Discrete; }
         }
-        public bool freezeRotation { get => (constraintsValue & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraintsValue | RigidbodyConstraints.FreezeRotation : constraintsValue & ~RigidbodyConstraints.FreezeRotation; }
 
         public bool useGravity
         {
@@ -118,12 +114,6 @@ namespace UnityEngine
             set { centerValue = value; automaticCenter = false; PhysicsWorld.MassChanged(this); }
         }
 
-        public bool automaticCenterOfMass
-        {
-            get => automaticCenter;
-            set { automaticCenter = value; PhysicsWorld.MassChanged(this); }
-        }
-
         public Vector3 inertiaTensor
         {
             get => tensorValue;
@@ -142,7 +132,6 @@ namespace UnityEngine
             set { automaticTensor = value; PhysicsWorld.MassChanged(this); }
         }
 
-        public void ResetCenterOfMass() => automaticCenterOfMass = true;
         public void ResetInertiaTensor() => automaticInertiaTensor = true;
 
         /// <summary>Takes the centre of mass and inertia computed from the colliders where they are automatic.</summary>
@@ -238,23 +227,6 @@ namespace UnityEngine
         }
 
         public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
-        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
-
-        public void MovePosition(Vector3 position)
-        {
-            if (!isKinematicValue) { this.position = position; return; }
-            SyncPose();
-            hasMove = true;
-            movePosition = position;
-        }
-
-        public void MoveRotation(Quaternion rotation)
-        {
-            if (!isKinematicValue) { this.rotation = rotation; return; }
-            SyncPose();
-            hasMoveRotation = true;
-            moveRotation = Quaternion.Normalize(rotation);
-        }
 
         /// <summary>Writes the body's pose to its transform now.</summary>
         public void PublishTransform()
@@ -266,10 +238,6 @@ namespace UnityEngine
         }
 
         // ---------------------------------------------------------------- sleep
-
-        public bool IsSleeping() => jb != null && !jb.IsActive;
-        public void Sleep() { if (jb != null) jb.SetActivationState(false); }
-        public void WakeUp() { if (jb != null) jb.SetActivationState(true); }
 
         // ---------------------------------------------------------------- forces (applied in the next physics step)
 
@@ -285,10 +253,6 @@ namespace UnityEngine
             }
         }
 
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(rotation * force, mode);
-        public void AddRelativeForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddRelativeForce(new Vector3(x, y, z), mode);
-
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
             if (!Finite(torque)) return;
@@ -300,10 +264,6 @@ namespace UnityEngine
                 case ForceMode.VelocityChange: angularImpulse += WorldInertia(torque); break;
             }
         }
-
-        public void AddTorque(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddTorque(new Vector3(x, y, z), mode);
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(rotation * torque, mode);
-        public void AddRelativeTorque(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddRelativeTorque(new Vector3(x, y, z), mode);
 
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
         {
@@ -321,9 +281,7 @@ namespace UnityEngine
 
         /// <summary>The force added so far in this step, impulses counted as a force over the step; gravity not included.</summary>
         public Vector3 GetAccumulatedForce(float step) => force + (step > 0f ? impulse / step : Vector3.zero);
-        public Vector3 GetAccumulatedForce() => GetAccumulatedForce(Time.fixedDeltaTime);
         public Vector3 GetAccumulatedTorque(float step) => torque + (step > 0f ? angularImpulse / step : Vector3.zero);
-        public Vector3 GetAccumulatedTorque() => GetAccumulatedTorque(Time.fixedDeltaTime);
 
         static bool Finite(Vector3 v) => float.IsFinite(v.x) && float.IsFinite(v.y) && float.IsFinite(v.z);
 
@@ -349,7 +307,5 @@ namespace UnityEngine
             l = new Vector3(tensorValue.x > 0f ? l.x / tensorValue.x : 0f, tensorValue.y > 0f ? l.y / tensorValue.y : 0f, tensorValue.z > 0f ? l.z / tensorValue.z : 0f);
             return f * l;
         }
-
-        internal float InverseMass => isKinematicValue || jb == null ? 0f : 1f / massValue;
     }
 }

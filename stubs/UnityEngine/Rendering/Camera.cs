@@ -11,9 +11,6 @@ namespace UnityEngine
     [Flags]
     public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
 
-    [Flags]
-    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
-
     public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredShading = 3 }
 
     [Flags]
@@ -36,8 +33,6 @@ namespace UnityEngine
             cameras.Add(this);
         }
 
-        public static Camera current => null;
-
         /// <summary>The first enabled camera on an active object tagged MainCamera.</summary>
         public static Camera main
         {
@@ -51,17 +46,6 @@ namespace UnityEngine
             }
         }
 
-        public static Camera[] allCameras
-        {
-            get
-            {
-                cameras.RemoveAll(c => c.destroyed);
-                return cameras.FindAll(Active).ToArray();
-            }
-        }
-
-        public static int allCamerasCount => allCameras.Length;
-
         static bool Active(Camera c) => c.gameObject != null && !c.gameObject.isAsset && c.enabled && c.gameObject.activeInHierarchy;
 
         internal static void ResetState() => cameras.Clear();
@@ -73,13 +57,11 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public RenderTexture targetTexture { get; set; }
         public int targetDisplay { get; set; }
-        public CameraType cameraType { get; set; } = CameraType.Game;
         public DepthTextureMode depthTextureMode { get; set; }
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
@@ -87,19 +69,6 @@ namespace UnityEngine
         public bool useOcclusionCulling { get; set; } = true;
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
-
-        public bool usePhysicalProperties { get; set; }
-        public Vector2 sensorSize { get; set; } = new Vector2(36f, 24f);
-
-        /// <summary>The focal length in millimetres that gives the vertical field of view on the sensor height.</summary>
-        public float focalLength
-        {
-            get => sensorSize.y * 0.5f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            set => fieldOfView = 2f * Mathf.Atan(sensorSize.y * 0.5f / value) * Mathf.Rad2Deg;
-        }
-
-        /// <summary>The normalized viewport rectangle on the screen or target texture.</summary>
-        public Rect rect { get => viewport; set => viewport = value; }
 
         Vector2 TargetSize()
         {
@@ -124,9 +93,6 @@ namespace UnityEngine
             }
         }
 
-        public int pixelWidth => Mathf.RoundToInt(pixelRect.width);
-        public int pixelHeight => Mathf.RoundToInt(pixelRect.height);
-
         /// <summary>Width over height: the pixel rect's unless set.</summary>
         public float aspect
         {
@@ -138,8 +104,6 @@ namespace UnityEngine
             }
             set { aspectValue = value; aspectSet = true; }
         }
-
-        public void ResetAspect() => aspectSet = false;
 
         // ---------------------------------------------------------------- matrices
 
@@ -158,8 +122,6 @@ namespace UnityEngine
 
         public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
 
-        public void ResetWorldToCameraMatrix() => customWorldToCameraSet = false;
-
         public Matrix4x4 projectionMatrix
         {
             get
@@ -175,10 +137,6 @@ namespace UnityEngine
             }
             set { customProjection = value; customProjectionSet = true; }
         }
-
-        public Matrix4x4 nonJitteredProjectionMatrix { get => projectionMatrix; set => projectionMatrix = value; }
-
-        public void ResetProjectionMatrix() => customProjectionSet = false;
 
         // ---------------------------------------------------------------- conversions
 
@@ -216,7 +174,6 @@ namespace UnityEngine
         }
 
         public Vector3 WorldToScreenPoint(Vector3 position) => ViewportToScreenPoint(WorldToViewportPoint(position));
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
 
         /// <summary>A ray from the near plane through the viewport point.</summary>
         public Ray ViewportPointToRay(Vector3 position)
@@ -232,40 +189,5 @@ namespace UnityEngine
         // ---------------------------------------------------------------- rendering
 
         public void Render() { }
-
-        public void CopyFrom(Camera other)
-        {
-            if (ReferenceEquals(other, null)) return;
-            fieldOfView = other.fieldOfView;
-            nearClipPlane = other.nearClipPlane;
-            farClipPlane = other.farClipPlane;
-            orthographic = other.orthographic;
-            orthographicSize = other.orthographicSize;
-            depth = other.depth;
-            cullingMask = other.cullingMask;
-            clearFlags = other.clearFlags;
-            backgroundColor = other.backgroundColor;
-            targetTexture = other.targetTexture;
-            targetDisplay = other.targetDisplay;
-            cameraType = other.cameraType;
-            depthTextureMode = other.depthTextureMode;
-            allowHDR = other.allowHDR;
-            allowMSAA = other.allowMSAA;
-            allowDynamicResolution = other.allowDynamicResolution;
-            useOcclusionCulling = other.useOcclusionCulling;
-            renderingPath = other.renderingPath;
-            stereoTargetEye = other.stereoTargetEye;
-            usePhysicalProperties = other.usePhysicalProperties;
-            sensorSize = other.sensorSize;
-            viewport = other.viewport;
-            aspectValue = other.aspectValue;
-            aspectSet = other.aspectSet;
-            customProjection = other.customProjection;
-            customProjectionSet = other.customProjectionSet;
-            customWorldToCamera = other.customWorldToCamera;
-            customWorldToCameraSet = other.customWorldToCameraSet;
-            if (transform != null && other.transform != null)
-                transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
-        }
     }
 }

@@ -14,10 +14,6 @@ namespace UnityEngine
         {
             if (buffer == null) throw new ArgumentNullException(nameof(buffer));
         }
-
-        public static void Blit(Texture source, RenderTexture dest) { }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) { }
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
     }
 
     public enum ComputeBufferType { Default = 0, Raw = 1, Append = 2, Counter = 4, Constant = 8, Structured = 16, IndirectArguments = 256 }
@@ -49,18 +45,6 @@ namespace UnityEngine
             finally { h.Free(); }
         }
 
-        internal void Get(Array dest, int destStart, int sourceStart, int count)
-        {
-            if (dest == null) throw new ArgumentNullException(nameof(dest));
-            int size = ElementSize(dest);
-            long bytes = (long)count * size, sourceOffset = (long)sourceStart * size;
-            if (destStart < 0 || sourceStart < 0 || count < 0 || destStart + count > dest.Length || sourceOffset + bytes > data.Length)
-                throw new ArgumentException("Bad indices/count arguments (GetData)");
-            GCHandle h = GCHandle.Alloc(dest, GCHandleType.Pinned);
-            try { Marshal.Copy(data, (int)sourceOffset, IntPtr.Add(h.AddrOfPinnedObject(), destStart * size), (int)bytes); }
-            finally { h.Free(); }
-        }
-
         internal int Fit(Array a) => (int)Math.Min(a.Length, data.Length / ElementSize(a));
     }
 
@@ -81,17 +65,11 @@ namespace UnityEngine
         public int stride { get; }
         public string name { get; set; }
 
-        public bool IsValid() => bytes != null;
-        public void Release() => bytes = null;
         public void Dispose() => bytes = null;
 
         BufferBytes Bytes => bytes ?? throw new ObjectDisposedException("ComputeBuffer");
 
         public void SetData(Array data) => Bytes.Set(data, 0, 0, Bytes.Fit(data));
-        public void SetData<T>(List<T> data) where T : struct => SetData(data.ToArray());
-        public void SetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count) => Bytes.Set(data, managedBufferStartIndex, computeBufferStartIndex, count);
-        public void GetData(Array data) => Bytes.Get(data, 0, 0, Bytes.Fit(data));
-        public void GetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count) => Bytes.Get(data, managedBufferStartIndex, computeBufferStartIndex, count);
     }
 
     public sealed class GraphicsBuffer : IDisposable
@@ -118,23 +96,12 @@ namespace UnityEngine
         public int stride { get; }
         public string name { get; set; }
 
-        public bool IsValid() => bytes != null;
-        public void Release() => bytes = null;
         public void Dispose() => bytes = null;
-
-        BufferBytes Bytes => bytes ?? throw new ObjectDisposedException("GraphicsBuffer");
-
-        public void SetData(Array data) => Bytes.Set(data, 0, 0, Bytes.Fit(data));
-        public void SetData<T>(List<T> data) where T : struct => SetData(data.ToArray());
-        public void SetData(Array data, int managedBufferStartIndex, int graphicsBufferStartIndex, int count) => Bytes.Set(data, managedBufferStartIndex, graphicsBufferStartIndex, count);
-        public void GetData(Array data) => Bytes.Get(data, 0, 0, Bytes.Fit(data));
-        public void GetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count) => Bytes.Get(data, managedBufferStartIndex, computeBufferStartIndex, count);
     }
 
     public sealed class ComputeShader : Object
     {
         readonly List<string> kernels = new List<string>();
-        [NonSerialized] PropertyTable values = new PropertyTable();
 
         /// <summary>Kernel ids in the order the names are first asked for; every name counts as present.</summary>
         public int FindKernel(string name)
@@ -144,46 +111,12 @@ namespace UnityEngine
             kernels.Add(name);
             return kernels.Count - 1;
         }
-
-        public bool HasKernel(string name) => true;
-
-        public void GetKernelThreadGroupSizes(int kernelIndex, out uint x, out uint y, out uint z)
-        {
-            x = 64; y = 1; z = 1;
-        }
-
-        PropertyTable Values => values ??= new PropertyTable();
-
-        public void SetInt(string name, int value) => Values.SetFloat(Shader.PropertyToID(name), value);
-        public void SetInt(int id, int value) => Values.SetFloat(id, value);
-        public void SetFloat(string name, float value) => Values.SetFloat(Shader.PropertyToID(name), value);
-        public void SetFloat(int id, float value) => Values.SetFloat(id, value);
-        public void SetVector(string name, Vector4 value) => Values.SetVector(Shader.PropertyToID(name), value);
-        public void SetVector(int id, Vector4 value) => Values.SetVector(id, value);
-        public void SetMatrix(string name, Matrix4x4 value) => Values.SetMatrix(Shader.PropertyToID(name), value);
-        public void SetMatrix(int id, Matrix4x4 value) => Values.SetMatrix(id, value);
-        public void SetTexture(int kernelIndex, string name, Texture texture) => Values.SetTexture(Shader.PropertyToID(name), texture);
-        public void SetTexture(int kernelIndex, int id, Texture texture) => Values.SetTexture(id, texture);
-        public void SetBuffer(int kernelIndex, string name, ComputeBuffer buffer) => Values.SetBuffer(Shader.PropertyToID(name), buffer);
-        public void SetBuffer(int kernelIndex, int id, ComputeBuffer buffer) => Values.SetBuffer(id, buffer);
-        public void SetBuffer(int kernelIndex, string name, GraphicsBuffer buffer) => Values.SetBuffer(Shader.PropertyToID(name), buffer);
-        public void SetBuffer(int kernelIndex, int id, GraphicsBuffer buffer) => Values.SetBuffer(id, buffer);
-
-        /// <summary>No computation: SystemInfo.supportsComputeShaders is false.</summary>
-        public void Dispatch(int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) { }
     }
 
     public static class SystemInfo
     {
         public static bool supportsComputeShaders => false;
-        public static bool supportsInstancing => false;
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
-        public static int graphicsMemorySize => 0;
-        public static int processorCount => Environment.ProcessorCount;
-        public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
-        public static string deviceModel => "Host";
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static int maxTextureSize => 16384;
     }
 }
 
@@ -204,29 +137,19 @@ namespace UnityEngine.Rendering
         public CommandBuffer() { }
 
         public string name { get; set; }
-        public int sizeInBytes => 0;
 
         public void Clear() { }
-        public void Release() { }
         public void Dispose() { }
 
-        public void BeginSample(string name) { }
-        public void EndSample(string name) { }
         public void BeginSample(UnityEngine.Profiling.CustomSampler sampler) { }
         public void EndSample(UnityEngine.Profiling.CustomSampler sampler) { }
 
         public void SetComputeIntParam(ComputeShader computeShader, string name, int val) { }
-        public void SetComputeIntParam(ComputeShader computeShader, int nameID, int val) { }
         public void SetComputeFloatParam(ComputeShader computeShader, string name, float val) { }
-        public void SetComputeFloatParam(ComputeShader computeShader, int nameID, float val) { }
         public void SetComputeVectorParam(ComputeShader computeShader, string name, Vector4 val) { }
-        public void SetComputeVectorParam(ComputeShader computeShader, int nameID, Vector4 val) { }
         public void SetComputeMatrixParam(ComputeShader computeShader, string name, Matrix4x4 val) { }
-        public void SetComputeMatrixParam(ComputeShader computeShader, int nameID, Matrix4x4 val) { }
         public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, string name, ComputeBuffer buffer) { }
         public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, string name, GraphicsBuffer buffer) { }
-        public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, int nameID, ComputeBuffer buffer) { }
-        public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, int nameID, GraphicsBuffer buffer) { }
         public void DispatchCompute(ComputeShader computeShader, int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) { }
     }
 }

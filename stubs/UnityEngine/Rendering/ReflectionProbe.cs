@@ -8,7 +8,6 @@ namespace UnityEngine.Rendering
     public enum ReflectionProbeMode { Baked, Realtime, Custom }
     public enum ReflectionProbeRefreshMode { OnAwake, EveryFrame, ViaScripting }
     public enum ReflectionProbeTimeSlicingMode { AllFacesAtOnce, IndividualFaces, NoTimeSlicing }
-    public enum ReflectionProbeClearFlags { Skybox = 1, SolidColor = 2 }
 }
 
 namespace UnityEngine
@@ -25,21 +24,15 @@ namespace UnityEngine
         public ReflectionProbeTimeSlicingMode timeSlicingMode { get; set; } = ReflectionProbeTimeSlicingMode.AllFacesAtOnce;
         public int resolution { get; set; } = 128;
         public Vector3 size { get; set; } = new Vector3(10f, 10f, 10f);
-        public Vector3 center { get; set; }
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public float intensity { get; set; } = 1f;
         public bool boxProjection { get; set; }
         public int importance { get; set; } = 1;
         public int cullingMask { get; set; } = -1;
-        public ReflectionProbeClearFlags clearFlags { get; set; } = ReflectionProbeClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public bool hdr { get; set; } = true;
         public float shadowDistance { get; set; } = 100f;
         public float blendDistance { get; set; } = 1f;
-        public Texture bakedTexture { get; set; }
-        public Texture customBakedTexture { get; set; }
-        public RenderTexture realtimeTexture { get; set; }
 
         public int RenderProbe() => RenderProbe(null);
 

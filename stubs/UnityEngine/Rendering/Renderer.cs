@@ -8,9 +8,6 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-    public enum LineAlignment { View = 0, Local = 1, TransformZ = 1 }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment, Static }
 
     public class Renderer : Component
     {
@@ -22,20 +19,12 @@ namespace UnityEngine
         Bounds localBoundsValue;
         bool worldBoundsSet;
         Bounds worldBoundsValue;
-        [NonSerialized] List<Material> instances;
         [NonSerialized] MaterialPropertyBlock block;
 
         public bool enabled { get => enabledValue; set => enabledValue = value; }
 
-        /// <summary>True while the renderer is enabled and its object active: nothing culls here.</summary>
-        public bool isVisible => enabledValue && !forceRenderingOff && owner != null && owner.activeInHierarchy;
-
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public uint renderingLayerMask { get; set; } = 1;
         public bool forceRenderingOff { get; set; }
         public bool allowOcclusionWhenDynamic { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
@@ -68,40 +57,6 @@ namespace UnityEngine
 
         public void SetSharedMaterials(List<Material> materials) => sharedMats = materials != null ? materials.ToArray() : NoMaterials;
 
-        /// <summary>The first material, copied for this renderer on first access (the copy then is its shared material).</summary>
-        public Material material
-        {
-            get => sharedMats.Length > 0 ? Instance(0) : null;
-            set => sharedMaterial = value;
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < sharedMats.Length; i++) Instance(i);
-                return (Material[])sharedMats.Clone();
-            }
-            set => sharedMaterials = value;
-        }
-
-        public void GetMaterials(List<Material> m)
-        {
-            m.Clear();
-            m.AddRange(materials);
-        }
-
-        Material Instance(int i)
-        {
-            Material m = sharedMats[i];
-            if (m == null) return null;
-            if (instances != null && instances.Contains(m)) return m;
-            var copy = new Material(m) { name = m.name + " (Instance)" };
-            (instances ??= new List<Material>()).Add(copy);
-            sharedMats[i] = copy;
-            return copy;
-        }
-
         // ---------------------------------------------------------------- property block
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
@@ -118,8 +73,6 @@ namespace UnityEngine
             else dest.Clear();
         }
 
-        public bool HasPropertyBlock() => block != null && !block.isEmpty;
-
         // ---------------------------------------------------------------- bounds
 
         /// <summary>The bounds in the renderer's own space (the mesh bounds), unless set.</summary>
@@ -133,8 +86,6 @@ namespace UnityEngine
             set { localBoundsValue = value; localBoundsSet = true; }
         }
 
-        public void ResetLocalBounds() => localBoundsSet = false;
-
         /// <summary>The world axis-aligned box around the local bounds carried by the transform, unless set.</summary>
         public Bounds bounds
         {
@@ -145,8 +96,6 @@ namespace UnityEngine
             }
             set { worldBoundsValue = value; worldBoundsSet = true; }
         }
-
-        public void ResetBounds() => worldBoundsSet = false;
 
         internal virtual bool DefaultLocalBounds(out Bounds b)
         {
@@ -194,8 +143,6 @@ namespace UnityEngine
 
         public Mesh sharedMesh { get; set; }
         public Transform rootBone { get; set; }
-        public bool updateWhenOffscreen { get; set; }
-        public SkinQuality quality { get; set; } = SkinQuality.Auto;
 
         public Transform[] bones
         {
@@ -220,8 +167,6 @@ namespace UnityEngine
             blendWeights[index] = value;
         }
 
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
-
         /// <summary>Only the bounds are carried over for now: the mesh's vertex data is the physics part's.</summary>
         public void BakeMesh(Mesh mesh, bool useScale)
         {
@@ -236,18 +181,9 @@ namespace UnityEngine
         List<Vector3> positions = new List<Vector3>();
 
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
-        public AnimationCurve widthCurve { get; set; } = AnimationCurve.Constant(0f, 1f, 1f);
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; } = new Gradient();
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineAlignment alignment { get; set; } = LineAlignment.View;
-        public LineTextureMode textureMode { get; set; } = LineTextureMode.Stretch;
 
         public int positionCount
         {
@@ -264,19 +200,6 @@ namespace UnityEngine
         {
             if (index < 0 || index >= positions.Count) throw new ArgumentOutOfRangeException(nameof(index));
             positions[index] = position;
-        }
-
-        public Vector3 GetPosition(int index)
-        {
-            if (index < 0 || index >= positions.Count) throw new ArgumentOutOfRangeException(nameof(index));
-            return positions[index];
-        }
-
-        public void SetPositions(Vector3[] newPositions)
-        {
-            if (newPositions == null) return;
-            int n = Math.Min(newPositions.Length, positions.Count);
-            for (int i = 0; i < n; i++) positions[i] = newPositions[i];
         }
 
         public int GetPositions(Vector3[] dest)
@@ -304,37 +227,9 @@ namespace UnityEngine
     {
         List<Vector3> positions = new List<Vector3>();
 
-        public float time { get; set; } = 5f;
-        public float minVertexDistance { get; set; } = 0.1f;
-        public bool autodestruct { get; set; }
-        public bool emitting { get; set; } = true;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
-        public AnimationCurve widthCurve { get; set; } = AnimationCurve.Constant(0f, 1f, 1f);
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; } = new Gradient();
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineAlignment alignment { get; set; } = LineAlignment.View;
-        public LineTextureMode textureMode { get; set; } = LineTextureMode.Stretch;
-
-        /// <summary>No trail is simulated: the points are the ones added or set.</summary>
-        public int positionCount => positions.Count;
-
-        public void Clear() => positions.Clear();
-        public void AddPosition(Vector3 position) => positions.Add(position);
-        public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public Vector3 GetPosition(int index) => positions[index];
-
-        public int GetPositions(Vector3[] dest)
-        {
-            if (dest == null) return 0;
-            int n = Math.Min(dest.Length, positions.Count);
-            for (int i = 0; i < n; i++) dest[i] = positions[i];
-            return n;
-        }
 
         internal override Bounds WorldBounds() => LineRenderer.LineBounds(positions, true, transform, Mathf.Max(startWidth, endWidth) * widthMultiplier);
     }
@@ -363,7 +258,6 @@ namespace UnityEngine
         Renderer[][] lodRenderers = new Renderer[0][];
 
         public bool enabled { get; set; } = true;
-        public int lodCount => heights.Length;
 
         public LOD[] GetLODs()
         {
@@ -371,20 +265,6 @@ namespace UnityEngine
             for (int i = 0; i < lods.Length; i++)
                 lods[i] = new LOD(heights[i], (Renderer[])lodRenderers[i]?.Clone()) { fadeTransitionWidth = fades[i] };
             return lods;
-        }
-
-        public void SetLODs(LOD[] value)
-        {
-            value ??= new LOD[0];
-            heights = new float[value.Length];
-            fades = new float[value.Length];
-            lodRenderers = new Renderer[value.Length][];
-            for (int i = 0; i < value.Length; i++)
-            {
-                heights[i] = value[i].screenRelativeTransitionHeight;
-                fades[i] = value[i].fadeTransitionWidth;
-                lodRenderers[i] = (Renderer[])value[i].renderers?.Clone() ?? new Renderer[0];
-            }
         }
     }
 }

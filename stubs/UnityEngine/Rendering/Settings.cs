@@ -5,7 +5,6 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     public enum ShadowQuality { Disable, HardOnly, All }
-    public enum CubemapFace { Unknown = -1, PositiveX, NegativeX, PositiveY, NegativeY, PositiveZ, NegativeZ }
 
     public static class QualitySettings
     {
@@ -14,8 +13,6 @@ namespace UnityEngine
 
         static QualitySettings() => ResetState();
 
-        public static string[] names => (string[])levelNames.Clone();
-        public static int count => levelNames.Length;
         public static bool realtimeReflectionProbes { get; set; }
         public static float shadowDistance { get; set; }
         public static ShadowQuality shadows { get; set; }
@@ -25,10 +22,6 @@ namespace UnityEngine
         public static int maximumLODLevel { get; set; }
         public static int pixelLightCount { get; set; }
         public static RenderPipelineAsset renderPipeline { get; set; }
-
-        public static int GetQualityLevel() => level;
-        public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges) => level = Mathf.Clamp(index, 0, levelNames.Length - 1);
 
         internal static void ResetState()
         {
@@ -84,7 +77,6 @@ namespace UnityEngine.Rendering
     public static class GraphicsSettings
     {
         public static RenderPipelineAsset defaultRenderPipeline { get; set; }
-        public static RenderPipelineAsset renderPipelineAsset { get => defaultRenderPipeline; set => defaultRenderPipeline = value; }
 
         /// <summary>The quality level's pipeline, else the default one; null means the built-in renderer.</summary>
         public static RenderPipelineAsset currentRenderPipeline => QualitySettings.renderPipeline != null ? QualitySettings.renderPipeline : defaultRenderPipeline;
@@ -97,9 +89,6 @@ namespace UnityEngine.Rendering
         public sealed class StandardRequest
         {
             public RenderTexture destination;
-            public int mipLevel;
-            public CubemapFace face = CubemapFace.Unknown;
-            public int slice;
         }
 
         /// <summary>Nothing renders; the request is accepted.</summary>

@@ -21,8 +21,6 @@ namespace UnityEngine
         ARGB2101010 = 8, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16
     }
 
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-
     public class Texture : Object
     {
         internal int widthValue, heightValue;
@@ -32,16 +30,11 @@ namespace UnityEngine
 
         public virtual int width { get => widthValue; set => widthValue = value; }
         public virtual int height { get => heightValue; set => heightValue = value; }
-        public virtual TextureDimension dimension { get; set; } = TextureDimension.Tex2D;
         public virtual bool isReadable => false;
         public virtual int mipmapCount => 1;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public int anisoLevel { get; set; } = 1;
 
         public TextureWrapMode wrapMode { get => wrapU; set { wrapU = value; wrapV = value; wrapW = value; } }
-        public TextureWrapMode wrapModeU { get => wrapU; set => wrapU = value; }
-        public TextureWrapMode wrapModeV { get => wrapV; set => wrapV = value; }
-        public TextureWrapMode wrapModeW { get => wrapW; set => wrapW = value; }
 
         internal static int MipCount(int w, int h)
         {
@@ -81,57 +74,9 @@ namespace UnityEngine
         public override int width { get => widthValue; set => throw new InvalidOperationException("Texture2D width can't be set; use Reinitialize."); }
         public override int height { get => heightValue; set => throw new InvalidOperationException("Texture2D height can't be set; use Reinitialize."); }
 
-        public static Texture2D whiteTexture => white ??= Filled(Color.white);
-        public static Texture2D blackTexture => black ??= Filled(new Color(0f, 0f, 0f, 0f));
-
-        static Texture2D Filled(Color c)
-        {
-            var t = new Texture2D(4, 4, TextureFormat.RGBA32, false);
-            for (int i = 0; i < t.pixels.Length; i++) t.pixels[i] = c;
-            t.readable = false;
-            return t;
-        }
-
         void CheckReadable()
         {
             if (!readable) throw new InvalidOperationException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts.");
-        }
-
-        int Index(int x, int y)
-        {
-            x = Wrap(x, widthValue, wrapModeU);
-            y = Wrap(y, heightValue, wrapModeV);
-            return y * widthValue + x;
-        }
-
-        static int Wrap(int v, int size, TextureWrapMode mode)
-        {
-            if (mode == TextureWrapMode.Repeat) { v %= size; return v < 0 ? v + size : v; }
-            return v < 0 ? 0 : v >= size ? size - 1 : v;
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x < 0 || y < 0 || x >= widthValue || y >= heightValue) return;
-            pixels[y * widthValue + x] = color;
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            return pixels[Index(x, y)];
-        }
-
-        public void SetPixels(Color[] colors) => SetPixels(0, 0, widthValue, heightValue, colors);
-
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            CheckReadable();
-            if (colors == null || colors.Length < blockWidth * blockHeight) throw new ArgumentException("Array size must be at least width*height");
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++)
-                    pixels[(y + j) * widthValue + x + i] = colors[j * blockWidth + i];
         }
 
         public void SetPixels32(Color32[] colors)
@@ -140,23 +85,6 @@ namespace UnityEngine
             if (colors == null || colors.Length < pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i];
         }
-
-        public Color[] GetPixels()
-        {
-            CheckReadable();
-            return (Color[])pixels.Clone();
-        }
-
-        public Color32[] GetPixels32()
-        {
-            CheckReadable();
-            var result = new Color32[pixels.Length];
-            for (int i = 0; i < pixels.Length; i++) result[i] = pixels[i];
-            return result;
-        }
-
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
@@ -171,8 +99,6 @@ namespace UnityEngine
 
         RenderTexture() { }
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             widthValue = width;
@@ -182,11 +108,6 @@ namespace UnityEngine
             name = string.Empty;
         }
 
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format)
-        {
-            sRGB = readWrite == RenderTextureReadWrite.sRGB;
-        }
-
         public static RenderTexture active { get; set; }
 
         public int depth { get; set; }
@@ -194,8 +115,6 @@ namespace UnityEngine
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
-        public bool sRGB { get; private set; }
         public override int mipmapCount => useMipMap ? MipCount(widthValue, heightValue) : 1;
 
         public bool Create()
@@ -205,30 +124,5 @@ namespace UnityEngine
         }
 
         public void Release() => created = false;
-        public bool IsCreated() => created;
-        public void DiscardContents() { }
-        public void DiscardContents(bool discardColor, bool discardDepth) { }
-
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
-        {
-            var rt = new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer" };
-            rt.Create();
-            return rt;
-        }
-
-        public static void ReleaseTemporary(RenderTexture temp)
-        {
-            if (ReferenceEquals(temp, null)) return;
-            temp.Release();
-            if (active == temp) active = null;
-        }
     }
-}
-
-namespace UnityEngine.Rendering
-{
-    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
 }

@@ -75,7 +75,6 @@ namespace UnityEngine.Rendering.Universal
         bool active = true;
 
         public bool isActive => active;
-        public void SetActive(bool value) => active = value;
     }
 
     public class DecalRendererFeature : ScriptableRendererFeature { }
@@ -87,11 +86,6 @@ namespace UnityEngine.Rendering.Universal
         public Vector3 pivot { get; set; } = new Vector3(0f, 0f, 0.5f);
         public float fadeFactor { get; set; } = 1f;
         public float drawDistance { get; set; } = 1000f;
-        public float startAngleFade { get; set; } = 180f;
-        public float endAngleFade { get; set; } = 180f;
-        public Vector2 uvScale { get; set; } = Vector2.one;
-        public Vector2 uvBias { get; set; } = Vector2.zero;
-        public uint renderingLayerMask { get; set; } = 1;
         public DecalScaleMode scaleMode { get; set; } = DecalScaleMode.ScaleInvariant;
     }
 }

@@ -17,8 +17,6 @@ namespace UnityEngine
 
         [SerializeField] RenderMode m_RenderMode = RenderMode.ScreenSpaceOverlay;
         [SerializeField] Camera m_Camera;
-        [SerializeField] float m_PlaneDistance = 100f;
-        [SerializeField] bool m_PixelPerfect;
         [SerializeField] bool m_OverrideSorting;
         [SerializeField] int m_SortingOrder;
         [SerializeField] int m_TargetDisplay;
@@ -28,8 +26,6 @@ namespace UnityEngine
 
         public RenderMode renderMode { get => m_RenderMode; set { m_RenderMode = value; PlaceOverScreen(); } }
         public Camera worldCamera { get => m_Camera; set => m_Camera = value; }
-        public float planeDistance { get => m_PlaneDistance; set => m_PlaneDistance = value; }
-        public bool pixelPerfect { get => m_PixelPerfect; set => m_PixelPerfect = value; }
         public bool overrideSorting { get => m_OverrideSorting; set => m_OverrideSorting = value; }
         public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
         public int targetDisplay { get => m_TargetDisplay; set => m_TargetDisplay = value; }
@@ -76,12 +72,6 @@ namespace UnityEngine
                     if (t.GetComponent<Canvas>()) return false;
                 return true;
             }
-        }
-
-        public static void ForceUpdateCanvases()
-        {
-            RefreshAll();
-            LayoutRebuilder.RebuildPending();
         }
 
         void OnEnable()
@@ -140,9 +130,6 @@ namespace UnityEngine
         public float alpha { get => m_Alpha; set => m_Alpha = Mathf.Clamp01(value); }
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
         public bool blocksRaycasts { get => m_BlocksRaycasts; set => m_BlocksRaycasts = value; }
-        public bool ignoreParentGroups { get => m_IgnoreParentGroups; set => m_IgnoreParentGroups = value; }
-
-        public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => m_BlocksRaycasts;
 
         /// <summary>Whether the enabled groups on the object and up its parents allow interaction (stopping at ignoreParentGroups).</summary>
         internal static bool AllowsInteraction(Transform from)
@@ -185,12 +172,10 @@ namespace UnityEngine
         [NonSerialized] Color m_Color = Color.white;
 
         public bool cull { get; set; }
-        public bool cullTransparentMesh { get; set; }
 
         /// <summary>The tint the selectable transitions and cross fades set; the graphic's own colour stays apart.</summary>
         public void SetColor(Color color) => m_Color = color;
         public Color GetColor() => m_Color;
-        public float GetAlpha() => m_Color.a;
         public void SetAlpha(float alpha) => m_Color.a = alpha;
     }
 }

@@ -28,14 +28,6 @@ namespace UnityEngine.UI
             if (eventData.button != PointerEventData.InputButton.Left) return;
             Press();
         }
-
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
-            Press();
-            if (!IsActive() || !IsInteractable()) return;
-            DoStateTransition(SelectionState.Pressed, true);
-            DoStateTransition(currentSelectionState, false);
-        }
     }
 
     public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
@@ -118,8 +110,6 @@ namespace UnityEngine.UI
             if (eventData.button != PointerEventData.InputButton.Left) return;
             InternalToggle();
         }
-
-        public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
     }
 
     [DisallowMultipleComponent]
@@ -185,18 +175,6 @@ namespace UnityEngine.UI
         public bool AnyTogglesOn() => m_Toggles.Exists(t => t.isOn);
         public IEnumerable<Toggle> ActiveToggles() => m_Toggles.Where(t => t.isOn);
         public Toggle GetFirstActiveToggle() => ActiveToggles().FirstOrDefault();
-
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool oldAllowSwitchOff = m_AllowSwitchOff;
-            m_AllowSwitchOff = true;
-            foreach (Toggle t in m_Toggles.ToArray())
-            {
-                if (sendCallback) t.isOn = false;
-                else t.SetIsOnWithoutNotify(false);
-            }
-            m_AllowSwitchOff = oldAllowSwitchOff;
-        }
     }
 
     public class Slider : Selectable, IDragHandler, IInitializePotentialDragHandler
@@ -357,8 +335,6 @@ namespace UnityEngine.UI
                 default: base.OnMove(eventData); break;
             }
         }
-
-        public void SetDirection(Direction direction, bool includeRectLayouts) => this.direction = direction;
     }
 
     public class Scrollbar : Selectable, IBeginDragHandler, IDragHandler, IInitializePotentialDragHandler
@@ -374,10 +350,8 @@ namespace UnityEngine.UI
         [SerializeField] int m_NumberOfSteps;
         [SerializeField] ScrollEvent m_OnValueChanged = new ScrollEvent();
 
-        public RectTransform handleRect { get => m_HandleRect; set { m_HandleRect = value; UpdateVisuals(); } }
         public Direction direction { get => m_Direction; set { m_Direction = value; UpdateVisuals(); } }
         public float size { get => m_Size; set { m_Size = Mathf.Clamp01(value); UpdateVisuals(); } }
-        public int numberOfSteps { get => m_NumberOfSteps; set { m_NumberOfSteps = value; Set(m_Value); } }
         public ScrollEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
         public float value
@@ -440,7 +414,5 @@ namespace UnityEngine.UI
             base.OnPointerDown(eventData);
             UpdateDrag(eventData);
         }
-
-        public void SetDirection(Direction direction, bool includeRectLayouts) => this.direction = direction;
     }
 }

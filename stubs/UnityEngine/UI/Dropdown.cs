@@ -32,12 +32,6 @@ namespace UnityEngine.UI
             public Toggle toggle { get => m_Toggle; set => m_Toggle = value; }
 
             public virtual void OnPointerEnter(PointerEventData eventData) { if (EventSystem.current) EventSystem.current.SetSelectedGameObject(gameObject); }
-
-            public virtual void OnCancel(BaseEventData eventData)
-            {
-                DropdownBase<TText> dropdown = GetComponentInParent<DropdownBase<TText>>();
-                if (dropdown) dropdown.Hide();
-            }
         }
 
         [Serializable]
@@ -49,9 +43,6 @@ namespace UnityEngine.UI
 
             public OptionData() { }
             public OptionData(string text) { m_Text = text; }
-            public OptionData(Sprite image) { m_Image = image; }
-            public OptionData(string text, Sprite image) { m_Text = text; m_Image = image; }
-            public OptionData(string text, Sprite image, Color color) { m_Text = text; m_Image = image; m_Color = color; }
 
             public string text { get => m_Text; set => m_Text = value; }
             public Sprite image { get => m_Image; set => m_Image = value; }
@@ -77,7 +68,6 @@ namespace UnityEngine.UI
         [SerializeField] int m_Value;
         [SerializeField] OptionDataList m_Options = new OptionDataList();
         [SerializeField] DropdownEvent m_OnValueChanged = new DropdownEvent();
-        [SerializeField] float m_AlphaFadeSpeed = 0.15f;
 
         [NonSerialized] GameObject m_Dropdown;
         [NonSerialized] GameObject m_Blocker;
@@ -88,13 +78,9 @@ namespace UnityEngine.UI
 
         public RectTransform template { get => m_Template; set { m_Template = value; RefreshShownValue(); } }
         public TText captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
-        public Image captionImage { get => m_CaptionImage; set { m_CaptionImage = value; RefreshShownValue(); } }
-        public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; RefreshShownValue(); } }
         public TText itemText { get => m_ItemText; set { m_ItemText = value; RefreshShownValue(); } }
-        public Image itemImage { get => m_ItemImage; set { m_ItemImage = value; RefreshShownValue(); } }
         public List<OptionData> options { get => m_Options.options; set { m_Options.options = value; RefreshShownValue(); } }
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public float alphaFadeSpeed { get => m_AlphaFadeSpeed; set => m_AlphaFadeSpeed = value; }
         public bool IsExpanded => m_Dropdown != null;
 
         public int value { get => m_Value; set => SetValue(value); }
@@ -146,17 +132,9 @@ namespace UnityEngine.UI
             if (m_Placeholder) m_Placeholder.enabled = options.Count == 0 || m_Value == -1;
         }
 
-        public void AddOptions(List<OptionData> options) { this.options.AddRange(options); RefreshShownValue(); }
-
         public void AddOptions(List<string> options)
         {
             foreach (string s in options) this.options.Add(new OptionData(s));
-            RefreshShownValue();
-        }
-
-        public void AddOptions(List<Sprite> options)
-        {
-            foreach (Sprite s in options) this.options.Add(new OptionData(s));
             RefreshShownValue();
         }
 
@@ -168,8 +146,6 @@ namespace UnityEngine.UI
         }
 
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
-        public virtual void OnSubmit(BaseEventData eventData) => Show();
-        public virtual void OnCancel(BaseEventData eventData) => Hide();
 
         // ------------------------------------------------------------------ the open list
 

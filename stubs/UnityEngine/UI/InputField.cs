@@ -11,10 +11,6 @@ namespace UnityEngine.UI
 {
     public class InputField : InputFieldBase<Text>
     {
-        public delegate char OnValidateInput(string text, int charIndex, char addedChar);
-
-        public OnValidateInput onValidateInput { get; set; }
-
         private protected override void SetLabel(Text label, string text) => label.text = text;
     }
 
@@ -32,34 +28,18 @@ namespace UnityEngine.UI
         [SerializeField] ContentType m_ContentType = ContentType.Standard;
         [SerializeField] LineType m_LineType = LineType.SingleLine;
         [SerializeField] int m_CharacterLimit;
-        [SerializeField] bool m_ReadOnly;
         [SerializeField] protected string m_Text = string.Empty;
         [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
-        [SerializeField] SubmitEvent m_OnSubmit = new SubmitEvent();
 
         [NonSerialized] bool m_Focused;
         [NonSerialized] int m_CaretPosition;
 
-        public TText textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
-        public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
-        public ContentType contentType { get => m_ContentType; set => m_ContentType = value; }
-        public LineType lineType { get => m_LineType; set => m_LineType = value; }
-        public bool multiLine => m_LineType != LineType.SingleLine;
-        public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); SetText(m_Text, false); } }
-        public bool readOnly { get => m_ReadOnly; set => m_ReadOnly = value; }
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
-        public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
         public bool isFocused => m_Focused;
-        public int caretPosition { get => m_CaretPosition; set => m_CaretPosition = Mathf.Clamp(value, 0, m_Text.Length); }
-        public int stringPosition { get => caretPosition; set => caretPosition = value; }
 
         public string text { get => m_Text; set => SetText(value, true); }
 
         private protected abstract void SetLabel(TText label, string text);
-
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
 
         protected virtual void SetText(string value, bool sendCallback)
         {
@@ -122,15 +102,5 @@ namespace UnityEngine.UI
             if (eventData.button != PointerEventData.InputButton.Left) return;
             ActivateInputField();
         }
-
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
-            if (!IsActive() || !IsInteractable()) return;
-            if (!m_Focused) { ActivateInputField(); return; }
-            m_OnSubmit.Invoke(m_Text);
-            DeactivateInputField();
-        }
-
-        public virtual void OnCancel(BaseEventData eventData) => DeactivateInputField();
     }
 }

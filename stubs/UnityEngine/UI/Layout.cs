@@ -14,7 +14,6 @@ namespace UnityEngine
         [SerializeField] int m_Left, m_Right, m_Top, m_Bottom;
 
         public RectOffset() { }
-        public RectOffset(int left, int right, int top, int bottom) { m_Left = left; m_Right = right; m_Top = top; m_Bottom = bottom; }
 
         public int left { get => m_Left; set => m_Left = value; }
         public int right { get => m_Right; set => m_Right = value; }
@@ -24,7 +23,6 @@ namespace UnityEngine
         public int vertical => m_Top + m_Bottom;
 
         public Rect Add(Rect rect) => new Rect(rect.x - m_Left, rect.y - m_Top, rect.width + horizontal, rect.height + vertical);
-        public Rect Remove(Rect rect) => new Rect(rect.x + m_Left, rect.y + m_Top, rect.width - horizontal, rect.height - vertical);
 
         public override string ToString() => "RectOffset (l:" + m_Left + " r:" + m_Right + " t:" + m_Top + " b:" + m_Bottom + ")";
     }
@@ -94,7 +92,6 @@ namespace UnityEngine.UI
         [NonSerialized] readonly List<RectTransform> m_RectChildren = new List<RectTransform>();
 
         public RectOffset padding { get => m_Padding; set { m_Padding = value; SetDirty(); } }
-        public TextAnchor childAlignment { get => m_ChildAlignment; set { m_ChildAlignment = value; SetDirty(); } }
 
         protected RectTransform rectTransform => transform as RectTransform;
 
@@ -168,12 +165,10 @@ namespace UnityEngine.UI
         protected void SetChildAlongAxisWithScale(RectTransform rect, int axis, float pos, float scaleFactor) =>
             SetChildAlongAxisWithScale(rect, axis, pos, rect.sizeDelta[axis], scaleFactor);
 
-        protected void SetChildAlongAxis(RectTransform rect, int axis, float pos) => SetChildAlongAxisWithScale(rect, axis, pos, 1f);
         protected void SetChildAlongAxis(RectTransform rect, int axis, float pos, float size) => SetChildAlongAxisWithScale(rect, axis, pos, size, 1f);
 
         protected override void OnEnable() { base.OnEnable(); SetDirty(); }
         protected override void OnDisable() { SetDirty(); base.OnDisable(); }
-        protected virtual void OnTransformChildrenChanged() => SetDirty();
 
         protected void SetDirty()
         {
@@ -200,13 +195,8 @@ namespace UnityEngine.UI
         [SerializeField] protected bool m_ReverseArrangement;
 
         public float spacing { get => m_Spacing; set => SetProperty(ref m_Spacing, value); }
-        public bool childForceExpandWidth { get => m_ChildForceExpandWidth; set => SetProperty(ref m_ChildForceExpandWidth, value); }
-        public bool childForceExpandHeight { get => m_ChildForceExpandHeight; set => SetProperty(ref m_ChildForceExpandHeight, value); }
         public bool childControlWidth { get => m_ChildControlWidth; set => SetProperty(ref m_ChildControlWidth, value); }
         public bool childControlHeight { get => m_ChildControlHeight; set => SetProperty(ref m_ChildControlHeight, value); }
-        public bool childScaleWidth { get => m_ChildScaleWidth; set => SetProperty(ref m_ChildScaleWidth, value); }
-        public bool childScaleHeight { get => m_ChildScaleHeight; set => SetProperty(ref m_ChildScaleHeight, value); }
-        public bool reverseArrangement { get => m_ReverseArrangement; set => SetProperty(ref m_ReverseArrangement, value); }
 
         void GetChildSizes(RectTransform child, int axis, bool controlSize, bool forceExpand, out float min, out float preferred, out float flexible)
         {
@@ -343,8 +333,6 @@ namespace UnityEngine.UI
         [SerializeField] protected Constraint m_Constraint = Constraint.Flexible;
         [SerializeField] protected int m_ConstraintCount = 2;
 
-        public Corner startCorner { get => m_StartCorner; set => SetProperty(ref m_StartCorner, value); }
-        public Axis startAxis { get => m_StartAxis; set => SetProperty(ref m_StartAxis, value); }
         public Vector2 cellSize { get => m_CellSize; set => SetProperty(ref m_CellSize, value); }
         public Vector2 spacing { get => m_Spacing; set => SetProperty(ref m_Spacing, value); }
         public Constraint constraint { get => m_Constraint; set => SetProperty(ref m_Constraint, value); }
@@ -450,9 +438,6 @@ namespace UnityEngine.UI
         [SerializeField] protected FitMode m_HorizontalFit = FitMode.Unconstrained;
         [SerializeField] protected FitMode m_VerticalFit = FitMode.Unconstrained;
 
-        public FitMode horizontalFit { get => m_HorizontalFit; set { m_HorizontalFit = value; SetDirty(); } }
-        public FitMode verticalFit { get => m_VerticalFit; set { m_VerticalFit = value; SetDirty(); } }
-
         public virtual void SetLayoutHorizontal() => Fit(0, m_HorizontalFit);
         public virtual void SetLayoutVertical() => Fit(1, m_VerticalFit);
 
@@ -479,9 +464,6 @@ namespace UnityEngine.UI
 
         [SerializeField] AspectMode m_AspectMode = AspectMode.None;
         [SerializeField] float m_AspectRatio = 1f;
-
-        public AspectMode aspectMode { get => m_AspectMode; set { m_AspectMode = value; Apply(); } }
-        public float aspectRatio { get => m_AspectRatio; set { m_AspectRatio = value; Apply(); } }
 
         public virtual void SetLayoutHorizontal() { }
         public virtual void SetLayoutVertical() { }

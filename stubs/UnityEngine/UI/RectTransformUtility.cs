@@ -5,9 +5,6 @@ namespace UnityEngine
 {
     public static class RectTransformUtility
     {
-        /// <summary>The ray through a screen point: straight into the screen for an overlay, else the camera's ray.</summary>
-        public static Ray ScreenPointToRay(Camera cam, Vector2 screenPos) => ScreenRay(cam, screenPos);
-
         static Ray ScreenRay(Camera cam, Vector2 screenPos)
         {
             if (cam != null) return cam.ScreenPointToRay(screenPos);
@@ -42,8 +39,6 @@ namespace UnityEngine
             localPoint = new Vector2(local.x, local.y);
             return true;
         }
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
 
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) => RectangleContainsScreenPoint(rect, screenPoint, cam, Vector4.zero);
 

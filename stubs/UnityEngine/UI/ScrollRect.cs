@@ -13,7 +13,6 @@ namespace UnityEngine.UI
     public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IEndDragHandler, IDragHandler, IScrollHandler
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
 
         [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
 
@@ -24,14 +23,9 @@ namespace UnityEngine.UI
         [SerializeField] float m_Elasticity = 0.1f;
         [SerializeField] bool m_Inertia = true;
         [SerializeField] float m_DecelerationRate = 0.135f;
-        [SerializeField] float m_ScrollSensitivity = 1f;
         [SerializeField] RectTransform m_Viewport;
         [SerializeField] Scrollbar m_HorizontalScrollbar;
         [SerializeField] Scrollbar m_VerticalScrollbar;
-        [SerializeField] ScrollbarVisibility m_HorizontalScrollbarVisibility;
-        [SerializeField] ScrollbarVisibility m_VerticalScrollbarVisibility;
-        [SerializeField] float m_HorizontalScrollbarSpacing;
-        [SerializeField] float m_VerticalScrollbarSpacing;
         [SerializeField] ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
 
         [NonSerialized] Vector2 m_PointerStartLocalCursor, m_ContentStartPosition, m_Velocity, m_PrevPosition;
@@ -41,40 +35,8 @@ namespace UnityEngine.UI
         public RectTransform content { get => m_Content; set => m_Content = value; }
         public bool horizontal { get => m_Horizontal; set => m_Horizontal = value; }
         public bool vertical { get => m_Vertical; set => m_Vertical = value; }
-        public MovementType movementType { get => m_MovementType; set => m_MovementType = value; }
-        public float elasticity { get => m_Elasticity; set => m_Elasticity = value; }
-        public bool inertia { get => m_Inertia; set => m_Inertia = value; }
-        public float decelerationRate { get => m_DecelerationRate; set => m_DecelerationRate = value; }
-        public float scrollSensitivity { get => m_ScrollSensitivity; set => m_ScrollSensitivity = value; }
         public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
-        public ScrollbarVisibility horizontalScrollbarVisibility { get => m_HorizontalScrollbarVisibility; set => m_HorizontalScrollbarVisibility = value; }
-        public ScrollbarVisibility verticalScrollbarVisibility { get => m_VerticalScrollbarVisibility; set => m_VerticalScrollbarVisibility = value; }
-        public float horizontalScrollbarSpacing { get => m_HorizontalScrollbarSpacing; set => m_HorizontalScrollbarSpacing = value; }
-        public float verticalScrollbarSpacing { get => m_VerticalScrollbarSpacing; set => m_VerticalScrollbarSpacing = value; }
-        public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public Vector2 velocity { get => m_Velocity; set => m_Velocity = value; }
-
-        public Scrollbar horizontalScrollbar
-        {
-            get => m_HorizontalScrollbar;
-            set
-            {
-                if (m_HorizontalScrollbar) m_HorizontalScrollbar.onValueChanged.RemoveListener(SetHorizontalNormalizedPosition);
-                m_HorizontalScrollbar = value;
-                if (m_HorizontalScrollbar && IsActive()) m_HorizontalScrollbar.onValueChanged.AddListener(SetHorizontalNormalizedPosition);
-            }
-        }
-
-        public Scrollbar verticalScrollbar
-        {
-            get => m_VerticalScrollbar;
-            set
-            {
-                if (m_VerticalScrollbar) m_VerticalScrollbar.onValueChanged.RemoveListener(SetVerticalNormalizedPosition);
-                m_VerticalScrollbar = value;
-                if (m_VerticalScrollbar && IsActive()) m_VerticalScrollbar.onValueChanged.AddListener(SetVerticalNormalizedPosition);
-            }
-        }
 
         protected RectTransform viewRect => m_Viewport ? m_Viewport : transform as RectTransform;
 
@@ -305,28 +267,6 @@ namespace UnityEngine.UI
                 if (offset.x != 0f) position.x -= RubberDelta(offset.x, m_ViewBounds.size.x);
                 if (offset.y != 0f) position.y -= RubberDelta(offset.y, m_ViewBounds.size.y);
             }
-            SetContentAnchoredPosition(position);
-        }
-
-        public virtual void OnScroll(PointerEventData data)
-        {
-            if (!IsActive()) return;
-            UpdateBounds();
-            Vector2 delta = data.scrollDelta;
-            delta.y *= -1f;
-            if (m_Vertical && !m_Horizontal)
-            {
-                if (Mathf.Abs(delta.x) > Mathf.Abs(delta.y)) delta.y = delta.x;
-                delta.x = 0f;
-            }
-            if (m_Horizontal && !m_Vertical)
-            {
-                if (Mathf.Abs(delta.y) > Mathf.Abs(delta.x)) delta.x = delta.y;
-                delta.y = 0f;
-            }
-            if (data.IsScrolling()) m_Scrolling = true;
-            Vector2 position = m_Content.anchoredPosition + delta * m_ScrollSensitivity;
-            if (m_MovementType == MovementType.Clamped) position += CalculateOffset(position - m_Content.anchoredPosition);
             SetContentAnchoredPosition(position);
         }
     }

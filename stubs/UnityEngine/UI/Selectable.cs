@@ -19,7 +19,6 @@ namespace UnityEngine.UI
         [SerializeField] Selectable m_SelectOnUp, m_SelectOnDown, m_SelectOnLeft, m_SelectOnRight;
 
         public Mode mode { get => m_Mode; set => m_Mode = value; }
-        public bool wrapAround { get => m_WrapAround; set => m_WrapAround = value; }
         public Selectable selectOnUp { get => m_SelectOnUp; set => m_SelectOnUp = value; }
         public Selectable selectOnDown { get => m_SelectOnDown; set => m_SelectOnDown = value; }
         public Selectable selectOnLeft { get => m_SelectOnLeft; set => m_SelectOnLeft = value; }
@@ -63,8 +62,6 @@ namespace UnityEngine.UI
             && m_ColorMultiplier == other.m_ColorMultiplier && m_FadeDuration == other.m_FadeDuration;
         public override bool Equals(object obj) => obj is ColorBlock c && Equals(c);
         public override int GetHashCode() => m_NormalColor.GetHashCode();
-        public static bool operator ==(ColorBlock a, ColorBlock b) => a.Equals(b);
-        public static bool operator !=(ColorBlock a, ColorBlock b) => !a.Equals(b);
     }
 
     [Serializable]
@@ -83,19 +80,6 @@ namespace UnityEngine.UI
         public override int GetHashCode() => 0;
     }
 
-    [Serializable]
-    public class AnimationTriggers
-    {
-        [SerializeField] string m_NormalTrigger = "Normal", m_HighlightedTrigger = "Highlighted", m_PressedTrigger = "Pressed",
-            m_SelectedTrigger = "Selected", m_DisabledTrigger = "Disabled";
-
-        public string normalTrigger { get => m_NormalTrigger; set => m_NormalTrigger = value; }
-        public string highlightedTrigger { get => m_HighlightedTrigger; set => m_HighlightedTrigger = value; }
-        public string pressedTrigger { get => m_PressedTrigger; set => m_PressedTrigger = value; }
-        public string selectedTrigger { get => m_SelectedTrigger; set => m_SelectedTrigger = value; }
-        public string disabledTrigger { get => m_DisabledTrigger; set => m_DisabledTrigger = value; }
-    }
-
     [DisallowMultipleComponent]
     [SelectionBase]
     public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
@@ -109,29 +93,15 @@ namespace UnityEngine.UI
         [SerializeField] Transition m_Transition = Transition.ColorTint;
         [SerializeField] ColorBlock m_Colors = ColorBlock.defaultColorBlock;
         [SerializeField] SpriteState m_SpriteState;
-        [SerializeField] AnimationTriggers m_AnimationTriggers = new AnimationTriggers();
         [SerializeField] bool m_Interactable = true;
         [SerializeField] Graphic m_TargetGraphic;
 
         [NonSerialized] bool m_PointerInside, m_PointerDown, m_HasSelection;
 
-        public static Selectable[] allSelectablesArray => s_Selectables.ToArray();
-        public static int allSelectableCount => s_Selectables.Count;
-
-        public static int AllSelectablesNoAlloc(Selectable[] selectables)
-        {
-            int count = Mathf.Min(selectables.Length, s_Selectables.Count);
-            for (int i = 0; i < count; i++) selectables[i] = s_Selectables[i];
-            return count;
-        }
-
         internal static void ClearAll() => s_Selectables.Clear();
 
         public Navigation navigation { get => m_Navigation; set { m_Navigation = value; } }
         public Transition transition { get => m_Transition; set { m_Transition = value; OnSetProperty(); } }
-        public ColorBlock colors { get => m_Colors; set { m_Colors = value; OnSetProperty(); } }
-        public SpriteState spriteState { get => m_SpriteState; set { m_SpriteState = value; OnSetProperty(); } }
-        public AnimationTriggers animationTriggers { get => m_AnimationTriggers; set { m_AnimationTriggers = value; OnSetProperty(); } }
         public Graphic targetGraphic { get => m_TargetGraphic; set { m_TargetGraphic = value; OnSetProperty(); } }
         public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
 
@@ -147,10 +117,6 @@ namespace UnityEngine.UI
                 OnSetProperty();
             }
         }
-
-        protected bool isPointerInside => m_PointerInside;
-        protected bool isPointerDown => m_PointerDown;
-        protected bool hasSelection => m_HasSelection;
 
         protected SelectionState currentSelectionState
         {
@@ -230,9 +196,6 @@ namespace UnityEngine.UI
         }
 
         protected void EvaluateAndTransitionToSelectionState() => DoStateTransition(currentSelectionState, false);
-
-        protected bool IsHighlighted() => IsActive() && IsInteractable() && m_PointerInside && !m_PointerDown && !m_HasSelection;
-        protected bool IsPressed() => IsActive() && IsInteractable() && m_PointerDown;
 
         public virtual void Select()
         {

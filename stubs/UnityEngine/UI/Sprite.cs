@@ -5,10 +5,8 @@ using System;
 namespace UnityEngine
 {
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
 
     public sealed class Sprite : Object
     {
@@ -22,27 +20,10 @@ namespace UnityEngine
 
         public Texture2D texture => m_Texture;
         public Rect rect => m_Rect;
-        /// <summary>The pivot in pixels from the rectangle's lower-left corner.</summary>
-        public Vector2 pivot => m_Pivot;
         public float pixelsPerUnit => m_PixelsPerUnit;
-        public Vector4 border => m_Border;
-
-        /// <summary>The sprite's extent in world units, centred as the pivot places it.</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                Vector2 size = m_Rect.size / m_PixelsPerUnit;
-                Vector2 centre = (m_Rect.size * 0.5f - m_Pivot) / m_PixelsPerUnit;
-                return new Bounds(new Vector3(centre.x, centre.y, 0f), new Vector3(size.x, size.y, 0f));
-            }
-        }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero, false);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero, false);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero, false);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero, false);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, border, false);
 
         /// <summary>A sprite over the texture's rectangle; the pivot is given normalised (0..1) over the rectangle.</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border, bool generateFallbackPhysicsShape)
@@ -66,9 +47,5 @@ namespace UnityEngine
     public sealed class Font : Object
     {
         public Font() { Engine.RegisterObject(this); }
-        public Font(string name) : this() { this.name = name; }
-
-        public bool dynamic { get; internal set; } = true;
-        public int fontSize { get; internal set; } = 16;
     }
 }

@@ -51,19 +51,11 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(CanvasRenderer))]
     public class Text : MaskableGraphic, ILayoutElement
     {
-        [SerializeField] Font m_Font;
         [SerializeField] protected string m_Text = string.Empty;
         [SerializeField] int m_FontSize = 14;
-        [SerializeField] FontStyle m_FontStyle = FontStyle.Normal;
-        [SerializeField] TextAnchor m_Alignment = TextAnchor.UpperLeft;
-        [SerializeField] bool m_AlignByGeometry;
         [SerializeField] float m_LineSpacing = 1f;
         [SerializeField] bool m_RichText = true;
-        [SerializeField] bool m_BestFit;
-        [SerializeField] int m_MinSize = 10;
-        [SerializeField] int m_MaxSize = 40;
         [SerializeField] HorizontalWrapMode m_HorizontalOverflow = HorizontalWrapMode.Wrap;
-        [SerializeField] VerticalWrapMode m_VerticalOverflow = VerticalWrapMode.Truncate;
 
         public virtual string text
         {
@@ -78,19 +70,8 @@ namespace UnityEngine.UI
             }
         }
 
-        public Font font { get => m_Font; set { m_Font = value; SetAllDirty(); } }
         public int fontSize { get => m_FontSize; set { if (m_FontSize == value) return; m_FontSize = value; SetLayoutDirty(); } }
-        public FontStyle fontStyle { get => m_FontStyle; set => m_FontStyle = value; }
-        public TextAnchor alignment { get => m_Alignment; set => m_Alignment = value; }
-        public bool alignByGeometry { get => m_AlignByGeometry; set => m_AlignByGeometry = value; }
-        public float lineSpacing { get => m_LineSpacing; set => m_LineSpacing = value; }
         public bool supportRichText { get => m_RichText; set => m_RichText = value; }
-        public bool resizeTextForBestFit { get => m_BestFit; set => m_BestFit = value; }
-        public int resizeTextMinSize { get => m_MinSize; set => m_MinSize = value; }
-        public int resizeTextMaxSize { get => m_MaxSize; set => m_MaxSize = value; }
-        public HorizontalWrapMode horizontalOverflow { get => m_HorizontalOverflow; set => m_HorizontalOverflow = value; }
-        public VerticalWrapMode verticalOverflow { get => m_VerticalOverflow; set => m_VerticalOverflow = value; }
-        public float pixelsPerUnit => canvas ? canvas.scaleFactor : 1f;
         public override Texture mainTexture => null;
 
         float LineHeight => m_FontSize * 1.2f * m_LineSpacing;

@@ -12,8 +12,6 @@ namespace UnityEngine.EventSystems
         [NonSerialized] internal static readonly List<EventSystem> systems = new List<EventSystem>();
 
         [SerializeField] GameObject m_FirstSelected;
-        [SerializeField] bool m_sendNavigationEvents = true;
-        [SerializeField] int m_DragThreshold = 10;
 
         [NonSerialized] GameObject m_CurrentSelected;
         [NonSerialized] bool m_SelectionGuard;
@@ -34,21 +32,8 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        public bool sendNavigationEvents { get => m_sendNavigationEvents; set => m_sendNavigationEvents = value; }
-        public int pixelDragThreshold { get => m_DragThreshold; set => m_DragThreshold = value; }
-        public GameObject firstSelectedGameObject { get => m_FirstSelected; set => m_FirstSelected = value; }
         public GameObject currentSelectedGameObject => m_CurrentSelected;
         public bool alreadySelecting => m_SelectionGuard;
-        public bool isFocused => true;
-
-        public BaseInputModule currentInputModule
-        {
-            get
-            {
-                if (m_CurrentInputModule == null || !m_CurrentInputModule.isActiveAndEnabled) UpdateModules();
-                return m_CurrentInputModule;
-            }
-        }
 
         BaseEventData baseEventDataCache => m_DummyData ??= new BaseEventData(this);
 
@@ -106,15 +91,6 @@ namespace UnityEngine.EventSystems
             return lhs.index.CompareTo(rhs.index);
         }
 
-        /// <summary>Places (or with null removes) a pointer, as a host or a test tells where a mouse or touch is.</summary>
-        internal void SetPointer(int pointerId, Vector2? screenPosition)
-        {
-            if (screenPosition.HasValue) pointers[pointerId] = screenPosition.Value;
-            else pointers.Remove(pointerId);
-        }
-
-        public bool IsPointerOverGameObject() => IsPointerOverGameObject(-1);
-
         /// <summary>True only when a pointer placed with SetPointer is over a raycast UI graphic.</summary>
         public bool IsPointerOverGameObject(int pointerId)
         {
@@ -164,9 +140,7 @@ namespace UnityEngine.EventSystems
     /// DisallowMultipleComponent check in AddComponent, the host's "module, then EventSystem" would make two.</summary>
     public abstract class BaseInputModule : UIBehaviour
     {
-        [NonSerialized] protected List<RaycastResult> m_RaycastResultCache = new List<RaycastResult>();
         [NonSerialized] EventSystem m_EventSystem;
-        [NonSerialized] AxisEventData m_AxisEventData;
         [NonSerialized] BaseEventData m_BaseEventData;
 
         protected EventSystem eventSystem => m_EventSystem ? m_EventSystem : m_EventSystem = GetComponent<EventSystem>();
@@ -174,40 +148,14 @@ namespace UnityEngine.EventSystems
         public abstract void Process();
 
         public virtual bool IsModuleSupported() => true;
-        public virtual bool ShouldActivateModule() => enabled && gameObject.activeInHierarchy;
         public virtual void ActivateModule() { }
         public virtual void DeactivateModule() { }
-        public virtual void UpdateModule() { }
-        public virtual bool IsPointerOverGameObject(int pointerId) => eventSystem && eventSystem.IsPointerOverGameObject(pointerId);
-
-        protected static RaycastResult FindFirstRaycast(List<RaycastResult> candidates)
-        {
-            foreach (RaycastResult r in candidates)
-                if (r.gameObject != null) return r;
-            return default;
-        }
-
-        protected virtual AxisEventData GetAxisEventData(float x, float y, float moveDeadZone)
-        {
-            m_AxisEventData ??= new AxisEventData(eventSystem);
-            m_AxisEventData.Reset();
-            m_AxisEventData.moveVector = new Vector2(x, y);
-            m_AxisEventData.moveDir = DetermineMoveDirection(x, y, moveDeadZone);
-            return m_AxisEventData;
-        }
 
         protected virtual BaseEventData GetBaseEventData()
         {
             m_BaseEventData ??= new BaseEventData(eventSystem);
             m_BaseEventData.Reset();
             return m_BaseEventData;
-        }
-
-        protected static MoveDirection DetermineMoveDirection(float x, float y, float deadZone = 0.6f)
-        {
-            if (new Vector2(x, y).sqrMagnitude < deadZone * deadZone) return MoveDirection.None;
-            if (Mathf.Abs(x) > Mathf.Abs(y)) return x > 0 ? MoveDirection.Right : MoveDirection.Left;
-            return y > 0 ? MoveDirection.Up : MoveDirection.Down;
         }
 
         protected override void OnEnable() { base.OnEnable(); if (eventSystem) eventSystem.UpdateModules(); }
@@ -217,21 +165,6 @@ namespace UnityEngine.EventSystems
     /// <summary>The module of a desktop event system; with no device input it only sends the selected object its update.</summary>
     public class StandaloneInputModule : BaseInputModule
     {
-        [SerializeField] string m_HorizontalAxis = "Horizontal";
-        [SerializeField] string m_VerticalAxis = "Vertical";
-        [SerializeField] string m_SubmitButton = "Submit";
-        [SerializeField] string m_CancelButton = "Cancel";
-        [SerializeField] float m_InputActionsPerSecond = 10f;
-        [SerializeField] float m_RepeatDelay = 0.5f;
-        [SerializeField] bool m_ForceModuleActive;
-
-        public string horizontalAxis { get => m_HorizontalAxis; set => m_HorizontalAxis = value; }
-        public string verticalAxis { get => m_VerticalAxis; set => m_VerticalAxis = value; }
-        public string submitButton { get => m_SubmitButton; set => m_SubmitButton = value; }
-        public string cancelButton { get => m_CancelButton; set => m_CancelButton = value; }
-        public float inputActionsPerSecond { get => m_InputActionsPerSecond; set => m_InputActionsPerSecond = value; }
-        public float repeatDelay { get => m_RepeatDelay; set => m_RepeatDelay = value; }
-        public bool forceModuleActive { get => m_ForceModuleActive; set => m_ForceModuleActive = value; }
 
         public override void Process()
         {
@@ -248,17 +181,6 @@ namespace UnityEngine.EventSystems
         public abstract Camera eventCamera { get; }
         public virtual int sortOrderPriority => int.MinValue;
         public virtual int renderOrderPriority => int.MinValue;
-
-        public BaseRaycaster rootRaycaster
-        {
-            get
-            {
-                BaseRaycaster root = this;
-                for (Transform t = transform.parent; t != null; t = t.parent)
-                    if (t.GetComponent<BaseRaycaster>() is BaseRaycaster r && r) root = r;
-                return root;
-            }
-        }
 
         protected override void OnEnable() { base.OnEnable(); if (!all.Contains(this)) all.Add(this); }
         protected override void OnDisable() { all.Remove(this); base.OnDisable(); }

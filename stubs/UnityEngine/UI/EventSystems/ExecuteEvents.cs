@@ -26,14 +26,9 @@ namespace UnityEngine.EventSystems
         static readonly EventFunction<IBeginDragHandler> s_BeginDrag = (h, d) => h.OnBeginDrag(P(d));
         static readonly EventFunction<IDragHandler> s_Drag = (h, d) => h.OnDrag(P(d));
         static readonly EventFunction<IEndDragHandler> s_EndDrag = (h, d) => h.OnEndDrag(P(d));
-        static readonly EventFunction<IDropHandler> s_Drop = (h, d) => h.OnDrop(P(d));
-        static readonly EventFunction<IScrollHandler> s_Scroll = (h, d) => h.OnScroll(P(d));
         static readonly EventFunction<IUpdateSelectedHandler> s_UpdateSelected = (h, d) => h.OnUpdateSelected(d);
         static readonly EventFunction<ISelectHandler> s_Select = (h, d) => h.OnSelect(d);
         static readonly EventFunction<IDeselectHandler> s_Deselect = (h, d) => h.OnDeselect(d);
-        static readonly EventFunction<IMoveHandler> s_Move = (h, d) => h.OnMove(ValidateEventData<AxisEventData>(d));
-        static readonly EventFunction<ISubmitHandler> s_Submit = (h, d) => h.OnSubmit(d);
-        static readonly EventFunction<ICancelHandler> s_Cancel = (h, d) => h.OnCancel(d);
 
         public static EventFunction<IPointerEnterHandler> pointerEnterHandler => s_PointerEnter;
         public static EventFunction<IPointerExitHandler> pointerExitHandler => s_PointerExit;
@@ -44,14 +39,9 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IBeginDragHandler> beginDragHandler => s_BeginDrag;
         public static EventFunction<IDragHandler> dragHandler => s_Drag;
         public static EventFunction<IEndDragHandler> endDragHandler => s_EndDrag;
-        public static EventFunction<IDropHandler> dropHandler => s_Drop;
-        public static EventFunction<IScrollHandler> scrollHandler => s_Scroll;
         public static EventFunction<IUpdateSelectedHandler> updateSelectedHandler => s_UpdateSelected;
         public static EventFunction<ISelectHandler> selectHandler => s_Select;
         public static EventFunction<IDeselectHandler> deselectHandler => s_Deselect;
-        public static EventFunction<IMoveHandler> moveHandler => s_Move;
-        public static EventFunction<ISubmitHandler> submitHandler => s_Submit;
-        public static EventFunction<ICancelHandler> cancelHandler => s_Cancel;
 
         /// <summary>Calls the functor on each enabled handler component of the target; true when one handled it.</summary>
         public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
@@ -64,15 +54,6 @@ namespace UnityEngine.EventSystems
                 catch (Exception e) { Debug.LogException(e); }
             }
             return handlers.Count > 0;
-        }
-
-        /// <summary>Sends the event to the root and then up its parents until an object handles it; returns that object.</summary>
-        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
-        {
-            if (root == null) return null;
-            for (Transform t = root.transform; t != null; t = t.parent)
-                if (Execute(t.gameObject, eventData, callbackFunction)) return t.gameObject;
-            return null;
         }
 
         static bool ShouldSendToComponent<T>(Component component)

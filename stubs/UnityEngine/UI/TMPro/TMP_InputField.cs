@@ -15,9 +15,6 @@ namespace TMPro
         [SerializeField] SelectionEvent m_OnSelect = new SelectionEvent();
         [SerializeField] SelectionEvent m_OnDeselect = new SelectionEvent();
 
-        public SelectionEvent onSelect { get => m_OnSelect; set => m_OnSelect = value; }
-        public SelectionEvent onDeselect { get => m_OnDeselect; set => m_OnDeselect = value; }
-
         private protected override void SetLabel(TMP_Text label, string text) => label.text = text;
 
         public override void OnSelect(BaseEventData eventData)

@@ -48,21 +48,16 @@ namespace TMPro
         public static TMP_Style NormalStyle { get; } = new TMP_Style("Normal", string.Empty, string.Empty);
 
         public string name { get => m_Name; set => m_Name = value; }
-        public int hashCode => m_Name == null ? 0 : m_Name.GetHashCode();
-        public string styleOpeningDefinition => m_OpeningDefinition;
-        public string styleClosingDefinition => m_ClosingDefinition;
     }
 
     public class TMP_FontAsset : ScriptableObject
     {
-        public Material material;
     }
 
     public abstract class TMP_Text : MaskableGraphic, ILayoutElement
     {
         [SerializeField] protected string m_text = string.Empty;
         [SerializeField] protected TMP_FontAsset m_fontAsset;
-        [SerializeField] protected Material m_sharedMaterial;
         [SerializeField] protected float m_fontSize = 36f;
         [SerializeField] protected float m_fontSizeMin = 18f;
         [SerializeField] protected float m_fontSizeMax = 72f;
@@ -76,8 +71,6 @@ namespace TMPro
         [SerializeField] protected float m_characterSpacing;
         [SerializeField] protected float m_wordSpacing;
         [SerializeField] protected float m_lineSpacing;
-        [SerializeField] protected bool m_isRightToLeft;
-        [SerializeField] protected int m_maxVisibleCharacters = 99999;
         [SerializeField] protected TMP_Style m_TextStyle;
 
         /// <summary>The text; null is kept as an empty string.</summary>
@@ -95,38 +88,25 @@ namespace TMPro
         }
 
         public TMP_FontAsset font { get => m_fontAsset; set { if (m_fontAsset == value) return; m_fontAsset = value; SetAllDirty(); } }
-        public virtual Material fontSharedMaterial { get => m_sharedMaterial != null ? m_sharedMaterial : m_fontAsset != null ? m_fontAsset.material : null; set => m_sharedMaterial = value; }
         public float fontSize { get => m_fontSize; set { if (m_fontSize == value) return; m_fontSize = value; SetLayoutDirty(); } }
         public float fontSizeMin { get => m_fontSizeMin; set => m_fontSizeMin = value; }
         public float fontSizeMax { get => m_fontSizeMax; set => m_fontSizeMax = value; }
         public bool enableAutoSizing { get => m_enableAutoSizing; set => m_enableAutoSizing = value; }
         public FontStyles fontStyle { get => m_fontStyle; set => m_fontStyle = value; }
         public TextAlignmentOptions alignment { get => m_textAlignment; set => m_textAlignment = value; }
-        public bool richText { get => m_isRichText; set => m_isRichText = value; }
         public TextWrappingModes textWrappingMode { get => m_TextWrappingMode; set { m_TextWrappingMode = value; SetLayoutDirty(); } }
         public TextOverflowModes overflowMode { get => m_overflowMode; set => m_overflowMode = value; }
         public virtual Vector4 margin { get => m_margin; set { m_margin = value; SetLayoutDirty(); } }
         public float characterSpacing { get => m_characterSpacing; set => m_characterSpacing = value; }
         public float wordSpacing { get => m_wordSpacing; set => m_wordSpacing = value; }
         public float lineSpacing { get => m_lineSpacing; set => m_lineSpacing = value; }
-        public bool isRightToLeftText { get => m_isRightToLeft; set => m_isRightToLeft = value; }
-        public int maxVisibleCharacters { get => m_maxVisibleCharacters; set => m_maxVisibleCharacters = value; }
         public TMP_Style textStyle { get => m_TextStyle ?? TMP_Style.NormalStyle; set => m_TextStyle = value; }
-
-        public float alpha
-        {
-            get => color.a;
-            set { Color c = color; c.a = value; color = c; }
-        }
 
         public override string ToString() => m_text;
 
         // ------------------------------------------------------------------ SetText
 
-        public void SetText(string sourceText) => text = sourceText;
         public void SetText(string sourceText, float arg0) => text = Format(sourceText, arg0, 0f, 0f);
-        public void SetText(string sourceText, float arg0, float arg1) => text = Format(sourceText, arg0, arg1, 0f);
-        public void SetText(string sourceText, float arg0, float arg1, float arg2) => text = Format(sourceText, arg0, arg1, arg2);
 
         /// <summary>Replaces {i} with argument i and {i:n} with it rounded to n decimals; {i} prints the value as is.</summary>
         static string Format(string format, float arg0, float arg1, float arg2)
@@ -169,7 +149,6 @@ namespace TMPro
             return new Vector2(m.x + m_margin.x + m_margin.z, m.y + m_margin.y + m_margin.w);
         }
 
-        public Vector2 GetPreferredValues() => Measure(m_text, float.PositiveInfinity);
         public Vector2 GetPreferredValues(float width, float height) => Measure(m_text, width);
         public Vector2 GetPreferredValues(string text) => Measure(text, float.PositiveInfinity);
         public Vector2 GetPreferredValues(string text, float width, float height) => Measure(text, width);
@@ -183,8 +162,6 @@ namespace TMPro
         public virtual int layoutPriority => 0;
         public virtual float preferredWidth => Measure(m_text, float.PositiveInfinity).x;
         public virtual float preferredHeight => Measure(m_text, rectTransform ? rectTransform.rect.width : float.PositiveInfinity).y;
-
-        public virtual void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
     }
 
     [DisallowMultipleComponent]
