@@ -21,8 +21,6 @@ namespace UnityEngine.InputSystem
         public InputDevice device => this as InputDevice ?? parentControl?.device;
         public string path => parentControl == null ? "/" + controlName : parentControl.path + "/" + controlName;
         public virtual string layout => GetType().Name.EndsWith("Control") ? GetType().Name.Substring(0, GetType().Name.Length - 7) : GetType().Name;
-        public abstract Type valueType { get; }
-        public abstract object ReadValueAsObject();
         public virtual float EvaluateMagnitude() => 0f;
 
         internal InputControl Child(string segment)
@@ -72,10 +70,7 @@ namespace UnityEngine.InputSystem
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
-        public override Type valueType => typeof(TValue);
         public abstract TValue ReadValue();
-        public abstract TValue ReadValueFromPreviousFrame();
-        public override object ReadValueAsObject() => ReadValue();
     }
 }
 
@@ -91,7 +86,6 @@ namespace UnityEngine.InputSystem.Controls
         internal bool resetEachUpdate;
 
         public override float ReadValue() => source != null ? source() : stored;
-        public override float ReadValueFromPreviousFrame() => previous;
         public override float EvaluateMagnitude() => Mathf.Abs(ReadValue());
     }
 
@@ -124,11 +118,7 @@ namespace UnityEngine.InputSystem.Controls
         }
 
         public override Vector2 ReadValue() => new Vector2(x.ReadValue(), y.ReadValue());
-        public override Vector2 ReadValueFromPreviousFrame() => new Vector2(x.previous, y.previous);
         public override float EvaluateMagnitude() => ReadValue().magnitude;
-
-        /// <summary>For tests: the control takes this value at the next input update.</summary>
-        internal virtual void SetValue(Vector2 value) => InputSystem.Queue(new[] { x, y }, new[] { value.x, value.y }, 1);
     }
 
     public class StickControl : Vector2Control
@@ -164,9 +154,6 @@ namespace UnityEngine.InputSystem.Controls
             y.source = () => up.ReadValue() - down.ReadValue();
             x.synthetic = y.synthetic = true;
         }
-
-        internal override void SetValue(Vector2 value) => InputSystem.Queue(new AxisControl[] { up, down, left, right },
-            new[] { value.y > 0f ? 1f : 0f, value.y < 0f ? 1f : 0f, value.x < 0f ? 1f : 0f, value.x > 0f ? 1f : 0f }, 1);
     }
 
     public class TouchControl : InputControl
@@ -185,8 +172,6 @@ namespace UnityEngine.InputSystem.Controls
             delta.x.resetEachUpdate = delta.y.resetEachUpdate = true;
         }
 
-        public override Type valueType => typeof(Vector2);
-        public override object ReadValueAsObject() => position.ReadValue();
         public override float EvaluateMagnitude() => press.ReadValue();
     }
 }

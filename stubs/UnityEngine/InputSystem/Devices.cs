@@ -21,8 +21,6 @@ namespace UnityEngine.InputSystem
 
         public bool enabled => isAdded;
         internal int updateFrame = -1;
-        public override Type valueType => typeof(byte[]);
-        public override object ReadValueAsObject() => null;
 
         /// <summary>Collects the device's axes once its controls are built.</summary>
         internal void Built()

@@ -30,8 +30,6 @@ namespace UnityEngine
 
         public virtual int width { get => widthValue; set => widthValue = value; }
         public virtual int height { get => heightValue; set => heightValue = value; }
-        public virtual bool isReadable => false;
-        public virtual int mipmapCount => 1;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
 
         public TextureWrapMode wrapMode { get => wrapU; set { wrapU = value; wrapV = value; wrapW = value; } }
@@ -46,8 +44,6 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        static Texture2D white, black;
-
         Color[] pixels;
         bool readable = true;
         int mips = 1;
@@ -69,8 +65,6 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; private set; }
-        public override bool isReadable => readable;
-        public override int mipmapCount => mips;
         public override int width { get => widthValue; set => throw new InvalidOperationException("Texture2D width can't be set; use Reinitialize."); }
         public override int height { get => heightValue; set => throw new InvalidOperationException("Texture2D height can't be set; use Reinitialize."); }
 
@@ -115,7 +109,6 @@ namespace UnityEngine
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
-        public override int mipmapCount => useMipMap ? MipCount(widthValue, heightValue) : 1;
 
         public bool Create()
         {

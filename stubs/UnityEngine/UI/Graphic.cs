@@ -15,7 +15,6 @@ namespace UnityEngine.UI
 
         public virtual Color color { get => m_Color; set { if (m_Color == value) return; m_Color = value; SetVerticesDirty(); } }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
-        public virtual Texture mainTexture => null;
         public RectTransform rectTransform => transform as RectTransform;
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
 
@@ -34,12 +33,9 @@ namespace UnityEngine.UI
         public virtual void SetLayoutDirty() { if (rectTransform) LayoutRebuilder.MarkLayoutForRebuild(rectTransform); }
         public virtual void SetVerticesDirty() { }
         public virtual void SetMaterialDirty() { }
-        public virtual void SetNativeSize() { }
 
         protected override void OnEnable() { base.OnEnable(); SetAllDirty(); }
         protected override void OnDisable() { SetLayoutDirty(); base.OnDisable(); }
-        protected override void OnRectTransformDimensionsChange() => SetVerticesDirty();
-        protected override void OnTransformParentChanged() => SetAllDirty();
 
         /// <summary>Whether a point over the graphic hits it: enabled CanvasGroups up the parents must block raycasts and masks must contain it.</summary>
         public virtual bool Raycast(Vector2 sp, Camera eventCamera)
@@ -94,7 +90,6 @@ namespace UnityEngine.UI
         public Type type { get => m_Type; set => m_Type = value; }
         public FillMethod fillMethod { get => m_FillMethod; set { m_FillMethod = value; m_FillOrigin = 0; } }
         public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
-        public override Texture mainTexture => overrideSprite != null ? overrideSprite.texture : null;
 
         /// <summary>Sprite pixels per canvas unit.</summary>
         public float pixelsPerUnit
@@ -109,14 +104,6 @@ namespace UnityEngine.UI
         }
 
         float MultipliedPixelsPerUnit => pixelsPerUnit * (m_Type == Type.Sliced || m_Type == Type.Tiled ? m_PixelsPerUnitMultiplier : 1f);
-
-        public override void SetNativeSize()
-        {
-            if (overrideSprite == null) return;
-            RectTransform rt = rectTransform;
-            rt.anchorMax = rt.anchorMin;
-            rt.sizeDelta = overrideSprite.rect.size / pixelsPerUnit;
-        }
 
         public virtual void CalculateLayoutInputHorizontal() { }
         public virtual void CalculateLayoutInputVertical() { }
@@ -136,7 +123,6 @@ namespace UnityEngine.UI
 
         public Texture texture { get => m_Texture; set { if (m_Texture == value) return; m_Texture = value; SetAllDirty(); } }
         public Rect uvRect { get => m_UVRect; set => m_UVRect = value; }
-        public override Texture mainTexture => m_Texture;
     }
 
     [RequireComponent(typeof(RectTransform))]

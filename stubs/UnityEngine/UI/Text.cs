@@ -72,7 +72,6 @@ namespace UnityEngine.UI
 
         public int fontSize { get => m_FontSize; set { if (m_FontSize == value) return; m_FontSize = value; SetLayoutDirty(); } }
         public bool supportRichText { get => m_RichText; set => m_RichText = value; }
-        public override Texture mainTexture => null;
 
         float LineHeight => m_FontSize * 1.2f * m_LineSpacing;
 
