@@ -1,5 +1,5 @@
-// Stand-in for the engine's API: the job types (IJob, IJobParallelFor, IJobFor, JobHandle) and their Schedule /
-// Run extensions, which run the job at once on the calling thread; TransformAccessArray as a plain list.
+// Stand-in for the engine's API: the job types (IJob, JobHandle) and the Run extension, which runs the job at once
+// on the calling thread; TransformAccessArray as a plain list.
 using System;
 using System.Collections.Generic;
 
@@ -12,7 +12,6 @@ namespace Unity.Jobs
 
     public struct JobHandle : IEquatable<JobHandle>
     {
-        public bool IsCompleted => true;
         public void Complete() { }
         public bool Equals(JobHandle other) => true;
         public override bool Equals(object obj) => obj is JobHandle;
@@ -32,7 +31,6 @@ namespace UnityEngine.Jobs
         List<Transform> transforms;
 
         public int length => transforms?.Count ?? 0;
-        public void Add(Transform transform) => transforms.Add(transform);
         public void Dispose() => transforms = null;
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for the engine's API: NativeArray<T> backed by a managed array (pinned when a pointer is asked for),
-// Allocator, NativeArrayOptions, UnsafeUtility.SizeOf and the container attributes, which are inert.
+// Stand-in for the engine's API: NativeArray<T> backed by a managed array, Allocator, NativeArrayOptions,
+// UnsafeUtility.SizeOf and the ReadOnly attribute, which is inert.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -52,12 +52,6 @@ namespace Unity.Collections
             if (pin.IsAllocated) pin.Free();
             buffer = null;
             length = 0;
-        }
-
-        public Unity.Jobs.JobHandle Dispose(Unity.Jobs.JobHandle inputDeps)
-        {
-            Dispose();
-            return inputDeps;
         }
 
         public Span<T> AsSpan() => new Span<T>(buffer, offset, length);

@@ -11,9 +11,7 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
         public static event Action quitting;
-        public static event Func<bool> wantsToQuit;
 
         /// <summary>Set by the host when a script calls Quit.</summary>
         internal static Action quitRequested;
@@ -26,7 +24,6 @@ namespace UnityEngine
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
             logMessageReceived?.Invoke(condition, stackTrace, type);
-            logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
         }
 
         public static bool CanStreamedLevelBeLoaded(string levelName) => SceneManagement.SceneManager.Find(levelName) != null;
@@ -35,9 +32,6 @@ namespace UnityEngine
 
         public static void Quit(int exitCode)
         {
-            if (wantsToQuit != null)
-                foreach (Func<bool> f in wantsToQuit.GetInvocationList())
-                    if (!f()) return;
             quitting?.Invoke();
             quitRequested?.Invoke();
         }

@@ -1,4 +1,4 @@
-// Stand-in for the engine's API: Component, Behaviour and MonoBehaviour (enabled state, coroutines, Invoke),
+// Stand-in for the engine's API: Component, Behaviour and MonoBehaviour (enabled state, coroutines),
 // and ScriptableObject. The messages (Awake, OnEnable, Start, Update...) are called by name by the frame loop.
 using System;
 using System.Collections;
@@ -52,7 +52,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
-        internal readonly List<Engine.InvokeCall> invokes = new List<Engine.InvokeCall>();
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {

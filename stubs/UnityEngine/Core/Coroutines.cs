@@ -1,6 +1,5 @@
-// Stand-in for the engine's API: coroutines and the yield instructions (null, WaitForSeconds scaled,
-// WaitForSecondsRealtime, WaitForFixedUpdate, WaitForEndOfFrame, WaitUntil/WaitWhile, nested enumerators,
-// Coroutine objects and AsyncOperation).
+// Stand-in for the engine's API: coroutines and the yield instructions (null, WaitForSecondsRealtime,
+// WaitForFixedUpdate, WaitForEndOfFrame, nested enumerators, Coroutine objects and AsyncOperation).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -18,14 +17,8 @@ namespace UnityEngine
         internal bool done;
         internal Coroutines.Phase phase;
         internal long readyAt;
-        internal double resumeTime = double.NegativeInfinity;
         internal Func<bool> waiting;
         internal Coroutine() { }
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
     }
 
     public sealed class WaitForFixedUpdate : YieldInstruction { }
@@ -55,18 +48,6 @@ namespace UnityEngine
                 return false;
             }
         }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public override bool keepWaiting => predicate();
     }
 
     internal static class Coroutines
@@ -123,17 +104,11 @@ namespace UnityEngine
                 }
                 object y = top.Current;
                 co.waiting = null;
-                co.resumeTime = double.NegativeInfinity;
                 switch (y)
                 {
                     case IEnumerator nested:
                         co.stack.Push(nested);
                         continue;
-                    case WaitForSeconds ws:
-                        co.phase = Phase.Update;
-                        co.readyAt = Time.frameCount + 1;
-                        co.resumeTime = Time.timeAsDouble + ws.seconds;
-                        return;
                     case WaitForFixedUpdate _:
                         co.phase = Phase.FixedUpdate;
                         co.readyAt = fixedSteps + (Time.inFixedTimeStep ? 1 : 0);
@@ -188,7 +163,6 @@ namespace UnityEngine
                 if (co.done || co.phase != phase || co.readyAt > now) continue;
                 if (co.owner.destroyed) { Finish(co); continue; }
                 if (co.waiting != null && !co.waiting()) continue;
-                if (Time.timeAsDouble + 1e-9 < co.resumeTime) continue;
                 Step(co);
             }
         }

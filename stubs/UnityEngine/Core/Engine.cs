@@ -21,13 +21,6 @@ namespace UnityEngine
             public bool hasLoopMethods;
         }
 
-        internal sealed class InvokeCall
-        {
-            public string method;
-            public double due;
-            public float repeat;
-        }
-
         static readonly List<Object> live = new List<Object>();
         static int deadInLive;
         static readonly Dictionary<Component, State> states = new Dictionary<Component, State>();
@@ -386,7 +379,7 @@ namespace UnityEngine
                 states.Remove(c);
                 if (s.hasLoopMethods) ordered.Remove(c);
             }
-            if (c is MonoBehaviour mb) { Coroutines.StopAll(mb); mb.invokes.Clear(); }
+            if (c is MonoBehaviour mb) Coroutines.StopAll(mb);
             c.destroyed = true;
             deadInLive++;
             componentDestroyed?.Invoke(c);
@@ -394,8 +387,6 @@ namespace UnityEngine
 
         /// <summary>Told of each destroyed component, so other parts of the stand-in can drop it (physics bodies, colliders).</summary>
         internal static Action<Component> componentDestroyed;
-
-        static readonly List<MonoBehaviour> invokers = new List<MonoBehaviour>();
 
         // ---------------------------------------------------------------- frame loop
 
@@ -452,29 +443,6 @@ namespace UnityEngine
             }
         }
 
-        // Copies of the invokers and of one invoker's calls, reused (invokes never run inside one another).
-        static readonly List<MonoBehaviour> invokersCopy = new List<MonoBehaviour>();
-        static readonly List<InvokeCall> callsCopy = new List<InvokeCall>();
-
-        static void RunInvokes()
-        {
-            invokersCopy.Clear();
-            invokersCopy.AddRange(invokers);
-            foreach (MonoBehaviour mb in invokersCopy)
-            {
-                if (mb.destroyed || mb.invokes.Count == 0) { invokers.Remove(mb); continue; }
-                if (!mb.owner.activeInHierarchy) continue;
-                callsCopy.Clear();
-                callsCopy.AddRange(mb.invokes);
-                foreach (InvokeCall call in callsCopy)
-                {
-                    if (Time.timeAsDouble + 1e-9 < call.due) continue;
-                    if (call.repeat > 0f) call.due += call.repeat; else mb.invokes.Remove(call);
-                    CallMessage(mb, call.method);
-                }
-            }
-        }
-
         /// <summary>One frame: Start calls, the fixed steps with physics, Update, coroutines, LateUpdate, end of frame.</summary>
         internal static void Frame()
         {
@@ -494,7 +462,6 @@ namespace UnityEngine
             RunPendingStarts();
             RunLoop(1);
             afterUpdate?.Invoke();
-            RunInvokes();
             Coroutines.Resume(Coroutines.Phase.Update);
             RunPendingStarts();
             RunLoop(2);
@@ -536,7 +503,6 @@ namespace UnityEngine
             destroyQueue.Clear();
             timedDestroy.Clear();
             deferred.Clear();
-            invokers.Clear();
             deferDepth = 0;
             prefabDepth = 0;
             Coroutines.Clear();

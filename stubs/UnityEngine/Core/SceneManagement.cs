@@ -74,8 +74,6 @@ namespace UnityEngine.SceneManagement
         const int AsyncFrames = 3;
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
-        public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         /// <summary>Registers a scene the host can build, by name and path.</summary>
         internal static void Register(string name, string path, Action build)
@@ -198,7 +196,6 @@ namespace UnityEngine.SceneManagement
             foreach (GameObject go in scene.roots.ToArray()) Engine.DestroyNow(go);
             scene.isLoaded = false;
             loadedScenes.Remove(scene);
-            sceneUnloaded?.Invoke(new Scene(scene));
         }
 
         static void Load(SceneEntry entry, LoadSceneMode mode)
@@ -207,7 +204,6 @@ namespace UnityEngine.SceneManagement
                 foreach (SceneData old in loadedScenes.ToArray()) Unload(old);
             var scene = new SceneData { name = entry.name, path = entry.path, buildIndex = entry.buildIndex, isLoaded = true };
             loadedScenes.Add(scene);
-            Scene previous = GetActiveScene();
             if (mode == LoadSceneMode.Single || active == null) active = scene;
             building = scene;
             Engine.deferDepth++;
@@ -219,7 +215,6 @@ namespace UnityEngine.SceneManagement
             }
             Engine.FlushDeferred();
             Time.LevelLoaded();
-            if (active == scene) activeSceneChanged?.Invoke(previous, new Scene(scene));
             sceneLoaded?.Invoke(new Scene(scene), mode);
         }
 
@@ -229,8 +224,6 @@ namespace UnityEngine.SceneManagement
             pending.Clear();
             active = building = dontDestroy = null;
             sceneLoaded = null;
-            sceneUnloaded = null;
-            activeSceneChanged = null;
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the engine's API: the Input System's controls (buttons, keys, axes, sticks, d-pads, touches). Leaf axes
-// hold the value the last input update applied and the value before it, so "this frame" edges are computed for real.
+// hold the value the last input update applied and the value before it, so wasPressedThisFrame is computed for real.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
@@ -17,7 +17,6 @@ namespace UnityEngine.InputSystem
         internal bool synthetic;
 
         public string name => controlName;
-        public InputControl parent => parentControl;
         public InputDevice device => this as InputDevice ?? parentControl?.device;
         public string path => parentControl == null ? "/" + controlName : parentControl.path + "/" + controlName;
         public virtual string layout => GetType().Name.EndsWith("Control") ? GetType().Name.Substring(0, GetType().Name.Length - 7) : GetType().Name;
@@ -55,14 +54,6 @@ namespace UnityEngine.InputSystem
                 yield return c;
                 foreach (InputControl d in c.Descendants()) yield return d;
             }
-        }
-
-        /// <summary>The path relative to the device, e.g. "leftStick/x".</summary>
-        internal string RelativePath()
-        {
-            if (this is InputDevice || parentControl == null) return string.Empty;
-            string up = parentControl.RelativePath();
-            return up.Length == 0 ? controlName : up + "/" + controlName;
         }
 
         public override string ToString() => $"{layout}:{path}";

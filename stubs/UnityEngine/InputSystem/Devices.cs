@@ -1,5 +1,6 @@
 // Stand-in for the engine's API: the Input System's devices (keyboard, mouse, pointer, touchscreen, gamepad,
-// joystick) with their controls and `current` devices. The host feeds the keyboard; tests add and drive the others.
+// joystick) with their controls and `current` devices. The host feeds the keyboard, which has a control per key of
+// the Key enum, reached through its indexer (a few keys also as properties, with any key, shift, ctrl and alt).
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
@@ -7,11 +8,6 @@ using UnityEngine.InputSystem.Utilities;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputDeviceChange
-    {
-        Added, Removed, Disconnected, Reconnected, Enabled, Disabled, UsageChanged, ConfigurationChanged
-    }
-
     public class InputDevice : InputControl
     {
         internal int id;

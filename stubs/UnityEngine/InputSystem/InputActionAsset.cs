@@ -1,5 +1,5 @@
-// Stand-in for the engine's API: the Input System's InputActionMap and InputActionAsset, read from and written to
-// the asset JSON (maps, actions, bindings, composites), with lookups by name, "Map/Action" and id.
+// Stand-in for the engine's API: the Input System's InputActionMap and InputActionAsset, read from the asset JSON
+// (maps, actions, bindings, composites), with lookups by name, "Map/Action" and id.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stand-in for the engine's API: the Input System's InputBinding and control paths ("<Keyboard>/w",
-// "<Gamepad>/leftStick/x"): parsing, resolving them to the added devices' controls, matching and display strings.
+// "<Gamepad>/leftStick/x"): parsing, resolving them to the added devices' controls, and matching.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -137,25 +137,6 @@ namespace UnityEngine.InputSystem
                 if (c != null) result.Add(c);
             }
             return result;
-        }
-
-        public static bool Matches(string path, InputControl control)
-        {
-            if (control == null || !Parse(path, out string layout, out string deviceName, out string[] segments)) return false;
-            InputDevice device = control.device;
-            if (device == null || !DeviceMatches(device, layout, deviceName)) return false;
-            if (segments.Length == 0) return true;
-            InputControl target = Walk(device, segments);
-            for (InputControl c = control; c != null; c = c.parent)
-                if (c == target) return true;
-            return false;
-        }
-
-        /// <summary>The path a rebinding stores for a control, e.g. "&lt;Keyboard&gt;/w".</summary>
-        internal static string ForControl(InputControl control)
-        {
-            InputDevice device = control.device;
-            return "<" + device.layout + ">/" + control.RelativePath();
         }
 
         static InputDevice Template(string layout)

@@ -1,6 +1,6 @@
 // Stand-in for the engine's API: the Input System's static InputSystem (devices, settings, the input update) and the
 // host's keyboard feed. Each frame's input update runs in Engine.beforeFrame: queued control changes are applied in
-// order, interactive rebindings see them, then the enabled actions re-read their controls and fire their callbacks.
+// order, then the enabled actions re-read their controls and fire their callbacks.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -28,7 +28,6 @@ namespace UnityEngine.InputSystem
         internal static readonly List<InputDevice> deviceList = new List<InputDevice>();
         static readonly List<InputEvent> pending = new List<InputEvent>();
         internal static readonly List<InputAction> enabledActions = new List<InputAction>();
-        internal static readonly List<InputActionRebindingExtensions.RebindingOperation> rebinds = new List<InputActionRebindingExtensions.RebindingOperation>();
         /// <summary>Number of input updates run; "this frame" means during the last one.</summary>
         internal static int updateCount;
         /// <summary>Bumped when devices or bindings change, so cached binding resolutions are redone.</summary>
@@ -43,8 +42,6 @@ namespace UnityEngine.InputSystem
             get => settingsValue ?? (settingsValue = new InputSettings());
             set => settingsValue = value ?? throw new ArgumentNullException(nameof(value));
         }
-
-        public static event Action<InputDevice, InputDeviceChange> onDeviceChange;
 
         public static TDevice AddDevice<TDevice>(string name = null) where TDevice : InputDevice
         {
@@ -68,7 +65,6 @@ namespace UnityEngine.InputSystem
             deviceList.Add(device);
             bindingsVersion++;
             device.OnAdded();
-            onDeviceChange?.Invoke(device, InputDeviceChange.Added);
         }
 
         public static void RemoveDevice(InputDevice device)
@@ -81,7 +77,6 @@ namespace UnityEngine.InputSystem
             // Actions driven by the device let go of it.
             foreach (InputAction a in enabledActions.ToArray())
                 if (a.enabled) a.Evaluate(true);
-            onDeviceChange?.Invoke(device, InputDeviceChange.Removed);
         }
 
         /// <summary>Queues new values for controls, applied at the input update <paramref name="delay"/> updates from now.</summary>
@@ -115,7 +110,6 @@ namespace UnityEngine.InputSystem
                     a.needsInitialCheck = false;
                     a.Evaluate(true);
                 }
-            foreach (var op in rebinds.ToArray()) op.Tick();
         }
 
         static void Process(AxisControl[] controls, float[] values)
@@ -133,11 +127,6 @@ namespace UnityEngine.InputSystem
                 any = true;
             }
             if (!any) return;
-            bool suppressed = false;
-            foreach (var op in rebinds.ToArray())
-                for (int i = 0; i < controls.Length; i++)
-                    if (controls[i].device != null && controls[i].device.isAdded) suppressed |= op.Consider(controls[i], before[i]);
-            if (suppressed) return;
             foreach (InputAction a in enabledActions.ToArray())
             {
                 if (!a.enabled) continue;
@@ -157,14 +146,12 @@ namespace UnityEngine.InputSystem
         static void Reset()
         {
             pending.Clear();
-            rebinds.Clear();
             foreach (InputAction a in enabledActions)
             {
                 a.isEnabled = false;
                 a.currentPhase = InputActionPhase.Disabled;
             }
             enabledActions.Clear();
-            onDeviceChange = null;
             foreach (InputDevice d in deviceList.ToArray()) RemoveDevice(d);
             updateCount = 0;
             settingsValue = null;

@@ -1,4 +1,4 @@
-// Stand-in for the engine's API: the Input System's ReadOnlyArray, a read-only view of a slice of an array.
+// Stand-in for the engine's API: the Input System's ReadOnlyArray, a read-only view of an array.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the engine's API: ColorUtility, colours to and from HTML hex strings ("RRGGBB", "#RRGGBBAA", colour names).
+// Stand-in for the engine's API: ColorUtility, a colour as an HTML hex string ("RRGGBB").
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Stand-in for the engine's API: Plane, the points p with Dot(normal, p) + distance = 0.
+// Stand-in for the engine's API: Plane, a normal and a distance; only the normal has an accessor, ToString shows both.
 using System;
 using System.Globalization;
 

@@ -1,6 +1,6 @@
 // Stand-in for the engine's API: ParentConstraint, ConstraintSource and Axis. While active, after Update each frame
-// (before LateUpdate), the constraint moves its transform to the weighted source poses × offsets: the translation
-// offset is a point in the source's space and the rotation offset is composed after the source's rotation.
+// (before LateUpdate), the constraint moves its transform to the weighted source poses, each source's translation
+// offset (SetTranslationOffset) taken as a point in the source's space.
 using System;
 using System.Collections.Generic;
 
@@ -22,8 +22,6 @@ namespace UnityEngine.Animations
 
         List<ConstraintSource> sources = new List<ConstraintSource>();
         List<Vector3> translationOffsetList = new List<Vector3>();
-        List<Vector3> rotationOffsetList = new List<Vector3>();
-        float weightValue = 1f;
 
         public bool constraintActive;
         public Vector3 translationAtRest, rotationAtRest;
@@ -34,7 +32,6 @@ namespace UnityEngine.Animations
         {
             sources.Add(source);
             translationOffsetList.Add(Vector3.zero);
-            rotationOffsetList.Add(Vector3.zero);
             return sources.Count - 1;
         }
 
@@ -71,7 +68,7 @@ namespace UnityEngine.Animations
                 ConstraintSource s = sources[i];
                 if (s.weight <= 0f || !s.sourceTransform) continue;
                 Vector3 p = s.sourceTransform.TransformPoint(translationOffsetList[i]);
-                Quaternion r = s.sourceTransform.rotation * Quaternion.Euler(rotationOffsetList[i]);
+                Quaternion r = s.sourceTransform.rotation;
                 total += s.weight;
                 position += p * s.weight;
                 rotation = first ? r : Quaternion.Slerp(rotation, r, s.weight / total);
@@ -84,7 +81,7 @@ namespace UnityEngine.Animations
             Transform parent = t.parent;
             Vector3 restPosition = parent ? parent.TransformPoint(translationAtRest) : translationAtRest;
             Quaternion restRotation = (parent ? parent.rotation : Quaternion.identity) * Quaternion.Euler(rotationAtRest);
-            float blend = Mathf.Min(total, 1f) * weightValue;
+            float blend = Mathf.Min(total, 1f);
             position = Vector3.Lerp(restPosition, position, blend);
             rotation = Quaternion.Slerp(restRotation, rotation, blend);
 

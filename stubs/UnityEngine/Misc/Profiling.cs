@@ -1,6 +1,6 @@
-// Stand-in for the engine's API: ProfilerRecorder, ProfilerCategory and ProfilerMarker (Unity.Profiling), and Profiler
-// and CustomSampler (UnityEngine.Profiling). The one recorded stat is "GC Allocated In Frame": the bytes this thread
-// allocated from one frame start to the next; other stats are not valid and read 0.
+// Stand-in for the engine's API: ProfilerRecorder and ProfilerCategory, and Profiler and CustomSampler. The one
+// recorded stat is "GC Allocated In Frame": the bytes this thread allocated from one frame start to the next; other
+// stats are not valid and read 0.
 using System;
 using System.Collections.Generic;
 

@@ -1,8 +1,8 @@
-// Stand-in for the engine's API: Joint, FixedJoint, HingeJoint and ConfigurableJoint with their value types,
-// mapped to Jitter2 constraints (ball socket, fixed angle, hinge angle, twist and cone limits, point on line or
-// plane, distance limit, angular motor); position drives and springs are applied as implicit torques each step, and a
-// ConfigurableJoint's projection sets a strayed body back on its locked axes. JointBuilder makes the constraints from a
-// joint's anchors and frame.
+// Stand-in for the engine's API: Joint, HingeJoint (a free hinge) and ConfigurableJoint with their value types, mapped
+// to Jitter2 constraints (ball socket, fixed angle, hinge angle, twist and cone limits, point on line or plane,
+// distance limit); the angular drives and the hinge spring are applied as implicit torques each step, and a
+// ConfigurableJoint's projection sets a strayed body back on its locked axes. JointBuilder makes the constraints
+// from a joint's anchors and frame.
 using System;
 using System.Collections.Generic;
 using Jitter2.Dynamics.Constraints;
@@ -33,18 +33,6 @@ namespace UnityEngine
         public float spring;
         public float damper;
         public float targetPosition;
-    }
-
-    public struct JointMotor
-    {
-        public float targetVelocity { get; set; }
-        public float force { get; set; }
-    }
-
-    public struct JointLimits
-    {
-        public float min { get; set; }
-        public float max { get; set; }
     }
 
     /// <summary>Runtime state of a joint in the physics world.</summary>
@@ -117,10 +105,6 @@ namespace UnityEngine
 
     public class HingeJoint : Joint
     {
-        JointLimits limitsValue;
-        JointMotor motorValue;
-        bool useLimitsValue, useMotorValue;
-
         public bool useSpring { get; set; }
         public JointSpring spring { get; set; }
 
@@ -131,8 +115,7 @@ namespace UnityEngine
         internal override void Build(JointBuilder b)
         {
             b.BallSocket();
-            b.Hinge(useLimitsValue ? limitsValue.min : float.NegativeInfinity, useLimitsValue ? limitsValue.max : float.PositiveInfinity);
-            if (useMotorValue) b.Motor(motorValue.targetVelocity * Mathf.Deg2Rad, motorValue.force);
+            b.Hinge(float.NegativeInfinity, float.PositiveInfinity);
         }
 
         internal override void Drive(JointBuilder b, float dt)
@@ -365,14 +348,6 @@ namespace UnityEngine
                 c.Initialize(PhysicsWorld.ToJ(Axis(0, r)), AngularLimit.FromDegree(0f, Mathf.Clamp(degrees, 0.5f, 179f)));
                 c.Softness = AngularSoftness;
             });
-        }
-
-        public void Motor(float targetVelocity, float maximumTorque)
-        {
-            var c = Add<AngularMotor>(false);
-            c.Initialize(PhysicsWorld.ToJ(Axis(0, body.rotation)));
-            c.TargetVelocity = targetVelocity * HingeSign;
-            c.MaximumTorque = Mathf.Max(0f, maximumTorque);
         }
 
         public void PointOnLine(int axis, float reach)

@@ -1,6 +1,6 @@
-// Stand-in for the engine's API: Physics (settings, layer collision matrix, ignored pairs, SyncTransforms,
-// Simulate) and its queries (ray, sphere and box casts, sphere and box overlaps, CheckSphere) against every enabled
-// collider, honouring layer masks and triggers, nearest first.
+// Stand-in for the engine's API: Physics (settings, ignored pairs, GetIgnoreLayerCollision, SyncTransforms) and its
+// queries (raycasts, linecasts, box casts, sphere overlaps, CheckSphere) against every enabled collider, honouring
+// layer masks and triggers, nearest first; PhysicsQueries, the shared loop, also runs the command batches' casts.
 using System;
 using System.Collections.Generic;
 

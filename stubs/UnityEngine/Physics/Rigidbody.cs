@@ -1,6 +1,6 @@
 // Stand-in for the engine's API: Rigidbody, a Jitter2 body with the engine's conventions on top: pose of the
 // transform, centre of mass and inertia from the colliders (or set), forces deferred to the physics step in
-// every ForceMode, damping, kinematic moves, constraints on axes, sleep.
+// every ForceMode, damping, kinematic bodies, constraints on axes, sleep threshold.
 using System;
 using System.Collections.Generic;
 using Jitter2.Dynamics;

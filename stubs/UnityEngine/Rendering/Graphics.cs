@@ -1,6 +1,6 @@
 // Stand-in for the engine's API: Graphics and CommandBuffer (no-ops), ComputeShader (stable kernel ids, no
-// computation), ComputeBuffer and GraphicsBuffer (keeping the bytes given to SetData), and SystemInfo, which says
-// there are no compute shaders so callers take their CPU path.
+// computation), ComputeBuffer (keeping the bytes given to SetData), GraphicsBuffer (its target, count and stride)
+// and SystemInfo, which says there are no compute shaders so callers take their CPU path.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;

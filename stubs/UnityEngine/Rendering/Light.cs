@@ -1,4 +1,4 @@
-// Stand-in for the engine's API: Light and Flare, storing their values. Nothing is lit.
+// Stand-in for the engine's API: Light, storing its values. Nothing is lit.
 namespace UnityEngine
 {
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Rectangle = 3, Area = 3, Disc = 4 }

@@ -1,4 +1,4 @@
-// Stand-in for the engine's API: Material, Shader (property ids, global values and keywords) and
+// Stand-in for the engine's API: Material, Shader (Find, property ids and global keywords) and
 // MaterialPropertyBlock, storing their values. Nothing is drawn.
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 // Stand-in for the engine's API: Renderer and its kinds (MeshRenderer, SkinnedMeshRenderer, LineRenderer,
-// TrailRenderer, ParticleSystemRenderer) and LODGroup. Values are stored; material gives a per-renderer copy of the
-// shared material as the engine does, and bounds is the real world box of the mesh (or line) bounds.
+// TrailRenderer, ParticleSystemRenderer) and LODGroup. Values are stored, and bounds is the real world box of the
+// mesh (or line) bounds.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;

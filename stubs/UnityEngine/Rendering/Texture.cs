@@ -1,4 +1,4 @@
-// Stand-in for the engine's API: textures. Texture2D keeps its pixels on the CPU (Set/GetPixel(s)); RenderTexture
+// Stand-in for the engine's API: textures. Texture2D keeps its pixels on the CPU (SetPixels32); RenderTexture
 // stores its settings and created state only. Nothing is uploaded or drawn.
 using System;
 using UnityEngine.Rendering;

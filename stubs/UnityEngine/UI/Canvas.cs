@@ -31,7 +31,6 @@ namespace UnityEngine
         public int targetDisplay { get => m_TargetDisplay; set => m_TargetDisplay = value; }
         public int sortingLayerID { get => m_SortingLayerID; set => m_SortingLayerID = value; }
         public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
-        public int renderOrder => active.IndexOf(this);
 
         /// <summary>The root canvas's scale factor (computed by its enabled CanvasScaler); nested canvases share it.</summary>
         public float scaleFactor
@@ -147,31 +146,12 @@ namespace UnityEngine
             }
             return true;
         }
-
-        /// <summary>Whether the enabled groups on the object and up its parents let raycasts hit it.</summary>
-        internal static bool AllowsRaycasts(Transform from)
-        {
-            for (Transform t = from; t != null; t = t.parent)
-            {
-                bool stop = false;
-                foreach (CanvasGroup g in t.GetComponents<CanvasGroup>())
-                {
-                    if (!g.enabled) continue;
-                    if (!g.m_BlocksRaycasts) return false;
-                    if (g.m_IgnoreParentGroups) stop = true;
-                }
-                if (stop) break;
-            }
-            return true;
-        }
     }
 
     [DisallowMultipleComponent]
     public sealed class CanvasRenderer : Component
     {
         [NonSerialized] Color m_Color = Color.white;
-
-        public bool cull { get; set; }
 
         /// <summary>The tint the selectable transitions and cross fades set; the graphic's own colour stays apart.</summary>
         public void SetColor(Color color) => m_Color = color;

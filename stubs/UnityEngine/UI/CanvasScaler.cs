@@ -1,6 +1,5 @@
 // Stand-in for the engine's API: CanvasScaler (the canvas scale factor from the screen size in the engine's
-// three modes) and GraphicRaycaster (hit test of the canvas's raycast-target graphics under a screen point,
-// topmost first, honouring CanvasGroup.blocksRaycasts and masks).
+// three modes) and GraphicRaycaster (its event camera: the canvas's world camera, none for an overlay canvas).
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
@@ -87,14 +86,9 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
-        [SerializeField] bool m_IgnoreReversedGraphics = true;
-
         [NonSerialized] Canvas m_Canvas;
 
         Canvas canvas => m_Canvas ? m_Canvas : m_Canvas = GetComponent<Canvas>();
-
-        public override int sortOrderPriority => canvas && canvas.renderMode == RenderMode.ScreenSpaceOverlay ? canvas.sortingOrder : base.sortOrderPriority;
-        public override int renderOrderPriority => canvas && canvas.renderMode == RenderMode.ScreenSpaceOverlay ? canvas.rootCanvas.renderOrder : base.renderOrderPriority;
 
         public override Camera eventCamera
         {
@@ -104,55 +98,6 @@ namespace UnityEngine.UI
                 if (!c || c.renderMode == RenderMode.ScreenSpaceOverlay) return null;
                 return c.worldCamera;
             }
-        }
-
-        /// <summary>Appends the canvas's raycast-target graphics under the pointer, topmost (last drawn) first.</summary>
-        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
-        {
-            Canvas c = canvas;
-            if (!c || !c.isActiveAndEnabled) return;
-            Camera cam = eventCamera;
-            Vector2 point = eventData.position;
-            var graphics = new List<Graphic>();
-            CollectGraphics(c.transform, c, graphics);
-            var hits = new List<(Graphic graphic, int depth)>();
-            for (int depth = 0; depth < graphics.Count; depth++)
-            {
-                Graphic g = graphics[depth];
-                if (!g.raycastTarget || !g.IsActive() || g.canvasRenderer.cull) continue;
-                if (!RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, point, cam)) continue;
-                if (m_IgnoreReversedGraphics && Vector3.Dot(Vector3.forward, g.transform.forward) <= 0f) continue;
-                if (!g.Raycast(point, cam)) continue;
-                hits.Add((g, depth));
-            }
-            hits.Sort((a, b) => b.depth.CompareTo(a.depth));
-            foreach (var (graphic, depth) in hits)
-            {
-                resultAppendList.Add(new RaycastResult
-                {
-                    gameObject = graphic.gameObject,
-                    module = this,
-                    distance = 0f,
-                    index = resultAppendList.Count,
-                    depth = depth,
-                    sortingLayer = c.sortingLayerID,
-                    sortingOrder = c.sortingOrder,
-                    screenPosition = point,
-                    worldPosition = RectTransformUtility.ScreenPointToWorldPointInRectangle(graphic.rectTransform, point, cam, out Vector3 world) ? world : Vector3.zero,
-                    worldNormal = -graphic.transform.forward,
-                });
-            }
-        }
-
-        /// <summary>The graphics drawn by this canvas in draw order, leaving out those of nested canvases.</summary>
-        static void CollectGraphics(Transform t, Canvas owner, List<Graphic> into)
-        {
-            if (!t.gameObject.activeInHierarchy) return;
-            Canvas own = t.GetComponent<Canvas>();
-            if (own && own != owner && own.enabled) return;
-            foreach (Graphic g in t.GetComponents<Graphic>())
-                if (g.isActiveAndEnabled) into.Add(g);
-            for (int i = 0; i < t.childCount; i++) CollectGraphics(t.GetChild(i), owner, into);
         }
     }
 }

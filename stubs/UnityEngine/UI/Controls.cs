@@ -9,7 +9,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable, IPointerClickHandler
     {
         [Serializable] public class ButtonClickedEvent : UnityEvent { }
 
@@ -30,7 +30,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Toggle : Selectable, IPointerClickHandler
     {
         public enum ToggleTransition { None, Fade }
 
@@ -320,21 +320,6 @@ namespace UnityEngine.UI
         }
 
         public virtual void OnInitializePotentialDrag(PointerEventData eventData) => eventData.useDragThreshold = false;
-
-        public override void OnMove(AxisEventData eventData)
-        {
-            if (!IsActive() || !IsInteractable()) { base.OnMove(eventData); return; }
-            float step = m_WholeNumbers ? 1f : (maxValue - minValue) * 0.1f;
-            bool horizontal = axis == Axis.Horizontal;
-            switch (eventData.moveDir)
-            {
-                case MoveDirection.Left when horizontal && FindSelectableOnLeft() == null: Set(reverseValue ? value + step : value - step); break;
-                case MoveDirection.Right when horizontal && FindSelectableOnRight() == null: Set(reverseValue ? value - step : value + step); break;
-                case MoveDirection.Up when !horizontal && FindSelectableOnUp() == null: Set(reverseValue ? value - step : value + step); break;
-                case MoveDirection.Down when !horizontal && FindSelectableOnDown() == null: Set(reverseValue ? value + step : value - step); break;
-                default: base.OnMove(eventData); break;
-            }
-        }
     }
 
     public class Scrollbar : Selectable, IBeginDragHandler, IDragHandler, IInitializePotentialDragHandler

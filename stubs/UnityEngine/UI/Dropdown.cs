@@ -17,9 +17,9 @@ namespace UnityEngine.UI
 
     /// <summary>Dropdown and TMP_Dropdown, told apart only by the text type of their caption and items.</summary>
     [RequireComponent(typeof(RectTransform))]
-    public abstract class DropdownBase<TText> : Selectable, IPointerClickHandler, ISubmitHandler, ICancelHandler where TText : Graphic
+    public abstract class DropdownBase<TText> : Selectable, IPointerClickHandler where TText : Graphic
     {
-        protected internal class DropdownItem : MonoBehaviour, IPointerEnterHandler, ICancelHandler
+        protected internal class DropdownItem : MonoBehaviour, IPointerEnterHandler
         {
             [SerializeField] TText m_Text;
             [SerializeField] Image m_Image;

@@ -1,5 +1,5 @@
 // Stand-in for the engine's API: Graphic and MaskableGraphic (colour, raycast target, canvas, cross fades on the
-// CanvasRenderer at once), Image, RawImage, Mask, RectMask2D and the Shadow / Outline effects. Nothing is drawn.
+// CanvasRenderer at once), Image and RawImage. Nothing is drawn.
 using System;
 using UnityEngine.EventSystems;
 
@@ -36,20 +36,6 @@ namespace UnityEngine.UI
 
         protected override void OnEnable() { base.OnEnable(); SetAllDirty(); }
         protected override void OnDisable() { SetLayoutDirty(); base.OnDisable(); }
-
-        /// <summary>Whether a point over the graphic hits it: enabled CanvasGroups up the parents must block raycasts and masks must contain it.</summary>
-        public virtual bool Raycast(Vector2 sp, Camera eventCamera)
-        {
-            if (!isActiveAndEnabled) return false;
-            if (!CanvasGroup.AllowsRaycasts(transform)) return false;
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                if (t.GetComponent<Mask>() is Mask m && m && m.IsActive() && !m.IsRaycastLocationValid(sp, eventCamera)) return false;
-                if (t.GetComponent<RectMask2D>() is RectMask2D r && r && r.IsActive() && !r.IsRaycastLocationValid(sp, eventCamera)) return false;
-                if (t.GetComponent<Canvas>() is Canvas c && c && c.overrideSorting) break;
-            }
-            return true;
-        }
 
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) =>
             CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha, true);
@@ -123,29 +109,5 @@ namespace UnityEngine.UI
 
         public Texture texture { get => m_Texture; set { if (m_Texture == value) return; m_Texture = value; SetAllDirty(); } }
         public Rect uvRect { get => m_UVRect; set => m_UVRect = value; }
-    }
-
-    [RequireComponent(typeof(RectTransform))]
-    [DisallowMultipleComponent]
-    public class Mask : UIBehaviour
-    {
-        public RectTransform rectTransform => transform as RectTransform;
-
-        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) =>
-            !isActiveAndEnabled || RectTransformUtility.RectangleContainsScreenPoint(rectTransform, sp, eventCamera);
-    }
-
-    [RequireComponent(typeof(RectTransform))]
-    [DisallowMultipleComponent]
-    public class RectMask2D : UIBehaviour
-    {
-        [SerializeField] Vector4 m_Padding;
-        [SerializeField] Vector2Int m_Softness;
-
-        public Vector2Int softness { get => m_Softness; set => m_Softness = value; }
-        public RectTransform rectTransform => transform as RectTransform;
-
-        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) =>
-            !isActiveAndEnabled || RectTransformUtility.RectangleContainsScreenPoint(rectTransform, sp, eventCamera, -m_Padding);
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the engine's API: InputField and TMP_InputField's shared part, InputFieldBase<TText> over the label
-// text type, and the legacy InputField with a Text label: text notifying onValueChanged only on a change
-// (SetTextWithoutNotify never), the character limit and single-line rule applied on set, label and placeholder kept
-// in step, focus by selection or click with onEndEdit when editing ends. No keyboard typing.
+// text type, and the legacy InputField with a Text label: the character limit and single-line rule applied when the
+// text is set, label and placeholder kept in step, focus by selection or click. No keyboard typing.
 using System;
 using UnityEngine;
 using UnityEngine.Events;
@@ -15,13 +14,11 @@ namespace UnityEngine.UI
     }
 
     /// <summary>InputField and TMP_InputField, told apart only by the text type of their label (and TMP's select events).</summary>
-    public abstract class InputFieldBase<TText> : Selectable, IPointerClickHandler, ISubmitHandler, ICancelHandler where TText : Graphic
+    public abstract class InputFieldBase<TText> : Selectable, IPointerClickHandler where TText : Graphic
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
 
-        [Serializable] public class OnChangeEvent : UnityEvent<string> { }
-        [Serializable] public class SubmitEvent : UnityEvent<string> { }
 
         [SerializeField] protected TText m_TextComponent;
         [SerializeField] protected Graphic m_Placeholder;
@@ -29,19 +26,17 @@ namespace UnityEngine.UI
         [SerializeField] LineType m_LineType = LineType.SingleLine;
         [SerializeField] int m_CharacterLimit;
         [SerializeField] protected string m_Text = string.Empty;
-        [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
-        [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
 
         [NonSerialized] bool m_Focused;
         [NonSerialized] int m_CaretPosition;
 
         public bool isFocused => m_Focused;
 
-        public string text { get => m_Text; set => SetText(value, true); }
+        public string text { get => m_Text; set => SetText(value); }
 
         private protected abstract void SetLabel(TText label, string text);
 
-        protected virtual void SetText(string value, bool sendCallback)
+        protected virtual void SetText(string value)
         {
             value ??= string.Empty;
             if (m_LineType == LineType.SingleLine) value = value.Replace("\n", string.Empty).Replace("\r", string.Empty).Replace("\t", string.Empty);
@@ -50,7 +45,6 @@ namespace UnityEngine.UI
             m_Text = value;
             if (m_CaretPosition > m_Text.Length) m_CaretPosition = m_Text.Length;
             UpdateLabel();
-            if (sendCallback) m_OnValueChanged.Invoke(m_Text);
         }
 
         protected void UpdateLabel()
@@ -82,7 +76,6 @@ namespace UnityEngine.UI
         {
             if (!m_Focused) return;
             m_Focused = false;
-            m_OnEndEdit.Invoke(m_Text);
         }
 
         public override void OnSelect(BaseEventData eventData)

@@ -1,6 +1,6 @@
-// Stand-in for the engine's API: ScrollRect. The content moves inside the viewport by pointer drags and scroll
-// events, normalizedPosition maps the content's place to 0..1 per axis, and each LateUpdate applies inertia,
-// the elastic / clamped movement and fires onValueChanged when the content or the view moved.
+// Stand-in for the engine's API: ScrollRect. The content moves inside the viewport by pointer drags,
+// horizontal / verticalNormalizedPosition map the content's place to 0..1, and each LateUpdate applies inertia and
+// the elastic / clamped movement and keeps the scrollbars in step.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -10,11 +10,9 @@ namespace UnityEngine.UI
     [SelectionBase]
     [DisallowMultipleComponent]
     [RequireComponent(typeof(RectTransform))]
-    public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IEndDragHandler, IDragHandler, IScrollHandler
+    public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IEndDragHandler, IDragHandler
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
-
-        [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
 
         [SerializeField] RectTransform m_Content;
         [SerializeField] bool m_Horizontal = true;
@@ -26,10 +24,9 @@ namespace UnityEngine.UI
         [SerializeField] RectTransform m_Viewport;
         [SerializeField] Scrollbar m_HorizontalScrollbar;
         [SerializeField] Scrollbar m_VerticalScrollbar;
-        [SerializeField] ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
 
         [NonSerialized] Vector2 m_PointerStartLocalCursor, m_ContentStartPosition, m_Velocity, m_PrevPosition;
-        [NonSerialized] bool m_Dragging, m_Scrolling;
+        [NonSerialized] bool m_Dragging;
         [NonSerialized] Bounds m_ContentBounds, m_ViewBounds, m_PrevContentBounds, m_PrevViewBounds;
 
         public RectTransform content { get => m_Content; set => m_Content = value; }
@@ -39,12 +36,6 @@ namespace UnityEngine.UI
         public Vector2 velocity { get => m_Velocity; set => m_Velocity = value; }
 
         protected RectTransform viewRect => m_Viewport ? m_Viewport : transform as RectTransform;
-
-        public Vector2 normalizedPosition
-        {
-            get => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition);
-            set { SetNormalizedPosition(value.x, 0); SetNormalizedPosition(value.y, 1); }
-        }
 
         public float horizontalNormalizedPosition { get => GetNormalizedPosition(0); set => SetNormalizedPosition(value, 0); }
         public float verticalNormalizedPosition { get => GetNormalizedPosition(1); set => SetNormalizedPosition(value, 1); }
@@ -156,7 +147,6 @@ namespace UnityEngine.UI
             if (m_HorizontalScrollbar) m_HorizontalScrollbar.onValueChanged.RemoveListener(SetHorizontalNormalizedPosition);
             if (m_VerticalScrollbar) m_VerticalScrollbar.onValueChanged.RemoveListener(SetVerticalNormalizedPosition);
             m_Dragging = false;
-            m_Scrolling = false;
             m_Velocity = Vector2.zero;
             base.OnDisable();
         }
@@ -177,7 +167,7 @@ namespace UnityEngine.UI
                     if (m_MovementType == MovementType.Elastic && offset[axis] != 0f)
                     {
                         float speed = m_Velocity[axis];
-                        float smoothTime = m_Scrolling ? m_Elasticity * 3f : m_Elasticity;
+                        float smoothTime = m_Elasticity;
                         position[axis] = Mathf.SmoothDamp(m_Content.anchoredPosition[axis], m_Content.anchoredPosition[axis] + offset[axis], ref speed, smoothTime, float.PositiveInfinity, dt);
                         if (Mathf.Abs(speed) < 1f) speed = 0f;
                         m_Velocity[axis] = speed;
@@ -205,10 +195,8 @@ namespace UnityEngine.UI
             if (m_ViewBounds != m_PrevViewBounds || m_ContentBounds != m_PrevContentBounds || m_Content.anchoredPosition != m_PrevPosition)
             {
                 UpdateScrollbars(offset);
-                m_OnValueChanged.Invoke(normalizedPosition);
                 UpdatePrevData();
             }
-            m_Scrolling = false;
         }
 
         void UpdatePrevData()

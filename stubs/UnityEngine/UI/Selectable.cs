@@ -1,7 +1,7 @@
 // Stand-in for the engine's API: Selectable, the base of the interactive controls: interactable (with the
 // CanvasGroups above it), the selection state from pointer and selection events, the colour tint / sprite swap
-// of the target graphic, and navigation between selectables. Also Navigation, ColorBlock, SpriteState and
-// AnimationTriggers.
+// of the target graphic. Also Navigation (stored; its None mode keeps a pressed control from being selected),
+// ColorBlock and SpriteState.
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
@@ -82,7 +82,7 @@ namespace UnityEngine.UI
 
     [DisallowMultipleComponent]
     [SelectionBase]
-    public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
+    public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
         protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
@@ -202,71 +202,6 @@ namespace UnityEngine.UI
             EventSystem es = EventSystem.current;
             if (es == null || es.alreadySelecting) return;
             es.SetSelectedGameObject(gameObject);
-        }
-
-        // ------------------------------------------------------------------ navigation
-
-        /// <summary>The selectable best placed in a world direction from this one: the highest cosine over distance.</summary>
-        public Selectable FindSelectable(Vector3 dir)
-        {
-            dir = dir.normalized;
-            Vector3 localDir = Quaternion.Inverse(transform.rotation) * dir;
-            Vector3 pos = transform.TransformPoint(GetPointOnRectEdge(transform as RectTransform, localDir));
-            float maxScore = float.NegativeInfinity;
-            Selectable best = null;
-            foreach (Selectable sel in s_Selectables)
-            {
-                if (sel == this || sel == null) continue;
-                if (!sel.IsInteractable() || sel.navigation.mode == Navigation.Mode.None) continue;
-                Vector3 selCenter = sel.transform is RectTransform srt ? (Vector3)srt.rect.center : Vector3.zero;
-                Vector3 myVector = sel.transform.TransformPoint(selCenter) - pos;
-                float dot = Vector3.Dot(dir, myVector);
-                if (dot <= 0f) continue;
-                float score = dot / myVector.sqrMagnitude;
-                if (score > maxScore) { maxScore = score; best = sel; }
-            }
-            return best;
-        }
-
-        static Vector3 GetPointOnRectEdge(RectTransform rect, Vector2 dir)
-        {
-            if (rect == null) return Vector3.zero;
-            if (dir != Vector2.zero) dir /= Mathf.Max(Mathf.Abs(dir.x), Mathf.Abs(dir.y));
-            Rect r = rect.rect;
-            dir = r.center + Vector2.Scale(r.size, dir * 0.5f);
-            return dir;
-        }
-
-        public virtual Selectable FindSelectableOnLeft() =>
-            m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnLeft
-            : (m_Navigation.mode & Navigation.Mode.Horizontal) != 0 ? FindSelectable(transform.rotation * Vector3.left) : null;
-
-        public virtual Selectable FindSelectableOnRight() =>
-            m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnRight
-            : (m_Navigation.mode & Navigation.Mode.Horizontal) != 0 ? FindSelectable(transform.rotation * Vector3.right) : null;
-
-        public virtual Selectable FindSelectableOnUp() =>
-            m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnUp
-            : (m_Navigation.mode & Navigation.Mode.Vertical) != 0 ? FindSelectable(transform.rotation * Vector3.up) : null;
-
-        public virtual Selectable FindSelectableOnDown() =>
-            m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnDown
-            : (m_Navigation.mode & Navigation.Mode.Vertical) != 0 ? FindSelectable(transform.rotation * Vector3.down) : null;
-
-        void Navigate(AxisEventData eventData, Selectable sel)
-        {
-            if (sel != null && sel.IsActive()) eventData.selectedObject = sel.gameObject;
-        }
-
-        public virtual void OnMove(AxisEventData eventData)
-        {
-            switch (eventData.moveDir)
-            {
-                case MoveDirection.Right: Navigate(eventData, FindSelectableOnRight()); break;
-                case MoveDirection.Up: Navigate(eventData, FindSelectableOnUp()); break;
-                case MoveDirection.Left: Navigate(eventData, FindSelectableOnLeft()); break;
-                case MoveDirection.Down: Navigate(eventData, FindSelectableOnDown()); break;
-            }
         }
 
         // ------------------------------------------------------------------ pointer and selection

@@ -1,5 +1,5 @@
-// Stand-in for the engine's API: Sprite (a rectangle of a texture with a pivot and pixels per unit), Font and
-// the text layout enums of the UI.
+// Stand-in for the engine's API: Sprite (a rectangle of a texture with its pixels per unit), Font and the text
+// layout enums of the UI.
 using System;
 
 namespace UnityEngine

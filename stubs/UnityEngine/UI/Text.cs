@@ -1,4 +1,4 @@
-// Stand-in for the engine's API: the legacy UI Text (text, font and layout settings) and the text size estimate
+// Stand-in for the engine's API: the legacy UI Text (text, font size, rich text) and the text size estimate
 // shared with TMP_Text: characters are half the font size wide, lines 1.2 times the font size high, words wrap
 // greedily at the wrap width, and rich text tags take no room.
 using System;

@@ -1,11 +1,9 @@
 // Stand-in for the engine's API: the event system's handler interfaces, event data (BaseEventData,
-// PointerEventData, AxisEventData) and RaycastResult.
+// PointerEventData) and RaycastResult.
 using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems
 {
-    public enum MoveDirection { Left, Up, Right, Down, None }
-
     public interface IEventSystemHandler { }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
@@ -20,9 +18,6 @@ namespace UnityEngine.EventSystems
     public interface IUpdateSelectedHandler : IEventSystemHandler { void OnUpdateSelected(BaseEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
-    public interface IMoveHandler : IEventSystemHandler { void OnMove(AxisEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { }
-    public interface ICancelHandler : IEventSystemHandler { }
 
     public abstract class AbstractEventData
     {
@@ -36,19 +31,6 @@ namespace UnityEngine.EventSystems
         readonly EventSystem m_EventSystem;
 
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-
-        public GameObject selectedObject
-        {
-            get => m_EventSystem ? m_EventSystem.currentSelectedGameObject : null;
-            set { if (m_EventSystem) m_EventSystem.SetSelectedGameObject(value, this); }
-        }
-    }
-
-    public class AxisEventData : BaseEventData
-    {
-        public AxisEventData(EventSystem eventSystem) : base(eventSystem) { moveDir = MoveDirection.None; }
-
-        public MoveDirection moveDir { get; set; }
     }
 
     public class PointerEventData : BaseEventData
@@ -111,13 +93,8 @@ namespace UnityEngine.EventSystems
         GameObject m_GameObject;
 
         public BaseRaycaster module;
-        public float distance;
         public float index;
         public int depth;
-        public int sortingLayer;
-        public int sortingOrder;
-        public Vector3 worldPosition;
-        public Vector3 worldNormal;
         public Vector2 screenPosition;
 
         public GameObject gameObject { get => m_GameObject; set => m_GameObject = value; }

@@ -1,6 +1,6 @@
-// Stand-in for the engine's API: EventSystem (current, the selected object with its select / deselect events,
-// raycasts through the raycasters, pointer checks), the input modules and BaseRaycaster. Pointers are not read
-// from a device: a host or a test tells the event system where a pointer is with SetPointer.
+// Stand-in for the engine's API: EventSystem (current, the selected object with its select / deselect events), the
+// input modules and BaseRaycaster. No pointer is read from a device or placed over the screen (the host's pointer
+// commands go to their object), so IsPointerOverGameObject is false.
 using System;
 using System.Collections.Generic;
 
@@ -17,7 +17,6 @@ namespace UnityEngine.EventSystems
         [NonSerialized] bool m_SelectionGuard;
         [NonSerialized] BaseInputModule m_CurrentInputModule;
         [NonSerialized] BaseEventData m_DummyData;
-        [NonSerialized] readonly Dictionary<int, Vector2> pointers = new Dictionary<int, Vector2>();
 
         /// <summary>The most recently enabled active event system.</summary>
         public static EventSystem current
@@ -66,39 +65,8 @@ namespace UnityEngine.EventSystems
             finally { m_SelectionGuard = false; }
         }
 
-        /// <summary>Hits of every active raycaster under the pointer, topmost first.</summary>
-        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
-        {
-            raycastResults.Clear();
-            foreach (BaseRaycaster raycaster in BaseRaycaster.all.ToArray())
-            {
-                if (raycaster == null || !raycaster.IsActive()) continue;
-                raycaster.Raycast(eventData, raycastResults);
-            }
-            raycastResults.Sort(RaycastComparer);
-        }
-
-        static int RaycastComparer(RaycastResult lhs, RaycastResult rhs)
-        {
-            if (lhs.module != rhs.module)
-            {
-                if (lhs.module.sortOrderPriority != rhs.module.sortOrderPriority) return rhs.module.sortOrderPriority.CompareTo(lhs.module.sortOrderPriority);
-                if (lhs.module.renderOrderPriority != rhs.module.renderOrderPriority) return rhs.module.renderOrderPriority.CompareTo(lhs.module.renderOrderPriority);
-            }
-            if (lhs.sortingOrder != rhs.sortingOrder) return rhs.sortingOrder.CompareTo(lhs.sortingOrder);
-            if (lhs.depth != rhs.depth) return rhs.depth.CompareTo(lhs.depth);
-            if (lhs.distance != rhs.distance) return lhs.distance.CompareTo(rhs.distance);
-            return lhs.index.CompareTo(rhs.index);
-        }
-
-        /// <summary>True only when a pointer placed with SetPointer is over a raycast UI graphic.</summary>
-        public bool IsPointerOverGameObject(int pointerId)
-        {
-            if (!pointers.TryGetValue(pointerId, out Vector2 position)) return false;
-            var results = new List<RaycastResult>();
-            RaycastAll(new PointerEventData(this) { pointerId = pointerId, position = position }, results);
-            return results.Count > 0;
-        }
+        /// <summary>False: no pointer rests over the screen here (the host's pointer commands go to their object).</summary>
+        public bool IsPointerOverGameObject(int pointerId) => false;
 
         protected override void OnEnable()
         {
@@ -165,7 +133,6 @@ namespace UnityEngine.EventSystems
     /// <summary>The module of a desktop event system; with no device input it only sends the selected object its update.</summary>
     public class StandaloneInputModule : BaseInputModule
     {
-
         public override void Process()
         {
             GameObject selected = eventSystem ? eventSystem.currentSelectedGameObject : null;
@@ -177,10 +144,7 @@ namespace UnityEngine.EventSystems
     {
         [NonSerialized] internal static readonly List<BaseRaycaster> all = new List<BaseRaycaster>();
 
-        public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
         public abstract Camera eventCamera { get; }
-        public virtual int sortOrderPriority => int.MinValue;
-        public virtual int renderOrderPriority => int.MinValue;
 
         protected override void OnEnable() { base.OnEnable(); if (!all.Contains(this)) all.Add(this); }
         protected override void OnDisable() { all.Remove(this); base.OnDisable(); }

@@ -1,5 +1,5 @@
 // Stand-in for the engine's API: ExecuteEvents, which sends an event to the enabled handler components of an
-// object (Execute), up its parents (ExecuteHierarchy) or finds the object that would handle it (GetEventHandler).
+// object (Execute) or finds the object up its parents that would handle it (GetEventHandler).
 using System;
 using System.Collections.Generic;
 
