@@ -75,20 +75,13 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
-        struct OneShot
-        {
-            public AudioClip clip;
-            public float remaining;
-        }
-
         static readonly List<AudioSource> active = new List<AudioSource>();
 
         AudioClip clipValue;
         float volumeValue = 1f, pitchValue = 1f;
         [NonSerialized] bool playing, paused, listed;
         [NonSerialized] double position;
-        [NonSerialized] double scheduledStart = double.NegativeInfinity, scheduledEnd = double.PositiveInfinity;
-        [NonSerialized] readonly List<OneShot> oneShots = new List<OneShot>();
+        [NonSerialized] double scheduledStart = double.NegativeInfinity;
 
         public bool loop, playOnAwake = true;
         public bool ignoreListenerPause;
@@ -111,8 +104,8 @@ namespace UnityEngine
         public float volume { get => volumeValue; set => volumeValue = Mathf.Clamp01(value); }
         public float pitch { get => pitchValue; set => pitchValue = Mathf.Clamp(value, -3f, 3f); }
 
-        /// <summary>True while the clip plays or waits for its scheduled start, or while a one-shot sounds.</summary>
-        public bool isPlaying => playing || oneShots.Count > 0;
+        /// <summary>True while the clip plays or waits for its scheduled start.</summary>
+        public bool isPlaying => playing;
 
         public int timeSamples
         {
@@ -123,17 +116,9 @@ namespace UnityEngine
         public void Play() => PlayAt(double.NegativeInfinity);
         public void Play(ulong delay) => PlayAt(AudioSettings.dspTime + delay / 44100.0);
 
-        public void Stop()
-        {
-            StopMain();
-            oneShots.Clear();
-        }
+        public void Stop() => StopMain();
 
-        public void Stop(bool stopOneShots)
-        {
-            StopMain();
-            if (stopOneShots) oneShots.Clear();
-        }
+        public void Stop(bool stopOneShots) => StopMain();
 
         void PlayAt(double start)
         {
@@ -142,7 +127,6 @@ namespace UnityEngine
             paused = false;
             playing = clipValue;
             scheduledStart = start;
-            scheduledEnd = double.PositiveInfinity;
             if (playing) List();
         }
 
@@ -158,7 +142,6 @@ namespace UnityEngine
             playing = paused = false;
             position = 0;
             scheduledStart = double.NegativeInfinity;
-            scheduledEnd = double.PositiveInfinity;
         }
 
         void List()
@@ -197,14 +180,8 @@ namespace UnityEngine
         void Step(float dt, double now)
         {
             float rate = dt * pitchValue;
-            for (int i = oneShots.Count - 1; i >= 0; i--)
-            {
-                OneShot o = oneShots[i];
-                o.remaining -= Math.Abs(rate);
-                if (o.remaining <= 0f) oneShots.RemoveAt(i); else oneShots[i] = o;
-            }
             if (!playing) return;
-            if (now >= scheduledEnd || !clipValue) { StopMain(); return; }
+            if (!clipValue) { StopMain(); return; }
             if (now < scheduledStart) return;
             double length = clipValue.length;
             position += rate;
