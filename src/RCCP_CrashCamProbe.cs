@@ -12,7 +12,7 @@ namespace QualeVo
     ///
     /// Every context mutation is saved first and restored when the run ends, in OnDisable, and after a caught
     /// exception: Time.timeScale, Time.fixedDeltaTime, autoTrigger, maximumDuration, minimumDuration,
-    /// cancelOnInput, photo mode and the camera mode.
+    /// cancelOnInput, photo mode, the camera mode and a held input override.
     ///
     /// Writes a JSON report to Application.persistentDataPath/RCCP_CrashCamProbe/.
     /// </summary>
@@ -34,6 +34,7 @@ namespace QualeVo
         bool savedCancelOnInput;
         bool savedPhotoActive;
         RCCP_Camera.CameraMode savedCameraMode;
+        bool inputOverrideHeld;
 
         [Serializable]
         public class CheckResult
@@ -269,11 +270,12 @@ namespace QualeVo
             }
             finally
             {
-                // Time and camera are restored last, in the outer finally, so they are applied
-                // even if ending the sequence or leaving photo mode throws.
+                // Time, camera and any held input override are restored last, in the outer finally,
+                // so they are applied even if ending the sequence or leaving photo mode throws.
                 Time.timeScale = savedTimeScale;
                 Time.fixedDeltaTime = savedFixedDeltaTime;
                 if (cam) cam.ChangeCamera(savedCameraMode);
+                if (inputOverrideHeld) { inputOverrideHeld = false; if (car) car.Inputs.DisableOverrideInputs(); }
             }
         }
 
@@ -583,6 +585,7 @@ namespace QualeVo
             var throttlePressed = new RCCP_Inputs();
             throttlePressed.throttleInput = 1f;
             car.Inputs.OverrideInputs(throttlePressed);
+            inputOverrideHeld = true;
             yield return WaitReal(0.3f);
             if (!crashCam.BeginSequence(car, anchor, normal))
             {
@@ -591,6 +594,7 @@ namespace QualeVo
                 // The override is released on every path, or the player vehicle would stay under
                 // scripted input after the probe.
                 car.Inputs.DisableOverrideInputs();
+                inputOverrideHeld = false;
             }
             else
             {
@@ -611,6 +615,7 @@ namespace QualeVo
                 while (crashCam.InSequence && Time.unscaledTime - t0FreshPress < 3f) yield return null;
                 Check("crashcam-cancel-on-input", !crashCam.InSequence, $"cancelled after {Time.unscaledTime - t0FreshPress:F2} s of a fresh press, reason={crashCam.LastExitReason}");
                 car.Inputs.DisableOverrideInputs();
+                inputOverrideHeld = false;
             }
             yield return WaitReal(crashCam.recoverDuration + 0.3f);
             crashCam.ResetCooldownForTesting();
