@@ -281,6 +281,20 @@ namespace QualeVo
                 }
             }
 
+            // A component made earlier at runtime sits under the lights object, so its direct
+            // children are searched too.
+            if (existing == null && lights != null)
+            {
+                foreach (Transform child in lights.transform)
+                {
+                    if (child.TryGetComponent<RCCP_LightCones>(out var found) && found.GetComponentInParent<RCCP_CarController>(true) == car)
+                    {
+                        existing = found;
+                        break;
+                    }
+                }
+            }
+
             if (existing != null) return existing;
 
             var go = new GameObject("RCCP_LightCones");
