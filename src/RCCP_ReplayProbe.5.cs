@@ -91,7 +91,7 @@ namespace QualeVo
             // at each.
             director.SetPaused(true);
             float length = director.TimelineLength;
-            float seekToTime = Mathf.Max(0.0f, length - WHEEL_RPM_MAX_RELATIVE);
+            float seekToTime = Mathf.Max(0.0f, length - 0.15f);
             // Seeks back at most 2 s and at most 35% of the window. A 4 s window seeks from 2.6 s,
             // a 10 s window from 8 s.
             float seekFromTime = Mathf.Max(0.0f, length - Mathf.Min(2.0f, length * 0.35f));
