@@ -200,8 +200,8 @@ namespace QualeVo
                     // tangent and edge positions from its first follower, so the first segment has
                     // width.
                     _lastSection.tangent = _section.tangent;
-                    _lastSection.posl = _section.pos + _misc * width * .5f;
-                    _lastSection.posr = _section.pos - _misc * width * .5f;
+                    _lastSection.posl = _lastSection.pos + _misc * width * .5f;
+                    _lastSection.posr = _lastSection.pos - _misc * width * .5f;
                 }
 
             }

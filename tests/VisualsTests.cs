@@ -65,6 +65,12 @@ namespace QualeVo.Tests
             Assert.True(marks.Length > before + 20, before + " " + marks.Length);
             foreach (RCCP_WheelCollider wheel in Player.AllWheelColliders.Where(w => !w.connectedAxle.isSteer))
                 Assert.Contains(marks, v => Vector3.Distance(v, wheel.ContactPoint) < 1.5f && v.y < 0.05f);
+
+            // A strip's first section keeps its own place: its edges lie either side of it, so the first segment has length.
+            RCCP_Skidmarks.MarkSection[] starts = skidmarks.skidmarks.Where(m => m.lastIndex == -1 && m.posl != Vector3.zero).ToArray();
+            Assert.NotEmpty(starts);
+            foreach (RCCP_Skidmarks.MarkSection start in starts)
+                Assert.True(Vector3.Distance((start.posl + start.posr) * 0.5f, start.pos) < 0.001f, start.pos + " " + start.posl + " " + start.posr);
         }
 
         [Fact]
