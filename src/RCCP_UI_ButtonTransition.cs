@@ -157,8 +157,19 @@ namespace QualeVo
 
                 // A selectable that already has a handler is skipped, so repeated scans never add
                 // a second one.
-                if (selectable.TryGetComponent<RCCP_UI_ButtonTransitionHandler>(out RCCP_UI_ButtonTransitionHandler existingHandler))
+                if (selectable.TryGetComponent<RCCP_UI_ButtonTransitionHandler>(out RCCP_UI_ButtonTransitionHandler existingHandler)) {
+
+                    // A handler copied along with a cloned object has no owner yet, so it is wired here.
+                    if (!allHandlers.Contains(existingHandler)) {
+
+                        existingHandler.Initialize(this, selectable);
+                        allHandlers.Add(existingHandler);
+
+                    }
+
                     continue;
+
+                }
 
                 // On an active object, AddComponent runs the handler's OnEnable before Initialize,
                 // while it has no owner yet. Its !owner guards make that early call do nothing.
@@ -358,6 +369,10 @@ namespace QualeVo
         /// Wires the handler to its owner and the selectable it belongs to.
         /// </summary>
         public void Initialize(RCCP_UI_ButtonTransition newOwner, Selectable newSelectable) {
+
+            // A handler already wired to another live owner keeps that owner.
+            if (owner && owner != newOwner)
+                return;
 
             owner = newOwner;
             selectable = newSelectable;

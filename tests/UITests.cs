@@ -85,7 +85,10 @@ namespace QualeVo.Tests
             string data = MenuTests.TempData();
             using (var session = new Session("track", data))
             {
-                session.Run("press Escape", "wait 0.1", "click Category_Display", "set \"Theme Dropdown\" Carbon");
+                // The open list's items are clones of the template; a press on one scales it like any other button.
+                session.Run("press Escape", "wait 0.1", "click Category_Display", "click \"Theme Dropdown\"", "wait 2.5", "hold \"Item 1: Carbon\"", "wait 0.5");
+                Assert.Equal(0.97f, Find("Item 1: Carbon").transform.localScale.x, 3);
+                session.Run("release \"Item 1: Carbon\"", "click \"Item 1: Carbon\"", "wait 0.1");
                 Assert.Equal("gauge_radial_carbon", Find("Gauge Radial").GetComponent<Image>().sprite.name);
                 session.Run("set \"Theme Dropdown\" Default");
                 Assert.Equal("gauge_radial", Find("Gauge Radial").GetComponent<Image>().sprite.name);
