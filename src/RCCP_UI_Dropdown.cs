@@ -27,13 +27,25 @@ namespace QualeVo
         /// </summary>
         protected override GameObject CreateBlocker(Canvas rootCanvas)
         {
-            // No navigation on the items, so gamepad input can't move selection out of the open
-            // list.
-            Navigation isolated = new Navigation { mode = Navigation.Mode.None };
+            // Items only link to their neighbours, so gamepad input can't move selection out of the
+            // open list.
             DropdownItem[] items = pendingList.GetComponentsInChildren<DropdownItem>();
 
             for (int i = 0; i < items.Length; i++)
+            {
+                Navigation isolated = new Navigation { mode = Navigation.Mode.Explicit };
+                if (i > 0)
+                {
+                    isolated.selectOnUp = items[i - 1].toggle;
+                    isolated.selectOnLeft = items[i - 1].toggle;
+                }
+                if (i < items.Length - 1)
+                {
+                    isolated.selectOnDown = items[i + 1].toggle;
+                    isolated.selectOnRight = items[i + 1].toggle;
+                }
                 items[i].toggle.navigation = isolated;
+            }
 
             // Cleared so a later list never reuses the old items.
             pendingList = null;
