@@ -63,6 +63,7 @@ namespace QualeVo
         RectTransform resumeAction, restartAction, quitAction;
         Vector2[] actionPositions;
         Vector2[] actionSizes;
+        Vector2[] actionAnchorMins, actionAnchorMaxs, actionPivots;
         TMP_Text[] texts;
         float[] fontSizes;
         TMP_Dropdown[] dropdowns;
@@ -109,13 +110,19 @@ namespace QualeVo
             actions = new RectTransform[actionBar.childCount];
             actionPositions = new Vector2[actions.Length];
             actionSizes = new Vector2[actions.Length];
+            actionAnchorMins = new Vector2[actions.Length];
+            actionAnchorMaxs = new Vector2[actions.Length];
+            actionPivots = new Vector2[actions.Length];
             for (int i = 0; i < actions.Length; i++)
             {
                 actions[i] = (RectTransform)actionBar.GetChild(i);
-                // The authored action positions and sizes are stored so the legacy desktop layout
-                // can restore them after a compact layout has moved them.
+                // The authored action positions, sizes, anchors and pivots are stored so the legacy
+                // desktop layout can restore them after a compact layout has moved them.
                 actionPositions[i] = actions[i].anchoredPosition;
                 actionSizes[i] = actions[i].sizeDelta;
+                actionAnchorMins[i] = actions[i].anchorMin;
+                actionAnchorMaxs[i] = actions[i].anchorMax;
+                actionPivots[i] = actions[i].pivot;
             }
             texts = content.GetComponentsInChildren<TMP_Text>(true);
             fontSizes = new float[texts.Length];
@@ -342,7 +349,7 @@ namespace QualeVo
             else
             {
 
-                for (int i = 0; i < actions.Length; i++) { actions[i].anchoredPosition = actionPositions[i]; actions[i].sizeDelta = actionSizes[i]; }
+                for (int i = 0; i < actions.Length; i++) { actions[i].anchorMin = actionAnchorMins[i]; actions[i].anchorMax = actionAnchorMaxs[i]; actions[i].pivot = actionPivots[i]; actions[i].anchoredPosition = actionPositions[i]; actions[i].sizeDelta = actionSizes[i]; }
             }
             Place(actionBar, 0, actionTop, contentWidth, actionHeight);
             float footerY = compact ? actionTop + actionHeight + GridColumnGap : 728f;
