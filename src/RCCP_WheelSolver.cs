@@ -218,10 +218,10 @@ namespace QualeVo
 
         private float AntiRoll(int w, float travel)
         {
-            // An even slot has a right-hand partner only when the next slot exists and belongs to
-            // the same axle, because OnEnable fills slots left then right per axle. A lone even
-            // wheel gets no anti-roll, while odd slots always take their axle's value.
-            if ((w & 1) == 0 && (w + 1 >= WheelCount || wheelAxles[w] != wheelAxles[w + 1]))
+            // A wheel has a partner only when the previous or next slot belongs to the same axle,
+            // because OnEnable fills slots left then right per axle. A lone wheel gets no
+            // anti-roll, while paired wheels take their axle's value.
+            if ((w == 0 || wheelAxles[w] != wheelAxles[w - 1]) && (w + 1 >= WheelCount || wheelAxles[w] != wheelAxles[w + 1]))
                 return 0f;
             return RCCP_WheelConversion.AntiRollStiffness(wheelAxles[w].antirollForce, travel);
         }
