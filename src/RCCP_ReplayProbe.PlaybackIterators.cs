@@ -7,20 +7,20 @@ namespace QualeVo
 {
     public partial class RCCP_ReplayProbe : MonoBehaviour
     {
-        private sealed partial class gr : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class OverlapGateIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             bool IEnumerator.MoveNext()
             {
-                RCCP_ReplayProbe probe = cuh;
+                RCCP_ReplayProbe probe = owner;
                 int stage;
-                switch (cuf)
+                switch (state)
                 {
                     default:
                         return false;
                     case 0:
-                        cuf = -1;
-                        cui = new ep();
-                        cui.byv = cuh;
+                        state = -1;
+                        closure = new OverlapGateState();
+                        closure.probe = owner;
                         // A director is required. The check also refuses to start while another
                         // replay is active, since it must record fresh frames before starting its
                         // own.
@@ -31,91 +31,91 @@ namespace QualeVo
                         }
                         // The overlap car prefers the demo sedan and falls back to the prototype
                         // template when there is no sedan.
-                        cuj = FindDemoVehicle("Sedan");
-                        if (cuj == null)
+                        template = FindDemoVehicle("Sedan");
+                        if (template == null)
                         {
-                            cuj = probe.PrototypeTemplate();
+                            template = probe.PrototypeTemplate();
                         }
                         probe.controlHandle = probe.car.Inputs.AcquireControl(probe, true);
                         probe.SetHold();
-                        cui.realStart = Time.realtimeSinceStartup;
+                        closure.realStart = Time.realtimeSinceStartup;
                         stage = 0;
                         break;
                     case 1:
-                        cuf = -1;
+                        state = -1;
                         stage = 0;
                         break;
                     case 2:
-                        cuf = -1;
+                        state = -1;
                         stage = 1;
                         break;
                     case 3:
-                        cuf = -1;
+                        state = -1;
                         stage = 2;
                         break;
                     case 4:
-                        cuf = -1;
-                        cug = probe.waitFixed;
-                        cuf = 5;
+                        state = -1;
+                        current = probe.waitFixed;
+                        state = 5;
                         return true;
                     case 5:
-                        cuf = -1;
+                        state = -1;
                         // Before replay, the ignore flags the probe set during recording are
                         // undone. Any isolation seen later must then come from the replay's own
                         // Freeze, not from the probe.
                         probe.SetOverlapPairsIgnored(false, false);
                         probe.overlapIgnoredByProbe = false;
                         probe.ReleaseControl();
-                        cun = probe.director.StartReplay();
-                        cui.playback = probe.director.Playback;
-                        cui.isolatedMax = -1f;
-                        cui.controlMax = -1f;
-                        cui.isolatedSteps = 0;
-                        cui.controlSteps = 0;
-                        cui.isolatedMaxFrame = -1L;
-                        cui.isolatedOver1cm = 0;
-                        cui.isolatedMaxWho = "";
-                        cui.isolatedMaxRecordedStep = -1f;
-                        cui.excludedSeekSteps = 0;
-                        cui.excludedSeekPushMax = -1f;
-                        cui.controlSettledMax = -1f;
+                        startResult = probe.director.StartReplay();
+                        closure.playback = probe.director.Playback;
+                        closure.isolatedMax = -1f;
+                        closure.controlMax = -1f;
+                        closure.isolatedSteps = 0;
+                        closure.controlSteps = 0;
+                        closure.isolatedMaxFrame = -1L;
+                        closure.isolatedOver1cm = 0;
+                        closure.isolatedMaxWho = "";
+                        closure.isolatedMaxRecordedStep = -1f;
+                        closure.excludedSeekSteps = 0;
+                        closure.excludedSeekPushMax = -1f;
+                        closure.controlSettledMax = -1f;
                         // The check cannot measure anything if the replay did not start, or if the
                         // frame where the cars were moved together has already dropped out of the
                         // window. In that case it goes straight to the cleanup and final check,
                         // where the result gate fails.
-                        if (cun != RCCP_ReplayStartResult.Started || cui.playback == null || cui.movedIn < cui.playback.WindowStart)
+                        if (startResult != RCCP_ReplayStartResult.Started || closure.playback == null || closure.movedIn < closure.playback.WindowStart)
                         {
                             stage = 3;
                             break;
                         }
-                        cuo = probe.director.Buffer.StepSeconds;
+                        stepSeconds = probe.director.Buffer.StepSeconds;
                         // The seek time is a frame offset times the step length. With movedIn 420,
                         // WindowStart 300 and 0.02 s steps, this seeks to 2.4 s, the frame where
                         // the overlap began.
-                        probe.director.Seek((cui.movedIn - cui.playback.WindowStart) * cuo);
-                        cui.realStart = Time.realtimeSinceStartup;
-                        cui.firstAfterSeek = true;
-                        cug = probe.RunReplaySteps(cui.byw(), "replay-overlap-isolated", "the isolated overlap physics step", 15f);
-                        cuf = 6;
+                        probe.director.Seek((closure.movedIn - closure.playback.WindowStart) * stepSeconds);
+                        closure.realStart = Time.realtimeSinceStartup;
+                        closure.firstAfterSeek = true;
+                        current = probe.RunReplaySteps(closure.SampleIsolated(), "replay-overlap-isolated", "the isolated overlap physics step", 15f);
+                        state = 6;
                         return true;
                     case 6:
-                        cuf = -1;
+                        state = -1;
                         // This seeks back to the same overlap frame so the control pass replays
                         // identical recorded poses. Only the collision setting differs between the
                         // two passes.
-                        probe.director.Seek((cui.movedIn - cui.playback.WindowStart) * cuo);
+                        probe.director.Seek((closure.movedIn - closure.playback.WindowStart) * stepSeconds);
                         // Collisions between the pairs are turned back on for the control pass. If
                         // the cars still do not push here, the measurement cannot see a push at
                         // all, and the check fails through controlMax > 5.
                         probe.SetOverlapPairsIgnored(false, true);
-                        cui.gameStart = Time.time;
-                        cui.realStart = Time.realtimeSinceStartup;
-                        cui.firstAfterSeek = true;
-                        cug = probe.RunReplaySteps(cui.byx(), "replay-overlap-isolated", "the overlap control physics step", 10f);
-                        cuf = 7;
+                        closure.gameStart = Time.time;
+                        closure.realStart = Time.realtimeSinceStartup;
+                        closure.firstAfterSeek = true;
+                        current = probe.RunReplaySteps(closure.SampleControl(), "replay-overlap-isolated", "the overlap control physics step", 10f);
+                        state = 7;
                         return true;
                     case 7:
-                        cuf = -1;
+                        state = -1;
                         // Restores the probe's ignore state after the control pass. The live world
                         // goes back to what it was before the measurement.
                         probe.SetOverlapPairsIgnored(true, true);
@@ -127,25 +127,25 @@ namespace QualeVo
                 {
                     // Waits for the held player car to drop below 1 speed unit, with an 8 s
                     // real-time cap, so the spawn position next to it is stable.
-                    if (probe.car.speed > 1f && Time.realtimeSinceStartup - cui.realStart < 8f)
+                    if (probe.car.speed > 1f && Time.realtimeSinceStartup - closure.realStart < 8f)
                     {
                         probe.SetHold();
-                        cug = probe.waitFixed;
-                        cuf = 1;
+                        current = probe.waitFixed;
+                        state = 1;
                         return true;
                     }
-                    cuk = probe.car.transform.right;
+                    playerRight = probe.car.transform.right;
                     // The car spawns 10 m to the right and 0.3 m up, clear of the player, so it
                     // gets slotted before being moved into the overlap.
-                    probe.overlapCar = RCCP.SpawnRCC(cuj, cui.byv.car.transform.position + cuk * 10f + Vector3.up * 0.3f, cui.byv.car.transform.rotation, false, false, true);
+                    probe.overlapCar = RCCP.SpawnRCC(template, closure.probe.car.transform.position + playerRight * 10f + Vector3.up * 0.3f, closure.probe.car.transform.rotation, false, false, true);
                     if (probe.overlapCar == null)
                     {
                         probe.ReleaseControl();
-                        probe.Check("replay-overlap-isolated", false, "SpawnRCC returned null for template " + ((cuj != null) ? cuj.name : "null"), "Freeze does not apply Physics.IgnoreCollision between every pair of participant colliders across different participants (or Restore/Seek re-enables them), so pinned overlapping cars depenetrate and push each other every step. Also fails when the control pass (collisions re-enabled) does NOT push, i.e. the measurement is blind.");
+                        probe.Check("replay-overlap-isolated", false, "SpawnRCC returned null for template " + ((template != null) ? template.name : "null"), "Freeze does not apply Physics.IgnoreCollision between every pair of participant colliders across different participants (or Restore/Seek re-enables them), so pinned overlapping cars depenetrate and push each other every step. Also fails when the control pass (collisions re-enabled) does NOT push, i.e. the measurement is blind.");
                         return false;
                     }
-                    cui.realStart = Time.realtimeSinceStartup;
-                    cui.gameStart = Time.time;
+                    closure.realStart = Time.realtimeSinceStartup;
+                    closure.gameStart = Time.time;
                     stage = 1;
                 }
 
@@ -153,15 +153,15 @@ namespace QualeVo
                 {
                     // Waits until the spawned car has a capture slot and 1.5 game seconds have
                     // passed. The 8 s real-time cap stops a stalled game from hanging the probe.
-                    if ((probe.director.Capture.SlotOf(probe.overlapCar) < 0 || Time.time - cui.gameStart < 1.5f) && Time.realtimeSinceStartup - cui.realStart < 8f)
+                    if ((probe.director.Capture.SlotOf(probe.overlapCar) < 0 || Time.time - closure.gameStart < 1.5f) && Time.realtimeSinceStartup - closure.realStart < 8f)
                     {
                         probe.SetHold();
-                        cug = probe.waitFixed;
-                        cuf = 2;
+                        current = probe.waitFixed;
+                        state = 2;
                         return true;
                     }
-                    cui.slotA = probe.director.Capture.SlotOf(probe.car);
-                    cui.slotB = probe.director.Capture.SlotOf(probe.overlapCar);
+                    closure.slotA = probe.director.Capture.SlotOf(probe.car);
+                    closure.slotB = probe.director.Capture.SlotOf(probe.overlapCar);
                     GatherBodyColliders(probe.car, probe.overlapPairA);
                     GatherBodyColliders(probe.overlapCar, probe.overlapPairB);
                     // Collisions are ignored live while the cars overlap during recording.
@@ -172,15 +172,15 @@ namespace QualeVo
                     // The offset is the sum of both half widths minus 0.3 m. Placing the second
                     // car this far along the player's right makes the bodies overlap by 0.3 m. For
                     // example, half widths of 0.9 m and 0.95 m give an offset of 1.55 m.
-                    cul = HalfWidth(probe.car, probe.overlapPairA) + HalfWidth(probe.overlapCar, probe.overlapPairB) - 0.3f;
-                    cum = probe.car.Rigid.position + cuk * cul;
-                    cum.y = probe.overlapCar.Rigid.position.y;
+                    overlapOffset = HalfWidth(probe.car, probe.overlapPairA) + HalfWidth(probe.overlapCar, probe.overlapPairB) - 0.3f;
+                    overlapPosition = probe.car.Rigid.position + playerRight * overlapOffset;
+                    overlapPosition.y = probe.overlapCar.Rigid.position.y;
                     // This records the frame just before the overlapping placement, which is used
                     // later as the seek target and as the base for reported frame offsets.
-                    cui.movedIn = probe.director.Buffer.NextFrame;
-                    PlaceBody(probe.overlapCar, cum, probe.car.Rigid.rotation);
-                    cui.gameStart = Time.time;
-                    cui.realStart = Time.realtimeSinceStartup;
+                    closure.movedIn = probe.director.Buffer.NextFrame;
+                    PlaceBody(probe.overlapCar, overlapPosition, probe.car.Rigid.rotation);
+                    closure.gameStart = Time.time;
+                    closure.realStart = Time.realtimeSinceStartup;
                     stage = 2;
                 }
 
@@ -188,19 +188,19 @@ namespace QualeVo
                 {
                     // The overlap is held for 2 game seconds, so the buffer contains many
                     // overlapping frames to replay.
-                    if (Time.time - cui.gameStart < 2f && Time.realtimeSinceStartup - cui.realStart < 10f)
+                    if (Time.time - closure.gameStart < 2f && Time.realtimeSinceStartup - closure.realStart < 10f)
                     {
                         probe.SetHold();
-                        cug = probe.waitFixed;
-                        cuf = 3;
+                        current = probe.waitFixed;
+                        state = 3;
                         return true;
                     }
-                    cui.movedOut = probe.director.Buffer.NextFrame;
+                    closure.movedOut = probe.director.Buffer.NextFrame;
                     // Moving the car 10 m further out ends the overlap. movedOut marks the last
                     // overlapping frame, which is shown in the report.
-                    PlaceBody(probe.overlapCar, cum + cuk * 10f, probe.car.Rigid.rotation);
-                    cug = probe.waitFixed;
-                    cuf = 4;
+                    PlaceBody(probe.overlapCar, overlapPosition + playerRight * 10f, probe.car.Rigid.rotation);
+                    current = probe.waitFixed;
+                    state = 4;
                     return true;
                 }
 
@@ -215,11 +215,11 @@ namespace QualeVo
                 // A push under 5 cm passes. From 5 cm up to 100 cm the note points to wheel
                 // contact queries. Anything larger gets a separate note because it is beyond a
                 // plausible wheel push.
-                bool isolatedClean = cui.isolatedMax < 5f;
-                string note = (cui.isolatedMax < 5f) ? "" : ((cui.isolatedMax < 100f) ? " | WHEEL-CONTACT ISOLATION REGRESSION (R44): a wheel may be querying another participant's body. Check custom-solver contact filtering and participant isolation. The live world is restored on exit." : (" | UNEXPLAINED MAGNITUDE (fix round 2): " + cui.isolatedMax.ToString("F0") + " cm is far beyond a plausible wheel-grounding push (< " + 100f.ToString() + " cm) — this is NOT the R44 mechanism; see task-12-report.md for the closest known occurrence (a city-scene run where the second participant appeared to fall through/off geometry). The live world is still restored exactly on exit."));
+                bool isolatedClean = closure.isolatedMax < 5f;
+                string note = (closure.isolatedMax < 5f) ? "" : ((closure.isolatedMax < 100f) ? " | WHEEL-CONTACT ISOLATION REGRESSION (R44): a wheel may be querying another participant's body. Check custom-solver contact filtering and participant isolation. The live world is restored on exit." : (" | UNEXPLAINED MAGNITUDE (fix round 2): " + closure.isolatedMax.ToString("F0") + " cm is far beyond a plausible wheel-grounding push (< " + 100f.ToString() + " cm) — this is NOT the R44 mechanism; see task-12-report.md for the closest known occurrence (a city-scene run where the second participant appeared to fall through/off geometry). The live world is still restored exactly on exit."));
                 // Passing needs a started replay, both slots valid, at least one isolated step
                 // measured, an isolated push under 5 cm and a control push over 5 cm.
-                probe.Check("replay-overlap-isolated", cun == RCCP_ReplayStartResult.Started && cui.slotA >= 0 && cui.slotB >= 0 && cui.isolatedSteps > 0 && isolatedClean && cui.controlMax > 5f, "isolatedMaxPush=" + cui.isolatedMax.ToString("F3") + "cm over " + cui.isolatedSteps + " steps (limit < " + 5f.ToString() + ") at frame movedIn+" + (cui.isolatedMaxFrame - cui.movedIn) + " on the " + cui.isolatedMaxWho + ", whose RECORDED move over that same step was " + cui.isolatedMaxRecordedStep.ToString("F3") + "cm; steps over 1cm=" + cui.isolatedOver1cm + "; controlMaxPush(collisions re-enabled)=" + cui.controlMax.ToString("F3") + "cm over " + cui.controlSteps + " steps (must exceed the limit); result=" + cun + " slots=" + cui.slotA + "/" + cui.slotB + " template=" + ((cuj != null) ? cuj.name : "null") + " overlap=" + 0.3f.ToString() + "m offset=" + cul.ToString("F2") + "m frames " + cui.movedIn + ".." + cui.movedOut + " pairs=" + probe.overlapPairA.Count + "x" + probe.overlapPairB.Count + "; isolated pass excluded (ruling R23, first step after the seek)=" + cui.excludedSeekSteps + " step, push on it=" + cui.excludedSeekPushMax.ToString("F3") + "cm (not gated); control max on settled steps only=" + cui.controlSettledMax.ToString("F3") + "cm (diagnostic)" + note, "Freeze does not apply Physics.IgnoreCollision between every pair of participant colliders across different participants (or Restore/Seek re-enables them), so pinned overlapping cars depenetrate and push each other every step. Also fails when the control pass (collisions re-enabled) does NOT push, i.e. the measurement is blind.");
+                probe.Check("replay-overlap-isolated", startResult == RCCP_ReplayStartResult.Started && closure.slotA >= 0 && closure.slotB >= 0 && closure.isolatedSteps > 0 && isolatedClean && closure.controlMax > 5f, "isolatedMaxPush=" + closure.isolatedMax.ToString("F3") + "cm over " + closure.isolatedSteps + " steps (limit < " + 5f.ToString() + ") at frame movedIn+" + (closure.isolatedMaxFrame - closure.movedIn) + " on the " + closure.isolatedMaxWho + ", whose RECORDED move over that same step was " + closure.isolatedMaxRecordedStep.ToString("F3") + "cm; steps over 1cm=" + closure.isolatedOver1cm + "; controlMaxPush(collisions re-enabled)=" + closure.controlMax.ToString("F3") + "cm over " + closure.controlSteps + " steps (must exceed the limit); result=" + startResult + " slots=" + closure.slotA + "/" + closure.slotB + " template=" + ((template != null) ? template.name : "null") + " overlap=" + 0.3f.ToString() + "m offset=" + overlapOffset.ToString("F2") + "m frames " + closure.movedIn + ".." + closure.movedOut + " pairs=" + probe.overlapPairA.Count + "x" + probe.overlapPairB.Count + "; isolated pass excluded (ruling R23, first step after the seek)=" + closure.excludedSeekSteps + " step, push on it=" + closure.excludedSeekPushMax.ToString("F3") + "cm (not gated); control max on settled steps only=" + closure.controlSettledMax.ToString("F3") + "cm (diagnostic)" + note, "Freeze does not apply Physics.IgnoreCollision between every pair of participant colliders across different participants (or Restore/Seek re-enables them), so pinned overlapping cars depenetrate and push each other every step. Also fails when the control pass (collisions re-enabled) does NOT push, i.e. the measurement is blind.");
                 return false;
             }
 
@@ -228,7 +228,7 @@ namespace QualeVo
                 [System.Diagnostics.DebuggerHidden]
                 get
                 {
-                    return cug;
+                    return current;
                 }
             }
 
@@ -244,7 +244,7 @@ namespace QualeVo
                 [System.Diagnostics.DebuggerHidden]
                 get
                 {
-                    return cug;
+                    return current;
                 }
             }
         }
@@ -253,9 +253,9 @@ namespace QualeVo
         /// The overlap gate's shared state: the overlapping stretch, the two slots and what each
         /// pass measured.
         /// </summary>
-        private sealed class ep
+        private sealed class OverlapGateState
         {
-            public RCCP_ReplayProbe byv;
+            public RCCP_ReplayProbe probe;
             public float realStart;
             public float gameStart;
             public RCCP_ReplayPlayback playback;
@@ -281,12 +281,12 @@ namespace QualeVo
             /// the overlap ended (15 real seconds at most). The first step after the seek is kept
             /// apart.
             /// </summary>
-            internal IEnumerator byw()
+            internal IEnumerator SampleIsolated()
             {
                 while (RCCP_ReplayDirector.IsActive && playback.Frame < movedOut - 2L && Time.realtimeSinceStartup - realStart < 15f)
                 {
-                    yield return byv.waitFixed;
-                    float push = byv.MaxPush(playback.Frame, slotA, slotB, movedIn, movedOut);
+                    yield return probe.waitFixed;
+                    float push = probe.MaxPush(playback.Frame, slotA, slotB, movedIn, movedOut);
                     if (firstAfterSeek)
                     {
                         firstAfterSeek = false;
@@ -302,8 +302,8 @@ namespace QualeVo
                         {
                             isolatedMax = push;
                             isolatedMaxFrame = playback.Frame;
-                            isolatedMaxWho = byv.overlapMaxWho;
-                            isolatedMaxRecordedStep = byv.overlapMaxRecordedStep;
+                            isolatedMaxWho = probe.overlapMaxWho;
+                            isolatedMaxRecordedStep = probe.overlapMaxRecordedStep;
                         }
 
                         if (push > 1f)
@@ -311,7 +311,7 @@ namespace QualeVo
                         isolatedSteps++;
                     }
 
-                    if (byv.director.IsPaused)
+                    if (probe.director.IsPaused)
                         break;
                 }
             }
@@ -320,12 +320,12 @@ namespace QualeVo
             /// The control pass, collisions back on: samples the push for 0.3 game seconds (10
             /// real seconds at most).
             /// </summary>
-            internal IEnumerator byx()
+            internal IEnumerator SampleControl()
             {
                 while (RCCP_ReplayDirector.IsActive && Time.time - gameStart < 0.3f && Time.realtimeSinceStartup - realStart < 10f)
                 {
-                    yield return byv.waitFixed;
-                    float push = byv.MaxPush(playback.Frame, slotA, slotB, movedIn, movedOut);
+                    yield return probe.waitFixed;
+                    float push = probe.MaxPush(playback.Frame, slotA, slotB, movedIn, movedOut);
                     if (push >= 0f)
                     {
                         controlMax = Mathf.Max(controlMax, push);
@@ -340,19 +340,19 @@ namespace QualeVo
         }
 
         /// <summary>
-        /// The parking and teleport gate (the state machine gs).
+        /// The parking and teleport gate (the state machine ParkingTeleportGateIterator).
         /// </summary>
         private IEnumerator RunParkingTeleportGate()
         {
-            return new gs(0) { cur = this };
+            return new ParkingTeleportGateIterator(0) { owner = this };
         }
 
-        private sealed class gs : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class ParkingTeleportGateIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
             private object current;
-            public RCCP_ReplayProbe cur;
-            private ed scope;
+            public RCCP_ReplayProbe owner;
+            private ParkingTeleportGateState scope;
             private long frameBeforeSpawn;
             private RCCP_CarController secondCar;
             private int secondSlot;
@@ -375,7 +375,7 @@ namespace QualeVo
             private long rewoundFrame;
 
             [System.Diagnostics.DebuggerHidden]
-            public gs(int initialState)
+            public ParkingTeleportGateIterator(int initialState)
             {
                 state = initialState;
             }
@@ -387,15 +387,15 @@ namespace QualeVo
 
             bool IEnumerator.MoveNext()
             {
-                RCCP_ReplayProbe probe = cur;
+                RCCP_ReplayProbe probe = owner;
                 switch (state)
                 {
                     default:
                         return false;
                     case 0:
                         state = -1;
-                        scope = new ed();
-                        scope.bxt = cur;
+                        scope = new ParkingTeleportGateState();
+                        scope.probe = owner;
                         current = probe.WaitGameSeconds(1.5f, false, null);
                         state = 1;
                         return true;
@@ -512,7 +512,7 @@ namespace QualeVo
                         // directions.
                         probe.director.SetRewinding(true);
                         scope.realStart = Time.realtimeSinceStartup;
-                        current = probe.RunReplaySteps(scope.bxu(), "replay-parking-and-teleport", "the parking rewind physics step", 5f);
+                        current = probe.RunReplaySteps(scope.RewindToBeforeRestart(), "replay-parking-and-teleport", "the parking rewind physics step", 5f);
                         state = 8;
                         return true;
                     case 8:
@@ -588,9 +588,9 @@ namespace QualeVo
         /// The parking gate's shared state: the second car's restarted first frame and the rewind
         /// back past it.
         /// </summary>
-        private sealed class ed
+        private sealed class ParkingTeleportGateState
         {
-            public RCCP_ReplayProbe bxt;
+            public RCCP_ReplayProbe probe;
             public long otherFirstAfter;
             public RCCP_ReplayPlayback playback;
             public float realStart;
@@ -598,49 +598,49 @@ namespace QualeVo
             /// <summary>
             /// Rewinds until five frames before the second car's restart (5 real seconds at most).
             /// </summary>
-            internal IEnumerator bxu()
+            internal IEnumerator RewindToBeforeRestart()
             {
-                while (RCCP_ReplayDirector.IsActive && bxt.director.IsRewinding && playback.Frame > otherFirstAfter - 5L && Time.realtimeSinceStartup - realStart < 5f)
+                while (RCCP_ReplayDirector.IsActive && probe.director.IsRewinding && playback.Frame > otherFirstAfter - 5L && Time.realtimeSinceStartup - realStart < 5f)
                 {
-                    yield return bxt.waitFixed;
+                    yield return probe.waitFixed;
                 }
             }
         }
 
         /// <summary>
-        /// The playback fidelity gates (the state machine gv).
+        /// The playback fidelity gates (the state machine PlaybackGatesIterator).
         /// </summary>
         private IEnumerator RunPlaybackGates()
         {
-            return new gv(0) { cwj = this };
+            return new PlaybackGatesIterator(0) { owner = this };
         }
 
-        private sealed partial class gv : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class PlaybackGatesIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
-            private int cwh;
-            private object cwi;
-            public RCCP_ReplayProbe cwj;
-            private el cwk;
-            private float cwl;
-            private Track cwm;
-            private int cwn;
-            private Rigidbody cwo;
-            private Vector3 cwp;
-            private Quaternion cwq;
-            private Vector3 cwr;
-            private Vector3 cws;
-            private int cwt;
-            private float[] cwu;
-            private bool cwv;
-            private int cww;
-            private float cwx;
-            private bool cwy;
-            private int cwz;
+            private int state;
+            private object current;
+            public RCCP_ReplayProbe owner;
+            private PlaybackGatesState closure;
+            private float stepSeconds;
+            private Track live;
+            private int steps;
+            private Rigidbody body;
+            private Vector3 startPosition;
+            private Quaternion startRotation;
+            private Vector3 startVelocity;
+            private Vector3 startAngularVelocity;
+            private int slot;
+            private float[] zonesBefore;
+            private bool started;
+            private int liveImpacts;
+            private float realStart;
+            private bool collisionHooked;
+            private int impactsBefore;
 
             [System.Diagnostics.DebuggerHidden]
-            public gv(int initialState)
+            public PlaybackGatesIterator(int initialState)
             {
-                cwh = initialState;
+                state = initialState;
             }
 
             [System.Diagnostics.DebuggerHidden]
@@ -648,13 +648,13 @@ namespace QualeVo
             {
                 // Cleanup runs only from the states that hold a resource. State 1 is the suspended
                 // wait, and -3 is used while the body executes.
-                int state = cwh;
-                if (state == -3 || state == 1)
+                int currentState = state;
+                if (currentState == -3 || currentState == 1)
                 {
                     try { }
                     finally
                     {
-                        cxa();
+                        EndLiveDrive();
                     }
                 }
             }
@@ -668,15 +668,15 @@ namespace QualeVo
             /// </summary>
             bool IEnumerator.MoveNext()
             {
-                RCCP_ReplayProbe probe = cwj;
+                RCCP_ReplayProbe probe = owner;
                 try
                 {
-                    switch (cwh)
+                    switch (state)
                     {
                         case 0:
-                            cwh = -1;
-                            cwk = new el();
-                            cwk.probe = probe;
+                            state = -1;
+                            closure = new PlaybackGatesState();
+                            closure.probe = probe;
                             if (probe.director == null || RCCP_ReplayDirector.IsActive)
                             {
                                 probe.Check("replay-pose-drift", false, "no director, or a replay is still active",
@@ -686,106 +686,106 @@ namespace QualeVo
 
                             probe.probeWheels = probe.car.AllWheelColliders;
                             probe.CollectAudioSources();
-                            cwl = probe.director.Buffer.StepSeconds;
-                            cwn = Mathf.RoundToInt(DRIVE_SECONDS / cwl);
-                            cwm = new Track(cwn);
+                            stepSeconds = probe.director.Buffer.StepSeconds;
+                            steps = Mathf.RoundToInt(DRIVE_SECONDS / stepSeconds);
+                            live = new Track(steps);
                             // The body's state before the drive, to put the car back afterwards,
                             // and its damage, to repair what the drive dented.
-                            cwo = probe.car.Rigid;
-                            cwp = cwo.position;
-                            cwq = cwo.rotation;
-                            cwr = cwo.linearVelocity;
-                            cws = cwo.angularVelocity;
-                            cwu = CopyZones(probe.car);
-                            cwk.probeStart = -1L;
+                            body = probe.car.Rigid;
+                            startPosition = body.position;
+                            startRotation = body.rotation;
+                            startVelocity = body.linearVelocity;
+                            startAngularVelocity = body.angularVelocity;
+                            zonesBefore = CopyZones(probe.car);
+                            closure.probeStart = -1L;
                             probe.liveImpacts = 0;
                             probe.countImpacts = true;
                             RCCP_Events.OnRCCPCollisionEnter += probe.OnProbeCollisionEnter;
-                            cwy = true;
+                            collisionHooked = true;
                             probe.controlHandle = probe.car.Inputs.AcquireControl(probe, true);
                             probe.SetDrive(0f);
-                            cwx = Time.realtimeSinceStartup;
-                            cwi = probe.waitFixed;
-                            cwh = 1;
+                            realStart = Time.realtimeSinceStartup;
+                            current = probe.waitFixed;
+                            state = 1;
                             return true;
 
                         case 1:
-                            cwh = -3;
+                            state = -3;
                             // The live drive: one sample per recorded frame, keyed by the frame
                             // the director recorded in this step.
                             long frame = probe.director.currentFrame;
-                            if (Time.realtimeSinceStartup - cwx < 70f && (frame < 0L || cwk.probeStart < 0L || frame - cwk.probeStart < cwn))
+                            if (Time.realtimeSinceStartup - realStart < 70f && (frame < 0L || closure.probeStart < 0L || frame - closure.probeStart < steps))
                             {
                                 if (frame >= 0L)
                                 {
-                                    if (cwk.probeStart < 0L)
-                                        cwk.probeStart = frame;
-                                    int index = (int)(frame - cwk.probeStart);
-                                    probe.SampleTrack(cwm, index);
+                                    if (closure.probeStart < 0L)
+                                        closure.probeStart = frame;
+                                    int index = (int)(frame - closure.probeStart);
+                                    probe.SampleTrack(live, index);
                                     // The input is set for the next step, so the sample at index
                                     // reflects the input applied before it.
-                                    probe.SetDrive((index + 1) * cwl);
+                                    probe.SetDrive((index + 1) * stepSeconds);
                                 }
 
-                                cwi = probe.waitFixed;
-                                cwh = 1;
+                                current = probe.waitFixed;
+                                state = 1;
                                 return true;
                             }
 
-                            cxa();
-                            cww = probe.liveImpacts;
+                            EndLiveDrive();
+                            liveImpacts = probe.liveImpacts;
                             RCCP_ReplayStartResult result = probe.director.StartReplay();
-                            cwv = result == RCCP_ReplayStartResult.Started;
-                            cwk.steps = cwn;
-                            cwk.replay = new Track(cwn);
-                            cwk.replayContacts = new int[cwn];
-                            for (int i = 0; i < cwn; i++)
-                                cwk.replayContacts[i] = -1;
-                            cwt = probe.director.Capture.SlotOf(probe.car);
-                            if (!cwv || cwk.probeStart < 0L)
+                            started = result == RCCP_ReplayStartResult.Started;
+                            closure.steps = steps;
+                            closure.replay = new Track(steps);
+                            closure.replayContacts = new int[steps];
+                            for (int i = 0; i < steps; i++)
+                                closure.replayContacts[i] = -1;
+                            slot = probe.director.Capture.SlotOf(probe.car);
+                            if (!started || closure.probeStart < 0L)
                             {
-                                probe.AddMetric("playback.start", "result=" + result + " '" + probe.director.LastStartMessage + "' probeStart=" + cwk.probeStart);
-                                cwh = 2;
+                                probe.AddMetric("playback.start", "result=" + result + " '" + probe.director.LastStartMessage + "' probeStart=" + closure.probeStart);
+                                state = 2;
                                 goto case 2;
                             }
 
                             // From the first live frame, playing forward at speed 1 with the chase
                             // shot, so no crash slow motion changes the pacing.
-                            cwk.playback = probe.director.Playback;
-                            cwz = cwk.playback.AppliedImpacts(cwt);
+                            closure.playback = probe.director.Playback;
+                            impactsBefore = closure.playback.AppliedImpacts(slot);
                             probe.director.SelectShot(RCCP_ReplayDirector.ReplayShot.Chase);
                             probe.director.SetPlaybackSpeed(1f);
-                            probe.director.Seek((cwk.probeStart - cwk.playback.WindowStart) * cwl);
+                            probe.director.Seek((closure.probeStart - closure.playback.WindowStart) * stepSeconds);
                             probe.director.SetPaused(false);
-                            cwk.realStart = Time.realtimeSinceStartup;
-                            cwi = probe.RunReplaySteps(cwk.Sample(), "replay-pose-drift", "the replayed drive physics step", 70f);
-                            cwh = 2;
+                            closure.realStart = Time.realtimeSinceStartup;
+                            current = probe.RunReplaySteps(closure.Sample(), "replay-pose-drift", "the replayed drive physics step", 70f);
+                            state = 2;
                             return true;
 
                         case 2:
-                            cwh = -1;
-                            int replayImpacts = cwv && cwk.playback != null ? cwk.playback.AppliedImpacts(cwt) - cwz : 0;
-                            probe.liveImpacts = cww;
-                            probe.AddMetric("playback.drive", "steps=" + cwn + " probeStart=" + cwk.probeStart + " slot=" + cwt + " liveImpacts=" + cww + " replayImpacts=" + replayImpacts);
-                            probe.EvaluateDriveGates(cwm, cwk.replay, cwk.probeStart, cwt, cwn, replayImpacts, cwk.replayContacts);
-                            cwi = probe.RewindSpinGate(cwk.probeStart, cwn, cwm);
-                            cwh = 3;
+                            state = -1;
+                            int replayImpacts = started && closure.playback != null ? closure.playback.AppliedImpacts(slot) - impactsBefore : 0;
+                            probe.liveImpacts = liveImpacts;
+                            probe.AddMetric("playback.drive", "steps=" + steps + " probeStart=" + closure.probeStart + " slot=" + slot + " liveImpacts=" + liveImpacts + " replayImpacts=" + replayImpacts);
+                            probe.EvaluateDriveGates(live, closure.replay, closure.probeStart, slot, steps, replayImpacts, closure.replayContacts);
+                            current = probe.RewindSpinGate(closure.probeStart, steps, live);
+                            state = 3;
                             return true;
 
                         case 3:
-                            cwh = -1;
+                            state = -1;
                             if (RCCP_ReplayDirector.IsActive)
                                 probe.director.StopReplay();
 
                             // Back where the gate found the car, repaired if the drive dented it.
-                            if (MaxZoneDifference(CopyZones(probe.car), cwu) > 0f)
+                            if (MaxZoneDifference(CopyZones(probe.car), zonesBefore) > 0f)
                                 RCCP.Repair(probe.car);
-                            PlaceBody(probe.car, cwp, cwq);
-                            cwo.linearVelocity = cwr;
-                            cwo.angularVelocity = cws;
+                            PlaceBody(probe.car, startPosition, startRotation);
+                            body.linearVelocity = startVelocity;
+                            body.angularVelocity = startAngularVelocity;
                             RCCP_WheelSolver.ResetWheels(probe.car);
-                            cwi = probe.WaitGameSeconds(1f, false);
-                            cwh = 4;
+                            current = probe.WaitGameSeconds(1f, false);
+                            state = 4;
                             return true;
 
                         default:
@@ -803,15 +803,15 @@ namespace QualeVo
             /// Ends the live drive: the control goes back and the collision counter is unhooked.
             /// Runs once.
             /// </summary>
-            private void cxa()
+            private void EndLiveDrive()
             {
-                cwh = -1;
-                cwj.ReleaseControl();
-                cwj.countImpacts = false;
-                if (cwy)
+                state = -1;
+                owner.ReleaseControl();
+                owner.countImpacts = false;
+                if (collisionHooked)
                 {
-                    RCCP_Events.OnRCCPCollisionEnter -= cwj.OnProbeCollisionEnter;
-                    cwy = false;
+                    RCCP_Events.OnRCCPCollisionEnter -= owner.OnProbeCollisionEnter;
+                    collisionHooked = false;
                 }
             }
 
@@ -820,7 +820,7 @@ namespace QualeVo
                 [System.Diagnostics.DebuggerHidden]
                 get
                 {
-                    return cwi;
+                    return current;
                 }
             }
 
@@ -835,7 +835,7 @@ namespace QualeVo
                 [System.Diagnostics.DebuggerHidden]
                 get
                 {
-                    return cwi;
+                    return current;
                 }
             }
         }
@@ -844,7 +844,7 @@ namespace QualeVo
         /// The playback gates' shared state: the replayed stretch, its track and the contacts the
         /// replay swallowed per step.
         /// </summary>
-        private sealed class el
+        private sealed class PlaybackGatesState
         {
             public RCCP_ReplayProbe probe;
             public RCCP_ReplayPlayback playback;

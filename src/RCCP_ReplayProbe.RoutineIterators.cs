@@ -8,25 +8,25 @@ namespace QualeVo
     public partial class RCCP_ReplayProbe : MonoBehaviour
     {
         /// <summary>
-        /// Runs only the camera-paused scrub gate, then restores the scene and writes the report (the state machine fn).
+        /// Runs only the camera-paused scrub gate, then restores the scene and writes the report (the state machine CameraScrubOnlyIterator).
         /// </summary>
         private IEnumerator RunCameraScrubOnlyRoutine()
         {
-            return new fn(0) { cfy = this };
+            return new CameraScrubOnlyIterator(0) { probe = this };
         }
 
-        private sealed partial class fn : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class CameraScrubOnlyIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
-            private int cfw;
+            private int state;
 
-            private object cfx;
+            private object current;
 
-            public RCCP_ReplayProbe cfy;
+            public RCCP_ReplayProbe probe;
 
             [global::System.Diagnostics.DebuggerHidden]
-            public fn(int initialState)
+            public CameraScrubOnlyIterator(int initialState)
             {
-                cfw = initialState;
+                state = initialState;
             }
 
             /// <summary>
@@ -36,14 +36,14 @@ namespace QualeVo
             [global::System.Diagnostics.DebuggerHidden]
             void IDisposable.Dispose()
             {
-                if (cfw == -3 || cfw == 1)
+                if (state == -3 || state == 1)
                 {
                     try
                     {
                     }
                     finally
                     {
-                        cfz();
+                        RestoreAndReport();
                     }
                 }
             }
@@ -57,17 +57,17 @@ namespace QualeVo
             {
                 try
                 {
-                    switch (cfw)
+                    switch (state)
                     {
                         case 0:
                             {
-                                cfw = -1;
+                                state = -1;
                                 // Clear the results, timeouts and metrics from any earlier run so
                                 // the report covers only this run.
-                                cfy.results.Clear();
-                                cfy.waitTimeouts.Clear();
-                                cfy.metrics.Clear();
-                                cfy.directorProvisionedByUs = false;
+                                probe.results.Clear();
+                                probe.waitTimeouts.Clear();
+                                probe.metrics.Clear();
+                                probe.directorProvisionedByUs = false;
                                 RCCP_SceneManager instance = RCCP_Singleton<RCCP_SceneManager>.Instance;
                                 RCCP_CarController vehicle;
                                 if (instance == null)
@@ -78,32 +78,32 @@ namespace QualeVo
                                 {
                                     vehicle = instance.activePlayerVehicle;
                                 }
-                                cfy.car = vehicle;
-                                if (cfy.car == null || cfy.car.Inputs == null || cfy.car.Rigid == null)
+                                probe.car = vehicle;
+                                if (probe.car == null || probe.car.Inputs == null || probe.car.Rigid == null)
                                 {
-                                    cfy.Check("setup", false, "No player vehicle with RCCP_Input and a Rigidbody in the scene.",
+                                    probe.Check("setup", false, "No player vehicle with RCCP_Input and a Rigidbody in the scene.",
                                         "Load RCCP_Scene_Blank_Prototype or spawn a vehicle before running the scrub gate.");
-                                    cfy.WriteReport();
+                                    probe.WriteReport();
                                     return false;
                                 }
                                 // Store the car's starting pose before any gate moves it, and mark
                                 // it valid so it can be put back afterwards.
-                                cfy.t12HomePosition = cfy.car.Rigid.position;
-                                cfy.t12HomeRotation = cfy.car.Rigid.rotation;
-                                cfy.t12HomeValid = true;
-                                cfy.DisableAIForRun();
-                                cfy.EnsureDirector();
+                                probe.t12HomePosition = probe.car.Rigid.position;
+                                probe.t12HomeRotation = probe.car.Rigid.rotation;
+                                probe.t12HomeValid = true;
+                                probe.DisableAIForRun();
+                                probe.EnsureDirector();
                                 // State -3 marks the body as running a nested coroutine. It is set
                                 // before the call so an exception thrown during setup still counts
                                 // as mid-run.
-                                cfw = -3;
-                                cfx = cfy.RunCameraPausedScrubGate();
-                                cfw = 1;
+                                state = -3;
+                                current = probe.RunCameraPausedScrubGate();
+                                state = 1;
                                 return true;
                             }
                         case 1:
-                            cfw = -3;
-                            cfz();
+                            state = -3;
+                            RestoreAndReport();
                             return false;
                         default:
                             return false;
@@ -119,11 +119,11 @@ namespace QualeVo
             /// <summary>
             /// Resets the state to -1 first so this cleanup runs only once.
             /// </summary>
-            private void cfz()
+            private void RestoreAndReport()
             {
-                cfw = -1;
-                cfy.RestoreAll();
-                cfy.WriteReport();
+                state = -1;
+                probe.RestoreAll();
+                probe.WriteReport();
             }
 
             object IEnumerator<object>.Current
@@ -131,7 +131,7 @@ namespace QualeVo
                 [global::System.Diagnostics.DebuggerHidden]
                 get
                 {
-                    return cfx;
+                    return current;
                 }
             }
 
@@ -146,17 +146,17 @@ namespace QualeVo
                 [global::System.Diagnostics.DebuggerHidden]
                 get
                 {
-                    return cfx;
+                    return current;
                 }
             }
         }
 
         /// <summary>
-        /// The clip frame-scale gate (the state machine fs).
+        /// The clip frame-scale gate (the state machine ClipFrameScaleGateIterator).
         /// </summary>
         private IEnumerator RunClipFrameScaleGate()
         {
-            return new fs(0) { ckt = this };
+            return new ClipFrameScaleGateIterator(0) { probe = this };
         }
 
         /// <summary>
@@ -164,15 +164,15 @@ namespace QualeVo
         /// and checks interpolation. Phase B plays a copy marked at half the live step and checks
         /// skipped frames and impacts.
         /// </summary>
-        private sealed class fs : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class ClipFrameScaleGateIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
 
             private object current;
 
-            public RCCP_ReplayProbe ckt;
+            public RCCP_ReplayProbe probe;
 
-            private dw closure;
+            private ClipFrameScaleGateState closure;
 
             private int slot;
 
@@ -213,7 +213,7 @@ namespace QualeVo
             private float frameScaleB;
 
             [global::System.Diagnostics.DebuggerHidden]
-            public fs(int initialState)
+            public ClipFrameScaleGateIterator(int initialState)
             {
                 state = initialState;
             }
@@ -231,41 +231,41 @@ namespace QualeVo
                         return false;
                     case 0:
                         state = -1;
-                        closure = new dw();
-                        closure.bxa = ckt;
+                        closure = new ClipFrameScaleGateState();
+                        closure.probe = probe;
                         // All three are required. Without a director or clip there is nothing to
                         // play, and a replay that is still active would make PlayClip compete with
                         // it.
-                        if (ckt.director == null || RCCP_ReplayDirector.IsActive || ckt.clipUnderTest == null)
+                        if (probe.director == null || RCCP_ReplayDirector.IsActive || probe.clipUnderTest == null)
                         {
-                            ckt.Check("replay-clip-frame-scale", false, "no director / clip under test, or a replay is still active",
+                            probe.Check("replay-clip-frame-scale", false, "no director / clip under test, or a replay is still active",
                                 "A clip recorded at a different fixed step plays at the wrong speed (clip frames stepped 1:1 instead of mapping playback time t to clip frame t / clip.fixedDeltaTime), the pose / velocity snap to the floor frame instead of interpolating, discrete data is not taken from the floor frame, or impacts on frames a faster mapping skips over are never applied.");
                             return false;
                         }
                         // The car's index in the clip's vehicle list. Vehicle frames are stored
                         // frame-major, so this index selects the car's column in each frame.
-                        slot = Array.IndexOf(ckt.clipUnderTest.vehicleNames, ckt.car.name);
+                        slot = Array.IndexOf(probe.clipUnderTest.vehicleNames, probe.car.name);
                         // Save the live step now, because the next line overwrites the global
                         // physics step.
-                        ckt.savedFixedDeltaTime = Time.fixedDeltaTime;
+                        probe.savedFixedDeltaTime = Time.fixedDeltaTime;
                         // Live step = clip step / 2, so each live step advances the playhead by
                         // half a clip frame. With a 0.02 s clip that gives a 0.01 s live step and
                         // FrameScale 0.5, so every other step lands between two frames and has to
                         // interpolate.
-                        Time.fixedDeltaTime = ckt.clipUnderTest.fixedDeltaTime * 0.5f;
+                        Time.fixedDeltaTime = probe.clipUnderTest.fixedDeltaTime * 0.5f;
                         halfStep = Time.fixedDeltaTime;
-                        closure.resultA = ckt.director.PlayClip(ckt.clipUnderTest);
+                        closure.resultA = probe.director.PlayClip(probe.clipUnderTest);
                         // FrameScale is recorded as 0 when playback did not start, which makes
                         // passA fail on its scale check.
-                        frameScaleA = ((closure.resultA == RCCP_ReplayStartResult.Started) ? ckt.director.Playback.FrameScale : 0f);
+                        frameScaleA = ((closure.resultA == RCCP_ReplayStartResult.Started) ? probe.director.Playback.FrameScale : 0f);
                         peakFrame = 0;
                         peakSpeed = 0f;
                         // Find the frame with the highest horizontal speed, using only frames
                         // where the car is present. Fast motion gives the largest gap between
                         // neighbouring frames, so interpolation errors show up there.
-                        for (int frame = 0; frame < ckt.clipUnderTest.frameCount; frame++)
+                        for (int frame = 0; frame < probe.clipUnderTest.frameCount; frame++)
                         {
-                            RCCP_ReplayVehicleFrame vehicleFrame = ckt.clipUnderTest.vehicleFrames[frame * ckt.clipUnderTest.VehicleCount + slot];
+                            RCCP_ReplayVehicleFrame vehicleFrame = probe.clipUnderTest.vehicleFrames[frame * probe.clipUnderTest.VehicleCount + slot];
                             float planarSpeed = Vector3.ProjectOnPlane(vehicleFrame.velocity, Vector3.up).magnitude;
                             if ((vehicleFrame.flags & RCCP_ReplayVehicleFlags.Present) != 0 && planarSpeed > peakSpeed)
                             {
@@ -281,18 +281,18 @@ namespace QualeVo
                         {
                             // Seek takes seconds, so the frame number is multiplied by the clip's
                             // own step, not the live step.
-                            ckt.director.Seek(seekFrame * ckt.clipUnderTest.fixedDeltaTime);
+                            probe.director.Seek(seekFrame * probe.clipUnderTest.fixedDeltaTime);
                         }
-                        ckt.BeginClipSampling(ckt.clipUnderTest, slot);
+                        probe.BeginClipSampling(probe.clipUnderTest, slot);
                         closure.realStart = Time.realtimeSinceStartup;
                         closure.stepsA = 0;
-                        current = ckt.RunReplaySteps(closure.bxb(), "replay-clip-frame-scale", "the half-step clip physics step", 10f);
+                        current = probe.RunReplaySteps(closure.PlayPhaseA(), "replay-clip-frame-scale", "the half-step clip physics step", 10f);
                         state = 1;
                         return true;
                     case 1:
                         state = -1;
-                        ckt.clipSampling = false;
-                        samplesA = ckt.clipSamplePositions.Count;
+                        probe.clipSampling = false;
+                        samplesA = probe.clipSamplePositions.Count;
                         // A single sample proves nothing about stepping, so fewer than 2 samples
                         // counts as a mismatch.
                         stepsMatchA = samplesA >= 2;
@@ -300,25 +300,25 @@ namespace QualeVo
                         {
                             // Each live step must move the playhead by exactly FrameScale clip
                             // frames. The 1E-09 tolerance only absorbs double rounding.
-                            if (System.Math.Abs(ckt.clipSamplePositions[i] - ckt.clipSamplePositions[i - 1] - frameScaleA) > 1E-09)
+                            if (System.Math.Abs(probe.clipSamplePositions[i] - probe.clipSamplePositions[i - 1] - frameScaleA) > 1E-09)
                             {
                                 stepsMatchA = false;
                             }
                         }
-                        playheadRange = ((samplesA > 0) ? (ckt.clipSamplePositions[0].ToString("F2") + ".." + ckt.clipSamplePositions[samplesA - 1].ToString("F2")) : "none");
-                        interpolatedSteps = ckt.clipSampleInterpolated;
-                        maxInterpolationOffset = ckt.clipSampleMaxInterpolationOffset;
-                        maxPoseError = ckt.clipSampleMaxPosition;
-                        maxRotationError = ckt.clipSampleMaxRotation;
-                        maxVelocityError = ckt.clipSampleMaxVelocity;
-                        gearMismatches = ckt.clipSampleGearMismatches;
-                        ckt.director.StopReplay();
+                        playheadRange = ((samplesA > 0) ? (probe.clipSamplePositions[0].ToString("F2") + ".." + probe.clipSamplePositions[samplesA - 1].ToString("F2")) : "none");
+                        interpolatedSteps = probe.clipSampleInterpolated;
+                        maxInterpolationOffset = probe.clipSampleMaxInterpolationOffset;
+                        maxPoseError = probe.clipSampleMaxPosition;
+                        maxRotationError = probe.clipSampleMaxRotation;
+                        maxVelocityError = probe.clipSampleMaxVelocity;
+                        gearMismatches = probe.clipSampleGearMismatches;
+                        probe.director.StopReplay();
                         // Put the live step back before building clip B, because clip B's step is
                         // derived from Time.fixedDeltaTime.
-                        Time.fixedDeltaTime = ckt.savedFixedDeltaTime;
+                        Time.fixedDeltaTime = probe.savedFixedDeltaTime;
                         // -1 marks that no saved step is pending.
-                        ckt.savedFixedDeltaTime = -1f;
-                        current = ckt.WaitGameSeconds(0.2f, false);
+                        probe.savedFixedDeltaTime = -1f;
+                        current = probe.WaitGameSeconds(0.2f, false);
                         state = 2;
                         return true;
                     case 2:
@@ -328,7 +328,7 @@ namespace QualeVo
                             // / (live * 0.5) = 2. Playback then jumps two frames per step and
                             // skips every other frame, which tests that impacts on skipped frames
                             // are still applied.
-                            clipB = RCCP_ReplayProbe.CopyClipWithStep(ckt.clipUnderTest, Time.fixedDeltaTime * 0.5f);
+                            clipB = RCCP_ReplayProbe.CopyClipWithStep(probe.clipUnderTest, Time.fixedDeltaTime * 0.5f);
                             impactEventsB = 0;
                             // Count the impact events that belong to this car. Phase B expects
                             // exactly this many to be applied.
@@ -339,25 +339,25 @@ namespace QualeVo
                                     ++impactEventsB;
                                 }
                             }
-                            resultB = ckt.director.PlayClip(clipB);
+                            resultB = probe.director.PlayClip(clipB);
                             // Keep the playback object after the run so the applied impacts and
                             // reached frame can be read from it.
-                            closure.playbackB = ((resultB == RCCP_ReplayStartResult.Started) ? ckt.director.Playback : null);
+                            closure.playbackB = ((resultB == RCCP_ReplayStartResult.Started) ? probe.director.Playback : null);
                             frameScaleB = ((closure.playbackB != null) ? closure.playbackB.FrameScale : 0f);
-                            ckt.BeginClipSampling(clipB, slot);
+                            probe.BeginClipSampling(clipB, slot);
                             closure.realStart = Time.realtimeSinceStartup;
-                            current = ckt.RunReplaySteps(closure.bxc(), "replay-clip-frame-scale", "the double-step clip physics step", 15f);
+                            current = probe.RunReplaySteps(closure.PlayPhaseB(), "replay-clip-frame-scale", "the double-step clip physics step", 15f);
                             state = 3;
                             return true;
                         }
                     case 3:
                         state = -1;
-                        ckt.clipSampling = false;
-                        int samplesB = ckt.clipSamplePositions.Count;
+                        probe.clipSampling = false;
+                        int samplesB = probe.clipSamplePositions.Count;
                         bool stepsMatchB = samplesB >= 2;
                         for (int step = 1; step < samplesB; step++)
                         {
-                            double delta = ckt.clipSamplePositions[step] - ckt.clipSamplePositions[step - 1];
+                            double delta = probe.clipSamplePositions[step] - probe.clipSamplePositions[step - 1];
                             // Only the final step may move less than FrameScale, as long as the
                             // move is positive, because playback stops at the window end. For
                             // example, a window ending one frame past the last sample gives a
@@ -376,7 +376,7 @@ namespace QualeVo
                         // called if it is still running.
                         if (RCCP_ReplayDirector.IsActive)
                         {
-                            ckt.director.StopReplay();
+                            probe.director.StopReplay();
                         }
                         // Phase A passes only if all of these hold. The scale is 0.5, there are at
                         // least 50 evenly stepped samples, and at least 20 of them fall between
@@ -388,8 +388,8 @@ namespace QualeVo
                         // reached the end of the window, and at least one impact existed with
                         // every one applied despite the skipped frames.
                         bool passB = resultB == RCCP_ReplayStartResult.Started && Mathf.Abs(frameScaleB - 2f) < 1E-04f && stepsMatchB && reachedFrame == windowEnd && impactEventsB >= 1 && impactsApplied == impactEventsB;
-                        ckt.Check("replay-clip-frame-scale", passA & passB,
-                            "A (clip step " + ckt.clipUnderTest.fixedDeltaTime + " s at live step " + halfStep + " s): result=" + closure.resultA + " frameScale=" + frameScaleA + " steps=" + closure.stepsA + " seek to frame " + seekFrame + " (peak " + (peakSpeed * 3.6f).ToString("F1") + " km/h at frame " + peakFrame + ") samples=" + samplesA + " playhead " + playheadRange + " +frameScale/step=" + stepsMatchA + " interpolatedSteps=" + interpolatedSteps + " maxInterpolationOffsetFromFloorFrame=" + maxInterpolationOffset.ToString("F4") + "m (need >= 0.01) maxPoseError=" + maxPoseError.ToString("G3") + "m rot=" + maxRotationError.ToString("G3") + " vel=" + maxVelocityError.ToString("G3") + "m/s gearMismatches=" + gearMismatches + " pass=" + passA + " | B (clip marked " + clipB.fixedDeltaTime + " s at live " + Time.fixedDeltaTime + " s): result=" + resultB + " frameScale=" + frameScaleB + " samples=" + samplesB + " +frameScale/step=" + stepsMatchB + " reached " + reachedFrame + "/" + windowEnd + " impactsApplied=" + impactsApplied + "/" + impactEventsB + " pass=" + passB,
+                        probe.Check("replay-clip-frame-scale", passA & passB,
+                            "A (clip step " + probe.clipUnderTest.fixedDeltaTime + " s at live step " + halfStep + " s): result=" + closure.resultA + " frameScale=" + frameScaleA + " steps=" + closure.stepsA + " seek to frame " + seekFrame + " (peak " + (peakSpeed * 3.6f).ToString("F1") + " km/h at frame " + peakFrame + ") samples=" + samplesA + " playhead " + playheadRange + " +frameScale/step=" + stepsMatchA + " interpolatedSteps=" + interpolatedSteps + " maxInterpolationOffsetFromFloorFrame=" + maxInterpolationOffset.ToString("F4") + "m (need >= 0.01) maxPoseError=" + maxPoseError.ToString("G3") + "m rot=" + maxRotationError.ToString("G3") + " vel=" + maxVelocityError.ToString("G3") + "m/s gearMismatches=" + gearMismatches + " pass=" + passA + " | B (clip marked " + clipB.fixedDeltaTime + " s at live " + Time.fixedDeltaTime + " s): result=" + resultB + " frameScale=" + frameScaleB + " samples=" + samplesB + " +frameScale/step=" + stepsMatchB + " reached " + reachedFrame + "/" + windowEnd + " impactsApplied=" + impactsApplied + "/" + impactEventsB + " pass=" + passB,
                             "A clip recorded at a different fixed step plays at the wrong speed (clip frames stepped 1:1 instead of mapping playback time t to clip frame t / clip.fixedDeltaTime), the pose / velocity snap to the floor frame instead of interpolating, discrete data is not taken from the floor frame, or impacts on frames a faster mapping skips over are never applied.");
                         return false;
                 }
@@ -421,26 +421,26 @@ namespace QualeVo
         }
 
         /// <summary>
-        /// Runs the clip gates with their own setup, then restores the scene and writes the report (the state machine gc).
+        /// Runs the clip gates with their own setup, then restores the scene and writes the report (the state machine ClipsRoutineIterator).
         /// </summary>
         private IEnumerator RunClipsRoutine()
         {
-            return new gc(0) { cov = this };
+            return new ClipsRoutineIterator(0) { probe = this };
         }
 
         /// <summary>
         /// Runs the clip gates after a 1.5 s settle, then restores and reports.
         /// </summary>
-        private sealed class gc : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class ClipsRoutineIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
 
             private object current;
 
-            public RCCP_ReplayProbe cov;
+            public RCCP_ReplayProbe probe;
 
             [global::System.Diagnostics.DebuggerHidden]
-            public gc(int initialState)
+            public ClipsRoutineIterator(int initialState)
             {
                 state = initialState;
             }
@@ -473,10 +473,10 @@ namespace QualeVo
                         case 0:
                             {
                                 state = -1;
-                                cov.results.Clear();
-                                cov.waitTimeouts.Clear();
-                                cov.metrics.Clear();
-                                cov.directorProvisionedByUs = false;
+                                probe.results.Clear();
+                                probe.waitTimeouts.Clear();
+                                probe.metrics.Clear();
+                                probe.directorProvisionedByUs = false;
                                 RCCP_SceneManager instance = RCCP_Singleton<RCCP_SceneManager>.Instance;
                                 RCCP_CarController vehicle;
                                 if (instance == null)
@@ -487,24 +487,24 @@ namespace QualeVo
                                 {
                                     vehicle = instance.activePlayerVehicle;
                                 }
-                                cov.car = vehicle;
-                                if (cov.car == null || cov.car.Inputs == null || cov.car.Rigid == null)
+                                probe.car = vehicle;
+                                if (probe.car == null || probe.car.Inputs == null || probe.car.Rigid == null)
                                 {
-                                    cov.Check("setup", false, "No player vehicle with RCCP_Input and a Rigidbody in the scene. car=" + ((cov.car != null).ToString()),
+                                    probe.Check("setup", false, "No player vehicle with RCCP_Input and a Rigidbody in the scene. car=" + ((probe.car != null).ToString()),
                                         "The scene has no active player vehicle — load RCCP_Scene_Blank_Prototype or spawn one before running the probe.");
-                                    cov.WriteReport();
+                                    probe.WriteReport();
                                     return false;
                                 }
-                                cov.DisableAIForRun();
-                                cov.EnsureDirector();
+                                probe.DisableAIForRun();
+                                probe.EnsureDirector();
                                 state = -3;
-                                current = cov.WaitGameSeconds(1.5f, false);
+                                current = probe.WaitGameSeconds(1.5f, false);
                                 state = 1;
                                 return true;
                             }
                         case 1:
                             state = -3;
-                            current = cov.RunClipGates();
+                            current = probe.RunClipGates();
                             state = 2;
                             return true;
                         case 2:
@@ -525,8 +525,8 @@ namespace QualeVo
             private void RestoreAndReport()
             {
                 state = -1;
-                cov.RestoreAll();
-                cov.WriteReport();
+                probe.RestoreAll();
+                probe.WriteReport();
             }
 
             object IEnumerator<object>.Current
@@ -555,27 +555,27 @@ namespace QualeVo
         }
 
         /// <summary>
-        /// Runs only the drag-surface, wheel-debris and restore-latch gates, then restores and reports (the state machine gd).
+        /// Runs only the drag-surface, wheel-debris and restore-latch gates, then restores and reports (the state machine PinchDebrisLatchGatesIterator).
         /// </summary>
         private IEnumerator RunCodexRound3OnlyRoutine()
         {
-            return new gd(0) { coz = this };
+            return new PinchDebrisLatchGatesIterator(0) { probe = this };
         }
 
         /// <summary>
         /// Runs the drag-surface, wheel-debris and restore-latch gates in that order, then restores
         /// and reports.
         /// </summary>
-        private sealed class gd : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class PinchDebrisLatchGatesIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
 
             private object current;
 
-            public RCCP_ReplayProbe coz;
+            public RCCP_ReplayProbe probe;
 
             [global::System.Diagnostics.DebuggerHidden]
-            public gd(int initialState)
+            public PinchDebrisLatchGatesIterator(int initialState)
             {
                 state = initialState;
             }
@@ -607,10 +607,10 @@ namespace QualeVo
                         case 0:
                             {
                                 state = -1;
-                                coz.results.Clear();
-                                coz.waitTimeouts.Clear();
-                                coz.metrics.Clear();
-                                coz.directorProvisionedByUs = false;
+                                probe.results.Clear();
+                                probe.waitTimeouts.Clear();
+                                probe.metrics.Clear();
+                                probe.directorProvisionedByUs = false;
                                 RCCP_SceneManager instance = RCCP_Singleton<RCCP_SceneManager>.Instance;
                                 RCCP_CarController vehicle;
                                 if (instance == null)
@@ -621,29 +621,29 @@ namespace QualeVo
                                 {
                                     vehicle = instance.activePlayerVehicle;
                                 }
-                                coz.car = vehicle;
-                                if (coz.car == null || coz.car.Inputs == null || coz.car.Rigid == null)
+                                probe.car = vehicle;
+                                if (probe.car == null || probe.car.Inputs == null || probe.car.Rigid == null)
                                 {
-                                    coz.Check("setup", false, "No player vehicle with RCCP_Input and a Rigidbody in the scene.",
+                                    probe.Check("setup", false, "No player vehicle with RCCP_Input and a Rigidbody in the scene.",
                                         "Load RCCP_Scene_Blank_Prototype or spawn a vehicle first.");
-                                    coz.WriteReport();
+                                    probe.WriteReport();
                                     return false;
                                 }
-                                coz.DisableAIForRun();
-                                coz.EnsureDirector();
+                                probe.DisableAIForRun();
+                                probe.EnsureDirector();
                                 state = -3;
-                                current = coz.RunDragSurfacePinchRecoveryGate();
+                                current = probe.RunDragSurfacePinchRecoveryGate();
                                 state = 1;
                                 return true;
                             }
                         case 1:
                             state = -3;
-                            current = coz.RunWheelDebrisPrunedGate();
+                            current = probe.RunWheelDebrisPrunedGate();
                             state = 2;
                             return true;
                         case 2:
                             state = -3;
-                            current = coz.RunRestoreEmptyLatchesGate();
+                            current = probe.RunRestoreEmptyLatchesGate();
                             state = 3;
                             return true;
                         case 3:
@@ -664,8 +664,8 @@ namespace QualeVo
             private void RestoreAndReport()
             {
                 state = -1;
-                coz.RestoreAll();
-                coz.WriteReport();
+                probe.RestoreAll();
+                probe.WriteReport();
             }
 
             object IEnumerator<object>.Current
@@ -697,9 +697,9 @@ namespace QualeVo
         /// The frame-scale gate's shared state: the first clip's start result and step count, the
         /// second clip's playback, and the two playback waits.
         /// </summary>
-        private sealed class dw
+        private sealed class ClipFrameScaleGateState
         {
-            public RCCP_ReplayProbe bxa;
+            public RCCP_ReplayProbe probe;
             public RCCP_ReplayStartResult resultA;
             public float realStart;
             public int stepsA;
@@ -709,11 +709,11 @@ namespace QualeVo
             /// Phase A: plays the half-step clip for at most 61 physics steps (10 real seconds),
             /// while it plays.
             /// </summary>
-            internal IEnumerator bxb()
+            internal IEnumerator PlayPhaseA()
             {
-                while (resultA == RCCP_ReplayStartResult.Started && RCCP_ReplayDirector.IsActive && !bxa.director.IsPaused && stepsA < 61 && Time.realtimeSinceStartup - realStart < 10f)
+                while (resultA == RCCP_ReplayStartResult.Started && RCCP_ReplayDirector.IsActive && !probe.director.IsPaused && stepsA < 61 && Time.realtimeSinceStartup - realStart < 10f)
                 {
-                    yield return bxa.waitFixed;
+                    yield return probe.waitFixed;
                     stepsA++;
                 }
             }
@@ -722,21 +722,21 @@ namespace QualeVo
             /// Phase B: plays the double-step clip until it pauses at its end (15 real seconds at
             /// most). Ends at once without a second playback.
             /// </summary>
-            internal IEnumerator bxc()
+            internal IEnumerator PlayPhaseB()
             {
-                while (playbackB != null && RCCP_ReplayDirector.IsActive && !bxa.director.IsPaused && Time.realtimeSinceStartup - realStart < 15f)
+                while (playbackB != null && RCCP_ReplayDirector.IsActive && !probe.director.IsPaused && Time.realtimeSinceStartup - realStart < 15f)
                 {
-                    yield return bxa.waitFixed;
+                    yield return probe.waitFixed;
                 }
             }
         }
 
         /// <summary>
-        /// The contact-effects gate (the state machine gq).
+        /// The contact-effects gate (the state machine NoLiveContactEffectsGateIterator).
         /// </summary>
         private IEnumerator RunNoLiveContactEffectsGate()
         {
-            return new gq(0) { ctp = this };
+            return new NoLiveContactEffectsGateIterator(0) { probe = this };
         }
 
         /// <summary>
@@ -744,15 +744,15 @@ namespace QualeVo
         /// same stretch. The number of crash one-shots during the replay must equal the live count,
         /// and the replay gate must have swallowed at least one live contact.
         /// </summary>
-        private sealed class gq : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class NoLiveContactEffectsGateIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
 
             private object current;
 
-            public RCCP_ReplayProbe ctp;
+            public RCCP_ReplayProbe probe;
 
-            private dq closure;
+            private NoLiveContactEffectsGateState closure;
 
             private int slot;
 
@@ -781,7 +781,7 @@ namespace QualeVo
             private int impactsBefore;
 
             [global::System.Diagnostics.DebuggerHidden]
-            public gq(int initialState)
+            public NoLiveContactEffectsGateIterator(int initialState)
             {
                 state = initialState;
             }
@@ -801,42 +801,42 @@ namespace QualeVo
                         return false;
                     case 0:
                         state = -1;
-                        closure = new dq();
-                        closure.bwo = ctp;
-                        closure.audio = ctp.car.Audio;
+                        closure = new NoLiveContactEffectsGateState();
+                        closure.probe = probe;
+                        closure.audio = probe.car.Audio;
                         // The gate needs crash clips on the car, because crash one-shots are
                         // counted as new AudioSources created for those clips.
-                        if (ctp.director == null || RCCP_ReplayDirector.IsActive || closure.audio == null || closure.audio.crashSound == null || closure.audio.crashSound.audioClips == null || closure.audio.crashSound.audioClips.Length == 0)
+                        if (probe.director == null || RCCP_ReplayDirector.IsActive || closure.audio == null || closure.audio.crashSound == null || closure.audio.crashSound.audioClips == null || closure.audio.crashSound.audioClips.Length == 0)
                         {
-                            ctp.Check("replay-no-live-contact-effects", false, "no director, a replay still active, or no crash clips on the car",
+                            probe.Check("replay-no-live-contact-effects", false, "no director, a replay still active, or no crash clips on the car",
                                 "A replay participant's live contacts still reach RCCP_Audio / RCCP_Particles (no replay gate in RCCP_CarController.OnCollisionEnter/Stay): the pinned car re-touches the wall and plays the crash again on top of the recorded impact ApplyRecordedImpact re-applies, so the replay has more crash one-shots than the recording. Also fails when the drive produced no crash sound at all, or the gate swallowed no contact (the scenario did not re-touch the wall).");
                             return false;
                         }
                         // Take control of the inputs so the probe's throttle overrides the player.
                         // The 1 s wait lets the car settle first.
-                        ctp.controlHandle = ctp.car.Inputs.AcquireControl(ctp, true);
-                        current = ctp.WaitGameSeconds(1f, true);
+                        probe.controlHandle = probe.car.Inputs.AcquireControl(probe, true);
+                        current = probe.WaitGameSeconds(1f, true);
                         state = 1;
                         return true;
                     case 1:
                         state = -1;
-                        Vector3 forward = Vector3.ProjectOnPlane(ctp.car.transform.forward, Vector3.up).normalized;
-                        ctp.probeWall = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                        ctp.probeWall.name = "RCCP_ReplayProbe_Wall";
-                        ctp.probeWall.transform.localScale = new Vector3(14f, 3f, 1f);
+                        Vector3 forward = Vector3.ProjectOnPlane(probe.car.transform.forward, Vector3.up).normalized;
+                        probe.probeWall = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                        probe.probeWall.name = "RCCP_ReplayProbe_Wall";
+                        probe.probeWall.transform.localScale = new Vector3(14f, 3f, 1f);
                         // The wall is placed DRIVE_SECONDS along the car's forward direction
                         // flattened onto the ground plane. It is lifted 1.5 m, half of its 3 m
                         // height, so the bottom sits at the car's origin height and faces back
                         // toward the car.
-                        ctp.probeWall.transform.SetPositionAndRotation(ctp.car.transform.position + forward * DRIVE_SECONDS + Vector3.up * 1.5f, Quaternion.LookRotation(forward));
+                        probe.probeWall.transform.SetPositionAndRotation(probe.car.transform.position + forward * DRIVE_SECONDS + Vector3.up * 1.5f, Quaternion.LookRotation(forward));
                         // Wait two fixed steps so the new collider exists in the physics scene
                         // before counting and recording begin.
-                        current = ctp.waitFixed;
+                        current = probe.waitFixed;
                         state = 2;
                         return true;
                     case 2:
                         state = -1;
-                        current = ctp.waitFixed;
+                        current = probe.waitFixed;
                         state = 3;
                         return true;
                     case 3:
@@ -844,11 +844,11 @@ namespace QualeVo
                         closure.seen = new HashSet<AudioSource>();
                         // The first call fills the seen set with the crash sources that already
                         // exist, so only crashes from this drive are counted.
-                        ctp.CountNewCrashSources(closure.seen, closure.audio);
-                        slot = ctp.director.Capture.SlotOf(ctp.car);
+                        probe.CountNewCrashSources(closure.seen, closure.audio);
+                        slot = probe.director.Capture.SlotOf(probe.car);
                         // The first buffer frame of this drive. Impact events are counted from
                         // here, and the replay seeks here.
-                        recordStart = ctp.director.Buffer.NextFrame;
+                        recordStart = probe.director.Buffer.NextFrame;
                         liveCrash = 0;
                         hitWall = false;
                         hitTime = -1f;
@@ -857,7 +857,7 @@ namespace QualeVo
                         break;
                     case 4:
                         state = -1;
-                        liveCrash += ctp.CountNewCrashSources(closure.seen, closure.audio);
+                        liveCrash += probe.CountNewCrashSources(closure.seen, closure.audio);
                         if (!hitWall && liveCrash > 0)
                         {
                             hitWall = true;
@@ -869,30 +869,30 @@ namespace QualeVo
                         break;
                     case 5:
                         state = -1;
-                        current = ctp.WaitForReplayStep("replay-no-live-contact-effects", "the final contact-effects physics step");
+                        current = probe.WaitForReplayStep("replay-no-live-contact-effects", "the final contact-effects physics step");
                         state = 6;
                         return true;
                     case 6:
                         state = -1;
-                        closure.replayCrash += ctp.CountNewCrashSources(closure.seen, closure.audio);
+                        closure.replayCrash += probe.CountNewCrashSources(closure.seen, closure.audio);
                         // Only count the impacts applied after the seek, by subtracting the number
                         // applied before it.
                         reappliedImpacts = closure.playback.AppliedImpacts(slot) - impactsBefore;
-                        ctp.director.StopReplay();
+                        probe.director.StopReplay();
                         replayDone = true;
                         break;
                     case 7:
                         {
                             state = -1;
-                            ctp.ReleaseControl();
+                            probe.ReleaseControl();
                             string text = "crash one-shots live=" + liveCrash + " replay=" + closure.replayCrash + " (must be equal, ±0); recorded impact events=" + recordedImpacts + " re-applied in the replay=" + reappliedImpacts + "; live contacts swallowed by the replay gate=" + swallowedContacts + " (> 0 proves the pinned car re-touched the wall); result=" + startResult;
-                            ctp.Check("replay-no-live-contact-effects-start", started, text,
+                            probe.Check("replay-no-live-contact-effects-start", started, text,
                                 "A replay participant's live contacts still reach RCCP_Audio / RCCP_Particles (no replay gate in RCCP_CarController.OnCollisionEnter/Stay): the pinned car re-touches the wall and plays the crash again on top of the recorded impact ApplyRecordedImpact re-applies, so the replay has more crash one-shots than the recording. Also fails when the drive produced no crash sound at all, or the gate swallowed no contact (the scenario did not re-touch the wall).");
                             // If there was no live crash, nothing was provoked. That is reported
                             // as not provoked rather than as a pass or a failure.
                             if (liveCrash == 0)
                             {
-                                ctp.CheckNotProvoked("replay-no-live-contact-effects", "NOT PROVOKED (the drive never hit the wall this gate spawns 12 m ahead): " + text,
+                                probe.CheckNotProvoked("replay-no-live-contact-effects", "NOT PROVOKED (the drive never hit the wall this gate spawns 12 m ahead): " + text,
                                     "A replay participant's live contacts still reach RCCP_Audio / RCCP_Particles (no replay gate in RCCP_CarController.OnCollisionEnter/Stay): the pinned car re-touches the wall and plays the crash again on top of the recorded impact ApplyRecordedImpact re-applies, so the replay has more crash one-shots than the recording. Also fails when the drive produced no crash sound at all, or the gate swallowed no contact (the scenario did not re-touch the wall).");
                             }
                             else
@@ -900,7 +900,7 @@ namespace QualeVo
                                 // The replay must match the live count exactly, which shows it
                                 // added no extra one-shots. Swallowed contacts above 0 shows the
                                 // gate was actually exercised.
-                                ctp.Check("replay-no-live-contact-effects", closure.replayCrash == liveCrash && swallowedContacts > 0, text,
+                                probe.Check("replay-no-live-contact-effects", closure.replayCrash == liveCrash && swallowedContacts > 0, text,
                                     "A replay participant's live contacts still reach RCCP_Audio / RCCP_Particles (no replay gate in RCCP_CarController.OnCollisionEnter/Stay): the pinned car re-touches the wall and plays the crash again on top of the recorded impact ApplyRecordedImpact re-applies, so the replay has more crash one-shots than the recording. Also fails when the drive produced no crash sound at all, or the gate swallowed no contact (the scenario did not re-touch the wall).");
                             }
                             return false;
@@ -916,36 +916,36 @@ namespace QualeVo
                     {
                         if (!hitWall)
                         {
-                            ctp.driveInputs.throttleInput = 0.6f;
-                            ctp.driveInputs.brakeInput = 0f;
-                            ctp.driveInputs.steerInput = 0f;
-                            ctp.driveInputs.handbrakeInput = 0f;
-                            ctp.driveInputs.clutchInput = 0f;
-                            ctp.driveInputs.nosInput = 0f;
-                            if (ctp.controlHandle != null)
+                            probe.driveInputs.throttleInput = 0.6f;
+                            probe.driveInputs.brakeInput = 0f;
+                            probe.driveInputs.steerInput = 0f;
+                            probe.driveInputs.handbrakeInput = 0f;
+                            probe.driveInputs.clutchInput = 0f;
+                            probe.driveInputs.nosInput = 0f;
+                            if (probe.controlHandle != null)
                             {
-                                ctp.controlHandle.Set(ctp.driveInputs);
+                                probe.controlHandle.Set(probe.driveInputs);
                             }
                         }
                         else
                         {
                             // After the hit, hold the car against the wall instead of
                             // accelerating, so the recorded contact is steady.
-                            ctp.SetHold();
+                            probe.SetHold();
                         }
-                        current = ctp.waitFixed;
+                        current = probe.waitFixed;
                         state = 4;
                         return true;
                     }
 
-                    closure.recordEnd = ctp.director.Buffer.NextFrame;
-                    ctp.ReleaseControl();
+                    closure.recordEnd = probe.director.Buffer.NextFrame;
+                    probe.ReleaseControl();
                     recordedImpacts = 0;
                     // Count only this car's events in the half-open range [recordStart,
                     // recordEnd), which is the drive just recorded.
-                    for (int i = 0; i < ctp.director.Buffer.EventCount; i++)
+                    for (int i = 0; i < probe.director.Buffer.EventCount; i++)
                     {
-                        RCCP_ReplayEvent replayEvent = ctp.director.Buffer.EventAt(i);
+                        RCCP_ReplayEvent replayEvent = probe.director.Buffer.EventAt(i);
                         if (replayEvent.slot == slot && replayEvent.frame >= recordStart && replayEvent.frame < closure.recordEnd)
                         {
                             ++recordedImpacts;
@@ -953,21 +953,21 @@ namespace QualeVo
                     }
                     // Snapshot the suppression counter. The difference after the replay gives the
                     // contacts swallowed by this replay only.
-                    suppressedBefore = ctp.car.replaySuppressedContacts;
-                    startResult = ctp.director.StartReplay();
+                    suppressedBefore = probe.car.replaySuppressedContacts;
+                    startResult = probe.director.StartReplay();
                     started = startResult == RCCP_ReplayStartResult.Started;
                     closure.replayCrash = 0;
                     reappliedImpacts = 0;
                     if (started)
                     {
-                        closure.playback = ctp.director.Playback;
+                        closure.playback = probe.director.Playback;
                         impactsBefore = closure.playback.AppliedImpacts(slot);
                         // Convert the frame offset from the window start into seconds using the
                         // buffer's step. For example, an offset of 50 frames at a 0.02 s step
                         // seeks to 1 s.
-                        ctp.director.Seek((recordStart - closure.playback.WindowStart) * ctp.director.Buffer.StepSeconds);
+                        probe.director.Seek((recordStart - closure.playback.WindowStart) * probe.director.Buffer.StepSeconds);
                         closure.realStart = Time.realtimeSinceStartup;
-                        current = ctp.RunReplaySteps(closure.bwp(), "replay-no-live-contact-effects", "the contact-effects replay physics step", 25f);
+                        current = probe.RunReplaySteps(closure.CountReplayCrashes(), "replay-no-live-contact-effects", "the contact-effects replay physics step", 25f);
                         state = 5;
                         return true;
                     }
@@ -975,14 +975,14 @@ namespace QualeVo
 
                 // This still runs when the replay did not start. The difference is then 0, and the
                 // check reports the start failure.
-                swallowedContacts = ctp.car.replaySuppressedContacts - suppressedBefore;
+                swallowedContacts = probe.car.replaySuppressedContacts - suppressedBefore;
                 // Remove the wall before settling so it cannot add contacts after the measurement.
-                UnityEngine.Object.Destroy(ctp.probeWall);
-                ctp.probeWall = null;
+                UnityEngine.Object.Destroy(probe.probeWall);
+                probe.probeWall = null;
                 // Take control again and hold for 1 s so the car settles before control is
                 // released and the report is written.
-                ctp.controlHandle = ctp.car.Inputs.AcquireControl(ctp, true);
-                current = ctp.WaitGameSeconds(1f, true);
+                probe.controlHandle = probe.car.Inputs.AcquireControl(probe, true);
+                current = probe.WaitGameSeconds(1f, true);
                 state = 7;
                 return true;
             }
@@ -1016,9 +1016,9 @@ namespace QualeVo
         /// The contact-effects gate's shared state: the car's audio, the crash sources already
         /// seen, the replayed stretch and its crash count.
         /// </summary>
-        private sealed class dq
+        private sealed class NoLiveContactEffectsGateState
         {
-            public RCCP_ReplayProbe bwo;
+            public RCCP_ReplayProbe probe;
             public RCCP_Audio audio;
             public HashSet<AudioSource> seen;
             public float realStart;
@@ -1030,50 +1030,50 @@ namespace QualeVo
             /// Counts the new crash one-shots each replayed step, until the replay reaches the last
             /// recorded frame of the drive, pauses or stops (25 real seconds at most).
             /// </summary>
-            internal IEnumerator bwp()
+            internal IEnumerator CountReplayCrashes()
             {
-                while (RCCP_ReplayDirector.IsActive && playback.Frame < recordEnd - 1L && !bwo.director.IsPaused && Time.realtimeSinceStartup - realStart < 25f)
+                while (RCCP_ReplayDirector.IsActive && playback.Frame < recordEnd - 1L && !probe.director.IsPaused && Time.realtimeSinceStartup - realStart < 25f)
                 {
-                    yield return bwo.waitFixed;
-                    replayCrash += bwo.CountNewCrashSources(seen, audio);
+                    yield return probe.waitFixed;
+                    replayCrash += probe.CountNewCrashSources(seen, audio);
                 }
             }
         }
 
         /// <summary>
-        /// The overlap isolation gate (the state machine gr).
+        /// The overlap isolation gate (the state machine OverlapGateIterator).
         /// </summary>
         private IEnumerator RunOverlapGate()
         {
-            return new gr(0) { cuh = this };
+            return new OverlapGateIterator(0) { owner = this };
         }
 
-        private sealed partial class gr : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class OverlapGateIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
-            private int cuf;
+            private int state;
 
-            private object cug;
+            private object current;
 
-            public RCCP_ReplayProbe cuh;
+            public RCCP_ReplayProbe owner;
 
-            private ep cui;
+            private OverlapGateState closure;
 
-            private RCCP_CarController cuj;
+            private RCCP_CarController template;
 
-            private Vector3 cuk;
+            private Vector3 playerRight;
 
-            private float cul;
+            private float overlapOffset;
 
-            private Vector3 cum;
+            private Vector3 overlapPosition;
 
-            private RCCP_ReplayStartResult cun;
+            private RCCP_ReplayStartResult startResult;
 
-            private float cuo;
+            private float stepSeconds;
 
             [global::System.Diagnostics.DebuggerHidden]
-            public gr(int initialState)
+            public OverlapGateIterator(int initialState)
             {
-                cuf = initialState;
+                state = initialState;
             }
 
             [global::System.Diagnostics.DebuggerHidden]
