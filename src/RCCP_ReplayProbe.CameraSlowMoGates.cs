@@ -291,12 +291,12 @@ namespace QualeVo
 					yield return null;
 				}
 			}
-			bool fe = director.IsCrashSlowMoActive;
+			bool slowedAgainAfterSeek = director.IsCrashSlowMoActive;
 			director.SetPaused(true);
 			// The trigger must fall within the 1.5 s before the impact (less EVENTS_TOLERANCE), no
 			// later than t0. The slowed scale must equal crashSlowMoScale exactly, because the
 			// user speed is 1 here.
-			bool fc = triggered && !manualSlowed
+			bool crashSlowMoOk = triggered && !manualSlowed
 				&& triggerPosition >= t0 - 1.5f - EVENTS_TOLERANCE && triggerPosition <= t0
 				&& shotDuring == RCCP_ReplayDirector.ReplayShot.Impact
 				&& underRig
@@ -310,16 +310,16 @@ namespace QualeVo
 				&& Mathf.Abs(endScale - 1f) < 0.0001f
 				&& endFocus == naturalFocusBefore
 				&& endShot == expectedBack
-				&& fe;
+				&& slowedAgainAfterSeek;
 			Check("replay-camera-crash-slowmo",
-				fc,
+				crashSlowMoOk,
 				"t0=" + t0.ToString("F2") + " s eventSlot=" + eventSlot + " secondSlot=" + secondSlot + " crashSlowMoScale=" + slowScale
 					+ " | manual Chase through the impact slowed=" + manualSlowed
 					+ " | Auto: triggered=" + triggered + " at " + triggerPosition.ToString("F2") + " s (window " + (t0 - 1.5f).ToString("F2") + ".." + t0.ToString("F2") + ") shot " + shotBefore + " -> " + shotDuring + " focus " + focusBefore + " -> " + focusDuring
 					+ " timeScale=" + scaleDuring + " cameraUnderRig=" + underRig + " fov=" + fovDuring.ToString("F1") + " impactCamera " + impactCameraPosition.ToString("F2") + " insideGeometry=" + impactCameraInside + " hiddenFromCar=" + impactCameraHidden
 					+ " | natural end: triggered=" + naturalTriggered + " ended at " + endPosition.ToString("F2") + " s (>= " + (t0 + 1f).ToString("F2") + ") timeScale=" + endScale
 						+ " focus " + naturalFocusBefore + " -> " + endFocus + " shot " + naturalShotBefore + " -> " + endShot + " (expected " + expectedBack + ")"
-					+ " | seek back under Chase, then Auto: slowed again=" + fe,
+					+ " | seek back under Chase, then Auto: slowed again=" + slowedAgainAfterSeek,
 				"Auto does not cut to Impact / focus the impact's car / slow the replay 1.5 s before a timeline impact, the Impact camera sits inside geometry or cannot be seen from the car (SelectImpactShot's camera → anchor test passes a candidate inside a wall), the slowed timeScale is not crashSlowMoScale × the user speed, the slow motion does not end 1 s after the impact with the user speed, previous focus and previous shot restored, a shot chosen by hand still slows the replay (slow motion belongs to the Auto Director only), or a crash that has slowed once is never slowed again after a seek back made while a hand-picked shot was on screen.");
 
 			Check("replay-camera-slowmo-composition",
@@ -447,14 +447,14 @@ namespace QualeVo
 					detail.Append(" " + allocShots[k] + ":not available");
 					continue;
 				}
-				bool shotIndustry = allocBestByShot[k] <= ceiling;
-				allMeasured &= shotIndustry;
-				detail.Append(" " + allocShots[k] + "=" + allocBestByShot[k] + " B (" + (allocBestByShot[k] - baselineMin) + " over floor, " + ((allocBestByShot[k] - baselineMin) / 1000f).ToString("F3") + " B/tick, zero=" + shotIndustry + ")");
+				bool shotQuiet = allocBestByShot[k] <= ceiling;
+				allMeasured &= shotQuiet;
+				detail.Append(" " + allocShots[k] + "=" + allocBestByShot[k] + " B (" + (allocBestByShot[k] - baselineMin) + " over floor, " + ((allocBestByShot[k] - baselineMin) / 1000f).ToString("F3") + " B/tick, zero=" + shotQuiet + ")");
 			}
 			// Auto is restored after the shots were cycled.
 			director.SelectShot(RCCP_ReplayDirector.ReplayShot.Auto);
-			bool fd = instrumentAlive && impactUnavailableOk && allMeasured;
-			Check("replay-camera-alloc-free", fd,
+			bool allocFree = instrumentAlive && impactUnavailableOk && allMeasured;
+			Check("replay-camera-alloc-free", allocFree,
 				"baselineFrameMin=" + baselineMin + " B; control=" + controlBest + " B -> " + controlPerWindow.ToString("F1") + " B/object (instrumentAlive=" + instrumentAlive + "); " + CAMERA_ALLOC_TICKS + " Ticks per amplified frame:" + detail + "; rule: min(amplified) <= min(quiet) + " + ALLOC_TOLERANCE_BYTES + " B",
 				"The camera director allocates per frame: a string built in Tick, a non-NonAlloc physics query, a GetComponent* or FindObjectsByType per frame, boxing, a lambda or closure, or an array created in the per-frame path. Also fails when the positive control is not detected (instrument dead).");
 			}

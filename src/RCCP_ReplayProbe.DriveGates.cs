@@ -181,7 +181,7 @@ namespace QualeVo
             bool flipped = validSteps >= steps * REWIND_MIN_FLIP;
 
             // pin drift: the frame pinned during replayed step i must be the frame recorded after
-            // step i. The journal stores the body state at el == probeStart + i + 1, so pinning an
+            // step i. The journal stores the body state at pinnedFrame == probeStart + i + 1, so pinning an
             // off-by-one frame or a second body mover during the replayed step shows up as a
             // position disagreement.
             double driftSumCm = 0d;
@@ -195,10 +195,10 @@ namespace QualeVo
 
                 // This is the frame recorded after step i, which is the pose the replayed step
                 // must end on.
-                long el = probeStart + i + 1L;
-                if (!journal.Contains(el)) continue;
+                long pinnedFrame = probeStart + i + 1L;
+                if (!journal.Contains(pinnedFrame)) continue;
 
-                RCCP_ReplayVehicleFrame frame = journal.Vehicle(el, slot);
+                RCCP_ReplayVehicleFrame frame = journal.Vehicle(pinnedFrame, slot);
                 if ((frame.flags & RCCP_ReplayVehicleFlags.Present) == 0) continue;
 
                 float posErrCm = (replay.position[i] - frame.position).magnitude * 100f;
@@ -460,24 +460,24 @@ namespace QualeVo
 
             for (int i = 0; i < steps - 1; i++)
             {
-                long el = probeStart + i;
+                long stepFrame = probeStart + i;
                 long nearest = long.MaxValue;
                 // With no events, nearest stays long.MaxValue, so every step counts as away from
                 // impacts.
-                for (int k = 0; k < eventFrames.Count; k++) nearest = System.Math.Min(nearest, System.Math.Abs(eventFrames[k] - el));
+                for (int k = 0; k < eventFrames.Count; k++) nearest = System.Math.Min(nearest, System.Math.Abs(eventFrames[k] - stepFrame));
                 // ENGINE_MIN_AUDIBLE_STEPS doubles as the impact window here. For a window of 5,
                 // an event at frame 100 marks frames 95 to 105 as near.
                 bool near = nearest <= ENGINE_MIN_AUDIBLE_STEPS;
-                if (replay.valid[i] && journal.Contains(el + 1L))
+                if (replay.valid[i] && journal.Contains(stepFrame + 1L))
                 {
-                    RCCP_ReplayVehicleFrame frame = journal.Vehicle(el + 1L, slot);
+                    RCCP_ReplayVehicleFrame frame = journal.Vehicle(stepFrame + 1L, slot);
                     if ((frame.flags & RCCP_ReplayVehicleFlags.Present) != 0)
                     {
                         float driftCm = (replay.position[i] - frame.position).magnitude * 100f;
                         if (driftCm > impactDriftMax)
                         {
                             impactDriftMax = driftCm;
-                            impactFarFrame = el;
+                            impactFarFrame = stepFrame;
                             impactFarNearestFrame = nearest;
                         }
                         if (near) nearDriftMax = Mathf.Max(nearDriftMax, driftCm);

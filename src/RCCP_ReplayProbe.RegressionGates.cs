@@ -16,16 +16,16 @@ namespace QualeVo
         /// </summary>
         private static float TopOf(RCCP_CarController vehicle)
         {
-            float num = vehicle.transform.position.y + 1.5f;
+            float top = vehicle.transform.position.y + 1.5f;
             Collider[] componentsInChildren = vehicle.GetComponentsInChildren<Collider>();
             for (int i = 0; i < componentsInChildren.Length; i++)
             {
                 if (!componentsInChildren[i].isTrigger && !(componentsInChildren[i] is WheelCollider))
                 {
-                    num = Mathf.Max(num, componentsInChildren[i].bounds.max.y);
+                    top = Mathf.Max(top, componentsInChildren[i].bounds.max.y);
                 }
             }
-            return num;
+            return top;
         }
 
         /// <summary>
@@ -712,7 +712,7 @@ namespace QualeVo
         private int CountNewCrashSources(HashSet<AudioSource> seen, RCCP_Audio audio)
         {
             AudioSource[] componentsInChildren = car.GetComponentsInChildren<AudioSource>(includeInactive: true);
-            int num = 0;
+            int count = 0;
             for (int i = 0; i < componentsInChildren.Length; i++)
             {
                 AudioSource audioSource = componentsInChildren[i];
@@ -725,12 +725,12 @@ namespace QualeVo
                 {
                     if (audioClip == audioSource.clip)
                     {
-                        num++;
+                        count++;
                         break;
                     }
                 }
             }
-            return num;
+            return count;
         }
 
         /// <summary>
@@ -804,8 +804,8 @@ namespace QualeVo
             bool provoked = false;
             for (int i = 0; i < director.Buffer.EventCount; i++)
             {
-                RCCP_ReplayEvent rCCP_ReplayEvent = director.Buffer.EventAt(i);
-                if (rCCP_ReplayEvent.frame == currentFrame && rCCP_ReplayEvent.snapshotId >= 0 && director.Capture.GetSnapshot(rCCP_ReplayEvent.snapshotId) == null)
+                RCCP_ReplayEvent replayEvent = director.Buffer.EventAt(i);
+                if (replayEvent.frame == currentFrame && replayEvent.snapshotId >= 0 && director.Capture.GetSnapshot(replayEvent.snapshotId) == null)
                 {
                     provoked = true;
                 }
@@ -816,11 +816,11 @@ namespace QualeVo
                 // call runs cannot cause a second, nested start.
                 trimArmed = false;
                 trimEventFrame = currentFrame;
-                float realtimeSinceStartup = Time.realtimeSinceStartup;
+                float callStart = Time.realtimeSinceStartup;
                 trimResult = director.StartReplay();
                 // The duration of the call is measured in real time, so a start that loops for a
                 // long time shows up in the log even when it finally returns.
-                trimCallMs = (Time.realtimeSinceStartup - realtimeSinceStartup) * 1000f;
+                trimCallMs = (Time.realtimeSinceStartup - callStart) * 1000f;
                 trimMessage = director.LastStartMessage;
                 trimWindowSeconds = ((trimResult == RCCP_ReplayStartResult.Started) ? director.TimelineLength : (-1f));
                 trimCalled = true;
@@ -881,13 +881,13 @@ namespace QualeVo
                 RCCP_ReplayBuffer buffer = director.Buffer;
                 for (int i = 0; i < buffer.EventCount; i++)
                 {
-                    RCCP_ReplayEvent rCCP_ReplayEvent = buffer.EventAt(i);
-                    if (rCCP_ReplayEvent.slot == slot && rCCP_ReplayEvent.frame >= fromFrame && rCCP_ReplayEvent.snapshotId >= 0)
+                    RCCP_ReplayEvent replayEvent = buffer.EventAt(i);
+                    if (replayEvent.slot == slot && replayEvent.frame >= fromFrame && replayEvent.snapshotId >= 0)
                     {
                         wallEventFound = true;
-                        wallEventFrame = rCCP_ReplayEvent.frame;
-                        wallEventSnapshotId = rCCP_ReplayEvent.snapshotId;
-                        wallSnapshotFound = director.Capture.GetSnapshot(rCCP_ReplayEvent.snapshotId) != null;
+                        wallEventFrame = replayEvent.frame;
+                        wallEventSnapshotId = replayEvent.snapshotId;
+                        wallSnapshotFound = director.Capture.GetSnapshot(replayEvent.snapshotId) != null;
                         wallSpeedAtImpact = lastKmh;
                         break;
                     }
@@ -910,13 +910,13 @@ namespace QualeVo
         private GameObject SpawnDropBox()
         {
             float topY = TopOf(car);
-            GameObject gameObject = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            gameObject.name = "RCCP_ReplayProbe_DropBox";
-            gameObject.transform.localScale = new Vector3(0.8f, 0.5f, 0.8f);
-            gameObject.transform.position = new Vector3(0f, topY + 4f, 0f) + Vector3.ProjectOnPlane(car.transform.position + car.transform.forward * 1.2f, Vector3.up);
-            Rigidbody rigidbody = gameObject.AddComponent<Rigidbody>();
+            GameObject box = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            box.name = "RCCP_ReplayProbe_DropBox";
+            box.transform.localScale = new Vector3(0.8f, 0.5f, 0.8f);
+            box.transform.position = new Vector3(0f, topY + 4f, 0f) + Vector3.ProjectOnPlane(car.transform.position + car.transform.forward * 1.2f, Vector3.up);
+            Rigidbody rigidbody = box.AddComponent<Rigidbody>();
             rigidbody.mass = 3000f;
-            return gameObject;
+            return box;
         }
 
         /// <summary>

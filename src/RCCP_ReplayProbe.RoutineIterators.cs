@@ -448,11 +448,11 @@ namespace QualeVo
             [global::System.Diagnostics.DebuggerHidden]
             void IDisposable.Dispose()
             {
-                int num = state;
-                // (uint)(num - 1) <= 1 is true only for states 1 and 2. Together with -3, this
+                int currentState = state;
+                // (uint)(currentState - 1) <= 1 is true only for states 1 and 2. Together with -3, this
                 // means the run is disposed mid-run, so the scene is still restored and the report
                 // still written.
-                if (num == -3 || (uint)(num - 1) <= 1u)
+                if (currentState == -3 || (uint)(currentState - 1) <= 1u)
                 {
                     try
                     {
@@ -583,10 +583,10 @@ namespace QualeVo
             [global::System.Diagnostics.DebuggerHidden]
             void IDisposable.Dispose()
             {
-                int num = state;
+                int currentState = state;
                 // True for states -3 and 1 through 3, which are all the mid-run states of this
                 // three-gate sequence.
-                if (num == -3 || (uint)(num - 1) <= 2u)
+                if (currentState == -3 || (uint)(currentState - 1) <= 2u)
                 {
                     try
                     {
