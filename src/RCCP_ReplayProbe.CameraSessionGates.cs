@@ -36,7 +36,7 @@ namespace QualeVo {
             var result = director.StartReplay();
             bool started = result == RCCP_ReplayStartResult.Started;
 
-            // Ruling R25: a director shot puts the camera into CameraMode.REPLAY under a
+            // A director shot puts the camera into CameraMode.REPLAY under a
             // dedicated rig, so moving shots never move the director itself.
             var cameraDirector = director.CameraDirector;
             string tvDiag = "not started";

@@ -30,12 +30,12 @@ namespace QualeVo
             cam.tPSMode = RCCP_Camera.TPSMode.TPS2;
 
             // Put the car back on its home drop before the drive.
-            if (t12HomeValid)
+            if (carHomeValid)
             {
                 // Velocities are zeroed and transforms synced, so the drive starts from rest at
                 // the home pose. The fixed step lets physics take it in.
-                car.Rigid.position = t12HomePosition;
-                car.Rigid.rotation = t12HomeRotation;
+                car.Rigid.position = carHomePosition;
+                car.Rigid.rotation = carHomeRotation;
                 car.Rigid.linearVelocity = Vector3.zero;
                 car.Rigid.angularVelocity = Vector3.zero;
                 Physics.SyncTransforms();
@@ -109,10 +109,10 @@ namespace QualeVo
             yield return null;
 
             // Put the car back on its home drop and the camera back in its own TPS mode.
-            if (t12HomeValid)
+            if (carHomeValid)
             {
-                car.Rigid.position = t12HomePosition;
-                car.Rigid.rotation = t12HomeRotation;
+                car.Rigid.position = carHomePosition;
+                car.Rigid.rotation = carHomeRotation;
                 car.Rigid.linearVelocity = Vector3.zero;
                 car.Rigid.angularVelocity = Vector3.zero;
                 Physics.SyncTransforms();

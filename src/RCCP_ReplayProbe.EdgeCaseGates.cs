@@ -150,30 +150,30 @@ namespace QualeVo
 
         public void RunTask12()
         {
-            StartCoroutine(RunTask12Routine());
+            StartCoroutine(RunEdgeCaseRoutine());
         }
 
 
 
-        IEnumerator RunTask12Gates()
+        IEnumerator RunEdgeCaseGates()
         {
 
 
 
             // Counters are reset before hooking so only logs from these sections are counted.
-            t12Errors = 0;
-            t12Warnings = 0;
-            t12FirstLog = "";
-            HookT12Log();
+            edgeCaseErrors = 0;
+            edgeCaseWarnings = 0;
+            edgeCaseFirstLog = "";
+            HookEdgeCaseLog();
             ClearEarlierSectionObjects();
 
             // The home pose is captured only once, so every later run returns the car to the same
             // spot.
-            if (!t12HomeValid)
+            if (!carHomeValid)
             {
-                t12HomePosition = car.Rigid.position;
-                t12HomeRotation = car.Rigid.rotation;
-                t12HomeValid = true;
+                carHomePosition = car.Rigid.position;
+                carHomeRotation = car.Rigid.rotation;
+                carHomeValid = true;
             }
 
             // Each gate starts from home with any leftover replay stopped, so one gate's failure
@@ -211,55 +211,55 @@ namespace QualeVo
 
 
             Check("replay-t12-no-console-errors",
-                t12Errors == 0,
+                edgeCaseErrors == 0,
                 "errors/exceptions logged during the Task 12 sections (the one exception the rollback " +
-                "gate injects on purpose excluded): " + t12Errors +
-                " (warnings " + t12Warnings + ")" +
-                (t12FirstLog.Length > 0 ? " first: " + t12FirstLog : ""),
+                "gate injects on purpose excluded): " + edgeCaseErrors +
+                " (warnings " + edgeCaseWarnings + ")" +
+                (edgeCaseFirstLog.Length > 0 ? " first: " + edgeCaseFirstLog : ""),
                 "Replay code throws or logs an error on one of the covered paths (refusals, disable / " +
                 "destroy / quit / pause mid-replay, parking, teleport, prop posing, a car joining or a " +
                 "participant destroyed mid-replay, the failed-start rollback, no director).");
 
-            UnhookT12Log();
+            UnhookEdgeCaseLog();
         }
 
         /// <summary>
         /// The flag stops a second subscription, which would count every log twice.
         /// </summary>
-        void HookT12Log()
+        void HookEdgeCaseLog()
         {
-            if (!t12LogHooked)
+            if (!edgeCaseLogHooked)
             {
-                Application.logMessageReceived += OnT12Log;
-                t12LogHooked = true;
+                Application.logMessageReceived += OnEdgeCaseLog;
+                edgeCaseLogHooked = true;
             }
         }
 
-        void UnhookT12Log()
+        void UnhookEdgeCaseLog()
         {
-            if (t12LogHooked)
+            if (edgeCaseLogHooked)
             {
-                Application.logMessageReceived -= OnT12Log;
-                t12LogHooked = false;
+                Application.logMessageReceived -= OnEdgeCaseLog;
+                edgeCaseLogHooked = false;
             }
         }
 
-        void OnT12Log(string condition, string stackTrace, LogType type)
+        void OnEdgeCaseLog(string condition, string stackTrace, LogType type)
         {
 
 
 
             // The marker is filtered before any counting, so the exception the rollback gate
             // injects on purpose is neither counted nor taken as the first log.
-            if (condition != null && condition.Contains(T12_INJECTED_MARKER)) return;
+            if (condition != null && condition.Contains(INJECTED_FAILURE_MARKER)) return;
 
             if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
             {
-                t12Errors++;
+                edgeCaseErrors++;
             }
             else if (type == LogType.Warning)
             {
-                t12Warnings++;
+                edgeCaseWarnings++;
             }
             else
             {
@@ -268,20 +268,20 @@ namespace QualeVo
 
             // Only the first error or warning is kept, cut to 200 characters. A 500-character
             // message keeps its first 200.
-            if (t12FirstLog.Length == 0)
-                t12FirstLog = type + ": " + (condition != null && condition.Length > 200 ? condition.Substring(0, 200) : condition);
+            if (edgeCaseFirstLog.Length == 0)
+                edgeCaseFirstLog = type + ": " + (condition != null && condition.Length > 200 ? condition.Substring(0, 200) : condition);
         }
 
 
 
         /// <summary>
-        /// Undoes everything the Task 12 sections changed. Each field is null-checked and cleared,
+        /// Undoes everything the edge-case sections changed. Each field is null-checked and cleared,
         /// so a second call does nothing.
         /// </summary>
-        void RestoreTask12Section()
+        void RestoreEdgeCaseSection()
         {
 
-            UnhookT12Log();
+            UnhookEdgeCaseLog();
 
             if (skidLodForced != null)
             {
@@ -289,46 +289,46 @@ namespace QualeVo
                 skidLodForced = null;
             }
 
-            if (t12ThrowingHandler != null)
+            if (throwingRepairHandler != null)
             {
-                RCCP_Events.OnRCCPRepaired -= t12ThrowingHandler;
-                t12ThrowingHandler = null;
+                RCCP_Events.OnRCCPRepaired -= throwingRepairHandler;
+                throwingRepairHandler = null;
             }
 
             // The scratch director's replay is stopped before its object is destroyed.
-            if (t12ScratchDirector != null)
+            if (scratchDirector != null)
             {
-                t12ScratchDirector.StopReplay();
-                Destroy(t12ScratchDirector.gameObject);
-                t12ScratchDirector = null;
+                scratchDirector.StopReplay();
+                Destroy(scratchDirector.gameObject);
+                scratchDirector = null;
             }
 
-            if (t12DisabledDirector != null)
+            if (disabledDirector != null)
             {
-                t12DisabledDirector.enabled = true;
-                t12DisabledDirector = null;
+                disabledDirector.enabled = true;
+                disabledDirector = null;
             }
 
-            if (t12DeactivatedDirector != null)
+            if (deactivatedDirectorHost != null)
             {
-                t12DeactivatedDirector.SetActive(true);
-                t12DeactivatedDirector = null;
+                deactivatedDirectorHost.SetActive(true);
+                deactivatedDirectorHost = null;
             }
 
-            if (t12DisabledSolver != null)
+            if (disabledSolver != null)
             {
-                t12DisabledSolver.enabled = true;
-                t12DisabledSolver = null;
+                disabledSolver.enabled = true;
+                disabledSolver = null;
             }
 
             // Destroy is deferred to the end of the frame, so the recorder is set to Neutral now
             // rather than staying in Record until then.
-            if (t12Recorder != null)
+            if (legacyRecorderHost != null)
             {
-                RCCP_Recorder recorder = t12Recorder.GetComponent<RCCP_Recorder>();
+                RCCP_Recorder recorder = legacyRecorderHost.GetComponent<RCCP_Recorder>();
                 if (recorder != null) recorder.mode = RCCP_Recorder.RecorderMode.Neutral;
-                Destroy(t12Recorder);
-                t12Recorder = null;
+                Destroy(legacyRecorderHost);
+                legacyRecorderHost = null;
             }
 
 
@@ -347,13 +347,13 @@ namespace QualeVo
 
             // Entries already destroyed read as null and are skipped. Deactivating first removes
             // the object from play for the rest of the frame, since Destroy only lands later.
-            for (int i = 0; i < t12Spawned.Count; i++)
+            for (int i = 0; i < spawnedObjects.Count; i++)
             {
-                if (t12Spawned[i] == null) continue;
-                t12Spawned[i].SetActive(false);
-                Destroy(t12Spawned[i]);
+                if (spawnedObjects[i] == null) continue;
+                spawnedObjects[i].SetActive(false);
+                Destroy(spawnedObjects[i]);
             }
-            t12Spawned.Clear();
+            spawnedObjects.Clear();
         }
 
         void ClearEarlierSectionObjects()
@@ -404,7 +404,7 @@ namespace QualeVo
         {
             if (RCCP_ReplayDirector.IsActive && director != null) director.StopReplay();
 
-            if (t12HomeValid) PlaceBody(car, t12HomePosition, t12HomeRotation);
+            if (carHomeValid) PlaceBody(car, carHomePosition, carHomeRotation);
 
             controlHandle = car.Inputs.AcquireControl(this, true);
             yield return WaitGameSeconds(1f, true);
@@ -417,12 +417,12 @@ namespace QualeVo
         /// The offset is in the car's local space, but height is forced to 0.3 m above the car's
         /// pivot. (9, 0, 0) spawns 9 m to its right. Spawned cars are tracked for cleanup.
         /// </summary>
-        RCCP_CarController SpawnT12Car(RCCP_CarController template, Vector3 localOffset)
+        RCCP_CarController SpawnTrackedCar(RCCP_CarController template, Vector3 localOffset)
         {
             Vector3 position = car.transform.TransformPoint(localOffset);
             position.y = car.transform.position.y + 0.3f;
             RCCP_CarController result = RCCP.SpawnRCC(template, position, car.transform.rotation, false, false, true);
-            if (result != null) t12Spawned.Add(result.gameObject);
+            if (result != null) spawnedObjects.Add(result.gameObject);
             return result;
         }
 
@@ -461,7 +461,7 @@ namespace QualeVo
         }
 
         /// <summary>
-        /// Removing the object from the list keeps RestoreTask12Section from destroying it a second
+        /// Removing the object from the list keeps RestoreEdgeCaseSection from destroying it a second
         /// time.
         /// </summary>
         static void DestroyTracked(List<GameObject> tracked, GameObject go)
@@ -484,17 +484,17 @@ namespace QualeVo
 
             // Every refusal must leave timeScale as it found it.
             float preScale = Time.timeScale;
-            int warningsBefore = t12Warnings;
-            // t12DisabledDirector is set while the director is off, so RestoreTask12Section can
+            int warningsBefore = edgeCaseWarnings;
+            // disabledDirector is set while the director is off, so RestoreEdgeCaseSection can
             // re-enable it.
             director.enabled = false;
-            t12DisabledDirector = director;
+            disabledDirector = director;
             // Goes through the facade. Exactly one new warning is expected, counted by the log
-            // hook installed in RunTask12Gates.
+            // hook installed in RunEdgeCaseGates.
             RCCP_ReplayStartResult noDirector = RCCP.StartReplay();
-            int warningsFresh = t12Warnings - warningsBefore;
+            int warningsFresh = edgeCaseWarnings - warningsBefore;
             director.enabled = true;
-            t12DisabledDirector = null;
+            disabledDirector = null;
             bool gateA = noDirector == RCCP_ReplayStartResult.NoDirector &&
                          warningsFresh == 1 &&
                          !RCCP_ReplayDirector.IsActive;
@@ -543,14 +543,14 @@ namespace QualeVo
             if (photoMode == null)
             {
                 fakePhotoModeObject = new GameObject("RCCP_ReplayProbe_T12PhotoMode");
-                t12Spawned.Add(fakePhotoModeObject);
+                spawnedObjects.Add(fakePhotoModeObject);
                 photoMode = fakePhotoModeObject.AddComponent<RCCP_PhotoMode>();
             }
             photoMode.EnterPhotoMode();
             bool photoOn = RCCP_PhotoMode.IsActive;
             RCCP_ReplayStartResult duringPhoto = director.StartReplay();
             photoMode.ExitPhotoMode();
-            if (fakePhotoModeObject != null) DestroyTracked(t12Spawned, fakePhotoModeObject);
+            if (fakePhotoModeObject != null) DestroyTracked(spawnedObjects, fakePhotoModeObject);
             bool gateC = photoOn &&
                          duringPhoto == RCCP_ReplayStartResult.PhotoModeActive &&
                          !RCCP_ReplayDirector.IsActive &&
@@ -571,9 +571,9 @@ namespace QualeVo
                 // mode is set.
                 if (recorder == null)
                 {
-                    t12Recorder = new GameObject("RCCP_ReplayProbe_LegacyRecorder");
-                    t12Recorder.transform.SetParent(addons.transform, false);
-                    recorder = t12Recorder.AddComponent<RCCP_Recorder>();
+                    legacyRecorderHost = new GameObject("RCCP_ReplayProbe_LegacyRecorder");
+                    legacyRecorderHost.transform.SetParent(addons.transform, false);
+                    recorder = legacyRecorderHost.AddComponent<RCCP_Recorder>();
                     created = true;
                     yield return null;
 
@@ -585,8 +585,8 @@ namespace QualeVo
                 recorder.mode = modeBefore;
                 if (created)
                 {
-                    Destroy(t12Recorder);
-                    t12Recorder = null;
+                    Destroy(legacyRecorderHost);
+                    legacyRecorderHost = null;
                     // Clears the host's reference to the temporary recorder just destroyed.
                     addons.Recorder = null;
                 }
@@ -631,9 +631,9 @@ namespace QualeVo
         /// Snapshot used to compare world state before and after a replay. Fields for a null car or
         /// prop keep their defaults; damageFilter reads 0 without Damage.
         /// </summary>
-        T12WorldState ReadWorld(RCCP_CarController other, Rigidbody prop, Collider a, Collider b)
+        WorldSnapshot ReadWorld(RCCP_CarController other, Rigidbody prop, Collider a, Collider b)
         {
-            T12WorldState state = new T12WorldState();
+            WorldSnapshot state = new WorldSnapshot();
             state.active = RCCP_ReplayDirector.IsActive;
             state.timeScale = Time.timeScale;
             state.audioPause = AudioListener.pause;
@@ -662,7 +662,7 @@ namespace QualeVo
         /// Positions match within 0.0001 m; every other field must be exactly equal. An empty diff
         /// means the states are the same.
         /// </summary>
-        static bool SameWorld(T12WorldState x, T12WorldState y, out string diff)
+        static bool SameWorld(WorldSnapshot x, WorldSnapshot y, out string diff)
         {
             StringBuilder sb = new StringBuilder();
             if (x.active != y.active) sb.Append(" active " + x.active + "->" + y.active);
@@ -692,13 +692,13 @@ namespace QualeVo
         /// </summary>
         IEnumerator RunLifecycleGates()
         {
-            RCCP_CarController other = SpawnT12Car(SecondCarTemplate(), new Vector3(9f, 0f, 0f));
+            RCCP_CarController other = SpawnTrackedCar(SecondCarTemplate(), new Vector3(9f, 0f, 0f));
 
             GameObject cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
             cube.name = "RCCP_ReplayProbe_T12Cube";
             cube.transform.position = car.transform.position - car.transform.right * 7f + Vector3.up * 0.6f;
             Rigidbody cubeBody = cube.AddComponent<Rigidbody>();
-            t12Spawned.Add(cube);
+            spawnedObjects.Add(cube);
             // Waits until the second car is captured and at least 2 s are recorded, capped at 8 s.
             yield return WaitSlotted(other, 2f, 8f);
 
@@ -717,10 +717,10 @@ namespace QualeVo
                 if (c == 1)
                 {
                     director.enabled = false;
-                    t12DisabledDirector = director;
+                    disabledDirector = director;
                     GameObject scratchObject = new GameObject("RCCP_ReplayProbe_T12ScratchDirector");
-                    t12ScratchDirector = scratchObject.AddComponent<RCCP_ReplayDirector>();
-                    target = t12ScratchDirector;
+                    scratchDirector = scratchObject.AddComponent<RCCP_ReplayDirector>();
+                    target = scratchDirector;
                     yield return WaitSlotted(other, 2f, 8f);
                 }
                 else
@@ -728,11 +728,11 @@ namespace QualeVo
                     yield return WaitGameSeconds(1.5f, false);
                 }
 
-                T12WorldState pre = ReadWorld(other, cubeBody, carCollider, otherCollider);
+                WorldSnapshot pre = ReadWorld(other, cubeBody, carCollider, otherCollider);
                 RCCP_ReplayStartResult result = target.StartReplay();
                 yield return null;
                 yield return null;
-                T12WorldState during = ReadWorld(other, cubeBody, carCollider, otherCollider);
+                WorldSnapshot during = ReadWorld(other, cubeBody, carCollider, otherCollider);
                 // A start only counts as frozen when the prop is kinematic, the car is locked and
                 // the collision pair is ignored.
                 bool frozen = during.active && during.propKinematic && during.carLocked && during.pairIgnored;
@@ -744,7 +744,7 @@ namespace QualeVo
                     // The world is read in the same call right after disabling, so the restore has
                     // to happen inside OnDisable itself and not on a later frame.
                     target.enabled = false;
-                    T12WorldState after = ReadWorld(other, cubeBody, carCollider, otherCollider);
+                    WorldSnapshot after = ReadWorld(other, cubeBody, carCollider, otherCollider);
                     same = SameWorld(pre, after, out why);
                     target.enabled = true;
                 }
@@ -753,19 +753,19 @@ namespace QualeVo
                     // DestroyImmediate makes the scratch director's OnDestroy run now instead of
                     // at the end of the frame, so the world read on the next line already reflects
                     // its restore.
-                    DestroyImmediate(t12ScratchDirector.gameObject);
-                    t12ScratchDirector = null;
-                    T12WorldState after = ReadWorld(other, cubeBody, carCollider, otherCollider);
+                    DestroyImmediate(scratchDirector.gameObject);
+                    scratchDirector = null;
+                    WorldSnapshot after = ReadWorld(other, cubeBody, carCollider, otherCollider);
                     same = SameWorld(pre, after, out why);
                     director.enabled = true;
-                    t12DisabledDirector = null;
+                    disabledDirector = null;
                 }
                 else if (c == 2)
                 {
                     // SendMessage invokes the director's own handler without quitting the player,
                     // which lets the quit path be checked and the session continue.
                     target.SendMessage("OnApplicationQuit");
-                    T12WorldState after = ReadWorld(other, cubeBody, carCollider, otherCollider);
+                    WorldSnapshot after = ReadWorld(other, cubeBody, carCollider, otherCollider);
                     same = SameWorld(pre, after, out why);
                 }
                 else
@@ -778,7 +778,7 @@ namespace QualeVo
                     target.SendMessage("OnApplicationPause", false);
                     bool pausedAfterResume = target.IsPaused;
                     target.StopReplay();
-                    T12WorldState after = ReadWorld(other, cubeBody, carCollider, otherCollider);
+                    WorldSnapshot after = ReadWorld(other, cubeBody, carCollider, otherCollider);
                     bool worldSame = SameWorld(pre, after, out why);
                     same = pausedByAppEvent && worldSame;
                     why = "paused=" + pausedByAppEvent + " stillPausedAfterResumeFocus=" + pausedAfterResume +
@@ -794,8 +794,8 @@ namespace QualeVo
                               " restored=" + same + (why.Length > 0 ? " [" + why + "]" : ""));
             }
 
-            DestroyTracked(t12Spawned, cube);
-            if (other != null) DestroyTracked(t12Spawned, other.gameObject);
+            DestroyTracked(spawnedObjects, cube);
+            if (other != null) DestroyTracked(spawnedObjects, other.gameObject);
 
 
 
@@ -821,7 +821,7 @@ namespace QualeVo
             pillar.transform.position = car.transform.position + car.transform.forward * 6f + car.transform.right * 3f + Vector3.up * 1f;
             Rigidbody pillarBody = pillar.AddComponent<Rigidbody>();
             pillarBody.mass = 20f;
-            t12Spawned.Add(pillar);
+            spawnedObjects.Add(pillar);
             // A push at its top topples it, so the recorded frames move.
             yield return WaitGameSeconds(1.2f, false);
             pillarBody.AddForceAtPosition(car.transform.forward * 150f, pillar.transform.position + Vector3.up, ForceMode.Impulse);
@@ -860,7 +860,7 @@ namespace QualeVo
             if (RCCP_ReplayDirector.IsActive)
                 director.StopReplay();
             bool restored = !pillarBody.isKinematic && (pillarBody.position - livePosition).magnitude < 0.001f;
-            DestroyTracked(t12Spawned, pillar);
+            DestroyTracked(spawnedObjects, pillar);
 
             // The posed prop is checked where it stands after the step's physics, so a kinematic
             // body held on the recorded even frame differs from it by less than a centimetre.
@@ -953,10 +953,10 @@ namespace QualeVo
         /// </summary>
         IEnumerator RunMidReplayJoinGate()
         {
-            RCCP_CarController doomed = SpawnT12Car(SecondCarTemplate(), new Vector3(9f, 0f, 0f));
+            RCCP_CarController doomed = SpawnTrackedCar(SecondCarTemplate(), new Vector3(9f, 0f, 0f));
             yield return WaitSlotted(doomed, 1.5f, 8f);
             bool doomedSlotted = doomed != null && director.Capture.SlotOf(doomed) >= 0;
-            int errorsBefore = t12Errors;
+            int errorsBefore = edgeCaseErrors;
 
             RCCP_ReplayStartResult result = director.StartReplay();
             bool started = result == RCCP_ReplayStartResult.Started;
@@ -966,13 +966,13 @@ namespace QualeVo
             {
                 director.Seek(0f);
                 director.SetPaused(false);
-                joined = SpawnT12Car(SecondCarTemplate(), new Vector3(-9f, 0f, 0f));
+                joined = SpawnTrackedCar(SecondCarTemplate(), new Vector3(-9f, 0f, 0f));
                 yield return WaitGameSeconds(0.5f, false);
                 joinedUnrecorded = joined != null && director.Capture.SlotOf(joined) < 0;
                 joinedFree = joined != null && !joined.Rigid.isKinematic && !joined.Inputs.ReplayLocked && !joined.replaySuppressLiveContacts;
 
                 if (doomed != null)
-                    DestroyTracked(t12Spawned, doomed.gameObject);
+                    DestroyTracked(spawnedObjects, doomed.gameObject);
                 yield return null;
                 float before = director.TimelinePosition;
                 yield return WaitGameSeconds(0.5f, false);
@@ -982,9 +982,9 @@ namespace QualeVo
 
             yield return waitFixed;
             bool carLive = !car.Rigid.isKinematic && !car.Inputs.ReplayLocked && !RCCP_ReplayDirector.IsActive;
-            int errors = t12Errors - errorsBefore;
+            int errors = edgeCaseErrors - errorsBefore;
             if (joined != null)
-                DestroyTracked(t12Spawned, joined.gameObject);
+                DestroyTracked(spawnedObjects, joined.gameObject);
 
             Check("replay-mid-replay-join",
                 started && doomedSlotted && joinedUnrecorded && joinedFree && keptPlaying && carLive && errors == 0,
@@ -1002,7 +1002,7 @@ namespace QualeVo
         IEnumerator RunSnapshotPerCarAndRollbackGates()
         {
             float savedBudget = director.damageSnapshotBudgetMB;
-            RCCP_CarController other = SpawnT12Car(SecondCarTemplate(), new Vector3(0f, 0f, 14f));
+            RCCP_CarController other = SpawnTrackedCar(SecondCarTemplate(), new Vector3(0f, 0f, 14f));
             yield return WaitSlotted(other, 1f, 8f);
             director.damageSnapshotBudgetMB = TRIM_PROBE_BUDGET_MB;
 
@@ -1043,30 +1043,30 @@ namespace QualeVo
             if (solver != null && solver.enabled)
             {
                 solver.enabled = false;
-                t12DisabledSolver = solver;
+                disabledSolver = solver;
             }
 
-            t12ThrowingHandler = vehicle => throw new System.InvalidOperationException(T12_INJECTED_MARKER + " (repair listener)");
-            RCCP_Events.OnRCCPRepaired += t12ThrowingHandler;
-            T12WorldState pre = ReadWorld(other, null, carCollider, otherCollider);
+            throwingRepairHandler = vehicle => throw new System.InvalidOperationException(INJECTED_FAILURE_MARKER + " (repair listener)");
+            RCCP_Events.OnRCCPRepaired += throwingRepairHandler;
+            WorldSnapshot pre = ReadWorld(other, null, carCollider, otherCollider);
             RCCP_ReplayStartResult result = director.StartReplay();
-            T12WorldState after = ReadWorld(other, null, carCollider, otherCollider);
-            RCCP_Events.OnRCCPRepaired -= t12ThrowingHandler;
-            t12ThrowingHandler = null;
-            if (t12DisabledSolver != null)
+            WorldSnapshot after = ReadWorld(other, null, carCollider, otherCollider);
+            RCCP_Events.OnRCCPRepaired -= throwingRepairHandler;
+            throwingRepairHandler = null;
+            if (disabledSolver != null)
             {
-                t12DisabledSolver.enabled = true;
-                t12DisabledSolver = null;
+                disabledSolver.enabled = true;
+                disabledSolver = null;
             }
 
             bool same = SameWorld(pre, after, out string why);
             Check("replay-failed-start-rollback",
-                result == RCCP_ReplayStartResult.Failed && !RCCP_ReplayDirector.IsActive && same && director.LastStartMessage.Contains(T12_INJECTED_MARKER),
+                result == RCCP_ReplayStartResult.Failed && !RCCP_ReplayDirector.IsActive && same && director.LastStartMessage.Contains(INJECTED_FAILURE_MARKER),
                 "result=" + result + " '" + director.LastStartMessage + "' world as before=" + same + (why.Length > 0 ? " [" + why + "]" : ""),
                 "An exception during StartReplay leaves the world frozen (time, input lock, collision pairs, kinematic bodies, contact gate) or a replay half running, instead of rolling back to the live state and returning Failed.");
 
             if (other != null)
-                DestroyTracked(t12Spawned, other.gameObject);
+                DestroyTracked(spawnedObjects, other.gameObject);
             RCCP.Repair(car);
         }
 
@@ -1080,11 +1080,11 @@ namespace QualeVo
             box.name = "RCCP_ReplayProbe_PurgedProp";
             box.transform.position = car.transform.position + car.transform.right * 5f + Vector3.up * 0.6f;
             Rigidbody body = box.AddComponent<Rigidbody>();
-            t12Spawned.Add(box);
+            spawnedObjects.Add(box);
             yield return WaitGameSeconds(2f, false);
 
             bool listed = System.Array.IndexOf(director.Capture.Props, body) >= 0;
-            int errorsBefore = t12Errors;
+            int errorsBefore = edgeCaseErrors;
             RCCP_ReplayStartResult result = director.StartReplay();
             bool keptPlaying = false;
             if (result == RCCP_ReplayStartResult.Started)
@@ -1092,7 +1092,7 @@ namespace QualeVo
                 director.Seek(0f);
                 director.SetPaused(false);
                 yield return WaitGameSeconds(0.3f, false);
-                DestroyTracked(t12Spawned, box);
+                DestroyTracked(spawnedObjects, box);
                 yield return null;
                 float before = director.TimelinePosition;
                 yield return WaitGameSeconds(0.5f, false);
@@ -1105,7 +1105,7 @@ namespace QualeVo
             bool purged = true;
             for (int p = 0; p < director.Capture.Props.Length; p++)
                 if (ReferenceEquals(director.Capture.Props[p], body)) purged = false;
-            int errors = t12Errors - errorsBefore;
+            int errors = edgeCaseErrors - errorsBefore;
             bool carLive = !car.Rigid.isKinematic && !car.Inputs.ReplayLocked;
 
             Check("replay-prop-purge",

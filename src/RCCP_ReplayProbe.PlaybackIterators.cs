@@ -402,7 +402,7 @@ namespace QualeVo
                     case 1:
                         state = -1;
                         frameBeforeSpawn = probe.director.Buffer.NextFrame;
-                        secondCar = probe.SpawnT12Car(probe.SecondCarTemplate(), new Vector3(9f, 0f, 6f));
+                        secondCar = probe.SpawnTrackedCar(probe.SecondCarTemplate(), new Vector3(9f, 0f, 6f));
                         current = probe.WaitSlotted(secondCar, 1.5f, 8f);
                         state = 2;
                         return true;
@@ -546,7 +546,7 @@ namespace QualeVo
                             // the teleport had cut the whole buffer, the window would begin after
                             // the teleport and this would fail.
                             bool playerWindowKept = playerFirstAfter == playerFirstBefore && windowStart <= frameBeforeSpawn;
-                            DestroyTracked(probe.t12Spawned, secondCar.gameObject);
+                            DestroyTracked(probe.spawnedObjects, secondCar.gameObject);
                             probe.Check("replay-parking-and-teleport", result == RCCP_ReplayStartResult.Started && slotRestarted && playerWindowKept && parkedAtWindowStart && parkedBeforeTeleport && pinnedAfterTeleport && parkedAfterRewind && kinematicAfter == kinematicLive, "window starts at " + windowStart + " (player recording from " + playerFirstBefore + "->" + playerFirstAfter + ", must not move; window must start <= " + frameBeforeSpawn + ") | second car slot " + secondSlot + ": first frame at spawn " + secondFirstAtSpawn + ", teleported 40 m at " + teleportFrame + " -> slot first frame " + scope.otherFirstAfter + " (per-slot restart=" + slotRestarted + ") | at window start parked=" + parkedAtWindowStart + " (" + depthUnder.ToString("F0") + " m under) | between spawn and teleport parked=" + parkedBeforeTeleport + " | after the teleport present & pinned=" + pinnedAfterTeleport + " (error " + pinError.ToString("F3") + " cm, limit < " + 2f.ToString() + ") | rewound by stepping to frame " + rewoundFrame + " (before the restart) parked=" + parkedAfterRewind + " | isKinematic live " + kinematicLive + " -> after exit " + kinematicAfter + " result=" + result, "A slot absent for part of the window is not parked (it simulates freely, or hangs where it was), is not unparked at its first present frame (or comes back kinematic), or a teleported car cuts the WHOLE buffer (the player's window is truncated) instead of restarting only its own slot; or the parked car is not restored to its live state on exit.");
                         }
                         return false;

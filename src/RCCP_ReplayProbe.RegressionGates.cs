@@ -111,11 +111,11 @@ namespace QualeVo
         }
 
         /// <summary>
-        /// The fix-round gates run one after another. Each one skips itself when a replay is still
+        /// The regression gates run one after another. Each one skips itself when a replay is still
         /// active, so a gate that leaves a replay running turns the later gates into skips instead
         /// of false results.
         /// </summary>
-        private IEnumerator RunFixRoundGates()
+        private IEnumerator RunRegressionGates()
         {
             yield return RunPhotoModeTimeScaleGate();
             yield return RunMidShiftGate();

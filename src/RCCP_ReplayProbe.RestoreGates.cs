@@ -826,9 +826,9 @@ namespace QualeVo
 				yield break;
 			}
 
-			t12HomePosition = car.Rigid.position;
-			t12HomeRotation = car.Rigid.rotation;
-			t12HomeValid = true;
+			carHomePosition = car.Rigid.position;
+			carHomeRotation = car.Rigid.rotation;
+			carHomeValid = true;
 			DisableAIForRun();
 			EnsureDirector();
 			try
@@ -845,7 +845,7 @@ namespace QualeVo
 
 		public void RunCodexRound3Only()
 		{
-			StartCoroutine(RunCodexRound3OnlyRoutine());
+			StartCoroutine(RunPinchDebrisLatchGatesRoutine());
 		}
 
 		public void RunCameraScrubOnly()

@@ -88,9 +88,9 @@ namespace QualeVo
                                 }
                                 // Store the car's starting pose before any gate moves it, and mark
                                 // it valid so it can be put back afterwards.
-                                probe.t12HomePosition = probe.car.Rigid.position;
-                                probe.t12HomeRotation = probe.car.Rigid.rotation;
-                                probe.t12HomeValid = true;
+                                probe.carHomePosition = probe.car.Rigid.position;
+                                probe.carHomeRotation = probe.car.Rigid.rotation;
+                                probe.carHomeValid = true;
                                 probe.DisableAIForRun();
                                 probe.EnsureDirector();
                                 // State -3 marks the body as running a nested coroutine. It is set
@@ -557,7 +557,7 @@ namespace QualeVo
         /// <summary>
         /// Runs only the drag-surface, wheel-debris and restore-latch gates, then restores and reports (the state machine PinchDebrisLatchGatesIterator).
         /// </summary>
-        private IEnumerator RunCodexRound3OnlyRoutine()
+        private IEnumerator RunPinchDebrisLatchGatesRoutine()
         {
             return new PinchDebrisLatchGatesIterator(0) { probe = this };
         }

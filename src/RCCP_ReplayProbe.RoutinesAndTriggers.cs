@@ -19,7 +19,7 @@ namespace QualeVo {
 			[FieldOffset(0)] public int bits;
 		}
 
-		struct T12WorldState {
+		struct WorldSnapshot {
 			public bool active;
 			public float timeScale;
 			public bool audioPause;
@@ -65,7 +65,7 @@ namespace QualeVo {
 				WriteReport();
 			}
 		}
-		IEnumerator RunTask12Routine() {
+		IEnumerator RunEdgeCaseRoutine() {
 			results.Clear();
 			waitTimeouts.Clear();
 			metrics.Clear();
@@ -81,16 +81,16 @@ namespace QualeVo {
 
 			// Home pose is captured before AI is disabled and any gate moves the car, so restore
 			// can return it here.
-			t12HomePosition = car.Rigid.position;
-			t12HomeRotation = car.Rigid.rotation;
-			t12HomeValid = true;
+			carHomePosition = car.Rigid.position;
+			carHomeRotation = car.Rigid.rotation;
+			carHomeValid = true;
 			DisableAIForRun();
 			EnsureDirector();
 
 			try {
 				yield return WaitGameSeconds(1.5f);
 
-				yield return RunTask12Gates();
+				yield return RunEdgeCaseGates();
 			} finally {
 				RestoreAll();
 				WriteReport();

@@ -227,9 +227,9 @@ namespace QualeVo
 
             // The home pose is stored before any gate moves the car, so later gates can return it
             // here.
-            t12HomePosition = car.Rigid.position;
-            t12HomeRotation = car.Rigid.rotation;
-            t12HomeValid = true;
+            carHomePosition = car.Rigid.position;
+            carHomeRotation = car.Rigid.rotation;
+            carHomeValid = true;
 
             DisableAIForRun();
             EnsureDirector();
@@ -240,12 +240,12 @@ namespace QualeVo
                 yield return RunPlaybackGates();
                 yield return RunOverlapGate();
                 yield return RunDamageBaseGate();
-                yield return RunFixRoundGates();
+                yield return RunRegressionGates();
                 yield return RunClipGates();
                 yield return RunCameraGates();
                 yield return RunCameraPausedScrubGate();
                 yield return RunUIGates();
-                yield return RunTask12Gates();
+                yield return RunEdgeCaseGates();
                 yield return RunRestoreFidelityGate();
                 yield return RunRestoreDetachedWheelGate();
                 yield return RunDragSurfacePinchGate();

@@ -143,8 +143,8 @@ namespace QualeVo
         string teardownFirstError = "";
         float uiSavedAutoHide = -1f;
         string uiFirstLog = "";
-        string t12FirstLog = "";
-        readonly List<GameObject> t12Spawned = new List<GameObject>();
+        string edgeCaseFirstLog = "";
+        readonly List<GameObject> spawnedObjects = new List<GameObject>();
 
         /// <summary>
         /// Optional tag for the written report's file name. RunFleet sets it per vehicle.
@@ -166,12 +166,12 @@ namespace QualeVo
         {
             GameObject host = director.gameObject;
             host.SetActive(false);
-            t12DeactivatedDirector = host;
+            deactivatedDirectorHost = host;
             yield return null;
 
             bool currentNull = RCCP_ReplayDirector.Current == null;
-            int errorsBefore = t12Errors;
-            int warningsBefore = t12Warnings;
+            int errorsBefore = edgeCaseErrors;
+            int warningsBefore = edgeCaseWarnings;
 
             controlHandle = car.Inputs.AcquireControl(this, true);
             float t0 = Time.time;
@@ -198,9 +198,9 @@ namespace QualeVo
             yield return WaitGameSeconds(1f, true, null);
             ReleaseControl();
 
-            int driveErrors = t12Errors - errorsBefore;
-            int driveWarnings = t12Warnings - warningsBefore;
-            string firstLog = t12FirstLog;
+            int driveErrors = edgeCaseErrors - errorsBefore;
+            int driveWarnings = edgeCaseWarnings - warningsBefore;
+            string firstLog = edgeCaseFirstLog;
 
             RCCP_UI_ReplayPanel panel = Object.FindAnyObjectByType<RCCP_UI_ReplayPanel>(FindObjectsInactive.Include);
             // A missing panel or missing button counts as hidden.
@@ -208,19 +208,19 @@ namespace QualeVo
 
             // Warnings are counted around each call separately. StartReplay must warn exactly once
             // and StopReplay not at all.
-            int warningsBeforeFacade = t12Warnings;
+            int warningsBeforeFacade = edgeCaseWarnings;
             RCCP_ReplayStartResult facade = RCCP.StartReplay();
-            int facadeWarnings = t12Warnings - warningsBeforeFacade;
+            int facadeWarnings = edgeCaseWarnings - warningsBeforeFacade;
 
-            int warningsBeforeStop = t12Warnings;
+            int warningsBeforeStop = edgeCaseWarnings;
             RCCP.StopReplay();
-            int stopWarnings = t12Warnings - warningsBeforeStop;
+            int stopWarnings = edgeCaseWarnings - warningsBeforeStop;
             bool inactive = !RCCP.IsReplayActive;
 
             // The host is reactivated before the check and a frame passes, so the director can
             // become Current again and the scene is left as found.
             host.SetActive(true);
-            t12DeactivatedDirector = null;
+            deactivatedDirectorHost = null;
             yield return null;
             bool directorBack = RCCP_ReplayDirector.Current == director;
 
@@ -530,7 +530,7 @@ namespace QualeVo
                 director.StopReplay();
 
             RestoreUISection();
-            RestoreTask12Section();
+            RestoreEdgeCaseSection();
 
             Application.logMessageReceived -= OnTeardownLog;
             if (probeTeardownDirector != null)

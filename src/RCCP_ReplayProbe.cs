@@ -185,29 +185,29 @@ namespace QualeVo
         private RCCP_Lod skidLodForced;
         private static FieldInfo skidmarkCountField;
 
-        // ----- Tier-2 exit gate T12 -----
+        // ----- Edge-case gates (refusals, lifecycle, parking, props, rollback, no director) -----
 
         // Marker carried by every deliberately injected exception.
-        private const string T12_INJECTED_MARKER = "RCCP_ReplayProbe injected failure";
+        private const string INJECTED_FAILURE_MARKER = "RCCP_ReplayProbe injected failure";
 
-        private int t12Errors;
-        private int t12Warnings;
-        private bool t12LogHooked;
-        private Vector3 t12HomePosition;
-        private Quaternion t12HomeRotation;
-        private bool t12HomeValid;
-        private GameObject t12Recorder;
-        private RCCP_ReplayDirector t12ScratchDirector;
+        private int edgeCaseErrors;
+        private int edgeCaseWarnings;
+        private bool edgeCaseLogHooked;
+        private Vector3 carHomePosition;
+        private Quaternion carHomeRotation;
+        private bool carHomeValid;
+        private GameObject legacyRecorderHost;
+        private RCCP_ReplayDirector scratchDirector;
 
         // Director that was enabled before the gate, restored afterwards.
-        private RCCP_ReplayDirector t12DisabledDirector;
+        private RCCP_ReplayDirector disabledDirector;
         // Scene director that was active before the gate, put back afterwards.
-        private GameObject t12DeactivatedDirector;
-        private RCCP_DeformationSolver t12DisabledSolver;
-        private RCCP_Events.onRCCPRepaired t12ThrowingHandler;
+        private GameObject deactivatedDirectorHost;
+        private RCCP_DeformationSolver disabledSolver;
+        private RCCP_Events.onRCCPRepaired throwingRepairHandler;
         // Photon state the gate changed, restored so the scene is left exactly as found.
-        private bool t12PhotonRoomCreated;
-        private bool t12PhotonOfflineSaved;
+        private bool photonRoomCreated;
+        private bool photonOfflineSaved;
         private long skidDriveStart;
         private long skidDriveEnd;
         private long skidDriveMarks;
