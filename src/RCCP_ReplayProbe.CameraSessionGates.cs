@@ -104,7 +104,7 @@ namespace QualeVo {
                 director.SelectShot(shot);
                 // Input is applied before the two frames so the orbit and free shots are exercised
                 // while moving, not only at rest.
-                if (shot == RCCP_ReplayDirector.ReplayShot.Orbit) director.OrbitInput(new Vector2(WALL_TARGET_KMH, -10f), 2f);
+                if (shot == RCCP_ReplayDirector.ReplayShot.Orbit) director.OrbitInput(new Vector2(40f, -10f), 2f);
                 if (shot == RCCP_ReplayDirector.ReplayShot.Free) director.FreeInput(new Vector3(0f, 0f, 1f), Vector2.zero);
                 yield return null;
                 yield return null;

@@ -293,14 +293,14 @@ namespace QualeVo
 			}
 			bool slowedAgainAfterSeek = director.IsCrashSlowMoActive;
 			director.SetPaused(true);
-			// The trigger must fall within the 1.5 s before the impact (less EVENTS_TOLERANCE), no
+			// The trigger must fall within the 1.5 s before the impact (less 0.1 s), no
 			// later than t0. The slowed scale must equal crashSlowMoScale exactly, because the
 			// user speed is 1 here.
 			bool crashSlowMoOk = triggered && !manualSlowed
-				&& triggerPosition >= t0 - 1.5f - EVENTS_TOLERANCE && triggerPosition <= t0
+				&& triggerPosition >= t0 - 1.5f - 0.1f && triggerPosition <= t0
 				&& shotDuring == RCCP_ReplayDirector.ReplayShot.Impact
 				&& underRig
-				&& Mathf.Abs(fovDuring - WALL_DISTANCE) < 0.01f
+				&& Mathf.Abs(fovDuring - 30f) < 0.01f
 				&& !impactCameraInside
 				&& !impactCameraHidden
 				&& Mathf.Abs(scaleDuring - slowScale) < 0.0001f

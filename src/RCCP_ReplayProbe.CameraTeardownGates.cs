@@ -215,9 +215,9 @@ namespace QualeVo
             if (cameraSecondCar == null)
             {
                 var template = PrototypeTemplate();
-                // The second car is offset to the player's right by DRIVE_SECONDS and lifted 0.3
+                // The second car is offset to the player's right by 12 m and lifted 0.3
                 // up.
-                cameraSecondCar = RCCP.SpawnRCC(template, car.transform.position + car.transform.right * DRIVE_SECONDS + Vector3.up * 0.3f,
+                cameraSecondCar = RCCP.SpawnRCC(template, car.transform.position + car.transform.right * 12f + Vector3.up * 0.3f,
                     car.transform.rotation, false, false, true);
                 if (cameraSecondCar != null) cameraSecondCar.name = "RCCP_ReplayProbe_SecondCar";
             }
@@ -259,9 +259,9 @@ namespace QualeVo
 
                 float start = Time.time;
                 float realStart = Time.realtimeSinceStartup;
-                // Ends on the first impact, after 8 game seconds, or after WALL_DISTANCE real
+                // Ends on the first impact, after 8 game seconds, or after 30 real
                 // seconds, whichever comes first.
-                while (liveImpacts == 0 && Time.time - start < 8f && Time.realtimeSinceStartup - realStart < WALL_DISTANCE)
+                while (liveImpacts == 0 && Time.time - start < 8f && Time.realtimeSinceStartup - realStart < 30f)
                 {
                     driveInputs.throttleInput = 1f;
                     driveInputs.brakeInput = 0f;

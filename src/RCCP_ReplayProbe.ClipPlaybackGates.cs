@@ -202,7 +202,7 @@ namespace QualeVo {
 				director.StopReplay();
 			}
 			float[] afterStop = CopyZones(car);
-			// The forward seek must dent the car by at least EVENTS_TOLERANCE, or the
+			// The forward seek must dent the car by at least 0.1, or the
 			// backward-seek checks would pass trivially.
 			float provocation = MaxZoneDifference(scrubbedPast, scrubbedStart);
 			float residual = MaxZoneDifference(scrubbedBack, scrubbedStart);
@@ -214,14 +214,14 @@ namespace QualeVo {
 			bool dentSumPreserved = dentSumScrubbed >= 0d &&
 				System.Math.Abs(dentSumScrubbedWrongBase - dentSumScrubbed) <=
 				1e-6 * System.Math.Max(1d, dentSumScrubbed);
-			bool pass = started && provocation >= EVENTS_TOLERANCE && residual <= 1e-3f &&
+			bool pass = started && provocation >= 0.1f && residual <= 1e-3f &&
 				residualAgain <= 1e-3f && misfitInjected && residualWrongBase <= 1e-3f &&
 				misfitAbandoned && clipRigWarnings == 0 && dentSumPreserved && stoppedResidual <= 1e-3f;
 			Check("replay-clip-seek-damage", pass,
 				"result=" + start + " damaging impacts at frames " + firstDamagingFrame + ".." +
 				lastDamagingFrame + " (clip " + clip.frameCount + " frames) | zones clipStart " +
 				Zones(scrubbedStart) + " -> seek past " + Zones(scrubbedPast) + " (provocation " +
-				provocation.ToString("F3") + ", need >= " + EVENTS_TOLERANCE + ") -> seek back " +
+				provocation.ToString("F3") + ", need >= 0.1) -> seek back " +
 				Zones(scrubbedBack) + " (error " + residual.ToString("G3") + ", limit 1e-3) -> seek past again " +
 				Zones(scrubbedPastAgain) + " (error " + residualAgain.ToString("G3") + ") | misfit " +
 				"clip-start snapshot (" + (before != null ? before.ApproximateBytes + " B" : "none") + ") injected=" +
@@ -347,7 +347,7 @@ namespace QualeVo {
 			pass &= control;
 			// Each pass breaks one field of a fresh synthetic clip. Indices from 9 on all use the
 			// default case.
-			for (int i = 0; i < ENGINE_MIN_AUDIBLE_STEPS; i++) {
+			for (int i = 0; i < 10; i++) {
 				RCCP_ReplayClip bad = SyntheticClip();
 				string label;
 				switch (i) {

@@ -178,7 +178,7 @@ namespace QualeVo
             string coverage = "coverage=" + validSteps + "/" + steps;
             // Every gate below requires this coverage fraction. With too few steps valid in both
             // runs, all of them fail together.
-            bool flipped = validSteps >= steps * REWIND_MIN_FLIP;
+            bool flipped = validSteps >= steps * 0.9f;
 
             // pin drift: the frame pinned during replayed step i must be the frame recorded after
             // step i. The journal stores the body state at pinnedFrame == probeStart + i + 1, so pinning an
@@ -465,9 +465,9 @@ namespace QualeVo
                 // With no events, nearest stays long.MaxValue, so every step counts as away from
                 // impacts.
                 for (int k = 0; k < eventFrames.Count; k++) nearest = System.Math.Min(nearest, System.Math.Abs(eventFrames[k] - stepFrame));
-                // ENGINE_MIN_AUDIBLE_STEPS doubles as the impact window here. For a window of 5,
+                // The impact window is 10 frames here. For a window of 5,
                 // an event at frame 100 marks frames 95 to 105 as near.
-                bool near = nearest <= ENGINE_MIN_AUDIBLE_STEPS;
+                bool near = nearest <= 10;
                 if (replay.valid[i] && journal.Contains(stepFrame + 1L))
                 {
                     RCCP_ReplayVehicleFrame frame = journal.Vehicle(stepFrame + 1L, slot);
@@ -527,8 +527,7 @@ namespace QualeVo
             }
 
             AddMetric("drive.impactProximity",
-                "recordedImpacts=" + eventFrames.Count + " (window ±" + ENGINE_MIN_AUDIBLE_STEPS.ToString()
-                + " frames); driftMax=" + impactDriftMax.ToString("F3")
+                "recordedImpacts=" + eventFrames.Count + " (window ±10 frames); driftMax=" + impactDriftMax.ToString("F3")
                 + "cm at probeStart+" + (impactFarFrame - probeStart) + " ("
                 + (impactFarNearestFrame == long.MaxValue ? "no impact in the drive" : impactFarNearestFrame + " frames from the nearest impact")
                 + "); driftMax near impacts=" + nearDriftMax.ToString("F3")

@@ -50,7 +50,7 @@ namespace QualeVo
             RCCP_ReplayStartResult first = director.StartReplay();
             // Every frame is sampled, so a single frame where the dashboard and the panel fight
             // over the indicator makes shownFrames non-zero and fails the check.
-            for (int f = 0; f < ENGINE_MIN_AUDIBLE_STEPS; f++)
+            for (int f = 0; f < 10; f++)
             {
 
                 yield return null;

@@ -420,7 +420,7 @@ namespace QualeVo
                         secondFirstAtSpawn = probe.director.Capture.SlotFirstFrame(secondSlot);
                         playerFirstBefore = probe.director.Capture.SlotFirstFrame(playerSlot);
                         teleportFrame = probe.director.Buffer.NextFrame;
-                        teleportTarget = secondCar.Rigid.position + probe.car.transform.right * WALL_TARGET_KMH;
+                        teleportTarget = secondCar.Rigid.position + probe.car.transform.right * 40f;
                         PlaceBody(secondCar, teleportTarget, secondCar.Rigid.rotation);
                         probe.controlHandle = probe.car.Inputs.AcquireControl(probe, true);
                         current = probe.WaitGameSeconds(1.5f, true, null);

@@ -824,11 +824,11 @@ namespace QualeVo
                         probe.probeWall = GameObject.CreatePrimitive(PrimitiveType.Cube);
                         probe.probeWall.name = "RCCP_ReplayProbe_Wall";
                         probe.probeWall.transform.localScale = new Vector3(14f, 3f, 1f);
-                        // The wall is placed DRIVE_SECONDS along the car's forward direction
+                        // The wall is placed 12 m along the car's forward direction
                         // flattened onto the ground plane. It is lifted 1.5 m, half of its 3 m
                         // height, so the bottom sits at the car's origin height and faces back
                         // toward the car.
-                        probe.probeWall.transform.SetPositionAndRotation(probe.car.transform.position + forward * DRIVE_SECONDS + Vector3.up * 1.5f, Quaternion.LookRotation(forward));
+                        probe.probeWall.transform.SetPositionAndRotation(probe.car.transform.position + forward * 12f + Vector3.up * 1.5f, Quaternion.LookRotation(forward));
                         // Wait two fixed steps so the new collider exists in the physics scene
                         // before counting and recording begin.
                         current = probe.waitFixed;

@@ -356,8 +356,8 @@ namespace QualeVo {
             public float realStart;
 
             internal IEnumerator Wait() {
-                // The real-time cap is the WALL_DISTANCE constant, not a time-based value.
-                while (RCCP_ReplayDirector.IsActive && playback.Frame < to && !probe.director.IsPaused && Time.realtimeSinceStartup - realStart < WALL_DISTANCE) {
+                // The real-time cap is a fixed 30 s.
+                while (RCCP_ReplayDirector.IsActive && playback.Frame < to && !probe.director.IsPaused && Time.realtimeSinceStartup - realStart < 30f) {
                     yield return probe.waitFixed;
                 }
             }

@@ -44,7 +44,7 @@ namespace QualeVo
                     // Seeks so playback covers roughly the last `wait` seconds plus the tolerance.
                     // The value is clamped at zero for timelines shorter than that. For example,
                     // with a length of 10, wait 2 and a tolerance of 0.1, playback starts at 7.9.
-                    director.Seek(Mathf.Max(0f, director.TimelineLength - wait - EVENTS_TOLERANCE));
+                    director.Seek(Mathf.Max(0f, director.TimelineLength - wait - 0.1f));
                     float replayRealStart = Time.realtimeSinceStartup;
 
                     // The real-time limit grows with wait. For example, wait 2 gives 2 × 4 + 5 =

@@ -437,11 +437,11 @@ namespace QualeVo
 
         /// <summary>
         /// Plays forward until the playhead reaches the frame, the replay pauses or ends, or
-        /// WALL_DISTANCE real seconds pass.
+        /// 30 real seconds pass.
         /// </summary>
         IEnumerator SpanSteps(long to, RCCP_ReplayPlayback playback, float realStart)
         {
-            while (RCCP_ReplayDirector.IsActive && playback.Frame < to && !director.IsPaused && Time.realtimeSinceStartup - realStart < WALL_DISTANCE)
+            while (RCCP_ReplayDirector.IsActive && playback.Frame < to && !director.IsPaused && Time.realtimeSinceStartup - realStart < 30f)
                 yield return waitFixed;
         }
 
@@ -460,7 +460,7 @@ namespace QualeVo
 
             long before = CountSkidmarks();
             float realStart = Time.realtimeSinceStartup;
-            yield return RunReplaySteps(SpanSteps(to, playback, realStart), "replay-no-skidmarks-during-replay", "the skidmark replay physics step", WALL_DISTANCE);
+            yield return RunReplaySteps(SpanSteps(to, playback, realStart), "replay-no-skidmarks-during-replay", "the skidmark replay physics step", 30f);
             // Two more replay steps are waited out before counting, so marks from the last steps
             // are included.
             yield return WaitForReplayStep("replay-no-skidmarks-during-replay", "the final skidmark physics steps");

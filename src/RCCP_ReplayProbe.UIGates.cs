@@ -115,7 +115,7 @@ namespace QualeVo
             bool startedByButton = RCCP_ReplayDirector.IsActive;
             string startMessage = director.LastStartMessage;
 
-            for (int e = 0; e < ENGINE_MIN_AUDIBLE_STEPS; e++)
+            for (int e = 0; e < 10; e++)
                 yield return null;
 
             // Let the panel settle before the reads below.

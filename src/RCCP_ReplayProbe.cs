@@ -343,7 +343,7 @@ namespace QualeVo
             // every exit path, including the timeout path below.
             controlHandle = car.Inputs.AcquireControl(this, true);
             driveInputs.throttleInput = 0.35f;
-            driveInputs.steerInput = WHEEL_RPM_MAX_RELATIVE;
+            driveInputs.steerInput = 0.15f;
             driveInputs.brakeInput = 0f;
             driveInputs.handbrakeInput = 0f;
             // The handle can be null, so every Set is guarded. The car then just coasts and the
