@@ -178,7 +178,7 @@ namespace QualeVo
             string coverage = "coverage=" + validSteps + "/" + steps;
             // Every gate below requires this coverage fraction. With too few steps valid in both
             // runs, all of them fail together.
-            bool flipped = validSteps >= steps * 0.9f;
+            bool covered = validSteps >= steps * 0.9f;
 
             // pin drift: the frame pinned during replayed step i must be the frame recorded after
             // step i. The journal stores the body state at pinnedFrame == probeStart + i + 1, so pinning an
@@ -210,7 +210,7 @@ namespace QualeVo
             // With no samples the mean becomes MaxValue, so the gate fails rather than passing on
             // nothing.
             float meanDriftCm = driftSamples > 0 ? (float)(driftSumCm / driftSamples) : float.MaxValue;
-            Check("replay-pose-drift", flipped && driftSamples > 0 && meanDriftCm < 0.5f && driftMaxCm < 2f,
+            Check("replay-pose-drift", covered && driftSamples > 0 && meanDriftCm < 0.5f && driftMaxCm < 2f,
                 "mean=" + meanDriftCm.ToString("F3") + "cm (limit < " + 0.5f.ToString() + ") max=" + driftMaxCm.ToString("F3")
                 + "cm (limit < " + 2f.ToString() + ") steps=" + driftSamples + " " + coverage,
                 "Playback does not pin rb.position/rotation/velocity to the recorded frame each early phase, "
@@ -268,25 +268,25 @@ namespace QualeVo
             // With no samples agreement is 0, which fails the gate.
             float groundAgreement = groundTotal > 0 ? groundSame / (float)groundTotal : 0f;
 
-            Check("replay-wheel-rpm", flipped && movingSteps > 0 && rpmErr <= WHEEL_RPM_MAX_RELATIVE,
+            Check("replay-wheel-rpm", covered && movingSteps > 0 && rpmErr <= WHEEL_RPM_MAX_RELATIVE,
                 "relativeError=" + (rpmErr * 100f).ToString("F2") + "% (limit <= " + (WHEEL_RPM_MAX_RELATIVE * 100f) + "%, sum|replay-live|/sum|live| over "
                 + movingSteps + " steps above " + 20f.ToString() + " km/h, " + wheels + " wheels) " + coverage,
                 "Wheels do not follow the pinned body: the drivetrain receives the wrong gear / "
                 + "gearInput (OverrideGear not fed gearInputV), the replayed _P lags a step, or the "
                 + "pinned velocity is not the recorded one.");
 
-            Check("replay-suspension", flipped && compSamples > 0 && compErr <= 1f,
+            Check("replay-suspension", covered && compSamples > 0 && compErr <= 1f,
                 "meanError=" + compErr.ToString("F3") + "cm (limit <= " + 1f.ToString() + ") samples=" + compSamples + " "
                 + coverage,
                 "Suspension compression diverges: the body is pinned at the wrong pose/frame, or the "
                 + "pinned rotation is not the recorded one.");
 
-            Check("replay-grounded", flipped && groundTotal > 0 && groundAgreement >= GROUNDED_MIN_AGREEMENT,
+            Check("replay-grounded", covered && groundTotal > 0 && groundAgreement >= GROUNDED_MIN_AGREEMENT,
                 "agreement=" + (groundAgreement * 100f).ToString("F2") + "% (limit >= " + (GROUNDED_MIN_AGREEMENT * 100f) + "%) samples=" + groundTotal + " " + coverage,
                 "Wheel ground contact differs between the live run and the replay: pose pinned a step off, or the car is parked/kinematic while it should be present.");
 
             System.Text.StringBuilder vInputDiag = new System.Text.StringBuilder();
-            bool vInputsOK = flipped;
+            bool vInputsOK = covered;
 
             for (int axis = 0; axis < 7; axis++)
             {
@@ -344,7 +344,7 @@ namespace QualeVo
 
             int heardLayers = 0;
             System.Text.StringBuilder pitchDiag = new System.Text.StringBuilder();
-            bool pitchOK = flipped;
+            bool pitchOK = covered;
 
             for (int lay = 0; lay < engineSources.Length; lay++)
             {
@@ -408,7 +408,7 @@ namespace QualeVo
             // is MaxValue, and the gate fails by design.
             float skidExtraCap = skidRecorded > 0 ? skidExtra / (float)skidRecorded : float.MaxValue;
 
-            Check("replay-skid-audio", flipped && skidRecorded > 0 && skidHitRatio >= 0.8f && skidExtraCap <= 0.25f,
+            Check("replay-skid-audio", covered && skidRecorded > 0 && skidHitRatio >= 0.8f && skidExtraCap <= 0.25f,
                 "recordedSkidSteps=" + skidRecorded + " hit=" + skidHit + " (" + (skidHitRatio * 100f).ToString("F1")
                 + "%, limit >= " + 80f.ToString() + "%) extra=" + skidExtra + " (" + (skidExtraCap * 100f).ToString("F1") + "% of recorded, limit <= " + 25f.ToString() + "%) audible="
                 + "volume >= " + 0.05f.ToString() + " skidSources=" + skidSources.Length + " " + coverage,
@@ -422,7 +422,7 @@ namespace QualeVo
             int liveBlowOffs = CountRisingEdges(live);
             int replayBlowOffs = CountRisingEdges(replay);
 
-            bool eventsOK = flipped
+            bool eventsOK = covered
                 && WithinTolerance(liveGearChanges, replayGearChanges)
                 && WithinTolerance(liveBlowOffs, replayBlowOffs)
                 && WithinTolerance(liveImpacts, replayImpacts);
