@@ -99,7 +99,7 @@ namespace QualeVo
                 AudioSource a = skidSources[s];
 
                 // One source at volume 0.05 or more is enough to mark the step as skidding.
-                if (a != null && a.isActiveAndEnabled && a.isPlaying && a.volume >= 0.05f)
+                if (a != null && a.isActiveAndEnabled && a.isPlaying && a.volume >= SKID_AUDIBLE_VOLUME)
                 {
                     skid = true;
                 }
@@ -210,9 +210,9 @@ namespace QualeVo
             // With no samples the mean becomes MaxValue, so the gate fails rather than passing on
             // nothing.
             float meanDriftCm = driftSamples > 0 ? (float)(driftSumCm / driftSamples) : float.MaxValue;
-            Check("replay-pose-drift", covered && driftSamples > 0 && meanDriftCm < 0.5f && driftMaxCm < 2f,
-                "mean=" + meanDriftCm.ToString("F3") + "cm (limit < " + 0.5f.ToString() + ") max=" + driftMaxCm.ToString("F3")
-                + "cm (limit < " + 2f.ToString() + ") steps=" + driftSamples + " " + coverage,
+            Check("replay-pose-drift", covered && driftSamples > 0 && meanDriftCm < POSE_DRIFT_MEAN_CM && driftMaxCm < POSE_DRIFT_MAX_CM,
+                "mean=" + meanDriftCm.ToString("F3") + "cm (limit < " + POSE_DRIFT_MEAN_CM.ToString() + ") max=" + driftMaxCm.ToString("F3")
+                + "cm (limit < " + POSE_DRIFT_MAX_CM.ToString() + ") steps=" + driftSamples + " " + coverage,
                 "Playback does not pin rb.position/rotation/velocity to the recorded frame each early phase, "
                 + "pins the wrong frame (off by one), negates velocity outside rewind, or a "
                 + "collision / other writer moves the car during the replayed step.");
@@ -233,7 +233,7 @@ namespace QualeVo
                 }
 
                 // wheel rpm is only compared while the car moves above 20 km/h
-                bool moving = live.speedKmh[i] > 20f;
+                bool moving = live.speedKmh[i] > WHEEL_RPM_MIN_KMH;
                 if (moving)
                 {
                     movingSteps++;
@@ -270,13 +270,13 @@ namespace QualeVo
 
             Check("replay-wheel-rpm", covered && movingSteps > 0 && rpmErr <= WHEEL_RPM_MAX_RELATIVE,
                 "relativeError=" + (rpmErr * 100f).ToString("F2") + "% (limit <= " + (WHEEL_RPM_MAX_RELATIVE * 100f) + "%, sum|replay-live|/sum|live| over "
-                + movingSteps + " steps above " + 20f.ToString() + " km/h, " + wheels + " wheels) " + coverage,
+                + movingSteps + " steps above " + WHEEL_RPM_MIN_KMH.ToString() + " km/h, " + wheels + " wheels) " + coverage,
                 "Wheels do not follow the pinned body: the drivetrain receives the wrong gear / "
                 + "gearInput (OverrideGear not fed gearInputV), the replayed _P lags a step, or the "
                 + "pinned velocity is not the recorded one.");
 
-            Check("replay-suspension", covered && compSamples > 0 && compErr <= 1f,
-                "meanError=" + compErr.ToString("F3") + "cm (limit <= " + 1f.ToString() + ") samples=" + compSamples + " "
+            Check("replay-suspension", covered && compSamples > 0 && compErr <= SUSPENSION_MAX_CM,
+                "meanError=" + compErr.ToString("F3") + "cm (limit <= " + SUSPENSION_MAX_CM.ToString() + ") samples=" + compSamples + " "
                 + coverage,
                 "Suspension compression diverges: the body is pinned at the wrong pose/frame, or the "
                 + "pinned rotation is not the recorded one.");
@@ -304,7 +304,7 @@ namespace QualeVo
                 float axisErr = n > 0 ? (float)(errSum / n) : float.MaxValue;
                 // Written as !(x <= limit) so a NaN error also fails the axis. An axis with no
                 // valid steps gets MaxValue and fails the same way.
-                if (!(axisErr <= 0.05f))
+                if (!(axisErr <= V_INPUT_MAX_ERROR))
                     vInputsOK = false;
 
                 vInputDiag.Append(V_CHANNEL_NAMES[axis]).Append('=').Append(axisErr.ToString("F4")).Append(' ');
@@ -337,7 +337,7 @@ namespace QualeVo
                 .Append(" stepsOver0.5=").Append(bigErrSteps).Append(" (onCut ").Append(bigCutSteps).Append(")] ");
 
             Check("replay-v-inputs", vInputsOK,
-                vInputDiag + "(limit <= " + (0.05f).ToString() + " each) " + coverage,
+                vInputDiag + "(limit <= " + (V_INPUT_MAX_ERROR).ToString() + " each) " + coverage,
                 "Replayed _P are not what the live step consumed (fed a step late, through the "
                 + "deadzone again, or overwritten by cruise control / hill start), the gear-engagement "
                 + "argument is not the recorded gearInputV, or canControl/externalControl are not replayed.");
@@ -358,7 +358,7 @@ namespace QualeVo
                     int k = i * 12 + lay;
                     // Pitch is compared only where the layer is audible above 0.05 in both runs,
                     // so silent layers do not count.
-                    if (live.engineVolume[k] <= 0.05f || replay.engineVolume[k] <= 0.05f) continue;
+                    if (live.engineVolume[k] <= ENGINE_AUDIBLE_VOLUME || replay.engineVolume[k] <= ENGINE_AUDIBLE_VOLUME) continue;
 
                     layErrSum += Mathf.Abs(replay.enginePitch[k] - live.enginePitch[k])
                         / Mathf.Max(live.enginePitch[k], 0.001f);
@@ -384,7 +384,7 @@ namespace QualeVo
             }
 
             Check("replay-engine-pitch", pitchOK && heardLayers > 0,
-                pitchDiag + "(limit <= " + (ENGINE_PITCH_MAX_RELATIVE * 100f) + "% on layers audible > " + 0.05f.ToString() + " in both runs for >= " + ENGINE_MIN_AUDIBLE_STEPS.ToString() + " steps) audibleLayers="
+                pitchDiag + "(limit <= " + (ENGINE_PITCH_MAX_RELATIVE * 100f) + "% on layers audible > " + ENGINE_AUDIBLE_VOLUME.ToString() + " in both runs for >= " + ENGINE_MIN_AUDIBLE_STEPS.ToString() + " steps) audibleLayers="
                 + heardLayers + " sources=" + engineSources.Length + " " + coverage,
                 "Engine RPM is not overridden with the recorded engineRPM each step (or OverrideRPM is "
                 + "released), so RCCP_Audio pitches the layers from a re-simulated RPM; or the load axis "
@@ -408,10 +408,10 @@ namespace QualeVo
             // is MaxValue, and the gate fails by design.
             float skidExtraCap = skidRecorded > 0 ? skidExtra / (float)skidRecorded : float.MaxValue;
 
-            Check("replay-skid-audio", covered && skidRecorded > 0 && skidHitRatio >= 0.8f && skidExtraCap <= 0.25f,
+            Check("replay-skid-audio", covered && skidRecorded > 0 && skidHitRatio >= SKID_MIN_HIT && skidExtraCap <= SKID_MAX_EXTRA,
                 "recordedSkidSteps=" + skidRecorded + " hit=" + skidHit + " (" + (skidHitRatio * 100f).ToString("F1")
                 + "%, limit >= " + 80f.ToString() + "%) extra=" + skidExtra + " (" + (skidExtraCap * 100f).ToString("F1") + "% of recorded, limit <= " + 25f.ToString() + "%) audible="
-                + "volume >= " + 0.05f.ToString() + " skidSources=" + skidSources.Length + " " + coverage,
+                + "volume >= " + SKID_AUDIBLE_VOLUME.ToString() + " skidSources=" + skidSources.Length + " " + coverage,
                 "Replayed wheels slip differently from the live run (spec risk 1): gearInput not the "
                 + "recorded gearInputV, _P fed a step late, TCS/ESP reacting to different _V, or a "
                 + "skid-audio path that does not follow the pinned state. Also fails when the drive "
@@ -487,7 +487,7 @@ namespace QualeVo
 
                 // This is the same rpm error as replay-wheel-rpm, but only on steps outside the
                 // impact window. A gap between the two points at impacts.
-                if (!near && live.valid[i] && replay.valid[i] && live.speedKmh[i] > 20f)
+                if (!near && live.valid[i] && replay.valid[i] && live.speedKmh[i] > WHEEL_RPM_MIN_KMH)
                 {
                     calmMovingSteps++;
                     for (int w = 0; w < wheels; w++)
@@ -534,7 +534,7 @@ namespace QualeVo
                 + "cm, away from impacts=" + farDriftMax.ToString("F3")
                 + "cm; wheelRpm relative error away from impacts="
                 + (calmRpmAbsSum > 0d ? ((calmRpmErrSum / calmRpmAbsSum) * 100d).ToString("F2") + "%" : "n/a")
-                + " over " + calmMovingSteps + " steps above " + 20f.ToString() + " km/h" + contactNote);
+                + " over " + calmMovingSteps + " steps above " + WHEEL_RPM_MIN_KMH.ToString() + " km/h" + contactNote);
         }
 
         #endregion

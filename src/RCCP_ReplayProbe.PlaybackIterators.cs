@@ -172,7 +172,7 @@ namespace QualeVo
                     // The offset is the sum of both half widths minus 0.3 m. Placing the second
                     // car this far along the player's right makes the bodies overlap by 0.3 m. For
                     // example, half widths of 0.9 m and 0.95 m give an offset of 1.55 m.
-                    overlapOffset = HalfWidth(probe.car, probe.overlapPairA) + HalfWidth(probe.overlapCar, probe.overlapPairB) - 0.3f;
+                    overlapOffset = HalfWidth(probe.car, probe.overlapPairA) + HalfWidth(probe.overlapCar, probe.overlapPairB) - OVERLAP_SIDE_METERS;
                     overlapPosition = probe.car.Rigid.position + playerRight * overlapOffset;
                     overlapPosition.y = probe.overlapCar.Rigid.position.y;
                     // This records the frame just before the overlapping placement, which is used
@@ -188,7 +188,7 @@ namespace QualeVo
                 {
                     // The overlap is held for 2 game seconds, so the buffer contains many
                     // overlapping frames to replay.
-                    if (Time.time - closure.gameStart < 2f && Time.realtimeSinceStartup - closure.realStart < 10f)
+                    if (Time.time - closure.gameStart < OVERLAP_RECORD_SECONDS && Time.realtimeSinceStartup - closure.realStart < 10f)
                     {
                         probe.SetHold();
                         current = probe.waitFixed;
@@ -215,11 +215,11 @@ namespace QualeVo
                 // A push under 5 cm passes. From 5 cm up to 100 cm the note points to wheel
                 // contact queries. Anything larger gets a separate note because it is beyond a
                 // plausible wheel push.
-                bool isolatedClean = closure.isolatedMax < 5f;
-                string note = (closure.isolatedMax < 5f) ? "" : ((closure.isolatedMax < 100f) ? " | WHEEL-CONTACT ISOLATION REGRESSION (R44): a wheel may be querying another participant's body. Check custom-solver contact filtering and participant isolation. The live world is restored on exit." : (" | UNEXPLAINED MAGNITUDE (fix round 2): " + closure.isolatedMax.ToString("F0") + " cm is far beyond a plausible wheel-grounding push (< " + 100f.ToString() + " cm) — this is NOT the R44 mechanism; see task-12-report.md for the closest known occurrence (a city-scene run where the second participant appeared to fall through/off geometry). The live world is still restored exactly on exit."));
+                bool isolatedClean = closure.isolatedMax < OVERLAP_PUSH_MAX_CM;
+                string note = (closure.isolatedMax < OVERLAP_PUSH_MAX_CM) ? "" : ((closure.isolatedMax < 100f) ? " | WHEEL-CONTACT ISOLATION REGRESSION (R44): a wheel may be querying another participant's body. Check custom-solver contact filtering and participant isolation. The live world is restored on exit." : (" | UNEXPLAINED MAGNITUDE (fix round 2): " + closure.isolatedMax.ToString("F0") + " cm is far beyond a plausible wheel-grounding push (< " + 100f.ToString() + " cm) — this is NOT the R44 mechanism; see task-12-report.md for the closest known occurrence (a city-scene run where the second participant appeared to fall through/off geometry). The live world is still restored exactly on exit."));
                 // Passing needs a started replay, both slots valid, at least one isolated step
                 // measured, an isolated push under 5 cm and a control push over 5 cm.
-                probe.Check("replay-overlap-isolated", startResult == RCCP_ReplayStartResult.Started && closure.slotA >= 0 && closure.slotB >= 0 && closure.isolatedSteps > 0 && isolatedClean && closure.controlMax > 5f, "isolatedMaxPush=" + closure.isolatedMax.ToString("F3") + "cm over " + closure.isolatedSteps + " steps (limit < " + 5f.ToString() + ") at frame movedIn+" + (closure.isolatedMaxFrame - closure.movedIn) + " on the " + closure.isolatedMaxWho + ", whose RECORDED move over that same step was " + closure.isolatedMaxRecordedStep.ToString("F3") + "cm; steps over 1cm=" + closure.isolatedOver1cm + "; controlMaxPush(collisions re-enabled)=" + closure.controlMax.ToString("F3") + "cm over " + closure.controlSteps + " steps (must exceed the limit); result=" + startResult + " slots=" + closure.slotA + "/" + closure.slotB + " template=" + ((template != null) ? template.name : "null") + " overlap=" + 0.3f.ToString() + "m offset=" + overlapOffset.ToString("F2") + "m frames " + closure.movedIn + ".." + closure.movedOut + " pairs=" + probe.overlapPairA.Count + "x" + probe.overlapPairB.Count + "; isolated pass excluded (ruling R23, first step after the seek)=" + closure.excludedSeekSteps + " step, push on it=" + closure.excludedSeekPushMax.ToString("F3") + "cm (not gated); control max on settled steps only=" + closure.controlSettledMax.ToString("F3") + "cm (diagnostic)" + note, "Freeze does not apply Physics.IgnoreCollision between every pair of participant colliders across different participants (or Restore/Seek re-enables them), so pinned overlapping cars depenetrate and push each other every step. Also fails when the control pass (collisions re-enabled) does NOT push, i.e. the measurement is blind.");
+                probe.Check("replay-overlap-isolated", startResult == RCCP_ReplayStartResult.Started && closure.slotA >= 0 && closure.slotB >= 0 && closure.isolatedSteps > 0 && isolatedClean && closure.controlMax > OVERLAP_PUSH_MAX_CM, "isolatedMaxPush=" + closure.isolatedMax.ToString("F3") + "cm over " + closure.isolatedSteps + " steps (limit < " + OVERLAP_PUSH_MAX_CM.ToString() + ") at frame movedIn+" + (closure.isolatedMaxFrame - closure.movedIn) + " on the " + closure.isolatedMaxWho + ", whose RECORDED move over that same step was " + closure.isolatedMaxRecordedStep.ToString("F3") + "cm; steps over 1cm=" + closure.isolatedOver1cm + "; controlMaxPush(collisions re-enabled)=" + closure.controlMax.ToString("F3") + "cm over " + closure.controlSteps + " steps (must exceed the limit); result=" + startResult + " slots=" + closure.slotA + "/" + closure.slotB + " template=" + ((template != null) ? template.name : "null") + " overlap=" + OVERLAP_SIDE_METERS.ToString() + "m offset=" + overlapOffset.ToString("F2") + "m frames " + closure.movedIn + ".." + closure.movedOut + " pairs=" + probe.overlapPairA.Count + "x" + probe.overlapPairB.Count + "; isolated pass excluded (ruling R23, first step after the seek)=" + closure.excludedSeekSteps + " step, push on it=" + closure.excludedSeekPushMax.ToString("F3") + "cm (not gated); control max on settled steps only=" + closure.controlSettledMax.ToString("F3") + "cm (diagnostic)" + note, "Freeze does not apply Physics.IgnoreCollision between every pair of participant colliders across different participants (or Restore/Seek re-enables them), so pinned overlapping cars depenetrate and push each other every step. Also fails when the control pass (collisions re-enabled) does NOT push, i.e. the measurement is blind.");
                 return false;
             }
 
@@ -322,7 +322,7 @@ namespace QualeVo
             /// </summary>
             internal IEnumerator SampleControl()
             {
-                while (RCCP_ReplayDirector.IsActive && Time.time - gameStart < 0.3f && Time.realtimeSinceStartup - realStart < 10f)
+                while (RCCP_ReplayDirector.IsActive && Time.time - gameStart < OVERLAP_CONTROL_SECONDS && Time.realtimeSinceStartup - realStart < 10f)
                 {
                     yield return probe.waitFixed;
                     float push = probe.MaxPush(playback.Frame, slotA, slotB, movedIn, movedOut);

@@ -159,8 +159,8 @@ namespace QualeVo
                     yield break;
                 }
             }
-            while (Time.realtimeSinceStartup - realStart < 2f);
-            RecordWaitTimeout(gate, waitingFor, 2f);
+            while (Time.realtimeSinceStartup - realStart < REPLAY_STEP_TIMEOUT);
+            RecordWaitTimeout(gate, waitingFor, REPLAY_STEP_TIMEOUT);
         }
 
         /// <summary>
@@ -364,17 +364,17 @@ namespace QualeVo
             float replayGain = midShiftGain;
             // The allowed gap is 25% of the control gain, but never below 1 km/h. A control gain
             // of 20 gives 5 km/h; a gain of 2 gives 1 km/h.
-            float tolerance = Mathf.Max(1f, 0.25f * Mathf.Abs(controlGain));
-            bool controlProvoked = controlGain >= 1f;
+            float tolerance = Mathf.Max(MIDSHIFT_ABS_TOLERANCE_KMH, MIDSHIFT_REL_TOLERANCE * Mathf.Abs(controlGain));
+            bool controlProvoked = controlGain >= MIDSHIFT_MIN_CONTROL_KMH;
             bool judged = Mathf.Abs(replayGain - controlGain) <= tolerance;
             bool started = midShiftResult == RCCP_ReplayStartResult.Started;
-            string detail = "result=" + midShiftResult.ToString() + " shift " + startGear.ToString() + "->" + target.ToString() + " | replay run: shiftingAtStart=" + midShiftShiftingAtStart.ToString() + " last replayed frame recorded Shifting=" + midShiftLastFrameShifting.ToString() + " (must be true: provoked) shiftingNow just before StopReplay=" + midShiftShiftingBeforeExit.ToString() + " shiftingAfterExit=" + midShiftShiftingAfter.ToString() + " gearAfterExit=" + midShiftGearAfter.ToString() + " full-throttle 1 s gain=" + replayGain.ToString("F2") + " km/h | no-replay control: shiftingAtStart=" + controlShiftingAtStart.ToString() + " shiftingAfterWait=" + controlShiftingAfter.ToString() + " gain=" + controlGain.ToString("F2") + " km/h (must be >= " + 1f.ToString() + ", else not provoked) | |replay - control|=" + Mathf.Abs(replayGain - controlGain).ToString("F2") + " km/h (limit <= " + tolerance.ToString("F2") + " = max(" + 1f.ToString() + ", " + 25f.ToString() + "% of control))";
+            string detail = "result=" + midShiftResult.ToString() + " shift " + startGear.ToString() + "->" + target.ToString() + " | replay run: shiftingAtStart=" + midShiftShiftingAtStart.ToString() + " last replayed frame recorded Shifting=" + midShiftLastFrameShifting.ToString() + " (must be true: provoked) shiftingNow just before StopReplay=" + midShiftShiftingBeforeExit.ToString() + " shiftingAfterExit=" + midShiftShiftingAfter.ToString() + " gearAfterExit=" + midShiftGearAfter.ToString() + " full-throttle 1 s gain=" + replayGain.ToString("F2") + " km/h | no-replay control: shiftingAtStart=" + controlShiftingAtStart.ToString() + " shiftingAfterWait=" + controlShiftingAfter.ToString() + " gain=" + controlGain.ToString("F2") + " km/h (must be >= " + MIDSHIFT_MIN_CONTROL_KMH.ToString() + ", else not provoked) | |replay - control|=" + Mathf.Abs(replayGain - controlGain).ToString("F2") + " km/h (limit <= " + tolerance.ToString("F2") + " = max(" + MIDSHIFT_ABS_TOLERANCE_KMH.ToString() + ", " + 25f.ToString() + "% of control))";
             Check("replay-restore-mid-shift-replay-run", started && midShiftShiftingAtStart && midShiftLastFrameShifting && !midShiftShiftingAfter, detail, "Restore writes back a captured shiftingNow = true. The ShiftTo coroutine that owned the flag finished during the replay, so nothing clears it again, the gearbox parks in Neutral and RCCP_Clutch holds the clutch pressed — no drive after the replay. Judged against a no-replay control run of the same car (ruling R22): the post-replay full-throttle second must gain what the control gains, within tolerance. Also fails when the control itself did not drive (not provoked).");
             // When the control run gained less than 1 km/h, the car did not drive even without a
             // replay, so the comparison is reported as not provoked instead of pass or fail.
             if (!controlProvoked)
             {
-                CheckNotProvoked("replay-restore-mid-shift", "NOT PROVOKED (the no-replay control itself never gained " + 1f.ToString() + " km/h): " + detail, "Restore writes back a captured shiftingNow = true. The ShiftTo coroutine that owned the flag finished during the replay, so nothing clears it again, the gearbox parks in Neutral and RCCP_Clutch holds the clutch pressed — no drive after the replay. Judged against a no-replay control run of the same car (ruling R22): the post-replay full-throttle second must gain what the control gains, within tolerance. Also fails when the control itself did not drive (not provoked).");
+                CheckNotProvoked("replay-restore-mid-shift", "NOT PROVOKED (the no-replay control itself never gained " + MIDSHIFT_MIN_CONTROL_KMH.ToString() + " km/h): " + detail, "Restore writes back a captured shiftingNow = true. The ShiftTo coroutine that owned the flag finished during the replay, so nothing clears it again, the gearbox parks in Neutral and RCCP_Clutch holds the clutch pressed — no drive after the replay. Judged against a no-replay control run of the same car (ruling R22): the post-replay full-throttle second must gain what the control gains, within tolerance. Also fails when the control itself did not drive (not provoked).");
             }
             else
             {
@@ -749,7 +749,7 @@ namespace QualeVo
             trimSavedBudget = director.damageSnapshotBudgetMB;
             // This near-zero budget evicts snapshots almost immediately. The original budget is
             // restored right after the drive, before any check can end the gate.
-            director.damageSnapshotBudgetMB = 1E-06f;
+            director.damageSnapshotBudgetMB = TRIM_PROBE_BUDGET_MB;
             controlHandle = car.Inputs.AcquireControl(this, true);
             yield return WaitGameSeconds(1.5f, hold: true);
             ReleaseControl();
@@ -775,7 +775,7 @@ namespace QualeVo
             yield return WaitGameSeconds(0.3f, hold: true);
             ReleaseControl();
             bool gateResult = trimResult == RCCP_ReplayStartResult.Started && trimWindowSeconds >= 1f;
-            string detail = (trimCalled ? "provoked" : "NOT PROVOKED") + " (a damaging wall impact at " + wallSpeedAtImpact.ToString("F1") + " km/h whose snapshot was already evicted, on the newest frame): provokedOnNewestFrame=" + trimCalled.ToString() + " eventFrame=" + trimEventFrame.ToString() + " result=" + trimResult.ToString() + " (StartReplay returned in " + trimCallMs.ToString("F2") + " ms) window=" + trimWindowSeconds.ToString("F2") + "s message='" + trimMessage + "' budget=" + 1E-06f.ToString() + " MB (probe-written, live director only)";
+            string detail = (trimCalled ? "provoked" : "NOT PROVOKED") + " (a damaging wall impact at " + wallSpeedAtImpact.ToString("F1") + " km/h whose snapshot was already evicted, on the newest frame): provokedOnNewestFrame=" + trimCalled.ToString() + " eventFrame=" + trimEventFrame.ToString() + " result=" + trimResult.ToString() + " (StartReplay returned in " + trimCallMs.ToString("F2") + " ms) window=" + trimWindowSeconds.ToString("F2") + "s message='" + trimMessage + "' budget=" + TRIM_PROBE_BUDGET_MB.ToString() + " MB (probe-written, live director only)";
             if (!trimCalled)
             {
                 CheckNotProvoked("replay-trim-terminates", detail, "ResolveBaseSnapshots never terminates (WindowStart clamped to WindowEnd and the same evicted event found again) when the first damaging impact's snapshot is gone and the impact sits on the last recorded frame — StartReplay hangs; or StartReplay returns Started with a zero-length window. Also fails when the provocation (a damaging impact with an evicted snapshot on the newest frame) never happened.");
@@ -851,7 +851,7 @@ namespace QualeVo
             impactWall = GameObject.CreatePrimitive(PrimitiveType.Cube);
             impactWall.name = "RCCP_ReplayProbe_ImpactWall";
             impactWall.transform.localScale = new Vector3(14f, 4f, 1f);
-            impactWall.transform.SetPositionAndRotation(car.transform.position + direction * 30f + Vector3.up * 1.5f, Quaternion.LookRotation(direction));
+            impactWall.transform.SetPositionAndRotation(car.transform.position + direction * WALL_DISTANCE + Vector3.up * 1.5f, Quaternion.LookRotation(direction));
             // Two physics steps are allowed so the new wall collider is in the physics scene
             // before driving starts.
             yield return waitFixed;
@@ -867,7 +867,7 @@ namespace QualeVo
                 lastKmh = kmh;
                 // The throttle switches off at 40 km/h or above, which keeps the impact speed
                 // bounded.
-                driveInputs.throttleInput = ((kmh < 40f) ? 1f : 0f);
+                driveInputs.throttleInput = ((kmh < WALL_TARGET_KMH) ? 1f : 0f);
                 driveInputs.brakeInput = 0f;
                 driveInputs.steerInput = 0f;
                 driveInputs.handbrakeInput = 0f;
