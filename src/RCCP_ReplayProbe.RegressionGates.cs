@@ -213,10 +213,9 @@ namespace QualeVo
                 check.pass = false;
                 check.detail = "timed out waiting for " + waitingFor + " after " + seconds.ToString("F2") + " unscaled seconds; timeScale=" + Time.timeScale.ToString();
                 check.whatFails = "The probe wait did not complete before its unscaled deadline.";
-                CheckResult check2 = check;
-                waitTimeouts.Add(gate, check2);
-                results.Add(check2);
-                Debug.Log("RCCP_ReplayProbe: FAIL " + gate + " — " + check2.detail);
+                waitTimeouts.Add(gate, check);
+                results.Add(check);
+                Debug.Log("RCCP_ReplayProbe: FAIL " + gate + " — " + check.detail);
             }
         }
 
@@ -951,7 +950,7 @@ namespace QualeVo
             yield return WaitGameSeconds(2f, hold: false);
             RCCP_Stability stability = car.Stability;
             // Number of fixed steps in 5 s, rounded up. At 0.02 s per step that is 250.
-            int steps = (int)Math.Ceiling(5.0 / (double)Time.fixedDeltaTime);
+            int steps = (int)Math.Ceiling(5.0 / Time.fixedDeltaTime);
             long probeStart = director.currentFrame;
             Track live = new Track();
             // The origin state is copied before any input is applied, so the rewind must land back
