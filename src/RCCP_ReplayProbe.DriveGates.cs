@@ -52,12 +52,12 @@ namespace QualeVo
             t.speedKmh[i] = rb.linearVelocity.magnitude * 3.6f;
 
             int count = probeWheels != null ? probeWheels.Length : 0;
-            int wheels = Mathf.Min(count, 8);
+            int wheels = Mathf.Min(count, TRACK_MAX_WHEELS);
             for (int w = 0; w < wheels; w++)
             {
                 // Each step owns 8 wheel slots, so step 3, wheel 2 lands at 3 * 8 + 2 = 26. Wheels
                 // past the eighth are never sampled.
-                int k = i * 8 + w;
+                int k = i * TRACK_MAX_WHEELS + w;
                 RCCP_WheelCollider wc = probeWheels[w];
                 t.wheelRpm[k] = wc != null ? wc.Rpm : 0f;
                 t.grounded[k] = wc != null && wc.isGrounded;
@@ -73,7 +73,7 @@ namespace QualeVo
 
             // Each step owns 7 input channels, so step 3 starts at 21. Axis order here must match
             // V_CHANNEL_NAMES and the axis-6 fuel lookup in the gates.
-            int vb = i * 7;
+            int vb = i * TRACK_V_CHANNELS;
             t.vInputs[vb + 0] = car.throttleInput_V;
             t.vInputs[vb + 1] = car.brakeInput_V;
             t.vInputs[vb + 2] = car.steerInput_V;
@@ -86,7 +86,7 @@ namespace QualeVo
             {
                 AudioSource src = engineSources[l];
                 // Each step owns 12 engine layers, so step 2, layer 5 lands at 29.
-                int k = i * 12 + l;
+                int k = i * TRACK_MAX_ENGINE_LAYERS + l;
                 t.enginePitch[k] = src != null ? src.pitch : 0f;
                 // A stopped or disabled source reports volume 0. The pitch gate's audibility test
                 // then skips it even though its pitch stays readable.
@@ -164,7 +164,7 @@ namespace QualeVo
 
             RCCP_ReplayBuffer journal = director.Buffer;
             int count = probeWheels != null ? probeWheels.Length : 0;
-            int wheels = Mathf.Min(count, 8);
+            int wheels = Mathf.Min(count, TRACK_MAX_WHEELS);
             int validSteps = 0;
 
             for (int i = 0; i < steps; i++)
@@ -241,7 +241,7 @@ namespace QualeVo
 
                 for (int w = 0; w < wheels; w++)
                 {
-                    int k = i * 8 + w;
+                    int k = i * TRACK_MAX_WHEELS + w;
 
                     if (moving)
                     {
@@ -297,7 +297,7 @@ namespace QualeVo
                 {
                     if (!(live.valid[i] && replay.valid[i])) continue;
 
-                    errSum += Mathf.Abs(replay.vInputs[i * 7 + axis] - live.vInputs[i * 7 + axis]);
+                    errSum += Mathf.Abs(replay.vInputs[i * TRACK_V_CHANNELS + axis] - live.vInputs[i * TRACK_V_CHANNELS + axis]);
                     n++;
                 }
 
@@ -322,7 +322,7 @@ namespace QualeVo
                 if (!live.valid[i] || !replay.valid[i] || !journal.Contains(probeStart + i))
                     continue;
 
-                float fuelErr = Mathf.Abs(replay.vInputs[i * 7 + 6] - live.vInputs[i * 7 + 6]);
+                float fuelErr = Mathf.Abs(replay.vInputs[i * TRACK_V_CHANNELS + 6] - live.vInputs[i * TRACK_V_CHANNELS + 6]);
                 bool cut = (journal.Vehicle(probeStart + i, slot).flags & RCCP_ReplayVehicleFlags.CutFuel) != 0;
 
                 if (cut) { cutSteps++; cutErrSum += fuelErr; }
@@ -355,7 +355,7 @@ namespace QualeVo
                 {
                     if (!(live.valid[i] && replay.valid[i])) continue;
 
-                    int k = i * 12 + lay;
+                    int k = i * TRACK_MAX_ENGINE_LAYERS + lay;
                     // Pitch is compared only where the layer is audible above 0.05 in both runs,
                     // so silent layers do not count.
                     if (live.engineVolume[k] <= ENGINE_AUDIBLE_VOLUME || replay.engineVolume[k] <= ENGINE_AUDIBLE_VOLUME) continue;
@@ -492,7 +492,7 @@ namespace QualeVo
                     calmMovingSteps++;
                     for (int w = 0; w < wheels; w++)
                     {
-                        int k = i * 8 + w;
+                        int k = i * TRACK_MAX_WHEELS + w;
                         calmRpmErrSum += Mathf.Abs(replay.wheelRpm[k] - live.wheelRpm[k]);
                         calmRpmAbsSum += Mathf.Abs(live.wheelRpm[k]);
                     }

@@ -648,7 +648,7 @@ namespace QualeVo
 			{
 				RCCP_WheelCollider wheel = probeWheels[w];
 				// Fixed stride of 8 wheels per step, so wheelCount must not exceed 8.
-				int index = i * 8 + w;
+				int index = i * TRACK_MAX_WHEELS + w;
 				WheelHit hit;
 				// Raw slip is |forward| + |sideways| from the ground hit. It is 0 when the wheel
 				// has no ground hit or is missing.

@@ -159,7 +159,7 @@ namespace QualeVo
             spin.flipped = 0;
             // Capped at 8 because the per-wheel counters and the per-step sample stride hold eight
             // wheels.
-            spin.wheelCount = Mathf.Min(probeWheels != null ? probeWheels.Length : 0, 8);
+            spin.wheelCount = Mathf.Min(probeWheels != null ? probeWheels.Length : 0, TRACK_MAX_WHEELS);
 
             // Per-wheel counters are shared fields and are cleared so each rewind pass reports
             // only its own counts.
@@ -264,7 +264,7 @@ namespace QualeVo
                 pacing.steps = Mathf.RoundToInt(DRIVE_SECONDS / step);
                 // The sample arrays use a fixed stride of 8 per step, so slots past wheelCount
                 // stay zero and are never read.
-                pacing.wheelCount = Mathf.Min(probeWheels.Length, 8);
+                pacing.wheelCount = Mathf.Min(probeWheels.Length, TRACK_MAX_WHEELS);
                 pacing.raw = new float[3][];
                 pacing.filtered = new float[3][];
                 pacing.audible = new bool[3][];
@@ -274,8 +274,8 @@ namespace QualeVo
                 for (int n = 0; n < 3; n++)
                 {
                     // One row per run: 0 is live, 1 and 2 are the two replays.
-                    pacing.raw[n] = new float[pacing.steps * 8];
-                    pacing.filtered[n] = new float[pacing.steps * 8];
+                    pacing.raw[n] = new float[pacing.steps * TRACK_MAX_WHEELS];
+                    pacing.filtered[n] = new float[pacing.steps * TRACK_MAX_WHEELS];
                     pacing.audible[n] = new bool[pacing.steps];
                     pacing.frameOf[n] = new int[pacing.steps];
                     pacing.valid[n] = new bool[pacing.steps];
@@ -405,7 +405,7 @@ namespace QualeVo
 
                             for (int w = 0; w < pacing.wheelCount; w++)
                             {
-                                int k = s * 8 + w;
+                                int k = s * TRACK_MAX_WHEELS + w;
                                 maxRawDiff = Mathf.Max(maxRawDiff, Mathf.Abs(pacing.raw[v][k] - pacing.raw[0][k]));
 
                                 if (pacing.filtered[v][k] > skidThreshold && pacing.filtered[0][k] <= skidThreshold)
@@ -463,7 +463,7 @@ namespace QualeVo
 
                     for (int w = 0; w < pacing.wheelCount; w++)
                     {
-                        int k = s * 8 + w;
+                        int k = s * TRACK_MAX_WHEELS + w;
                         rawDiff = Mathf.Max(rawDiff, Mathf.Abs(pacing.raw[2][k] - pacing.raw[1][k]));
                         filteredDiff = Mathf.Max(filteredDiff, Mathf.Abs(pacing.filtered[2][k] - pacing.filtered[1][k]));
                     }
@@ -562,7 +562,7 @@ namespace QualeVo
 
                     for (int w = 0; w < wheelCount; w++)
                     {
-                        float liveRpm = live.wheelRpm[step * 8 + w];
+                        float liveRpm = live.wheelRpm[step * TRACK_MAX_WHEELS + w];
                         if (Mathf.Abs(liveRpm) <= REWIND_MIN_RPM || probe.probeWheels[w] == null)
                             continue;
 

@@ -168,7 +168,7 @@ namespace QualeVo {
                         absRpm[w] += Mathf.Abs(wheel.Rpm);
                         // The live track stores 8 wheel slots per step, so wheelCount must not
                         // exceed 8.
-                        float liveRpm = live.wheelRpm[step * 8 + w];
+                        float liveRpm = live.wheelRpm[step * TRACK_MAX_WHEELS + w];
                         // Live wheels slower than 20 rpm are ignored; near standstill the sign is
                         // noise and would count as false flips.
                         if (Mathf.Abs(liveRpm) > 20f) {
@@ -417,7 +417,7 @@ namespace QualeVo {
                         continue;
                     }
                     for (int w = 0; w < wheelCount; w++) {
-                        float liveRpm = live.wheelRpm[step * 8 + w];
+                        float liveRpm = live.wheelRpm[step * TRACK_MAX_WHEELS + w];
                         // Wheels under 20 rpm live, or with no collider, are left out of both the
                         // counted and flipped tallies.
                         if (Mathf.Abs(liveRpm) <= 20f || probe.probeWheels[w] == null) {

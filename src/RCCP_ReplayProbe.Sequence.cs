@@ -125,7 +125,7 @@ namespace QualeVo
             var playback = director.Playback;
             // At most eight wheels are tracked. A null probeWheels gives zero wheels and only the
             // assists metric.
-            int wheelCount = Mathf.Min(probeWheels != null ? probeWheels.Length : 0, 8);
+            int wheelCount = Mathf.Min(probeWheels != null ? probeWheels.Length : 0, TRACK_MAX_WHEELS);
             int[] counted = new int[wheelCount];
             int[] flipped = new int[wheelCount];
             double[] brake = new double[wheelCount];
@@ -166,7 +166,7 @@ namespace QualeVo
                         brake[w] += wheel.AppliedBrakeTorque;
                         motor[w] += wheel.AppliedMotorTorque;
                         absRpm[w] += Mathf.Abs(wheel.Rpm);
-                        float liveRpm = live.wheelRpm[step * 8 + w];
+                        float liveRpm = live.wheelRpm[step * TRACK_MAX_WHEELS + w];
                         // Near standstill the sign is noise, so slow live wheels are not counted.
                         if (Mathf.Abs(liveRpm) > REWIND_MIN_RPM)
                         {

@@ -88,13 +88,13 @@ namespace QualeVo
                 valid = new bool[steps];
                 position = new Vector3[steps];
                 speedKmh = new float[steps];
-                wheelRpm = new float[steps * 8];
-                compression = new float[steps * 8];
-                grounded = new bool[steps * 8];
+                wheelRpm = new float[steps * TRACK_MAX_WHEELS];
+                compression = new float[steps * TRACK_MAX_WHEELS];
+                grounded = new bool[steps * TRACK_MAX_WHEELS];
                 // The 7 per step match the seven names in V_CHANNEL_NAMES.
-                vInputs = new float[steps * 7];
-                enginePitch = new float[steps * 12];
-                engineVolume = new float[steps * 12];
+                vInputs = new float[steps * TRACK_V_CHANNELS];
+                enginePitch = new float[steps * TRACK_MAX_ENGINE_LAYERS];
+                engineVolume = new float[steps * TRACK_MAX_ENGINE_LAYERS];
                 skidAudible = new bool[steps];
                 gear = new int[steps];
                 blowOut = new bool[steps];
