@@ -17,8 +17,7 @@ namespace QualeVo
         /// <returns></returns>
         public static Vector3 GetBoundsCenter(Transform obj)
         {
-            Bounds bounds = GetBounds(obj);
-            return bounds.center;
+            return GetBounds(obj).center;
         }
 
         /// <summary>

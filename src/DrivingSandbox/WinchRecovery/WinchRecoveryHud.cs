@@ -56,7 +56,6 @@ namespace QualeVo.DrivingSandbox.WinchRecovery
             // while the game is paused.
             nextRefresh = Time.unscaledTime + 0.1f;
 
-            const float attachFailureSeconds = AttachFailSeconds;
             bool complete = challenge.IsReady && challenge.IsComplete;
             var outcome = complete ? SandboxTaskNotification.Outcome.Complete : SandboxTaskNotification.Outcome.Active;
             // The banner is updated before the readiness check, so an unready challenge shows as
@@ -86,7 +85,7 @@ namespace QualeVo.DrivingSandbox.WinchRecovery
                 message = "Hook in reach. Select ATTACH.";
             }
             else if (winch && winch.LastAttachFailTime >= 0f
-                && Time.unscaledTime - winch.LastAttachFailTime < attachFailureSeconds)
+                && Time.unscaledTime - winch.LastAttachFailTime < AttachFailSeconds)
             {
                 message = "ATTACH found no load in reach. Hold PAY OUT, then select ATTACH.";
                 // Only the warning line is colored; the progress lines below stay plain.
