@@ -324,7 +324,7 @@ namespace QualeVo
             // The ray starts one meter above the bottom point and must still reach fadeEndHeight
             // below it, plus one meter of margin under the road: with the default 3 m fade end the
             // ray is 5 m long.
-            float rayDistance = RayStartAboveBottomMeters + fadeEndHeight + RayStartAboveBottomMeters;
+            float rayDistance = RayStartAboveBottomMeters + fadeEndHeight + 1f;
             RaycastHit hit;
 
             // Vehicle-up follows the ground under roll, with world up as the fallback direction.
