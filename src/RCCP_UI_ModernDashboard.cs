@@ -926,7 +926,7 @@ namespace QualeVo
             // The index is clamped, so a dropdown with extra entries cannot produce an undefined
             // style. The value is saved after the fallback, so the stored style is the one that is
             // actually shown.
-            gaugeStyle = (GaugeStyle)Mathf.Clamp(styleIndex, 0, 4);
+            gaugeStyle = (GaugeStyle)Mathf.Clamp(styleIndex, 0, (int)GaugeStyle.Telemetry);
             ApplyGaugeStyle();
 
             PlayerPrefs.SetInt(gaugeStylePrefKey, (int)gaugeStyle);
