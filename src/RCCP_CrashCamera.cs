@@ -663,8 +663,8 @@ namespace QualeVo {
             if (rccp == null)
                 return false;
 
-            RCCP_SceneManager camera = RCCP_Singleton<RCCP_SceneManager>.Instance;
-            if (camera == null || rccp != camera.activePlayerVehicle)
+            RCCP_SceneManager sceneManager = RCCP_Singleton<RCCP_SceneManager>.Instance;
+            if (sceneManager == null || rccp != sceneManager.activePlayerVehicle)
                 return false;
 
             if (InSequence || RCCP_PhotoMode.IsActive || RCCP_ReplayDirector.IsActive)

@@ -434,11 +434,11 @@ namespace QualeVo
                 // Ground slope along the car axis as rise per meter: a normal tilted back against
                 // forward gives a positive slope. Dividing by the normal's dot with n turns the
                 // tilt into a tangent.
-                float lead = -Vector3.Dot(_profileNormal[i], forward) / surface;   // slope against the car axis
+                float slope = -Vector3.Dot(_profileNormal[i], forward) / surface;   // slope against the car axis
 
                 // The shadow counts as bent once any sample is more than 2 mm off the plane,
                 // counting both its height and its slope over the half length.
-                if (Mathf.Abs(height) + Mathf.Abs(lead) * _bodyHalfLength > ProfileFlatMeters)
+                if (Mathf.Abs(height) + Mathf.Abs(slope) * _bodyHalfLength > ProfileFlatMeters)
                     flat = false;
 
                 // Insertion sort by model z: ProfileSamples is 5.
@@ -456,7 +456,7 @@ namespace QualeVo
 
                 _sampleZ[j] = along;
                 _sampleHeight[j] = height;
-                _sampleSlope[j] = lead;
+                _sampleSlope[j] = slope;
             }
 
             // A flat road restores the planar mesh once; later flat frames only check the stored flag.
