@@ -152,22 +152,22 @@ namespace QualeVo
             bool settledOk = r.settledError <= positionTolerance;
 
             // With collision effects on, start a shake and check the pivot returns to the base.
-            bool shakePresent = true;
+            bool shakeSettled = true;
             if( effects )
             {
                 cam.TriggerCollisionShake( 1f );
                 yield return new WaitForSecondsRealtime( shakeDecaySeconds );
 
                 r.postShakeError = Vector3.Distance( cam.pivot.transform.localPosition, ExpectedBase( mode ) );
-                shakePresent = r.postShakeError <= positionTolerance;
+                shakeSettled = r.postShakeError <= positionTolerance;
             }
 
-            r.pass = settledOk && shakePresent;
+            r.pass = settledOk && shakeSettled;
 
             // When both checks fail, only the settle failure is written to the note.
             if( !settledOk )
                 r.note = "Pivot settled " + r.settledError.ToString( "F3" ) + " away from the expected base — collision system is stomping the mode-authored pivot offset.";
-            else if( !shakePresent )
+            else if( !shakeSettled )
                 r.note = "Pivot did not return to the mode base after a collision shake (error " + r.postShakeError.ToString( "F3" ) + ").";
             else
                 r.note = "OK";

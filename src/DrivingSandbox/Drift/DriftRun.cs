@@ -71,12 +71,12 @@ namespace QualeVo.DrivingSandbox.Drift
             float angle = (float)(System.Math.Atan2(Math.Abs(lateral), forward) * 180d / System.Math.PI);
             // This is squared speed in km/h, compared against the squared minimum to avoid a
             // square root.
-            float speedKph = (lateral * lateral + forward * forward) * (3.6f * 3.6f);
+            float squaredSpeedKph = (lateral * lateral + forward * forward) * (3.6f * 3.6f);
 
             // Order sets which hint wins when several checks fail; the negated comparisons also
             // fail on NaN.
             if (!grounded) Feedback = DriftFeedback.OffGround;
-            else if (!(speedKph >= minimumSpeedKph * minimumSpeedKph)) Feedback = DriftFeedback.SpeedTooLow;
+            else if (!(squaredSpeedKph >= minimumSpeedKph * minimumSpeedKph)) Feedback = DriftFeedback.SpeedTooLow;
             else if (!(forward > 0f)) Feedback = DriftFeedback.NotMovingForward;
             else if (!(angle >= minimumAngle)) Feedback = DriftFeedback.AngleTooShallow;
             else if (!(angle <= maximumAngle)) Feedback = DriftFeedback.AngleTooWide;

@@ -243,12 +243,12 @@ namespace QualeVo.DrivingSandbox.TrailerDelivery
             // Heading and speed are measured in the bay's ground plane, so slope and vertical
             // bounce do not count.
             Vector3 normal = bay.transform.up;
-            Vector3 towForward = Vector3.ProjectOnPlane(trailer.transform.forward, normal);
+            Vector3 trailerForward = Vector3.ProjectOnPlane(trailer.transform.forward, normal);
             Vector3 targetForward = Vector3.ProjectOnPlane(targetPose.forward, normal);
             // A direction near parallel to the bay normal has no usable heading, so the error is
             // forced to 180 degrees and fails any limit.
-            HeadingError = towForward.sqrMagnitude > 0.0001f && targetForward.sqrMagnitude > 0.0001f
-                ? Vector3.Angle(towForward, targetForward)
+            HeadingError = trailerForward.sqrMagnitude > 0.0001f && targetForward.sqrMagnitude > 0.0001f
+                ? Vector3.Angle(trailerForward, targetForward)
                 : 180f;
             // Converts km/h to m/s; the default 1 km/h is about 0.28 m/s, compared squared to
             // avoid a square root.
