@@ -308,21 +308,21 @@ namespace QualeVo
             // Compact sheets are scaled by density over the canvas scale factor. The layout is
             // done in density units but shown at the intended physical size.
             float effectiveScale = compact ? density / canvas.scaleFactor : 1f;
-            float width = compact ? safe.width / density - GridColumnGap : 1600f;
-            float height = compact ? safe.height / density - GridColumnGap : 900f;
+            float width = compact ? safe.width / density - 24f : 1600f;
+            float height = compact ? safe.height / density - 24f : 900f;
             PlaceSheet(safe.center, width, height, effectiveScale);
 
-            float railWidth = compact ? PhoneActionsBottom : 32f;
+            float railWidth = compact ? 12f : 32f;
             float headerHeight = compact ? 72f : 112f;
             Place(header, 0, 0, width, headerHeight);
             Place(viewport, railWidth, headerHeight, width - railWidth * 2f, height - headerHeight - 16f);
-            if (closeButton) Place(closeButton, width - (compact ? 64f : 92f), compact ? 8f : GridColumnGap, 52f, 52f);
+            if (closeButton) Place(closeButton, width - (compact ? 64f : 92f), compact ? 8f : 24f, 52f, 52f);
             if (title)
             {
 
                 title.fontSize = compact ? 32 : 48;
-                title.rectTransform.anchoredPosition = compact ? new Vector2(GridColumnGap, -8f) : new Vector2(40f, -24f);
-                title.rectTransform.sizeDelta = new Vector2(compact ? width - MinimumPageViewportHeight : 350f, compact ? 52 : 56);
+                title.rectTransform.anchoredPosition = compact ? new Vector2(24f, -8f) : new Vector2(40f, -24f);
+                title.rectTransform.sizeDelta = new Vector2(compact ? width - 100f : 350f, compact ? 52 : 56);
             }
             float contentWidth = width - railWidth * 2f;
             int columns = compact ? (contentWidth >= 720f ? 2 : 1) : 3;
@@ -340,11 +340,11 @@ namespace QualeVo
             {
 
                 int actionColumns = contentWidth >= 480f ? 3 : 2;
-                float actionWidth = (contentWidth - PhoneActionsBottom * (actionColumns - 1)) / actionColumns;
+                float actionWidth = (contentWidth - 12f * (actionColumns - 1)) / actionColumns;
                 // Action bar height is rows × 66 − 12. Each row is a 54-high button with a 12 gap.
                 // Example: 3 actions in 2 columns → 2 × 66 − 12 = 120.
-                actionHeight = Mathf.CeilToInt(actions.Length / (float)actionColumns) * 66f - PhoneActionsBottom;
-                for (int i = 0; i < actions.Length; i++) Place(actions[i], (i % actionColumns) * (actionWidth + PhoneActionsBottom), (i / actionColumns) * 66f, actionWidth, 54f);
+                actionHeight = Mathf.CeilToInt(actions.Length / (float)actionColumns) * 66f - 12f;
+                for (int i = 0; i < actions.Length; i++) Place(actions[i], (i % actionColumns) * (actionWidth + 12f), (i / actionColumns) * 66f, actionWidth, 54f);
             }
             else
             {
@@ -352,7 +352,7 @@ namespace QualeVo
                 for (int i = 0; i < actions.Length; i++) { actions[i].anchorMin = actionAnchorMins[i]; actions[i].anchorMax = actionAnchorMaxs[i]; actions[i].pivot = actionPivots[i]; actions[i].anchoredPosition = actionPositions[i]; actions[i].sizeDelta = actionSizes[i]; }
             }
             Place(actionBar, 0, actionTop, contentWidth, actionHeight);
-            float footerY = compact ? actionTop + actionHeight + GridColumnGap : 728f;
+            float footerY = compact ? actionTop + actionHeight + 24f : 728f;
             Place(footer, 8, footerY, contentWidth - 16, 44f);
             content.sizeDelta = new Vector2(0, footerY + 44f);
             for (int i = 0; i < texts.Length; i++)
@@ -363,7 +363,7 @@ namespace QualeVo
                 texts[i].fontSizeMax = compact ? Mathf.Min(22f, fontSizes[i]) : fontSizes[i];
                 texts[i].fontSize = texts[i].fontSizeMax;
             }
-            SizeDropdownTemplates(compact ? Mathf.Clamp(height - 96f, MinimumPageViewportHeight, 250f) : 250f, true);
+            SizeDropdownTemplates(compact ? Mathf.Clamp(height - 96f, 100f, 250f) : 250f, true);
             scroll.vertical = compact;
             scroll.StopMovement();
             scroll.verticalNormalizedPosition = 1f;
@@ -406,8 +406,8 @@ namespace QualeVo
             phoneLandscape = phoneCandidate && safeHeight >= phoneRows + phoneActions + PhoneActionsBottom + 8f;
             bool phoneControls = phoneCandidate && !phoneLandscape;
             float effectiveScale = compact ? density / canvas.scaleFactor : 1f;
-            float width = phoneLandscape ? safeWidth : compact ? Mathf.Min(1200f, safeWidth - GridColumnGap) : 1200f;
-            float height = phoneLandscape ? safeHeight : compact ? Mathf.Min(portrait ? 960f : 760f, safeHeight - GridColumnGap) : 760f;
+            float width = phoneLandscape ? safeWidth : compact ? Mathf.Min(1200f, safeWidth - 24f) : 1200f;
+            float height = phoneLandscape ? safeHeight : compact ? Mathf.Min(portrait ? 960f : 760f, safeHeight - 24f) : 760f;
             float navigationWidth = phoneLandscape ? 240 : 280;
 
             bool vertical = phoneControls;
@@ -439,7 +439,7 @@ namespace QualeVo
 
                 Place(closeButton, width - 68f, phoneLandscape ? 4 : 16, 44f, 44f);
                 TMP_Text close = closeButton.GetComponentInChildren<TMP_Text>(true);
-                if (close) SetTypography(close, GridColumnGap, FontStyles.Bold);
+                if (close) SetTypography(close, 24f, FontStyles.Bold);
             }
             if (title)
             {
@@ -447,12 +447,12 @@ namespace QualeVo
                 RectTransform rect = title.rectTransform;
                 Transform titleParent = phoneLandscape ? navigation : header;
                 if (rect.parent != titleParent) rect.SetParent(titleParent, false);
-                Place(rect, phoneLandscape ? 12 : 24, phoneLandscape ? 4 : 0, phoneLandscape ? navigationWidth - GridColumnGap : width - 120f, phoneLandscape ? 32f : headerHeight);
+                Place(rect, phoneLandscape ? 12 : 24, phoneLandscape ? 4 : 0, phoneLandscape ? navigationWidth - 24f : width - 120f, phoneLandscape ? 32f : headerHeight);
                 SetTypography(title, phoneLandscape ? 22 : 30, FontStyles.Bold | FontStyles.UpperCase);
                 title.alignment = TextAlignmentOptions.MidlineLeft;
                 title.color = accentColor;
             }
-            float bodyWidth = vertical ? width - GridColumnGap : navigationWidth;
+            float bodyWidth = vertical ? width - 24f : navigationWidth;
             float navHeight = height - headerHeight - footerHeight;
             float contentHeight = ApplyNavigation(width, bodyWidth, categoryCount, shortcutCount, compact, vertical);
             if (vertical)
@@ -461,7 +461,7 @@ namespace QualeVo
                 navHeight = contentHeight;
                 // Phone controls are also used when the vertical strip would leave the page
                 // viewport shorter than 100.
-                phoneControls |= height - headerHeight - footerHeight - navHeight - PhoneActionsBottom < MinimumPageViewportHeight;
+                phoneControls |= height - headerHeight - footerHeight - navHeight - 12f < MinimumPageViewportHeight;
             }
             Transform phoneNavigationParent = phoneControls ? content : navigationParent;
             if (navigation.parent != phoneNavigationParent)
@@ -477,7 +477,7 @@ namespace QualeVo
             // starts below it.
             pageTop = phoneControls ? navHeight : 0f;
 
-            float viewportX = vertical ? PhoneActionsBottom : phoneLandscape ? bodyWidth : bodyWidth + 16;
+            float viewportX = vertical ? 12f : phoneLandscape ? bodyWidth : bodyWidth + 16;
             // With vertical navigation, navHeight − pageTop is 0 when the navigation moved into
             // Content. It is the strip height when the strip stays above the viewport.
             float viewportY = phoneLandscape ? 48f : headerHeight + (vertical ? navHeight - pageTop : 8);
@@ -487,7 +487,7 @@ namespace QualeVo
             ApplySessionActions(width, height, navigationWidth, footerHeight, phoneLayout, phoneActions);
             // Open lists are closed only when phone-landscape mode flips. ClampDropdowns positions
             // them differently in each mode.
-            SizeDropdownTemplates(phoneLandscape ? height * 0.6f : Mathf.Clamp(viewport.rect.height - 20f, MinimumPageViewportHeight, 280f), wasPhoneLandscape != phoneLandscape);
+            SizeDropdownTemplates(phoneLandscape ? height * 0.6f : Mathf.Clamp(viewport.rect.height - 20f, 100f, 280f), wasPhoneLandscape != phoneLandscape);
         }
 
         /// <summary>
@@ -501,11 +501,11 @@ namespace QualeVo
             // below 920, otherwise 5. The count is never more than the number of categories and
             // never less than 1. Vertical mode uses one column.
             int horizontalColumns = horizontal ? Mathf.Max(1, Mathf.Min(categoryCount, width < 420f ? 2 : width < 920f ? 3 : 5)) : 1;
-            float horizontalWidth = horizontal ? (navWidth - 8f * (horizontalColumns - 1)) / horizontalColumns : navWidth - GridColumnGap;
+            float horizontalWidth = horizontal ? (navWidth - 8f * (horizontalColumns - 1)) / horizontalColumns : navWidth - 24f;
             float horizontalLeft = horizontal ? 8f : phoneLandscape ? 40 : 44;
             float labelWidth = Mathf.Max(1, horizontalWidth - (horizontal ? 16 : horizontalLeft + (phoneLandscape ? 4 : 8)));
             float categoryHeight = phoneLandscape ? 44f : horizontal ? 52f : 52f, rowGap = phoneLandscape ? PhoneNavigationGap : 8;
-            float y = phoneLandscape ? PhoneNavigationTop : horizontal ? 0 : PhoneActionsBottom;
+            float y = phoneLandscape ? PhoneNavigationTop : horizontal ? 0 : 12f;
             for (int start = 0; start < categoryCount; start += horizontalColumns)
             {
 
@@ -532,14 +532,14 @@ namespace QualeVo
 
                     if (!categoryButtons[i]) continue;
                     RectTransform button = (RectTransform)categoryButtons[i].transform;
-                    Place(button, horizontal ? (i - start) * (horizontalWidth + 8f) : PhoneActionsBottom, y, horizontalWidth, rowHeight);
+                    Place(button, horizontal ? (i - start) * (horizontalWidth + 8f) : 12f, y, horizontalWidth, rowHeight);
                     TMP_Text label = button.GetComponentInChildren<TMP_Text>(true);
                     if (label) Place(label.rectTransform, horizontalLeft, 0, labelWidth, rowHeight);
                     if (button.Find("Icon") is RectTransform icon)
                     {
 
                         icon.gameObject.SetActive(!horizontal);
-                        if (!horizontal) Place(icon, PhoneActionsBottom, (rowHeight - GridColumnGap) * 0.5f, GridColumnGap, GridColumnGap);
+                        if (!horizontal) Place(icon, 12f, (rowHeight - 24f) * 0.5f, 24f, 24f);
                     }
                 }
                 y += rowHeight + rowGap;
@@ -571,7 +571,7 @@ namespace QualeVo
 
                     icon.gameObject.SetActive(!horizontal);
                     if (phoneLandscape) Place(icon, (buttonWidth - 20f) * 0.5f, 5, 20, 20);
-                    else if (!horizontal) Place(icon, PhoneActionsBottom, (buttonHeight - GridColumnGap) * 0.5f, GridColumnGap, GridColumnGap);
+                    else if (!horizontal) Place(icon, 12f, (buttonHeight - 24f) * 0.5f, 24f, 24f);
                 }
                 TMP_Text label = button.GetComponentInChildren<TMP_Text>(true);
                 if (label)
@@ -603,7 +603,7 @@ namespace QualeVo
 
             // A navigation button is at least 52 high. It grows to fit wrapped label text, plus 12
             // of padding.
-            return label ? Mathf.Max(52, Mathf.Ceil(label.GetPreferredValues(label.text, width, float.PositiveInfinity).y + PhoneActionsBottom)) : 52;
+            return label ? Mathf.Max(52, Mathf.Ceil(label.GetPreferredValues(label.text, width, float.PositiveInfinity).y + 12f)) : 52;
         }
 
         float GetPhoneActionsHeight()
@@ -625,15 +625,15 @@ namespace QualeVo
             {
 
                 footerRule.gameObject.SetActive(!phoneLandscape);
-                if (!phoneLandscape) Place(footerRule, GridColumnGap, footerY, width - 48f, 1);
+                if (!phoneLandscape) Place(footerRule, 24f, footerY, width - 48f, 1);
             }
             footer.gameObject.SetActive(!phoneLandscape);
-            float actionsWidth = stackedFooter ? width - GridColumnGap : 396f;
+            float actionsWidth = stackedFooter ? width - 24f : 396f;
             if (phoneLandscape)
             {
 
-                actionsWidth = railWidth - GridColumnGap;
-                Place(actionBar, PhoneActionsBottom, height - phoneActionsHeight - PhoneActionsBottom, actionsWidth, phoneActionsHeight);
+                actionsWidth = railWidth - 24f;
+                Place(actionBar, 12f, height - phoneActionsHeight - PhoneActionsBottom, actionsWidth, phoneActionsHeight);
                 if (resumeAction) Place(resumeAction, 0, 0, actionsWidth, PhoneResumeHeight);
                 int slot = 0;
                 void PlaceSecondary(RectTransform action)
@@ -651,7 +651,7 @@ namespace QualeVo
                 if (quitAction) PlaceSecondary(quitAction);
                 foreach (RectTransform action in actions) if (action && action != resumeAction && action != restartAction && action != quitAction) PlaceSecondary(action);
             }
-            else Place(actionBar, stackedFooter ? PhoneActionsBottom : width - actionsWidth - GridColumnGap, footerY + (stackedFooter ? PhoneActionsBottom : (footerHeight - 48) * 0.5f), actionsWidth, 48);
+            else Place(actionBar, stackedFooter ? 12f : width - actionsWidth - 24f, footerY + (stackedFooter ? 12f : (footerHeight - 48) * 0.5f), actionsWidth, 48);
             for (int i = 0; i < actions.Length; i++)
             {
 
@@ -662,7 +662,7 @@ namespace QualeVo
                     // The buttons share actionsWidth evenly, with 12 between them. Example: 396
                     // wide with 3 actions → (396 − 24) / 3 = 124 each.
                     float actionWidth = (actionsWidth - 12f * (actions.Length - 1)) / actions.Length;
-                    Place(actions[i], i * (actionWidth + PhoneActionsBottom), 0, actionWidth, 48);
+                    Place(actions[i], i * (actionWidth + 12f), 0, actionWidth, 48);
                 }
                 TMP_Text label = actions[i].GetComponentInChildren<TMP_Text>(true);
                 bool phoneSecondaryAction = phoneLandscape && actions[i] != resumeAction;
@@ -671,7 +671,7 @@ namespace QualeVo
 
             if (phoneLandscape) return;
 
-            Place(footer, GridColumnGap, footerY + (stackedFooter ? 72 : 12), stackedFooter ? width - 48f : width - actionsWidth - 72f, footerHeight - (stackedFooter ? 80 : 24));
+            Place(footer, 24f, footerY + (stackedFooter ? 72 : 12), stackedFooter ? width - 48f : width - actionsWidth - 72f, footerHeight - (stackedFooter ? 80 : 24));
             TMP_Text footerText = footer.GetComponent<TMP_Text>();
             if (footerText)
             {
@@ -739,7 +739,7 @@ namespace QualeVo
                 if (value.TryGetComponent(out HorizontalLayoutGroup valueGroup))
                 {
 
-                    valueGroup.spacing = PhoneActionsBottom;
+                    valueGroup.spacing = 12f;
                     for (int i = 0; i < value.childCount; i++) if (value.GetChild(i).TryGetComponent(out LayoutElement childSize)) childSize.preferredHeight = childSize.minHeight = controlHeight;
                     // The row is rebuilt first, so each choice label's rect width is current
                     // before its wrapped height is measured.
@@ -851,7 +851,7 @@ namespace QualeVo
                             float preferredTitleWidth = section.GetPreferredValues(float.PositiveInfinity, float.PositiveInfinity).x;
                             // The accent band starts just after the title text. It is clamped to
                             // the row width so the band width never goes negative.
-                            labelX = Mathf.Min(rowWidth, Mathf.Ceil(preferredTitleWidth) + PhoneActionsBottom);
+                            labelX = Mathf.Min(rowWidth, Mathf.Ceil(preferredTitleWidth) + 12f);
                         }
                         else
                         {
