@@ -504,7 +504,7 @@ namespace QualeVo
             float horizontalWidth = horizontal ? (navWidth - 8f * (horizontalColumns - 1)) / horizontalColumns : navWidth - 24f;
             float horizontalLeft = horizontal ? 8f : phoneLandscape ? 40 : 44;
             float labelWidth = Mathf.Max(1, horizontalWidth - (horizontal ? 16 : horizontalLeft + (phoneLandscape ? 4 : 8)));
-            float categoryHeight = phoneLandscape ? 44f : horizontal ? 52f : 52f, rowGap = phoneLandscape ? PhoneNavigationGap : 8;
+            float categoryHeight = phoneLandscape ? PhoneCategoryHeight : horizontal ? 52f : 52f, rowGap = phoneLandscape ? PhoneNavigationGap : 8;
             float y = phoneLandscape ? PhoneNavigationTop : horizontal ? 0 : 12f;
             for (int start = 0; start < categoryCount; start += horizontalColumns)
             {
@@ -550,7 +550,7 @@ namespace QualeVo
             // shortcuts.
             float shortcutsTop = y - rowGap + (phoneLandscape ? 8 : compact ? 20 : 20);
             int columns = phoneLandscape ? PhoneShortcutColumns : horizontal ? Mathf.Min(shortcutCount, width < 420f ? 2 : 3) : 1;
-            float shortcutGap = phoneLandscape ? 4 : 8, buttonHeight = phoneLandscape ? 48f : compact ? 56f : 48f;
+            float shortcutGap = phoneLandscape ? 4 : 8, buttonHeight = phoneLandscape ? PhoneShortcutHeight : compact ? 56f : 48f;
             float containerWidth = navWidth - (horizontal ? 0 : phoneLandscape ? 8 : 24);
             float buttonWidth = (containerWidth - shortcutGap * (columns - 1)) / columns;
             // Shortcut block height is rows × (button + gap) − gap. Example: 5 shortcuts in 3
@@ -800,7 +800,7 @@ namespace QualeVo
                 // height.
                 if (assists) { grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount; if (phoneLandscape && bodyWidth >= 720f) columns = 3; FitAssistsGrid(grid.transform, rowWidth, ref columns, ref cellHeight); }
                 grid.constraintCount = columns;
-                grid.spacing = new Vector2(GridColumnGap, 8);
+                grid.spacing = new Vector2(GridColumnGap, GridRowGap);
                 grid.cellSize = new Vector2(Mathf.Max(1, (rowWidth - (columns - 1) * GridColumnGap) / columns), cellHeight);
                 if (grid.TryGetComponent(out LayoutElement gridSize))
                 {
@@ -809,7 +809,7 @@ namespace QualeVo
                     // Grid height is rows × (cell + 8) − 8, with no trailing spacing. Example: 5
                     // children in 2 columns with cells 44 high give 3 × 52 − 8 = 148. An empty
                     // grid gives 0.
-                    gridSize.preferredHeight = gridSize.minHeight = Mathf.Max(0, gridRows * (cellHeight + 8) - 8);
+                    gridSize.preferredHeight = gridSize.minHeight = Mathf.Max(0, gridRows * (cellHeight + GridRowGap) - GridRowGap);
                 }
             }
             foreach (RectTransform page in cards)
