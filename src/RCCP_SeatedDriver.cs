@@ -603,7 +603,7 @@ namespace QualeVo
 
                     // Brake lean needs brake input above 0.05 and forward seat speed above 0.5
                     // m/s, so standing still or reversing does not lean.
-                    if (motionCar.brakeInput_P > RoadVibrationThresholdG && Vector3.Dot(previousSeatVelocity, mount.forward) > 0.5f)
+                    if (motionCar.brakeInput_P > 0.05f && Vector3.Dot(previousSeatVelocity, mount.forward) > 0.5f)
                         brakeLeanTarget = brakeLeanAngle * Mathf.Clamp01(-Vector3.Dot(acceleration, mount.forward));
 
                     // A rotation jump above 60° in one step counts as a reset, so no yaw spike is

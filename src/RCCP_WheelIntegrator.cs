@@ -175,7 +175,7 @@ namespace QualeVo
                     RCCP_TireForce force = RCCP_Tire.Evaluate(tire, longSlip, effectiveLateral, si.normalLoad,
                                                               si.referenceLoad, si.muScaleLongitudinal, si.muScaleLateral);
                     float longSlopeNow = force.longitudinalSlope;
-                    float contactGear = Clamp01(longSlopeNow / Max(contact.patchStiffness * tire.sigmaLongitudinal, MinMass));
+                    float contactGear = Clamp01(longSlopeNow / Max(contact.patchStiffness * tire.sigmaLongitudinal, 0.001f));
                     float treadRatioNow = RCCP_TireRelaxation.TreadDampingRatio(2f, Abs(vLong), tire.sigmaLongitudinal, contact.patchStiffness, contact.cornerMass);
                     float treadRatio = 2f * tire.treadDampingRatio * Max(contactGear, treadRatioNow);
                     float dampingLong = treadRatio * Sqrt(Max(0f, contact.patchStiffness) * massPhase)

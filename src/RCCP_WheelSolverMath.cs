@@ -137,7 +137,7 @@ namespace QualeVo
             // double the longitudinal value. It also keeps the root real when lateral peak-units
             // reach or exceed 1. Example: lateral 0.6 gives remaining 0.64 and root 0.8, so
             // longitudinal 0.9 becomes 1.125, past the release point.
-            float remaining = System.Math.Max(1f - lateralPeakUnits * lateralPeakUnits, TcsFullAuthorityIntensity);
+            float remaining = System.Math.Max(1f - lateralPeakUnits * lateralPeakUnits, 0.25f);
             return longitudinalPeakUnits / (float)System.Math.Sqrt(remaining);
         }
 
@@ -270,7 +270,7 @@ namespace QualeVo
             // The 0.8 constant serves as the slope. Peak 1.5 gives scale 0.5 and a result of 0.6,
             // and peak 2 reaches the 0.2 floor. Below 1 the scale goes negative and the result is
             // capped at 1.
-            return RCCP_Math.Min(1f, RCCP_Math.Max(AiThrottleFloor, 1f - AbsDumpPerStep50Hz * scale));
+            return RCCP_Math.Min(1f, RCCP_Math.Max(AiThrottleFloor, 1f - 0.8f * scale));
         }
 
         /// <summary>True when a grounded, braked wheel's longitudinal peak-units reach the ABS release point.</summary>
