@@ -146,7 +146,7 @@ namespace QualeVo {
             flags |= peakFlags;
             // Slide grip is the asymptote/peak ratio, 0.5/1 = 0.5 by default, held within
             // 0.25..0.99.
-            t.slideGripLongitudinal = Clamp(w.fwdAsymptoteValue / w.fwdExtremumValue, LegacyLoadSensitivity, 0.99f,
+            t.slideGripLongitudinal = Clamp(w.fwdAsymptoteValue / w.fwdExtremumValue, RCCP_Tire.MinSlideGrip, RCCP_Tire.MaxSlideGrip,
                 out RCCP_ConversionFlags gripFlags, RCCP_ConversionFlags.SlideGripClamped);
             flags |= gripFlags;
             // Sharpness drops 0.1 per unit the slip ratio exceeds 2; the default 0.8/0.4 = 2 keeps
@@ -178,7 +178,7 @@ namespace QualeVo {
                 out RCCP_ConversionFlags peakFlags, RCCP_ConversionFlags.PeakSlipClamped);
             flags |= peakFlags;
             // Default 0.75/1 gives 0.75 lateral slide grip.
-            t.slideGripLateral = Clamp(w.sideAsymptoteValue / w.sideExtremumValue, LegacyLoadSensitivity, 0.99f,
+            t.slideGripLateral = Clamp(w.sideAsymptoteValue / w.sideExtremumValue, RCCP_Tire.MinSlideGrip, RCCP_Tire.MaxSlideGrip,
                 out RCCP_ConversionFlags gripFlags, RCCP_ConversionFlags.SlideGripClamped);
             flags |= gripFlags;
             // Default 0.5/0.35 is about 1.43, raising sharpness by about 0.057 above the preset,
