@@ -151,7 +151,7 @@ namespace QualeVo {
             flags |= gripFlags;
             // Sharpness drops 0.1 per unit the slip ratio exceeds 2; the default 0.8/0.4 = 2 keeps
             // the preset value.
-            t.sharpnessLongitudinal = Math.Min(0.95f, Math.Max(0f,
+            t.sharpnessLongitudinal = Math.Min(RCCP_Tire.MaxSharpness, Math.Max(RCCP_Tire.MinSharpness,
                 road.sharpnessLongitudinal - 0.2f * (w.fwdAsymptoteSlip / w.fwdExtremumSlip - 2f) / 2f));
             // Runs after the formulas so a zero or NaN peak overrides any infinite or NaN ratio
             // computed above.
@@ -183,7 +183,7 @@ namespace QualeVo {
             flags |= gripFlags;
             // Default 0.5/0.35 is about 1.43, raising sharpness by about 0.057 above the preset,
             // capped at 0.95.
-            t.sharpnessLateral = Math.Min(0.95f, Math.Max(0f,
+            t.sharpnessLateral = Math.Min(RCCP_Tire.MaxSharpness, Math.Max(RCCP_Tire.MinSharpness,
                 road.sharpnessLateral - 0.2f * (w.sideAsymptoteSlip / w.sideExtremumSlip - 2f) / 2f));
             // Invalid peaks are overridden after the fact, as in the longitudinal case.
             if (!(w.sideExtremumValue > 0f)) {
