@@ -87,9 +87,9 @@ namespace QualeVo
             }
             // The solver supports one to eight wheels. Outside that range the component disables
             // itself before any array is allocated or the vehicle is registered.
-            if (count == 0 || count > 8)
+            if (count == 0 || count > RCCP_WheelIntegrator.MaxWheels)
             {
-                Debug.LogError("[RCCP_WheelSolver] " + CarController.name + ": requires 1 to " + 8.ToString() + " wheels.", this);
+                Debug.LogError("[RCCP_WheelSolver] " + CarController.name + ": requires 1 to " + RCCP_WheelIntegrator.MaxWheels.ToString() + " wheels.", this);
                 enabled = false;
                 return;
             }
@@ -394,7 +394,7 @@ namespace QualeVo
                     float lateral = Vector3.Dot(velocity, lateralDirection);
                     // The multiplier of 1 and the limiter multiplier scale the allowed slip
                     // relative to the tire's lateral peak slip.
-                    steer[slot_] = RCCP_WheelSolverMath.LimitSteerToPeakSlip(steer[slot_], longitudinal, lateral, tires[slot_].lateral.peakSlip, 1f, CarController.Inputs.steeringLimiterMultiplier);
+                    steer[slot_] = RCCP_WheelSolverMath.LimitSteerToPeakSlip(steer[slot_], longitudinal, lateral, tires[slot_].lateral.peakSlip, RCCP_WheelSolverMath.SteerSlipLimitScale, CarController.Inputs.steeringLimiterMultiplier);
                     wheel.solverSteerDeg = steer[slot_] * Mathf.Rad2Deg;
                 }
                 // Toe alignment adds to the steer angle.
@@ -422,7 +422,7 @@ namespace QualeVo
             // The vehicle runs at least two substeps, and the slot takes the largest count any
             // single wheel asks for. For example, wheels asking for 3, 5 and 2 give the vehicle 5
             // substeps.
-            int substeps = 2;
+            int substeps = RCCP_WheelIntegrator.MinSubsteps;
             for (int w = 0; w < WheelCount; w++)
             {
                 int slot_ = FirstWheel + w;

@@ -205,8 +205,8 @@ namespace QualeVo
         {
             // NaN fails the comparison, so it keeps full brake authority.
             if (!(steeredLateralPeakUnits > 1.0f)) return 1f;
-            if (steeredLateralPeakUnits >= 2.0f) return 0f;
-            return ((2f - steeredLateralPeakUnits) / 1f);
+            if (steeredLateralPeakUnits >= AiSlideBrakeReleasePeakUnits) return 0f;
+            return ((AiSlideBrakeReleasePeakUnits - steeredLateralPeakUnits) / 1f);
         }
 
         /// <summary>Absolute tangent of the slip angle divided by the peak slip tangent.</summary>
