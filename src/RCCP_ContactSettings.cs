@@ -95,7 +95,7 @@ namespace QualeVo {
             // Latched uses a 5 degree lower angle, so its cosine is larger; with the default 75
             // degrees it is cos 70, about 0.342, against cos 75, about 0.259. This gives a
             // hysteresis band.
-            cosWallLatched = RCCP_Math.Cos((s.wallSlopeDeg - 5f) * Mathf.Deg2Rad);
+            cosWallLatched = RCCP_Math.Cos((s.wallSlopeDeg - RCCP_WheelContact.WallReleaseDeg) * Mathf.Deg2Rad);
         }
 
     }

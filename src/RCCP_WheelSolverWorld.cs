@@ -1406,7 +1406,7 @@ namespace QualeVo
                             slot.body.angularVelocity, frame.anchor - centerOfMass);
                         // The angle cosine is floored at cos 75°, so steep contacts cannot push
                         // the body rate up without limit.
-                        float cosTheta = Math.Max(contact.cosTheta, 0.258819f);
+                        float cosTheta = Math.Max(contact.cosTheta, RCCP_WheelContact.CosMin);
                         var suspensionInput = new RCCP_SuspensionInput
                         {
                             grounded = contact.grounded, compression = contact.compression,
