@@ -818,7 +818,7 @@ namespace QualeVo
                     if (hit.distance <= 0.0f) continue;
                     var center = sample.origin + sample.direction * hit.distance;
                     var radialSquared = (center - hit.point).sqrMagnitude;
-                    float tolerance = Mathf.Max(ObstacleSkin, sample.radius * 0.1f);
+                    float tolerance = Mathf.Max(0.005f, sample.radius * 0.1f);
                     // The hit must lie within the swept length and sit about one radius from the
                     // sphere centre, within a tolerance of max(5 mm, 10% of the radius).
                     if (!IsConsistentSweepHit(in sample, hit.distance, radialSquared,
@@ -913,7 +913,7 @@ namespace QualeVo
                 Vector3.Dot(interior.normal, supportNormal) > 0.99999f)
                 return false;
 
-            var low = hit.point - forward.normalized * ObstacleSkin +
+            var low = hit.point - forward.normalized * 0.005f +
                 surface * 0.015f;
             if (!collider.Raycast(new Ray(low, -surface), out var lowFace, 0.03f))
                 return false;
