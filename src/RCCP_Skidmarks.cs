@@ -187,12 +187,12 @@ namespace QualeVo
                 MarkSection _lastSection = skidmarks[lastIndex % _allocatedMarks];  // Get the previous skidmark section.
 
                 // Get the normalized direction across the mark.
-                Vector3 _misc = Vector3.Cross(_section.pos - _lastSection.pos, normal).normalized;
+                Vector3 _across = Vector3.Cross(_section.pos - _lastSection.pos, normal).normalized;
 
                 // Calculate left and right edge positions.
-                _section.posl = _section.pos + _misc * width * .5f;
-                _section.posr = _section.pos - _misc * width * .5f;
-                _section.tangent = new Vector4(_misc.x, _misc.y, _misc.z, 1);
+                _section.posl = _section.pos + _across * width * .5f;
+                _section.posr = _section.pos - _across * width * .5f;
+                _section.tangent = new Vector4(_across.x, _across.y, _across.z, 1);
 
                 // If the previous section starts a strip, the code gives it the tangent of the next section.
                 if (_lastSection.lastIndex == -1) {
@@ -200,8 +200,8 @@ namespace QualeVo
                     // tangent and edge positions from its first follower, so the first segment has
                     // width.
                     _lastSection.tangent = _section.tangent;
-                    _lastSection.posl = _lastSection.pos + _misc * width * .5f;
-                    _lastSection.posr = _lastSection.pos - _misc * width * .5f;
+                    _lastSection.posl = _lastSection.pos + _across * width * .5f;
+                    _lastSection.posr = _lastSection.pos - _across * width * .5f;
                 }
 
             }
