@@ -68,7 +68,7 @@ namespace QualeVo
             float dt = Max(deltaTime, 1e-6f);
             int subs = substeps < 1 ? 1 : (substeps > MaxSubsteps ? MaxSubsteps : substeps);
             float sub = dt / subs, massEff = Max(body.mass, MinMass);
-            Vector3 v = body.velocity, w = body.angularVelocity, fTot = Vector3.zero, brakeTot = Vector3.zero;
+            Vector3 v = body.velocity, w = body.angularVelocity, fTot = Vector3.zero, torqueTot = Vector3.zero;
 
             Span<WheelCache> cache = stackalloc WheelCache[MaxWheels];
             for (int i = 0; i < n; i++)
@@ -100,7 +100,7 @@ namespace QualeVo
                     outputs[i].slipLateral = states[i].slipLateral;
                     Vector3 p = si.axis * Max(0f, si.suspensionForce);
                     fTot += p;
-                    brakeTot += Vector3.Cross(si.forcePoint - body.centerOfMass, p);
+                    torqueTot += Vector3.Cross(si.forcePoint - body.centerOfMass, p);
                     outputs[i].impulse = p * dt;
                     linearImpulse += p * dt;
                     angularImpulse += Vector3.Cross(si.forcePoint - body.centerOfMass, p) * dt;
@@ -206,11 +206,11 @@ namespace QualeVo
                     // the spin result and not the prediction.
                     float longSlipFinal = RCCP_TireRelaxation.Step(slipRatio, contact.decayX, contact.phiX, sub,
                                                                    tire.sigmaLongitudinal, spin.omega * radius - vLong);
-                    RCCP_TireForce car = RCCP_Tire.EvaluateForces(tire, longSlipFinal, effectiveLateral,
-                                                                  si.normalLoad, si.referenceLoad,
-                                                                  si.muScaleLongitudinal, si.muScaleLateral);
-                    float finalLong = car.longitudinal + dampingLong * (longSlipFinal - slipRatio),
-                          finalLat = car.lateral + relaxLateral;
+                    RCCP_TireForce finalForce = RCCP_Tire.EvaluateForces(tire, longSlipFinal, effectiveLateral,
+                                                                         si.normalLoad, si.referenceLoad,
+                                                                         si.muScaleLongitudinal, si.muScaleLateral);
+                    float finalLong = finalForce.longitudinal + dampingLong * (longSlipFinal - slipRatio),
+                          finalLat = finalForce.lateral + relaxLateral;
                     ClampIntoCone(ref finalLong, ref finalLat, muX, muY);
 
                     state.omega = spin.omega;
@@ -237,10 +237,10 @@ namespace QualeVo
                     }
                 }
 
-                // fTot and brakeTot hold the airborne wheels' forces. They are added at every
+                // fTot and torqueTot hold the airborne wheels' forces. They are added at every
                 // substep, but their impulse was counted once, before the loop.
                 v += ((nacc + fTot) / massEff + body.gravity) * sub;
-                w += InverseInertia(body, mTorque + brakeTot) * sub;
+                w += InverseInertia(body, mTorque + torqueTot) * sub;
                 v = ClampLength(v, body.maxLinearVelocity);
                 w = ClampLength(w, body.maxAngularVelocity);
                 linearImpulse += nacc * sub;
