@@ -245,8 +245,8 @@ namespace QualeVo
             if (vehicles.Count == 0) return;
             EnsureBuilt();
             long stepStart = System.Diagnostics.Stopwatch.GetTimestamp();
-            var settings = Physics.gravity;
-            float gravity = settings.magnitude;
+            var gravityVector = Physics.gravity;
+            float gravity = gravityVector.magnitude;
 
             // Gather runs in managed code before the jobs, because the jobs read the slot,
             // settings and input arrays it fills.
@@ -290,7 +290,7 @@ namespace QualeVo
                 settingsCache = settingsCache, validatedSamples = validatedSamples,
                 fallbackHits = fallbackHits, drive = drive, brake = brake, hits = hits,
                 states = states, contacts = contacts, axial = axial, inputs = inputs,
-                outputs = outputs, gravity = settings, marks = executionMarks,
+                outputs = outputs, gravity = gravityVector, marks = executionMarks,
                 muLongitudinal = muLongitudinal, muLateral = muLateral, live = live,
                 steer = steer, alignment = alignment
             }.Run();
@@ -506,15 +506,15 @@ namespace QualeVo
                             minSpeed;
                         if (score >= bestScore) continue;
 
-                        float extra = ObstacleInverseMass(body, anchor, normal) +
+                        float pairInverseMass = ObstacleInverseMass(body, anchor, normal) +
                             ObstacleInverseMass(obstacle, anchor, normal);
                         // The negated check also drops a NaN inverse mass, so the solve never
                         // divides by zero or NaN.
-                        if (!(extra > 0.0f)) continue;
+                        if (!(pairInverseMass > 0.0f)) continue;
                         bestScore = score;
                         best = new ObstacleContact { wheel = wheel, obstacle = obstacle,
                             point = anchor, normal = normal, minSpeed = minSpeed,
-                            inverseMass = extra, wall = true };
+                            inverseMass = pairInverseMass, wall = true };
                     }
 
                     if (best.inverseMass > 0.0f) obstacleContacts[length++] = best;
@@ -626,8 +626,8 @@ namespace QualeVo
                 return default;
 
             int first = slot.firstSample + wheel * slot.samplesPerWheel;
-            int robust = first + centre;
-            int hitIndex = fallback ? robust : first + contact.winningSample;
+            int centreSample = first + centre;
+            int hitIndex = fallback ? centreSample : first + contact.winningSample;
             var collider = (fallback ? fallbackResults[wheelIndex] : results[hitIndex]).collider;
             if (collider == null) return default;
 
@@ -637,10 +637,10 @@ namespace QualeVo
                 validatedSamples[hitIndex].normal;
             // A winning off-centre sample counts only if the centre sample agrees on collider and
             // support plane, so one edge sample cannot limit alone.
-            if (hitIndex != robust && (validatedSamples[robust].valid == 0 ||
-                results[robust].collider != collider ||
-                !RCCP_WheelContact.ShareSupportPlane(in ctx, results[robust].point,
-                validatedSamples[robust].normal, contact.point, normal))) return default;
+            if (hitIndex != centreSample && (validatedSamples[centreSample].valid == 0 ||
+                results[centreSample].collider != collider ||
+                !RCCP_WheelContact.ShareSupportPlane(in ctx, results[centreSample].point,
+                validatedSamples[centreSample].normal, contact.point, normal))) return default;
             var axis = frames[wheelIndex].axis;
             var cache = settingsCache[wheelIndex];
             // Remaining spring travel projected onto the contact normal; it goes below zero once
@@ -671,12 +671,12 @@ namespace QualeVo
                 if (Vector3.Dot(pointVelocity, normal) >= minSpeed && gap > ObstacleSkin)
                     return default;
             }
-            float extra = ObstacleInverseMass(body, pivot, normal) +
+            float pairInverseMass = ObstacleInverseMass(body, pivot, normal) +
                 ObstacleInverseMass(obstacle, pivot, normal);
             return new RCCP_WheelSolverWorld.ObstacleContact
             {
                 wheel = wheelIndex, obstacle = obstacle, point = pivot,
-                normal = normal, minSpeed = minSpeed, inverseMass = extra
+                normal = normal, minSpeed = minSpeed, inverseMass = pairInverseMass
             };
         }
 
