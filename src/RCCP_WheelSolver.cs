@@ -430,8 +430,8 @@ namespace QualeVo
                     derived[slot_] = RCCP_Suspension.Derive(suspension[slot_], h, g);
                 RCCP_WheelSolverConstants measured = constants[slot_];
                 RCCP_TireParams bakedTire = tires[slot_];
-                int vehicleSteps = RCCP_WheelIntegrator.ResolveSubsteps(h, Mathf.Max(muLongitudinal[slot_], muLateral[slot_]), sprungMass[w] * g, RCCP_Tire.SlipStiffness(in bakedTire.longitudinal), measured.radius, measured.inertia, bakedTire.sigmaLongitudinal);
-                substeps = Mathf.Max(substeps, vehicleSteps);
+                int wheelSubsteps = RCCP_WheelIntegrator.ResolveSubsteps(h, Mathf.Max(muLongitudinal[slot_], muLateral[slot_]), sprungMass[w] * g, RCCP_Tire.SlipStiffness(in bakedTire.longitudinal), measured.radius, measured.inertia, bakedTire.sigmaLongitudinal);
+                substeps = Mathf.Max(substeps, wheelSubsteps);
             }
             derivedForStep = h;
             derivedForGravity = g;
