@@ -52,13 +52,13 @@ namespace QualeVo {
             // negative.
             result.longitudinal = BakeAxis(s.peakGripLongitudinal, Math.Max(1e-4, s.peakSlipRatio), s.slideGripLongitudinal, s.sharpnessLongitudinal);
             result.lateral = BakeAxis(s.peakGripLateral, Math.Tan(angle), s.slideGripLateral, s.sharpnessLateral);
-            result.loadSensitivity = (float)Clamp(s.loadSensitivity, 0.0, (double)MaxLoadSensitivity);
+            result.loadSensitivity = (float)Clamp(s.loadSensitivity, 0.0, MaxLoadSensitivity);
             result.sigmaLateral = RCCP_Math.Max(MinRelaxationLength, s.relaxationLengthLateral);
             // Longitudinal sigma is derived from the lateral length; with the preset, 0.5 m * 0.5
             // = 0.25 m. Both lengths share the 0.02 m floor so relaxation never divides by
             // near-zero.
             result.sigmaLongitudinal = RCCP_Math.Max(MinRelaxationLength, s.relaxationLengthLateral * s.relaxationRatioLongitudinal);
-            result.treadDampingRatio = (float)Clamp(s.treadDampingRatio, 0.0, (double)MaxTreadDampingRatio);
+            result.treadDampingRatio = (float)Clamp(s.treadDampingRatio, 0.0, MaxTreadDampingRatio);
             result.rollingResistance = RCCP_Math.Max(0f, s.rollingResistance);
             result.rollingResistanceSpeed = RCCP_Math.Max(0f, s.rollingResistanceSpeed);
             // The 0.30 ceiling matches the inspector Range on breakawayResistance.
@@ -79,8 +79,8 @@ namespace QualeVo {
 
             // The slide-grip clamp keeps asin defined and C in (1, 2); for example sl = 0.55 gives
             // C of about 1.63.
-            double sl = Clamp(slideGrip, (double)MinSlideGrip, (double)MaxSlideGrip);
-            double sh = Clamp(sharpness, (double)MinSharpness, (double)MaxSharpness);
+            double sl = Clamp(slideGrip, MinSlideGrip, MaxSlideGrip);
+            double sh = Clamp(sharpness, MinSharpness, MaxSharpness);
             double C = 2.0 - 2.0 / Math.PI * Math.Asin(sl);
             // Sharpness 0 to 0.95 maps E into [-3, 0.61], which keeps E below 1 so the Newton
             // slope 1 - E*k stays positive.

@@ -107,14 +107,14 @@ namespace QualeVo
             // in (-pi/2, pi/2).
             float slip = (float)System.Math.Atan2(vRight, vForward);
             float slipLimit = limitScale * (float)System.Math.Atan(peakSlipTan);
-            float limitedRad = (float)System.Math.Max(slip - slipLimit, System.Math.Min(slip + slipLimit, requestedRad));
+            float limitedRad = System.Math.Max(slip - slipLimit, System.Math.Min(slip + slipLimit, requestedRad));
             // The second clamp keeps the result between 0 and the request. The limiter can only
             // shrink the requested steer, never flip its sign or add steer. Example: request 0.1,
             // slip 0.3, slipLimit 0.05 gives 0.25 from the first clamp, then 0.1 here.
-            limitedRad = (float)System.Math.Max(System.Math.Min(0f, requestedRad), System.Math.Min(System.Math.Max(0f, requestedRad), limitedRad));
+            limitedRad = System.Math.Max(System.Math.Min(0f, requestedRad), System.Math.Min(System.Math.Max(0f, requestedRad), limitedRad));
             // This is a linear blend between the off and full speeds. Example: at vForward 6 it
             // gives (6 - 4) / (8 - 4) = 0.5, so half of the limiting is applied.
-            float fullDamp = (float)System.Math.Max(0f, System.Math.Min(1f, (vForward - SteerLimitSpeedOff) / (SteerLimitSpeedFull - SteerLimitSpeedOff)));
+            float fullDamp = System.Math.Max(0f, System.Math.Min(1f, (vForward - SteerLimitSpeedOff) / (SteerLimitSpeedFull - SteerLimitSpeedOff)));
             return requestedRad + (limitedRad - requestedRad) * fullDamp * UnityEngine.Mathf.Clamp01(multiplier);
         }
 
@@ -237,8 +237,8 @@ namespace QualeVo
             if (!(minimum >= 0f) || float.IsInfinity(minimum)) minimum = 0f;
             // This is v² / (2·mu·margin·g) with g = 9.81, plus a fixed 10 m. Example: speed 30 and
             // mu 1 give 900 / 17.658 ≈ 51.0, plus 10 ≈ 61.0 m.
-            double distance = (double)speed * speed / (2.0 * muLongitudinal * (double)AiBrakeGripMargin * 9.81) + 10.0;
-            return (float)System.Math.Min(float.MaxValue, System.Math.Max((double)minimum, distance));
+            double distance = (double)speed * speed / (2.0 * muLongitudinal * AiBrakeGripMargin * 9.81) + 10.0;
+            return (float)System.Math.Min(float.MaxValue, System.Math.Max(minimum, distance));
         }
 
         /// <summary>Lateral-friction corner speed with a grip margin. The radius is floored at one meter.</summary>
