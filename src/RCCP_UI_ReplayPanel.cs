@@ -1355,8 +1355,7 @@ namespace QualeVo
 
             // The name uses hyphens in the time part, so it holds no colons.
             bool ok = director.SaveClip("Replay " + System.DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss"), out _, out string error);
-            string text = ok ? "Saved" : (string.IsNullOrEmpty(error) ? "Not saved" : error);
-            ShowToast(text);
+            ShowToast(ok ? "Saved" : (string.IsNullOrEmpty(error) ? "Not saved" : error));
 
             if (!ok)
                 Debug.LogWarning("RCCP_UI_ReplayPanel: the replay clip was not saved. " + error);
