@@ -65,7 +65,7 @@ namespace QualeVo
 
         #region Constants
 
-        static readonly float[] SPEEDS = { 0.25f, 0.5f, 1f, 2f }; // ROTD: Selectable speed steps.
+        static readonly float[] SPEEDS = { 0.25f, 0.5f, 1f, 2f }; // Selectable speed steps.
 
         const string CAMERA_RIG_NAME = "RCCP_ReplayCameraRig";
 
@@ -169,7 +169,7 @@ namespace QualeVo
 
         #region Context (replaying)
 
-        internal long currentFrame = -1; // ROTD: Frame currently being recorded; -1 outside recording steps
+        internal long currentFrame = -1; // Frame currently being recorded; -1 outside recording steps
 
         /// <summary>
         /// The base FixedUpdate step the replay schema is stamped in: the owning crash camera's captured value during a crash sequence, as the global fixed step is stretched in slow motion then.
@@ -745,7 +745,7 @@ namespace QualeVo
 
         long fixedStepCounter;
         RCCP_ReplayLatePhase late;
-        RCCP_SceneManager sceneManager; // ROTD: Cached SceneManager reference
+        RCCP_SceneManager sceneManager; // Cached SceneManager reference
         float recordingStepAccumulator;
         float nextRefreshTime;
 
@@ -844,7 +844,7 @@ namespace QualeVo
         protected virtual void OnEnable()
         {
             recordingStepAccumulator = 0f;
-            // ROTD: Last-enabled-director rule: the director enabled last becomes Current, unless another director is replaying.
+            // Last-enabled-director rule: the director enabled last becomes Current, unless another director is replaying.
             if (Current == null || !IsActive) Current = this;
             else if (Current != this) Debug.LogWarning("RCCP_ReplayDirector: '" + name + "' was enabled while '" + Current.name + "' is replaying, so it did NOT become the current director — stopping that replay through the RCCP facade has to keep working. A scene should hold one director; remove the extra one.");
             // Re-enabling cuts the timeline, so time spent disabled is never played as continuous.
@@ -856,17 +856,17 @@ namespace QualeVo
 
         void InputManager_OnReplay()
         {
-            // ROTD: Only the current replay director acts on the Replay input.
+            // Only the current replay director acts on the Replay input.
             if (Current != this) return;
 
-            // ROTD: The player vehicle's legacy recorder handles the Replay input itself.
+            // The player vehicle's legacy recorder handles the Replay input itself.
             RCCP_CarController controller = sceneManager != null ? sceneManager.activePlayerVehicle : null;
             // A player vehicle with a legacy recorder takes the Replay input, and this director
             // does nothing.
             if (controller != null && controller.OtherAddonsManager != null && controller.OtherAddonsManager.Recorder != null)
                 return;
 
-            // ROTD: Toggle: input starts a replay when idle and stops one when playing.
+            // Toggle: input starts a replay when idle and stops one when playing.
             if (State == ReplayState.Replaying)
                 StopReplay();
             else if (StartReplay() != RCCP_ReplayStartResult.Started && lastStartMessage.Length > 0)
@@ -926,7 +926,7 @@ namespace QualeVo
 
         void FixedUpdate()
         {
-            // ROTD: Frame-stamp hygiene: the impact observer must never stamp against a forgotten frame from a past step
+            // Frame-stamp hygiene: the impact observer must never stamp against a forgotten frame from a past step
             currentFrame = -1;
             fixedStepCounter++;
             // Deferred interpolation writes run before the replay or recording work of this step,
@@ -944,7 +944,7 @@ namespace QualeVo
             }
             else if (State == ReplayState.Recording && Buffer != null)
             {
-                // ROTD: Auto-Recording Gate: the buffer persists, nothing is deleted.
+                // Auto-Recording Gate: the buffer persists, nothing is deleted.
                 if (!ShouldRecord())
                 {
                     // A paused recording marks a cut on the next recorded frame, so playback never
@@ -956,7 +956,7 @@ namespace QualeVo
                     return;
                 }
 
-                // ROTD: Frames record once per buffer step.
+                // Frames record once per buffer step.
                 recordingStepAccumulator += Time.fixedDeltaTime;
                 // The small tolerance keeps float drift from skipping a frame when the fixed step
                 // equals the buffer step exactly.
@@ -1064,13 +1064,13 @@ namespace QualeVo
         #endregion
 
         #region Messages
-        const float RefreshInterval = 1f; // ROTD: Discovery cadence: never per frame.
+        const float RefreshInterval = 1f; // Discovery cadence: never per frame.
         long lastRecordedFrame = -1;
 
         internal void SetStartMessage(string message)
         {
             lastStartMessage = message ?? "";
-            // ROTD: Logged only when verbose logging is on in the RCCP settings
+            // Logged only when verbose logging is on in the RCCP settings
             if (RCCP_Settings.Instance != null && RCCP_Settings.Instance.verboseLog && lastStartMessage.Length > 0)
                 Debug.Log("RCCP_ReplayDirector: " + lastStartMessage);
         }
@@ -1164,7 +1164,7 @@ namespace QualeVo
         /// <summary>Adds free-camera input while the Free shot is active. move: camera-local translation, right/up/forward; look: mouse movement this frame.</summary>
         public void FreeInput(Vector3 move, Vector2 look) { if (State == ReplayState.Replaying) cameraDirector.FreeInput(move, look); }
 
-        internal RCCP_ReplayCameraDirector CameraDirector { get { return cameraDirector; } } // ROTD: Drawer access to the shot selection fields
+        internal RCCP_ReplayCameraDirector CameraDirector { get { return cameraDirector; } } // Drawer access to the shot selection fields
 
         #endregion
 
@@ -1182,7 +1182,7 @@ namespace QualeVo
             if (State == ReplayState.Replaying) { start = playback.WindowStart; end = playback.WindowEnd; }
             else
             {
-                // ROTD: From the newest cut to now, starting no earlier than the player vehicle joined the recording
+                // From the newest cut to now, starting no earlier than the player vehicle joined the recording
                 end = Buffer.NewestFrame;
                 start = Buffer.OldestFrame;
                 // Walks back from the newest frame to the most recent cut; the oldest frame itself
@@ -1242,7 +1242,7 @@ namespace QualeVo
             if (clip.Seconds < MinWindowSeconds) return Fail(RCCP_ReplayStartResult.BufferTooShort, "The clip is shorter than " + MinWindowSeconds + " second (" + clip.Seconds.ToString("F2") + " s).");
             if (sceneManager == null) sceneManager = RCCP_Singleton<RCCP_SceneManager>.Instance;
 
-            // ROTD: Vehicles match by recorded name and poses are world positions, so warn when the clip comes from another scene (the clip still plays)
+            // Vehicles match by recorded name and poses are world positions, so warn when the clip comes from another scene (the clip still plays)
             string activeSceneName = SceneManager.GetActiveScene().name;
             if (!string.IsNullOrEmpty(clip.sceneName) && clip.sceneName != activeSceneName)
                 Debug.LogWarning("RCCP_ReplayDirector: the clip '" + clip.name + "' was recorded in scene '" + clip.sceneName + "' and is playing in '" + activeSceneName + "'. Its poses are world positions, so it may not line up with this scene.");
@@ -1329,7 +1329,7 @@ namespace QualeVo
                 string wanted = RCCP_ReplayClipIO.BaseName(clip.vehicleNames[i]);
                 RCCP_CarController candidate = null;
 
-                // ROTD: Live-scene match first
+                // Live-scene match first
                 if (liveVehicles != null)
                     for (int j = 0; j < liveVehicles.Count && candidate == null; j++)
                         if (IsClipCandidate(liveVehicles[j], wanted, matched, i)) candidate = liveVehicles[j];
@@ -1337,7 +1337,7 @@ namespace QualeVo
                 // is not in allVehicles.
                 if (candidate == null && IsClipCandidate(activeVehicle, wanted, matched, i)) candidate = activeVehicle;
 
-                // ROTD: Prefab fallback, spawned at the slot's first-frame pose
+                // Prefab fallback, spawned at the slot's first-frame pose
                 if (candidate == null)
                 {
                     RCCP_CarController prefab = FindClipPrefab(wanted);
@@ -1368,7 +1368,7 @@ namespace QualeVo
             if (car == null || !car.isActiveAndEnabled || car.Rigid == null) return false;
             // Only slots before this one are checked, since later entries of matched are still
             // null.
-            for (int i = 0; i < matchedCount; i++) if (matched[i] == car) return false; // ROTD: Distinct slots: the same vehicle never serves two recorded slots
+            for (int i = 0; i < matchedCount; i++) if (matched[i] == car) return false; // Distinct slots: the same vehicle never serves two recorded slots
             return RCCP_ReplayClipIO.BaseName(car.name) == wantedBaseName;
         }
 
@@ -1410,7 +1410,7 @@ namespace QualeVo
                     // Kinematic bodies, vehicle parts and a body already used for an earlier path
                     // are left unresolved.
                     if (rb.isKinematic || rb.GetComponentInParent<RCCP_CarController>() != null || System.Array.IndexOf(resolved, rb) >= 0)
-                        rb = null; // ROTD: Kinematic bodies, vehicle parts and duplicates are not used
+                        rb = null; // Kinematic bodies, vehicle parts and duplicates are not used
                 }
 
                 if (rb == null)
@@ -1465,7 +1465,7 @@ namespace QualeVo
                 RCCP_CarController car = spawnedForClip[i];
                 if (car == null) continue;
 
-                // ROTD: Deactivate first so the vehicle leaves the scene at once, then queue its removal
+                // Deactivate first so the vehicle leaves the scene at once, then queue its removal
                 car.gameObject.SetActive(false);
                 Destroy(car.gameObject);
             }
@@ -1475,7 +1475,7 @@ namespace QualeVo
 
         static void ExitScenePhotoModes()
         {
-            // ROTD: Only instances in a scene, never assets.
+            // Only instances in a scene, never assets.
             RCCP_PhotoMode[] modes = FindObjectsByType<RCCP_PhotoMode>(FindObjectsInactive.Include);
             // FindObjectsByType also returns inactive instances; the scene check keeps only
             // objects in a scene.
