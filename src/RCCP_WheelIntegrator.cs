@@ -175,9 +175,9 @@ namespace QualeVo
                     RCCP_TireForce force = RCCP_Tire.Evaluate(tire, longSlip, effectiveLateral, si.normalLoad,
                                                               si.referenceLoad, si.muScaleLongitudinal, si.muScaleLateral);
                     float longSlopeNow = force.longitudinalSlope;
-                    float contactGear = Clamp01(longSlopeNow / Max(contact.patchStiffness * tire.sigmaLongitudinal, 0.001f));
+                    float slopeRatio = Clamp01(longSlopeNow / Max(contact.patchStiffness * tire.sigmaLongitudinal, 0.001f));
                     float treadRatioNow = RCCP_TireRelaxation.TreadDampingRatio(2f, Abs(vLong), tire.sigmaLongitudinal, contact.patchStiffness, contact.cornerMass);
-                    float treadRatio = 2f * tire.treadDampingRatio * Max(contactGear, treadRatioNow);
+                    float treadRatio = 2f * tire.treadDampingRatio * Max(slopeRatio, treadRatioNow);
                     float dampingLong = treadRatio * Sqrt(Max(0f, contact.patchStiffness) * massPhase)
                                       * tire.sigmaLongitudinal / sub;
                     float muX = contact.muX * si.normalLoad, muY = contact.muY * si.normalLoad;
