@@ -465,8 +465,8 @@ namespace QualeVo
                 // With no events, nearest stays long.MaxValue, so every step counts as away from
                 // impacts.
                 for (int k = 0; k < eventFrames.Count; k++) nearest = System.Math.Min(nearest, System.Math.Abs(eventFrames[k] - stepFrame));
-                // The impact window is 10 frames here. For a window of 5,
-                // an event at frame 100 marks frames 95 to 105 as near.
+                // The impact window is 10 frames here: an event at frame 100 marks frames 90 to 110
+                // as near.
                 bool near = nearest <= 10;
                 if (replay.valid[i] && journal.Contains(stepFrame + 1L))
                 {
@@ -651,8 +651,8 @@ namespace QualeVo
 
         private static bool WithinTolerance(int live, int replay)
         {
-            // Tolerance scales with the live count. With EVENTS_TOLERANCE at 0.2, live 10 accepts
-            // replay 8 to 12. Live 0 accepts only replay 0.
+            // Tolerance scales with the live count. With EVENTS_TOLERANCE at 0.1, live 10 accepts
+            // replay 9 to 11. Live 0 accepts only replay 0.
             return Mathf.Abs(replay - live) <= live * EVENTS_TOLERANCE;
         }
 
