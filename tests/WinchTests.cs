@@ -52,6 +52,12 @@ namespace QualeVo.Tests
             Assert.Equal(1f, Number(paidOut, "Cable"), 1);
             Assert.StartsWith("<color=#FFB43A>ATTACH found no load in reach.", paidOut);
             Assert.Null(Challenge.Equipment.AttachedLoad);
+
+            // PageUp, the rear lift's positive key, lowers the shoes from rest (20 degrees a second).
+            Transform underlift = Challenge.Equipment.underlift;
+            Quaternion lowered = underlift.localRotation * Quaternion.AngleAxis(10f, Vector3.right);
+            session.Run("hold PageUp", "wait 0.5", "release PageUp");
+            Assert.True(Quaternion.Angle(lowered, underlift.localRotation) < 3f, underlift.localEulerAngles.ToString());
         }
     }
 }

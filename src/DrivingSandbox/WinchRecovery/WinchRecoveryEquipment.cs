@@ -546,9 +546,9 @@ namespace QualeVo.DrivingSandbox.WinchRecovery
             float boomInput = boomAction != null ? boomAction.ReadValue<float>() : Axis(keyboard?.homeKey.isPressed ?? false, keyboard?.endKey.isPressed ?? false);
             float liftInput = liftAction != null ? liftAction.ReadValue<float>() : Axis(keyboard?.pageUpKey.isPressed ?? false, keyboard?.pageDownKey.isPressed ?? false);
             float cableInput = cableAction != null ? cableAction.ReadValue<float>() : Axis(keyboard?.insertKey.isPressed ?? false, keyboard?.deleteKey.isPressed ?? false);
-            // Lift input is negated here; Update adds it, so positive raw input lowers the shoes
-            // toward UnderliftLimit.
-            return new Vector3(boomInput, -liftInput, cableInput);
+            // Update adds the lift input, so positive raw input lowers the shoes toward
+            // UnderliftLimit.
+            return new Vector3(boomInput, liftInput, cableInput);
         }
 
         static float Axis(bool positive, bool negative) => (positive ? 1f : 0f) - (negative ? 1f : 0f);
